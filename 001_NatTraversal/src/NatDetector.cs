@@ -1,0 +1,1172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
+using b;
+using C;
+
+namespace NatTraversal
+{
+    public class NatDetector : IDisposable
+    {
+        public const int ReportTimeoutMs = 70000;
+        public const int DefaultBufferSize = 1048576;
+        public const int DefaultPort = 7982;
+        public const int OverrunLogIntervalMs = 1000;
+        public const int DefaultMaxRetries = 10;
+        private const int QueryTimeoutMs = 5000;
+        private const int DefaultIntervalMs = 1000;
+
+        private static readonly IPEndPoint[] AnyEndPoints = new IPEndPoint[] { new IPEndPoint(IPAddress.Any, 0), new IPEndPoint(IPAddress.IPv6Any, 0) };
+        private static string defaultServerHost = "natagent.example";
+        private static int defaultServerPort = DefaultPort;
+        private static DateTime lastOverrunLog = DateTime.MinValue;
+
+        public int IntervalMs;
+        public int MaxRetries;
+        public string AuthToken;
+
+        private object lockObj = new object();
+        private bool isStarted = false;
+        private Thread listenerThread;
+        private TransportLoop transport;
+        private ServerGroup[] groups;
+        private List<IPEndPoint> localEndPoints;
+        private string hostName = string.Empty;
+        private int udpPort;
+        private bool resolved;
+        private bool resolving;
+        private bool agentResolved;
+        private int completedHandshakes;
+        private ProbeTarget[] targets;
+        private DateTime resolvedAt;
+        private int sendBufferSize;
+        private int receiveBufferSize;
+        private TransportLoop.TransportCallback timerCallback;
+        private bool timerPending;
+
+        private event StatusCallback statusUpdated;
+        private event LogCallback logHandlers;
+
+        public static string GetDefaultServer()
+        {
+            if (defaultServerPort == DefaultPort) return defaultServerHost;
+            return string.Format("{0}:{1}", defaultServerHost, defaultServerPort);
+        }
+
+        public static void SetDefaultServer(string server)
+        {
+            if (string.IsNullOrEmpty(server)) throw new ArgumentNullException();
+            string host = server;
+            int port = defaultServerPort;
+            if (!EndpointParser.TryParse(ref host, ref port)) throw new ArgumentException("Invalid UDP port");
+            defaultServerHost = host;
+            defaultServerPort = port;
+        }
+
+        public static bool IsDefaultServer(string server)
+        {
+            if (string.IsNullOrEmpty(server)) return true;
+            string host = server;
+            int port = defaultServerPort;
+            EndpointParser.TryParse(ref host, ref port);
+            return host == defaultServerHost && port == defaultServerPort;
+        }
+
+        public string GetServer()
+        {
+            if (udpPort == defaultServerPort) return hostName;
+            return string.Format("{0}:{1}", hostName, udpPort);
+        }
+
+        public void SetServer(string server)
+        {
+            if (string.IsNullOrEmpty(server)) throw new ArgumentNullException();
+            string host = server;
+            int port = udpPort;
+            if (!EndpointParser.TryParse(ref host, ref port)) throw new ArgumentException("Invalid UDP port");
+            hostName = host;
+            udpPort = port;
+        }
+
+        public TransportLoop GetTransport()
+        {
+            return transport;
+        }
+
+        public int GetSendBufferSize()
+        {
+            return sendBufferSize;
+        }
+
+        public void SetSendBufferSize(int size)
+        {
+            ApplySendBufferSize(size);
+        }
+
+        public int GetReceiveBufferSize()
+        {
+            return receiveBufferSize;
+        }
+
+        public void SetReceiveBufferSize(int size)
+        {
+            ApplyReceiveBufferSize(size);
+        }
+
+        public void AddStatusHandler(StatusCallback handler)
+        {
+            statusUpdated += handler;
+        }
+
+        public void RemoveStatusHandler(StatusCallback handler)
+        {
+            statusUpdated -= handler;
+        }
+
+        public NatDetector()
+        {
+            if (!DtlsSupport.IsSupported()) throw new DllNotFoundException("DTLS is not supported by host operating system");
+
+            transport = new TransportLoop();
+            resolvedAt = DateTime.MinValue;
+            localEndPoints = new List<IPEndPoint>(AnyEndPoints);
+
+            this.UpdateBindings();
+            hostName = defaultServerHost;
+            udpPort = DefaultPort;
+            sendBufferSize = DefaultBufferSize;
+            receiveBufferSize = DefaultBufferSize;
+            IntervalMs = DefaultIntervalMs;
+            MaxRetries = DefaultMaxRetries;
+            AuthToken = null;
+            timerCallback = new TransportLoop.TransportCallback(new TransportLoop.TransportHandler(OnTimer));
+        }
+
+        public void SetServers(IEnumerable<IPEndPoint> addrs)
+        {
+            if (addrs == null || addrs.Count() == 0) addrs = AnyEndPoints;
+            lock (lockObj)
+            {
+                localEndPoints = new List<IPEndPoint>(addrs);
+                UpdateBindings();
+            }
+        }
+
+        private void UpdateBindings()
+        {
+            if (isStarted) BindLocalAddresses(localEndPoints);
+        }
+
+        public void SetServers(IEnumerable<IPAddress> addrs)
+        {
+            List<IPEndPoint> endPoints = new List<IPEndPoint>();
+            foreach (var addr in addrs) endPoints.Add(new IPEndPoint(addr, 0));
+            SetServers(endPoints);
+        }
+
+        public void SetServers(params IPEndPoint[] addrs)
+        {
+            SetServers((IEnumerable<IPEndPoint>)addrs);
+        }
+
+        public void SetServers(params IPAddress[] addrs)
+        {
+            SetServers((IEnumerable<IPAddress>)addrs);
+        }
+
+        public void Start()
+        {
+            lock (lockObj)
+            {
+                if (!isStarted)
+                {
+                    if (!BindLocalAddresses(localEndPoints)) throw new Exception("Unable to bind any local address");
+                    isStarted = true;
+                    transport.Start();
+                    if (listenerThread == null)
+                    {
+                        Thread thread = new Thread(new ParameterizedThreadStart(RunTransport));
+                        thread.Start();
+                        listenerThread = thread;
+                    }
+                    agentResolved = false;
+                    completedHandshakes = 0;
+                    ScheduleTimer(true, true);
+                }
+            }
+        }
+
+        public void Stop()
+        {
+            lock (lockObj)
+            {
+                Shutdown();
+            }
+        }
+
+        private void Shutdown()
+        {
+            if (isStarted)
+            {
+                isStarted = false;
+                Monitor.PulseAll(lockObj);
+                CancelTimer();
+            }
+            if (listenerThread != null) StopWorker();
+            ReleaseGroups();
+        }
+
+        private void ReleaseGroups()
+        {
+            resolved = false;
+            if (groups != null)
+            {
+                foreach (ServerGroup group in groups)
+                {
+                    AgentSession session;
+                    while ((session = group.Sessions.FirstOrDefault().Value) != null)
+                    {
+                        Monitor.Exit(lockObj);
+                        try
+                        {
+                            session.Disconnect();
+                        }
+                        finally
+                        {
+                            Monitor.Enter(lockObj);
+                        }
+                    }
+                    CloseGroup(group);
+                }
+                groups = null;
+            }
+        }
+
+        private void OnSessionConnected(AgentSession session)
+        {
+            lock (lockObj)
+            {
+                if (session.IsConnected())
+                {
+                    LogError("DTLS completed with NAT agent {0}, {1}", session.GetRemoteEndPoint().ToString(), session.GetProtocolInfo());
+                    completedHandshakes++;
+                    session.FailureCount = 0;
+                    session.SendNaReport();
+                }
+            }
+        }
+
+        private void OnSessionClosed(AgentSession session)
+        {
+            lock (lockObj)
+            {
+                AgentSession existing;
+                if (session.Group.Sessions.TryGetValue(session.GetRemoteEndPoint(), out existing) && existing == session) session.Group.Sessions.Remove(session.GetRemoteEndPoint());
+                session.Target.Sessions.Remove(session);
+            }
+        }
+
+        private void OnSessionMessage(AgentSession session, NatMessage message)
+        {
+            lock (lockObj)
+            {
+                switch (message.GetCommand())
+                {
+                    case "na-status":
+                        HandleNaStatus(session, message);
+                        break;
+                }
+            }
+        }
+
+        private void HandleNaStatus(AgentSession session, NatMessage message)
+        {
+            IPEndPoint external = null;
+            uint reportTime;
+            List<string> args = message.GetArgs();
+            if (!(args.Count >= 4 && uint.TryParse(args[0], out reportTime) && (string.IsNullOrEmpty(args[1]) || EndpointParser.TryParse(args[1], out external, 0)) && !string.IsNullOrEmpty(args[2])) || args[2].Length > 16)
+            {
+                LogDebug("Received malformed na-status from NAT agent");
+                return;
+            }
+            session.QueryStarted = false;
+            if (external != null)
+            {
+                if (session.MappedAddress == null)
+                {
+                    LogWarning("NAT Agent {0} reports external address {1}", session.GetRemoteEndPoint(), external);
+                    session.MappedAddress = external;
+                    Classify(session.Group);
+                }
+                else if (!session.MappedAddress.Equals(external))
+                {
+                    LogDebug("NAT agent reported inconsistent external address for session");
+                    return;
+                }
+            }
+            if (!message.GetSessionId().Equals(Guid.Empty))
+            {
+                session.NatAgentName = args[2];
+            }
+            CheckCompletion();
+        }
+
+        private void Classify(ServerGroup group)
+        {
+            int mapped = 0;
+            HashSet<IPEndPoint> translated = new HashSet<IPEndPoint>();
+            foreach (AgentSession session in group.Sessions.Values)
+            {
+                if (session.MappedAddress != null)
+                {
+                    mapped++;
+                    if (session.HasDifferentLocalAddress()) translated.Add(session.MappedAddress);
+                }
+            }
+            if (translated.Count == 1) group.ExternalAddress = translated.First();
+            if (mapped == 0) SetClassification(NatType.Unknown, group);
+            else if (translated.Count == 0) SetClassification(NatType.NoNat, group);
+            else if (mapped == 1) SetClassification(NatType.Inconclusive, group);
+            else if (translated.Count == 1) SetClassification(NatType.Permissive, group);
+            else SetClassification(NatType.Symmetric, group);
+        }
+
+        private void SetClassification(NatType type, ServerGroup group)
+        {
+            group.Classification = type;
+        }
+
+        private void CheckCompletion()
+        {
+            Timestamp now = Timestamp.Now();
+            bool waiting = false;
+            if (targets != null)
+            {
+                foreach (ProbeTarget target in targets)
+                {
+                    foreach (AgentSession session in target.Sessions)
+                        if (EvaluateSession(session, now, true) == QueryOutcome.Waiting) waiting = true;
+                }
+            }
+            if (!waiting && resolved && !resolving) Finish(NatStatus.Success);
+        }
+
+        public void Dispose()
+        {
+            DisposeCore(true);
+            GC.SuppressFinalize(this);
+        }
+
+        ~NatDetector()
+        {
+            DisposeCore(false);
+        }
+
+        protected virtual void DisposeCore(bool disposing)
+        {
+            lock (lockObj)
+            {
+                Shutdown();
+            }
+        }
+
+        private ServerGroup CreateGroup(IPEndPoint address)
+        {
+            ServerGroup group = new ServerGroup(this, address);
+            try
+            {
+                DtlsSocket socket = DtlsSocket.Create(address.Address, address.Port, null, null);
+                group.Endpoint = socket;
+                group.LocalAddress = socket.GetLocalEndPoint();
+                if (!string.IsNullOrEmpty(AuthToken)) socket.SetAuth(new NatAuthInfo(null, null, AuthToken));
+                try
+                {
+                    ((ISocketBufferSettings)socket).SetSendBufferSize(sendBufferSize);
+                }
+                catch
+                {
+                }
+                try
+                {
+                    ((ISocketBufferSettings)socket).SetReceiveBufferSize(receiveBufferSize);
+                }
+                catch
+                {
+                }
+                socket.SetClientMode(true);
+                socket.EndpointClosed = new DtlsSocket.EndpointClosedHandler(OnEndpointClosed);
+                socket.AddBufferOverrunHandler(new ISocketBufferSettings.BufferOverrunHandler(OnReceiveOverrun));
+                socket.ReceiveSizeChanged = new ISocketBufferSettings.ReceiveSizeHandler(ApplyReceiveBufferSize);
+                socket.SetSessionFactory(new UdpEndpoint.SessionFactory(CreateSession));
+                socket.OutboundOverrun = new DtlsSocket.OutboundOverrunHandler(OnOutboundOverrun);
+                transport.AddEndpoint(socket);
+            }
+            catch (Exception ex)
+            {
+                LogDebug("Failed to bind local address {0}: {1}", address, ex.Message);
+                if (group.Endpoint != null)
+                {
+                    group.Endpoint.Dispose();
+                    group.Endpoint = null;
+                    group.LocalAddress = null;
+                }
+            }
+            return group;
+        }
+
+        private bool BindLocalAddresses(IEnumerable<IPEndPoint> addrs)
+        {
+            if (addrs == null || !addrs.Any()) throw new ArgumentException("addrs");
+            bool anyBound = false;
+            Dictionary<IPEndPoint, List<ServerGroup>> reusable = new Dictionary<IPEndPoint, List<ServerGroup>>();
+            Dictionary<IPEndPoint, ServerGroup> existing = new Dictionary<IPEndPoint, ServerGroup>();
+            List<ServerGroup> result = new List<ServerGroup>();
+            if (groups != null)
+            {
+                foreach (ServerGroup group in groups)
+                {
+                    if (group.Endpoint == null) continue;
+                    List<ServerGroup> list;
+                    if (!reusable.TryGetValue(group.RemoteAddress, out list))
+                    {
+                        list = new List<ServerGroup>();
+                        reusable.Add(group.RemoteAddress, list);
+                    }
+                    list.Add(group);
+                    if (group.LocalAddress != null) existing.Add(group.LocalAddress, group);
+                }
+            }
+            Dictionary<IPEndPoint, ServerGroup> bound = new Dictionary<IPEndPoint, ServerGroup>();
+            foreach (IPEndPoint addr in addrs)
+            {
+                if (addr.Port == 0) continue;
+                if (bound.ContainsKey(addr)) continue;
+                ServerGroup group;
+                if (existing.TryGetValue(addr, out group))
+                {
+                    existing.Remove(addr);
+                    List<ServerGroup> list;
+                    if (reusable.TryGetValue(group.RemoteAddress, out list))
+                    {
+                        list.Remove(group);
+                        if (list.Count == 0) reusable.Remove(group.RemoteAddress);
+                    }
+                }
+                else group = CreateGroup(addr);
+                bound.Add(addr, group);
+            }
+            foreach (IPEndPoint addr in addrs)
+            {
+                ServerGroup group;
+                if (addr.Port != 0) group = bound[addr];
+                else
+                {
+                    List<ServerGroup> list;
+                    if (reusable.TryGetValue(addr, out list))
+                    {
+                        group = list[0];
+                        if (group.LocalAddress != null) existing.Remove(group.LocalAddress);
+                        list.RemoveAt(0);
+                        if (list.Count == 0) reusable.Remove(addr);
+                    }
+                    else group = CreateGroup(addr);
+                    if (group.LocalAddress != null) bound.Add(group.LocalAddress, group);
+                }
+                result.Add(group);
+                if (group.Endpoint != null) anyBound = true;
+            }
+            foreach (ServerGroup group in existing.Values) CloseGroup(group);
+            groups = result.ToArray();
+            return anyBound;
+        }
+
+        private NatSession CreateSession(DtlsSocket socket, IPEndPoint endpoint, int channel)
+        {
+            return new AgentSession(this, socket, endpoint, channel);
+        }
+
+        private void OnReceiveOverrun(ISocketBufferSettings socket, int received, int capacity)
+        {
+            DateTime now = DateTime.Now;
+            if ((now - lastOverrunLog).TotalMilliseconds >= OverrunLogIntervalMs)
+            {
+                LogInfo("UDP receive overrun on {0}, {1}/{2} bytes", socket, received, capacity);
+                lastOverrunLog = now;
+            }
+        }
+
+        private void OnEndpointClosed(UdpEndpoint endpoint)
+        {
+            lock (lockObj)
+            {
+                if (groups != null)
+                {
+                    foreach (ServerGroup group in groups)
+                        if (ReferenceEquals(group.Endpoint, endpoint))
+                        {
+                            LogDebug("UDP endpoint {0} unexpectedly closed", endpoint.GetLocalEndPoint());
+                            group.Endpoint = null;
+                            group.LocalAddress = null;
+                            break;
+                        }
+                }
+            }
+        }
+
+        private void OnOutboundOverrun(DtlsSocket socket)
+        {
+            LogDebug("Outbound queue overrun on UDP endpoint {0}", socket.GetLocalEndPoint());
+        }
+
+        private void ApplySendBufferSize(int size)
+        {
+            lock (lockObj)
+            {
+                if (sendBufferSize == size) return;
+                sendBufferSize = size;
+                if (groups != null)
+                {
+                    foreach (ServerGroup group in groups)
+                        if (group.Endpoint != null)
+                        {
+                            try
+                            {
+                                ((ISocketBufferSettings)group.Endpoint).SetSendBufferSize(size);
+                            }
+                            catch (Exception ex)
+                            {
+                                UdpEndpoint.UnhandledException?.Invoke(ex);
+                            }
+                        }
+                }
+            }
+        }
+
+        private void ApplyReceiveBufferSize(int size)
+        {
+            lock (lockObj)
+            {
+                if (receiveBufferSize == size) return;
+                receiveBufferSize = size;
+                if (groups != null)
+                {
+                    foreach (ServerGroup group in groups)
+                        if (group.Endpoint != null)
+                        {
+                            try
+                            {
+                                ((ISocketBufferSettings)group.Endpoint).SetReceiveBufferSize(size);
+                            }
+                            catch (Exception ex)
+                            {
+                                UdpEndpoint.UnhandledException?.Invoke(ex);
+                            }
+                        }
+                }
+            }
+        }
+
+        public void WaitForStop(int timeoutMs = -1)
+        {
+            Timestamp deadline = Timestamp.Now() + Timestamp.FromMilliseconds(timeoutMs);
+            lock (lockObj)
+            {
+                while (isStarted)
+                {
+                    if (timeoutMs < 0) Monitor.Wait(lockObj);
+                    else
+                    {
+                        Timestamp now = Timestamp.Now();
+                        if (now >= deadline || !Monitor.Wait(lockObj, (deadline - now).TotalMilliseconds())) throw new TimeoutException();
+                    }
+                }
+            }
+        }
+
+        private void CancelTimer()
+        {
+            timerPending = false;
+            transport.Cancel(timerCallback);
+        }
+
+        private void ResolveServer()
+        {
+            if (!resolving)
+            {
+                if (resolved && (DateTime.Now - resolvedAt).TotalSeconds < 30)
+                {
+                    if (targets != null && EnsureSessions()) ScheduleTimer(false);
+                }
+                else
+                {
+                    resolving = true;
+                    string host = hostName;
+                    if (string.IsNullOrEmpty(host)) host = defaultServerHost;
+                    try
+                    {
+                        Dns.GetHostAddressesAsync(host).ContinueWith(new Action<Task<IPAddress[]>>(OnServerResolved));
+                    }
+                    catch
+                    {
+                        resolving = false;
+                        throw;
+                    }
+                }
+            }
+        }
+
+        private void UpdateTargets(IEnumerable<IPEndPoint> endpoints)
+        {
+            Dictionary<IPEndPoint, ProbeTarget> existing = new Dictionary<IPEndPoint, ProbeTarget>();
+            if (targets != null)
+            {
+                foreach (ProbeTarget target in targets) existing.Add(target.Endpoint, target);
+            }
+            HashSet<ProbeTarget> current = new HashSet<ProbeTarget>();
+            if (endpoints != null)
+            {
+                foreach (IPEndPoint endpoint in endpoints)
+                {
+                    ProbeTarget target;
+                    if (!existing.TryGetValue(endpoint, out target)) target = new ProbeTarget(this, endpoint);
+                    current.Add(target);
+                }
+            }
+            targets = current.ToArray();
+            List<AgentSession> stale = new List<AgentSession>();
+            if (groups != null)
+            {
+                foreach (ServerGroup group in groups)
+                {
+                    foreach (AgentSession session in group.Sessions.Values) if (!current.Contains(session.Target)) stale.Add(session);
+                }
+            }
+            if (stale.Count > 0)
+            {
+                Monitor.Exit(lockObj);
+                try
+                {
+                    foreach (AgentSession session in stale) session.Close();
+                }
+                finally
+                {
+                    Monitor.Enter(lockObj);
+                }
+            }
+        }
+
+        private void OnServerResolved(Task<IPAddress[]> task)
+        {
+            try
+            {
+                lock (lockObj)
+                {
+                    if (resolving)
+                    {
+                        resolving = false;
+                        resolved = true;
+                        if (!task.IsFaulted && isStarted)
+                        {
+                            resolvedAt = DateTime.Now;
+                            List<IPEndPoint> endpoints = new List<IPEndPoint>();
+                            foreach (IPAddress address in task.Result)
+                            {
+                                agentResolved = true;
+                                endpoints.Add(new IPEndPoint(address, udpPort != 0 ? udpPort : defaultServerPort));
+                            }
+                            UpdateTargets(endpoints);
+                            if (EnsureSessions()) ScheduleTimer(false);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                UdpEndpoint.UnhandledException?.Invoke(ex);
+            }
+        }
+
+        private bool EnsureSessions(ServerGroup group)
+        {
+            if (group.Endpoint == null) return false;
+            bool created = false;
+            foreach (ProbeTarget target in targets)
+            {
+                if (target.Endpoint.AddressFamily != group.LocalAddress.AddressFamily) continue;
+                AgentSession session;
+                if (!group.Sessions.TryGetValue(target.Endpoint, out session))
+                {
+                    session = (AgentSession)group.Endpoint.Connect(target.Endpoint, true, 0);
+                    session.Group = group;
+                    session.Target = target;
+                    target.Sessions.Add(session);
+                    group.Sessions.Add(target.Endpoint, session);
+                    session.SendNaReport();
+                    created = true;
+                }
+            }
+            return created;
+        }
+
+        private bool EnsureSessions()
+        {
+            bool created = false;
+            if (groups != null)
+            {
+                foreach (ServerGroup group in groups) created |= EnsureSessions(group);
+            }
+            return created;
+        }
+
+        private void CloseGroup(ServerGroup group)
+        {
+            if (group.Endpoint != null)
+            {
+                DtlsSocket socket = group.Endpoint;
+                group.Endpoint = null;
+                group.LocalAddress = null;
+                Monitor.Exit(lockObj);
+                try
+                {
+                    socket.Dispose();
+                }
+                finally
+                {
+                    Monitor.Enter(lockObj);
+                }
+            }
+        }
+
+        private void ScheduleTimer(bool immediate, bool force = false)
+        {
+            if (timerPending)
+            {
+                if (!force) return;
+                transport.Cancel(timerCallback);
+            }
+            timerPending = true;
+            transport.Schedule(timerCallback, immediate ? 0 : IntervalMs);
+        }
+
+        private void OnTimer(TransportLoop loop, TransportLoop.TransportCallback callback)
+        {
+            try
+            {
+                lock (lockObj)
+                {
+                    if (isStarted && timerPending)
+                    {
+                        timerPending = false;
+                        Poll(false);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                UdpEndpoint.UnhandledException?.Invoke(ex);
+            }
+        }
+
+        private QueryOutcome EvaluateSession(AgentSession session, Timestamp now, bool passive)
+        {
+            if (!session.IsConnected())
+            {
+                if (session.HasExceededRetries()) return QueryOutcome.Expired;
+                if (!passive)
+                {
+                    session.FailureCount++;
+                    session.SendNaReport();
+                }
+                return QueryOutcome.Waiting;
+            }
+            if (session.IsQueryExpired(now, QueryTimeoutMs))
+            {
+                LogError("NAT agent query timed out on {0}", session.GetRemoteEndPoint());
+                return QueryOutcome.Expired;
+            }
+            if (session.MappedAddress == null)
+            {
+                if (!passive) session.SendNaReport();
+                return QueryOutcome.Waiting;
+            }
+            if (!session.IsConnected() || session.IsReportTimedOut(now)) return QueryOutcome.Retry;
+            return QueryOutcome.Done;
+        }
+
+        private void Poll(bool passive)
+        {
+            if (groups == null) return;
+            List<AgentSession> toDisconnect = new List<AgentSession>();
+            List<AgentSession> toClose = new List<AgentSession>();
+            Timestamp now = Timestamp.Now();
+            int waiting = 0;
+            int restarted = 0;
+            if (targets != null)
+            {
+                foreach (ProbeTarget target in targets)
+                {
+                    foreach (AgentSession session in target.Sessions)
+                        switch (EvaluateSession(session, now, passive))
+                        {
+                            case QueryOutcome.Waiting:
+                                waiting++;
+                                break;
+                            case QueryOutcome.Expired:
+                                restarted++;
+                                toClose.Add(session);
+                                break;
+                            case QueryOutcome.Retry:
+                                restarted++;
+                                toDisconnect.Add(session);
+                                break;
+                            case QueryOutcome.Done:
+                                break;
+                        }
+                }
+            }
+            if (waiting == 0 && !resolved) ResolveServer();
+            if (waiting == 0 && resolved && !resolving)
+            {
+                NatStatus status;
+                if (!agentResolved) status = NatStatus.DnsResolutionFailed;
+                else if (completedHandshakes == 0) status = NatStatus.AgentUnavailable;
+                else status = NatStatus.Success;
+                Finish(status);
+            }
+            else
+            {
+                ScheduleTimer(false);
+                if (toDisconnect.Count > 0 || toClose.Count > 0)
+                {
+                    Monitor.Exit(lockObj);
+                    try
+                    {
+                        foreach (AgentSession session in toDisconnect) session.Disconnect();
+                        foreach (AgentSession session in toClose) session.Close();
+                    }
+                    finally
+                    {
+                        Monitor.Enter(lockObj);
+                    }
+                    if (restarted > 0) EnsureSessions();
+                }
+            }
+        }
+
+        private void Finish(NatStatus status)
+        {
+            NatResult result = null;
+            if (status == NatStatus.Success)
+            {
+                ServerGroup group = groups[0];
+                result = new NatResult(status, group.Classification, group.LocalAddress);
+            }
+            else result = new NatResult(status, NatType.NoResponse, null);
+            StatusCallback handler = statusUpdated;
+            if (handler != null)
+            {
+                Monitor.Exit(lockObj);
+                try
+                {
+                    try
+                    {
+                        handler(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        UdpEndpoint.UnhandledException?.Invoke(ex);
+                    }
+                }
+                finally
+                {
+                    Monitor.Enter(lockObj);
+                }
+            }
+            CancelTimer();
+            ReleaseGroups();
+            isStarted = false;
+            Monitor.PulseAll(lockObj);
+        }
+
+        public void AddLogHandler(LogCallback handler)
+        {
+            logHandlers += handler;
+        }
+
+        public void RemoveLogHandler(LogCallback handler)
+        {
+            logHandlers -= handler;
+        }
+
+        private void LogError(string format, params object[] args)
+        {
+            logHandlers?.Invoke(LogLevel.Error, format, args);
+        }
+
+        private void LogWarning(string format, params object[] args)
+        {
+            logHandlers?.Invoke(LogLevel.Warning, format, args);
+        }
+
+        private void LogInfo(string format, params object[] args)
+        {
+            logHandlers?.Invoke(LogLevel.Info, format, args);
+        }
+
+        private void LogDebug(string format, params object[] args)
+        {
+            logHandlers?.Invoke(LogLevel.Debug, format, args);
+        }
+
+        private void LogException(Exception ex)
+        {
+            logHandlers?.Invoke(LogLevel.Debug, "Caught exception: {0}", new object[] { ex });
+        }
+
+        private void StopWorker()
+        {
+            bool unlocked = false;
+            try
+            {
+                transport.Stop();
+                Monitor.Exit(lockObj);
+                unlocked = true;
+                listenerThread.Join();
+                Monitor.Enter(lockObj);
+                unlocked = false;
+                listenerThread = null;
+            }
+            finally
+            {
+                if (unlocked) Monitor.Enter(lockObj);
+            }
+        }
+
+        private void RunTransport(object state)
+        {
+            try
+            {
+                transport.Run();
+            }
+            catch (Exception ex)
+            {
+                LogException(ex);
+            }
+        }
+
+        public static NatResult RunNatTest(LogCallback log = null)
+        {
+            using (NatDetector detector = new NatDetector())
+            {
+                NatResult result = null;
+                if (log != null) detector.AddLogHandler(log);
+                detector.AddStatusHandler(r => result = r);
+                detector.Start();
+                detector.WaitForStop(-1);
+                if (result != null) return result;
+                return new NatResult(NatStatus.UnknownFailure, NatType.NoResponse, null);
+            }
+        }
+
+        public static string DescribeResult(NatResult result)
+        {
+            switch (result.Status)
+            {
+                case NatStatus.DnsResolutionFailed:
+                    return "Test failed: Unable to resolve NAT agent using DNS";
+                case NatStatus.AgentUnavailable:
+                    return "Test failed: NAT agent unavailable";
+                case NatStatus.UnknownFailure:
+                    return "Test failed: Unknown reason";
+                default:
+                    switch (result.Type)
+                    {
+                        case NatType.NoNat:
+                            return "No NAT detected";
+                        case NatType.Inconclusive:
+                            return "NAT is present but not enough information to determine type";
+                        case NatType.Permissive:
+                            return "Permissive NAT";
+                        case NatType.Symmetric:
+                            return "Symmetric NAT";
+                    }
+                    return "Unknown";
+            }
+        }
+
+        private class ServerGroup
+        {
+            public NatDetector Owner;
+            public IPEndPoint RemoteAddress;
+            public IPEndPoint LocalAddress;
+            public DtlsSocket Endpoint;
+            public Dictionary<IPEndPoint, AgentSession> Sessions;
+            public bool IsAnyAddress;
+            public NatType Classification;
+            public IPEndPoint ExternalAddress;
+
+            public ServerGroup(NatDetector owner, IPEndPoint address)
+            {
+                Owner = owner;
+                RemoteAddress = address;
+                Sessions = new Dictionary<IPEndPoint, AgentSession>();
+                Classification = NatType.Unknown;
+                IsAnyAddress = address.Address.Equals(IPAddress.Any) || address.Address.Equals(IPAddress.IPv6Any);
+            }
+        }
+
+        private class AgentSession : NatSession
+        {
+            public NatDetector Detector;
+            public ServerGroup Group;
+            public IPEndPoint MappedAddress;
+            public ProbeTarget Target;
+            public int FailureCount;
+            public bool QueryStarted;
+            public string NatAgentName;
+            public Timestamp ReportSentTime;
+            public Timestamp QueryStartTime;
+            public IPEndPoint LocalAddress;
+
+            public bool HasExceededRetries()
+            {
+                return FailureCount >= Group.Owner.MaxRetries;
+            }
+
+            public bool IsReportTimedOut(Timestamp now)
+            {
+                return (now - ReportSentTime).TotalMilliseconds() >= ReportTimeoutMs;
+            }
+
+            public AgentSession(NatDetector detector, DtlsSocket socket, IPEndPoint endpoint, int channel) : base(socket, endpoint, channel)
+            {
+                Detector = detector;
+            }
+
+            public void Disconnect()
+            {
+                if (IsConnected())
+                {
+                    NatMessage message = new NatMessage(ConnectionStage.Binding);
+                    message.SetCommand("disconnect");
+                    try
+                    {
+                        Send(message, false, 0);
+                    }
+                    catch
+                    {
+                    }
+                }
+                Close();
+            }
+
+            public bool HasDifferentLocalAddress()
+            {
+                if (MappedAddress == null) return false;
+                else if (!Group.IsAnyAddress) return !MappedAddress.Equals(Group.LocalAddress);
+                else
+                {
+                    if (LocalAddress == null)
+                    {
+                        try
+                        {
+                            IPEndPoint remote = base.GetRemoteEndPoint();
+                            if (remote != null)
+                            {
+                                using (Socket socket = new Socket(remote.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
+                                {
+                                    socket.Connect(remote);
+                                    LocalAddress = (IPEndPoint)socket.LocalEndPoint;
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    if (LocalAddress != null) return !MappedAddress.Equals(LocalAddress);
+                    return false;
+                }
+            }
+
+            protected override bool ValidateCertificate(X509Certificate2 certificate, X509Chain chain, bool hasErrors)
+            {
+                return !hasErrors;
+            }
+
+            protected override void OnHandshakeDone(bool success)
+            {
+                Detector.OnSessionConnected(this);
+            }
+
+            protected override void OnClosed()
+            {
+                Detector.OnSessionClosed(this);
+            }
+
+            protected override void OnMessage(NatMessage message, bool reliable)
+            {
+                Detector.OnSessionMessage(this, message);
+            }
+
+            public void StartQuery()
+            {
+                if (!QueryStarted)
+                {
+                    QueryStarted = true;
+                    QueryStartTime = Timestamp.Now();
+                }
+            }
+
+            public bool IsQueryExpired(Timestamp now, int timeoutMs)
+            {
+                return QueryStarted && !((now - QueryStartTime).TotalMilliseconds() < timeoutMs);
+            }
+
+            public void SendNaReport()
+            {
+                NatMessage message = new NatMessage(ConnectionStage.Binding);
+                message.SetCommand("na-report");
+                message.GetArgs().Add("0");
+                ReportSentTime = Timestamp.Now();
+                this.StartQuery();
+                try
+                {
+                    Send(message, true, 0);
+                }
+                catch { }
+            }
+        }
+
+        private class ProbeTarget
+        {
+            public NatDetector Owner;
+            public IPEndPoint Endpoint;
+            public HashSet<AgentSession> Sessions;
+
+            public ProbeTarget(NatDetector owner, IPEndPoint endpoint)
+            {
+                Owner = owner;
+                Endpoint = endpoint;
+                Sessions = new HashSet<AgentSession>();
+            }
+        }
+
+        private enum QueryOutcome
+        {
+            Waiting = 0,
+            Expired = 1,
+            Retry = 2,
+            Done = 3,
+        }
+
+        public delegate void StatusCallback(NatResult result);
+
+        public delegate void LogCallback(LogLevel level, string format, object[] args);
+    }
+}

@@ -1,0 +1,838 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace NatTraversal {
+    /// <summary>Interface to necessary OpenSSL functions.</summary>
+    internal partial class OpenSslLoader {
+        public static int InitFlags = 0x1000000;
+
+        public const int BlockSize4K = 0x1000;
+        public const int BlockSize8K = 0x2000;
+        public const int MaskLow12 = 0xfff;
+        public const int MaskBit12288 = 0x3000;
+        public const int Flag16384 = 0x4000;
+        public const int Value3 = 3;
+        public const int Mask12292 = 0x3004;
+        public const int Value5 = 5;
+        public const int Value8468 = 0x2114;
+        public const int Value8496 = 0x2130;
+        public const int Size8K = 0x2000;
+        public const int Size16K = 0x4000;
+
+        public const int Flag32M = 0x02000000;
+        public const int Flag4M = 0x00400000;
+        public const int FlagBit1 = 0x00000001;
+        public const int FlagBit2 = 0x00000002;
+        public const int FlagBit4 = 0x00000004;
+        public const int FlagBit8 = 0x00000008;
+        public const int FlagBit16 = 0x00000010;
+        public const int FlagBit32 = 0x00000020;
+        public const int FlagBit64 = 0x00000040;
+
+        public const int ValueZeroA = 0;
+        public const int ValueOneA = 1;
+        public const int ValueTwoA = 2;
+        public const int ValueFourA = 4;
+        public const int ValueZeroB = 0;
+        public const int ValueOneB = 1;
+        public const int ValueTwoB = 2;
+        public const int ValueThree = 3;
+
+        public const int Value128 = 128;
+        public const int Value256 = 256;
+        public const int Value512 = 512;
+
+        public const int Value16 = 16;
+        public const int Value32 = 0x20;
+        public const int Value33 = Value32 | 0x01;
+        public const int Value41 = Value32 | 0x09;
+        public const int Value44 = Value32 | 0x0c;
+        public const int Value75 = 75;
+        public const int Value123 = 123;
+        public const int Value124 = 124;
+        public const int Value65279 = 65279;
+        public const int Value65277 = 0xfefd;
+        public const int Value769 = 769;
+        public const int Value770 = 770;
+        public const int Value771 = 771;
+        public const int Value772 = 772;
+        public const int Value128B = 0x80;
+
+        public const int Value170 = 170;
+
+        public const int Size4096A = 4096;
+        public const int Size4096B = 4096;
+
+        public const int Value4097 = 4097;
+
+        public const int Value4098 = 4098;
+
+        public const int Value4100 = 4100;
+
+        public const int Index0 = 0;
+
+        public const int Index1 = 1;
+
+        public const int Index2 = 2;
+
+        public const int Index3 = 3;
+
+        public const int Index4 = 4;
+
+        public const int Index5 = 5;
+
+        public const int Index6 = 6;
+
+        public const int Index7 = 7;
+
+        public const int Index8 = 8;
+
+        public const int ZeroDefault = 0;
+
+        public const string RsaModulusName = "n";
+        public const string RsaExponentName = "e";
+        public const string RsaPrivateExponentName = "d";
+
+        private const CallingConvention NativeCallingConvention = CallingConvention.StdCall;
+        private const int RtldLazy = 1;
+        private const int RtldGlobal = 256;
+        private const string LibDl = "libdl.so.2";
+
+        private static string[][] LibraryNames = new string[][] {
+            new string[] { "libssl.so.3", "libcrypto.so.3" },
+            new string[] { "libssl.so.1.1", "libcrypto.so.1.1" },
+            new string[] { "libssl.so.1.0.0", "libcrypto.so.1.0.0" },
+            new string[] { "libssl.so.10", "libcrypto.so.10" },
+            new string[] { "libssl.so.1.0.2", "libcrypto.so.1.0.2" }
+        };
+        private static nint[] LibraryHandles;
+
+        public static int ProtocolLevel;
+        public static string ConfigValue;
+
+        [Symbol(1, "SSL_library_init", true)]
+        public static CreateHandleFunc InitSslLibrary;
+        [Symbol(1, "OPENSSL_init_ssl", true)]
+        public static CryptoLockFunc InitOpenSsl;
+        [Symbol(1, "SSL_load_error_strings", true)]
+        public static CreateHandleFunc LoadErrorStrings;
+        [Symbol(1, "SSL_CTX_new")]
+        public static PtrFromPtrFunc CreateSslContext;
+        [Symbol(1, "SSL_CTX_free")]
+        public static FreeFunc FreeSslContext;
+        [Symbol(1, "SSL_CTX_use_certificate_ASN1")]
+        public static PtrIntPtrIntFunc UseContextCertificate;
+        [Symbol(1, "SSL_CTX_use_PrivateKey")]
+        public static PtrPtrIntFunc UseContextPrivateKey;
+        [Symbol(1, "SSL_CTX_use_PrivateKey_ASN1")]
+        public static PtrIntPtrIntFunc UseContextPrivateKeyAsn1;
+        [Symbol(1, "SSL_CTX_set_verify")]
+        public static RegisterVerifyFunc SetContextVerify;
+        [Symbol(1, "SSL_CTX_set_cert_verify_callback")]
+        public static SetCertVerifyFunc SetContextCertVerifyCallback;
+        [Symbol(1, "SSL_CTX_get_security_level", true)]
+        public static IntFromPtrFunc GetContextSecurityLevel;
+        [Symbol(1, "SSL_CTX_set_security_level", true)]
+        public static IntFromPtrIntFunc SetContextSecurityLevel;
+        [Symbol(1, "SSL_CTX_set_cookie_generate_cb")]
+        public static SetCookieCallbackFunc SetContextCookieGenerateCallback;
+        [Symbol(1, "SSL_CTX_set_cookie_verify_cb")]
+        public static SetCookieVerifyFunc SetContextCookieVerifyCallback;
+        [Symbol(1, "SSL_CTX_ctrl")]
+        public static PtrIntIntPtrFunc ContextCtrl;
+        [Symbol(1, "SSL_CTX_set_options", true)]
+        public static IntFromPtrIntFunc SetContextOptions;
+        [Symbol(1, "TLSv1_2_client_method")]
+        public static CreateHandleFunc Tls12ClientMethod;
+        [Symbol(1, "SSLv23_server_method", true)]
+        public static CreateHandleFunc LegacyServerMethod;
+        [Symbol(1, "TLS_server_method", true)]
+        public static CreateHandleFunc TlsServerMethod;
+        [Symbol(1, "TLSv1_server_method")]
+        public static CreateHandleFunc Tls10ServerMethod;
+        [Symbol(1, "TLSv1_2_server_method")]
+        public static CreateHandleFunc Tls12ServerMethod;
+        [Symbol(1, "DTLSv1_client_method")]
+        public static CreateHandleFunc Dtls10ClientMethod;
+        [Symbol(1, "DTLS_client_method", true)]
+        public static CreateHandleFunc DtlsClientMethod;
+        [Symbol(1, "DTLSv1_server_method")]
+        public static CreateHandleFunc Dtls10ServerMethod;
+        [Symbol(1, "DTLS_server_method", true)]
+        public static CreateHandleFunc DtlsServerMethod;
+        [Symbol(1, "DTLSv1_listen", true)]
+        public static PtrPtrIntFunc DtlsListen;
+        [Symbol(1, "DTLS_set_timer_cb", true)]
+        public static TimerCallback SetDtlsTimerCallback;
+        [Symbol(1, "SSL_new")]
+        public static PtrFromPtrFunc CreateSsl;
+        [Symbol(1, "SSL_clear")]
+        public static FreeFunc ClearSsl;
+        [Symbol(1, "SSL_free")]
+        public static FreeFunc FreeSsl;
+        [Symbol(1, "SSL_get_rbio")]
+        public static PtrFromPtrFunc GetReadBio;
+        [Symbol(1, "SSL_set_bio")]
+        public static PtrTripleFunc SetBio;
+        [Symbol(1, "SSL_set_verify")]
+        public static RegisterVerifyFunc SetVerify;
+        [Symbol(1, "SSL_connect")]
+        public static IntFromPtrFunc ConnectSsl;
+        [Symbol(1, "SSL_accept")]
+        public static IntFromPtrFunc AcceptSsl;
+        [Symbol(1, "SSL_read")]
+        public static ReadWriteFunc ReadSsl;
+        [Symbol(1, "SSL_write")]
+        public static ReadWriteFunc WriteSsl;
+        [Symbol(1, "SSL_ctrl")]
+        public static PtrIntIntPtrFunc SslCtrl;
+        [Symbol(1, "SSL_get_peer_certificate", true)]
+        public static PtrFromPtrFunc GetPeerCertificate;
+        [Symbol(1, "SSL_get1_peer_certificate", true)]
+        public static PtrFromPtrFunc GetPeerCertificate1;
+        [Symbol(1, "SSL_get_current_cipher")]
+        public static PtrFromPtrFunc GetCurrentCipher;
+        [Symbol(1, "SSL_get_version")]
+        public static PtrFromPtrFunc GetSslVersion;
+        [Symbol(1, "SSL_state", true)]
+        public static IntFromPtrFunc SslState;
+        [Symbol(1, "SSL_get_state", true)]
+        public static IntFromPtrFunc GetSslState;
+        [Symbol(1, "SSL_get_ex_data_X509_STORE_CTX_idx")]
+        public static ZeroArgIntFunc StoreCtxExIndex;
+        [Symbol(1, "SSL_in_init", true)]
+        public static IsInitFunc IsInInit;
+        [Symbol(1, "SSL_is_init_finished", true)]
+        public static IsInitFunc IsInitFinished;
+        [Symbol(1, "SSL_trace", true)]
+        public static SslTraceFunc SslTrace;
+        [Symbol(1, "SSL_set_msg_callback", true)]
+        public static RegisterTraceFunc SetMsgCallback;
+        [Symbol(1, "SSL_CIPHER_get_name")]
+        public static PtrFromPtrFunc GetCipherName;
+        [Symbol(1, "SSL_get_error")]
+        public static IntFromPtrIntFunc GetSslError;
+        [Symbol(2, "CRYPTO_free")]
+        public static FreeFunc CryptoFree;
+        [Symbol(2, "X509_free")]
+        public static FreeFunc FreeX509;
+        [Symbol(2, "d2i_X509")]
+        public static ReadRefFunc ParseX509;
+        [Symbol(2, "i2d_X509")]
+        public static RefPtrIntFunc EncodeX509;
+        [Symbol(2, "X509_STORE_CTX_get_ex_data")]
+        public static PtrIntToPtrFunc GetStoreCtxExData;
+        [Symbol(2, "X509_STORE_CTX_get_current_cert")]
+        public static PtrFromPtrFunc GetStoreCurrentCert;
+        [Symbol(2, "X509_STORE_CTX_get_current_cert")]
+        public static ReadBytesFunc GetStoreCurrentCertRaw;
+        [Symbol(2, "X509_add_ext")]
+        public static ReadWriteFunc AddX509Ext;
+        [Symbol(2, "X509_new")]
+        public static CreateHandleFunc CreateX509;
+        [Symbol(2, "X509_getm_notBefore", true)]
+        public static PtrFromPtrFunc GetNotBefore;
+        [Symbol(2, "X509_getm_notAfter", true)]
+        public static PtrFromPtrFunc GetNotAfter;
+        [Symbol(2, "X509_get_subject_name")]
+        public static PtrFromPtrFunc GetSubjectName;
+        [Symbol(2, "X509_get_serialNumber")]
+        public static PtrFromPtrFunc GetSerialNumber;
+        [Symbol(2, "X509_gmtime_adj")]
+        public static PtrIntToPtrFunc AdjustGmTime;
+        [Symbol(2, "X509_set_issuer_name")]
+        public static PtrPtrIntFunc SetIssuerName;
+        [Symbol(2, "X509_set_pubkey")]
+        public static PtrPtrIntFunc SetPubKey;
+        [Symbol(2, "X509_set_version")]
+        public static IntFromPtrIntFunc SetX509Version;
+        [Symbol(2, "X509_sign")]
+        public static ThreePtrIntFunc SignX509;
+        [Symbol(2, "X509V3_set_ctx")]
+        public static SixArgVoidFunc SetX509V3Ctx;
+        [Symbol(2, "X509V3_EXT_conf_nid")]
+        public static StringArgFunc ConfExtNid;
+        [Symbol(2, "X509_EXTENSION_free")]
+        public static FreeFunc FreeX509Extension;
+        [Symbol(2, "d2i_PKCS8PrivateKey_bio")]
+        public static CreateExtFunc ParsePkcs8PrivateKey;
+        [Symbol(2, "PKCS8_PRIV_KEY_INFO_free")]
+        public static FreeFunc FreePkcs8KeyInfo;
+        [Symbol(2, "d2i_PKCS8_PRIV_KEY_INFO_bio")]
+        public static PtrPtrToPtrFunc ParsePkcs8KeyInfo;
+        [Symbol(2, "i2d_PKCS8PrivateKey_bio")]
+        public static CreateExtensionFunc WritePkcs8PrivateKey;
+        [Symbol(2, "i2d_PrivateKey_bio")]
+        public static PtrPtrIntFunc WritePrivateKey;
+        [Symbol(2, "i2d_X509_bio")]
+        public static PtrPtrIntFunc WriteX509;
+        [Symbol(2, "EVP_PKCS82PKEY")]
+        public static PtrFromPtrFunc Pkcs8ToPkey;
+        [Symbol(2, "EVP_PKEY_new")]
+        public static CreateHandleFunc CreatePkey;
+        [Symbol(2, "EVP_PKEY_free")]
+        public static FreeFunc FreePkey;
+        [Symbol(2, "EVP_PKEY_assign")]
+        public static PtrIntPtrIntFunc AssignPkey;
+        [Symbol(2, "EVP_PKEY_set1_RSA")]
+        public static PtrPtrIntFunc SetPkeyRsa;
+        [Symbol(2, "EVP_PKEY_get0")]
+        public static PtrFromPtrFunc GetPkeyRsa;
+        [Symbol(2, "EVP_PKEY_get_bn_param", true)]
+        public static GetBnParamFunc GetPkeyBnParam;
+        [Symbol(2, "EVP_sha256")]
+        public static CreateHandleFunc Sha256Digest;
+        [Symbol(2, "BIO_new")]
+        public static PtrFromPtrFunc CreateBio;
+        [Symbol(2, "BIO_free_all")]
+        public static IntFromPtrFunc FreeBioChain;
+        [Symbol(2, "BIO_test_flags")]
+        public static IntFromPtrIntFunc TestBioFlags;
+        [Symbol(2, "BIO_set_flags")]
+        public static IntFromPtrIntFunc SetBioFlags;
+        [Symbol(2, "BIO_clear_flags")]
+        public static IntFromPtrIntFunc ClearBioFlags;
+        [Symbol(2, "BIO_new_mem_buf")]
+        public static PtrIntToPtrFunc CreateMemBio;
+        [Symbol(2, "BIO_ctrl")]
+        public static PtrIntIntPtrFunc BioCtrl;
+        [Symbol(2, "BIO_s_mem")]
+        public static CreateHandleFunc MemBioMethod;
+        [Symbol(2, "BIO_get_data", true)]
+        public static PtrFromPtrFunc GetBioData;
+        [Symbol(2, "BIO_set_data", true)]
+        public static PtrPtrVoidFunc SetBioData;
+        [Symbol(2, "BIO_set_init", true)]
+        public static SetIntFunc SetBioInit;
+        [Symbol(2, "BIO_meth_new", true)]
+        public static CreateBioMethodFunc CreateBioMethod;
+        [Symbol(2, "BIO_meth_set_write", true)]
+        public static PtrPtrVoidFunc SetBioMethodWrite;
+        [Symbol(2, "BIO_meth_set_read", true)]
+        public static PtrPtrVoidFunc SetBioMethodRead;
+        [Symbol(2, "BIO_meth_set_write_ex", true)]
+        public static PtrPtrVoidFunc SetBioMethodWriteEx;
+        [Symbol(2, "BIO_meth_set_read_ex", true)]
+        public static PtrPtrVoidFunc SetBioMethodReadEx;
+        [Symbol(2, "BIO_meth_set_destroy", true)]
+        public static PtrPtrVoidFunc SetBioMethodDestroy;
+        [Symbol(2, "BIO_meth_set_ctrl", true)]
+        public static PtrPtrVoidFunc SetBioMethodCtrl;
+        [Symbol(2, "ERR_get_error_line_data")]
+        public static GetErrorLineFunc GetErrorLineData;
+        [Symbol(2, "ERR_error_string_n")]
+        public static ErrorStringFunc ErrorStringN;
+        [Symbol(2, "BN_new")]
+        public static CreateHandleFunc CreateBn;
+        [Symbol(2, "BN_free")]
+        public static FreeFunc FreeBn;
+        [Symbol(2, "BN_value_one")]
+        public static CreateHandleFunc BnValueOne;
+        [Symbol(2, "BN_bin2bn")]
+        public static BytesToBnFunc BnFromBytes;
+        [Symbol(2, "BN_num_bits")]
+        public static IntFromPtrFunc BnNumBits;
+        [Symbol(2, "BN_bn2bin")]
+        public static BytesFillFunc BnToBytes;
+        [Symbol(2, "RSA_new")]
+        public static CreateHandleFunc CreateRsa;
+        [Symbol(2, "RSA_free")]
+        public static FreeFunc FreeRsa;
+        [Symbol(2, "RSA_check_key")]
+        public static IntFromPtrFunc CheckRsaKey;
+        [Symbol(2, "RSA_set0_key", true)]
+        public static FourPtrIntFunc SetRsaKey;
+        [Symbol(2, "RSA_get0_key", true)]
+        public static GetThreePtrsFunc GetRsaKey;
+        [Symbol(2, "RSA_set0_factors", true)]
+        public static ThreePtrIntFunc SetRsaFactors;
+        [Symbol(2, "RSA_set0_crt_params", true)]
+        public static FourPtrIntFunc SetRsaCrtParams;
+        [Symbol(2, "ASN1_INTEGER_set")]
+        public static IntFromPtrIntFunc SetAsn1Integer;
+        [Symbol(2, "SSLeay_version", true)]
+        public static GetVersionFunc SslEayVersion;
+        [Symbol(2, "OpenSSL_version", true)]
+        public static GetVersionFunc OpenSslVersion;
+
+        public const int Flag1 = 1;
+        public const int Flag2 = 2;
+        public const int Flag4 = 4;
+
+        public const int Flag7 = 7;
+
+        public const int Flag8 = 8;
+
+        public const int Value3B = 3;
+        public const int Value6 = 6;
+        public const int Value7 = 7;
+        public const int Value11 = 11;
+        public const int Value13 = 13;
+        public const int Value40 = 40;
+        public const int Value47 = 47;
+        public const int Value41B = 41;
+        public const int Value42 = 42;
+        public const int Value43 = 43;
+        public const int Value44B = 44;
+        public const int Value46 = 46;
+        public const int Value45 = 45;
+        public const int Value49 = 49;
+        public const int Value71 = 71;
+
+        private static int BioInitOffset;
+        private static int BioPtrOffset;
+        private static int CertOffset;
+        private static int ExpectedState;
+
+        [DllImport(LibDl, EntryPoint = "dlopen", CharSet = CharSet.Ansi)]
+        private static extern nint DlOpen(string fileName, int flags);
+
+        [DllImport(LibDl, EntryPoint = "dlsym", CharSet = CharSet.Ansi)]
+        private static extern nint DlSym(nint handle, string symbol);
+
+        [DllImport(LibDl, EntryPoint = "dlclose")]
+        private static extern void DlClose(nint handle);
+
+        public static int GetContextOption(nint ctx, int value) => ContextCtrl(ctx, 32, value, System.IntPtr.Zero).ToInt32();
+        public static int SetContextOption(nint ctx, int value) => ContextCtrl(ctx, 33, value, System.IntPtr.Zero).ToInt32();
+        public static int SetContextMode(nint ctx, int value) => ContextCtrl(ctx, Value44B, value, System.IntPtr.Zero).ToInt32();
+        public static bool IsSslFlagSet(nint bio) => TestBioFlags(bio, 8) != 0;
+        public static int GetStateCode(nint ssl) => SslState(ssl);
+        public static bool IsHandshakeComplete(nint ssl) => GetStateCode(ssl) == 3;
+        public static bool HasStatusBits(nint ssl) => (GetStateCode(ssl) & 0x3000) != 0;
+        public static bool IsInExpectedState(nint ssl) => GetStateCode(ssl) == ExpectedState;
+        public static int GetSslCtrlValue(nint ssl) => (int)SslCtrl(ssl, 75, 0, System.IntPtr.Zero).ToInt64();
+        public static void SetSslFlag(nint ssl, bool enabled) => SslCtrl(ssl, Value41B, enabled ? 1 : 0, System.IntPtr.Zero);
+        public static void SetSslData(nint ssl, nint data) => SslCtrl(ssl, 16, 0, data);
+        private static int DispatchCallback(nint ssl, int where, int ret, nint handle)
+        {
+            CallbackState state = (CallbackState)GCHandle.FromIntPtr(handle).Target;
+            return state.Callback(ssl, where, ret, state.State);
+        }
+        private static nint OpenLibrary(string name) => DlOpen(name, 257);
+
+        //
+        // Symbol lookup, and attempted replacement for OpenSSL 1.1.x
+        //
+        private static void LoadSymbols()
+        {
+            foreach (string[] names in LibraryNames) {
+                if (TryLoadLibraryPair(names[0], names[1])) {
+                    if (!(FreeBioChain != null && ClearSsl != null && SetContextVerify != null && FreeX509 != null && GetStoreCurrentCert != null && GetPeerCertificate != null && UseContextPrivateKeyAsn1 != null && ParseX509 != null)) throw new Exception("Missing symbols");
+                    return;
+                }
+            }
+            throw new Exception("Failed to attach to OpenSSL libraries");
+        }
+
+        private static void InitBioShims()
+        {
+            BioInitOffset = Marshal.OffsetOf<BioData>("init").ToInt32();
+            BioPtrOffset = Marshal.OffsetOf<BioData>("ptr").ToInt32();
+            if (CreateBioMethod == null) {
+                CreateBioMethod = CreateBioMethod10;
+                SetBioMethodWrite = SetBioMethod10Write;
+                SetBioMethodRead = SetBioMethod10Read;
+                SetBioMethodCtrl = SetBioMethod10Ctrl;
+                SetBioMethodDestroy = SetBioMethod10Destroy;
+            }
+            if (GetBioData == null) {
+                GetBioData = GetBioPtr;
+                SetBioData = SetBioPtr;
+                SetBioInit = SetBioInitValue;
+            }
+        }
+
+        private static nint GetBioPtr(nint bio) => Marshal.ReadIntPtr(bio, BioPtrOffset);
+
+        private static void SetBioPtr(nint bio, nint value) => Marshal.WriteIntPtr(System.IntPtr.Add(bio, BioPtrOffset), value);
+
+        private static void SetBioInitValue(nint bio, int value) => Marshal.WriteInt32(System.IntPtr.Add(bio, BioInitOffset), value);
+
+        private static nint CreateBioMethod10(int type, string name)
+        {
+            nint method = Marshal.AllocHGlobal(Marshal.SizeOf<BIO_METHOD10>());
+            Marshal.StructureToPtr<BIO_METHOD10>(new BIO_METHOD10(), method, false);
+            Marshal.WriteInt32(System.IntPtr.Add(method, Marshal.OffsetOf(typeof(BIO_METHOD10), "type").ToInt32()), type);
+            Marshal.WriteIntPtr(System.IntPtr.Add(method, Marshal.OffsetOf(typeof(BIO_METHOD10), "name").ToInt32()), Marshal.StringToHGlobalAnsi(name));
+            return method;
+        }
+
+        private static void SetBioMethod10Write(nint method, nint function) => SetBioMethod10Field(method, "bwrite", function);
+
+        private static void SetBioMethod10Read(nint method, nint function) => SetBioMethod10Field(method, "bread", function);
+
+        private static void SetBioMethod10Ctrl(nint method, nint function) => SetBioMethod10Field(method, "ctrl", function);
+
+        private static void SetBioMethod10Destroy(nint method, nint function) => SetBioMethod10Field(method, "destroy", function);
+
+        private static void SetBioMethod10Field(nint method, string field, nint function)
+        {
+            Marshal.WriteIntPtr(System.IntPtr.Add(method, Marshal.OffsetOf(typeof(BIO_METHOD10), field).ToInt32()), function);
+        }
+
+        public static nint GetCertHandle(nint ssl) => Marshal.ReadIntPtr(System.IntPtr.Add(ssl, CertOffset));
+        public static nint GetX509Certificate(nint ptr) => ReadCipherInfo(ptr).CipherNamePtr;
+        public static nint GetX509CertificateAlt(nint ptr) => ReadCipherInfo(ptr).CipherIdPtr;
+
+        private static SslCipherInfo ReadCipherInfo(nint ptr)
+        {
+            SslHeader header = new SslHeader();
+            Marshal.PtrToStructure<SslHeader>(ptr, header);
+            SslMethodTable table = new SslMethodTable();
+            Marshal.PtrToStructure<SslMethodTable>(header.MethodPtr, table);
+            SslCipherInfo info = new SslCipherInfo();
+            Marshal.PtrToStructure<SslCipherInfo>(table.ChainPtr, info);
+            return info;
+        }
+
+        public static int AssignPkeyType(nint pkey, nint key) {
+            return AssignPkey(pkey, 6, key);
+        }
+
+        public static int GetRsaKeyParts(nint pkey, out nint modulus, out nint exponent, out nint privateExponent) {
+            if (GetPkeyBnParam != null) {
+                GetPkeyBnParam(pkey, "n", out modulus);
+                GetPkeyBnParam(pkey, "e", out exponent);
+                GetPkeyBnParam(pkey, "d", out privateExponent);
+                
+                return 0;
+            }
+            
+            nint rsa = GetPkeyRsa(pkey);
+            if (rsa == System.IntPtr.Zero) {
+                modulus = System.IntPtr.Zero;
+                exponent = System.IntPtr.Zero;
+                privateExponent = System.IntPtr.Zero;
+                return -1;
+            } else {
+                GetRsaKey(rsa, out modulus, out exponent, out privateExponent);
+                return 0;
+            }
+        }
+
+        public static int GetRsaKeySizeBytes(nint bn) => (BnNumBits(bn) + 7) / 8;
+
+        public static void GetCertInfoFields(nint ptr, out nint first, out nint second, out nint third) {
+            CertInfoBlock block = new CertInfoBlock();
+            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
+            first = block.IssuerPtr;
+            second = block.SerialPtr;
+            third = block.PublicKeyPtr;
+        }
+
+        public static int SetCertInfoFields(nint ptr, nint first, nint second, nint third) {
+            CertInfoBlock block = new CertInfoBlock();
+            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
+            block.IssuerPtr = first;
+            block.SerialPtr = second;
+            block.PublicKeyPtr = third;
+            Marshal.StructureToPtr<CertInfoBlock>(block, ptr, false);
+            return 1;
+        }
+
+        public static int SetCertInfoPair(nint ptr, nint first, nint second) {
+            CertInfoBlock block = new CertInfoBlock();
+            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
+            block.NotBeforePtr = first;
+            block.NotAfterPtr = second;
+            Marshal.StructureToPtr<CertInfoBlock>(block, ptr, false);
+            return 1;
+        }
+
+        public static int SetCertInfoTriple(nint ptr, nint first, nint second, nint third) {
+            CertInfoBlock block = new CertInfoBlock();
+            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
+            block.ExtensionsPtr = first;
+            block.SignaturePtr = second;
+            block.ExtraPtr = third;
+            Marshal.StructureToPtr<CertInfoBlock>(block, ptr, false);
+            return 1;
+        }
+
+        static OpenSslLoader()
+        {
+            try {
+                LoadSymbols();
+                if (InitOpenSsl != null && TlsServerMethod != null && GetSslState != null && IsInInit != null && IsInitFinished != null) {
+                    InitOpenSsl(2097154ul, System.IntPtr.Zero);
+                    SslState = GetSslState;
+                    InitFlags = 0;
+                    ProtocolLevel = 110;
+                    if (GetPeerCertificate1 != null) ProtocolLevel = 300;
+                    CertOffset = Marshal.OffsetOf<SslCertRecord>("cert").ToInt32();
+                    ExpectedState = 0;
+                } else if (InitSslLibrary != null && LoadErrorStrings != null && LegacyServerMethod != null && SslState != null) {
+                    InitSslLibrary();
+                    LoadErrorStrings();
+                    TlsServerMethod = LegacyServerMethod;
+                    ProtocolLevel = 100;
+                    IsInInit = HasStatusBits;
+                    IsInitFinished = IsHandshakeComplete;
+                    SetContextOptions = GetContextOption;
+                    CertOffset = Marshal.OffsetOf<SslContextRecord>("cert").ToInt32();
+                    ExpectedState = 8496;
+                    GetNotBefore = GetX509Certificate;
+                    GetNotAfter = GetX509CertificateAlt;
+                    GetRsaKey = GetCertInfoFields;
+                    SetRsaKey = SetCertInfoFields;
+                    SetRsaFactors = SetCertInfoPair;
+                    SetRsaCrtParams = SetCertInfoTriple;
+                } else {
+                    throw new Exception("Library initialization method not found");
+                }
+                if (ProtocolLevel >= 300) DtlsSupport.SetEnv("OPENSSL_ENABLE_SHA1_SIGNATURES", "1", 0);
+                InitBioShims();
+            } catch (Exception ex) {
+                Console.WriteLine("Caught exception initializing OpenSSL: {0}", ex.ToString());
+                throw;
+            }
+        }
+
+        private class CallbackState {
+            public CallbackStateFunc Callback;
+            public object State;
+        }
+
+        [AttributeUsage(AttributeTargets.Field)]
+        private class SymbolAttribute : Attribute {
+            public int Level;
+            public string FunctionName;
+            public bool IsOptional;
+
+            public SymbolAttribute(int level, string functionName, bool isOptional = false) {
+                Level = level;
+                FunctionName = functionName;
+                IsOptional = isOptional;
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class BIO_METHOD10 {
+            public int type;
+            public string name;
+            public nint bwrite;
+            public nint bread;
+            public nint bputs;
+            public nint bgets;
+            public nint ctrl;
+            public nint create;
+            public nint destroy;
+            public nint callback_ctrl;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class BioData {
+            public nint ContextPtr;
+            public TimerUpdateFunc MethodRef;
+            public nint OwnerPtr;
+            public int init;
+            public int Flags;
+            public int Retries;
+            public int StatePtr;
+            public int Counter;
+            public nint ptr;
+            public nint NextPtr;
+            public nint PrevPtr;
+            public int Reserved;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class SslHeader {
+            public nint MethodPtr;
+            public nint DataPtr;
+            public nint NextPtr;
+            public int Count;
+            public int Size;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class SslMethodTable {
+            public nint SessionPtr;
+            public nint CipherPtr;
+            public nint CertPtr;
+            public nint KeyPtr;
+            public nint ChainPtr;
+            public nint ExtraPtr;
+            public nint BufferPtr;
+            public nint StatePtr2;
+            public nint ConfigPtr;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class SslCipherInfo {
+            public nint CipherNamePtr;
+            public nint CipherIdPtr;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class SslContextRecord {
+            public nint HeaderPtr;
+            public int Length;
+            public nint cert;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class SslCertRecord {
+            public nint Header;
+            public nint cert;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class KeyParamBlock {
+            public int Version;
+            public nint Flags;
+            public nint KeyPtr;
+            public nint PrivatePtr;
+            public nint ExponentPtr;
+            public nint ModulusPtr;
+            public nint PrimePtr;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        public class CertInfoBlock {
+            public int Version;
+            public nint ReservedPtr;
+            public nint ParamPtr;
+            public nint SubjectPtr;
+            public nint IssuerPtr;
+            public nint SerialPtr;
+            public nint PublicKeyPtr;
+            public nint NotBeforePtr;
+            public nint NotAfterPtr;
+            public nint ExtensionsPtr;
+            public nint SignaturePtr;
+            public nint ExtraPtr;
+        }
+
+        public enum HandshakeCode : int {
+            CodeSix = 6,
+            CodeSeventyOne = 71,
+            CodeSeventyEight = 78,
+            CodeEightyTwo = 82,
+            CodeEightyThree = 83,
+            CodeEightySeven = 87,
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int VerifyCallback(int preverify, nint storeCtx);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int CookieCallback(nint ssl, nint cookie, ref int length);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int MsgCallback(nint buffer, int size, int flag, nint userData);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint CreateHandleFunc();
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint PtrFromPtrFunc(nint arg);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int IntFromPtrFunc(nint arg);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int IntFromPtrIntFunc(nint arg, int value);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int PtrPtrIntFunc(nint arg1, nint arg2);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int BytesFillFunc(nint arg, [MarshalAs(UnmanagedType.LPArray)] byte[] buffer);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint PtrTripleFunc(nint arg1, nint arg2, nint arg3);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int FiveArgFunc(nint arg1, nint arg2, nint arg3, nint arg4, nint arg5);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void GetThreePtrsFunc(nint arg, out nint first, out nint second, out nint third);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int ReadWriteFunc(nint arg, nint buffer, int length);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint ReadRefFunc(nint arg, ref nint data, int length);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void SixArgVoidFunc(nint arg1, nint arg2, nint arg3, nint arg4, nint arg5, int flags);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void RegisterVerifyFunc(nint arg, int mode, VerifyCallback callback);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void SetCertVerifyFunc(nint arg, VerifyFunc callback, nint userData);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void SetCookieVerifyFunc(nint arg, VerifyCookieFunc callback);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint CreateExtFunc(nint bio, nint key, MsgCallback callback, nint userData);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint CreateBioMethodFunc(int type, string name);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint BytesToBnFunc([MarshalAs(UnmanagedType.LPArray)] byte[] data, int length, nint bn);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void LogFunc(int arg1, int arg2, int arg3, [MarshalAs(UnmanagedType.LPStr)] string text, int arg4);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int GetBnParamFunc(nint pkey, string name, out nint bn);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int SslTraceFunc(int writeP, int version, int contentType, nint buffer, nint length, nint ssl, nint arg);
+        public delegate int CallbackStateFunc(nint ssl, int where, int ret, object state);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate bool IsInitFunc(nint ssl);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint GetVersionFunc(int type);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void CallbackInfoFunc(nint arg1, int arg2, nint arg3, nint arg4, int arg5, long arg6, int arg7, ref nint arg8);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int ExDataLookupFunc(nint arg1, nint arg2, nint arg3, ref nint arg4);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int GetIntFunc(nint arg);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int SetTimerFunc(nint arg, TimerUpdateFunc callback);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate bool TimerCallback(nint ssl, TimerRefFunc callback);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void TimerUpdateFunc(nint arg1, int arg2, nint arg3, int arg4, long arg5, long arg6);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int CopyFunc(nint arg1, nint arg2, int arg3);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int PtrPtrFunc(nint arg1, nint arg2);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint CallbackLookupFunc(nint arg1, int arg2, int arg3, nint arg4);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int VerifyFunc(nint storeCtx, nint arg);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int VerifyCookieFunc(nint ssl, nint cookie, int length);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate uint TimerRefFunc(nint ssl, uint timer);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int ZeroArgIntFunc();
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void FreeFunc(nint arg);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void SetIntFunc(nint arg, int value);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint PtrIntToPtrFunc(nint arg, int value);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint PtrPtrToPtrFunc(nint arg1, nint arg2);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int ThreePtrIntFunc(nint arg1, nint arg2, nint arg3);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int FourPtrIntFunc(nint arg1, nint arg2, nint arg3, nint arg4);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint FourPtrPtrFunc(nint arg1, nint arg2, nint arg3, nint arg4);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int PtrIntPtrIntFunc(nint arg1, int value, nint arg2);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int RefPtrIntFunc(nint arg, ref nint output);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint StringArgFunc(nint arg1, nint arg2, int nid, string value);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void PtrPtrVoidFunc(nint arg1, nint arg2);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int RegisterCallbackFunc(nint arg, int mode, VerifyCallback callback);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void SetCookieCallbackFunc(nint arg, CookieCallback callback);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate nint PtrIntIntPtrFunc(nint arg, int cmd, int larg, nint parg);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int GetErrorLineFunc(out nint file, out int line, out nint data, ref int flags);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void ErrorStringFunc(int error, StringBuilder buffer, int length);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int ReadBytesFunc(nint arg1, string arg2, int arg3, [MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int arg4, int arg5, int arg6);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int CreateExtensionFunc(nint bio, nint key, nint cipher, string password, int length, MsgCallback callback, nint userData);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int CryptoLockFunc(ulong options, nint settings);
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate int RegisterTraceFunc(nint ssl, SslTraceFunc callback);
+    }
+}

@@ -1,0 +1,657 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace AlertSync
+{
+    #region Alert Collection
+
+    public class AlertManager
+    {
+        private object syncRoot;
+
+        private readonly Dictionary<string, e> activeAlerts;
+
+        private readonly Dictionary<object, Dictionary<string, e>> alertsBySource;
+
+        private readonly Dictionary<string, List<object>> sharingSources;
+
+        private readonly Dictionary<string, object> alertOwners;
+
+        private readonly Dictionary<f, PeerState> peers;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private AlertHandler alertRaised;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private AlertChangeHandler alertChanged;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private LogHandler logListener;
+
+        private string MakeKey(string name, string source, string status)
+        {
+            return WebUtility.HtmlEncode(name) + "<" + WebUtility.HtmlEncode(source) + "<" + WebUtility.HtmlEncode(status);
+        }
+
+        public IEnumerable<AlertMessage> GetAlerts()
+        {
+            lock (syncRoot)
+            {
+                AlertMessage[] alerts = new AlertMessage[activeAlerts.Count];
+                int index = 0;
+                foreach (e alert in activeAlerts.Values) alerts[index++] = new AlertMessage(alert);
+
+                return alerts;
+            }
+        }
+
+        public void AddAlertRaised(AlertHandler handler)
+        {
+            AlertHandler current = alertRaised;
+            AlertHandler previous;
+            do
+            {
+                previous = current;
+                AlertHandler combined = (AlertHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref alertRaised, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveAlertRaised(AlertHandler handler)
+        {
+            AlertHandler current = alertRaised;
+            AlertHandler previous;
+            do
+            {
+                previous = current;
+                AlertHandler remaining = (AlertHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref alertRaised, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public void AddAlertChanged(AlertChangeHandler handler)
+        {
+            AlertChangeHandler current = alertChanged;
+            AlertChangeHandler previous;
+            do
+            {
+                previous = current;
+                AlertChangeHandler combined = (AlertChangeHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref alertChanged, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveAlertChanged(AlertChangeHandler handler)
+        {
+            AlertChangeHandler current = alertChanged;
+            AlertChangeHandler previous;
+            do
+            {
+                previous = current;
+                AlertChangeHandler remaining = (AlertChangeHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref alertChanged, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public void AddLogListener(LogHandler handler)
+        {
+            LogHandler current = logListener;
+            LogHandler previous;
+            do
+            {
+                previous = current;
+                LogHandler combined = (LogHandler)Delegate.Combine(previous, handler);
+                current = Interlocked.CompareExchange(ref logListener, combined, previous);
+            }
+            while (current != previous);
+        }
+
+        public void RemoveLogListener(LogHandler handler)
+        {
+            LogHandler current = logListener;
+            LogHandler previous;
+            do
+            {
+                previous = current;
+                LogHandler remaining = (LogHandler)Delegate.Remove(previous, handler);
+                current = Interlocked.CompareExchange(ref logListener, remaining, previous);
+            }
+            while (current != previous);
+        }
+
+        public AlertManager()
+        {
+            syncRoot = new object();
+            activeAlerts = new Dictionary<string, e>();
+            alertsBySource = new Dictionary<object, Dictionary<string, e>>();
+            sharingSources = new Dictionary<string, List<object>>();
+            alertOwners = new Dictionary<string, object>();
+            peers = new Dictionary<f, PeerState>();
+        }
+
+        public void Flush()
+        {
+        }
+
+        private void WriteLog(string text)
+        {
+            if (logListener != null) logListener(text);
+        }
+
+        private void OnPeerMessage(e message, f peer)
+        {
+            AlertChange change = null;
+            if (message.b() && message.c() == "alert")
+            {
+                try
+                {
+                    lock (syncRoot)
+                        if (peers.ContainsKey(peer)) change = SetAlert(message, peer);
+                }
+                catch (Exception ex)
+                {
+                    WriteLog(ex.ToString());
+                    peer.C();
+                    return;
+                }
+
+                if (change != null) RaiseChange(change);
+            }
+        }
+
+        private void OnPeerLost(f peer)
+        {
+            WriteLog("Lost connection from " + peer.ToString());
+            DisconnectPeer(peer);
+        }
+
+        private void RaiseChange(AlertChange change)
+        {
+            if (alertRaised != null) alertRaised(new AlertMessage(change.Current));
+            if (alertChanged != null) alertChanged(new AlertMessage(change.Current), change.Previous == null ? null : new AlertMessage(change.Previous));
+        }
+
+        private void AddPeer(f peer, object owner)
+        {
+            PeerState state;
+            if (!peers.ContainsKey(peer))
+            {
+                state = new PeerState();
+                state.Owner = owner;
+                state.IsBusy = false;
+                peers.Add(peer, state);
+                peer.A(new f.bj(OnPeerMessage));
+                peer.A(new f.bl(OnPeerLost));
+            }
+            else
+            {
+                state = peers[peer];
+                state.Owner = owner;
+            }
+        }
+
+        private void SendAlertsToPeer(f peer)
+        {
+            if (!peers.ContainsKey(peer)) f.L();
+            if (peers[peer].IsBusy) return;
+
+            peers[peer].IsBusy = true;
+
+            try
+            {
+                PeerState state = peers[peer];
+                foreach (KeyValuePair<string, e> entry in activeAlerts)
+                {
+                    object alertOwner = alertOwners[entry.Key];
+                    if (alertOwner == peer)
+                    {
+                    }
+                    else if (alertOwner is f && peers.ContainsKey((f)alertOwner))
+                    {
+                        PeerState ownerState = peers[(f)alertOwner];
+
+                        if (ownerState.Owner != state.Owner) peer.A(entry.Value);
+                    }
+                    else peer.A(entry.Value);
+                }
+            }
+            catch
+            {
+                RemovePeer(peer);
+                throw;
+            }
+        }
+
+        private void RemovePeer(f peer)
+        {
+            if (peers.ContainsKey(peer))
+            {
+                peers.Remove(peer);
+                peer.a(new f.bj(OnPeerMessage));
+                peer.a(new f.bl(OnPeerLost));
+            }
+        }
+
+        private void Broadcast(e alert, object sender)
+        {
+            object owner = sender;
+            if (sender is f && peers.ContainsKey((f)sender)) owner = peers[(f)sender].Owner;
+
+            List<f> failed = new List<f>();
+
+            foreach (KeyValuePair<f, PeerState> entry in peers)
+            {
+                f peer = entry.Key;
+                if (!entry.Value.IsBusy || owner == entry.Value.Owner || sender == peer)
+                {
+                }
+                else
+                {
+                    try
+                    {
+                        WriteLog("Sending alert to peer: " + peer.ToString());
+                        peer.A(alert);
+                    }
+                    catch (SocketException)
+                    {
+                        failed.Add(peer);
+                    }
+                }
+            }
+
+            foreach (f peer in failed) peers.Remove(peer);
+        }
+
+        private IEnumerable<AlertChange> RemoveSource(object source, object sender)
+        {
+            List<AlertChange> changes = new List<AlertChange>();
+            if (!alertsBySource.ContainsKey(source)) return null;
+            foreach (KeyValuePair<string, e> entry in alertsBySource[source])
+            {
+                string key = entry.Key;
+                if (alertOwners[key] != source)
+                {
+                    List<object> sources = sharingSources[key];
+                    sources.Remove(source);
+
+                    if (sources.Count == 1)
+                    {
+                        sharingSources.Remove(key);
+                    }
+                }
+                else if (sharingSources.ContainsKey(key))
+                {
+                    List<object> sources = sharingSources[key];
+                    sources.Remove(source);
+
+                    object nextOwner = sources.First();
+
+                    if (sources.Count == 1) sharingSources.Remove(key);
+
+                    e nextAlert = alertsBySource[nextOwner][key];
+
+                    activeAlerts[key] = nextAlert;
+
+                    alertOwners[key] = nextOwner;
+
+                    Broadcast(nextAlert, nextOwner);
+
+                    changes.Add(new AlertChange(nextAlert, entry.Value));
+                }
+                else
+                {
+                    e lowered = entry.Value.g();
+
+                    lowered.d()[3] = "0";
+
+                    lowered.d()[4] = "Source lost";
+
+                    string timestamp = DateTime.Now.ToFileTime().ToString();
+
+                    if (lowered.d().Count <= 5) lowered.d().Add(timestamp);
+                    else lowered.d()[5] = timestamp;
+
+                    activeAlerts.Remove(key);
+
+                    alertOwners.Remove(key);
+
+                    Broadcast(lowered, sender);
+
+                    changes.Add(new AlertChange(lowered, entry.Value));
+                }
+            }
+
+            alertsBySource.Remove(source);
+
+            return changes;
+        }
+
+        private AlertChange SetAlert(e alert, object source)
+        {
+            WriteLog("Set alert: " + alert.ToString());
+
+            e previous = null;
+
+            string key = MakeKey(alert.d()[0], alert.d()[1], alert.d()[2]);
+
+            int severity = Convert.ToInt32(alert.d()[3]);
+
+            Dictionary<string, e> sourceAlerts;
+
+            if (alertsBySource.ContainsKey(source)) sourceAlerts = alertsBySource[source];
+            else
+            {
+                if (severity == 0)
+                {
+                    WriteLog("No existing record for removed alert, skipping");
+                    return null;
+                }
+
+                sourceAlerts = new Dictionary<string, e>();
+                alertsBySource.Add(source, sourceAlerts);
+            }
+
+            if (severity != 0)
+            {
+                if (!sourceAlerts.ContainsKey(key))
+                {
+                    sourceAlerts.Add(key, alert);
+
+                    if (!activeAlerts.TryGetValue(key, out previous))
+                    {
+                        activeAlerts.Add(key, alert);
+                        alertOwners.Add(key, source);
+                    }
+                    else
+                    {
+                        List<object> sources;
+
+                        if (!sharingSources.ContainsKey(key))
+                        {
+                            sources = new List<object>();
+                            sources.Add(alertOwners[key]);
+                            sharingSources.Add(key, sources);
+                        }
+                        else
+                            sources = sharingSources[key];
+
+                        sources.Add(source);
+                        activeAlerts[key] = alert;
+                        alertOwners[key] = source;
+                    }
+                }
+                else
+                {
+                    previous = sourceAlerts[key];
+
+                    int previousSeverity = Convert.ToInt32(previous.d()[3]);
+
+                    if (previousSeverity == severity && previous.d()[4] == alert.d()[4])
+                    {
+                        WriteLog("Alert did not change, skipping");
+                        return null;
+                    }
+
+                    if (previousSeverity == severity)
+                        sourceAlerts[key].d()[4] = alert.d()[4];
+                    else
+                    {
+                        sourceAlerts[key] = alert;
+                        activeAlerts[key] = alert;
+                    }
+
+                    if (alertOwners[key] != source)
+                    {
+                        alertOwners[key] = source;
+                    }
+                }
+            }
+            else
+            {
+                if (!sourceAlerts.TryGetValue(key, out previous))
+                {
+                    WriteLog("No existing record for removed alert, skipping");
+                    return null;
+                }
+                sourceAlerts.Remove(key);
+
+                if (alertOwners[key] == source)
+                {
+                    if (sharingSources.ContainsKey(key))
+                    {
+                        List<object> sources = sharingSources[key];
+
+                        sources.Remove(source);
+
+                        if (sources.Count == 1) sharingSources.Remove(key);
+
+                        source = sources.First();
+
+                        alert = alertsBySource[source][key];
+
+                        e shownAlert = activeAlerts[key];
+
+                        activeAlerts[key] = alert;
+
+                        alertOwners[key] = source;
+
+                        int shownSeverity = Convert.ToInt32(shownAlert.d()[3]);
+                        if (shownSeverity == severity && shownAlert.d()[4] == alert.d()[4])
+                        {
+                            WriteLog("Alert lowered, but unmasked alert raised by alternate source is identical");
+                            return null;
+                        }
+                    }
+                    else
+                    {
+                        alertOwners.Remove(key);
+                        activeAlerts.Remove(key);
+                    }
+                }
+                else
+                {
+                    List<object> sources = sharingSources[key];
+                    sources.Remove(source);
+                    if (sources.Count == 1) sharingSources.Remove(key);
+                }
+            }
+
+            Broadcast(alert, source);
+
+            return new AlertChange(alert, previous);
+        }
+
+        public void RegisterPeer(f peer, object owner)
+        {
+            lock (syncRoot)
+            {
+                AddPeer(peer, owner);
+                if (!peer.A()) RemovePeer(peer);
+            }
+        }
+
+        public void RegisterOwnPeer(f peer)
+        {
+            RegisterPeer(peer, peer);
+        }
+
+        public void SyncPeer(f peer)
+        {
+            lock (syncRoot)
+            {
+                SendAlertsToPeer(peer);
+            }
+        }
+
+        public void DisconnectPeer(f peer)
+        {
+            IEnumerable<AlertChange> changes;
+
+            lock (syncRoot)
+            {
+                object owner = peer;
+                if (peers.ContainsKey(peer)) owner = peers[peer].Owner;
+
+                RemovePeer(peer);
+                changes = RemoveSource(peer, owner);
+            }
+
+            if (changes != null)
+            {
+                foreach (AlertChange change in changes) RaiseChange(change);
+            }
+        }
+
+        public void HandleSourceLost(object source)
+        {
+            IEnumerable<AlertChange> changes;
+
+            lock (syncRoot) changes = RemoveSource(source, source);
+
+            if (changes != null)
+            {
+                foreach (AlertChange change in changes) RaiseChange(change);
+            }
+        }
+
+        public void LowerAlert(e alert, object source)
+        {
+            AlertChange change = null;
+
+            e copy = alert.g();
+
+            copy.A(false);
+
+            lock (syncRoot) change = SetAlert(copy, source);
+
+            if (change != null) RaiseChange(change);
+        }
+
+        private class PeerState
+        {
+            public object Owner;
+
+            public bool IsBusy;
+
+        }
+
+        private class AlertChange
+        {
+            public e Current;
+
+            public e Previous;
+
+            public AlertChange(e current, e previous)
+            {
+                Current = current;
+                this.Previous = previous;
+            }
+        }
+
+        public delegate void AlertHandler(AlertMessage alert);
+
+        public delegate void LogHandler(string text);
+
+        public delegate void AlertChangeHandler(AlertMessage current, AlertMessage previous);
+    }
+
+    #endregion
+
+    public class CommandResultException : Exception
+    {
+        private readonly e result = null;
+
+        public e GetResult()
+        {
+            return result;
+        }
+
+        public CommandResultException(string format, params object[] args) : base(string.Format(format, args))
+        {
+            result = new e(D.a);
+            result.A(1);
+            result.d().Add(string.Format(format, args));
+            result.a(true);
+        }
+
+        public CommandResultException(int code, params string[] args) : base(args.Length != 0 ? args[0] : "CommandResultException")
+        {
+            result = new e(D.a);
+            result.A(code);
+            result.d().AddRange(args);
+            result.a(true);
+        }
+
+        public CommandResultException(e response) : base(response.d().Count > 0 ? response.d()[0] : "CommandResultException")
+        {
+            result = response;
+        }
+
+        protected CommandResultException(Dictionary<string, e> results, string message = null)
+        {
+            Dictionary<string, List<string>> failures = new Dictionary<string, List<string>>();
+            
+            int failedCount = 0;
+
+            foreach (KeyValuePair<string, e> entry in results)
+            {
+                e memberResult = entry.Value;
+
+                if (memberResult != null && memberResult.D() != 0 && memberResult.d().Count > 0)
+                {
+                    List<string> members;
+
+                    if (!failures.TryGetValue(memberResult.d()[0], out members))
+                    {
+                        members = new List<string>();
+                        failures.Add(memberResult.d()[0], members);
+                    }
+
+                    members.Add(entry.Key);
+                    failedCount++;
+                }
+            }
+
+            if (failures.Count > 0)
+            {
+                KeyValuePair<string, List<string>> mostCommon;
+
+                mostCommon = default(KeyValuePair<string, List<string>>);
+
+                string text;
+
+                if (failures.Count == 1) mostCommon = failures.First();
+                else
+                {
+                    foreach (KeyValuePair<string, List<string>> candidate in failures)
+                        if (mostCommon.Value == null || candidate.Value.Count > mostCommon.Value.Count) mostCommon = candidate;
+                }
+
+                text = mostCommon.Key;
+
+                if (mostCommon.Value.Count < results.Count) text = string.Format("{0}: {1}", string.Join(", ", mostCommon.Value), text);
+
+                if (failures.Count > 1 && failedCount < results.Count) text = string.Format("Failed on {0}/{1} members: {2}", failedCount, results.Count, text);
+
+                if (!string.IsNullOrEmpty(message)) message = string.Format("{0}: {1}", message, text);
+                else message = text;
+            }
+
+            if (string.IsNullOrEmpty(message)) message = "Command failed";
+
+            result = new e(D.a);
+            result.A(1);
+            result.d().Add(message);
+            result.a(true);
+        }
+    }
+}

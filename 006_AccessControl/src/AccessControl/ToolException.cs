@@ -1,0 +1,7 @@
+namespace AccessControl
+{
+    public class ToolException : Exception
+    {
+        public ToolException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,25 @@
+using Tmds.DBus;
+
+namespace App.Caching
+{
+	public class DBusConnectionProvider
+	{
+		protected static Connection GetConnection()
+		{
+			lock(global::App.Caching.DBusConnectionProvider.connectionLock)
+			{
+				if (DBusConnectionProvider.connection == null)
+				{
+					DBusConnectionProvider.connection = new Connection(Address.System);
+					System.Threading.Tasks.Task ad = DBusConnectionProvider.connection.ConnectAsync();
+					ad.Wait();
+				}
+				return DBusConnectionProvider.connection;
+			}
+		}
+
+		private static Connection connection;
+
+		protected static object connectionLock = new object();
+	}
+}

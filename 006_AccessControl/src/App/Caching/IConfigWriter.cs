@@ -1,0 +1,16 @@
+using System;
+using System.Xml;
+
+namespace App.Caching
+{
+	internal interface IConfigWriter: IDisposable
+	{
+		void Subscribe( global::Logging.q.ChangeNotice                    read_handler );
+		void Unsubscribe( global::Logging.q.ChangeNotice                  read_handler );
+		bool IsDisposed();
+		void Load( System.Xml.XmlDocument                                 read_xml    );
+		void Save( System.Xml.XmlDocument                                 read_xml    );
+		void LoadBytes( byte[]                                            read_xml    );
+		XmlWriter CreateWriter();
+	};
+}

@@ -1,0 +1,2751 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Xml;
+using App.Caching;
+using AccessControl;
+using Logging;
+using Server;
+
+namespace VhostManagement {
+    public class VhostWorker : ServiceBase {
+        private string nodes;
+        private List<r> vips;
+        private List<int> ilbPorts;
+        private string nodeName = string.Empty;
+        private int priority = 0;
+        private double startNodeDelay = 4d;
+        private double stopNodeDelay = 2d;
+        private bool garpEnabled = true;
+        private bool autoFailback = false;
+        private bool isComplete = false;
+
+        public string Nodes {
+            get {
+                return this.nodes;
+            }
+            set {
+                this.nodes = value;
+            }
+        }
+
+        public string Vips {
+            get {
+                return r.A(this.vips);
+            }
+            set {
+                this.vips = r.A(value);
+            }
+        }
+
+        public string IlbPorts {
+            get {
+                if (this.ilbPorts == null || this.ilbPorts.Count == 0)
+                    return "";
+
+                return string.Join(",", this.ilbPorts);
+            }
+            set {
+                List<int> x = new List<int>();
+
+                foreach (string aa in value.Split(',')) {
+                    if (string.IsNullOrWhiteSpace(aa))
+                        continue;
+
+                    int ac;
+
+                    if (!int.TryParse(aa, out ac) || ac <= 0 || ac > 65535)
+                        throw new System.Exception("Invalid ILB port specified");
+
+                    x.Add(ac);
+                }
+
+                this.ilbPorts = x;
+            }
+        }
+
+        public string NodeName {
+            set {
+                this.nodeName = (string.IsNullOrEmpty(value) ? value : value.ToUpper());
+            }
+        }
+
+        public int Priority {
+            get {
+                return this.priority;
+            }
+            set {
+                this.priority = value;
+            }
+        }
+
+        public bool AutoFailback {
+            get {
+                return this.autoFailback;
+            }
+            set {
+                this.autoFailback = value;
+            }
+        }
+
+        public bool IsComplete {
+            get {
+                return this.isComplete;
+            }
+        }
+
+        public VhostWorker() :
+            base("VH", "vhost", ResourceType.vHost, false, false) {
+        }
+
+        private static bool IsLoopback(IPAddress w) {
+            return w.Equals(IPAddress.Loopback) || w.Equals(IPAddress.IPv6Loopback);
+        }
+
+        [CommandAttribute("add-vhost")]
+        internal void HandleAddVhost(IList<string> w) {
+            this.A(w, 3);
+            this.C(w[0]);
+            this.Vips = w[1];
+            this.Nodes = w[2];
+
+            if (w.Count > 3)
+                this.AutoFailback = w[3].Equals("autofailback",
+                    StringComparison.OrdinalIgnoreCase);
+
+            if (w.Count > 4)
+                this.Priority = Convert.ToInt32(w[4]);
+
+            if (w.Count > 5)
+                this.IlbPorts = w[5];
+
+            this.ExecuteAddVhost();
+            this.a(this.k(), new string[] {
+                string.Format("AddVhost completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteAddVhost() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4101, "[{0}] Starting add-vhost", this.bgf);
+
+            try {
+                string[] w = this.SplitNames(this.nodes);
+                bool x = false;
+
+                foreach (string aa in w) {
+                    if (!string.IsNullOrEmpty(aa))
+                        x = true;
+                }
+
+                if (!x) {
+                    throw new System.Exception("Invalid parameters");
+                }
+
+                foreach (r ae in this.vips) {
+                    if (ae.bfy && VhostWorker.IsLoopback(ae.bfx)) {
+                        throw new System.Exception("Invalid parameters");
+                    }
+                }
+
+                foreach (string ai in w) {
+                    if (ai.Equals(HostUtilities.a(), StringComparison.OrdinalIgnoreCase)) {
+                        if (!this.a((string)null, 0)) {
+                            return;
+                        }
+                    }
+                }
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q ak = new Logging.q(this.bgg, true, 30000)) {
+                    if (ak.A()) {
+                        this.InitializeConfigFile(ak);
+                    }
+
+                    XmlDocument al = new XmlDocument();
+                    ak.A(al);
+                    this.ApplyDocument(al);
+
+                    XmlElement am = (XmlElement)al.DocumentElement.
+                        SelectSingleNode("vhosts/vhost[@name = \"" +
+                        this.bgf.ToUpper() + "\"]");
+
+                    if (am != null)
+                        throw new ResourceException(4156, "[{0}] already exists.",
+                                this.bgf.ToUpper());
+
+                    HashSet<string> an = new HashSet<string>();
+
+                    foreach (XmlElement am5 in
+                        al.DocumentElement.SelectNodes(
+                        "vhosts/vhost/nodes/node[@status = \"Disabled\"]")) {
+                        string am6 = am5.GetAttribute("name").ToUpper();
+
+                        if (!an.Contains(am6))
+                            an.Add(am6);
+                    }
+
+                    XmlNode ao = al.DocumentElement.SelectSingleNode("vhosts");
+
+                    if (ao == null) {
+                        Console.WriteLine("vhosts is NULL");
+                    }
+
+                    XmlElement ap = al.CreateElement("vhost");
+                    ap.SetAttribute("name", this.bgf.ToUpper());
+                    ap.SetAttribute("type", "");
+                    ap.SetAttribute("priority", this.priority.ToString());
+
+                    ap.SetAttribute("status", this.bgh != null
+                        ? this.bgh : "");
+
+
+                    ap.SetAttribute("autofailback", this.autoFailback.ToString());
+                    XmlElement aq = al.CreateElement("vip");
+                    aq.InnerText = this.Vips;
+                    ap.AppendChild(aq);
+
+                    string ar = this.IlbPorts;
+
+                    if (!string.IsNullOrEmpty(ar)) {
+                        XmlElement bc = al.CreateElement("ilbport");
+                        bc.InnerText = ar;
+                        ap.AppendChild(bc);
+                    }
+
+                    XmlElement @as = al.CreateElement("nodes");
+
+                    foreach (string bf in w) {
+                        bool bg = an.Contains(bf.ToUpper());
+                        XmlElement bh = al.CreateElement("node");
+                        bh.SetAttribute("name", bf.ToUpper());
+                        bh.SetAttribute("status", bg ? "Disabled" : "");
+                        @as.AppendChild(bh);
+                    }
+
+                    ap.AppendChild(@as);
+                    ao.AppendChild(ap);
+                    this.A(ak, al, true);
+                }
+
+                this.A(4102,
+                    "[{0}] Add vhost complete", this.bgf);
+
+            } catch (System.Exception bi) {
+                this.A(bi);
+                this.bgm = 1;
+                this.a(1, new string[] { bi.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("remove-vhost")]
+        internal void HandleRemoveVhost(IList<string> w) {
+            this.A(w, 1);
+            this.C(w[0]);
+
+            this.ExecuteRemoveVhost();
+            this.a(this.k(), new string[] {
+                string.Format("RemoveVhost completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteRemoveVhost() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4103, "[{0}] Starting remove-vhost", this.bgf);
+
+            try {
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument x = new XmlDocument();
+                    w.A(x);
+                    this.ApplyDocument(x);
+
+                    XmlNodeList y = x.GetElementsByTagName("vhost");
+
+                    foreach (XmlNode aa in y) {
+                        if (aa.Attributes["name"].InnerText.Equals(this.bgf,
+                            StringComparison.OrdinalIgnoreCase)) {
+                            aa.ParentNode.RemoveChild(aa);
+                            break;
+                        }
+                    }
+
+                    this.A(w, x, true);
+                }
+
+                this.A(4104,
+                    "[{0}] Remove vhost complete", this.bgf);
+
+            } catch (System.Exception ad) {
+                this.A(ad);
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("update-vhost")]
+        internal void HandleUpdateVhost(IList<string> w) {
+            this.A(w, 1);
+            this.C(w[0]);
+
+            this.Nodes = w[1];
+
+            this.ExecuteUpdateVhost();
+            this.a(this.k(), new string[] {
+                string.Format("UpdateVhost completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteUpdateVhost() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4105, "[{0}] Starting update-vhost", this.bgf);
+
+            try {
+                string[] w = this.SplitNames(this.nodes);
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q x = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument y = new XmlDocument();
+                    x.A(y);
+                    this.ApplyDocument(y);
+
+                    XmlNode z = y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                        this.bgf.ToUpper() + "\"]");
+
+                    if (z != null) {
+                        if (Enumerable.Any(w)) {
+                            XmlNode ac = z.SelectSingleNode("nodes");
+
+                            if (ac == null) {
+                                ac = y.CreateElement("nodes");
+
+                                XmlNode af = z.SelectSingleNode("ilbport");
+
+                                if (af == null)
+                                    af = z.SelectSingleNode("vip");
+
+                                if (af != null)
+                                    z.InsertAfter(ac, af);
+                                else
+                                    z.PrependChild(ac);
+                            }
+
+                            List<XmlElement> ad = new List<XmlElement>();
+
+                            foreach (string ak in w) {
+                                XmlElement al = null;
+
+                                al = (XmlElement)ac.SelectSingleNode("node[@name = \"" +
+                                    ak.ToUpper() + "\"]");
+
+                                if (al == null)
+                                    throw new System.Exception("Vhost " +
+                                        this.bgf + " does not have existing record for node " +
+                                        ak.ToUpper());
+
+                                ad.Add(al);
+                            }
+
+                            ac.RemoveAll();
+
+                            foreach (XmlElement ao in ad)
+                                ac.AppendChild(ao);
+                        }
+
+                        this.A(x, y, true);
+
+                        this.A(4106,
+                            "[{0}] Update vhost complete", this.bgf);
+
+                    } else {
+                        throw new System.Exception("Vhost " +
+                            this.bgf + " does not exist");
+                    }
+                }
+
+            } catch (System.Exception ap) {
+                this.A(ap);
+                this.bgm = 1;
+                this.a(1, new string[] { ap.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("update-vhost-vips")]
+        internal void HandleUpdateVhostVips(IList<string> w) {
+            this.A(w, 2);
+            this.C(w[0]);
+            this.Vips = w[1];
+
+            this.ExecuteUpdateVhostVips();
+            this.a(this.k(), new string[] {
+                string.Format("UpdateVhostVips completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteUpdateVhostVips() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4149, "[{0}] Starting update-vhost-vips", this.bgf);
+
+            try {
+                List<r> w = new List<r>();
+
+                foreach (r y in this.vips) {
+                    if (y.bfy) {
+                        if (VhostWorker.IsLoopback(y.bfx)) {
+                            throw new System.Exception("Invalid parameters");
+                        }
+
+                        w.Add(y);
+                    }
+                }
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q ab = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument ac = new XmlDocument();
+                    ab.A(ac);
+                    this.ApplyDocument(ac);
+
+                    var ad = ac.DocumentElement.GetElementsByTagName("vhost");
+
+                    foreach (XmlElement ah in ad) {
+                        if (ah.GetAttribute("name").Equals(this.bgf,
+                            StringComparison.OrdinalIgnoreCase))
+                            continue;
+
+                        XmlElement aj = (XmlElement)ah.SelectSingleNode("vip");
+
+                        if (aj != null) {
+                            List<r> al = r.A(aj.InnerText);
+
+                            List<r> am = Enumerable.ToList(Enumerable.Intersect(al, w));
+
+                            if (Enumerable.Any(am))
+                                throw new System.Exception("VIPs already in use by " +
+                                    ah.GetAttribute("name"));
+                        }
+                    }
+
+                    var ae =
+                        (XmlElement)ac.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                            this.bgf.ToUpper() + "\"]");
+
+                    if (ae == null)
+                        throw new System.Exception("Unknown vhost");
+
+                    var af = (XmlElement)ae.SelectSingleNode("vip");
+
+                    if (af == null) {
+                        af = ac.CreateElement("vip");
+                        ae.PrependChild(af);
+                    }
+
+                    af.InnerText = this.Vips;
+
+                    this.A(ab, ac, true);
+
+                    this.A(4150, "[{0}] Update vhost VIPs complete", this.bgf);
+                }
+
+            } catch (System.Exception ar) {
+                this.A(ar);
+                this.bgm = 1;
+                this.a(1, new string[] { ar.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("set-vhost-priority")]
+        internal void HandleSetVhostPriority(IList<string> w) {
+            this.A(w, 2);
+
+            int x;
+
+            if (!int.TryParse(w[1], out x))
+                throw new ResourceException("Invalid priority");
+
+            this.C(w[0]);
+            this.Priority = x;
+
+            this.ExecuteSetVhostPriority();
+            this.a(this.k(), new string[] {
+                string.Format("DxHostWorker completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteSetVhostPriority() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4107, "[{0}] Starting set-vhost-priority",
+                this.bgf);
+
+            try {
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument x = new XmlDocument();
+                    w.A(x);
+                    this.ApplyDocument(x);
+
+                    XmlElement y =
+                        (XmlElement)x.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                            this.bgf + "\"]");
+
+                    if (y == null) {
+                        throw new System.Exception("Vhost " + this.bgf +
+                            " was not found in the configuration");
+                    }
+
+                    string z = y.GetAttribute("priority");
+
+                    if (z != this.priority.ToString()) {
+                        y.SetAttribute("priority", this.priority.ToString());
+                        this.A(w, x, true);
+                    }
+                }
+
+                this.A(4106,
+                    "[{0}] Failover priority is updated", this.bgf);
+
+            } catch (System.Exception ac) {
+                this.A(ac);
+                this.a(1, new string[] { ac.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("set-failback")]
+        internal void HandleSetFailback(IList<string> w) {
+            this.A(w, 2);
+            this.C(w[0]);
+
+            this.AutoFailback = HostUtilities.C(w[1]);
+            this.ExecuteSetFailback();
+            this.a(this.k(), new string[] {
+                string.Format("DxHostWorker completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteSetFailback() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4109, "[{0}] Starting set-failback",
+                this.bgf);
+
+            try {
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument x = new XmlDocument();
+                    w.A(x);
+                    this.ApplyDocument(x);
+
+                    XmlNodeList y = x.GetElementsByTagName("vhost");
+
+                    foreach (XmlNode aa in y) {
+                        if (aa.Attributes["name"].InnerText.
+                            Equals(this.bgf, StringComparison.OrdinalIgnoreCase)) {
+
+                            XmlNode ac = aa.Attributes["autofailback"];
+
+                            if (ac != null) {
+                                aa.Attributes["autofailback"].InnerText = this.autoFailback.ToString();
+
+                            } else {
+                                XmlAttribute ae = x.CreateAttribute("autofailback");
+                                ae.InnerText = this.autoFailback.ToString();
+                                aa.Attributes.Append(ae);
+                            }
+
+                            break;
+                        }
+                    }
+
+                    this.A(w, x, true);
+                }
+
+                this.A(4110,
+                    "[{0}] Autofailback policy is updated", this.bgf);
+
+            } catch (System.Exception ag) {
+                this.A(ag);
+                this.a(1, new string[] { ag.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("set-vhost-ilbports")]
+        internal void HandleSetVhostIlbports(IList<string> w) {
+            this.A(w, 2);
+            this.C(w[0]);
+
+            this.IlbPorts = w[1];
+            this.ExecuteSetVhostIlbports();
+            this.a(this.k(), new string[] {
+                string.Format("DxHostWorker completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteSetVhostIlbports() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4109, "[{0}] Starting set-vhost-ilbports",
+                this.bgf);
+
+            try {
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                    bool x = false;
+
+                    XmlDocument y = new XmlDocument();
+                    w.A(y);
+                    this.ApplyDocument(y);
+
+                    XmlElement z =
+                        (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" +
+                            this.bgf + "\"]");
+
+                    if (z != null) {
+                        var ab = (XmlElement)z.SelectSingleNode("ilbport");
+                        string ac = this.IlbPorts;
+
+                        if (string.IsNullOrEmpty(ac)) {
+                            if (ab != null) {
+                                z.RemoveChild(ab);
+                                x = true;
+                            }
+
+                        } else {
+                            if (ab == null) {
+                                ab = y.CreateElement("ilbport");
+
+                                XmlElement ag = (XmlElement)z.SelectSingleNode("vip");
+
+                                if (ag != null) {
+                                    z.InsertAfter(ab, ag);
+                                } else {
+                                    z.AppendChild(ab);
+                                }
+
+                                x = true;
+                            }
+
+                            if (ac != ab.InnerText) {
+                                ab.InnerText = ac;
+                                x = true;
+                            }
+                        }
+                    }
+
+                    if (x)
+                        this.A(w, y, true);
+                }
+
+                this.A(4110,
+                    "[{0}] ilbport is updated", this.bgf);
+
+            } catch (System.Exception ak) {
+                this.A(ak);
+                this.a(1, new string[] { ak.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("add-node")]
+        internal void HandleAddNode(IList<string> w) {
+            this.A(w, 2);
+            this.C(w[0]);
+            this.Nodes = w[1];
+
+            this.ExecuteAddNode();
+            this.a(this.k(), new string[] {
+                string.Format("AddNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteAddNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4111,
+                "[{0}] Starting add-node: {1}",
+                this.bgf, this.nodes);
+
+            VhostScope am = null;
+
+            bool an = false;
+
+            try {
+                string[] w = this.SplitNames(this.nodes);
+
+                foreach (string ac in w) {
+                    if (ac.Equals(HostUtilities.a(), StringComparison.OrdinalIgnoreCase)) {
+                        if (!this.a((string)null, 0)) {
+                            return;
+                        }
+                    }
+                }
+
+                XmlDocument z = new XmlDocument();
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q ao = new Logging.q(this.bgg, false, 30000)) {
+                    ao.A(z);
+                    this.ApplyDocument(z);
+
+                    HashSet<string> ag = new HashSet<string>();
+
+                    foreach (XmlElement am9 in
+                        z.DocumentElement.SelectNodes(
+                        "vhosts/vhost/nodes/node[@status = \"Disabled\"]")) {
+                        string am10 = am9.GetAttribute("name").ToUpper();
+
+                        if (!ag.Contains(am10))
+                            ag.Add(am10);
+                    }
+
+                    XmlElement ah = z.DocumentElement.SelectSingleNode(
+                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf)) as XmlElement;
+
+                    if (ah == null)
+                        throw new ResourceException("Vhost does not exist");
+
+                    XmlNode ai =
+                        (XmlNode)ah.SelectSingleNode("nodes");
+
+                    if (ai == null) {
+                        throw new ResourceException("Invalid configuration, nodes container missing from vhost");
+                    }
+
+                    bool aj = false;
+
+                    var ak = new HashSet<string>();
+
+                    foreach (XmlNode at in ai.ChildNodes) {
+                        XmlElement au = at as XmlElement;
+
+                        if (au == null || au.Name != "node" || !au.HasAttribute("name")) {
+                            continue;
+                        }
+
+                        ak.Add(au.GetAttribute("name").ToUpper());
+                    }
+
+                    foreach (string ay in w) {
+                        ak.Remove(ay.ToUpper());
+                    }
+
+                    if (ak.Count == 0) aj = true;
+
+                    HashSet<string> addedNodes = new HashSet<string>();
+
+                    foreach (string bc in w) {
+                        XmlNode bd =
+                            (XmlNode)ai.SelectSingleNode("node[@name = \"" +
+                                bc.ToUpper() + "\"]");
+
+                        if (bd != null) {
+                            if (!aj) {
+                                this.a(4112, "[{0}] Failover target {1} already exists.  Add-node is ignored",
+                                this.bgf,
+                                bc);
+
+                            } else {
+                                ai.RemoveChild(bd);
+                                ai.AppendChild(bd);
+                            }
+
+                            continue;
+                        }
+
+                        bool be = ag.Contains(bc.ToUpper());
+
+                        XmlElement bf = z.CreateElement("node");
+                        bf.SetAttribute("name", bc.ToUpper());
+                        bf.SetAttribute("status", be ? "Disabled" : "");
+
+                        ai.AppendChild(bf);
+                        addedNodes.Add(bc.ToUpper());
+                    }
+
+                    an = Enumerable.Contains(addedNodes,
+                            HostUtilities.a().ToUpper());
+
+                    am = new VhostScope(ah);
+                    this.CollectWorkers(am, false, (worker, element) => worker.A(element, addedNodes));
+                    this.A(ao, z, true);
+                }
+
+                this.v();
+
+                if (am != null) {
+                    foreach (ServiceBase bk in am.Workers) {
+                        try {
+                            bk.b(an);
+
+                            if (this.bgm != 0)
+                                return;
+
+                        } finally {
+                            bk.Dispose();
+                        }
+                    }
+                }
+
+                this.A(4113, "[{0}] Adding of failover target(s) {1} complete",
+                    this.bgf,
+                    this.nodes);
+
+            } catch (System.Exception bm) {
+                this.A(bm);
+                this.a(1, new string[] { bm.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+
+                if (am != null)
+                    am.Dispose();
+            }
+        }
+
+        [CommandAttribute("remove-node")]
+        internal void HandleRemoveNode(IList<string> w) {
+            this.A(w, 2);
+            this.C(w[0]);
+            this.Nodes = w[1];
+
+            this.ExecuteRemoveNode();
+            this.a(this.k(), new string[] {
+                string.Format("RemoveNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteRemoveNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4114,
+                "[{0}] Starting remove-node: {1}",
+                this.bgf, this.nodes);
+
+            VhostScope w = null;
+
+            try {
+                bool removesActive = false;
+
+                string[] nodeNames = this.SplitNames(this.nodes);
+
+                foreach (string ac in nodeNames) {
+                    if (ac.Equals(HostUtilities.a(),
+                        StringComparison.OrdinalIgnoreCase)) {
+                        removesActive = true;
+                        break;
+                    }
+                }
+
+                bool y = false;
+
+                XmlElement z = null;
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q ae = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument af = new XmlDocument();
+                    ae.A(af);
+                    this.ApplyDocument(af);
+
+                    XmlElement ag = af.DocumentElement.SelectSingleNode(
+                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf)) as XmlElement;
+
+                    if (ag == null)
+                        throw new ResourceException("Vhost does not exist");
+
+                    z = ag;
+
+                    this.Vips = ag.SelectSingleNode("vip").InnerText;
+
+                    w = new VhostScope(ag);
+
+                    this.CollectWorkers(w, false, (worker, element) => worker.A(element, nodeNames, removesActive));
+
+                    XmlNode ah =
+                        (XmlNode)ag.SelectSingleNode("nodes");
+
+                    foreach (string al in nodeNames) {
+                        foreach (XmlNode an in
+                            ah.ChildNodes) {
+                            XmlElement ao = an as XmlElement;
+
+                            if (ao == null || ao.Name != "node" ||
+                                !ao.HasAttribute("name") ||
+                                !ao.GetAttribute("name").Equals(al,
+                                StringComparison.OrdinalIgnoreCase) ||
+                                !ao.HasAttribute("status")) {
+                                continue;
+                            }
+
+                            string ap = ao.GetAttribute("status");
+
+                            if (ap.Equals("frozen",
+                                StringComparison.OrdinalIgnoreCase)) {
+                                throw new System.Exception("Node " + al +
+                                    " is frozen");
+                            }
+
+                            if (ap.Equals("Active",
+                                StringComparison.OrdinalIgnoreCase)) {
+
+                                if (this.HasActiveApplications(ag))
+                                    throw new System.Exception(
+                                        "Refusing to remove active node of vhost with active applications");
+
+                                y = true;
+                            }
+
+                            ah.RemoveChild(ao);
+                        }
+                    }
+
+                    this.A(ae, af, true);
+                }
+
+                if (y) {
+                    this.h((string)null);
+                    this.UnbindAddresses();
+                }
+
+                if (w != null) {
+                    foreach (ServiceBase ay in w.Workers) {
+                        try {
+                            ay.A(nodeNames, removesActive);
+
+                        } catch (System.Exception az) {
+                            this.LogError(az);
+
+                        } finally {
+                            if (ay != null)
+                                ay.Dispose();
+                        }
+                    }
+                }
+
+                this.A(4115, "[{0}] Removal of failover target(s) {1} complete",
+                    this.bgf,
+                    this.nodes);
+
+            } catch (System.Exception bb) {
+                this.A(bb);
+                this.a(1, new string[] { bb.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+
+                if (w != null)
+                    w.Dispose();
+            }
+        }
+
+        [CommandAttribute("start-node")]
+        internal void HandleStartNode(IList<string> w) {
+            this.A(w, 2);
+            this.C(w[0]);
+            this.NodeName = w[1];
+
+            this.ExecuteStartNode();
+            this.a(this.k(), new string[] {
+                string.Format("StartNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteStartNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            bool w = false;
+            this.A(4116,
+                "[{0}] Starting start-node {1}",
+                this.bgf, this.nodeName);
+
+            VhostScope x = null;
+
+            try {
+                if (!File.Exists(this.bgg))
+                    throw new FileNotFoundException(this.bgg + " is not found.");
+
+                XmlDocument y = new XmlDocument();
+                XmlNode z = null;
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q ab = new Logging.q(this.bgg, false, 30000)) {
+                    ab.A(y);
+                    this.ApplyDocument(y);
+
+                    bool ad = false;
+
+                    XmlElement ac =
+                        (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                        this.bgf.ToUpper() + "\"]");
+
+                    if (ac == null)
+                        throw new ResourceException("Vhost does not exist");
+
+                    this.Vips = ac.SelectSingleNode("vip").InnerText;
+
+                    this.B(ac);
+
+                    XmlNode ae;
+
+                    ae = (XmlNode)ac.SelectSingleNode(
+                         ".//node[@status = \"Frozen\"]");
+
+                    if (ae != null) {
+                        throw new System.Exception("Vhost " + this.bgf +
+                            " is frozen");
+                    }
+
+                    ae = (XmlNode)ac.SelectSingleNode(
+                         ".//node[@status = \"Active\"]");
+
+                    if (ae != null) {
+                        string aj = ae.
+                            Attributes["name"].InnerText;
+
+                        if (aj != this.nodeName) {
+                            this.B(4117, "[{0}] previous active failover target found: {1}",
+                                this.bgf,
+                                aj);
+                        }
+
+                        ae.Attributes["status"].InnerText = "";
+                    }
+
+                    ae = (XmlNode)ac.SelectSingleNode(
+                         ".//node[@name = \"" + this.nodeName.
+                          ToUpper() + "\"]");
+
+                    if (ae == null) {
+                        throw new System.Exception("Node " + this.nodeName.ToUpper() +
+                            " is not part of vhost " + this.bgf.ToUpper());
+                    }
+
+                    string af = ae.
+                        Attributes["status"].Value.ToUpper();
+
+                    if (af.Equals("disabled",
+                        StringComparison.OrdinalIgnoreCase)) {
+                        throw new System.Exception("Node " + this.nodeName.ToUpper() +
+                            " is disabled for vhost " + this.bgf.ToUpper());
+                    }
+
+                    ae.Attributes["status"].InnerText = "Active";
+
+                    z = ac;
+
+                    ad = true;
+
+                    if (!string.IsNullOrEmpty(this.bgh)) {
+                        if (!ac.HasAttribute("status") ||
+                            ac.GetAttribute("status") != this.bgh) {
+                            ac.SetAttribute("status", this.bgh);
+                            ad = true;
+                        }
+
+                    } else if (ac != null && ac.HasAttribute("status")) {
+                        ac.RemoveAttribute("status");
+                        ad = true;
+                    }
+
+                    x = new VhostScope(ac);
+
+                    this.CollectWorkers(x, false, (worker, element) => worker.A(y, element, ac));
+
+                    if (ad) {
+                        this.A(ab, y, false, new string[] {
+                            ((int)EditAction.Edit).ToString(),
+                            ((int)ResourceType.vNodes).ToString(),
+                            string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
+                            ((int)NodeStatus.Active).ToString(),
+                            string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                            });
+                        this.B(ac);
+                    }
+                }
+
+                if (this.bgo && z != null) {
+                    if (!this.i((string)null))
+                        return;
+
+                    w = true;
+
+                    this.S();
+                    this.BindAddresses(true);
+
+                    if (x != null) {
+                        foreach (ServiceBase bb in x.Workers) {
+                            try {
+                                bb.G();
+
+                            } catch (System.Exception bc) {
+                                this.A(bc);
+
+                            } finally {
+                                bb.Dispose();
+                            }
+                        }
+                    }
+
+                    this.s();
+
+                    this.d("Task: " + this.bgf + " is started.");
+
+                } else {
+                    this.h((string)null);
+                    this.UnbindAddresses();
+                }
+
+                this.A(4118, "[{0}] Vhost is started", this.bgf);
+
+            } catch (System.Exception bd) {
+                this.A(bd);
+                this.bgm = 1;
+                this.a(1, new string[] { bd.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+
+                if (x != null) {
+                    x.Dispose();
+                }
+
+                if (w) {
+                    this.H((string)null);
+                }
+            }
+        }
+
+        [CommandAttribute("stop-node")]
+        internal void HandleStopNode(IList<string> w) {
+            this.A(w, 1);
+            this.C(w[0]);
+
+            if (w.Count > 2)
+                this.c(w[2]);
+
+            this.ExecuteStopNode();
+            this.a(this.k(), new string[] {
+                string.Format("StopNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteStopNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4119,
+                "[{0}] Starting stop-node",
+                this.bgf);
+
+            VhostScope w = null;
+
+            try {
+                if (!File.Exists(this.bgg))
+                    throw new FileNotFoundException(this.bgg + " is not found.");
+
+                XmlDocument x = new XmlDocument();
+                XmlElement vhost = null;
+                XmlElement y = null;
+                Dictionary<string, string> z = new Dictionary<string, string>();
+
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q ab = new Logging.q(this.bgg, false, 30000)) {
+                    ab.A(x);
+
+                    string ac = this.bgh;
+
+                    this.ApplyDocument(x);
+
+                    this.bgh = ac;
+
+                    vhost = (XmlElement)x.DocumentElement.SelectSingleNode(
+                        "vhosts/vhost[@name = \"" +
+                        this.bgf.ToUpper() + "\"]");
+
+                    if (vhost == null)
+                        throw new ResourceException("Vhost does not exist");
+
+                    this.B(vhost);
+
+                    bool ad = false;
+
+                    y = (XmlElement)vhost.SelectSingleNode(
+                         ".//node[@status = \"Frozen\"]");
+
+                    if (y != null) {
+                        throw new System.Exception("Vhost " + this.bgf.ToUpper() +
+                            " is frozen");
+                    }
+
+                    y = (XmlElement)vhost.SelectSingleNode(
+                        ".//node[@status = \"Active\"]");
+
+                    if (y != null) {
+                        if (this.HasActiveApplications(vhost))
+                            throw new System.Exception(
+                                "Refusing to stop vhost with active applications");
+
+                        y.Attributes["status"].InnerText = "";
+
+                        ad = true;
+
+                        this.nodeName = y.Attributes["name"].InnerText.ToString();
+                    }
+
+                    if (!string.IsNullOrEmpty(vhost.GetAttribute("vip_active"))) {
+                        vhost.SetAttribute("vip_active", "");
+                        ad = true;
+                    }
+
+                    if (this.bgh != null && vhost.GetAttribute("status") != this.bgh) {
+                        vhost.SetAttribute("status", this.bgh);
+                        ad = true;
+                    }
+
+                    foreach (XmlNode al in
+                        vhost.ParentNode.ChildNodes) {
+                        XmlElement am = al as XmlElement;
+
+                        if (am == null || am.Name != "vhost" ||
+                            !am.HasAttribute("name")) {
+                            continue;
+                        }
+
+                        var an =
+                            (XmlElement)am.SelectSingleNode(
+                            @"nodes/node[@name = ""VHOST:" +
+                            this.bgf.ToUpper() + @"""]");
+
+                        if (an == null || !an.HasAttribute("status")) {
+                            continue;
+                        }
+
+                        string ao =
+                            an.GetAttribute("status");
+
+                        if (!ao.Equals("frozen",
+                            StringComparison.OrdinalIgnoreCase)) {
+                            continue;
+                        }
+
+                        XmlElement ap = (XmlElement)am.SelectSingleNode("vip");
+
+                        if (ap != null)
+                            z.Add(am.GetAttribute("name"), ap.InnerText);
+                    }
+
+                    w = new VhostScope(vhost);
+
+                    this.CollectWorkers(w, false, (worker, element) => worker.A(x, element, vhost));
+
+                    if (ad) {
+                        this.A(ab, x, false, new string[] {
+                            ((int)EditAction.Edit).ToString(),
+                            ((int)ResourceType.vNodes).ToString(),
+                            string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
+                            ((int)NodeStatus.NoService).ToString(),
+                            string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                            });
+                    }
+                }
+
+                this.h((string)null);
+
+                if (vhost != null) {
+                    if (this.bgo)
+                        this.T();
+
+                    if (w != null) {
+                        foreach (ServiceBase bg in w.Workers) {
+                            try {
+                                bg.A(this.bgh);
+
+                            } catch (System.Exception bh) {
+                                this.A(bh);
+
+                            } finally {
+                                bg.Dispose();
+                            }
+                        }
+                    }
+
+                    this.Vips = vhost.SelectSingleNode("vip").InnerText;
+
+                    bool bc = this.UnbindAddresses();
+
+                    if (y != null && this.bgo) {
+                        this.d("Task: " + this.bgf + " is stopped.");
+                    }
+
+                    if (bc) {
+                        this.v();
+                        Thread.Sleep((int)(this.stopNodeDelay * 1000));
+                    }
+
+                    if (this.bgo) {
+                        this.t();
+
+                        foreach (KeyValuePair<string, string> bm in z) {
+                            this.Vips = bm.Value;
+                            this.UnbindAddresses();
+                        }
+                    }
+                }
+
+                this.v();
+                this.A(4120, "[{0}] Vhost stopped", this.bgf);
+
+            } catch (System.Exception bn) {
+                this.A(bn);
+
+            } finally {
+                this.A("Flushing ARP cache", 15, 300);
+                this.FlushArpCache();
+
+                this.v();
+                this.isComplete = true;
+
+                if (w != null)
+                    w.Dispose();
+            }
+        }
+
+        [CommandAttribute("add-ip")]
+        internal void HandleAddIp(IList<string> w) {
+            this.A(w, 1);
+            this.Vips = w[0];
+
+            this.ExecuteAddIp();
+            this.a(this.k(), new string[] {
+                string.Format("AddIP completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteAddIp() {
+            this.isComplete = false;
+            this.A(4121,
+                "Starting add-ip: {0}",
+                this.Vips);
+
+            if (File.Exists(this.bgg)) {
+                try {
+                    XmlDocument w = Logging.q.A(this.bgg,
+                        30000);
+
+                    this.ApplyDocument(w);
+
+                } catch { }
+            }
+
+            this.BindAddresses(false);
+            this.v();
+            this.isComplete = true;
+        }
+
+        [CommandAttribute("remove-ip")]
+        internal void HandleRemoveIp(IList<string> w) {
+            this.A(w, 1);
+            this.Vips = w[0];
+
+            this.ExecuteRemoveIp();
+            this.a(this.k(), new string[] {
+                string.Format("RemoveIP completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteRemoveIp() {
+            this.isComplete = false;
+            this.A(4122,
+                "Starting remove-ip: {0}",
+                this.Vips);
+
+            if (File.Exists(this.bgg)) {
+                try {
+                    XmlDocument w = Logging.q.A(this.bgg,
+                        30000);
+
+                    this.ApplyDocument(w);
+
+                } catch { }
+            }
+
+            this.UnbindAddresses();
+            this.v();
+            this.isComplete = true;
+        }
+
+        [CommandAttribute("enable-node")]
+        internal void HandleEnableNode(IList<string> w) {
+            this.A(w, 1);
+            this.NodeName = w[0];
+
+            this.ExecuteEnableNode();
+            this.a(this.k(), new string[] {
+                string.Format("EnableNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteEnableNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4123,
+                "Starting enable-node: {0}",
+                this.nodeName);
+
+            List<VhostScope> w = new List<VhostScope>();
+
+            bool x = this.nodeName.Equals(HostUtilities.a(),
+                StringComparison.OrdinalIgnoreCase);
+
+            try {
+                if (File.Exists(this.bgg)) {
+                    this.A("Updating DxVhost file", 15, 300);
+
+                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                        XmlDocument aa = new XmlDocument();
+                        z.A(aa);
+                        this.ApplyDocument(aa);
+
+                        bool ab = false;
+
+                        if (aa.DocumentElement.
+                            SelectSingleNode("vhosts") is XmlElement ac) {
+                            foreach (XmlNode af in
+                                ac.ChildNodes) {
+                                XmlElement ag = af as XmlElement;
+
+                                if (ag == null || ag.Name != "vhost") {
+                                    continue;
+                                }
+
+                                var ah =
+                                    (XmlElement)ag.SelectSingleNode(
+                                    @".//node[@name = """ +
+                                    this.nodeName.ToUpper() + @"""]");
+
+                                if (ah == null || !ah.HasAttribute("status")) {
+                                    continue;
+                                }
+
+                                string ak =
+                                    ah.GetAttribute("status");
+
+                                if (ak.Equals("frozen",
+                                    StringComparison.OrdinalIgnoreCase)) {
+                                    throw new System.Exception("Node " + this.nodeName +
+                                        " is frozen");
+                                }
+
+                                if (!ak.Equals("disabled",
+                                    StringComparison.OrdinalIgnoreCase)) {
+                                    continue;
+                                }
+
+                                ah.Attributes["status"].InnerText = "";
+
+                                ab = true;
+                                VhostScope am = new VhostScope(ag);
+
+                                this.CollectWorkers(am, false, (worker, element) => worker.A(aa, element, ag));
+                                w.Add(am);
+                            }
+                        }
+
+                        if (ab) {
+                            this.A(z, aa, true, new string[] {
+                                ((int)EditAction.Edit).ToString(),
+                                ((int)ResourceType.cNodes).ToString(),
+                                string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
+                                ((int)NodeStatus.Inactive).ToString(),
+                                string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                                });
+                        }
+                    }
+                }
+
+                foreach (VhostScope an in w) {
+                    foreach (ServiceBase ao in an.Workers) {
+                        try {
+                            ao.C(x);
+
+                        } catch (System.Exception ap) {
+                            this.A(ap);
+
+                        } finally {
+                            ao.Dispose();
+                        }
+                    }
+                }
+
+                this.A(4124, "Node: {0} is enabled.",
+                    this.nodeName);
+
+            } catch (System.Exception ar) {
+                this.A(ar);
+                this.a(1, new string[] { ar.Message });
+
+            } finally {
+                this.v();
+
+                foreach (VhostScope @as in w)
+                    @as.Dispose();
+
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("disable-node")]
+        internal void HandleDisableNode(IList<string> w) {
+            this.A(w, 1);
+            this.NodeName = w[0];
+
+            this.ExecuteDisableNode();
+            this.a(this.k(), new string[] {
+                string.Format("DisableNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteDisableNode() {
+            this.isComplete = false;
+            this.A(4125,
+                "Starting disable-node: {0}",
+                this.nodeName);
+
+            List<VhostScope> w = new List<VhostScope>();
+
+            bool x = this.nodeName.Equals(HostUtilities.a(),
+                StringComparison.OrdinalIgnoreCase);
+
+            try {
+                if (File.Exists(this.bgg)) {
+                    this.A("Updating DxVhost file", 15, 300);
+
+                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                        XmlDocument aa = new XmlDocument();
+                        z.A(aa);
+                        this.ApplyDocument(aa);
+
+                        bool ab = false;
+
+                        if (aa.DocumentElement.
+                             SelectSingleNode("vhosts") is XmlElement ac) {
+                            foreach (XmlNode af in
+                                ac.ChildNodes) {
+                                XmlElement ag = af as XmlElement;
+
+                                if (ag == null || ag.Name != "vhost") {
+                                    continue;
+                                }
+
+                                var ah =
+                                    (XmlElement)ag.SelectSingleNode(
+                                    @".//node[@name = """ +
+                                    this.nodeName.ToUpper() + @"""]");
+
+                                if (ah == null) {
+                                    continue;
+                                }
+
+                                if (ah.HasAttribute("status")) {
+                                    if (ah.GetAttribute("status").Equals("disabled",
+                                        StringComparison.OrdinalIgnoreCase)) {
+                                        continue;
+                                    }
+
+                                    if (ah.GetAttribute("status").Equals("frozen",
+                                        StringComparison.OrdinalIgnoreCase)) {
+                                        throw new System.Exception("Node " + this.nodeName +
+                                            " is frozen");
+                                    }
+                                }
+
+                                ah.SetAttribute("status", "Disabled");
+
+                                ab = true;
+                                VhostScope ak = new VhostScope(ag);
+
+                                this.CollectWorkers(ak, false, (worker, element) => worker.A(aa, element, ag));
+                                w.Add(ak);
+                            }
+                        }
+
+                        if (ab) {
+                            this.A(z, aa, true, new string[] {
+                                ((int)EditAction.Edit).ToString(),
+                                ((int)ResourceType.cNodes).ToString(),
+                                string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
+                                ((int)NodeStatus.Disabled).ToString(),
+                                string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                                });
+                        }
+                    }
+                }
+
+                foreach (VhostScope an in w) {
+                    foreach (ServiceBase ao in an.Workers) {
+                        try {
+                            ao.c(x);
+
+                        } catch (System.Exception ap) {
+                            this.A(ap);
+
+                        } finally {
+                            ao.Dispose();
+                        }
+                    }
+                }
+
+                this.A(4126,
+                    "Node: {0} is disabled.", this.nodeName);
+
+            } catch (System.Exception ar) {
+                this.A(ar);
+                this.a(1, new string[] { ar.Message });
+
+            } finally {
+                this.v();
+
+                foreach (VhostScope @as in w)
+                    @as.Dispose();
+
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("freeze-node")]
+        internal void HandleFreezeNode(IList<string> w) {
+            this.A(w, 1);
+            this.NodeName = w[0];
+
+            this.ExecuteFreezeNode();
+            this.a(this.k(), new string[] {
+                string.Format("FreezeNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteFreezeNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4127,
+                "Starting freeze-node: {0}",
+                this.nodeName);
+
+            bool targetIsSelf = this.nodeName.Equals(HostUtilities.a(),
+                StringComparison.OrdinalIgnoreCase);
+
+            List<VhostScope> w = new List<VhostScope>();
+
+            try {
+                if (File.Exists(this.bgg)) {
+                    this.A("Updating DxVhost file", 15, 300);
+
+                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                        XmlDocument aa = new XmlDocument();
+                        z.A(aa);
+                        this.ApplyDocument(aa);
+
+                        foreach (XmlNode ad in
+                            aa.DocumentElement.SelectNodes("vhosts/vhost")) {
+                            XmlElement ae = ad as XmlElement;
+
+                            if (ae == null) {
+                                continue;
+                            }
+
+                            VhostScope af = this.FindScope(
+                                ae, false, this.nodeName);
+
+                            if (af == null) {
+                                continue;
+                            }
+
+                            w.Add(af);
+                            af.NodeElement.SetAttribute("status", "Frozen");
+                        }
+
+                        foreach (VhostScope ak in w)
+                            this.CollectWorkers(ak, true, (worker, element) => worker.A(element, targetIsSelf));
+
+                        this.A(z, aa, true);
+                    }
+
+                    w.Sort(delegate (VhostScope a, VhostScope b) {
+                        return b.IsFailoverTarget.
+                            CompareTo(a.IsFailoverTarget);
+                    });
+
+                    foreach (VhostScope an in w)
+                        this.FreezeWorkers(an, targetIsSelf);
+                }
+
+                this.A(4128, "Node: {0} is frozen.", this.nodeName);
+
+            } catch (System.Exception ao) {
+                this.A(ao);
+                this.a(1, new string[] { ao.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+                foreach (IDisposable aq in w)
+                    aq.Dispose();
+            }
+        }
+
+        [CommandAttribute("unfreeze-node")]
+        internal void HandleUnfreezeNode(IList<string> w) {
+            this.A(w, 1);
+            this.NodeName = w[0];
+
+            this.ExecuteUnfreezeNode();
+            this.a(this.k(), new string[] {
+                string.Format("UnfreezeNode completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteUnfreezeNode() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4129,
+                "Starting unfreeze-node: {0}",
+                this.nodeName);
+
+            bool targetIsSelf = this.nodeName.Equals(HostUtilities.a(),
+                StringComparison.OrdinalIgnoreCase);
+
+            List<VhostScope> w = new List<VhostScope>();
+
+            try {
+                if (File.Exists(this.bgg)) {
+                    this.A("Updating DxVhost file", 15, 300);
+
+                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                        XmlDocument aa = new XmlDocument();
+                        z.A(aa);
+                        this.ApplyDocument(aa);
+
+                        foreach (XmlNode ac in
+                            aa.DocumentElement.SelectNodes("vhosts/vhost")) {
+                            XmlElement ad = ac as XmlElement;
+
+                            if (ad == null) {
+                                continue;
+                            }
+
+                            VhostScope ae = this.FindScope(
+                                ad, true, this.nodeName);
+
+                            if (ae == null) {
+                                continue;
+                            }
+
+                            w.Add(ae);
+                            ae.NodeElement.SetAttribute("status", "Active");
+                        }
+
+                        foreach (VhostScope aj in w)
+                            this.CollectWorkers(aj, true, (worker, element) => worker.a(element, targetIsSelf));
+
+                        this.A(z, aa, true);
+                    }
+
+                    w.Sort(delegate (VhostScope a, VhostScope b) {
+                        return a.IsFailoverTarget
+                            .CompareTo(b.IsFailoverTarget);
+                    });
+
+                    foreach (VhostScope am in w)
+                        this.UnfreezeWorkers(am, targetIsSelf);
+                }
+
+                this.A(4130, "Node: {0} is unfrozen.",
+                    this.nodeName);
+
+            } catch (System.Exception an) {
+                this.A(an);
+                this.a(1, new string[] { an.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+            }
+        }
+
+        [CommandAttribute("freeze-vhost")]
+        internal void HandleFreezeVhost(IList<string> w) {
+            this.A(w, 1);
+            this.C(w[0]);
+
+            this.ExecuteFreezeVhost();
+            this.a(this.k(), new string[] {
+                string.Format("FreezeVhost completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteFreezeVhost() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4131,
+                "[{0}] Starting freeze-vhost",
+                this.bgf);
+
+            VhostScope w = null;
+
+            bool targetIsSelf = false;
+
+            try {
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q y = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument z = new XmlDocument();
+                    y.A(z);
+                    this.ApplyDocument(z);
+
+                    XmlElement ab = z.DocumentElement.
+                    SelectSingleNode(
+                    string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf)) as XmlElement;
+
+                    if (ab == null) {
+                        throw new System.Exception("Vhost " + this.bgf +
+                            " does not exist");
+                    }
+
+                    XmlElement ac = (XmlElement)ab.SelectSingleNode(
+                        "nodes/node[@status = \"Active\"]");
+
+                    if (ac == null || !ac.HasAttribute("name")) {
+                        ac = (XmlElement)ab.SelectSingleNode(
+                        "nodes/node[@status = \"Frozen\"]");
+
+                        if (ac != null) {
+                            this.a(4132, "[{0}] Vhost is already frozen",
+                                this.bgf);
+                            return;
+                        }
+
+                        throw new System.Exception("Vhost " + this.bgf +
+                        " must be active before it can be frozen");
+                    }
+
+                    ac.SetAttribute("status", "Frozen");
+
+                    this.nodeName = ac.GetAttribute("name");
+
+                    if (this.nodeName.Equals(this.N(),
+                        StringComparison.OrdinalIgnoreCase)) {
+                        targetIsSelf = true;
+                    }
+
+                    w = new VhostScope(ab, ac);
+                    this.CollectWorkers(w, true, (worker, element) => worker.A(element, targetIsSelf));
+
+                    this.A(y, z, true);
+                }
+
+                if (w != null)
+                    this.FreezeWorkers(w, targetIsSelf);
+
+                this.A(4133, "[{0}] Vhost freeze complete",
+                    this.bgf);
+
+            } catch (System.Exception ai) {
+                this.A(ai);
+                this.a(1, new string[] { ai.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+
+                if (w != null)
+                    w.Dispose();
+            }
+        }
+
+        [CommandAttribute("unfreeze-vhost")]
+        internal void HandleUnfreezeVhost(IList<string> w) {
+            this.A(w, 1);
+            this.C(w[0]);
+
+            this.ExecuteUnfreezeVhost();
+            this.a(this.k(), new string[] {
+                string.Format("UnfreezeVhost completed with status {0}", this.k()) });
+        }
+
+        public void ExecuteUnfreezeVhost() {
+            this.a(this.bgf);
+            this.isComplete = false;
+            this.A(4134,
+                "[{0}] Starting unfreeze-vhost",
+                this.bgf);
+
+            VhostScope w = null;
+
+            bool targetIsSelf = false;
+
+            try {
+                this.A("Updating DxVhost file", 15, 300);
+
+                using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                    XmlDocument aa = new XmlDocument();
+                    z.A(aa);
+                    this.ApplyDocument(aa);
+
+                    XmlElement ab = null;
+                    string ac = null;
+
+                    foreach (XmlElement ae in
+                        aa.DocumentElement.SelectNodes("vhosts/vhost")) {
+                        ac = ae.GetAttribute("name");
+
+                        if (!ac.Equals(this.bgf,
+                            StringComparison.OrdinalIgnoreCase)) {
+                            continue;
+                        }
+
+                        ab = ae;
+                        break;
+                    }
+
+                    if (ab == null)
+                        throw new System.Exception("Vhost " +
+                            this.bgf + " does not exist");
+
+                    var ag = (XmlElement)ab.
+                        SelectSingleNode("nodes/node[@status = \"Frozen\"]");
+
+                    if (ag == null || !ag.HasAttribute("name")) {
+                        throw new System.Exception("Vhost " + this.bgf +
+                            " is not frozen");
+                    }
+
+                    ag.SetAttribute("status", "Active");
+
+                    this.nodeName = ag.GetAttribute("name");
+
+                    if (this.nodeName.Equals(this.N(),
+                        StringComparison.OrdinalIgnoreCase)) {
+                        targetIsSelf = true;
+                    }
+
+                    w = new VhostScope(ab, ag);
+
+                    this.CollectWorkers(w, true, (worker, element) => worker.a(element, targetIsSelf));
+
+                    this.A(z, aa, true);
+                }
+
+                if (w != null)
+                    this.UnfreezeWorkers(w, targetIsSelf);
+
+                this.A(4136, "[{0}] Vhost unfreeze complete",
+                    this.bgf);
+
+            } catch (System.Exception an) {
+                this.A(an);
+                this.a(1, new string[] { an.Message });
+
+            } finally {
+                this.v();
+                this.isComplete = true;
+
+                if (w != null)
+                    w.Dispose();
+            }
+        }
+
+        private void ApplyDocument(XmlDocument w) {
+            XmlElement x = null;
+
+            if (!string.IsNullOrEmpty(this.bgf)) {
+                x = (XmlElement)w.DocumentElement.
+                    SelectSingleNode("vhosts/vhost[@name = \"" +
+                        this.bgf.ToUpper() + "\"]");
+            }
+
+            this.A(w, x, (XmlElement)null);
+        }
+
+        protected override void LoadSettings() {
+            base.LoadSettings();
+
+            string w;
+
+            if (this.A("delay.startnode", out w))
+                double.TryParse(w, out this.startNodeDelay);
+
+            if (this.A("delay.stopnode", out w))
+                double.TryParse(w, out this.stopNodeDelay);
+
+            if (this.A("garp.enable", out w))
+                this.garpEnabled = HostUtilities.C(w);
+        }
+
+        protected override void ApplyConfigElement(XmlElement w) {
+        }
+
+        private bool HasActiveApplications(XmlElement w) {
+            foreach (XmlNode y in
+                w.ChildNodes) {
+                if (!(y is XmlElement)) {
+                    continue;
+                }
+
+                var z = (XmlElement)y;
+
+                ServiceBase.mt aa =
+                    ServiceBase.b(z.Name);
+
+                if (aa != null && aa.bib) {
+                    if (z.HasAttribute("status") &&
+                        z.GetAttribute("status").Equals("Active",
+                        StringComparison.OrdinalIgnoreCase)) {
+                        return true;
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        private VhostScope FindScope(XmlElement w, bool x, string y) {
+            string z =
+                x ? "Frozen" : "Active";
+
+            XmlElement aa =
+                (XmlElement)w.SelectSingleNode(
+                "nodes/node[@status = \"" + z + "\"]");
+
+            if (aa == null || !aa.HasAttribute("name")) {
+                return null;
+            }
+
+            string ab =
+                aa.GetAttribute("name").ToUpper();
+
+            if (ab.StartsWith("VHOST:")) {
+                var af =
+                    (XmlElement)w.ParentNode.SelectSingleNode(
+                        "vhost[@name = \"" + ab.Substring(6) + "\"]");
+
+                if (af == null) {
+                    return null;
+                }
+
+                var ag =
+                    (XmlElement)af.SelectSingleNode("nodes");
+
+                if (ag != null) {
+                    foreach (XmlNode ak in
+                        ag.ChildNodes) {
+                        if (!(ak is XmlElement al) || string.IsNullOrEmpty(y) ||
+                            al.Name != "node" ||
+                            !al.HasAttribute("name") ||
+                            !al.HasAttribute("status") ||
+                            !al.GetAttribute("name").Equals(y,
+                                StringComparison.OrdinalIgnoreCase)) {
+                            continue;
+                        }
+
+                        string am =
+                            al.GetAttribute("status");
+
+                        if (!am.Equals("active",
+                            StringComparison.OrdinalIgnoreCase) &&
+                            !am.Equals("frozen",
+                            StringComparison.OrdinalIgnoreCase)) {
+                            continue;
+                        }
+
+                        VhostScope an = new VhostScope(w, aa);
+                        an.IsFailoverTarget = true;
+                        return an;
+                    }
+                }
+            } else if (string.IsNullOrEmpty(y) ||
+                ab.Equals(y, StringComparison.OrdinalIgnoreCase)) {
+                VhostScope @as = new VhostScope(w, aa);
+                return @as;
+            }
+
+            return null;
+        }
+
+        private void CollectWorkers(VhostScope w, bool x, NodeAction y = null) {
+            w.Workers = new List<ServiceBase>();
+
+            foreach (XmlNode aa in
+                w.Element.ChildNodes) {
+                XmlElement ab = aa as XmlElement;
+
+                if (ab == null || !ab.HasAttribute("name") ||
+                    !ab.HasAttribute("status")) {
+                    continue;
+                }
+
+                if (x && !ab.GetAttribute("status").Equals("active",
+                        StringComparison.OrdinalIgnoreCase)) {
+                    continue;
+                }
+
+                ServiceBase ac =
+                    this.A(aa);
+
+                if (ac != null) {
+                    this.A(ac, true);
+                    w.Workers.Add(ac);
+
+                    if (y != null)
+                        y(ac, ab);
+                }
+            }
+        }
+
+        private void FreezeWorkers(VhostScope w, bool x) {
+            foreach (ServiceBase y in w.Workers) {
+                try {
+                    y.a(x);
+
+                } catch (System.Exception z) {
+                    this.A(z);
+                }
+
+                y.Dispose();
+
+                if (this.bgm != 0)
+                    return;
+            }
+
+            if (x) this.h("VH:" + w.Name);
+        }
+
+        private void UnfreezeWorkers(VhostScope w, bool x) {
+            if (x) {
+                if (!string.IsNullOrWhiteSpace(w.VipText)) {
+                    try {
+                        this.Vips = w.VipText;
+                        this.BindAddresses(false);
+
+                    } catch (System.Exception y) {
+                        this.LogError(y);
+                    }
+                }
+
+                this.H("VH:" + w.Name);
+            }
+
+            foreach (ServiceBase y in w.Workers) {
+                try {
+                    y.B(x);
+
+                } catch (System.Exception z) {
+                    this.A(z);
+                }
+
+                y.Dispose();
+            }
+        }
+
+        private void BindAddresses(bool w) {
+            int x = 8;
+            List<Tuple<r, int>> y = new List<Tuple<r, int>>();
+            List<Tuple<r, int>> z = new List<Tuple<r, int>>();
+
+            try {
+                List<Tuple<r, int>> aa =
+                    new List<Tuple<r, int>>();
+                List<Tuple<r, int>> ab =
+                    new List<Tuple<r, int>>();
+
+                foreach (r ad in this.vips) {
+                    IPAddress ae = ad.bfx;
+
+                    if (ad.bfy && VhostWorker.IsLoopback(ad.bfx)) {
+                        continue;
+                    }
+
+                    try {
+                        this.A("Finding NIC for address: " + ae.ToString(),
+                            15, 300);
+                        int ag = HostUtilities.A(ae, true);
+
+                        if (ag >= 0) {
+                            ab.Add(new Tuple<r, int>(ad, ag));
+                        } else if (!ad.bfy) {
+                            continue;
+                        } else {
+                            ag = HostUtilities.A(ae, false);
+
+                            if (ag < 0)
+                                throw new System.Exception("Could not find suitable adapter" +
+                                    " to bind address " + ae.ToString() + " for [" +
+                                    this.bgf + "]");
+
+                            aa.Add(new Tuple<r, int>(ad, ag));
+                        }
+
+                    } catch (App.Caching.q) {
+                        throw;
+
+                    } catch (System.Exception ak) {
+                        this.A(ak);
+                    }
+
+                    this.v();
+                }
+
+                if (ab.Count > 0) {
+                    List<IPAddress> am = new List<IPAddress>();
+
+                    foreach (Tuple<r, int> ap in ab)
+                        am.Add(ap.Item1.bfx);
+
+                    List<IPAddress> an = this.DetectDuplicateAddresses(am);
+
+                    foreach (Tuple<r, int> ar in ab) {
+                        r @as = ar.Item1;
+                        int at = ar.Item2;
+                        IPAddress au = @as.bfx;
+
+                        if (an == null || !an.Contains(au)) {
+                            y.Add(ar);
+                            continue;
+                        }
+
+                        try {
+                            if (!@as.bfy)
+                                throw new System.Exception(
+                                    string.Format("Static address" +
+                                    " {0} is bound but in unusable state," +
+                                    " skipping",
+                                    au.ToString()));
+
+                            this.A("Unbinding address (API): " + au.ToString(),
+                                15, 300);
+                            Logging.T.A(au, at);
+
+                            aa.Add(new Tuple<r, int>(@as, at));
+
+                        } catch (System.Exception ax) {
+                            this.A(ax);
+                        }
+                    }
+
+                    this.v();
+                }
+
+                if (aa.Count > 0) {
+                    object syncLock = new object();
+
+                    HashSet<IPAddress> pendingAddresses = new HashSet<IPAddress>();
+
+                    System.Net.NetworkInformation.PingCompletedEventHandler pingHandler = (sender, args) => {
+                        if (args != null && args.Reply != null) {
+                            lock (syncLock) {
+                                pendingAddresses.Remove(args.Reply.Address);
+                            }
+                        }
+                    };
+
+                    foreach (Tuple<r, int> bd in aa)
+                        if (!pendingAddresses.Contains(bd.Item1.bfx))
+                            pendingAddresses.
+                                Add(bd.Item1.bfx);
+
+                    for (int bf = 0; bf < x; bf++) {
+                        List<IDisposable> bg = new List<IDisposable>();
+
+                        try {
+                            List<IPAddress> bh;
+
+                            lock (syncLock) {
+                                bh = new List<IPAddress>(pendingAddresses);
+                            }
+
+                            foreach (IPAddress bi in bh) {
+                                System.Net.NetworkInformation.Ping bj =
+                                    new System.Net.NetworkInformation.Ping();
+                                bg.Add(bj);
+                                bj.PingCompleted += pingHandler;
+                                bj.SendAsync(bi, 250, bi);
+                            }
+
+                            Thread.Sleep(250);
+
+                            lock (syncLock) {
+                                if (pendingAddresses.Count == 0) {
+                                    break;
+                                }
+                            }
+
+                        } finally {
+                            foreach (IDisposable bp in bg) {
+                                bp.Dispose();
+                            }
+                        }
+                    }
+
+                    List<Tuple<r, int>> ba =
+                        new List<Tuple<r, int>>();
+                    List<IPAddress> bb =
+                        new List<IPAddress>();
+
+                    foreach (Tuple<r, int> bs in aa) {
+                        r bt = bs.Item1;
+
+                        if (!pendingAddresses.Contains(bt.bfx))
+                            bb.Add(bt.bfx);
+                        else
+                            ba.Add(bs);
+
+                        if (bb.Count > 0)
+                            this.B(4154, "[{0}] Duplicate address(es) detected: {1}",
+                                this.bgf,
+                                string.Join(", ", bb));
+                    }
+
+                    foreach (Tuple<r, int> bx in ba) {
+                        r by = bx.Item1;
+                        int bz = bx.Item2;
+                        IPAddress ca = by.bfx;
+                        IPAddress cb = HostUtilities.D(ca);
+
+                        try {
+                            try {
+                                this.A(4138, "[{0}] Attempting to bind {1} via API",
+                                    this.bgf, ca.ToString());
+                                this.A("Binding address (API): " + ca.ToString(),
+                                    15, 300);
+                                Logging.T.A(ca, cb, bz);
+                            } catch (App.Caching.q) {
+                                throw;
+                            } catch (System.Exception cc) {
+                            this.B(4139, "[{0}] Could not bind {1}. API error: {2}", this.bgf, ca.ToString(), cc.Message);
+                            this.A(4140, "[{0}] Attempting to bind {1} via netsh/ip",
+                                this.bgf, ca.ToString());
+                                this.A("Binding address (netsh): " + ca.ToString(),
+                                    15, 300);
+                                int cd = this.RunAddAddress(ca, cb, bz.ToString());
+
+                                if (cd != 0) {
+                                this.B(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.bgf, ca.ToString(), cd.ToString());
+                                    throw new System.Exception(
+                                        string.Format("[{0}] Could not bind {1}. Netsh/ip error: {2}", this.bgf, ca.ToString(), cd.ToString()));
+                                }
+                            }
+
+                            y.Add(bx);
+                            z.Add(bx);
+                            this.A(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.bgf, ca.ToString(), cb.ToString(), bz);
+
+                        } catch (App.Caching.q) {
+                            throw;
+                        } catch (System.Exception cf) {
+                            this.A(cf);
+                        }
+
+                        this.v();
+                    }
+                }
+
+                if (this.vips.Count > 0) {
+                    if (!Enumerable.Any(y))
+                        throw new System.Exception(
+                            "Could not bind to any virtual IP addresses");
+
+                    List<IPAddress> ch = new List<IPAddress>();
+
+                    foreach (Tuple<r, int> ck in y)
+                        ch.Add(ck.Item1.bfx);
+
+                    if (this.DetectDuplicateAddresses(ch) != null)
+                        throw new System.Exception(
+                            "Duplicate IP address detected, bind failed");
+
+                    if (this.garpEnabled) {
+                        int cn = 1;
+
+                        foreach (Tuple<r, int> cp in y) {
+                            IPAddress cq = cp.Item1.bfx;
+                            int cr = cp.Item2;
+
+                            this.A("Sending gratuitous ARP for address: " +
+                                cq.ToString(), 10, 15);
+
+                            try {
+                                Logging.T.a(cq, cr);
+
+                            } catch (System.Exception cs) {
+                                this.A(new System.Exception(
+                                    string.Format("Failed to send gratuitous" +
+                                    " ARP for address {0}: {1}", cq,
+                                    AccessControl.T.A(cs)), cs));
+                            }
+                        }
+
+                        Thread.Sleep(cn * 1000);
+                    }
+                }
+
+            } catch (App.Caching.q) {
+                throw;
+
+            } catch {
+                this.v();
+
+                if (w) {
+                    foreach (Tuple<r, int> cv in z) {
+                        try {
+                            IPAddress cw = cv.Item1.bfx;
+                            int cx = cv.Item2;
+
+                            this.A("Unbinding address (API): " + cw.ToString(),
+                                15, 300);
+                            Logging.T.A(cw, cx);
+
+                        } catch (App.Caching.q) {
+                            throw;
+
+                        } catch (System.Exception cy) {
+                            this.A(cy);
+                        }
+                    }
+
+                    this.v();
+                }
+
+                throw;
+            }
+        }
+
+        private bool UnbindAddresses() {
+            bool w = false;
+
+            foreach (r y in this.vips) {
+                if (!y.bfy || VhostWorker.IsLoopback(y.bfx)) {
+                    continue;
+                }
+
+                try {
+                    IPAddress aa = y.bfx;
+
+                    this.A("Finding NIC for address: " + aa.ToString(), 15,
+                        300);
+                    int ab = HostUtilities.A(aa, true);
+
+                    if (ab >= 0) {
+                        try {
+                            this.A(4143, "[{0}] Attempting to remove {1} via API",
+                            this.bgf, aa.ToString());
+                            this.A("Unbinding address (API): " + aa.ToString(),
+                                15, 300);
+                            Logging.T.A(aa, ab);
+                        } catch (App.Caching.q) {
+                            throw;
+                        } catch (System.Exception ad) {
+                            this.B(4144, "[{0}] Could not remove {1}. API error: {2}", this.bgf, aa.ToString(), ad.Message);
+                            this.A(4145, "[{0}] Attempting to remove {1} via netsh/ip",
+                                this.bgf, aa.ToString());
+                            this.A("Unbinding address (netsh): " + aa.ToString(),
+                                15, 300);
+                            int ae = this.RunRemoveAddress(aa, ab.ToString());
+
+                            if (ae != 0) {
+                            this.B(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.bgf, aa.ToString(), ae.ToString());
+                            }
+                        }
+
+                        this.A(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.bgf, aa.ToString(), ab);
+                        w = true;
+
+                    } else {
+                        this.A(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.bgf, aa.ToString());
+                    }
+
+                    this.v();
+                } catch (App.Caching.q) {
+                    throw;
+                } catch (System.Exception ag) {
+                    this.A(ag);
+                }
+            }
+
+            return w;
+        }
+
+        private bool AreAddressesBound(IEnumerable<r> w) {
+            bool x = true;
+
+            try {
+                foreach (r z in w) {
+                    IPAddress aa = z.bfx;
+
+                    this.A("Finding NIC for address: " + aa.ToString(), 15,
+                        300);
+                    int ab = HostUtilities.A(aa, true);
+
+                    if (ab < 0) {
+                        this.A(new System.Exception("Address " + aa.ToString() +
+                            " is not bound for [" + this.bgf + "]"));
+
+                        x = false;
+                    }
+                }
+
+            } catch (App.Caching.q) {
+                throw;
+
+            } catch (System.Exception ad) {
+                this.A(ad);
+                x = false;
+            }
+
+            return x;
+        }
+
+        private void LogError(System.Exception w) {
+            this.A(w);
+        }
+
+        private void InitializeConfigFile(Logging.q w) {
+            using (System.Xml.XmlWriter x = w.a()) {
+                x.WriteStartElement("rss");
+                x.WriteAttributeString("version", "2.0");
+                x.WriteStartElement("vhosts");
+                x.WriteEndElement();
+                x.WriteEndElement();
+            }
+        }
+
+        private List<IPAddress> DetectDuplicateAddresses(List<IPAddress> w) {
+            int x = (int)(this.startNodeDelay * 2);
+            HashSet<IPAddress> y = new HashSet<IPAddress>(w);
+
+            if (y.Count == 0)
+                return null;
+
+            var aa = new HashSet<IPAddress>();
+            var ab = new List<IPAddress>();
+            int ac = 0;
+
+            while (true) {
+                this.A("Checking for duplicate addresses", 15, 300);
+
+                aa.Clear();
+                ab.Clear();
+                ac = 0;
+
+                foreach (Logging.T ad in Logging.T.a()) {
+                    foreach (K.lp ae in ad.f()) {
+                        IPAddress ag = HostUtilities.A(ae.A);
+
+                        if (!y.Contains(ag)) {
+                            continue;
+                        }
+
+                        aa.Add(ag);
+
+                        switch (ae.axh) {
+                            case K.ln.B:
+                                ab.Add(ag);
+                                ac++;
+                                break;
+
+                            case K.ln.C:
+                                break;
+
+                            case K.ln.a:
+                                ac++;
+                                break;
+
+                            case K.ln.b:
+                                this.B(4151, "[{0}] Address {1} lease expired",
+                                    this.bgf, ag);
+                                aa.Remove(ag);
+                                break;
+
+                            default:
+                            this.B(4152, "[{0}] Address {1} duplicate address state is {2}", this.bgf, ag, K.A(ae.axh));
+                                break;
+                        }
+                    }
+                }
+
+                if (!y.SetEquals(aa)) {
+                    List<IPAddress> ap =
+                                new List<IPAddress>(ab);
+
+                    foreach (IPAddress ar in y)
+                        if (!aa.Contains(ar))
+                            ap.Add(ar);
+
+                    this.B(4153, "[{0}] Address(es) unexpectedly unbound: {1}",
+                     this.bgf,
+                     string.Join(", ", ap));
+
+                    return ap;
+                }
+
+                // No duplicates
+                if (ac == 0) {
+                    return null;
+                }
+
+                if (--x == 0) {
+                    if (Enumerable.Any(ab)) {
+                    this.B(4154, "[{0}] Duplicate address(es) detected: {1}", this.bgf, string.Join(", ", ab));
+
+                        return ab;
+                    }
+
+                    this.B(4155, "[{0}] Duplicate address detection" +
+                        " exceeded retry limit, skipping",
+                        this.bgf);
+
+                    return new List<IPAddress>(y);
+                }
+
+                this.v();
+                Thread.Sleep(500);
+            }
+        }
+
+        private string[] SplitNames(string w) {
+            return w.ToUpper().Split(',');
+        }
+
+        private void FlushArpCache() {
+            foreach (Logging.T aa in Logging.T.a()) {
+                if (!((K)aa).A()) {
+                    continue;
+                }
+
+                bool ab = false;
+
+                foreach (IPAddress af in
+                    aa.e()) {
+                    if (af.AddressFamily ==
+                            System.Net.Sockets.AddressFamily.
+                                InterNetwork) {
+                        ab = true;
+                        break;
+                    }
+                }
+
+                if (!ab) {
+                    continue;
+                }
+
+                try {
+                    aa.B();
+
+                } catch (System.Exception ac) {
+                    this.A(ac);
+                }
+            }
+        }
+
+        private int RunAddAddress(IPAddress w, IPAddress x, string y) {
+            try {
+                string z = "/sbin/ip";
+
+                string aa;
+                byte ab = HostUtilities.c(x);
+                Logging.T ac = Logging.T.a(w);
+
+                aa = string.Format(@"addr add {0}/{1} dev {2}",
+                    w, Convert.ToInt32(ab),
+                    ac.C());
+
+                this.A(1004, "Execute: {0} {1}", z, aa);
+                return HostUtilities.A(z, aa, -1, null, null, null, null);
+
+            } catch (System.Exception ae) {
+                this.A(ae);
+                return 33;
+            }
+        }
+
+        private int RunRemoveAddress(IPAddress w, string x) {
+            try {
+                string y = "/sbin/ip";
+
+                string z;
+                IPAddress aa = HostUtilities.D(w);
+                byte ab = HostUtilities.c(aa);
+                Logging.T ac = Logging.T.a(w);
+
+                z = string.Format(@"addr del {0}/{1} dev {2}",
+                    w, Convert.ToInt32(ab),
+                    ac.C());
+
+                this.A(1004, "Execute: {0} {1}", y, z);
+                return HostUtilities.A(y, z, -1, null, null, null, null);
+
+            } catch (System.Exception ae) {
+                this.A(ae);
+                return 33;
+            }
+        }
+
+        private class VhostScope : System.IDisposable {
+            public System.Xml.XmlElement Element;
+            public System.Xml.XmlElement NodeElement;
+            public string Name;
+            public string VipText;
+            public bool IsFailoverTarget;
+            public List<ServiceBase> Workers;
+
+            public VhostScope(System.Xml.XmlElement w, System.Xml.XmlElement x = null) {
+                this.Element = w;
+                this.NodeElement = x;
+
+                this.Name = w.GetAttribute("name");
+
+                XmlElement y =
+                    w.SelectSingleNode("vip") as XmlElement;
+
+                if (y != null)
+                    this.VipText = y.InnerText;
+            }
+
+            public void Dispose() {
+                if (this.Workers != null) {
+                    foreach (ServiceBase y in this.Workers)
+                        y.Dispose();
+
+                    this.Workers = null;
+                }
+            }
+        }
+
+        private delegate void NodeAction(ServiceBase worker, System.Xml.XmlElement element);
+    }
+}

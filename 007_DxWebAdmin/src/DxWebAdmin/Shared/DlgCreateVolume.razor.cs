@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using DxWebAdmin.Pages;
+using ObtaLio;
+
+namespace DxWebAdmin.Shared
+{
+    public class DlgCreateVolume : ComponentBase
+    {
+        private string title = "";
+        private bool frmtActive = false;
+        private long sliderValue = 8;
+        private long maxSize = 1000;
+        private long minSize = 8;
+        [property: Obfuscation(Feature = "renaming", Exclude = true)]
+        [Parameter]
+        public string DiskName { get; set; }
+        [property: Obfuscation(Feature = "renaming", Exclude = true)]
+        [Parameter]
+        public string NodeName { get; set; }
+        public DxDisk _disk = new DxDisk();
+
+
+        private long MinVolSize = 8;
+        private long MaxVolume = 1000;
+        private long VolumeSize = 1000;
+        private Dictionary<string, Tuple<string, bool, bool>> _fs = new Dictionary<string, Tuple<string, bool, bool>>();
+
+        public FormatVolumeInfo fvi;
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.OpenComponent<Dialog>(0);
+            builder.AddAttribute(1, "Show", true);
+            builder.AddAttribute(2, "Title", title);
+            builder.AddAttribute(3, "Body", (RenderFragment)(body =>
+            {
+                body.AddMarkupContent(4, "<div class=\"bodyHeader\"><p>Specify Volume Size</p><p>Choose volume size between minimum and maximum values.</p></div><p></p>");
+
+                body.OpenElement(5, "div");
+                body.AddAttribute(6, "class", "row");
+                body.AddMarkupContent(7, "<div class=\"col-7 popup-label\">Maximum disk space[MB]:</div>");
+                body.OpenElement(8, "div");
+                body.AddAttribute(9, "class", "col-3");
+                body.OpenElement(10, "input");
+                body.AddAttribute(11, "type", "text");
+                body.AddAttribute(12, "role", "textbox");
+                body.AddAttribute(13, "value", MaxVolume.ToString());
+                body.AddAttribute(14, "ReadOnly", "readonly");
+                body.CloseElement();
+                body.CloseElement();
+                body.AddMarkupContent(15, "<div class=\"col-2\"></div>");
+                body.CloseElement();
+
+                body.OpenElement(17, "div");
+                body.AddAttribute(18, "class", "row");
+                body.AddMarkupContent(19, "<div class=\"col-7 popup-label\">Minimum disk space[MB]:</div>");
+                body.OpenElement(20, "div");
+                body.AddAttribute(21, "class", "col-3");
+                body.OpenElement(22, "input");
+                body.AddAttribute(23, "type", "text");
+                body.AddAttribute(24, "role", "textbox");
+                body.AddAttribute(25, "value", MinVolSize.ToString());
+                body.AddAttribute(26, "ReadOnly", "readonly");
+                body.CloseElement();
+                body.CloseElement();
+                body.AddMarkupContent(27, "<div class=\"col-2\"></div>");
+                body.CloseElement();
+
+                body.OpenElement(29, "div");
+                body.AddAttribute(30, "class", "row");
+                body.AddMarkupContent(31, "<div class=\"col-7 popup-label\">Selected disk space[MB]:</div>");
+                body.OpenElement(32, "div");
+                body.AddAttribute(33, "class", "col-3");
+                body.OpenElement(34, "input");
+                body.AddAttribute(35, "type", "number");
+                body.AddAttribute(36, "role", "spinbutton");
+                body.AddAttribute(37, "value", VolumeSize);
+                body.AddAttribute(38, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, TextSlider));
+                body.AddAttribute(39, "TValue", "long");
+                body.CloseElement();
+                body.CloseElement();
+                body.AddMarkupContent(40, "<div class=\"col-2\"></div>");
+                body.CloseElement();
+
+                body.OpenElement(42, "div");
+                body.AddAttribute(43, "class", "row");
+                body.OpenElement(44, "div");
+                body.AddAttribute(45, "class", "col-2 popup-label");
+                body.AddContent(46, MinVolSize);
+                body.CloseElement();
+                body.OpenElement(48, "div");
+                body.AddAttribute(49, "class", "col-8");
+                body.OpenElement(50, "input");
+                body.AddAttribute(51, "type", "range");
+                body.AddAttribute(52, "role", "slider");
+                body.AddAttribute(53, "TValue", "long");
+                body.AddAttribute(54, "value", sliderValue);
+                body.AddAttribute(55, "max", maxSize);
+                body.AddAttribute(56, "min", minSize);
+                body.AddAttribute(57, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, SliderChanged));
+                body.CloseElement();
+                body.CloseElement();
+                body.OpenElement(59, "div");
+                body.AddAttribute(60, "class", "col-2");
+                body.AddContent(61, maxSize);
+                body.CloseElement();
+                body.CloseElement();
+            }));
+            builder.AddAttribute(62, "Footer", (RenderFragment)(footer =>
+            {
+                footer.OpenElement(63, "button");
+                footer.AddAttribute(64, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CreateDisk));
+                footer.AddAttribute(65, "Loading", frmtActive);
+                footer.AddAttribute(66, "Disabled", frmtActive);
+                footer.AddContent(67, "OK");
+                footer.CloseElement();
+                footer.OpenElement(69, "button");
+                footer.AddAttribute(70, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HideModal));
+                footer.AddContent(71, "Cancel");
+                footer.CloseElement();
+            }));
+            builder.CloseComponent();
+        }
+        
+        protected override void OnInitialized()
+        {
+            title = DiskName + "("+_disk.ID+")";
+            if(!String.IsNullOrEmpty(DiskName))
+            {
+                if(App.Serv.cDiskgroups.ContainsKey(DiskName))
+                {
+                    _disk = (DxDisk)App.Serv.cDiskgroups[DiskName];
+                }
+                if(App.Serv._freedisks.ContainsKey(_disk.ID))
+                {
+                    sliderValue = maxSize=(long)((App.Serv._freedisks[_disk.ID]) /(1048576M) - 2);
+                    VolumeSize = MaxVolume = maxSize;
+                }
+            }
+            base.OnInitialized();
+        }
+        async void CreateDisk()
+        {
+
+            DxComMessage message = new DxComMessage();
+
+            message.Action = "create-volume";
+
+            ulong size = ((((ulong)sliderValue) * 1024 * 1024) - 2);
+
+            message.Params.Add(_disk.ID +","+ size.ToString());
+            if (!String.IsNullOrEmpty(NodeName))
+            {
+                message.Params.Add(NodeName);
+            }
+
+            DxComMessage result = await App.Serv.ExecuteCommandAsync(message);
+
+            if (result.Status == 0)
+            {
+                App.AddNotification("Volume created successfully", "Storage Maintenance", NotificationList.Severity.Success);
+                App.Serv.UpdateParent();
+
+            }
+            else
+            {
+                App.AddNotification("Create Volume failed:\n" + result.Params[0], "Storage Maintenance", NotificationList.Severity.Warning);
+            }
+            HideModal();
+        }
+        private void HideModal()
+        {
+            App.RemoveComponent(this.GetType());            
+        }
+        void TextSlider(ChangeEventArgs e)
+        {
+            if (long.TryParse(e?.Value?.ToString(), out long value))
+            {
+                VolumeSize = value;
+            }
+            
+            if (VolumeSize >= 8 && VolumeSize <= maxSize)
+            {
+                sliderValue = VolumeSize;
+            }
+            else if (VolumeSize <= 8)
+            {
+                VolumeSize = 8;
+                sliderValue = 8;
+            }
+            else
+            {
+                VolumeSize = maxSize;
+                sliderValue = maxSize;
+            }
+        }
+        void SliderChanged(ChangeEventArgs e)
+        {
+            if (long.TryParse(e?.Value?.ToString(), out long value))
+            {
+                sliderValue = value;
+            }
+            VolumeSize = sliderValue;
+        }
+    }
+}
