@@ -33,7 +33,7 @@ namespace DiskTool
                                         {
                                             using (BlockDevice device = new BlockDevice(disk.DevicePath))
                                             {
-                                                capacity = device.GetCapacity().zh;
+                                                capacity = device.GetCapacity().SizeInBytes;
                                             }
                                         }
                                         catch
@@ -183,6 +183,8 @@ namespace DiskTool
 
                                                     else
                                                     {
+                                                        reader.LoadFromDisk(device);
+
                                                         System.Xml.XmlWriterSettings settings = new System.Xml.XmlWriterSettings();
 
                                                         settings.Indent = true;
@@ -391,11 +393,11 @@ namespace DiskTool
                                     {
                                         using (BlockDevice device = new BlockDevice(disk.DevicePath))
                                         {
-                                            Storage.e tag = new Storage.e();
+                                            DiskTag tag = new DiskTag();
 
-                                            tag.op = tagId;
+                                            tag.TagId = tagId;
 
-                                            tag.a(device);
+                                            tag.Write(device);
                                         }
 
                                         Console.WriteLine("Disk tag set.");
@@ -437,7 +439,7 @@ namespace DiskTool
                                     {
                                         using (BlockDevice device = new BlockDevice(disk.DevicePath))
                                         {
-                                            Storage.e.B(device);
+                                            DiskTag.Delete(device);
                                         }
 
                                         Console.WriteLine("Disk tag deleted.");
@@ -566,13 +568,13 @@ namespace DiskTool
 
             System.Collections.Generic.List<DiskInfo> found = new System.Collections.Generic.List<DiskInfo>();
 
-            foreach (Storage.h.ht entry in Storage.h.a(DeviceSource.Physical))
-                if (seen.Add(entry.qb))
-                    paths.Add(entry.qb);
+            foreach (DeviceEnumerator.Entry entry in DeviceEnumerator.Enumerate(DeviceSource.Physical))
+                if (seen.Add(entry.DevicePath))
+                    paths.Add(entry.DevicePath);
 
-            foreach (Storage.h.ht entry in Storage.h.a(DeviceSource.Virtual))
-                if (seen.Add(entry.qb))
-                    paths.Add(entry.qb);
+            foreach (DeviceEnumerator.Entry entry in DeviceEnumerator.Enumerate(DeviceSource.Virtual))
+                if (seen.Add(entry.DevicePath))
+                    paths.Add(entry.DevicePath);
 
             foreach (string path in paths)
             {
@@ -599,10 +601,10 @@ namespace DiskTool
 
                         try
                         {
-                            Storage.e tag = Storage.e.A(device);
+                            DiskTag tag = DiskTag.Read(device);
 
                             if (tag != null)
-                                info.DiskTagId = tag.op;
+                                info.DiskTagId = tag.TagId;
                         }
                         catch
                         {
@@ -906,10 +908,10 @@ namespace DiskTool
 
                     try
                     {
-                        Storage.e tag = Storage.e.A(device);
+                        DiskTag tag = DiskTag.Read(device);
 
                         if (tag != null)
-                            writeField("DxDiskTag", tag.op.ToString());
+                            writeField("DxDiskTag", tag.TagId.ToString());
                     }
                     catch (Exception ex)
                     {
@@ -963,7 +965,7 @@ namespace DiskTool
                                 writeField("Association", identifier.Association.ToString());
                                 writeField("CodeSet", identifier.CodeSet.ToString());
 
-                                Storage.B.A(identifier.IdentifierBytes, 0, identifier.IdentifierBytes.Length, writeLine, 16);
+                                HexDump.WriteLines(identifier.IdentifierBytes, 0, identifier.IdentifierBytes.Length, writeLine, 16);
 
                                 endSection();
                             }
@@ -1036,51 +1038,51 @@ namespace DiskTool
                                 beginSection("ldm", "LDM Metadata");
 
                                 if (reader.containingDisk != null)
-                                    writeField("SourceDiskId", reader.containingDisk.A.ToString());
+                                    writeField("SourceDiskId", reader.containingDisk.Id.ToString());
 
                                 writeField("HostId", reader.diskGroupId.ToString());
 
-                                writeField("DiskGroupId", reader.group.A.ToString());
-                                writeField("DiskGroupName", reader.group.ru);
+                                writeField("DiskGroupId", reader.group.Id.ToString());
+                                writeField("DiskGroupName", reader.group.Name);
 
-                                foreach (Disk member in reader.group.rv.Values)
+                                foreach (Disk member in reader.group.Disks.Values)
                                 {
                                     beginSection("Disk", "Disk");
 
-                                    writeField("Id", member.A.ToString());
-                                    writeField("Name", member.rk);
+                                    writeField("Id", member.Id.ToString());
+                                    writeField("Name", member.Name);
 
                                     endSection();
                                 }
 
-                                foreach (L volume in reader.group.rw.Values)
+                                foreach (Volume volume in reader.group.Volumes.Values)
                                 {
                                     beginSection("Volume", "Volume");
 
-                                    writeField("Id", volume.A.ToString());
-                                    writeField("Size", (volume.rs * reader.sectorSize).ToString());
+                                    writeField("Id", volume.Id.ToString());
+                                    writeField("Size", (volume.Size * reader.sectorSize).ToString());
 
-                                    if (!string.IsNullOrEmpty(volume.rt))
-                                        writeField("MountHint", volume.rt);
+                                    if (!string.IsNullOrEmpty(volume.Device))
+                                        writeField("MountHint", volume.Device);
 
-                                    foreach (Component component in volume.rr)
+                                    foreach (Component component in volume.Components)
                                     {
                                         beginSection("Component", "Volume Component");
 
-                                        writeField("Type", component.rp.ToString());
-                                        writeField("Offset", (component.ro * reader.sectorSize).ToString());
-                                        writeField("Length", (component.a * reader.sectorSize).ToString());
+                                        writeField("Type", component.Layout.ToString());
+                                        writeField("Offset", (component.Offset * reader.sectorSize).ToString());
+                                        writeField("Length", (component.Size * reader.sectorSize).ToString());
 
-                                        if (component.B != 0)
-                                            writeField("StripeSize", component.B.ToString());
+                                        if (component.StripeSize != 0)
+                                            writeField("StripeSize", component.StripeSize.ToString());
 
-                                        foreach (J partition in component.rq)
+                                        foreach (Partition partition in component.Partitions)
                                         {
                                             beginSection("Partition", "Volume Partition");
 
-                                            writeField("DiskId", partition.A.A.ToString());
-                                            writeField("Offset", (partition.rm * reader.sectorSize).ToString());
-                                            writeField("Length", (partition.a * reader.sectorSize).ToString());
+                                            writeField("DiskId", partition.Disk.Id.ToString());
+                                            writeField("Offset", (partition.Offset * reader.sectorSize).ToString());
+                                            writeField("Length", (partition.Size * reader.sectorSize).ToString());
 
                                             endSection();
                                         }
@@ -1111,53 +1113,53 @@ namespace DiskTool
             writer.WriteStartElement("LDM");
 
             if (reader.containingDisk != null)
-                writer.WriteAttributeString("SourceDiskId", reader.containingDisk.A.ToString());
+                writer.WriteAttributeString("SourceDiskId", reader.containingDisk.Id.ToString());
 
             writer.WriteAttributeString("HostId", reader.diskGroupId.ToString());
 
             writer.WriteStartElement("DiskGroup");
 
-            writer.WriteAttributeString("Id", reader.group.A.ToString());
-            writer.WriteAttributeString("Name", reader.group.ru);
+            writer.WriteAttributeString("Id", reader.group.Id.ToString());
+            writer.WriteAttributeString("Name", reader.group.Name);
 
-            foreach (Disk member in reader.group.rv.Values)
+            foreach (Disk member in reader.group.Disks.Values)
             {
                 writer.WriteStartElement("Disk");
 
-                writer.WriteAttributeString("Id", member.A.ToString());
-                writer.WriteAttributeString("Name", member.rk);
+                writer.WriteAttributeString("Id", member.Id.ToString());
+                writer.WriteAttributeString("Name", member.Name);
 
                 writer.WriteEndElement();
             }
 
-            foreach (L volume in reader.group.rw.Values)
+            foreach (Volume volume in reader.group.Volumes.Values)
             {
                 writer.WriteStartElement("Volume");
 
-                writer.WriteAttributeString("Id", volume.A.ToString());
-                writer.WriteAttributeString("Size", (volume.rs * reader.sectorSize).ToString());
+                writer.WriteAttributeString("Id", volume.Id.ToString());
+                writer.WriteAttributeString("Size", (volume.Size * reader.sectorSize).ToString());
 
-                if (!string.IsNullOrEmpty(volume.rt))
-                    writer.WriteAttributeString("MountHint", volume.rt);
+                if (!string.IsNullOrEmpty(volume.Device))
+                    writer.WriteAttributeString("MountHint", volume.Device);
 
-                foreach (Component component in volume.rr)
+                foreach (Component component in volume.Components)
                 {
                     writer.WriteStartElement("Component");
 
-                    writer.WriteAttributeString("Type", component.rp.ToString());
-                    writer.WriteAttributeString("Offset", (component.ro * reader.sectorSize).ToString());
-                    writer.WriteAttributeString("Length", (component.a * reader.sectorSize).ToString());
+                    writer.WriteAttributeString("Type", component.Layout.ToString());
+                    writer.WriteAttributeString("Offset", (component.Offset * reader.sectorSize).ToString());
+                    writer.WriteAttributeString("Length", (component.Size * reader.sectorSize).ToString());
 
-                    if (component.B != 0)
-                        writer.WriteAttributeString("StripeSize", component.B.ToString());
+                    if (component.StripeSize != 0)
+                        writer.WriteAttributeString("StripeSize", component.StripeSize.ToString());
 
-                    foreach (J partition in component.rq)
+                    foreach (Partition partition in component.Partitions)
                     {
                         writer.WriteStartElement("Partition");
 
-                        writer.WriteAttributeString("DiskId", partition.A.A.ToString());
-                        writer.WriteAttributeString("Offset", (partition.rm * reader.sectorSize).ToString());
-                        writer.WriteAttributeString("Length", (partition.a * reader.sectorSize).ToString());
+                        writer.WriteAttributeString("DiskId", partition.Disk.Id.ToString());
+                        writer.WriteAttributeString("Offset", (partition.Offset * reader.sectorSize).ToString());
+                        writer.WriteAttributeString("Length", (partition.Size * reader.sectorSize).ToString());
 
                         writer.WriteEndElement();
                     }

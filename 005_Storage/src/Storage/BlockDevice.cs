@@ -690,7 +690,7 @@ namespace Storage
 					try {
 						Inquiry(0x83, buffer);
 						page = buffer;
-					} catch (ScsiException) {
+					} catch (Exception ex) when (ex is ScsiException || ex is NativeException) {
 						break;
 					}
 
@@ -816,7 +816,7 @@ namespace Storage
 				try {
 					Inquiry(0x00, buffer);
 					data = buffer;
-				} catch (ScsiException) {
+				} catch (Exception ex) when (ex is ScsiException || ex is NativeException) {
 					// ignore
 				}
 			}
@@ -840,7 +840,7 @@ namespace Storage
 				try {
 					Inquiry(0x80, buffer);
 					data = buffer;
-				} catch (ScsiException) {
+				} catch (Exception ex) when (ex is ScsiException || ex is NativeException) {
 					// ignore
 				}
 			}
