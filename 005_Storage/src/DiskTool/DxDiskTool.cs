@@ -372,7 +372,7 @@ namespace DiskTool
                             }
                             catch (Exception ex)
                             {
-                                Console.WriteLine("Error deleting disk tag: {0}", ex.Message);
+                                Console.WriteLine("Error testing SCSI reservation: {0}", ex.Message);
 
                                 return 2;
                             }

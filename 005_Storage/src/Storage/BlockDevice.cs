@@ -152,7 +152,8 @@ namespace Storage
 		{
 			if (blockFd != InvalidHandle) {
 				int flags = LibcNative.FileControl(blockFd, 3, 0);
-				int newFlags = flags & ~0x4000 | (exclusive ? 0x4000 : 0);
+				int direct = RuntimeInformation.ProcessArchitecture is Architecture.Arm64 or Architecture.Arm ? 0x10000 : 0x4000;
+				int newFlags = flags & ~direct | (exclusive ? direct : 0);
 				if (newFlags != flags) LibcNative.FileControl(blockFd, 4, newFlags);
 			}
 		}
@@ -469,12 +470,11 @@ namespace Storage
 					written[partition.Index] = true;
 				}
 
-				GptPartition emptyEntry = new GptPartition();
 				for (int i = 0; i < written.Length; i++) {
 					if (!written[i]) {
 						int sector = i / (int)header.EntriesPerSector;
 						int slot = i % (int)header.EntriesPerSector;
-						WriteGptEntry(entriesBuffer, entriesOffset + (sector * sectorSize) + (slot * (int)header.EntrySize), emptyEntry, sectorSize);
+						Array.Clear(entriesBuffer, entriesOffset + (sector * sectorSize) + (slot * (int)header.EntrySize), (int)header.EntrySize);
 					}
 				}
 

@@ -215,6 +215,8 @@ namespace Storage {
 
         public static string[] GetDeviceNames() {
             IntPtr task = DmNative.DmTaskCreate(13);
+            if (task == IntPtr.Zero)
+                throw new NativeException();
             try {
                 if (DmNative.DmTaskRun(task) == 0)
                     throw new NativeException();
@@ -320,6 +322,8 @@ namespace Storage {
         
         public static DmTarget[] GetDeviceTable(string name) {
             IntPtr task = DmNative.DmTaskCreate(11);
+            if (task == IntPtr.Zero)
+                throw new NativeException();
             try {
                 DmNative.DmTaskSetName(task, name);
                 DmNative.DmTaskNoOpenCount(task, 1);
@@ -455,6 +459,8 @@ namespace Storage {
 
         public static void VerifyDeviceTable(string name, DmTarget[] targets) {
             IntPtr task = DmNative.DmTaskCreate(10);
+            if (task == IntPtr.Zero)
+                throw new NativeException();
             try {
                 DmNative.DmTaskSetName(task, name);
                 DmNative.DmTaskNoOpenCount(task, 1);

@@ -11,7 +11,7 @@ namespace Storage {
         public LockedFileStream(string p, bool create = false, int timeoutms = 30000) {
             if (!p.Contains(Path.DirectorySeparatorChar))
                 p = Path.Combine(BasicFileUtils.GetContainerPath(), p);
-            stream = OpenWithRetry(p, true, create ? FileMode.Create : FileMode.OpenOrCreate, timeoutms);
+            stream = OpenWithRetry(p, true, create ? FileMode.OpenOrCreate : FileMode.Open, timeoutms);
         }
 
         protected LockedFileStream(FileStream fs) {
