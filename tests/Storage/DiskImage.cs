@@ -46,7 +46,7 @@ public sealed class DiskImage : IDisposable
     {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs/sgio/sgio_preload.c"))) root = Path.GetDirectoryName(root);
-        string library = Path.Combine(Path.GetTempPath(), "sgio_preload-" + Environment.ProcessId + ".so");
+        string library = Path.Combine(AppContext.BaseDirectory, "sgio_preload.so");
         var (code, output) = Run("gcc", $"-shared -fPIC -O2 -o {library} {root}/stubs/sgio/sgio_preload.c -ldl");
         Assert.True(code == 0, output);
         return library;
