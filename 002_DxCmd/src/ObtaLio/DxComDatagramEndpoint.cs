@@ -8,7 +8,6 @@ using System.Xml;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using Util;
 
 namespace ObtaLio {
 	public class DxComDatagramEndpoint: DxComEndpoint, DxComSocketBase {
@@ -578,6 +577,15 @@ namespace ObtaLio {
 				s1.Dispose();
 			if(s2 != null)
 				s2.Dispose();
+		}
+		// Sends a DTLS record; xbuf starts with 4 bytes reserved for the short header.
+		internal void SubmitDtlsPacket(byte[] xbuf, byte flags, IPEndPoint dest) {
+			DxComMessage.WriteShortFrameHeader(xbuf, 0, DxComMessageType.TlsWrapper, xbuf.Length - 4, flags);
+			lock(_sync) {
+				if(!_active)
+					ThrowDisconnect();
+				SubmitLocked(xbuf, dest);
+			}
 		}
 		public void SetIPv6Multicast(IPAddress group, bool join) {
 			IPv6MulticastOption mcopt = new IPv6MulticastOption(group, group.ScopeId);

@@ -211,11 +211,11 @@ namespace ObtaLio
         };
 
         public IEnumerable<(string performance_policy_type, string resource, bool system_constraint, PolicyObjectType object_type)> PerfPolicyInfo => PerfPolicyInfoDefault;
-        static readonly IEnumerable<(string performance_policy_type, string resource, bool system_constraint, PolicyObjectType object_type)> PerfPolicyInfoDefault = _perf_policy_types
+        public static readonly IEnumerable<(string performance_policy_type, string resource, bool system_constraint, PolicyObjectType object_type)> PerfPolicyInfoDefault = _perf_policy_types
             .Select(p => (p.Key, p.Value.Resource, p.Value.SystemConstraint, p.Value.ObjectType));
 
         public IEnumerable<(string performance_policy_type, string resource, bool system_constraint, PolicyObjectType object_type)> AllocPolicyInfo => AllocPolicyInfoDefault;
-        static readonly IEnumerable<(string performance_policy_type, string resource, bool system_constraint, PolicyObjectType object_type)> AllocPolicyInfoDefault = _alloc_policy_types
+        public static readonly IEnumerable<(string performance_policy_type, string resource, bool system_constraint, PolicyObjectType object_type)> AllocPolicyInfoDefault = _alloc_policy_types
             .Select(p => (p.Key, p.Value.Resource, p.Value.SystemConstraint, p.Value.ObjectType));
 
         public static string BuildPolicyMetadata()

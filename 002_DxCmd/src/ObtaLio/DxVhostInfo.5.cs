@@ -116,7 +116,6 @@ namespace ObtaLio
                 if (!conf.TryGetVhost(Vhost, out vh)) return false;
                 return ParseVerify(conf, vh);
             }
-            abstract public bool ParseVerify(DxVhostInfo conf, VhostRecord vh);
 
             protected virtual void WriteAttributesToXml(XmlWriterContext wc)
             {

@@ -12,7 +12,6 @@ using System.Security.Principal;
 using System.Xml;
 using System.Net.Sockets;
 using System.Net.Security;
-using ObtaLio.SIMAuth;
 
 namespace ObtaLio {
 	public partial class DxVhostInfo : PermissionedObject {

@@ -38,73 +38,6 @@ namespace ObtaLio
         // class, so we need all of the objects available before the class can be
         // initialized.
 
-        internal static readonly GlobalSettingInfo[] KnownGlobalSettings = new GlobalSettingInfo[]
-        {
-            new GlobalSettingInfo(Globals.DISPLAY_NAME_FOR_ENVIRONMENT, GlobalSettingInfo.STRING),
-            new GlobalSettingInfo(Globals.DISABLE_DROP_CLEANUP, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.DISABLE_CLUSTER_OWNERSHIP, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.HEARTBEAT_THRESHOLD_PERCENT, GlobalSettingInfo.INTEGER),
-            new GlobalSettingInfo(Globals.VHOST_CONFIG_CHECK_INTERVAL, GlobalSettingInfo.INTEGER),
-            new GlobalSettingInfo(Globals.LICENSE_WARNING_PERIOD, GlobalSettingInfo.INTEGER),
-            new GlobalSettingInfo(Globals.USE_AUTHENTICATION, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.LISTEN_HTTP, GlobalSettingInfo.INTEGER),
-            new GlobalSettingInfo(Globals.LISTEN_HTTPS, GlobalSettingInfo.INTEGER),
-            new GlobalSettingInfo(Globals.DISABLE_PEER_VERIFICATION, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.FORBID_NON_ZAPR_CLIENTS, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.FORBID_SQL_CLIENTS, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.ALLOW_REMOTE_SQL_CONNECTIONS, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.ALLOW_X11_FORWARDING, GlobalSettingInfo.BOOLEAN, true),
-            new GlobalSettingInfo(Globals.DISABLE_KEEP_ALIVE, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.ENABLE_GROUP_HISTORY, GlobalSettingInfo.BOOLEAN, true),
-            new GlobalSettingInfo(Globals.ENABLE_GROUP_HISTORY_NOV1, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.ENABLE_GROUP_HISTORY_NOV2, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.ENABLE_GROUP_HISTORY_NOV3, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.ENABLE_GROUP_HISTORY_AUDIT, GlobalSettingInfo.BOOLEAN),
-            new GlobalSettingInfo(Globals.GUI_STATE_DIRECTORY, GlobalSettingInfo.STRING),
-            new GlobalSettingInfo(Globals.DISABLE_JSON_API, GlobalSettingInfo.BOOLEAN)
-        };
-
-		// Need to do this before the static constructor is invoked, because
-		// the constructor references it.
-		private static readonly Dictionary<Type, AclContainerId> _object_acl_container_names =
-			new Dictionary<Type, AclContainerId>()
-		{
-			{ typeof(VhostRecord), AclContainerId.Vhosts },
-			{ typeof(ContactRecord), AclContainerId.Contacts },
-			{ typeof(PolicyRecord), AclContainerId.Policies },
-			{ typeof(AuthenticatorRecord), AclContainerId.Authenticators },
-			{ typeof(AddressFilter), AclContainerId.AddressFilters },
-			{ typeof(ClientRecord), AclContainerId.Clients },
-			{ typeof(ClientGroupRecord), AclContainerId.Clients },
-			{ typeof(WitnessRecord), AclContainerId.Witnesses },
-			{ typeof(CredentialRecord), AclContainerId.Credentials },
-			{ typeof(SmtpRecord), AclContainerId.Smtp },
-			{ typeof(SqlAgRecord), AclContainerId.SqlAgs }
-		};
-
-		private static MiscAclContainer _missing_container_sentinel = new MiscAclContainer();
-        
-		// Registrar for application types.  The application_record classes register
-		// themselves via the RegisterApplicationType() method, and obtain a per-object-type
-		// AclContainerId for their group (this will be converted into an instance object
-		// for each vhost).
-		// These tables live there because they've got to be available during the early portions
-		// of the class static initializer, which happen befoer any companion classes are initialized.
-		private static Dictionary<string, ApplicationRegistrationInfo> _app_element_types =
-			new Dictionary<string, ApplicationRegistrationInfo>();
-		private static Dictionary<string, ApplicationRegistrationInfo> _app_prefix_types =
-			new Dictionary<string, ApplicationRegistrationInfo>();
-		private static Dictionary<PolicyObjectType, ApplicationRegistrationInfo> _app_type_ids =
-			new Dictionary<PolicyObjectType, ApplicationRegistrationInfo>();
-		private static Dictionary<Type, ApplicationRegistrationInfo> _app_reg_info =
-			new Dictionary<Type, ApplicationRegistrationInfo>();
-
-
-		// Registar for policy types.
-		private static Dictionary<string, PerfPolicyTypeInfo> _perf_policy_types =
-			new Dictionary<string, PerfPolicyTypeInfo>();
-		private static Dictionary<string, PerfPolicyTypeInfo> _alloc_policy_types =
-			new Dictionary<string, PerfPolicyTypeInfo>();
 
 		// Determine if container is present.
 		private bool HasContainerAcl(AclContainerId id)
@@ -1386,61 +1319,6 @@ namespace ObtaLio
 
 		#region Static portions of class
 
-		// String used to split path arguments.  The first element is the element type
-		// or attribute name.  The second element is the name or other character.
-		private static readonly char[] _path_arg_sep = new char[] { '=' };
-
-		// performance policies can be applies against these resources.  it is used when
-		// storing performance policies in the XML document.
-		public static IEnumerable<(string, string, bool, PolicyObjectType)> PerfPolicyInfoDefault
-		{
-			get
-			{
-                yield return ("Paging File Usage", "processor", true, PolicyObjectType.Docker);
-                yield return ("Available MBytes", "memory", false, PolicyObjectType.Docker);
-                yield return ("% Processor Time", "processor", true, PolicyObjectType.Service);
-                yield return ("Available MBytes", "memory", false, PolicyObjectType.Service);
-                yield return ("Page Faults/sec", "processor", true, PolicyObjectType.Service);
-                yield return ("Pages/sec", "memory", true, PolicyObjectType.Service);
-                yield return ("% Disk Time", "disk", true, PolicyObjectType.Service);
-                yield return ("Pages Input/sec", "disk", true, PolicyObjectType.Service);
-                yield return ("Pages Output/sec", "disk", true, PolicyObjectType.Service);
-                yield return ("Page Faults/sec", "processor", true, PolicyObjectType.SqlInstance);
-                yield return ("Pages/sec", "memory", true, PolicyObjectType.SqlInstance);
-                yield return ("% Disk Time", "disk", true, PolicyObjectType.SqlInstance);
-                yield return ("Pages Input/sec", "disk", true, PolicyObjectType.SqlInstance);
-                yield return ("Pages Output/sec", "disk", true, PolicyObjectType.SqlInstance);
-                yield return ("Paging File Usage", "processor", true, PolicyObjectType.SqlInstance); 
-                yield return ("Available MBytes", "memory", false, PolicyObjectType.SqlInstance);
-                yield return ("Processor Queue Length", "processor", true, PolicyObjectType.SqlInstance);
-                yield return ("% DPC Time", "processor", true, PolicyObjectType.SqlInstance);
-                yield return ("% Committed Bytes In Use", "memory", true, PolicyObjectType.SqlInstance);
-                yield return ("VMemory Allocated", "memory", true, PolicyObjectType.SqlInstance);
-                yield return ("FileServer Paging Usage", "processor", true, PolicyObjectType.Docker);
-                yield return ("FileServer Available MBytes", "memory", false, PolicyObjectType.Docker);
-                yield return ("FileServer Processor Queue Length", "processor", true, PolicyObjectType.Docker);
-                yield return ("FileServer % Disk Time", "disk", true, PolicyObjectType.Docker);
-                yield return ("FileServer Pages/sec", "memory", true, PolicyObjectType.Docker);
-                yield return ("FileServer Page Faults/sec", "processor", true, PolicyObjectType.Docker);
-                yield return ("FileServer % DPC Time", "processor", true, PolicyObjectType.Docker);
-                yield return ("FileServer % Committed Bytes In Use", "memory", true, PolicyObjectType.Docker);
-                yield return ("FileServer Pages Input/sec", "disk", true, PolicyObjectType.Docker);
-                yield return ("FileServer Pages Output/sec", "disk", true, PolicyObjectType.Docker);
-			}
-		}
-
-		// placed in DxVhost file when a new vhost is created
-		public static IEnumerable<(string, string, bool, PolicyObjectType)> AllocPolicyInfoDefault
-		{
-			get
-			{
-                yield return ("Network Bandwidth Usage", "network", true, PolicyObjectType.Docker);
-                yield return ("Total Processor Time", "processor", true, PolicyObjectType.SqlInstance);
-                yield return ("Total Memory Usage", "memory", true, PolicyObjectType.SqlInstance);
-                yield return ("Total Disk Usage", "disk", false, PolicyObjectType.SqlInstance);
-                yield return ("Total Network Bandwidth Usage", "network", true, PolicyObjectType.SqlInstance);
-			}
-		}
 
 		/// <summary>
 		/// Registration function for applications.  Type is a subclass of ApplicationRecord

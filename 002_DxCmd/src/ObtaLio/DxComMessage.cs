@@ -12,7 +12,7 @@ using System.Xml;
 using System.Diagnostics;
 using System.Linq;
 
-namespace AccessControl
+namespace ObtaLio
 {
 	/// ---------------------------------------------------------------------------
 	/// 
@@ -42,7 +42,7 @@ namespace AccessControl
 	/// 
 	/// ---------------------------------------------------------------------------
 
-	public class Message
+	public class DxComMessage
 	{
 		public const int HeaderLength = 6;
 		public const int EncryptedType = 4;
@@ -50,7 +50,7 @@ namespace AccessControl
 		public const int MaxPayloadLength = 2 * 1024 * 1024;
 
 		// Type of message
-		public SyslogLevel Kind
+		public DxComMessageType Type
 		{
 			get { return m_iMsgType; }
 			set { m_iMsgType = value; }
@@ -58,38 +58,38 @@ namespace AccessControl
 		// True if this is a command, independent of what kind
 		public bool IsCommand
 		{
-			get { return m_iMsgType == SyslogLevel.Alert; }
+			get { return m_iMsgType == DxComMessageType.Command; }
 		}
 		// True if this is a response
 		public bool IsResponse
 		{
-			get { return m_iMsgType == SyslogLevel.Critical; }
+			get { return m_iMsgType == DxComMessageType.Response; }
 		}
 		// True if this is a asynchronous status update message
 		public bool IsStatus
 		{
-			get { return m_iMsgType == SyslogLevel.Error; }
+			get { return m_iMsgType == DxComMessageType.Status; }
 		}
 		// Message id, the first field of the payload
-		public uint MessageId
+		public uint XID
 		{
 			get { return m_uMessageId; }
 			set { m_uMessageId = value; }
 		}
 		// Action name of a command or status message
-		public string Text
+		public string Action
 		{
 			get { return m_strAction; }
 			set { m_strAction = value; }
 		}
 		// Status code of a response
-		public int Code
+		public int Status
 		{
 			get { return m_iStatus; }
 			set { m_iStatus = value; }
 		}
 		// The parameters for the command
-		public List<string> Parameters
+		public List<string> Params
 		{
 			get { return m_vParams; }
 			set { m_vParams = value; }
@@ -115,7 +115,7 @@ namespace AccessControl
 		// True if the message came in encrypted
 		public bool IsEncrypted
 		{
-			get { return EncryptedFlag; }
+			get { return _encrypted; }
 		}
 		public Guid CorrelationId
 		{
@@ -123,33 +123,33 @@ namespace AccessControl
 			set { CorrelationGuid = value; }
 		}
 
-		public Message()
+		public DxComMessage()
 		{
-			m_iMsgType = SyslogLevel.Alert;
+			m_iMsgType = DxComMessageType.Command;
 			m_vParams = new List<string>();
 		}
 
-		public Message(SyslogLevel t)
+		public DxComMessage(DxComMessageType t)
 		{
 			m_iMsgType = t;
 			m_vParams = new List<string>();
 		}
 
-		internal Message(Frame frame)
+		internal DxComMessage(DecodeInfo frame)
 		{
 			m_vParams = new List<string>();
 			Apply(frame);
 		}
 
-		public Message Clone()
+		public DxComMessage Clone()
 		{
-			Message m = new Message(m_iMsgType);
+			DxComMessage m = new DxComMessage(m_iMsgType);
 			m.m_strAction = m_strAction;
 			m.m_uMessageId = m_uMessageId;
 			m.m_iStatus = m_iStatus;
 			m.m_bIsClusterPulse = m_bIsClusterPulse;
 			m.m_bIsFinal = m_bIsFinal;
-			m.EncryptedFlag = EncryptedFlag;
+			m._encrypted = _encrypted;
 			m.CorrelationGuid = CorrelationGuid;
 			m.m_vParams.AddRange(m_vParams);
 			if (m_vData != null)
@@ -157,23 +157,23 @@ namespace AccessControl
 			return m;
 		}
 
-		public Message ToStatus(bool isFinal = true)
+		public DxComMessage CreateResponse(bool isFinal = true)
 		{
-			Message response = new Message(SyslogLevel.Critical);
+			DxComMessage response = new DxComMessage(DxComMessageType.Response);
 			response.m_strAction = m_strAction;
 			response.m_uMessageId = m_uMessageId;
 			response.m_bIsFinal = isFinal;
 			return response;
 		}
 
-		public Message(string action, SyslogLevel t = SyslogLevel.Alert)
+		public DxComMessage(string action, DxComMessageType t = DxComMessageType.Command)
 		{
 			m_iMsgType = t;
 			m_vParams = new List<string>();
 			m_strAction = action;
 		}
 
-		public Message(Stream s, SyslogLevel t = SyslogLevel.Alert)
+		public DxComMessage(Stream s, DxComMessageType t = DxComMessageType.Command)
 		{
 			m_iMsgType = t;
 			m_vParams = new List<string>();
@@ -193,23 +193,23 @@ namespace AccessControl
 			return HeaderLength + pl;
 		}
 
-		public static Message FromXmlString(string s, SyslogLevel t = SyslogLevel.Alert)
+		public static DxComMessage FromXmlString(string s, DxComMessageType t = DxComMessageType.Command)
 		{
-			Message result = new Message(t);
+			DxComMessage result = new DxComMessage(t);
 			result.deserializeString(s);
 			return result;
 		}
 
-		public static Message FromXmlDocument(XmlDocument doc, SyslogLevel t = SyslogLevel.Alert)
+		public static DxComMessage FromXmlDocument(XmlDocument doc, DxComMessageType t = DxComMessageType.Command)
 		{
-			Message result = new Message(t);
+			DxComMessage result = new DxComMessage(t);
 			result.LoadFromXml(doc);
 			return result;
 		}
 
-		internal static Frame ParseFrame(byte[] buf, int bufLen, int offset, IMessageCipher cipher, out int bytesConsumed)
+		internal static DecodeInfo ParseFrame(byte[] buf, int bufLen, int offset, DxComCipher cipher, out int bytesConsumed)
 		{
-			Frame result = new Frame();
+			DecodeInfo result = new DecodeInfo();
 			if (bufLen < 0) bufLen = buf.Length;
 			if (bufLen < offset + HeaderLength)
 			{
@@ -218,41 +218,41 @@ namespace AccessControl
 			}
 
 			int pl = (buf[offset] | (buf[offset + 1] << 8) | (buf[offset + 2] << 16) | (buf[offset + 3] << 24));
-			result.Buffer = buf;
-			result.Offset = offset + HeaderLength;
-			result.Length = pl;
-			result.Kind = buf[offset + 4];
-			result.Flags = buf[offset + 5];
+			result.data = buf;
+			result.offset = offset + HeaderLength;
+			result.length = pl;
+			result.msgtype = buf[offset + 4];
+			result.flags = buf[offset + 5];
 			if (pl < 0 || pl > MaxPayloadLength)
-				throw new MessageException(string.Format("Inbound message too large: {0}", pl));
+				throw new DxComProtocolError(string.Format("Inbound message too large: {0}", pl));
 			if (bufLen < offset + HeaderLength + pl)
 			{
 				bytesConsumed = 0;
 				return result;
 			}
-			if (result.Kind == EncryptedType)
+			if (result.msgtype == EncryptedType)
 			{
 				if (cipher == null)
-					throw new NeedCipherException();
+					throw new DxComMissingCryptographicKeyError();
 				int newlen;
 				buf = cipher.Decrypt(buf, offset + HeaderLength, pl, out newlen);
 				if (newlen <= DecryptedHeaderLength)
-					throw new MessageException("Decrypted message is too short");
-				result.Buffer = buf;
-				result.Offset = DecryptedHeaderLength;
-				result.Length = newlen - DecryptedHeaderLength;
-				result.Kind = buf[0];
-				result.Flags = buf[1];
-				result.IsEncrypted = true;
+					throw new DxComProtocolError("Decrypted message is too short");
+				result.data = buf;
+				result.offset = DecryptedHeaderLength;
+				result.length = newlen - DecryptedHeaderLength;
+				result.msgtype = buf[0];
+				result.flags = buf[1];
+				result.encrypted = true;
 			}
 
 			bytesConsumed = HeaderLength + pl;
 			return result;
 		}
 
-		internal static Frame ParseShortFrame(byte[] buf, int bufLen, int offset, IMessageCipher cipher, out int bytesConsumed)
+		internal static DecodeInfo DatagramDecodeUnwrap(byte[] buf, int bufLen, int offset, DxComCipher cipher, out int bytesConsumed)
 		{
-			Frame result = new Frame();
+			DecodeInfo result = new DecodeInfo();
 			if(bufLen < 0) bufLen = buf.Length;
 			if (bufLen < offset + HeaderLength)
 			{
@@ -264,51 +264,51 @@ namespace AccessControl
 
 			int pl = (buf[offset] | (buf[offset + 1] << 8));
 
-			result.Buffer = buf;
-			result.Length = pl;
-			result.Kind = buf[offset + 2];
-			result.Flags = buf[offset + 3];
+			result.data = buf;
+			result.length = pl;
+			result.msgtype = buf[offset + 2];
+			result.flags = buf[offset + 3];
 
 			// Version 1 headers didn't have the version number as the first byte
-			if(result.Kind == 0)
+			if(result.msgtype == 0)
 			{
 				headerLength = HeaderLength;
-				result.Kind = buf[offset + 4];
-				result.Flags = buf[offset + 5];
+				result.msgtype = buf[offset + 4];
+				result.flags = buf[offset + 5];
 			}
 
-			result.Offset = offset + headerLength;
+			result.offset = offset + headerLength;
 			if (pl > MaxPayloadLength)
-				throw new MessageException(string.Format("Inbound message too large: {0}", pl));
+				throw new DxComProtocolError(string.Format("Inbound message too large: {0}", pl));
 			if (bufLen < offset + headerLength + pl)
 			{
 				bytesConsumed = 0;
 				return result;
 			}
 
-			if (result.Kind == EncryptedType)
+			if (result.msgtype == EncryptedType)
 			{
 				if (cipher == null)
-					throw new NeedCipherException();
+					throw new DxComMissingCryptographicKeyError();
 				int newlen;
 				buf = cipher.Decrypt(buf, offset + headerLength, pl, out newlen);
 				if (newlen <= DecryptedHeaderLength)
-					throw new MessageException("Decrypted message is too short");
-				result.Buffer = buf;
-				result.Offset = DecryptedHeaderLength;
-				result.Length = newlen - DecryptedHeaderLength;
-				result.Kind = buf[0];
-				result.Flags = buf[1];
-				result.IsEncrypted = true;
+					throw new DxComProtocolError("Decrypted message is too short");
+				result.data = buf;
+				result.offset = DecryptedHeaderLength;
+				result.length = newlen - DecryptedHeaderLength;
+				result.msgtype = buf[0];
+				result.flags = buf[1];
+				result.encrypted = true;
 			}
 
 			bytesConsumed = headerLength + pl;
 			return result;
 		}
 
-		internal static Frame ParseDatagramFrame(byte[] buf, int bufLen, int offset, IMessageCipher cipher, out int bytesConsumed)
+		internal static DecodeInfo DatagramEncapDecodeUnwrap(byte[] buf, int bufLen, int offset, DxComCipher cipher, out int bytesConsumed)
 		{
-			Frame result = new Frame();
+			DecodeInfo result = new DecodeInfo();
 			if (bufLen < 2)
 			{
 				bytesConsumed = 0;
@@ -316,50 +316,50 @@ namespace AccessControl
 			}
 
 			int pl = bufLen - 2;
-			result.Buffer = buf;
-			result.Offset = offset + 2;
-			result.Length = pl;
-			result.Kind = buf[offset];
-			result.Flags = buf[offset + 1];
+			result.data = buf;
+			result.offset = offset + 2;
+			result.length = pl;
+			result.msgtype = buf[offset];
+			result.flags = buf[offset + 1];
 
 			if (pl > MaxPayloadLength)
-				throw new MessageException(string.Format("Inbound message too large: {0}", result.Length));
+				throw new DxComProtocolError(string.Format("Inbound message too large: {0}", result.length));
 
 			bytesConsumed = bufLen;
 			return result;
 		}
 
-		internal void Apply(Frame frame)
+		internal void Apply(DecodeInfo frame)
 		{
-			int pos = frame.Offset;
-			int endpos = frame.Offset + frame.Length;
+			int pos = frame.offset;
+			int endpos = frame.offset + frame.length;
 
-			m_uMessageId = parseUint(frame.Buffer, endpos, ref pos);
-			m_iMsgType = (SyslogLevel)frame.Kind;
-			EncryptedFlag = frame.IsEncrypted;
+			m_uMessageId = parseUint(frame.data, endpos, ref pos);
+			m_iMsgType = (DxComMessageType)frame.msgtype;
+			_encrypted = frame.encrypted;
 			m_vParams.Clear();
 			CorrelationGuid = Guid.Empty;
 			m_vData = null;
 
 			switch (m_iMsgType)
 			{
-				case SyslogLevel.Alert:
-				case SyslogLevel.Error:
-					m_strAction = parseString(frame.Buffer, endpos, ref pos);
-					parseStringList(frame.Buffer, endpos, ref pos, m_vParams);
-					if ((frame.Flags & 0x04) != 0)
-						parseExtensions(frame.Buffer, endpos, ref pos);
-					m_bIsClusterPulse = (frame.Flags & 0x01) != 0;
+				case DxComMessageType.Command:
+				case DxComMessageType.Status:
+					m_strAction = parseString(frame.data, endpos, ref pos);
+					parseStringList(frame.data, endpos, ref pos, m_vParams);
+					if ((frame.flags & 0x04) != 0)
+						parseExtensions(frame.data, endpos, ref pos);
+					m_bIsClusterPulse = (frame.flags & 0x01) != 0;
 					break;
-				case SyslogLevel.Critical:
+				case DxComMessageType.Response:
 					// Responses carry the status code as a string
-					if (!int.TryParse(parseString(frame.Buffer, endpos, ref pos), out m_iStatus))
-						throw new MessageException("Malformed DxCom payload");
-					parseStringList(frame.Buffer, endpos, ref pos, m_vParams);
-					if ((frame.Flags & 0x04) != 0)
-						parseExtensions(frame.Buffer, endpos, ref pos);
-					m_bIsClusterPulse = (frame.Flags & 0x01) != 0;
-					m_bIsFinal = (frame.Flags & 0x02) != 0;
+					if (!int.TryParse(parseString(frame.data, endpos, ref pos), out m_iStatus))
+						throw new DxComProtocolError("Malformed DxCom payload");
+					parseStringList(frame.data, endpos, ref pos, m_vParams);
+					if ((frame.flags & 0x04) != 0)
+						parseExtensions(frame.data, endpos, ref pos);
+					m_bIsClusterPulse = (frame.flags & 0x01) != 0;
+					m_bIsFinal = (frame.flags & 0x02) != 0;
 					break;
 			}
 
@@ -367,16 +367,16 @@ namespace AccessControl
 			// an integrity issue with the payload.
 			if (!(pos == endpos))
 			{
-				throw new MessageException("Malformed DxCom payload");
+				throw new DxComProtocolError("Malformed DxCom payload");
 			}
 		}
 
-		internal int Decode(byte[] buf, int bufLen = -1, int offset = 0, IMessageCipher cipher = null)
+		internal int Decode(byte[] buf, int bufLen = -1, int offset = 0, DxComCipher cipher = null)
 		{
 			if (bufLen < 0)
 				bufLen = buf.Length;
 			int n;
-			Frame frame = ParseFrame(buf, bufLen, offset, cipher, out n );
+			DecodeInfo frame = ParseFrame(buf, bufLen, offset, cipher, out n );
 			if (n > 0)
 				Apply(frame);
 			return n;
@@ -391,7 +391,7 @@ namespace AccessControl
 			while (fContinue)
 			{
 				if (p >= endpos)
-					throw new MessageException("Malformed DxCom packet");
+					throw new DxComProtocolError("Malformed DxCom packet");
 				res |= ((uint)(buf[p] & 0x7f)) << (7 * parsedBytes);
 				fContinue = (buf[p] & 0x80) != 0;
 				++parsedBytes;
@@ -405,7 +405,7 @@ namespace AccessControl
 		{
 			int n = (int)parseUint(buf, endpos, ref pos);
 			if (n < 0 || pos + n > endpos)
-				throw new MessageException("Malformed DxCom packet");
+				throw new DxComProtocolError("Malformed DxCom packet");
 			string s = Encoding.UTF8.GetString(buf, pos, n);
 			pos += n;
 			return s;
@@ -415,7 +415,7 @@ namespace AccessControl
 		{
 			int nCount = (int) parseUint(buf, endPos, ref pos);
 			if(nCount < 0)
-				throw new MessageException("Malformed DxCom packet");
+				throw new DxComProtocolError("Malformed DxCom packet");
 
 			for(int i = 0; i < nCount; i ++)
 				list.Add(parseString(buf, endPos, ref pos));
@@ -429,13 +429,13 @@ namespace AccessControl
 				ExtensionKind nType = (ExtensionKind) parseUint(buf, endPos, ref pos);
 				int length = (int) parseUint(buf, endPos, ref pos);
 				if(length < 0 || pos + length > endPos)
-					throw new MessageException("Malformed DxCom packet");
+					throw new DxComProtocolError("Malformed DxCom packet");
 
 				switch(nType)
 				{
 					case ExtensionKind.Guid:
 						if(length != 16)
-							throw new MessageException("Malformed DxCom packet");
+							throw new DxComProtocolError("Malformed DxCom packet");
 
 						byte[] guidData = new byte[16];
 						Array.Copy(buf, pos, guidData, 0, 16);
@@ -488,7 +488,7 @@ namespace AccessControl
 			return result + packSize((uint)extensionCount);
 		}
 
-		internal byte[] Serialize(int paddingLen = 4, IMessageCipher cipher = null)
+		internal byte[] Serialize(int paddingLen = 4, DxComCipher cipher = null)
 		{
 			CryptoStream cstream = null;
 			MemoryStream mstream = null;
@@ -511,7 +511,7 @@ namespace AccessControl
 					hdrbuf[4] = EncryptedType;
 					hdrbuf[5] = 0;
 					mstream.Write(hdrbuf, 0, hdrbuf.Length);
-					cstream = cipher.Encrypt(mstream);
+					cstream = cipher.EncryptSetup(mstream);
 					hdrbuf[0] = (byte)m_iMsgType;
 					hdrbuf[1] = (byte)getFlags(extension_count);
 					cstream.Write(hdrbuf, 0, DecryptedHeaderLength);
@@ -521,14 +521,14 @@ namespace AccessControl
 				packUint(sink, m_uMessageId);
 				switch (m_iMsgType)
 				{
-					case SyslogLevel.Alert:
-					case SyslogLevel.Error:
+					case DxComMessageType.Command:
+					case DxComMessageType.Status:
 						packString(sink, m_strAction);
 						packStringArray(sink, m_vParams);
 						if(extension_count > 0)
 							packExtensions(sink, extension_count);
 						break;
-					case SyslogLevel.Critical:
+					case DxComMessageType.Response:
 						packString(sink, m_iStatus.ToString());
 						packStringArray(sink, m_vParams);
 						if(extension_count > 0)
@@ -541,9 +541,9 @@ namespace AccessControl
 				hdrbuf = mstream.ToArray();
 				int msglen = hdrbuf.Length - HeaderLength;
 				if(msglen > MaxPayloadLength)
-					throw new MessageException("DxComMessage too long");
+					throw new DxComProtocolError("DxComMessage too long");
 				if(cstream != null)
-					cipher.AddHMAC(hdrbuf, HeaderLength, msglen);
+					cipher.EncryptFinish(hdrbuf, HeaderLength, msglen);
 				hdrbuf[0] = (byte)(msglen & 0xff);
 				hdrbuf[1] = (byte)((msglen >> 8) & 0xff);
 				hdrbuf[2] = (byte)((msglen >> 16) & 0xff);
@@ -558,7 +558,7 @@ namespace AccessControl
 			}
 		}
 
-		internal byte[] SerializeBody()
+		public byte[] EncodeEncapsulatedDatagram()
 		{
 			MemoryStream mstream = null;
 			int extension_count = extensionCount();
@@ -571,14 +571,14 @@ namespace AccessControl
 				packUint(mstream, m_uMessageId);
 				switch (m_iMsgType)
 				{
-					case SyslogLevel.Alert:
-					case SyslogLevel.Error:
+					case DxComMessageType.Command:
+					case DxComMessageType.Status:
 						packString(mstream, m_strAction);
 						packStringArray(mstream, m_vParams);
 						if(extension_count > 0)
 							packExtensions(mstream, extension_count);
 						break;
-					case SyslogLevel.Critical:
+					case DxComMessageType.Response:
 						packString(mstream, m_iStatus.ToString());
 						packStringArray(mstream, m_vParams);
 						if(extension_count > 0)
@@ -594,9 +594,9 @@ namespace AccessControl
 			}
 		}
 
-		internal static void WriteFrameHeader(byte[] buf, int offset, SyslogLevel t, int msglen, byte flags)
+		internal static void WriteFrameHeader(byte[] buf, int offset, DxComMessageType t, int msglen, byte flags)
 		{
-			if (msglen < 0 || msglen > MaxPayloadLength) throw new MessageException("DxCom message too long");
+			if (msglen < 0 || msglen > MaxPayloadLength) throw new DxComProtocolError("DxCom message too long");
 			buf[offset] = (byte)(msglen & 0xff);
 			buf[offset + 1] = (byte)((msglen >> 8) & 0xff);
 			buf[offset + 2] = (byte)((msglen >> 16) & 0xff);
@@ -605,18 +605,18 @@ namespace AccessControl
 			buf[offset + 5] = flags;
 		}
 
-		internal static void WriteShortFrameHeader(byte[] buf, int offset, SyslogLevel t, int msglen, byte flags)
+		internal static void WriteShortFrameHeader(byte[] buf, int offset, DxComMessageType t, int msglen, byte flags)
 		{
-			if (msglen < 0 || msglen > 0xFFFF) throw new MessageException("DxCom datagram message too long");
+			if (msglen < 0 || msglen > 0xFFFF) throw new DxComProtocolError("DxCom datagram message too long");
 			buf[offset] = (byte)(msglen & 0xff);
 			buf[offset + 1] = (byte)((msglen >> 8) & 0xff);
 			buf[offset + 2] = (byte)t;
 			buf[offset + 3] = flags;
 		}
 
-		internal static void WriteDatagramHeader(byte[] buf, int offset, SyslogLevel t, int msglen, byte flags)
+		public static void EncodeEncapsulatedDatagramHeader(byte[] buf, int offset, DxComMessageType t, int msglen, byte flags)
 		{
-			if (msglen < 0 || msglen > 0xFFFF) throw new MessageException("DxCom datagram message too long");
+			if (msglen < 0 || msglen > 0xFFFF) throw new DxComProtocolError("DxCom datagram message too long");
 			buf[offset] = (byte)t;
 			buf[offset + 1] = flags;
 		}
@@ -756,14 +756,14 @@ namespace AccessControl
 			bool base64 = false;
 			switch (m_iMsgType)
 			{
-				case SyslogLevel.Alert:
-				case SyslogLevel.Error:
-					Text = d.DocumentElement.SelectSingleNode("action").InnerText;
+				case DxComMessageType.Command:
+				case DxComMessageType.Status:
+					Action = d.DocumentElement.SelectSingleNode("action").InnerText;
 					m_iStatus = 0;
-					base64 = Text == "install-sql" || Text == "upgrade-sql";
+					base64 = Action == "install-sql" || Action == "upgrade-sql";
 					break;
-				case SyslogLevel.Critical:
-					Text = "";
+				case DxComMessageType.Response:
+					Action = "";
 					m_iStatus = Convert.ToInt32(d.DocumentElement.SelectSingleNode("status").InnerText);
 					m_bIsFinal = d.DocumentElement.SelectSingleNode("final") != null;
 					break;
@@ -812,13 +812,13 @@ namespace AccessControl
 			result.Append("<rss>");
 			switch (m_iMsgType)
 			{
-				case SyslogLevel.Alert:
-				case SyslogLevel.Error:
+				case DxComMessageType.Command:
+				case DxComMessageType.Status:
 					result.Append("<action>");
-					result.Append(WebUtility.HtmlEncode(Text));
+					result.Append(WebUtility.HtmlEncode(Action));
 					result.Append("</action>");
 					break;
-				case SyslogLevel.Critical:
+				case DxComMessageType.Response:
 					result.Append("<status>");
 					result.Append(m_iStatus.ToString());
 					result.Append("</status>");
@@ -826,7 +826,7 @@ namespace AccessControl
 				default:
 					throw new Exception("Attempting to encode unknown message type");
 			}
-			bool base64 = m_iMsgType == SyslogLevel.Alert && (Text == "install-sql" || Text == "upgrade-sql");
+			bool base64 = m_iMsgType == DxComMessageType.Command && (Action == "install-sql" || Action == "upgrade-sql");
 			result.Append("<params>");
 			foreach (string s in m_vParams)
 			{
@@ -860,28 +860,28 @@ namespace AccessControl
 			return result.ToString();
 		}
 
-		public static implicit operator byte[](Message m)
+		public static implicit operator byte[](DxComMessage m)
 		{
 			return m.Serialize(4, null);
 		}
 
-		public static string GetKindName(SyslogLevel t)
+		public static string GetKindName(DxComMessageType t)
 		{
 			switch (t)
 			{
-				case SyslogLevel.Alert:
+				case DxComMessageType.Command:
 					return "Command";
-				case SyslogLevel.Critical:
+				case DxComMessageType.Response:
 					return "Response";
-				case SyslogLevel.Error:
+				case DxComMessageType.Status:
 					return "Status";
-				case SyslogLevel.Warning:
+				case DxComMessageType.EncryptedWrapper:
 					return "EncryptedWrapper";
-				case SyslogLevel.Notice:
+				case DxComMessageType.Pipe:
 					return "Pipe";
-				case SyslogLevel.Info:
+				case DxComMessageType.TlsWrapper:
 					return "TlsWrapper";
-				case SyslogLevel.Debug:
+				case DxComMessageType.SpokeAddressPipe:
 					return "SpokeAddressPipe";
 				default:
 					return string.Format("Unknown{0}", (int)t);
@@ -936,21 +936,21 @@ namespace AccessControl
 			StringBuilder s = new StringBuilder();
 			switch (m_iMsgType)
 			{
-				case SyslogLevel.Alert:
-				case SyslogLevel.Error:
-					s.Append(Text);
+				case DxComMessageType.Command:
+				case DxComMessageType.Status:
+					s.Append(Action);
 					s.Append(": ");
 					break;
-				case SyslogLevel.Critical:
+				case DxComMessageType.Response:
 					s.Append(m_iStatus.ToString());
 					s.Append(": ");
 					break;
 				default:
 					return GetKindName(m_iMsgType);
 			}
-			bool base64 = m_iMsgType == SyslogLevel.Alert && (Text == "install-sql" || Text == "upgrade-sql");
+			bool base64 = m_iMsgType == DxComMessageType.Command && (Action == "install-sql" || Action == "upgrade-sql");
 			bool first = true;
-			foreach (string p in Parameters)
+			foreach (string p in Params)
 			{
 				string p2 = p;
 				if (string.IsNullOrEmpty(p2))
@@ -1002,31 +1002,15 @@ namespace AccessControl
 			return describe(true);
 		}
 
-		public Message(o m)
-		{
-			m.deserialize(this);
-		}
-		public Message(P m)
-		{
-			m.deserialize(this);
-		}
-		public static implicit operator o(Message m)
-		{
-			return new o(m);
-		}
-		public static implicit operator P(Message m)
-		{
-			return new P(m);
-		}
 
-		internal class Frame
+		internal class DecodeInfo
 		{
-			public byte[] Buffer;
-			public int Offset;
-			public int Length;
-			public int Kind;
-			public int Flags;
-			public bool IsEncrypted;
+			public byte[] data;
+			public int offset;
+			public int length;
+			public int msgtype;
+			public int flags;
+			public bool encrypted;
 		}
 
 		private enum ExtensionKind
@@ -1037,7 +1021,7 @@ namespace AccessControl
 
 
 
-		private SyslogLevel m_iMsgType;
+		private DxComMessageType m_iMsgType;
 		private uint m_uMessageId;
 		private string m_strAction;
 		private int m_iStatus;
@@ -1045,7 +1029,7 @@ namespace AccessControl
 		private List<byte[]> m_vData;
 		private bool m_bIsClusterPulse;
 		private bool m_bIsFinal;
-		internal bool EncryptedFlag; // set if message came in encrypted
+		internal bool _encrypted; // set if message came in encrypted
 		internal Guid CorrelationGuid;
 		private static uint[] CRCtable;
 	}

@@ -1,28 +1,25 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
-using AccessControl;
 
-namespace Common
+namespace ObtaLio
 {
     public class CredentialStore
-            : IConfigProvider
+            : PermissionedObject
     {
-        private Dictionary<string, Credential> m_credentials;
+        private Dictionary<string, CredentialRecord> m_credentials;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private AccessRuleSet? m_accessRules;
+        private AclRecord m_accessRules;
 
-        public AccessRuleSet? GetSettings()
+        public AclRecord Acl
         {
-            return m_accessRules;
+            get { return m_accessRules; }
+            set { m_accessRules = value; }
         }
 
-        public void SetSettings(AccessRuleSet? accessRules)
-        {
-            m_accessRules = accessRules;
-        }
-
-        public IEnumerable<Credential> Credentials
+        public IEnumerable<CredentialRecord> Values
         {
             get
             {
@@ -40,7 +37,7 @@ namespace Common
 
         public CredentialStore()
         {
-            m_credentials = new Dictionary<string, Credential>();
+            m_credentials = new Dictionary<string, CredentialRecord>();
         }
 
         public void LoadFromXmlDocument(XmlDocument doc)
@@ -56,11 +53,11 @@ namespace Common
                     {
                         continue;
                     }
-                    string? name;
+                    string name;
                     switch (childElement.Name)
                     {
                         case "acl":
-                            AccessRuleSet.LoadRulesFromXml(childElement, this);
+                            AclRecord.ParseObjectAcl(childElement, this);
                             break;
 
                         default:
@@ -81,7 +78,7 @@ namespace Common
                                 string krbCredential = childElement.GetAttribute("krbtgt");
                                 if (string.IsNullOrEmpty(krbCredential) != true)
                                 {
-                                    m_credentials.Add(name.ToUpper(), Credential.FromKerberosTicket(name, krbCredential));
+                                    m_credentials.Add(name.ToUpper(), CredentialRecord.FromKerberosTicket(name, krbCredential));
                                     continue;
                                 }
                             }
@@ -92,18 +89,18 @@ namespace Common
                                 string passwordCredential = childElement.GetAttribute("password");
                                 if (string.IsNullOrEmpty(loginCredential) != true)
                                 {
-                                    m_credentials.Add(name.ToUpper(), Credential.FromUserPassword(name, loginCredential, passwordCredential));
+                                    m_credentials.Add(name.ToUpper(), CredentialRecord.FromUserPassword(name, loginCredential, passwordCredential));
                                     continue;
                                 }
                             }
-                            m_credentials.Add(name.ToUpper(), Credential.FromReference(name));
+                            m_credentials.Add(name.ToUpper(), CredentialRecord.CreateUnrecognized(name));
                             break;
                     }
                 }
             }
         }
 
-        public void LoadFromXmlReader(XmlReader aReader)
+        public void Load(XmlReader aReader)
         {
             if (aReader.NodeType != XmlNodeType.Element)
             {
@@ -126,7 +123,7 @@ namespace Common
                     switch (aReader.Name)
                     {
                         case "acl":
-                            AccessRuleSet.LoadRulesFromReader(aReader, this);
+                            AclRecord.ParseObjectAcl(aReader, this);
                             continue;
 
                         case "credential":
@@ -139,11 +136,11 @@ namespace Common
                             {
                                 break;
                             }
-                            Credential? credential = null;
+                            CredentialRecord credential = null;
                             string credentialText = aReader.GetAttribute("krbtgt");
                             if (string.IsNullOrEmpty(credentialText) == false)
                             {
-                                credential = Credential.FromKerberosTicket(name, credentialText);
+                                credential = CredentialRecord.FromKerberosTicket(name, credentialText);
                             }
                             if (credential == null)
                             {
@@ -151,12 +148,12 @@ namespace Common
                                 string passwordText = aReader.GetAttribute("password");
                                 if (string.IsNullOrEmpty(credentialText) == false)
                                 {
-                                    credential = Credential.FromUserPassword(name, credentialText, passwordText);
+                                    credential = CredentialRecord.FromUserPassword(name, credentialText, passwordText);
                                 }
                             }
                             if (credential == null)
                             {
-                                credential = Credential.FromReference(name);
+                                credential = CredentialRecord.CreateUnrecognized(name);
                             }
                             m_credentials.Add(name.ToUpper(), credential);
                             if (aReader.IsEmptyElement == false)
@@ -174,7 +171,7 @@ namespace Common
                                     switch (aReader.Name)
                                     {
                                         case "acl":
-                                            AccessRuleSet.LoadRulesFromReader(aReader, credential);
+                                            AclRecord.ParseObjectAcl(aReader, credential);
                                             break;
 
                                         default:
@@ -192,44 +189,44 @@ namespace Common
             aReader.Read();
         }
 
-        public bool HasCredential(string? name)
+        public bool HasCredential(string name)
         {
             return (string.IsNullOrEmpty(name) != true) &&
                     m_credentials.ContainsKey(name.ToUpper());
         }
 
-        public Credential? GetCredential(string name)
+        public CredentialRecord GetByName(string name)
         {
-            if (m_credentials.TryGetValue(name.ToUpper(), out Credential? result))
+            if (m_credentials.TryGetValue(name.ToUpper(), out CredentialRecord result))
             {
                 return result;
             }
             return null;
         }
 
-        public Credential? Resolve(string? partUser, string? partPassword, bool throwIfNotFound = false)
+        public CredentialRecord GetCredential(string partUser, string partPassword, bool throwIfNotFound = false)
         {
             if (string.IsNullOrEmpty(partUser) != true)
             {
-                return Credential.FromUserPassword(null, partUser, partPassword);
+                return CredentialRecord.FromUserPassword(null, partUser, partPassword);
             }
 
             if (string.IsNullOrEmpty(partPassword) != true &&
                 partPassword.StartsWith("cred:") == true)
             {
-                if (m_credentials.TryGetValue(partPassword.Substring(5).ToUpper(), out Credential? result) == false)
+                if (m_credentials.TryGetValue(partPassword.Substring(5).ToUpper(), out CredentialRecord result) == false)
                 {
                     if (throwIfNotFound == true)
                     {
-                        throw new ToolException(string.Format("Unable to find stored credential \"{0}\"", partPassword.Substring(5).ToUpper()));
+                        throw new CommandResultException(string.Format("Unable to find stored credential \"{0}\"", partPassword.Substring(5).ToUpper()));
                     }
                     return null;
                 }
-                if (result.Kind == ExecutionMode.Off)
+                if (result.type == CredentialType.Unrecognized)
                 {
                     if (throwIfNotFound == true)
                     {
-                        throw new ToolException(string.Format("Stored credential \"{0}\" is of unrecognized type", partPassword.Substring(5).ToUpper()));
+                        throw new CommandResultException(string.Format("Stored credential \"{0}\" is of unrecognized type", partPassword.Substring(5).ToUpper()));
                     }
                     return null;
                 }

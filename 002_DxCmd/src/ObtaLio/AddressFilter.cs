@@ -6,14 +6,14 @@ using System.Text;
 using System.Xml;
 using System.Collections.Generic;
 
-namespace Cluster
+namespace ObtaLio
 {
     #region IP Address Filter
 
     /// <summary>
     /// Represents a set of addresses in a set of filters.
     /// </summary>
-    public struct AddressRule
+    public struct AddressFilterRule
     {
         /// <summary>
         /// Address to match, taking the mask into consideration;
@@ -35,7 +35,7 @@ namespace Cluster
         /// <summary>
         /// Action to perform on connection that matches the connection spec.
         /// </summary>
-        public FilterAction Action;
+        public AddressFilterAction action;
 
         const char AddressSeparator = ':';
         const char MaskSeparator = '/';
@@ -45,27 +45,33 @@ namespace Cluster
         /// Convert the address and port part of the filter spec to its textual form.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        public string FormatAddress()
+        public string AddressString
         {
+            get
+            {
             StringBuilder res = new StringBuilder();
             AppendAddress(res);
             return res.ToString();
+            }
         }
 
         /// <summary>
         /// Get the “action” string this spec would use in XML terms.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        public string ActionName()
+        public string ActionString
         {
-            switch (Action)
+            get
             {
-                case FilterAction.Accept:
+            switch (action)
+            {
+                case AddressFilterAction.Accept:
                     return "accept";
-                case FilterAction.Deny:
+                case AddressFilterAction.Deny:
                     return "deny";
                 default:
                     return null;
+            }
             }
         }
 
@@ -73,9 +79,12 @@ namespace Cluster
         /// Determine whether this is a match-all specification.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        public bool MatchesAll()
+        public bool IsGeneric
         {
+            get
+            {
             return Address == null && Mask == null && PortMin == 0 && PortMax == 65535;
+            }
         }
 
         /// <summary>
@@ -84,7 +93,7 @@ namespace Cluster
         /// <param name="input">String to parse.</param>
         /// <param name="result">Result structure to fill.</param>
         /// <returns>True if parsing succeeded. False if not.</returns>
-        public static bool TryParse(string input, ref AddressRule result)
+        public static bool TryParseAddress(string input, ref AddressFilterRule result)
         {
             IPAddress address = null;
             IPAddress mask = null;
@@ -189,22 +198,22 @@ namespace Cluster
             return true;
         }
 
-        internal static bool TryParseAction(string input, ref FilterAction result)
+        public static bool ParseRuleAction(string input, ref AddressFilterAction result)
         {
             switch (input.ToLower())
             {
                 case "accept":
                 case "allow":
-                    result = FilterAction.Accept;
+                    result = AddressFilterAction.Accept;
                     return true;
 
                 case "reject":
                 case "deny":
-                    result = FilterAction.Deny;
+                    result = AddressFilterAction.Deny;
                     return true;
 
                 default:
-                    result = FilterAction.Deny;
+                    result = AddressFilterAction.Deny;
                     return false;
             }
         }
@@ -215,25 +224,25 @@ namespace Cluster
         /// <param name="input">The textual specification of the filter to parse.</param>
         /// <param name="result">Filter value to be constructed.</param>
         /// <returns>Success of operation. If the filter specification is faulty, will return False.</returns>
-        public static bool TryParseSigned(string input, out AddressRule result)
+        public static bool TryParse(string input, out AddressFilterRule result)
         {
-            result = new AddressRule();
+            result = new AddressFilterRule();
             if (String.IsNullOrEmpty(input))
                 return false;
 
             // <spec>                     ::= <addr_port_spec> | -<addr_port_spec> | +<addr_port_spec>
             if (input[0] == '-')
             {
-                result.Action = FilterAction.Deny;
+                result.action = AddressFilterAction.Deny;
                 input = input.Substring(1);
             }
             else if (input[0] == '+')
             {
-                result.Action = FilterAction.Accept;
+                result.action = AddressFilterAction.Accept;
                 input = input.Substring(1);
             }
 
-            return TryParse(input, ref result);
+            return TryParseAddress(input, ref result);
         }
 
         /// <summary>
@@ -243,18 +252,18 @@ namespace Cluster
         /// <param name="element">XML element to parse from.</param>
         /// <param name="result">Filter value to be constructed.</param>
         /// <returns>Success of operation. If the XML element is faulty, will return False.</returns>
-        public static bool TryParseElement(XmlElement element, out AddressRule result)
+        public static bool TryParse(XmlElement element, out AddressFilterRule result)
         {
-            result = default(AddressRule);
+            result = default(AddressFilterRule);
             if (!element.HasAttribute("action")
-                || !TryParseAction(element.GetAttribute("action"), ref result.Action))
+                || !ParseRuleAction(element.GetAttribute("action"), ref result.action))
             {
                 // Bad spec.
                 return false;
             }
 
             if (element.HasAttribute("addr")
-                && !TryParse(element.GetAttribute("addr"), ref result))
+                && !TryParseAddress(element.GetAttribute("addr"), ref result))
             {
                 return false;
             }
@@ -269,13 +278,13 @@ namespace Cluster
         /// <param name="reader">XML reader in a position where the current element is the one to parse filter from.</param>
         /// <param name="result">Filter value to be constructed.</param>
         /// <returns>Success of operation. If the element is faulty, will return False.</returns>
-        public static bool TryReadRule(XmlReader reader, out AddressRule result)
+        public static bool TryReadRule(XmlReader reader, out AddressFilterRule result)
         {
-            result = default(AddressRule);
+            result = default(AddressFilterRule);
 
             string actionstr = reader.GetAttribute("action");
             if (actionstr == null
-                || !TryParseAction(actionstr, ref result.Action))
+                || !ParseRuleAction(actionstr, ref result.action))
             {
                 // Bad spec. Skip it.
                 reader.Skip();
@@ -284,7 +293,7 @@ namespace Cluster
 
             string addrstr = reader.GetAttribute("addr");
             if (addrstr != null
-                && !TryParse(addrstr, ref result))
+                && !TryParseAddress(addrstr, ref result))
             {
                 reader.Skip();
                 return false;
@@ -297,7 +306,7 @@ namespace Cluster
         /// <summary>
         /// <para>Init filter spec with address, mask and port range.</para>
         /// </summary>
-        public AddressRule(IPAddress address, IPAddress mask, int portFrom, int portTo, FilterAction action)
+        public AddressFilterRule(IPAddress address, IPAddress mask, int portFrom, int portTo, AddressFilterAction action)
         {
             Mask = mask;
             if (address != null && mask != null)
@@ -306,56 +315,56 @@ namespace Cluster
                 Address = address;
             PortMin = portFrom;
             PortMax = portTo;
-            Action = action;
+            this.action = action;
         }
 
         /// <summary>
         /// <para>Init simple filter spec with mask bits and single port.</para>
         /// </summary>
-        public AddressRule(IPAddress address, int maskBits, int port, FilterAction action)
+        public AddressFilterRule(IPAddress address, int maskBits, int port, AddressFilterAction action)
         {
             Mask = MaskFromBits(address, maskBits);
             Address = MaskAddress(address, Mask);
             PortMin = port;
             PortMax = port;
-            Action = action;
+            this.action = action;
         }
 
         /// <summary>
         /// <para>Init simple filter spec with a single address.</para>
         /// </summary>
-        public AddressRule(IPAddress address, FilterAction action)
+        public AddressFilterRule(IPAddress address, AddressFilterAction action)
         {
             byte[] bytes = address.GetAddressBytes();
             Mask = MaskFromBits(address, bytes.Length * 8);
             Address = address;
             PortMin = 0;
             PortMax = 65535;
-            Action = action;
+            this.action = action;
         }
 
         /// <summary>
         /// <para>Init simple filter spec with address and mask.</para>
         /// </summary>
-        public AddressRule(IPAddress address, IPAddress mask, FilterAction action)
+        public AddressFilterRule(IPAddress address, IPAddress mask, AddressFilterAction action)
         {
             Address = MaskAddress(address, mask);
             Mask = mask;
             PortMin = 0;
             PortMax = 65535;
-            Action = action;
+            this.action = action;
         }
 
         /// <summary>
         /// <para>Copy constructor.</para>
         /// </summary>
-        public AddressRule(AddressRule filter)
+        public AddressFilterRule(AddressFilterRule filter)
         {
             Address = filter.Address;
             Mask = filter.Mask;
             PortMin = filter.PortMin;
             PortMax = filter.PortMax;
-            Action = filter.Action;
+            action = filter.action;
         }
 
         private static IPAddress MaskAddress(IPAddress input, IPAddress mask)
@@ -445,7 +454,7 @@ namespace Cluster
         /// <summary>
         /// Match filter spec to endpoint.
         /// </summary>
-        public bool Matches(IPEndPoint input)
+        public bool AppliesTo(IPEndPoint input)
         {
             if (input.Port != 0
                 && (input.Port < PortMin || input.Port > PortMax))
@@ -475,7 +484,7 @@ namespace Cluster
         /// </summary>
         public bool Matches(IPAddress input)
         {
-            return Matches(new IPEndPoint(input, 0));
+            return AppliesTo(new IPEndPoint(input, 0));
         }
 
         /// <summary>
@@ -536,9 +545,9 @@ namespace Cluster
         /// <summary>
         /// Get string representation of the filter specification, including the deny prefix.
         /// </summary>
-        public void AppendRule(StringBuilder output)
+        public void Append(StringBuilder output)
         {
-            if (Action == FilterAction.Deny)
+            if (action == AddressFilterAction.Deny)
                 output.Append("-");
 
             AppendAddress(output);
@@ -550,7 +559,7 @@ namespace Cluster
         public override string ToString()
         {
             StringBuilder result = new StringBuilder();
-            AppendRule(result);
+            Append(result);
             return result.ToString();
         }
 
@@ -559,18 +568,18 @@ namespace Cluster
         /// </summary>
         public override bool Equals(Object obj)
         {
-            if (!(obj is AddressRule))
+            if (!(obj is AddressFilterRule))
                 return false;
 
-            return IsSameAs((AddressRule)obj);
+            return IsSameAs((AddressFilterRule)obj);
         }
 
         /// <summary>
         /// Compare equality to specified filter specification.
         /// </summary>
-        public bool IsSameAs(AddressRule obj)
+        public bool IsSameAs(AddressFilterRule obj)
         {
-            if (Action != obj.Action || PortMin != obj.PortMin || PortMax != obj.PortMax)
+            if (action != obj.action || PortMin != obj.PortMin || PortMax != obj.PortMax)
                 return false;
 
             if (Address != null)
@@ -596,14 +605,14 @@ namespace Cluster
         {
             return (Address == null ? 0 :
                     Address.GetHashCode() + (Mask == null ? 0 : Mask.GetHashCode())
-                   ) + PortMin + PortMax + (int)Action;
+                   ) + PortMin + PortMax + (int)action;
         }
     }
 
     /// <summary>
     /// Represents a filter collection to be applied to address by order.
     /// </summary>
-    public sealed class RuleFilter
+    public sealed class AddressFilter
     {
         /// <summary>
         /// Name of the filter.
@@ -612,11 +621,11 @@ namespace Cluster
         /// <summary>
         /// List of filter decisions.
         /// </summary>
-        public AddressRule[] Rules;
+        public AddressFilterRule[] Rules;
         /// <summary>
         /// Default decision if no rule matches.
         /// </summary>
-        public FilterAction DefaultAction;
+        public AddressFilterAction DefaultAction;
 
         // these are computed on first need, and then cached
         private int _computedHashCode;
@@ -628,28 +637,31 @@ namespace Cluster
         /// Check that this filter always accepts any connection.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        public bool IsAllowAll()
+        public bool IsGeneric
         {
+            get
+            {
             return (Rules == null || Rules.Length == 0)
-                && DefaultAction == FilterAction.Accept;
+                && DefaultAction == AddressFilterAction.Accept;
+            }
         }
 
         /// <summary>
         /// Create an empty filter that accepts everything.
         /// </summary>
-        public RuleFilter(string name = null)
+        public AddressFilter(string name = null)
         {
             Name = name;
-            Rules = new AddressRule[0];
-            DefaultAction = FilterAction.Accept;
+            Rules = new AddressFilterRule[0];
+            DefaultAction = AddressFilterAction.Accept;
         }
 
         /// <summary>
         /// Create an empty filter with the specified default decision.
         /// </summary>
-        public RuleFilter(FilterAction defaultAction)
+        public AddressFilter(AddressFilterAction defaultAction)
         {
-            Rules = new AddressRule[0];
+            Rules = new AddressFilterRule[0];
             DefaultAction = defaultAction;
         }
 
@@ -659,11 +671,11 @@ namespace Cluster
         /// <param name="input">Semi-colon-separated filter specification to parse.</param>
         /// <param name="output">Resulting filter.</param>
         /// <returns>True on success, False on parse error or unrecognised input.</returns>
-        public static bool TryParse(string input, out RuleFilter output)
+        public static bool TryParse(string input, out AddressFilter output)
         {
-            RuleFilter result = new RuleFilter((string)null);
+            AddressFilter result = new AddressFilter((string)null);
 
-            List<AddressRule> list = new List<AddressRule>();
+            List<AddressFilterRule> list = new List<AddressFilterRule>();
 
             // Layout:
             //   <layout>                   ::= <spec> {';' <spec>}
@@ -673,16 +685,16 @@ namespace Cluster
                 if (string.IsNullOrEmpty(part))
                     continue; // empty section
 
-                AddressRule spec;
-                if (!AddressRule.TryParseSigned(part, out spec))
+                AddressFilterRule spec;
+                if (!AddressFilterRule.TryParse(part, out spec))
                 {
                     output = null;
                     return false; // parse failure
                 }
 
-                if (spec.MatchesAll()) // Once we've gotten this far we say all that's left is the default.
+                if (spec.IsGeneric) // Once we've gotten this far we say all that's left is the default.
                 {
-                    result.DefaultAction = spec.Action;
+                    result.DefaultAction = spec.action;
                     break;
                 }
 
@@ -702,7 +714,7 @@ namespace Cluster
         /// <param name="input">XML element in a filter format.</param>
         /// <param name="output">Resulting filter.</param>
         /// <returns>True on success, False on parse error or unrecognised input.</returns>
-        public static bool TryReadElement(XmlElement input, out RuleFilter output)
+        public static bool TryParse(XmlElement input, out AddressFilter output)
         {
             string name = input.GetAttribute("name");
             if (String.IsNullOrEmpty(name))
@@ -711,9 +723,9 @@ namespace Cluster
                 return false;
             }
 
-            RuleFilter result = new RuleFilter(name);
+            AddressFilter result = new AddressFilter(name);
 
-            List<AddressRule> list = new List<AddressRule>();
+            List<AddressFilterRule> list = new List<AddressFilterRule>();
 
             foreach (XmlNode childNode in input.ChildNodes)
             {
@@ -725,8 +737,8 @@ namespace Cluster
                 {
                     case "rule":
                         {
-                            AddressRule spec;
-                            if (!AddressRule.TryParseElement(childElem, out spec))
+                            AddressFilterRule spec;
+                            if (!AddressFilterRule.TryParse(childElem, out spec))
                             {
                                 output = null;
                                 return false;
@@ -739,7 +751,7 @@ namespace Cluster
                         // Unrecognised actions inside default element
                         // are assumed to be typos and default is assumed to be unchanged.
                         if (childElem.HasAttribute("action"))
-                            AddressRule.TryParseAction(childElem.GetAttribute("action"),
+                            AddressFilterRule.ParseRuleAction(childElem.GetAttribute("action"),
                                             ref result.DefaultAction);
                         break;
                 }
@@ -758,7 +770,7 @@ namespace Cluster
         /// <param name="reader">XML reader in idle state over the element.</param>
         /// <param name="output">Resulting filter.</param>
         /// <returns>True on success, False on parse error or unrecognised input.</returns>
-        public static bool TryReadXml(XmlReader reader, out RuleFilter output)
+        public static bool TryParse(XmlReader reader, out AddressFilter output)
         {
             string name = reader.GetAttribute("name");
             if (String.IsNullOrEmpty(name))
@@ -769,9 +781,9 @@ namespace Cluster
                 return false;
             }
 
-            RuleFilter result = new RuleFilter(name);
+            AddressFilter result = new AddressFilter(name);
 
-            List<AddressRule> list = new List<AddressRule>();
+            List<AddressFilterRule> list = new List<AddressFilterRule>();
 
             bool wereErrors = true;
 
@@ -797,8 +809,8 @@ namespace Cluster
                     {
                         case "rule":
                             {
-                                AddressRule spec;
-                                if (!AddressRule.TryReadRule(reader, out spec))
+                                AddressFilterRule spec;
+                                if (!AddressFilterRule.TryReadRule(reader, out spec))
                                     wereErrors = true;
                                 list.Add(spec);
                             }
@@ -809,7 +821,7 @@ namespace Cluster
                             // are assumed to be typos and default is assumed to be unchanged.
                             string actionstr = reader.GetAttribute("action");
                             if (actionstr != null)
-                                AddressRule.TryParseAction(actionstr,
+                                AddressFilterRule.ParseRuleAction(actionstr,
                                                 ref result.DefaultAction);
                             reader.Skip();
                             break;
@@ -841,20 +853,20 @@ namespace Cluster
         /// Save filter to XML writer.
         /// </summary>
         /// <param name="output">XML writer to write to.</param>
-        public void WriteXml(XmlWriter output)
+        public void WriteToXml(XmlWriter output)
         {
             output.WriteStartElement("filter");
             output.WriteAttributeString("name", Name);
 
-            foreach (AddressRule spec in this.Rules)
+            foreach (AddressFilterRule spec in this.Rules)
             {
                 output.WriteStartElement("rule");
-                output.WriteAttributeString("action", spec.ActionName());
-                output.WriteAttributeString("addr", spec.FormatAddress());
+                output.WriteAttributeString("action", spec.ActionString);
+                output.WriteAttributeString("addr", spec.AddressString);
                 output.WriteEndElement();
             }
 
-            if (this.DefaultAction != FilterAction.Accept)
+            if (this.DefaultAction != AddressFilterAction.Accept)
             {
                 // Only a deny default is written.
                 output.WriteStartElement("default");
@@ -870,12 +882,12 @@ namespace Cluster
         /// </summary>
         /// <param name="input">Endpoint to check.</param>
         /// <returns>Filter decision.</returns>
-        public FilterAction Evaluate(IPEndPoint input)
+        public AddressFilterAction FilterAddress(IPEndPoint input)
         {
             if (this.Rules != null)
-                foreach (AddressRule spec in this.Rules)
-                    if (spec.Matches(input))
-                        return spec.Action;
+                foreach (AddressFilterRule spec in this.Rules)
+                    if (spec.AppliesTo(input))
+                        return spec.action;
 
             return this.DefaultAction;
         }
@@ -884,23 +896,23 @@ namespace Cluster
         /// Get string representation of a filter.
         /// </summary>
         /// <param name="output">Output buffer.</param>
-        public void AppendRules(StringBuilder output)
+        public void Append(StringBuilder output)
         {
             if (this.Rules == null || this.Rules.Length == 0)
             {
-                if (this.DefaultAction == FilterAction.Deny)
+                if (this.DefaultAction == AddressFilterAction.Deny)
                     output.Append("-");
             }
             else
             {
-                this.Rules[0].AppendRule(output);
+                this.Rules[0].Append(output);
                 for (int i = 1; i < this.Rules.Length; i++)
                 {
                     output.Append(RuleSeparator);
-                    this.Rules[i].AppendRule(output);
+                    this.Rules[i].Append(output);
                 }
 
-                if (this.DefaultAction == FilterAction.Deny)
+                if (this.DefaultAction == AddressFilterAction.Deny)
                 {
                     output.Append(RuleSeparator);
                     output.Append("-");
@@ -911,10 +923,10 @@ namespace Cluster
         /// <summary>
         /// Get string representation of a filter.
         /// </summary>
-        public string ToRulesString()
+        public string Encode()
         {
             StringBuilder output = new StringBuilder();
-            AppendRules(output);
+            Append(output);
             return output.ToString();
         }
 
@@ -923,7 +935,7 @@ namespace Cluster
         /// </summary>
         public override string ToString()
         {
-            return ToRulesString();
+            return Encode();
         }
 
         /// <summary>
@@ -931,7 +943,7 @@ namespace Cluster
         /// </summary>
         public override bool Equals(object other)
         {
-            RuleFilter otherFilter = other as RuleFilter;
+            AddressFilter otherFilter = other as AddressFilter;
             if (otherFilter == null)
                 return false;
             if (this.DefaultAction != otherFilter.DefaultAction)
@@ -954,7 +966,7 @@ namespace Cluster
             if (!this._computedHashCodeSet)
             {
                 int result = (int)this.DefaultAction;
-                foreach (AddressRule spec in this.Rules) result += spec.GetHashCode();
+                foreach (AddressFilterRule spec in this.Rules) result += spec.GetHashCode();
                 this._computedHashCode = result;
                 this._computedHashCodeSet = true;
             }
