@@ -1,0 +1,71 @@
+using System.Net;
+using System.Net.Sockets;
+using ObtaLio;
+using Xunit;
+
+namespace Tests.DxCom;
+
+public class DxComSocketEndpointTests
+{
+    // A connected pair of DxCom TCP endpoints on 127.0.0.1, driven by one event loop thread.
+    static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false)
+    {
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(1);
+        var csock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        csock.Connect(listener.LocalEndPoint);
+        var server = new DxComSocketEndpoint(listener.Accept());
+        var client = rawClient ? null : new DxComSocketEndpoint(csock);
+        var evh = new DxComEventHandler();
+        evh.AddEndpoint(server);
+        if (client != null) evh.AddEndpoint(client);
+        new Thread(evh.ProcessEvents) { IsBackground = true }.Start();
+        return (server, client, csock);
+    }
+
+    [Fact]
+    public void CommandGoesOverTcpAndTheServerComputesTheResponse()
+    {
+        var (server, client, _) = Pair();
+        server.CommandReceived += cmd =>
+            cmd.Complete(0, cmd.msg.Action + ":" + cmd.msg.Params.Select(int.Parse).Sum());
+        var ctx = new DxComCommandContext(new DxComMessage("add", DxComMessageType.Command) { Params = { "2", "40" } });
+        client.SubmitCommand(ctx);
+        ctx.Wait(5000);
+        Assert.Equal(0, ctx.final_response.Status);
+        Assert.True(ctx.final_response.IsFinal);
+        Assert.Equal(new[] { "add:42" }, ctx.final_response.Params);
+        server.Stop(); client.Stop();
+    }
+
+    [Fact]
+    public void PendingCommandCompletesWithoutResponseWhenTheConnectionIsLost()
+    {
+        var (server, client, _) = Pair();
+        var received = new ManualResetEventSlim();
+        server.CommandReceived += cmd => received.Set(); // never answered
+        var ctx = new DxComCommandContext(new DxComMessage("get-vhosts", DxComMessageType.Command));
+        client.SubmitCommand(ctx);
+        Assert.True(received.Wait(5000));
+        server.Stop();
+        ctx.Wait(5000);
+        Assert.True(ctx.Completed);
+        Assert.Null(ctx.final_response);
+        Assert.False(client.IsActive);
+    }
+
+    [Fact]
+    public void MalformedFrameIsRefusedAndTheConnectionDropped()
+    {
+        var (server, _, raw) = Pair(rawClient: true);
+        var lost = new ManualResetEventSlim();
+        server.ConnectionLost += ep => lost.Set();
+        // Command frame: xid 1, action "x", no params, then one stray byte the payload doesn't account for.
+        byte[] payload = { 1, 1, (byte)'x', 0, 0xff };
+        raw.Send(new byte[] { (byte)payload.Length, 0, 0, 0, (byte)DxComMessageType.Command, 0 }.Concat(payload).ToArray());
+        Assert.True(lost.Wait(5000));
+        raw.ReceiveTimeout = 5000;
+        Assert.Equal(0, raw.Receive(new byte[16]));
+    }
+}
