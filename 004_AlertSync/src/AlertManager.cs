@@ -150,7 +150,7 @@ namespace AlertSync
         private void OnPeerMessage(e message, f peer)
         {
             AlertChange change = null;
-            if (message.b() && message.c() == "alert")
+            if (message.IsStatus && message.Action == "alert")
             {
                 try
                 {
@@ -160,7 +160,7 @@ namespace AlertSync
                 catch (Exception ex)
                 {
                     WriteLog(ex.ToString());
-                    peer.C();
+                    peer.Close();
                     return;
                 }
 
@@ -189,8 +189,8 @@ namespace AlertSync
                 state.Owner = owner;
                 state.IsBusy = false;
                 peers.Add(peer, state);
-                peer.A(new f.bj(OnPeerMessage));
-                peer.A(new f.bl(OnPeerLost));
+                peer.StatusMessageReceived += OnPeerMessage;
+                peer.ConnectionLost += OnPeerLost;
             }
             else
             {
@@ -201,7 +201,7 @@ namespace AlertSync
 
         private void SendAlertsToPeer(f peer)
         {
-            if (!peers.ContainsKey(peer)) f.L();
+            if (!peers.ContainsKey(peer)) f.ThrowDisconnect();
             if (peers[peer].IsBusy) return;
 
             peers[peer].IsBusy = true;
@@ -219,9 +219,9 @@ namespace AlertSync
                     {
                         PeerState ownerState = peers[(f)alertOwner];
 
-                        if (ownerState.Owner != state.Owner) peer.A(entry.Value);
+                        if (ownerState.Owner != state.Owner) peer.Submit(entry.Value);
                     }
-                    else peer.A(entry.Value);
+                    else peer.Submit(entry.Value);
                 }
             }
             catch
@@ -236,8 +236,8 @@ namespace AlertSync
             if (peers.ContainsKey(peer))
             {
                 peers.Remove(peer);
-                peer.a(new f.bj(OnPeerMessage));
-                peer.a(new f.bl(OnPeerLost));
+                peer.StatusMessageReceived -= OnPeerMessage;
+                peer.ConnectionLost -= OnPeerLost;
             }
         }
 
@@ -259,7 +259,7 @@ namespace AlertSync
                     try
                     {
                         WriteLog("Sending alert to peer: " + peer.ToString());
-                        peer.A(alert);
+                        peer.Submit(alert);
                     }
                     catch (SocketException)
                     {
@@ -309,16 +309,16 @@ namespace AlertSync
                 }
                 else
                 {
-                    e lowered = entry.Value.g();
+                    e lowered = entry.Value.Clone();
 
-                    lowered.d()[3] = "0";
+                    lowered.Params[3] = "0";
 
-                    lowered.d()[4] = "Source lost";
+                    lowered.Params[4] = "Source lost";
 
                     string timestamp = DateTime.Now.ToFileTime().ToString();
 
-                    if (lowered.d().Count <= 5) lowered.d().Add(timestamp);
-                    else lowered.d()[5] = timestamp;
+                    if (lowered.Params.Count <= 5) lowered.Params.Add(timestamp);
+                    else lowered.Params[5] = timestamp;
 
                     activeAlerts.Remove(key);
 
@@ -341,9 +341,9 @@ namespace AlertSync
 
             e previous = null;
 
-            string key = MakeKey(alert.d()[0], alert.d()[1], alert.d()[2]);
+            string key = MakeKey(alert.Params[0], alert.Params[1], alert.Params[2]);
 
-            int severity = Convert.ToInt32(alert.d()[3]);
+            int severity = Convert.ToInt32(alert.Params[3]);
 
             Dictionary<string, e> sourceAlerts;
 
@@ -393,16 +393,16 @@ namespace AlertSync
                 {
                     previous = sourceAlerts[key];
 
-                    int previousSeverity = Convert.ToInt32(previous.d()[3]);
+                    int previousSeverity = Convert.ToInt32(previous.Params[3]);
 
-                    if (previousSeverity == severity && previous.d()[4] == alert.d()[4])
+                    if (previousSeverity == severity && previous.Params[4] == alert.Params[4])
                     {
                         WriteLog("Alert did not change, skipping");
                         return null;
                     }
 
                     if (previousSeverity == severity)
-                        sourceAlerts[key].d()[4] = alert.d()[4];
+                        sourceAlerts[key].Params[4] = alert.Params[4];
                     else
                     {
                         sourceAlerts[key] = alert;
@@ -444,8 +444,8 @@ namespace AlertSync
 
                         alertOwners[key] = source;
 
-                        int shownSeverity = Convert.ToInt32(shownAlert.d()[3]);
-                        if (shownSeverity == severity && shownAlert.d()[4] == alert.d()[4])
+                        int shownSeverity = Convert.ToInt32(shownAlert.Params[3]);
+                        if (shownSeverity == severity && shownAlert.Params[4] == alert.Params[4])
                         {
                             WriteLog("Alert lowered, but unmasked alert raised by alternate source is identical");
                             return null;
@@ -475,7 +475,7 @@ namespace AlertSync
             lock (syncRoot)
             {
                 AddPeer(peer, owner);
-                if (!peer.A()) RemovePeer(peer);
+                if (!peer.IsActive) RemovePeer(peer);
             }
         }
 
@@ -527,9 +527,9 @@ namespace AlertSync
         {
             AlertChange change = null;
 
-            e copy = alert.g();
+            e copy = alert.Clone();
 
-            copy.A(false);
+            copy.ClusterPulse = false;
 
             lock (syncRoot) change = SetAlert(copy, source);
 

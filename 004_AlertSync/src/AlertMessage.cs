@@ -53,26 +53,26 @@ namespace AlertSync
 
         public AlertMessage(e message)
         {
-            Name = message.d()[0];
-            this.Source = message.d()[1];
-            this.Status = message.d()[2];
-            Severity = Convert.ToInt32(message.d()[3]);
-            this.Detail = message.d()[4];
-            if (message.d().Count > 5) Timestamp = DateTime.FromFileTime(Convert.ToInt64(message.d()[5]));
-            if (message.d().Count > 6) this.Scope = message.d()[6];
+            Name = message.Params[0];
+            this.Source = message.Params[1];
+            this.Status = message.Params[2];
+            Severity = Convert.ToInt32(message.Params[3]);
+            this.Detail = message.Params[4];
+            if (message.Params.Count > 5) Timestamp = DateTime.FromFileTime(Convert.ToInt64(message.Params[5]));
+            if (message.Params.Count > 6) this.Scope = message.Params[6];
         }
 
         internal void WriteTo(e message)
         {
-            message.A(D.B);
-            message.A("alert");
-            message.d().Add(Name);
-            message.d().Add(this.Source);
-            message.d().Add(this.Status);
-            message.d().Add(Severity.ToString());
-            message.d().Add(this.Detail);
-            message.d().Add(Timestamp.ToFileTime().ToString());
-            message.d().Add(this.Scope);
+            message.Type = DxComMessageType.Status;
+            message.Action = "alert";
+            message.Params.Add(Name);
+            message.Params.Add(this.Source);
+            message.Params.Add(this.Status);
+            message.Params.Add(Severity.ToString());
+            message.Params.Add(this.Detail);
+            message.Params.Add(Timestamp.ToFileTime().ToString());
+            message.Params.Add(this.Scope);
         }
 
         public static implicit operator e(AlertMessage alert)

@@ -52,23 +52,23 @@ namespace AlertSync
 
         public LogMessage(e message)
         {
-            Host = message.d()[0];
-            this.Source = message.d()[1];
-            Level = (i)Convert.ToInt32(message.d()[2]);
-            this.Message = message.d()[3];
-            if (message.d().Count > 4 && !string.IsNullOrEmpty(message.d()[4])) this.Detail = message.d()[4];
+            Host = message.Params[0];
+            this.Source = message.Params[1];
+            Level = (i)Convert.ToInt32(message.Params[2]);
+            this.Message = message.Params[3];
+            if (message.Params.Count > 4 && !string.IsNullOrEmpty(message.Params[4])) this.Detail = message.Params[4];
         }
 
         public void WriteTo(e message)
         {
-            message.A(D.B);
-            message.d().Clear();
-            message.A("log");
-            message.d().Add(Host);
-            message.d().Add(this.Source);
-            message.d().Add(((int)Level).ToString());
-            message.d().Add(this.Message);
-            if (!string.IsNullOrEmpty(this.Detail)) message.d().Add(this.Detail);
+            message.Type = DxComMessageType.Status;
+            message.Params.Clear();
+            message.Action = "log";
+            message.Params.Add(Host);
+            message.Params.Add(this.Source);
+            message.Params.Add(((int)Level).ToString());
+            message.Params.Add(this.Message);
+            if (!string.IsNullOrEmpty(this.Detail)) message.Params.Add(this.Detail);
         }
 
         public static implicit operator e(LogMessage log)

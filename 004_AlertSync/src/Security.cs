@@ -183,7 +183,7 @@ namespace AlertSync
             key = null;
             this.certificate = certificate;
             if (certificate != null)
-                certificateKey = G.a(certificate);
+                certificateKey = certificate.GetPublicKey();
             this.label = label;
         }
 

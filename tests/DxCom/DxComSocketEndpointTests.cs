@@ -8,7 +8,7 @@ namespace Tests.DxCom;
 public class DxComSocketEndpointTests
 {
     // A connected pair of DxCom TCP endpoints on 127.0.0.1, driven by one event loop thread.
-    static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false)
+    internal static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false)
     {
         using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
