@@ -8,15 +8,15 @@ namespace Tests.DxCom;
 public class DxComSocketEndpointTests
 {
     // A connected pair of DxCom TCP endpoints on 127.0.0.1, driven by one event loop thread.
-    internal static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false)
+    internal static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false, byte[] key = null)
     {
         using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         listener.Listen(1);
         var csock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         csock.Connect(listener.LocalEndPoint);
-        var server = new DxComSocketEndpoint(listener.Accept());
-        var client = rawClient ? null : new DxComSocketEndpoint(csock);
+        var server = new DxComSocketEndpoint(listener.Accept(), key == null ? null : new DxComCipherConfig(key: key));
+        var client = rawClient ? null : new DxComSocketEndpoint(csock, key == null ? null : new DxComCipherConfig(key: key));
         var evh = new DxComEventHandler();
         evh.AddEndpoint(server);
         if (client != null) evh.AddEndpoint(client);
@@ -24,16 +24,19 @@ public class DxComSocketEndpointTests
         return (server, client, csock);
     }
 
-    [Fact]
-    public void CommandGoesOverTcpAndTheServerComputesTheResponse()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // legacy AES message encryption (type 4 frames)
+    public void CommandGoesOverTcpAndTheServerComputesTheResponse(bool encrypted)
     {
-        var (server, client, _) = Pair();
+        var (server, client, _) = Pair(key: encrypted ? new byte[16] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 } : null);
         server.CommandReceived += cmd =>
-            cmd.Complete(0, cmd.msg.Action + ":" + cmd.msg.Params.Select(int.Parse).Sum());
+            cmd.Complete(cmd.msg.IsEncrypted ? 7 : 0, cmd.msg.Action + ":" + cmd.msg.Params.Select(int.Parse).Sum());
         var ctx = new DxComCommandContext(new DxComMessage("add", DxComMessageType.Command) { Params = { "2", "40" } });
         client.SubmitCommand(ctx);
         ctx.Wait(5000);
-        Assert.Equal(0, ctx.final_response.Status);
+        Assert.Equal(encrypted, ctx.final_response.IsEncrypted);
+        Assert.Equal(encrypted ? 7 : 0, ctx.final_response.Status);
         Assert.True(ctx.final_response.IsFinal);
         Assert.Equal(new[] { "add:42" }, ctx.final_response.Params);
         server.Stop(); client.Stop();
