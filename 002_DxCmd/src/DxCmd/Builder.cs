@@ -1,4 +1,5 @@
 using System.CommandLine;
+using System.CommandLine.Builder;
 using System.CommandLine.Help;
 using System.CommandLine.Invocation;
 using System.CommandLine.Parsing;
@@ -85,7 +86,7 @@ public static class Builder
         builder.UseHelp(ctx =>
         {
             if (Context.NonInteractive)
-                ctx.HelpBuilder.CustomizeLayout(_ => new List<Action<HelpContext>>());
+                ctx.HelpBuilder.CustomizeLayout(_ => new List<HelpSectionDelegate>());
         });
         return builder.Build();
     }

@@ -4,7 +4,6 @@ using System.CommandLine.Parsing;
 using System.Linq;
 using ObtaLio;
 using DxCmd.Commands;
-using DxCmd.Commands.Helpers;
 using static DxCmd.Commands.SpecialFolders;
 
 namespace DxCmd;
@@ -224,7 +223,7 @@ public static class ExtensionMethods
       _ => string.Join(" ", str.Split(' ').Select(s => $"{char.ToUpper(s[0])}{s[1..]}"))
     };
 
-  public static void FromRange(this DxOption<int?> opt, int startValue = 1, int endValue = 65535, bool allowClearing = false) {
+  public static DxOption<int?> FromRange(this DxOption<int?> opt, int startValue = 1, int endValue = 65535, bool allowClearing = false) {
     opt.AddValidator(result => {
                        var val = result.GetValueOrDefault<int?>();
 
@@ -238,9 +237,10 @@ public static class ExtensionMethods
                        }
                      }
                     );
+    return opt;
   }
 
-  public static void FromRange(this DxOption<int> opt, int startValue = 1, int endValue = 65535) {
+  public static DxOption<int> FromRange(this DxOption<int> opt, int startValue = 1, int endValue = 65535) {
     opt.AddValidator(result => {
                        var val = result.GetValueOrDefault<int>();
 
@@ -249,9 +249,10 @@ public static class ExtensionMethods
                        }
                      }
                     );
+    return opt;
   }
 
-  public static void FromRange(this DxOption<List<int>> opt, int startValue = 1, int endValue = 65535) {
+  public static DxOption<List<int>> FromRange(this DxOption<List<int>> opt, int startValue = 1, int endValue = 65535) {
     opt.AddValidator(result => {
                        var val = result.GetValueOrDefault<List<int>>();
 
@@ -266,5 +267,6 @@ public static class ExtensionMethods
                        }
                      }
                     );
+    return opt;
   }
 }

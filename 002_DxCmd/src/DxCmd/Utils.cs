@@ -4,17 +4,15 @@ using System.CommandLine.Parsing;
 using System.Linq;
 using System.Xml;
 using ObtaLio;
-using DxCmd.Commands.Helpers;
-using DxCmd.Data;
 using Newtonsoft.Json;
-using ObtaLio.Enums;
-using ObtaLio.Extensions;
 using static DxCmd.Commands.SpecialFolders;
 
 namespace DxCmd;
 
 public static class Utils
 {
+  public const int STATUS_SUCCESS = 0;
+
   public static string Indent(int i) => new(' ', i);
 
   // Print XML to user-friendly plaintext
@@ -135,7 +133,7 @@ public static class Utils
 
     try {
       switch (format) {
-        case MessageFormat.Plaintext: {
+        case MessageFormat.Text: {
           var original = Console.ForegroundColor;
 
           // Try to treat message like XML

@@ -1,6 +1,6 @@
 using System.CommandLine;
 using System.CommandLine.Binding;
-using ObtaLio.DxVhostInfo;
+using static ObtaLio.DxVhostInfo;
 
 namespace DxCmd.Commands;
 

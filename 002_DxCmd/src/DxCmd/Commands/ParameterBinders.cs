@@ -2,7 +2,6 @@ using System;
 using System.CommandLine;
 using System.CommandLine.Binding;
 using ObtaLio;
-using DxCmd.Commands.Helpers;
 
 namespace DxCmd.Commands;
 

@@ -22,25 +22,20 @@ internal class DxArgument<T> : Argument<T>, IParameter
     }
 
     public DxArgument(ParameterType kind, Func<ArgumentResult, T> parse, bool isDefault = false, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true)
-        : base(kind.GetArgumentName(useGenericName, nameOverride), parse, isDefault, description)
+        : base(kind.GetArgumentName(useGenericName, nameOverride), new ParseArgument<T>(parse), isDefault, description)
     {
         Kind = kind;
         HelpName = this.Name;
         if (description == null) SetDescription(context: descriptionContext);
     }
 
-    public DxArgument(ParameterType kind, Func<T> getDefaultValue, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true)
-        : base(kind.GetArgumentName(useGenericName, nameOverride), getDefaultValue, description)
+    // cluster, cache and resetParser: named by callers of a later generation of this API; nothing here reads them.
+    public DxArgument<T> EnableDxCompletions(bool objectMustExist = false, bool isCaseSensitive = false, Dictionary<string, object>? filters = null,
+        bool cluster = false, bool cache = true, Dictionary<string, object>? filter = null, bool resetParser = false)
     {
-        Kind = kind;
-        HelpName = this.Name;
-        if (description == null) SetDescription(context: descriptionContext);
-    }
-
-    public void EnableDxCompletions(bool objectMustExist = false, bool isCaseSensitive = false, Dictionary<string, object>? filters = null)
-    {
-        AddCompletions(CompletionParser.GetDxCompletions(Kind, filters));
+        AddCompletions(CompletionParser.GetDxCompletions(Kind, filters ?? filter));
         if (objectMustExist) AddGenericValidator(isCaseSensitive);
+        return this;
     }
 
     public void EnableDxCompletions(bool objectMustExist = false, params (ParameterType kind, Dictionary<string, object>? filters)[] args)
@@ -54,11 +49,11 @@ internal class DxArgument<T> : Argument<T>, IParameter
     {
         if (Context.Config.EnableValidators)
         {
-            base.AddValidator(validate);
+            base.AddValidator(new ValidateSymbolResult<ArgumentResult>(validate));
         }
     }
 
-    public new void AddCompletions(params string[] values)
+    public new DxArgument<T> AddCompletions(params string[] values)
     {
         if (Context.Config.EnableValidators)
         {
@@ -66,19 +61,21 @@ internal class DxArgument<T> : Argument<T>, IParameter
         }
         if (Context.Config.EnableCompletions)
         {
-            base.AddCompletions(values);
+            ArgumentExtensions.AddCompletions(this, values);
         }
+        return this;
     }
 
-    public new void AddCompletions(Func<CompletionContext, IEnumerable<string>> complete)
+    public new DxArgument<T> AddCompletions(Func<CompletionContext, IEnumerable<string>> complete)
     {
         if (Context.Config.EnableCompletions)
         {
-            base.AddCompletions(complete);
+            ArgumentExtensions.AddCompletions(this, complete);
         }
+        return this;
     }
 
-    public void AddCompletions(Func<CompletionContext, IEnumerable<CompletionItem>> complete)
+    public DxArgument<T> AddCompletions(Func<CompletionContext, IEnumerable<CompletionItem>> complete)
     {
         if (Context.Config.EnableValidators)
         {
@@ -86,8 +83,9 @@ internal class DxArgument<T> : Argument<T>, IParameter
         }
         if (Context.Config.EnableCompletions)
         {
-            base.AddCompletions(complete);
+            ArgumentExtensions.AddCompletions(this, new CompletionDelegate(complete));
         }
+        return this;
     }
 
     public void AddGenericValidator(bool isCaseSenstive = false) => AddValidator(result => Shared.Validate(result, isCaseSenstive));
@@ -143,14 +141,22 @@ public class DxCommand : Subcommand
         "template",
         "invoke",
         "find",
-        "count"
+        "count",
+        "boost",
+        "revert"
     };
 
     public string[] DxComCommand { get; }
 
-    public DxCommand(string name, string description, string[]? dxComCommand = null, string? alias = null, bool setHandler = false, MessageFormat[]? formats = null) : base(name, description)
+    // The named parameters after formats are those of a later generation of this API: aliases is the DxCom list, desc the
+    // description, and internalCommand, isUserDependent, isDefault and useDefaultsWhenServerDown each ask for the default handler.
+    public DxCommand(string name, string description = null, string[]? dxComCommand = null, string? alias = null, bool setHandler = false, MessageFormat[]? formats = null,
+        string[]? aliases = null, string? desc = null, bool internalCommand = false, bool isUserDependent = false, bool isDefault = false,
+        bool useDefaultsWhenServerDown = false, bool hidden = false) : base(name, description ?? desc)
     {
-        DxComCommand = dxComCommand ?? Array.Empty<string>();
+        DxComCommand = dxComCommand ?? aliases ?? Array.Empty<string>();
+        IsHidden = hidden;
+        setHandler |= internalCommand || isUserDependent || isDefault || useDefaultsWhenServerDown;
         if (!string.IsNullOrEmpty(alias))
         {
             AddAlias(alias);
@@ -176,8 +182,8 @@ public class DxCommand : Subcommand
             }
         }
     }
-    public DxCommand(string name, string description, string dxComCommand, string? alias = null, bool setHandler = false, MessageFormat[]? formats = null)
-        : this(name, description, new[] { dxComCommand }, alias, setHandler, formats) { }
+    public DxCommand(string name, string description, string dxComCommand, string? alias = null, bool setHandler = false, MessageFormat[]? formats = null, bool hidden = false, bool isDefault = false)
+        : this(name, description, new[] { dxComCommand }, alias, setHandler, formats, hidden: hidden, isDefault: isDefault) { }
 
     public void AddRange(params IParameter[] symbols)
     {
@@ -244,34 +250,46 @@ public class DxOption<T> : Option<T>, IParameter
     public List<CompletionItem> ValidationItems { get; set; } = new List<CompletionItem>();
     public List<Func<CompletionContext, IEnumerable<CompletionItem>>> ValidationDelegates { get; set; } = new List<Func<CompletionContext, IEnumerable<CompletionItem>>>();
 
-    public DxOption(ParameterType kind, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true)
-    : base(kind.GetOptionAliases(useGenericName, useAlias, nameOverride), description)
+    // The named parameters after useAlias are those of a later generation of this API: desc and helpText are the description,
+    // refOpt the description context, alias, namedOpt and dxLongName the name override, aliases one more alias.
+    // isSticky, dxAlwaysAddOption and useDefaultsWhenServerDown: nothing in this source reads them.
+    public DxOption(ParameterType name, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true,
+        string? desc = null, string? refOpt = null, string? alias = null, string? namedOpt = null, string? dxLongName = null, string? aliases = null,
+        bool isRequired = false, bool allowMultipleArgumentsPerToken = false, bool isSticky = false, bool dxAlwaysAddOption = false, bool useDefaultsWhenServerDown = false)
+    : base(name.GetOptionAliases(useGenericName, useAlias, nameOverride ?? alias ?? namedOpt ?? dxLongName), description ?? desc)
     {
-        Kind = kind;
+        Kind = name;
         this.ArgumentHelpName = Name;
-        if (description == null) SetDescription(context: descriptionContext);
+        if (description == null && desc == null) SetDescription(context: descriptionContext ?? refOpt);
+        if (aliases != null) AddAlias(aliases);
+        IsRequired = isRequired;
+        AllowMultipleArgumentsPerToken = allowMultipleArgumentsPerToken;
     }
 
-    public DxOption(ParameterType kind, Func<ArgumentResult, T> parse, bool isDefault = false, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true)
-        : base(kind.GetOptionAliases(useGenericName, useAlias, nameOverride), parse, isDefault, description)
+    // multi: whether one token may carry several values.
+    public DxOption(ParameterType name, Func<ArgumentResult, T> parse, bool isDefault = false, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true,
+        string? desc = null, string? helpText = null, string? namedOpt = null, bool multi = false, bool allowMultipleArgumentsPerToken = false, bool useDefaultsWhenServerDown = false)
+        : base(name.GetOptionAliases(useGenericName, useAlias, nameOverride ?? namedOpt), new ParseArgument<T>(parse), isDefault, description ?? desc ?? helpText)
     {
-        Kind = kind;
+        Kind = name;
         this.ArgumentHelpName = Name;
-        if (description == null) SetDescription(context: descriptionContext);
+        if (Description == null) SetDescription(context: descriptionContext);
+        AllowMultipleArgumentsPerToken = allowMultipleArgumentsPerToken || multi;
     }
 
-    public DxOption(ParameterType kind, Func<T> getDefaultValue, string? description = null, string? descriptionContext = null, bool useGenericName = false, string? nameOverride = null, bool useAlias = true)
-        : base(kind.GetOptionAliases(useGenericName, useAlias, nameOverride), getDefaultValue, description)
+    public new DxOption<T> SetDefaultValue(object value)
     {
-        Kind = kind;
-        this.ArgumentHelpName = Name;
-        if (description == null) SetDescription(context: descriptionContext);
+        base.SetDefaultValue(value);
+        return this;
     }
 
-    public void EnableDxCompletions(bool objectMustExist = false, bool isCaseSensitive = false, Dictionary<string, object>? filters = null)
+    // cluster, cache and resetParser: named by callers of a later generation of this API; nothing here reads them.
+    public DxOption<T> EnableDxCompletions(bool objectMustExist = false, bool isCaseSensitive = false, Dictionary<string, object>? filters = null,
+        bool cluster = false, bool cache = true, Dictionary<string, object>? filter = null, bool resetParser = false)
     {
-        AddCompletions(CompletionParser.GetDxCompletions(Kind, filters));
+        AddCompletions(CompletionParser.GetDxCompletions(Kind, filters ?? filter));
         if (objectMustExist) AddGenericValidator(isCaseSensitive);
+        return this;
     }
 
     public void EnableDxCompletions(bool objectMustExist = false, params (ParameterType kind, Dictionary<string, object>? filters)[] args)
@@ -290,13 +308,17 @@ public class DxOption<T> : Option<T>, IParameter
     {
         if (Context.Config.EnableValidators)
         {
-            base.AddValidator(validate);
+            base.AddValidator(new ValidateSymbolResult<OptionResult>(validate));
         }
     }
 
-    public void AddGenericValidator(bool isCaseSenstive = false) => AddValidator(result => Shared.Validate(result, isCaseSenstive));
+    public DxOption<T> AddGenericValidator(bool isCaseSenstive = false)
+    {
+        AddValidator(result => Shared.Validate(result, isCaseSenstive));
+        return this;
+    }
 
-    public new void AddCompletions(params string[] values)
+    public new DxOption<T> AddCompletions(params string[] values)
     {
         if (Context.Config.EnableValidators)
         {
@@ -304,19 +326,21 @@ public class DxOption<T> : Option<T>, IParameter
         }
         if (Context.Config.EnableCompletions)
         {
-            base.AddCompletions(values);
+            OptionExtensions.AddCompletions(this, values);
         }
+        return this;
     }
 
-    public new void AddCompletions(Func<CompletionContext, IEnumerable<string>> complete)
+    public new DxOption<T> AddCompletions(Func<CompletionContext, IEnumerable<string>> complete)
     {
         if (Context.Config.EnableCompletions)
         {
-            base.AddCompletions(complete);
+            OptionExtensions.AddCompletions(this, complete);
         }
+        return this;
     }
 
-    public new void AddCompletions(Func<CompletionContext, IEnumerable<CompletionItem>> complete)
+    public DxOption<T> AddCompletions(Func<CompletionContext, IEnumerable<CompletionItem>> complete)
     {
         if (Context.Config.EnableValidators)
         {
@@ -324,8 +348,9 @@ public class DxOption<T> : Option<T>, IParameter
         }
         if (Context.Config.EnableCompletions)
         {
-            base.AddCompletions(complete);
+            OptionExtensions.AddCompletions(this, new CompletionDelegate(complete));
         }
+        return this;
     }
 
     public void AllowZeroArity()

@@ -43,11 +43,11 @@ internal static class Shared
     /// <param name="optPrefix">The prefix for each option.</param>
     internal static (DxOption<string> cred, DxOption<string> login, DxOption<string> pw) CreateCredentialOpts(string descriptionContext = null,
         ParameterType loginKind = ParameterType.Login, ParameterType passKind = ParameterType.Password,
-        string optPrefix = null, bool useAliases = true)
+        string optPrefix = null, bool useAliases = true, (string kind, ParameterType type)? dnOps = null, bool required = false)
     {
         return optPrefix == null
             ? CreateCredentialOpts(descriptionContext ?? "", null,
-                (null, loginKind), 
+                dnOps ?? (null, loginKind), 
                 (null, passKind), useAliases) 
             : CreateCredentialOpts(descriptionContext ?? "", optPrefix + ParameterType.Credential.ToHelpString(),
                 (optPrefix + loginKind.ToHelpString(), loginKind), (optPrefix + passKind.ToHelpString(), passKind),
@@ -324,10 +324,13 @@ internal static class Shared
         return cmd;
     }
 
-    internal static (DxCommand cmd, DxArgument<string> arg) CreateArgTuple(string name, string description, string[] dxComCommand, ParameterType obj1, bool enableCompletions = true, string argName = null)
+    // envVar: the environment variable that gives the argument's default; isRequired, isUserDependent: nothing reads them.
+    internal static (DxCommand cmd, DxArgument<string> arg) CreateArgTuple(string name, string description, string[] dxComCommand, ParameterType obj1, bool enableCompletions = true, string argName = null,
+        bool isRequired = true, string envVar = null, bool isUserDependent = false)
     {
         var cmd = new DxCommand(name, description, dxComCommand);
         var arg = new DxArgument<string>(obj1, argName, null, false, null, true);
+        if (envVar != null) arg.SetDefaultValueFactory(() => Environment.GetEnvironmentVariable(envVar));
         if (enableCompletions)
         {
             arg.EnableDxCompletions(true, false, null);
@@ -343,7 +346,7 @@ internal static class Shared
         return (cmd, opt1);
     }
 
-    internal static (DxCommand cmd, DxOption<string> opt1, DxOption<string> opt2) CreateOptTuple(string name, string description, string[] dxComCommand, ParameterType obj1, ParameterType obj2, bool enableCompletions = true)
+    internal static (DxCommand cmd, DxOption<string> opt1, DxOption<string> opt2) CreateOptTuple(string name, string description, string[] dxComCommand, ParameterType obj1, ParameterType obj2, bool enableCompletions = true, bool useDdlCompletion = false)
     {
         var (cmd, opt1) = CreateOptTuple(name, description, dxComCommand, obj1, enableCompletions);
         var opt2 = CreateNameOption(obj2, false, enableCompletions);

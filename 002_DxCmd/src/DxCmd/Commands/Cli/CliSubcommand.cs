@@ -17,7 +17,9 @@ namespace DxCmd.Commands.Cli
                 Encrypt,
                 Find,
                 Invoke,
+#if NAT_TRAVERSAL
                 TestNat,
+#endif
                 TestConnection,
                 ConfigSubcommand,
                 DocumentationSubcommand
@@ -279,6 +281,7 @@ namespace DxCmd.Commands.Cli
             return cmd;
         }
 
+#if NAT_TRAVERSAL // DxNatTester is 001's NatDetector, which is not in the build yet
         [Products(Product.All)]
         static DxCommand TestNat()
         {
@@ -294,6 +297,7 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
+#endif
 
         [Products(Product.All)]
         static DxCommand TestConnection()
@@ -435,7 +439,7 @@ namespace DxCmd.Commands.Cli
             return await DxCmdConfigFile.WriteConfig();
         }
 
-        internal static List<string> FindNames(Subcommand cmd, string name, string find)
+        internal static List<string> FindNames(Command cmd, string name, string find)
         {
             List<string> found = [];
 

@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using System.CommandLine;
 using System.CommandLine.Builder;
 using System.CommandLine.Parsing;
-using TableManager;
-using Validator = DxCmd.DxValidators.Validator;
 namespace DxCmd.Commands.Cli
 {
     class ConfigSubcommand : Subcommand

@@ -1,14 +1,17 @@
-using DxCmd.DxCmds;
 using Newtonsoft.Json;
 using System.CommandLine;
 using System.CommandLine.Binding;
 using System.CommandLine.Builder;
-using TableManager;
 
 namespace DxCmd.Commands.Cli
 {
     class DocumentationSubcommand : Subcommand
     {
+        internal DocumentationSubcommand() : base("documentation", "Create documentation of the CLI commands.")
+        {
+            AddRange(CreateMarkdown, CreateJson);
+        }
+
         #region CreateMarkdown
         /// <summary>
         /// Outputs CLI commands in a Docusaurus-friendly markdown format.

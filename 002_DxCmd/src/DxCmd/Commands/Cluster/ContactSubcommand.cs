@@ -27,7 +27,7 @@ class ContactSubcommand : Subcommand
         cmd.Add(user);
         cmd.Add(email);
 
-        Handler.SetHandler(cmd, (string user, List<string> email) =>
+        cmd.SetHandler((string user, List<string> email) =>
             cmd.Run(user, string.Join(",", email.ToArray())), user, email);
 
         return cmd;
@@ -49,7 +49,7 @@ class ContactSubcommand : Subcommand
 
         cmd.Add(contact);
 
-        Handler.SetHandler(cmd, (string contact) => cmd.Run(contact), contact);
+        cmd.SetHandler((string contact) => cmd.Run(contact), contact);
         return cmd;
     }
 
@@ -69,7 +69,7 @@ class ContactSubcommand : Subcommand
         cmd.Add(user);
         cmd.Add(email);
 
-        Handler.SetHandler(cmd, (string user, List<string> email) =>
+        cmd.SetHandler((string user, List<string> email) =>
             cmd.Run(user, string.Join(",", email.ToArray())), user, email);
 
         return cmd;

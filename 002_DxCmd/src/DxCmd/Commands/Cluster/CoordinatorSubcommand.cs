@@ -39,7 +39,7 @@ class CoordinatorSubcommand : Subcommand
         cmd.Add(node);
         cmd.Add(coord);
 
-        Handler.SetHandler(cmd, (string name, string coord) =>
+        cmd.SetHandler((string name, string coord) =>
         {
             return coord.ToLower() switch
             {
@@ -72,7 +72,7 @@ class CoordinatorSubcommand : Subcommand
 
         cmd.Add(coord);
 
-        Handler.SetHandler(cmd, (InvocationContext coord) => cmd.Run());
+        cmd.SetHandler((InvocationContext coord) => cmd.Run());
         return cmd;
     }
 }

@@ -35,8 +35,8 @@ namespace DxCmd.Commands.Cluster
                 "remove",
                 $"Remove a stored credential from the {Context.Keyword.Cluster} configuration.",
                 new[] { "remove-cred" },
-                type: ParameterType.Credential,
-                argCompletions: true);
+                obj1: ParameterType.Credential,
+                enableCompletions: true);
         }
 
         [Products(Product.DxEnterprise)]
@@ -69,7 +69,7 @@ namespace DxCmd.Commands.Cluster
                 "The content of the Kerberos ticket cache, in base64.", null, false, "--kerberos-cache");
             DxOption<string> userOpt = new(ParameterType.Username, null, "credential");
             DxOption<string> passOpt = new(ParameterType.Password,
-                encrypt: ar => Utils.EncryptPassword(ar), false, null, "credential");
+                ar => Utils.EncryptPassword(ar), false, null, "credential");
 
             if (action == "update")
             {

@@ -64,7 +64,7 @@ namespace DxCmd.Commands.Cluster
                 });
 
             DxArgument<string> passOpt = new(ParameterType.SecretKey,
-                encrypt: ar => Utils.EncryptPassword(ar, false), false, null, Context.Keyword.Cluster);
+                ar => Utils.EncryptPassword(ar, false), false, null, Context.Keyword.Cluster);
 
             cmd.Add(passOpt);
 

@@ -34,9 +34,9 @@ namespace DxCmd.Commands.Cluster
 
             (DxOption<string> credOpt, DxOption<string> userOpt, DxOption<string> passwordOpt) = 
                 Shared.CreateCredentialOpts(
-                    secName: "account",
-                    userType: ParameterType.Username,
-                    passType: ParameterType.Password);
+                    descriptionContext: "account",
+                    loginKind: ParameterType.Username,
+                    passKind: ParameterType.Password);
             credOpt.EnableDxCompletions();
 
             DxOption<int> portOpt = new(ParameterType.Port, "The email server's port.");

@@ -5,7 +5,6 @@ using System.CommandLine.Binding;
 using System.CommandLine.Completions;
 using System.CommandLine.Parsing;
 using System.ComponentModel.DataAnnotations;
-using DxCmd.Model.Common;
 
 namespace DxCmd.Commands.Disk;
 

@@ -44,7 +44,7 @@ class VolumeSubcommand : Subcommand
             return 0;
         };
 
-        Handler.SetHandler(cmd, h, labelArg, sizeBinder);
+        cmd.SetHandler(h, labelArg, sizeBinder);
         return cmd;
     }
 
@@ -61,7 +61,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(vol);
         cmd.Add(forceFlag);
 
-        Handler.SetHandler(cmd, (vol, bypass) =>
+        cmd.SetHandler((vol, bypass) =>
         {
             return
                 bypass || Shared.Prompt("DANGER: This volume and its data will be destroyed by running this command.") ?
@@ -89,7 +89,7 @@ class VolumeSubcommand : Subcommand
 
         cmd.AddRange(volumeOption, diskOption, sizeOption);
 
-        Handler.SetHandler(cmd, (string v, string d, ByteSize s) => cmd.Run(v, $"{d},{s}"),
+        cmd.SetHandler((string v, string d, ByteSize s) => cmd.Run(v, $"{d},{s}"),
             volumeOption, diskOption, sizeBinder);
 
         return cmd;
@@ -134,7 +134,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(args);
         cmd.AddRange(vol, label, fs, blockSize, quickFormat, compression, bypassPrompt);
 
-        Handler.SetHandler(cmd, (List<string> args, string vol, string label, string fs, int blockSize, bool qf, bool comp, bool bypass) =>
+        cmd.SetHandler((List<string> args, string vol, string label, string fs, int blockSize, bool qf, bool comp, bool bypass) =>
         {
             if (!bypass && !Shared.Prompt("DANGER: Formatting will delete all data on this volume."))
                 return Task.FromResult(0);
@@ -158,7 +158,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(vol);
         cmd.Add(format);
 
-        Handler.SetHandler(cmd, (string vol, MessageFormat format) => cmd.Run(format, vol), vol, format);
+        cmd.SetHandler((string vol, MessageFormat format) => cmd.Run(format, vol), vol, format);
         return cmd;
     }
 
@@ -171,7 +171,7 @@ class VolumeSubcommand : Subcommand
 
         cmd.Add(vol);
 
-        Handler.SetHandler(cmd,
+        cmd.SetHandler(
             (string vol) => string.IsNullOrEmpty(vol) ? cmd.Run() : cmd.Run(vol),
             vol);
 
@@ -201,7 +201,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(vol);
         cmd.Add(label);
 
-        Handler.SetHandler(cmd, (string vol, string label) => cmd.Run(vol, label), vol, label);
+        cmd.SetHandler((string vol, string label) => cmd.Run(vol, label), vol, label);
 
         return cmd;
     }
@@ -222,7 +222,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(size);
         var sizeBinder = new ByteSizeBinder(size);
 
-        Handler.SetHandler(cmd, (string vol, ByteSize size) => cmd.Run(vol, size.ToString()), vol, sizeBinder);
+        cmd.SetHandler((string vol, ByteSize size) => cmd.Run(vol, size.ToString()), vol, sizeBinder);
         return cmd;
     }
 
@@ -247,7 +247,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(vol);
         cmd.Add(dir);
 
-        Handler.SetHandler(cmd, (string vol, string dir) => cmd.Run(vol, dir), vol, dir);
+        cmd.SetHandler((string vol, string dir) => cmd.Run(vol, dir), vol, dir);
         return cmd;
     }
 
@@ -264,7 +264,7 @@ class VolumeSubcommand : Subcommand
         cmd.Add(vol);
         cmd.Add(node);
 
-        Handler.SetHandler(cmd, (string vol, string node) => cmd.Run(vol, node), vol, node);
+        cmd.SetHandler((string vol, string node) => cmd.Run(vol, node), vol, node);
         return cmd;
     }
 }

@@ -6,6 +6,11 @@ namespace DxCmd.Commands.Node;
 
 class LicenseSubcommand : Subcommand
 {
+	internal LicenseSubcommand() : base("license", $"Manage {Context.Keyword.Product} licenses.")
+	{
+		AddRange(Activate, Deactivate, Get, GetFeatures, GetProduct, List);
+	}
+
 	[Products(Product.All)]
 	private static DxCommand Activate()
 	{

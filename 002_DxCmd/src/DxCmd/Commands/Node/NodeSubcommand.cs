@@ -13,6 +13,12 @@ namespace DxCmd.Commands.Node
     {
         internal static readonly String _object = ParameterType.Node.ToHelpString();
 
+        internal NodeSubcommand() : base(_object, $"Manage the {_object}s of the {Context.Keyword.Cluster}.")
+        {
+            AddRange(Add, Enable, Disable, Freeze, Get, GetDxVersion, GetLogs, Join, Remove, Resync, Unfreeze,
+                PolicySubcommand, LicenseSubcommand, MonitorSubcommand, NetworkSubcommand);
+        }
+
         #region Commands
 
         [Products(Product.All)]
@@ -111,7 +117,7 @@ namespace DxCmd.Commands.Node
 
             var action = new Func<string,MessageFormat,Task<int>>(async (name, format) =>
             {
-                if (format != MessageFormat.PlainText)
+                if (format != MessageFormat.Text)
                 {
                     return await cmd.Run(format, 1, name);
                 }
@@ -300,7 +306,7 @@ namespace DxCmd.Commands.Node
         [Products(Product.All)]
         static Subcommand LicenseSubcommand()
         {
-            var subcommand = new Commands.LicenseSubcommand();
+            var subcommand = new LicenseSubcommand();
 
             return subcommand;
         }
@@ -308,7 +314,7 @@ namespace DxCmd.Commands.Node
         [Products(Product.DxEnterprise)]
         static Subcommand MonitorSubcommand()
         {
-            var subcommand = new Commands.MonitorSubcommand();
+            var subcommand = new MonitorSubcommand();
 
             return subcommand;
         }
@@ -316,7 +322,7 @@ namespace DxCmd.Commands.Node
         [Products(Product.All)]
         static Subcommand NetworkSubcommand()
         {
-            var subcommand = new Commands.NetworkSubcommand();
+            var subcommand = new NetworkSubcommand();
 
             return subcommand;
         }

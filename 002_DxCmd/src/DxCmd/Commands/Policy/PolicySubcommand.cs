@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using ObtaLio;
 using static ObtaLio.DxVhostInfo;
 using static ObtaLio.PolicyObjectType;
-using ObtaLio.Extensions;
 
 namespace DxCmd.Commands.Policy
 {

@@ -1,6 +1,5 @@
 using System.CommandLine;
 
-using DxCmd.Attributes;
 
 namespace DxCmd.Commands.Rbac;
 
@@ -8,7 +7,7 @@ internal class AuthenticatorSubcommand : Subcommand
 {
     internal AuthenticatorSubcommand() :
         base("authenticator",
-            $"Manage {Context.Keyword.Cluster} authenticators.", Aliases: ["auth"])
+            $"Manage {Context.Keyword.Cluster} authenticators.", aliases: ["auth"])
     {
         AddRange(
             Get,

@@ -3,7 +3,6 @@ using System.CommandLine.Invocation;
 using System.CommandLine.Parsing;
 
 using ObtaLio;
-using DxCmd.Attributes;
 
 namespace DxCmd.Commands.Rbac;
 

@@ -1,6 +1,5 @@
 using System.CommandLine;
 
-using DxCmd.Attributes;
 
 namespace DxCmd.Commands.Rbac;
 
@@ -8,7 +7,7 @@ internal class RbacSubcommand : Subcommand
 {
     internal RbacSubcommand()
         : base("rbac",
-            $"Manage role-based access control, credentials, and {Context.Keyword.Cluster} authenticators.", Aliases: null)
+            $"Manage role-based access control, credentials, and {Context.Keyword.Cluster} authenticators.", aliases: null)
     {
         AddRange(SetObserverPassword, AuthenticatorSubcommand);
     }

@@ -84,9 +84,9 @@ namespace DxCmd.Commands.RemoteClient
         {
             return Shared.CreateArgCommand(
                 name: "remove",
-                desc: $"Remove a remote client group from the {Context.Keyword.Cluster}",
-                alias: new string[] { "remove-client-group" },
-                paramType: ParameterType.RemoteClientGroup
+                description: $"Remove a remote client group from the {Context.Keyword.Cluster}",
+                dxComCommand: new string[] { "remove-client-group" },
+                obj1: ParameterType.RemoteClientGroup
             );
         }
 

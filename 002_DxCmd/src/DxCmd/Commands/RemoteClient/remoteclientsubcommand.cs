@@ -90,7 +90,7 @@ namespace DxCmd.Commands.RemoteClient
             var cmd = new DxCommand(
                 name: "export-config",
                 desc: $"Export the configuration used by remote clients to connect to the {Context.Keyword.Cluster}.",
-                alias: new string[] { "export-config" }
+                aliases: new string[] { "export-config" }
             );
 
             // Define command execution async implementation as lambda
@@ -169,9 +169,9 @@ namespace DxCmd.Commands.RemoteClient
         {
             var (cmd, arg) = Shared.CreateArgTuple(
                 name: "get-tunnels",
-                desc: $"Get the tunnel details for a remote client.",
-                alias: new string[] { "get-client-detail-xml", "get-client-detail" },
-                paramType: ParameterType.RemoteClient,
+                description: $"Get the tunnel details for a remote client.",
+                dxComCommand: new string[] { "get-client-detail-xml", "get-client-detail" },
+                obj1: ParameterType.RemoteClient,
                 isRequired: true
             );
 
@@ -214,9 +214,9 @@ namespace DxCmd.Commands.RemoteClient
         {
             return Shared.CreateArgCommand(
                 name: "remove",
-                desc: $"Remove a remote client from the {Context.Keyword.Cluster}.",
-                alias: new string[] { "remove-client" },
-                paramType: ParameterType.RemoteClient
+                description: $"Remove a remote client from the {Context.Keyword.Cluster}.",
+                dxComCommand: new string[] { "remove-client" },
+                obj1: ParameterType.RemoteClient
             );
         }
 
@@ -230,9 +230,9 @@ namespace DxCmd.Commands.RemoteClient
             // Command
             var (cmd, nameOpt) = Shared.CreateOptTuple(
                 name: "update",
-                desc: "Update one or more details of a remote client.",
-                alias: new string[] { "update-client" },
-                paramType: ParameterType.RemoteClient
+                description: "Update one or more details of a remote client.",
+                dxComCommand: new string[] { "update-client" },
+                obj1: ParameterType.RemoteClient
             );
 
             // Options

@@ -108,7 +108,7 @@ namespace DxCmd.Commands.Tunnel
             var cmd = new DxCommand("get", "Get the details for one or more address filters.",
                 new[] { "get-addressfilter", "get-addressfilters" });
             DxOption<List<string>?> nameArg = new(ParameterType.AddressFilter,
-                getter: ar => Shared.RemoveCommas(ar));
+                ar => Shared.RemoveCommas(ar));
 
             nameArg.EnableDxCompletions(true);
 

@@ -1,4 +1,3 @@
-using DxCmd.Commands.Tls;
 using System.CommandLine;
 using System.CommandLine.Invocation;
 using System.CommandLine.Parsing;
@@ -32,7 +31,7 @@ namespace DxCmd.Commands.Tunnel
             (var cmd, var nameOpt) = Shared.CreateOptTuple("add", "Add a tunnel.",
                 new[] { "add-tunnel" }, ParameterType.Tunnel, false);
 
-            var destNodeOpt = new DxOption<string>(ParameterType.Destination, null);
+            var destNodeOpt = new DxOption<string>(ParameterType.Destination);
             destNodeOpt.EnableDxCompletions(true, false, null);
             destNodeOpt.IsRequired = true;
 
@@ -49,7 +48,7 @@ namespace DxCmd.Commands.Tunnel
             destPortOpt.AddCompletions(new[] { "22", "80", "443", "1433", "3389" });
             destPortOpt.IsRequired = true;
 
-            var originNodeOpt = new DxOption<string>(ParameterType.Origin, null);
+            var originNodeOpt = new DxOption<string>(ParameterType.Origin);
             originNodeOpt.Description += $" This is the {ParameterType.Node.ToHelpString()} where the tunnel listener will be active.";
             originNodeOpt.EnableDxCompletions(true, false, null);
             originNodeOpt.IsRequired = true;
@@ -99,7 +98,7 @@ namespace DxCmd.Commands.Tunnel
             var tunnelDest = new TunnelEndpointBinder(destNodeOpt, destAddrOpt, destPortOpt);
             var tunnelOrigin = new TunnelEndpointBinder(originNodeOpt, originAddrOpt, originPortOpt);
 
-            Handler.SetHandler(cmd, (string name, TunnelEndpoint dest, TunnelEndpoint origin, string filter, string vhost, bool enable) =>
+            cmd.SetHandler((string name, TunnelEndpoint dest, TunnelEndpoint origin, string filter, string vhost, bool enable) =>
             {
                 var args = new string[]
                 {
@@ -288,7 +287,7 @@ namespace DxCmd.Commands.Tunnel
                 return await cmd.Run(command);
             };
 
-            Handler.SetHandler(cmd, func);
+            cmd.SetHandler(func);
 
             return cmd;
         }
@@ -322,7 +321,7 @@ namespace DxCmd.Commands.Tunnel
             nameOpt.EnableDxCompletions(true, false, null);
             nameOpt.IsRequired = true;
 
-            var originOpt = new DxOption<string>(ParameterType.Origin, null);
+            var originOpt = new DxOption<string>(ParameterType.Origin);
             originOpt.Description += "This is the " + ParameterType.Node.ToHelpString() +
                 " where the tunnel listener is active.";
             originOpt.EnableDxCompletions(true, false, null);
@@ -375,7 +374,7 @@ namespace DxCmd.Commands.Tunnel
 
             var tunnelOrigin = new TunnelEndpointBinder(originOpt, addrOpt, portOpt);
 
-            Handler.SetHandler(cmd, (string name, TunnelEndpoint ep, string af) =>
+            cmd.SetHandler((string name, TunnelEndpoint ep, string af) =>
             {
                 return cmd.Run(new string[] { name, (action == "add" ? "" : "-") + ep + (string.IsNullOrEmpty(af) ? "" : $"/{af}") });
             }, nameOpt, tunnelOrigin, filterOpt);
@@ -452,7 +451,7 @@ namespace DxCmd.Commands.Tunnel
                 return await cmd.Run(command);
             };
 
-            Handler.SetHandler(cmd, func, arg);
+            cmd.SetHandler(func, arg);
 
             return cmd;
         }
@@ -519,7 +518,7 @@ namespace DxCmd.Commands.Tunnel
                 }
             });
 
-            Handler.SetHandler(cmd, (string tunnelName, List<string> names, List<string> groups, int port, string ip) =>
+            cmd.SetHandler((string tunnelName, List<string> names, List<string> groups, int port, string ip) =>
             {
                 names = names.Select(s => (action == "remove" ? "-" : "") + s + $":{ip}:{port}").ToList();
                 groups = groups.Select(s => (action == "remove" ? "-" : "") + s + $":{ip}:{port}").ToList();

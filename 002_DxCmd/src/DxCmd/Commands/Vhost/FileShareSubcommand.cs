@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using static DxCmd.Utils;
 using Context = DxCmd.Context<DxCmd.VhostKeyword>;
-using DescFields = DxCmd.ExtensionMethods.StringFormatter;
 
 // ReSharper disable once CheckNamespace
 

@@ -3,7 +3,6 @@ using System.CommandLine;
 using System.Threading.Tasks;
 using static DxCmd.Utils;
 using Context = DxCmd.Context<DxCmd.VhostKeyword>;
-using DescFields = DxCmd.ExtensionMethods.StringFormatter;
 
 // ReSharper disable once CheckNamespace
 

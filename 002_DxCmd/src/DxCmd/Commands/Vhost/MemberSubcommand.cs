@@ -5,7 +5,6 @@ using System.CommandLine.Parsing;
 using System.Linq;
 using static DxCmd.Utils;
 using Context = DxCmd.Context<DxCmd.VhostKeyword>;
-using DescFields = DxCmd.ExtensionMethods.StringFormatter;
 
 // ReSharper disable once CheckNamespace
 

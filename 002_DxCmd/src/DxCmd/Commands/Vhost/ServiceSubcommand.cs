@@ -7,7 +7,7 @@ namespace DxCmd.Commands.Vhost
     internal class ServiceSubcommand : Subcommand
     {
         internal ServiceSubcommand()
-            : base(ParameterType.Service.ToHelpString(), "Add, update, and remove services.", "svc")
+            : base(ParameterType.Service.ToHelpString(), "Add, update, and remove services.", ["svc"])
         {
             AddRange(
                 Add,

@@ -2,7 +2,7 @@ using System.CommandLine;
 using System.CommandLine.Completions;
 using System.CommandLine.Invocation;
 using System.CommandLine.Parsing;
-using ObtaLio.DxVhostInfo;
+using static ObtaLio.DxVhostInfo;
 
 namespace DxCmd.Commands.Vhost;
 
@@ -232,7 +232,7 @@ internal class VhostSubcommand : Subcommand
             var currentConfig = new VhostConfig(rec);
             var config = new VhostConfig(name: name,
                                          members: membersRes is null ? currentConfig.Members : newMembers(membersRes),
-                                         exvhost: currentConfig.IsExVhost,
+                                         isExVhost: currentConfig.IsExVhost,
                                          priority: priorityRes is null ? currentConfig.Priority : priorityRes!.GetValueOrDefault<int>(),
                                          addresses: ipsRes is null ? currentConfig.Addresses : ipsRes!.GetValueOrDefault<List<string>>(),
                                          autofailback: afbRes is null ? currentConfig.Autofailback : afbRes!.GetValueOrDefault<bool>(),
