@@ -12,12 +12,13 @@ public record VhostKeyword
     public string VhostCommand { get; init; }
     public string[] VhostAlias { get; init; }
 
-    // DxOdyssey's words are those of its DxCom commands (gateway-group-add-tunnel-group, tunnel-group-start-gateway).
+    // DxOdyssey's cluster and vhost words are those of its DxCom commands (gateway-group-add-tunnel-group); its node word
+    // stays "node", as the vhost option's short alias -G (ExtensionMethods.GetOptionAliases) must differ from the node's.
     static readonly Dictionary<Product, VhostKeyword> _table = new()
     {
         [Product.DxEnterprise] = new() { Product = Product.DxEnterprise, Cluster = "cluster", Node = "node", Vhost = "Vhost",
             ClusterCommand = "cluster", ClusterAlias = "", VhostCommand = "vhost", VhostAlias = [] },
-        [Product.DxOdyssey] = new() { Product = Product.DxOdyssey, Cluster = "gateway group", Node = "gateway", Vhost = "tunnel group",
+        [Product.DxOdyssey] = new() { Product = Product.DxOdyssey, Cluster = "gateway group", Node = "node", Vhost = "tunnel group",
             ClusterCommand = "gateway-group", ClusterAlias = "", VhostCommand = "tunnel-group", VhostAlias = [] },
         [Product.DxPlus] = new() { Product = Product.DxPlus, Cluster = "cluster", Node = "node", Vhost = "Vhost",
             ClusterCommand = "cluster", ClusterAlias = "", VhostCommand = "vhost", VhostAlias = [] },

@@ -1,5 +1,6 @@
 using System.CommandLine;
 using System.CommandLine.Binding;
+using System.CommandLine.Invocation;
 using System.CommandLine.Parsing;
 
 namespace DxCmd;
@@ -22,6 +23,7 @@ public static class Helpers
 
     // Handlers whose result is the exit code.
     public static void SetHandler(this Command cmd, Func<Task<int>> handle) => Handler.SetHandler(cmd, (Func<Task>)handle);
+    public static void SetHandler(this Command cmd, Func<InvocationContext, Task<int>> handle) => Handler.SetHandler(cmd, (Func<InvocationContext, Task>)handle);
     public static void SetHandler<T1>(this Command cmd, Func<T1, Task<int>> handle, IValueDescriptor<T1> s1) => Handler.SetHandler(cmd, (Func<T1, Task>)handle, s1);
     public static void SetHandler<T1, T2>(this Command cmd, Func<T1, T2, Task<int>> handle, IValueDescriptor<T1> s1, IValueDescriptor<T2> s2) =>
         Handler.SetHandler(cmd, (Func<T1, T2, Task>)handle, s1, s2);

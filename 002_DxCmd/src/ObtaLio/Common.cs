@@ -11,7 +11,7 @@ namespace ObtaLio
 {
 	/// Static helpers of ObtaLio: configuration directory and locked config files,
 	/// address/port/boolean parsing, secret encryption and interface MTU.
-	public static class Common
+	public static partial class Common
 	{
 		/// Directory of DxVhost.xml and the other configuration files; DXE_CONFIG_DIR overrides it.
 		public static string ConfigBaseDirectory = Environment.GetEnvironmentVariable("DXE_CONFIG_DIR") ?? "/etc/dxemssql";

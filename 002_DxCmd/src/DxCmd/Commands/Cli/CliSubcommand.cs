@@ -20,7 +20,9 @@ namespace DxCmd.Commands.Cli
 #if NAT_TRAVERSAL
                 TestNat,
 #endif
+#if DXCOM_VERSION_PROBE
                 TestConnection,
+#endif
                 ConfigSubcommand,
                 DocumentationSubcommand
             );
@@ -299,6 +301,7 @@ namespace DxCmd.Commands.Cli
         }
 #endif
 
+#if DXCOM_VERSION_PROBE // ObtaLio's DxComEndpoint has no version probe (SubmitVersionProbe, IsLegacy) yet
         [Products(Product.All)]
         static DxCommand TestConnection()
         {
@@ -336,6 +339,7 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
+#endif
 
         [Products(Product.All)]
         static Subcommand ConfigSubcommand()
