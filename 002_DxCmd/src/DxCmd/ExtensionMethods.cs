@@ -4,7 +4,6 @@ using System.CommandLine.Parsing;
 using System.Linq;
 using ObtaLio;
 using DxCmd.Commands;
-using DxCmd.Commands.Helpers;
 using static DxCmd.Commands.SpecialFolders;
 
 namespace DxCmd;
@@ -115,7 +114,12 @@ public static class ExtensionMethods
                    ParameterType.RemoteClient       => "--client",
                    ParameterType.RemoteClientGroup  => "--client-group",
                    ParameterType.Service            => "--service",
-                   ParameterType.Use                => "--use",
+                   ParameterType.Use or ParameterType.UseNat => "--use",
+                   ParameterType.IP                 => "--ip",
+                   ParameterType.TunnelPort         => "--tunnel-port",
+                   ParameterType.Pattern            => "--pattern",
+                   ParameterType.Group              => "--group",
+                   ParameterType.None               => nameOverride ?? throw new ArgumentException("An option of kind 'None' needs a name override."),
                    ParameterType.Username           => "--username",
                    ParameterType.Value              => "--value",
                    ParameterType.Verbosity          => "--verbosity",
@@ -172,7 +176,7 @@ public static class ExtensionMethods
                    ParameterType.GlobalSetting or ParameterType.Key => "KEY",
                    ParameterType.Node               => ToHelpString(ParameterType.Node).ToUpper(),
                    ParameterType.Options            => "OPTIONS",
-                   ParameterType.Passkey            => "PASSKEY",
+                   ParameterType.Passkey or ParameterType.SecretKey => "PASSKEY",
                    ParameterType.Password           => "PASSWORD",
                    ParameterType.RemoteClient       => "CLIENT",
                    ParameterType.RemoteClientGroup  => "CLIENT_GROUP",
@@ -224,7 +228,7 @@ public static class ExtensionMethods
       _ => string.Join(" ", str.Split(' ').Select(s => $"{char.ToUpper(s[0])}{s[1..]}"))
     };
 
-  public static void FromRange(this DxOption<int?> opt, int startValue = 1, int endValue = 65535, bool allowClearing = false) {
+  public static DxOption<int?> FromRange(this DxOption<int?> opt, int startValue = 1, int endValue = 65535, bool allowClearing = false) {
     opt.AddValidator(result => {
                        var val = result.GetValueOrDefault<int?>();
 
@@ -238,9 +242,10 @@ public static class ExtensionMethods
                        }
                      }
                     );
+    return opt;
   }
 
-  public static void FromRange(this DxOption<int> opt, int startValue = 1, int endValue = 65535) {
+  public static DxOption<int> FromRange(this DxOption<int> opt, int startValue = 1, int endValue = 65535) {
     opt.AddValidator(result => {
                        var val = result.GetValueOrDefault<int>();
 
@@ -249,9 +254,10 @@ public static class ExtensionMethods
                        }
                      }
                     );
+    return opt;
   }
 
-  public static void FromRange(this DxOption<List<int>> opt, int startValue = 1, int endValue = 65535) {
+  public static DxOption<List<int>> FromRange(this DxOption<List<int>> opt, int startValue = 1, int endValue = 65535) {
     opt.AddValidator(result => {
                        var val = result.GetValueOrDefault<List<int>>();
 
@@ -266,5 +272,6 @@ public static class ExtensionMethods
                        }
                      }
                     );
+    return opt;
   }
 }

@@ -17,8 +17,12 @@ namespace DxCmd.Commands.Cli
                 Encrypt,
                 Find,
                 Invoke,
+#if NAT_TRAVERSAL
                 TestNat,
+#endif
+#if DXCOM_VERSION_PROBE
                 TestConnection,
+#endif
                 ConfigSubcommand,
                 DocumentationSubcommand
             );
@@ -279,6 +283,7 @@ namespace DxCmd.Commands.Cli
             return cmd;
         }
 
+#if NAT_TRAVERSAL // DxNatTester is 001's NatDetector, which is not in the build yet
         [Products(Product.All)]
         static DxCommand TestNat()
         {
@@ -294,7 +299,9 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
+#endif
 
+#if DXCOM_VERSION_PROBE // ObtaLio's DxComEndpoint has no version probe (SubmitVersionProbe, IsLegacy) yet
         [Products(Product.All)]
         static DxCommand TestConnection()
         {
@@ -332,6 +339,7 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
+#endif
 
         [Products(Product.All)]
         static Subcommand ConfigSubcommand()
@@ -435,7 +443,7 @@ namespace DxCmd.Commands.Cli
             return await DxCmdConfigFile.WriteConfig();
         }
 
-        internal static List<string> FindNames(Subcommand cmd, string name, string find)
+        internal static List<string> FindNames(Command cmd, string name, string find)
         {
             List<string> found = [];
 
