@@ -315,8 +315,8 @@ namespace DxCmd
         static CompletionParser()
         {
             _lock = new object();
-            _completionList = new List<CompletionItem>[85];
-            for (int i = 0; i < 85; i++)
+            _completionList = new List<CompletionItem>[Enum.GetValues<ParameterType>().Length];
+            for (int i = 0; i < _completionList.Length; i++)
             {
                 _completionList[i] = new List<CompletionItem>();
             }
