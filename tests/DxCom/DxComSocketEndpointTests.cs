@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using ObtaLio;
 using Xunit;
 
@@ -8,14 +10,14 @@ namespace Tests.DxCom;
 public class DxComSocketEndpointTests
 {
     // A connected pair of DxCom TCP endpoints on 127.0.0.1, driven by one event loop thread.
-    internal static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false, byte[] key = null)
+    internal static (DxComSocketEndpoint server, DxComSocketEndpoint client, Socket raw) Pair(bool rawClient = false, byte[] key = null, X509Certificate2 serverCert = null)
     {
         using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         listener.Listen(1);
         var csock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         csock.Connect(listener.LocalEndPoint);
-        var server = new DxComSocketEndpoint(listener.Accept(), key == null ? null : new DxComCipherConfig(key: key));
+        var server = new DxComSocketEndpoint(listener.Accept(), key == null && serverCert == null ? null : new DxComCipherConfig(serverCert, key: key));
         var client = rawClient ? null : new DxComSocketEndpoint(csock, key == null ? null : new DxComCipherConfig(key: key));
         var evh = new DxComEventHandler();
         evh.AddEndpoint(server);
@@ -70,5 +72,32 @@ public class DxComSocketEndpointTests
         Assert.True(lost.Wait(5000));
         raw.ReceiveTimeout = 5000;
         Assert.Equal(0, raw.Receive(new byte[16]));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // client pinned to another key: refused
+    public void TlsCommandCrossesWhenTheServerKeyMatchesThePin(bool rightPin)
+    {
+        var cert = DxComSecurityContext.CreateSelfSignedCertificate("ObtaLio", "node1", RSA.Create(2048));
+        var other = DxComSecurityContext.CreateSelfSignedCertificate("ObtaLio", "node2", RSA.Create(2048));
+        byte[] pin = DxComSecurityContext.GetPublicKeyHash(rightPin ? cert : other);
+        var (server, client, _) = Pair(serverCert: cert);
+        server.CommandReceived += cmd => cmd.Complete(0, "pong:" + cmd.msg.Params[0]);
+        client.ValidateCertificate = (ep, c, chain) => DxComSecurityContext.GetPublicKeyHash(c).SequenceEqual(pin);
+        server.PrepareStartTlsServer();
+        server.StartTlsServer();
+        if (!rightPin) {
+            Assert.Throws<DxComSecurityException>(() => client.StartTlsClient(5000));
+            Assert.False(client.IsTlsEnabled);
+            return;
+        }
+        client.StartTlsClient(5000);
+        var ctx = new DxComCommandContext(new DxComMessage("ping", DxComMessageType.Command) { Params = { "x" } });
+        client.SubmitCommand(ctx);
+        ctx.Wait(5000);
+        Assert.Equal(new[] { "pong:x" }, ctx.final_response.Params);
+        Assert.Equal(cert.Thumbprint, client.RemoteCertificate.Thumbprint);
+        server.Stop(); client.Stop();
     }
 }

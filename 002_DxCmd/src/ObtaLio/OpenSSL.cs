@@ -129,6 +129,7 @@ namespace ObtaLio
         [FuncImport(2, "i2d_X509")] public static ssl_iprip_i i2d_X509;
         [FuncImport(2, "X509_STORE_CTX_get_ex_data")] public static ssl_ipi_ip X509_STORE_CTX_get_ex_data;
         [FuncImport(2, "X509_STORE_CTX_get_current_cert")] public static ssl_ip_ip X509_STORE_CTX_get_current_cert;
+        [FuncImport(2, "X509_STORE_CTX_get0_cert", true)] public static ssl_ip_ip X509_STORE_CTX_get0_cert; // 1.1.0
         [FuncImport(2, "X509_NAME_add_entry_by_txt")] public static ssl_ipsioiii_i X509_NAME_add_entry_by_txt;
         [FuncImport(2, "X509_add_ext")] public static ssl_ipipi_i X509_add_ext;
         [FuncImport(2, "X509_new")] public static ssl_na_ip X509_new;
@@ -271,6 +272,7 @@ namespace ObtaLio
         [FuncImport(1, "SSL_set_msg_callback", true)] public static ssl_ipftrc_v SSL_set_msg_callback;
         [FuncImport(1, "SSL_CIPHER_get_name")] public static ssl_ip_ip SSL_CIPHER_get_name;
         [FuncImport(1, "SSL_get_error")] public static ssl_ipi_i SSL_get_error;
+        [FuncImport(1, "SSL_shutdown")] public static ssl_ip_i SSL_shutdown;
 
         #endregion
 
@@ -828,12 +830,14 @@ namespace ObtaLio
             SSL_set_msg_callback = null;
             SSL_CIPHER_get_name = null;
             SSL_get_error = null;
+            SSL_shutdown = null;
             CRYPTO_free = null;
             X509_free = null;
             d2i_X509 = null;
             i2d_X509 = null;
             X509_STORE_CTX_get_ex_data = null;
             X509_STORE_CTX_get_current_cert = null;
+            X509_STORE_CTX_get0_cert = null;
             X509_NAME_add_entry_by_txt = null;
             X509_add_ext = null;
             X509_new = null;
