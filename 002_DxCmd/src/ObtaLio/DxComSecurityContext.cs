@@ -489,7 +489,7 @@ namespace ObtaLio
 			IntPtr pkey = inf == IntPtr.Zero ? IntPtr.Zero : OpenSSL.EVP_PKCS82PKEY(inf);
 			if (inf != IntPtr.Zero) OpenSSL.PKCS8_PRIV_KEY_INFO_free(inf);
 			OpenSSL.BIO_free_all(bio);
-			Marshal.Copy(p8, 0, mem, p8.Length);
+			Marshal.Copy(p8, 0, mem, p8.Length); // p8 is cleared: wipes the native copy
 			Marshal.FreeHGlobal(mem);
 			if (pkey == IntPtr.Zero)
 				throw new DxComSecurityException("Private key not readable: " + LastErrors());
