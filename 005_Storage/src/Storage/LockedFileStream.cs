@@ -10,7 +10,7 @@ namespace Storage {
 
         public LockedFileStream(string p, bool create = false, int timeoutms = 30000) {
             if (!p.Contains(Path.DirectorySeparatorChar))
-                p = Path.Combine(BasicFileUtils.GetContainerPath(), p);
+                p = Path.Combine(ObtaLio.Common.ConfigBaseDirectory, p);
             stream = OpenWithRetry(p, true, create ? FileMode.OpenOrCreate : FileMode.Open, timeoutms);
         }
 
@@ -32,7 +32,7 @@ namespace Storage {
             while (true) {
                 FileStream fs = null;
                 try {
-                    fs = BasicFileUtils.Open(p, mode, write, timeoutMs);
+                    fs = ObtaLio.Common.OpenConfigFile(p, mode, write, timeoutMs);
                     success = true;
                     return fs;
                 }

@@ -89,7 +89,7 @@ namespace Storage2 {
 
         public static XmlFile OpenFile(string path, int timeoutMs = 5000) {
             if (!path.Contains(Path.DirectorySeparatorChar))
-                path = Path.Combine(BasicFileUtils.GetContainerPath(), path);
+                path = Path.Combine(ObtaLio.Common.ConfigBaseDirectory, path);
             FileStream fs = OpenWithRetry(path, false, FileMode.Open, timeoutMs);
             return new XmlFile(fs);
         }
