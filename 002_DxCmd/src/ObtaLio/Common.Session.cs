@@ -4,7 +4,8 @@ using System.Threading.Tasks;
 
 namespace ObtaLio
 {
-	// The parts of Common that dxcli calls: resuming a session by its cookie, and the licence server.
+	// The parts of Common that dxcli calls: resuming a session by its cookie, and the licence server calls.
+	// The licence server is not in this source: the two licence calls are its stand-in and always refuse.
 	public static partial class Common
 	{
 		/// Connects to host:port (TLS when useTls, checked by validate) and resumes the session the cookie names.
