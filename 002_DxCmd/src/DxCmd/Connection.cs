@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using DxCmd;
 
@@ -69,7 +68,7 @@ public static class Connection
         {
             if (config.BypassTls)
                 return true;
-            var hash = Convert.ToBase64String(SHA256.HashData(cert.GetPublicKey()));
+            var hash = Convert.ToBase64String(DxComSecurityContext.GetPublicKeyHash(cert));
             if (pubkeys != null && pubkeys.Contains(hash))
                 return true;
             if (config.Background || Context.NonInteractive)
