@@ -66,13 +66,21 @@ public class DxDiskToolTests
     public void SetTagAndDeleteTag()
     {
         using var disk = new DiskImage();
+        // sfdisk's GPT: the usable area and the first partition start at sector 2048; the tag goes at sector 34.
+        Sfdisk(disk, "label: gpt\\n,1M");
         Guid tag = Guid.NewGuid();
         Assert.Equal((0, "Disk tag set.\n"), disk.DiskTool($"set-tag {disk.Name} {tag}"));
         Assert.Equal(tag.ToString(), (string)Dump(disk).Element("DxDiskTag"));
 
         Assert.Equal((0, "Disk tag deleted.\n"), disk.DiskTool($"delete-tag {disk.Name}"));
         Assert.Null(Dump(disk).Element("DxDiskTag"));
+
+        Sfdisk(disk, "label: gpt\\nfirst-lba: 34\\nstart=34,size=100");
+        Assert.Equal((2, "Error setting disk tag: No room for a disk tag: a partition starts at sector 34\n"), disk.DiskTool($"set-tag {disk.Name} {tag}"));
     }
+
+    static void Sfdisk(DiskImage disk, string script) =>
+        Assert.Equal(0, DiskImage.Run("sh", $"-c \"printf '{script}\\n' | sfdisk -q {disk.Device} 2>/dev/null\"").Code);
 
     [Fact]
     public void TestReservationPassesEachStep()

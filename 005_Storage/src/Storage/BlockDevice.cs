@@ -348,6 +348,7 @@ namespace Storage
 			GptTable table = new GptTable();
 			table.FirstUsableOffset = header.FirstUsableLba * (uint)sectorSize;
 			table.UsableLength = (header.LastUsableLba - header.FirstUsableLba + 1) * (uint)sectorSize;
+			table.EntriesEndOffset = (header.EntriesStartLba + header.EntrySectors) * (uint)sectorSize;
 			byte[] guidBytes = new byte[16];
 			Array.Copy(headerSector, 56, guidBytes, 0, 16);
 			table.DiskGuid = new Guid(guidBytes);
@@ -1383,6 +1384,7 @@ namespace Storage
 			public Guid DiskGuid;
 			public ulong FirstUsableOffset;
 			public ulong UsableLength;
+			public ulong EntriesEndOffset;
 			public int LayoutFlags;
 			public List<GptPartition> Partitions;
 

@@ -6,8 +6,9 @@ namespace Storage
 {
     /// <summary>
     /// The ObtaLio disk tag: one sector holding "DXDSKTAG", a format version, the tag GUID and a CRC-32 of those.
-    /// On an MBR disk it sits at sector 13 (the disktag.mbroffset setting's default); on a GPT disk at the first
-    /// usable sector, after the partition entries. It is only written where no partition starts at or before it.
+    /// On an MBR disk it sits at sector 13 (the disktag.mbroffset setting's default); on a GPT disk at the sector after
+    /// the partition entries (34 on a 128-entry table, before the first usable sector 2048 that sfdisk and fdisk
+    /// write). It is only written where no partition starts at or before it.
     /// </summary>
     public class DiskTag
     {
@@ -58,7 +59,7 @@ namespace Storage
             ulong lba;
             System.Collections.Generic.IEnumerable<BlockDevice.PartitionExtent> partitions;
             if (table.GptTable != null) {
-                lba = table.GptTable.FirstUsableOffset / (uint)sectorSize;
+                lba = table.GptTable.EntriesEndOffset / (uint)sectorSize;
                 partitions = table.GptTable.Partitions;
             } else if (table.MbrTable != null) {
                 lba = MbrOffset;
