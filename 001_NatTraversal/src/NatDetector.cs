@@ -6,8 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using b;
-using C;
+using ObtaLio;
 
 namespace NatTraversal
 {
@@ -33,7 +32,7 @@ namespace NatTraversal
         private object lockObj = new object();
         private bool isStarted = false;
         private Thread listenerThread;
-        private TransportLoop transport;
+        private DxComEventHandler transport;
         private ServerGroup[] groups;
         private List<IPEndPoint> localEndPoints;
         private string hostName = string.Empty;
@@ -46,7 +45,7 @@ namespace NatTraversal
         private DateTime resolvedAt;
         private int sendBufferSize;
         private int receiveBufferSize;
-        private TransportLoop.TransportCallback timerCallback;
+        private DxComEventHandler.TimerEntry timerCallback;
         private bool timerPending;
 
         private event StatusCallback statusUpdated;
@@ -93,7 +92,7 @@ namespace NatTraversal
             udpPort = port;
         }
 
-        public TransportLoop GetTransport()
+        public DxComEventHandler GetTransport()
         {
             return transport;
         }
@@ -132,19 +131,19 @@ namespace NatTraversal
         {
             if (!DtlsSupport.IsSupported()) throw new DllNotFoundException("DTLS is not supported by host operating system");
 
-            transport = new TransportLoop();
+            transport = new DxComEventHandler();
             resolvedAt = DateTime.MinValue;
             localEndPoints = new List<IPEndPoint>(AnyEndPoints);
 
             this.UpdateBindings();
             hostName = defaultServerHost;
-            udpPort = DefaultPort;
+            udpPort = defaultServerPort;
             sendBufferSize = DefaultBufferSize;
             receiveBufferSize = DefaultBufferSize;
             IntervalMs = DefaultIntervalMs;
             MaxRetries = DefaultMaxRetries;
             AuthToken = null;
-            timerCallback = new TransportLoop.TransportCallback(new TransportLoop.TransportHandler(OnTimer));
+            timerCallback = new DxComEventHandler.TimerEntry(new DxComEventHandler.TimerEntry.TimerFunction(OnTimer));
         }
 
         public void SetServers(IEnumerable<IPEndPoint> addrs)
@@ -187,7 +186,6 @@ namespace NatTraversal
                 {
                     if (!BindLocalAddresses(localEndPoints)) throw new Exception("Unable to bind any local address");
                     isStarted = true;
-                    transport.Start();
                     if (listenerThread == null)
                     {
                         Thread thread = new Thread(new ParameterizedThreadStart(RunTransport));
@@ -217,8 +215,8 @@ namespace NatTraversal
                 Monitor.PulseAll(lockObj);
                 CancelTimer();
             }
-            if (listenerThread != null) StopWorker();
             ReleaseGroups();
+            if (listenerThread != null) StopWorker();
         }
 
         private void ReleaseGroups()
@@ -251,9 +249,9 @@ namespace NatTraversal
         {
             lock (lockObj)
             {
-                if (session.IsConnected())
+                if (session.IsActive)
                 {
-                    LogError("DTLS completed with NAT agent {0}, {1}", session.GetRemoteEndPoint().ToString(), session.GetProtocolInfo());
+                    LogError("DTLS completed with NAT agent {0}, {1}", session.RemoteAddress.ToString(), session.ProtocolDetails);
                     completedHandshakes++;
                     session.FailureCount = 0;
                     session.SendNaReport();
@@ -266,16 +264,16 @@ namespace NatTraversal
             lock (lockObj)
             {
                 AgentSession existing;
-                if (session.Group.Sessions.TryGetValue(session.GetRemoteEndPoint(), out existing) && existing == session) session.Group.Sessions.Remove(session.GetRemoteEndPoint());
+                if (session.Group.Sessions.TryGetValue(session.RemoteAddress, out existing) && existing == session) session.Group.Sessions.Remove(session.RemoteAddress);
                 session.Target.Sessions.Remove(session);
             }
         }
 
-        private void OnSessionMessage(AgentSession session, NatMessage message)
+        private void OnSessionMessage(AgentSession session, DxComMessage message)
         {
             lock (lockObj)
             {
-                switch (message.GetCommand())
+                switch (message.Action)
                 {
                     case "na-status":
                         HandleNaStatus(session, message);
@@ -284,11 +282,11 @@ namespace NatTraversal
             }
         }
 
-        private void HandleNaStatus(AgentSession session, NatMessage message)
+        private void HandleNaStatus(AgentSession session, DxComMessage message)
         {
             IPEndPoint external = null;
             uint reportTime;
-            List<string> args = message.GetArgs();
+            List<string> args = message.Params;
             if (!(args.Count >= 4 && uint.TryParse(args[0], out reportTime) && (string.IsNullOrEmpty(args[1]) || EndpointParser.TryParse(args[1], out external, 0)) && !string.IsNullOrEmpty(args[2])) || args[2].Length > 16)
             {
                 LogDebug("Received malformed na-status from NAT agent");
@@ -299,7 +297,7 @@ namespace NatTraversal
             {
                 if (session.MappedAddress == null)
                 {
-                    LogWarning("NAT Agent {0} reports external address {1}", session.GetRemoteEndPoint(), external);
+                    LogWarning("NAT Agent {0} reports external address {1}", session.RemoteAddress, external);
                     session.MappedAddress = external;
                     Classify(session.Group);
                 }
@@ -309,7 +307,7 @@ namespace NatTraversal
                     return;
                 }
             }
-            if (!message.GetSessionId().Equals(Guid.Empty))
+            if (!message.CorrelationId.Equals(Guid.Empty))
             {
                 session.NatAgentName = args[2];
             }
@@ -329,14 +327,14 @@ namespace NatTraversal
                 }
             }
             if (translated.Count == 1) group.ExternalAddress = translated.First();
-            if (mapped == 0) SetClassification(NatType.Unknown, group);
-            else if (translated.Count == 0) SetClassification(NatType.NoNat, group);
-            else if (mapped == 1) SetClassification(NatType.Inconclusive, group);
-            else if (translated.Count == 1) SetClassification(NatType.Permissive, group);
-            else SetClassification(NatType.Symmetric, group);
+            if (mapped == 0) SetClassification(DxNatTesterNatType.Unknown, group);
+            else if (translated.Count == 0) SetClassification(DxNatTesterNatType.NoNat, group);
+            else if (mapped == 1) SetClassification(DxNatTesterNatType.UnknownNat, group);
+            else if (translated.Count == 1) SetClassification(DxNatTesterNatType.PermissiveNat, group);
+            else SetClassification(DxNatTesterNatType.SymmetricNat, group);
         }
 
-        private void SetClassification(NatType type, ServerGroup group)
+        private void SetClassification(DxNatTesterNatType type, ServerGroup group)
         {
             group.Classification = type;
         }
@@ -353,7 +351,7 @@ namespace NatTraversal
                         if (EvaluateSession(session, now, true) == QueryOutcome.Waiting) waiting = true;
                 }
             }
-            if (!waiting && resolved && !resolving) Finish(NatStatus.Success);
+            if (!waiting && resolved && !resolving) Finish(DxNatTesterFailureState.None);
         }
 
         public void Dispose()
@@ -380,30 +378,29 @@ namespace NatTraversal
             ServerGroup group = new ServerGroup(this, address);
             try
             {
-                DtlsSocket socket = DtlsSocket.Create(address.Address, address.Port, null, null);
+                DxComDtlsEndpoint socket = DxComDtlsEndpoint.CreateClient(address.Address, address.Port, null, null);
                 group.Endpoint = socket;
-                group.LocalAddress = socket.GetLocalEndPoint();
-                if (!string.IsNullOrEmpty(AuthToken)) socket.SetAuth(new NatAuthInfo(null, null, AuthToken));
+                group.LocalAddress = socket.LocalEndPoint;
+                if (!string.IsNullOrEmpty(AuthToken)) socket.SetCipherConfig(new DxComCipherConfig(null, null, System.Text.Encoding.UTF8.GetBytes(AuthToken)));
                 try
                 {
-                    ((ISocketBufferSettings)socket).SetSendBufferSize(sendBufferSize);
+                    socket.TxBufferSize = sendBufferSize;
                 }
                 catch
                 {
                 }
                 try
                 {
-                    ((ISocketBufferSettings)socket).SetReceiveBufferSize(receiveBufferSize);
+                    socket.RxBufferSize = receiveBufferSize;
                 }
                 catch
                 {
                 }
-                socket.SetClientMode(true);
-                socket.EndpointClosed = new DtlsSocket.EndpointClosedHandler(OnEndpointClosed);
-                socket.AddBufferOverrunHandler(new ISocketBufferSettings.BufferOverrunHandler(OnReceiveOverrun));
-                socket.ReceiveSizeChanged = new ISocketBufferSettings.ReceiveSizeHandler(ApplyReceiveBufferSize);
-                socket.SetSessionFactory(new UdpEndpoint.SessionFactory(CreateSession));
-                socket.OutboundOverrun = new DtlsSocket.OutboundOverrunHandler(OnOutboundOverrun);
+                socket.ContextCreationBlocked = true;
+                socket.ConnectionLost += new DxComEndpoint.ConnectionLostHandler(OnEndpointClosed);
+                socket.ReceiveBufferOverrun += new DxComDatagramEndpoint.ReceiveBufferOverrunFunction(OnReceiveOverrun);
+                socket.CreateAssociation = new DxComDtlsEndpoint.CreateAssociationCallout(CreateSession);
+                socket.OutboundQueueOverrun = new DxComDtlsEndpoint.OutboundQueueOverrunCallout(OnOutboundOverrun);
                 transport.AddEndpoint(socket);
             }
             catch (Exception ex)
@@ -485,12 +482,12 @@ namespace NatTraversal
             return anyBound;
         }
 
-        private NatSession CreateSession(DtlsSocket socket, IPEndPoint endpoint, int channel)
+        private DxComDtlsAssociation CreateSession(DxComDtlsEndpoint socket, IPEndPoint endpoint, int channel)
         {
             return new AgentSession(this, socket, endpoint, channel);
         }
 
-        private void OnReceiveOverrun(ISocketBufferSettings socket, int received, int capacity)
+        private void OnReceiveOverrun(DxComDatagramEndpoint socket, int received, int capacity)
         {
             DateTime now = DateTime.Now;
             if ((now - lastOverrunLog).TotalMilliseconds >= OverrunLogIntervalMs)
@@ -500,7 +497,7 @@ namespace NatTraversal
             }
         }
 
-        private void OnEndpointClosed(UdpEndpoint endpoint)
+        private void OnEndpointClosed(DxComEndpoint endpoint)
         {
             lock (lockObj)
             {
@@ -509,7 +506,7 @@ namespace NatTraversal
                     foreach (ServerGroup group in groups)
                         if (ReferenceEquals(group.Endpoint, endpoint))
                         {
-                            LogDebug("UDP endpoint {0} unexpectedly closed", endpoint.GetLocalEndPoint());
+                            LogDebug("UDP endpoint {0} unexpectedly closed", endpoint.LocalEndPoint);
                             group.Endpoint = null;
                             group.LocalAddress = null;
                             break;
@@ -518,9 +515,9 @@ namespace NatTraversal
             }
         }
 
-        private void OnOutboundOverrun(DtlsSocket socket)
+        private void OnOutboundOverrun(DxComDtlsEndpoint socket)
         {
-            LogDebug("Outbound queue overrun on UDP endpoint {0}", socket.GetLocalEndPoint());
+            LogDebug("Outbound queue overrun on UDP endpoint {0}", socket.LocalEndPoint);
         }
 
         private void ApplySendBufferSize(int size)
@@ -536,11 +533,11 @@ namespace NatTraversal
                         {
                             try
                             {
-                                ((ISocketBufferSettings)group.Endpoint).SetSendBufferSize(size);
+                                group.Endpoint.TxBufferSize = size;
                             }
                             catch (Exception ex)
                             {
-                                UdpEndpoint.UnhandledException?.Invoke(ex);
+                                DxComEndpoint.UnhandledExceptionHandler?.Invoke(ex);
                             }
                         }
                 }
@@ -560,11 +557,11 @@ namespace NatTraversal
                         {
                             try
                             {
-                                ((ISocketBufferSettings)group.Endpoint).SetReceiveBufferSize(size);
+                                group.Endpoint.RxBufferSize = size;
                             }
                             catch (Exception ex)
                             {
-                                UdpEndpoint.UnhandledException?.Invoke(ex);
+                                DxComEndpoint.UnhandledExceptionHandler?.Invoke(ex);
                             }
                         }
                 }
@@ -591,7 +588,7 @@ namespace NatTraversal
         private void CancelTimer()
         {
             timerPending = false;
-            transport.Cancel(timerCallback);
+            transport.RemoveTimer(timerCallback);
         }
 
         private void ResolveServer()
@@ -651,7 +648,7 @@ namespace NatTraversal
                 Monitor.Exit(lockObj);
                 try
                 {
-                    foreach (AgentSession session in stale) session.Close();
+                    foreach (AgentSession session in stale) session.Invalidate();
                 }
                 finally
                 {
@@ -687,7 +684,7 @@ namespace NatTraversal
             }
             catch (Exception ex)
             {
-                UdpEndpoint.UnhandledException?.Invoke(ex);
+                DxComEndpoint.UnhandledExceptionHandler?.Invoke(ex);
             }
         }
 
@@ -701,7 +698,7 @@ namespace NatTraversal
                 AgentSession session;
                 if (!group.Sessions.TryGetValue(target.Endpoint, out session))
                 {
-                    session = (AgentSession)group.Endpoint.Connect(target.Endpoint, true, 0);
+                    session = (AgentSession)group.Endpoint.GetAssociation(target.Endpoint, true, 0);
                     session.Group = group;
                     session.Target = target;
                     target.Sessions.Add(session);
@@ -727,7 +724,7 @@ namespace NatTraversal
         {
             if (group.Endpoint != null)
             {
-                DtlsSocket socket = group.Endpoint;
+                DxComDtlsEndpoint socket = group.Endpoint;
                 group.Endpoint = null;
                 group.LocalAddress = null;
                 Monitor.Exit(lockObj);
@@ -747,13 +744,13 @@ namespace NatTraversal
             if (timerPending)
             {
                 if (!force) return;
-                transport.Cancel(timerCallback);
+                transport.RemoveTimer(timerCallback);
             }
             timerPending = true;
-            transport.Schedule(timerCallback, immediate ? 0 : IntervalMs);
+            transport.AddTimer(timerCallback, immediate ? 0 : IntervalMs);
         }
 
-        private void OnTimer(TransportLoop loop, TransportLoop.TransportCallback callback)
+        private void OnTimer(DxComEventHandler loop, DxComEventHandler.TimerEntry callback)
         {
             try
             {
@@ -768,13 +765,13 @@ namespace NatTraversal
             }
             catch (Exception ex)
             {
-                UdpEndpoint.UnhandledException?.Invoke(ex);
+                DxComEndpoint.UnhandledExceptionHandler?.Invoke(ex);
             }
         }
 
         private QueryOutcome EvaluateSession(AgentSession session, Timestamp now, bool passive)
         {
-            if (!session.IsConnected())
+            if (!session.IsActive)
             {
                 if (session.HasExceededRetries()) return QueryOutcome.Expired;
                 if (!passive)
@@ -786,7 +783,7 @@ namespace NatTraversal
             }
             if (session.IsQueryExpired(now, QueryTimeoutMs))
             {
-                LogError("NAT agent query timed out on {0}", session.GetRemoteEndPoint());
+                LogError("NAT agent query timed out on {0}", session.RemoteAddress);
                 return QueryOutcome.Expired;
             }
             if (session.MappedAddress == null)
@@ -794,7 +791,7 @@ namespace NatTraversal
                 if (!passive) session.SendNaReport();
                 return QueryOutcome.Waiting;
             }
-            if (!session.IsConnected() || session.IsReportTimedOut(now)) return QueryOutcome.Retry;
+            if (!session.IsActive || session.IsReportTimedOut(now)) return QueryOutcome.Retry;
             return QueryOutcome.Done;
         }
 
@@ -832,10 +829,10 @@ namespace NatTraversal
             if (waiting == 0 && !resolved) ResolveServer();
             if (waiting == 0 && resolved && !resolving)
             {
-                NatStatus status;
-                if (!agentResolved) status = NatStatus.DnsResolutionFailed;
-                else if (completedHandshakes == 0) status = NatStatus.AgentUnavailable;
-                else status = NatStatus.Success;
+                DxNatTesterFailureState status;
+                if (!agentResolved) status = DxNatTesterFailureState.DnsUnavailable;
+                else if (completedHandshakes == 0) status = DxNatTesterFailureState.NatAgentUnavailable;
+                else status = DxNatTesterFailureState.None;
                 Finish(status);
             }
             else
@@ -847,7 +844,7 @@ namespace NatTraversal
                     try
                     {
                         foreach (AgentSession session in toDisconnect) session.Disconnect();
-                        foreach (AgentSession session in toClose) session.Close();
+                        foreach (AgentSession session in toClose) session.Invalidate();
                     }
                     finally
                     {
@@ -858,15 +855,15 @@ namespace NatTraversal
             }
         }
 
-        private void Finish(NatStatus status)
+        private void Finish(DxNatTesterFailureState status)
         {
-            NatResult result = null;
-            if (status == NatStatus.Success)
+            DxNatTesterState result = null;
+            if (status == DxNatTesterFailureState.None)
             {
                 ServerGroup group = groups[0];
-                result = new NatResult(status, group.Classification, group.LocalAddress);
+                result = new DxNatTesterState(status, group.Classification, group.LocalAddress);
             }
-            else result = new NatResult(status, NatType.NoResponse, null);
+            else result = new DxNatTesterState(status, DxNatTesterNatType.Failed, null);
             StatusCallback handler = statusUpdated;
             if (handler != null)
             {
@@ -879,7 +876,7 @@ namespace NatTraversal
                     }
                     catch (Exception ex)
                     {
-                        UdpEndpoint.UnhandledException?.Invoke(ex);
+                        DxComEndpoint.UnhandledExceptionHandler?.Invoke(ex);
                     }
                 }
                 finally
@@ -933,7 +930,6 @@ namespace NatTraversal
             bool unlocked = false;
             try
             {
-                transport.Stop();
                 Monitor.Exit(lockObj);
                 unlocked = true;
                 listenerThread.Join();
@@ -951,7 +947,7 @@ namespace NatTraversal
         {
             try
             {
-                transport.Run();
+                transport.ProcessEvents();
             }
             catch (Exception ex)
             {
@@ -959,40 +955,40 @@ namespace NatTraversal
             }
         }
 
-        public static NatResult RunNatTest(LogCallback log = null)
+        public static DxNatTesterState RunNatTest(LogCallback log = null)
         {
             using (NatDetector detector = new NatDetector())
             {
-                NatResult result = null;
+                DxNatTesterState result = null;
                 if (log != null) detector.AddLogHandler(log);
                 detector.AddStatusHandler(r => result = r);
                 detector.Start();
                 detector.WaitForStop(-1);
                 if (result != null) return result;
-                return new NatResult(NatStatus.UnknownFailure, NatType.NoResponse, null);
+                return new DxNatTesterState(DxNatTesterFailureState.Unknown, DxNatTesterNatType.Failed, null);
             }
         }
 
-        public static string DescribeResult(NatResult result)
+        public static string DescribeResult(DxNatTesterState result)
         {
-            switch (result.Status)
+            switch (result.fault)
             {
-                case NatStatus.DnsResolutionFailed:
+                case DxNatTesterFailureState.DnsUnavailable:
                     return "Test failed: Unable to resolve NAT agent using DNS";
-                case NatStatus.AgentUnavailable:
+                case DxNatTesterFailureState.NatAgentUnavailable:
                     return "Test failed: NAT agent unavailable";
-                case NatStatus.UnknownFailure:
+                case DxNatTesterFailureState.Unknown:
                     return "Test failed: Unknown reason";
                 default:
-                    switch (result.Type)
+                    switch (result.state)
                     {
-                        case NatType.NoNat:
+                        case DxNatTesterNatType.NoNat:
                             return "No NAT detected";
-                        case NatType.Inconclusive:
+                        case DxNatTesterNatType.UnknownNat:
                             return "NAT is present but not enough information to determine type";
-                        case NatType.Permissive:
+                        case DxNatTesterNatType.PermissiveNat:
                             return "Permissive NAT";
-                        case NatType.Symmetric:
+                        case DxNatTesterNatType.SymmetricNat:
                             return "Symmetric NAT";
                     }
                     return "Unknown";
@@ -1004,10 +1000,10 @@ namespace NatTraversal
             public NatDetector Owner;
             public IPEndPoint RemoteAddress;
             public IPEndPoint LocalAddress;
-            public DtlsSocket Endpoint;
+            public DxComDtlsEndpoint Endpoint;
             public Dictionary<IPEndPoint, AgentSession> Sessions;
             public bool IsAnyAddress;
-            public NatType Classification;
+            public DxNatTesterNatType Classification;
             public IPEndPoint ExternalAddress;
 
             public ServerGroup(NatDetector owner, IPEndPoint address)
@@ -1015,12 +1011,12 @@ namespace NatTraversal
                 Owner = owner;
                 RemoteAddress = address;
                 Sessions = new Dictionary<IPEndPoint, AgentSession>();
-                Classification = NatType.Unknown;
+                Classification = DxNatTesterNatType.Unknown;
                 IsAnyAddress = address.Address.Equals(IPAddress.Any) || address.Address.Equals(IPAddress.IPv6Any);
             }
         }
 
-        private class AgentSession : NatSession
+        private class AgentSession : DxComDtlsAssociation
         {
             public NatDetector Detector;
             public ServerGroup Group;
@@ -1043,26 +1039,26 @@ namespace NatTraversal
                 return (now - ReportSentTime).TotalMilliseconds() >= ReportTimeoutMs;
             }
 
-            public AgentSession(NatDetector detector, DtlsSocket socket, IPEndPoint endpoint, int channel) : base(socket, endpoint, channel)
+            public AgentSession(NatDetector detector, DxComDtlsEndpoint socket, IPEndPoint endpoint, int channel) : base(socket, endpoint, channel)
             {
                 Detector = detector;
             }
 
             public void Disconnect()
             {
-                if (IsConnected())
+                if (IsActive)
                 {
-                    NatMessage message = new NatMessage(ConnectionStage.Binding);
-                    message.SetCommand("disconnect");
+                    DxComMessage message = new DxComMessage(DxComMessageType.Status);
+                    message.Action = "disconnect";
                     try
                     {
-                        Send(message, false, 0);
+                        Submit(message, false, 0);
                     }
                     catch
                     {
                     }
                 }
-                Close();
+                Invalidate();
             }
 
             public bool HasDifferentLocalAddress()
@@ -1075,13 +1071,13 @@ namespace NatTraversal
                     {
                         try
                         {
-                            IPEndPoint remote = base.GetRemoteEndPoint();
+                            IPEndPoint remote = base.RemoteAddress;
                             if (remote != null)
                             {
                                 using (Socket socket = new Socket(remote.AddressFamily, SocketType.Dgram, ProtocolType.Udp))
                                 {
                                     socket.Connect(remote);
-                                    LocalAddress = (IPEndPoint)socket.LocalEndPoint;
+                                    LocalAddress = new IPEndPoint(((IPEndPoint)socket.LocalEndPoint).Address, Group.LocalAddress.Port);
                                 }
                             }
                         }
@@ -1099,17 +1095,17 @@ namespace NatTraversal
                 return !hasErrors;
             }
 
-            protected override void OnHandshakeDone(bool success)
+            protected override void StateChanged(bool success)
             {
                 Detector.OnSessionConnected(this);
             }
 
-            protected override void OnClosed()
+            protected override void Removed()
             {
                 Detector.OnSessionClosed(this);
             }
 
-            protected override void OnMessage(NatMessage message, bool reliable)
+            protected override void StatusHandler(DxComMessage message, bool reliable)
             {
                 Detector.OnSessionMessage(this, message);
             }
@@ -1130,14 +1126,14 @@ namespace NatTraversal
 
             public void SendNaReport()
             {
-                NatMessage message = new NatMessage(ConnectionStage.Binding);
-                message.SetCommand("na-report");
-                message.GetArgs().Add("0");
+                DxComMessage message = new DxComMessage(DxComMessageType.Status);
+                message.Action = "na-report";
+                message.Params.Add("0");
                 ReportSentTime = Timestamp.Now();
                 this.StartQuery();
                 try
                 {
-                    Send(message, true, 0);
+                    Submit(message, true, 0);
                 }
                 catch { }
             }
@@ -1165,7 +1161,7 @@ namespace NatTraversal
             Done = 3,
         }
 
-        public delegate void StatusCallback(NatResult result);
+        public delegate void StatusCallback(DxNatTesterState result);
 
         public delegate void LogCallback(LogLevel level, string format, object[] args);
     }

@@ -225,7 +225,7 @@ namespace NatTraversal {
         public static PtrIntToPtrFunc GetStoreCtxExData;
         [Symbol(2, "X509_STORE_CTX_get_current_cert")]
         public static PtrFromPtrFunc GetStoreCurrentCert;
-        [Symbol(2, "X509_STORE_CTX_get_current_cert")]
+        [Symbol(2, "X509_NAME_add_entry_by_txt")]
         public static ReadBytesFunc GetStoreCurrentCertRaw;
         [Symbol(2, "X509_add_ext")]
         public static ReadWriteFunc AddX509Ext;

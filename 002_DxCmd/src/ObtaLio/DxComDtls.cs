@@ -185,10 +185,10 @@ namespace ObtaLio {
 					var priv_cert = a.PrivateCert;
 					cli = a.cli;
 					srv = a.srv;
-					if(cli != null && !wipe_all && (this._cred_client != null && cli.LocalCertificate.Thumbprint == this._cred_client.Certificate.Thumbprint || priv_cert != null && cli.LocalCertificate.Thumbprint == priv_cert.Thumbprint) && (opt == null || cli.CompatibleOptions(opt))) {
+					if(cli != null && !wipe_all && (this._cred_client != null && cli.LocalCertificate?.Thumbprint == this._cred_client.Certificate?.Thumbprint || priv_cert != null && cli.LocalCertificate.Thumbprint == priv_cert.Thumbprint) && (opt == null || cli.CompatibleOptions(opt))) {
 						cli = null;
 					}
-					if(srv != null && !wipe_all && (this._cred_client != null && srv.LocalCertificate.Thumbprint == this._cred_server.Certificate.Thumbprint || priv_cert != null && srv.LocalCertificate.Thumbprint == priv_cert.Thumbprint) && (opt == null || srv.CompatibleOptions(opt))) {
+					if(srv != null && !wipe_all && (this._cred_server != null && srv.LocalCertificate?.Thumbprint == this._cred_server.Certificate?.Thumbprint || priv_cert != null && srv.LocalCertificate.Thumbprint == priv_cert.Thumbprint) && (opt == null || srv.CompatibleOptions(opt))) {
 						srv = null;
 					}
 				}

@@ -17,9 +17,7 @@ namespace DxCmd.Commands.Cli
                 Encrypt,
                 Find,
                 Invoke,
-#if NAT_TRAVERSAL
                 TestNat,
-#endif
 #if DXCOM_VERSION_PROBE
                 TestConnection,
 #endif
@@ -283,7 +281,6 @@ namespace DxCmd.Commands.Cli
             return cmd;
         }
 
-#if NAT_TRAVERSAL // DxNatTester is 001's NatDetector, which is not in the build yet
         [Products(Product.All)]
         static DxCommand TestNat()
         {
@@ -294,12 +291,13 @@ namespace DxCmd.Commands.Cli
 
             cmd.SetHandler((verbosity) =>
             {
-                Console.WriteLine("Result: {0}", DxNatTester.NatTypeString(DxNatTester.RunNatTest(verbosity ? new DxNatTester.OnLog((DxComLogSeverity _, string format, object[] args) => Console.WriteLine(format, args)) : null)));
+                string agent = Environment.GetEnvironmentVariable("DXE_NAT_AGENT"); // host[:port] of the NAT agent, else natagent.example
+                if (!string.IsNullOrEmpty(agent)) NatTraversal.NatDetector.SetDefaultServer(agent);
+                Console.WriteLine("Result: {0}", NatTraversal.NatDetector.DescribeResult(NatTraversal.NatDetector.RunNatTest(verbosity ? new NatTraversal.NatDetector.LogCallback((NatTraversal.LogLevel _, string format, object[] args) => Console.WriteLine(format, args)) : null)));
             }, verbosityOpt);
 
             return cmd;
         }
-#endif
 
 #if DXCOM_VERSION_PROBE // ObtaLio's DxComEndpoint has no version probe (SubmitVersionProbe, IsLegacy) yet
         [Products(Product.All)]

@@ -1,0 +1,55 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace Tests.Nat;
+
+// dxcli cli test-nat run the way a user does, its NAT agent set by DXE_NAT_AGENT.
+public class TestNatTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("testnat").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    static ProcessStartInfo Dotnet(string dll, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return psi;
+    }
+
+    string TestNat(string agent)
+    {
+        var psi = Dotnet("dxcli.dll", "--cli-config", Path.Combine(_dir, "cli.json"), "cli", "test-nat", "-v");
+        psi.Environment["DXE_NAT_AGENT"] = agent;
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEnd() + err.Result;
+        p.WaitForExit();
+        return output;
+    }
+
+    [Fact]
+    public void OnLoopbackTheStandInAgentSeesNoNat()
+    {
+        using var agent = Process.Start(Dotnet("NatAgent.dll", "127.0.0.1", "0"))!;
+        try
+        {
+            string endpoint = agent.StandardOutput.ReadLine()!.Split(' ').Last(); // "NatAgent listening on 127.0.0.1:port"
+            string output = TestNat(endpoint);
+            Assert.Contains("DTLS completed with NAT agent " + endpoint, output);
+            Assert.Contains("Result: No NAT detected", output);
+        }
+        finally
+        {
+            agent.Kill();
+            agent.WaitForExit();
+        }
+    }
+
+    [Fact]
+    public void AnAgentNameThatDoesNotResolveIsReported()
+    {
+        Assert.Contains("Result: Test failed: Unable to resolve NAT agent using DNS", TestNat("nat-agent.invalid"));
+    }
+}
