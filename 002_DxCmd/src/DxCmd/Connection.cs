@@ -50,8 +50,8 @@ public static class Connection
         var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
         await socket.ConnectAsync(active.Target, active.DxlPort).WaitAsync(TimeSpan.FromMilliseconds(config.Timeout));
         var ep = new DxComSocketEndpoint(socket) { ValidateCertificate = GetTlsDelegate(config, active.Pubkeys) };
-        ep.StartTlsClient(config.Timeout);
         ep.StartAsync();
+        ep.StartTlsClient(config.Timeout);
         if (config.Passkey != null)
         {
             var login = await Submit(ep, "login", config.User, config.Passkey);
@@ -62,20 +62,22 @@ public static class Connection
         return ep;
     }
 
-    /// <summary>Checks the node's certificate against the pinned pubkey hashes; asks the user about a new one.</summary>
+    /// <summary>Checks the node's certificate against the pinned pubkey hashes; asks the user about a new one, unless
+    /// the prompt is bypassed: then the new one is trusted and saved.</summary>
     public static DxComSocketEndpoint.ValidateCertificateFunction GetTlsDelegate(ConnectionConfig config, List<string> pubkeys) =>
         (ep, cert, chain) =>
         {
-            if (config.BypassTls)
-                return true;
             var hash = Convert.ToBase64String(DxComSecurityContext.GetPublicKeyHash(cert));
             if (pubkeys != null && pubkeys.Contains(hash))
                 return true;
-            if (config.Background || Context.NonInteractive)
-                return false;
-            Console.WriteLine($"The {Context.Keyword.Node} presented an unknown TLS pubkey: {hash}");
-            if (!DxCmd.Commands.Shared.Prompt("Trust it and save it in the CLI configuration?"))
-                return false;
+            if (!config.BypassTls)
+            {
+                if (config.Background || Context.NonInteractive)
+                    return false;
+                Console.WriteLine($"The {Context.Keyword.Node} presented an unknown TLS pubkey: {hash}");
+                if (!DxCmd.Commands.Shared.Prompt("Trust it and save it in the CLI configuration?"))
+                    return false;
+            }
             Context.Config.Active.Pubkeys ??= [];
             Context.Config.Active.Pubkeys.Add(hash);
             return true;

@@ -15,9 +15,9 @@ namespace ObtaLio
 			var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
 			await socket.ConnectAsync(host, int.Parse(port));
 			var ep = new DxComSocketEndpoint(socket) { ValidateCertificate = validate };
+			ep.StartAsync();
 			if (useTls)
 				ep.StartTlsClient(30000);
-			ep.StartAsync();
 			var msg = new DxComMessage("get-session", DxComMessageType.Command);
 			msg.Params.Add(cookie);
 			var ctx = new DxComCommandContext(msg);

@@ -809,7 +809,7 @@ public class DxClusterInfo {
 		All = 0x03
 	}
 
-	internal static readonly GlobalSettingInfo[] KnownGlobalSettings = {
+	public static readonly GlobalSettingInfo[] KnownGlobalSettings = {
 		new GlobalSettingInfo {
 			ID = "timeout.ping",
 			Name = "PingTimeout",

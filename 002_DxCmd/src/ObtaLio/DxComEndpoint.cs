@@ -142,6 +142,22 @@ public abstract class DxComEndpoint : IDisposable
     }
   }
 
+  /** <summary>Action of the version probe; a node answers it with its DxCom protocol version.</summary> */
+  public const string VersionProbeAction = "dxcom-version";
+  public const int ProtocolVersion = 2;
+
+  /** <summary>True once the remote side refused the version probe: it speaks only the legacy protocol.</summary> */
+  public bool IsLegacy { get; private set; }
+
+  /** <summary>Ask the remote side for its protocol version; IsLegacy is set when the answer comes.</summary> */
+  public DxComCommandContext SubmitVersionProbe()
+  {
+    var ctx = new DxComCommandContext(new DxComMessage(VersionProbeAction, DxComMessageType.Command) { Params = { ProtocolVersion.ToString() } });
+    ctx.AddCompletionHandler((c, response) => IsLegacy = response != null && response.Status != 0);
+    SubmitCommand(ctx);
+    return ctx;
+  }
+
   /** <summary>Stop waiting for the responses of a command; it completes with no response.</summary> */
   public void AbortCommand(DxComCommandContext ctx)
   {

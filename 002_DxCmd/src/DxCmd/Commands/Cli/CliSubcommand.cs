@@ -20,9 +20,7 @@ namespace DxCmd.Commands.Cli
 #if NAT_TRAVERSAL
                 TestNat,
 #endif
-#if DXCOM_VERSION_PROBE
                 TestConnection,
-#endif
                 ConfigSubcommand,
                 DocumentationSubcommand
             );
@@ -301,7 +299,6 @@ namespace DxCmd.Commands.Cli
         }
 #endif
 
-#if DXCOM_VERSION_PROBE // ObtaLio's DxComEndpoint has no version probe (SubmitVersionProbe, IsLegacy) yet
         [Products(Product.All)]
         static DxCommand TestConnection()
         {
@@ -339,7 +336,6 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
-#endif
 
         [Products(Product.All)]
         static Subcommand ConfigSubcommand()

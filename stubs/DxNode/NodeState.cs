@@ -1,0 +1,101 @@
+// Part of the DxEnterprise management node stand-in (see Program.cs): the cluster's state as XML files in the data
+// folder. DxCluster.xml is read by DxClusterInfo (members, cluster passkey, OTPK, cluster global settings; each
+// <node> also carries this stand-in's enabled/frozen/license attributes), DxVhost.xml by DxVhostInfo (contacts,
+// policies, witnesses, SMTP, credentials through its CredentialStore, the other global settings), coordinators.xml
+// holds the coordinator of each role as get-coordinators answers it, sessions.xml the sign-in cookies.
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml;
+using ObtaLio;
+
+namespace DxNode;
+
+class NodeState
+{
+    public readonly string Folder, Name;
+    public readonly X509Certificate2 Certificate;
+    public readonly XmlDocument Cluster, Vhost, Coordinators, Sessions;
+
+    public NodeState(string folder, string name, string passkey)
+    {
+        Folder = Path.GetFullPath(folder);
+        Name = name.ToUpperInvariant();
+        Directory.CreateDirectory(Folder);
+        var pfx = Path.Combine(Folder, "node.pfx");
+        if (!File.Exists(pfx))
+            File.WriteAllBytes(pfx, DxComSecurityContext.CreateSelfSignedCertificate("DxNode", Name, RSA.Create(2048)).Export(X509ContentType.Pfx));
+        Certificate = X509CertificateLoader.LoadPkcs12FromFile(pfx, null, X509KeyStorageFlags.Exportable);
+        var hash = Convert.ToBase64String(DxComSecurityContext.GetPublicKeyHash(Certificate));
+        var secret = string.IsNullOrEmpty(passkey) ? "" : $"<secret>{Common.Encrypt(passkey)}</secret>";
+        Cluster = Load("DxCluster.xml", $"<rss><nodes><node name=\"{Name}\" ip=\"127.0.0.1\" hostname=\"{Environment.MachineName}\" pubkey_hash=\"{hash}\" " +
+            $"status=\"Active\" role=\"coordinator\" os=\"Linux\" version=\"{Commands.Version}\" /></nodes>{secret}<clusterid>{Guid.NewGuid()}</clusterid></rss>");
+        Vhost = Load("DxVhost.xml", "<rss />");
+        Coordinators = Load("coordinators.xml", $"<result><coord name=\"cluster\" node=\"{Name}\" /><coord name=\"app\" node=\"{Name}\" />" +
+            $"<coord name=\"stor\" node=\"{Name}\" /></result>");
+        Sessions = Load("sessions.xml", "<sessions />");
+    }
+
+    XmlDocument Load(string file, string initial)
+    {
+        var doc = new XmlDocument();
+        var path = Path.Combine(Folder, file);
+        if (File.Exists(path))
+            doc.Load(path);
+        else
+        {
+            doc.LoadXml(initial);
+            doc.Save(path);
+        }
+        return doc;
+    }
+
+    /// <summary>Writes the documents back to their files.</summary>
+    public void Save()
+    {
+        Cluster.Save(Path.Combine(Folder, "DxCluster.xml"));
+        Vhost.Save(Path.Combine(Folder, "DxVhost.xml"));
+        Coordinators.Save(Path.Combine(Folder, "coordinators.xml"));
+        Sessions.Save(Path.Combine(Folder, "sessions.xml"));
+    }
+
+    public DxClusterInfo ClusterInfo => DxClusterInfo.Load(Cluster);
+    public DxVhostInfo VhostInfo => DxVhostInfo.Load(Vhost);
+
+    /// <summary>Applies a change made on the DxClusterInfo model to DxCluster.xml.</summary>
+    public void Merge(DxClusterInfo info) => info.MergeToXml(Cluster);
+
+    /// <summary>The &lt;node&gt; element of a cluster member; empty names this node.</summary>
+    public XmlElement Node(string name)
+    {
+        name = string.IsNullOrEmpty(name) ? Name : name.ToUpperInvariant();
+        return Cluster.SelectSingleNode($"/rss/nodes/node[@name='{name}']") as XmlElement
+            ?? throw new CommandResultException("{0} is not a member of this cluster.", name);
+    }
+
+    /// <summary>A top-level container of DxVhost.xml, made when missing.</summary>
+    public XmlElement VhostContainer(string name)
+    {
+        if (Vhost.DocumentElement.SelectSingleNode(name) is XmlElement e)
+            return e;
+        return (XmlElement)Vhost.DocumentElement.AppendChild(Vhost.CreateElement(name));
+    }
+
+    public static XmlElement Element(XmlDocument doc, string name, params (string name, string value)[] attrs)
+    {
+        var e = doc.CreateElement(name);
+        foreach (var (n, v) in attrs)
+            if (!string.IsNullOrEmpty(v))
+                e.SetAttribute(n, v);
+        return e;
+    }
+
+    /// <summary>XML written by one of ObtaLio's writers, as a command's answer.</summary>
+    public static string Write(Action<XmlWriter> write)
+    {
+        var sb = new StringBuilder();
+        using (var w = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true, Indent = true }))
+            write(w);
+        return sb.ToString();
+    }
+}

@@ -1,0 +1,73 @@
+// Stand-in for the DxEnterprise management node: the service of a cluster node that dxcli (DxCom over TLS/TCP, port
+// 7979) and the web admin talk to. That service commands the other machines of a cluster and is not part of this
+// source. This plain stand-in, built on ObtaLio's DxCom classes, listens on 127.0.0.1, answers the sign-in (version
+// probe, login, get-producttype, get-session, delete-session) and applies each command to the cluster's state, kept in
+// XML files in its data folder (NodeState.cs) in the formats of ObtaLio's parsers; Commands.cs maps command names to
+// their handlers. Licence activation is always refused.
+// Settings (argument, else environment): --port/DXNODE_PORT (7979; 0 picks a free port), --data/DXNODE_DATA (folder
+// of the state, ./dxnode-data), --name/DXNODE_NAME (this node's name, the host name), --passkey/DXNODE_PASSKEY (the
+// cluster passkey written on the first start).
+using System.Net;
+using System.Net.Sockets;
+using ObtaLio;
+
+namespace DxNode;
+
+static class Program
+{
+    static string Setting(string[] args, string name, string env, string fallback)
+    {
+        int i = Array.IndexOf(args, "--" + name);
+        return i >= 0 && i + 1 < args.Length ? args[i + 1] : Environment.GetEnvironmentVariable(env) ?? fallback;
+    }
+
+    static void Main(string[] args)
+    {
+        var state = new NodeState(Setting(args, "data", "DXNODE_DATA", "dxnode-data"),
+            Setting(args, "name", "DXNODE_NAME", Environment.MachineName), Setting(args, "passkey", "DXNODE_PASSKEY", null));
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, int.Parse(Setting(args, "port", "DXNODE_PORT", "7979"))));
+        listener.Listen(16);
+        Console.WriteLine($"DxNode {state.Name} listening on {listener.LocalEndPoint}, state in {state.Folder}");
+        for (;;)
+        {
+            var sock = listener.Accept();
+            try { new Session(state, sock); }
+            catch (Exception e) { Console.Error.WriteLine(e.Message); sock.Dispose(); }
+        }
+    }
+}
+
+/// <summary>One client connection: TLS server endpoint, and who signed in on it.</summary>
+class Session
+{
+    public readonly NodeState State;
+    public string User, Cookie;
+
+    public Session(NodeState state, Socket sock)
+    {
+        State = state;
+        var ep = new DxComSocketEndpoint(sock, new DxComCipherConfig(state.Certificate));
+        ep.CommandReceived += OnCommand;
+        ep.PrepareStartTlsServer();
+        ep.StartTlsServer();
+        ep.StartAsync();
+    }
+
+    void OnCommand(DxComCommandContext cmd)
+    {
+        try
+        {
+            cmd.Complete(0, Commands.Run(this, cmd.msg.Action, cmd.msg.Params));
+        }
+        catch (CommandResultException e)
+        {
+            var r = e.GetResult();
+            cmd.Complete(r.Status, r.Params.ToArray());
+        }
+        catch (Exception e)
+        {
+            cmd.Complete(1, e.Message);
+        }
+    }
+}
