@@ -12,7 +12,7 @@ namespace DxNode;
 
 static class Commands
 {
-    public static readonly string Version = typeof(DxComEndpoint).Assembly.GetName().Version.ToString();
+    public static readonly string Version = typeof(Commands).Assembly.GetName().Version.ToString();
     const string Product = "DxEnterprise";
 
     delegate string Handler(Session s, List<string> p);
@@ -380,7 +380,7 @@ static class Commands
     static string SetSmtp(Session s, List<string> p)
     {
         s.State.VhostInfo.GetCredential(Arg(p, 6), Arg(p, 3));
-        var smtp = Element(s.State.Vhost, "smtp", ("server", Arg(p, 0)), ("port", Arg(p, 1)), ("email", Arg(p, 2)), ("user", Arg(p, 6)), ("pwd", Arg(p, 3)), ("protocol", Arg(p, 4)));
+        var smtp = Element(s.State.Vhost, "smtp", ("server", Arg(p, 0)), ("port", Arg(p, 1)), ("email", Arg(p, 2)), ("user", Arg(p, 6)), ("password", Arg(p, 3)), ("protocol", Arg(p, 4)));
         var old = s.State.VhostContainer("smtp");
         old.ParentNode.ReplaceChild(smtp, old);
         return $"SMTP server {Arg(p, 0)} is set.";

@@ -86,7 +86,7 @@ public static class Connection
     static async Task<DxComMessage> Submit(DxComEndpoint ep, string action, params string[] args)
     {
         var msg = new DxComMessage(action, DxComMessageType.Command);
-        msg.Params.AddRange(args);
+        msg.Params.AddRange(args.Select(a => a ?? "")); // an option left out goes as an empty parameter
         var ctx = new DxComCommandContext(msg);
         ep.SubmitCommand(ctx);
         return await ctx;

@@ -256,7 +256,7 @@ namespace ObtaLio {
                     if (server != null && int.TryParse(server, out i)) {
                         s.Port = i;
                     }
-                    s.Cred = GetTempCredential(xr.GetAttribute("user"), xr.GetAttribute("pwd"));
+                    s.Cred = GetTempCredential(xr.GetAttribute("user"), xr.GetAttribute("password"));
                     s.Email = xr.GetAttribute("email");
                     s.Protocol = xr.GetAttribute("protocol");
                     foreach (var n in EnumerateChildren(xr)) {
