@@ -88,7 +88,7 @@ namespace DxCmd
 
             DxVhostInfo.PolicyId policyId = new DxVhostInfo.PolicyId(policy, guid.ToUpper());
 
-            (await GetDxVhostInfo()).TryGetPolicy(policyId, out DxVhostInfo.PolicyRecord rec);
+            (await Vhosts).TryGetPolicy(policyId, out DxVhostInfo.PolicyRecord rec);
 
             return rec;
         }

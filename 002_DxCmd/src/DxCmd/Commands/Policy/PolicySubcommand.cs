@@ -67,7 +67,7 @@ namespace DxCmd.Commands.Policy
                     PolicyType.Notification => "FILTER",
                     _ => "",
                 };
-                await cmd.Run(trimmedPolicy, id);
+                return await cmd.Run(trimmedPolicy, id);
             }, typeOpt, policyOpt);
             return cmd;
         }
@@ -88,7 +88,7 @@ namespace DxCmd.Commands.Policy
             DxOption<MessageFormat> formatOpt = new(Utils.GetAllFormats());
             cmd.Add(policyOpt);
             cmd.Add(formatOpt);
-            cmd.SetHandler(async (id, format) => { await cmd.Run(format, string.IsNullOrEmpty(id) ? 1 : 0, id); }, policyOpt, formatOpt);
+            cmd.SetHandler((id, format) => cmd.Run(format, string.IsNullOrEmpty(id) ? 1 : 0, id), policyOpt, formatOpt);
             return cmd;
         }
 
@@ -330,7 +330,7 @@ namespace DxCmd.Commands.Policy
                     
                     disabledResult is not null ? (!result.GetValue(disabledOpt)).ToString() : existingPolicy?.Enabled.ToString() ?? "True",
 
-                    (vhostResult is not null ? result.GetValue(vhostOpt)?.ToUpper() : existingPolicy?.Vhost) ?? throw new NullReferenceException(nameof(vhostOpt)),
+                    (vhostResult is not null ? result.GetValue(vhostOpt)?.ToUpper() : existingPolicy?.Vhost) ?? "", // none read back for a node (system constraint) policy
                     
 
                 }!;
