@@ -914,6 +914,7 @@ namespace ObtaLio
                     // 1.1.0 or above
                     OPENSSL_init_ssl(0x00200000UL /* LOAD_SSL_STRINGS */
                             | 0x00000002UL /* LOAD_CRYPTO_STRINGS */
+                            | 0x00080000UL /* NO_ATEXIT: a process that exits mid-handshake would crash in the cleanup */
                             , IntPtr.Zero);
                     _SSL_state = SSL_get_state;
                     OpenSSL.SSL_OP_NO_SSLv2 = 0; // undefined in openssl
