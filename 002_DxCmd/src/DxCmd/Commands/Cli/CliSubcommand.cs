@@ -400,7 +400,7 @@ namespace DxCmd.Commands.Cli
                 XmlDocument doc = new();
                 DxComCommandContext cmdCtx = new(new DxComMessage { Action = "get-cluster-nodes" });
                 ep.SubmitCommand(cmdCtx);
-                cmdCtx.Wait();
+                await cmdCtx; // a blocking wait here held the receive thread the answer needs
                 if (cmdCtx.final_response.Status == Utils.STATUS_SUCCESS)
                 {
                     doc.LoadXml(cmdCtx.final_response.Params[0]);

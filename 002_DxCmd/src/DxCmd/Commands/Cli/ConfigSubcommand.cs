@@ -120,7 +120,7 @@ namespace DxCmd.Commands.Cli
                         }
                         else
                         {
-                            Utils.WriteError($"Could not parse '{key}' as expected type '{num.GetType().FullName}'.");
+                            Utils.WriteError($"Could not parse '{value}' as expected type '{num.GetType().FullName}'.");
                             return 1;
                         }
                         break;
@@ -209,7 +209,7 @@ namespace DxCmd.Commands.Cli
                 {
                     Context.Config.Active = defaultConfig;
                     Context.Config.Saved?.Remove(defaultConfig);
-                    return Task.FromResult(DxCmdConfigFile.WriteConfig());
+                    return DxCmdConfigFile.WriteConfig();
                 }
                 else if (Context.Config.Saved != null)
                 {
@@ -218,7 +218,7 @@ namespace DxCmd.Commands.Cli
                         if (saved.Target.Equals(target, comp))
                         {
                             Context.Config.Saved.Remove(saved);
-                            return Task.FromResult(DxCmdConfigFile.WriteConfig());
+                            return DxCmdConfigFile.WriteConfig();
                         }
                     }
                     Utils.WriteError("Unable to find the specified configuration.");

@@ -299,7 +299,7 @@ class LicenseSubcommand : Subcommand
 	}
 
 	[Products(Product.All)]
-	private static DxCommand GetProduct() => new DxCommand("get-product", "Get the product name.", new[] { "get-producttype" }, hidden: true);
+	private static DxCommand GetProduct() => new DxCommand("get-product", "Get the product name.", new[] { "get-producttype" }, hidden: true, isDefault: true);
 
 	[Products(Product.DxEnterprise | Product.DxOdyssey)]
 	private static DxCommand List() => new DxCommand("list", $"List the licenses for all {Context.Keyword.Node}s in the {Context.Keyword.Cluster}.",
