@@ -69,8 +69,8 @@ class NodeState
     public XmlElement Node(string name)
     {
         name = string.IsNullOrEmpty(name) ? Name : name.ToUpperInvariant();
-        return Cluster.SelectSingleNode($"/rss/nodes/node[@name='{name}']") as XmlElement
-            ?? throw new CommandResultException("{0} is not a member of this cluster.", name);
+        return Cluster.SelectNodes("/rss/nodes/node").OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("name") == name)
+            ?? throw new CommandResultException(1, name + " is not a member of this cluster.");
     }
 
     /// <summary>A top-level container of DxVhost.xml, made when missing.</summary>
