@@ -18,9 +18,7 @@ namespace DxCmd.Commands.Cli
                 Find,
                 Invoke,
                 TestNat,
-#if DXCOM_VERSION_PROBE
                 TestConnection,
-#endif
                 ConfigSubcommand,
                 DocumentationSubcommand
             );
@@ -299,7 +297,6 @@ namespace DxCmd.Commands.Cli
             return cmd;
         }
 
-#if DXCOM_VERSION_PROBE // ObtaLio's DxComEndpoint has no version probe (SubmitVersionProbe, IsLegacy) yet
         [Products(Product.All)]
         static DxCommand TestConnection()
         {
@@ -337,7 +334,6 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
-#endif
 
         [Products(Product.All)]
         static Subcommand ConfigSubcommand()
@@ -402,7 +398,7 @@ namespace DxCmd.Commands.Cli
                 XmlDocument doc = new();
                 DxComCommandContext cmdCtx = new(new DxComMessage { Action = "get-cluster-nodes" });
                 ep.SubmitCommand(cmdCtx);
-                cmdCtx.Wait();
+                await cmdCtx; // a blocking wait here held the receive thread the answer needs
                 if (cmdCtx.final_response.Status == Utils.STATUS_SUCCESS)
                 {
                     doc.LoadXml(cmdCtx.final_response.Params[0]);
