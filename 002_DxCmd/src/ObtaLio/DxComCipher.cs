@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace ObtaLio
 {
-	abstract class DxComCipher : IDisposable
+	public abstract class DxComCipher : IDisposable
 	{
 		//
 		// Cipher implements ECB (stateless) and CBC (stream) encryption modes.
@@ -25,7 +25,7 @@ namespace ObtaLio
 		public abstract byte[] Decrypt(byte[] data, int offset, int paylen, out int enclen);
 	};
 
-	class DxComCipherAes : DxComCipher
+	public class DxComCipherAes : DxComCipher
 	{
 		private Aes _aes = null;
 		private Random _rng = null;

@@ -11,8 +11,8 @@ public class CertificateKey
 	public CertificateKey(byte[] data, string certificateName)
 	{
 		CertificateData = data;
-		Certificate=CertificateFactory.A("ObtaLio", certificateName, RsaKeyGenerator.GenerateKey(data, 2048));
-		this.EncodedCertificate = CertificateHelper.a(Certificate);
+		Certificate=DxComSecurityContext.CreateSelfSignedCertificate("ObtaLio", certificateName, RsaKeyGenerator.GenerateKey(data, 2048));
+		this.EncodedCertificate = Certificate.RawData;
 	}
 	public bool Matches(CertificateKey other)
 	{

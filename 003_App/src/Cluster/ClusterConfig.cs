@@ -15,391 +15,391 @@ namespace Cluster
         /// <summary>
         /// Array of known settings.
         /// </summary>
-        internal static readonly DxSettingDefinition[] SettingDefinitions = new[]
+        internal static readonly GlobalSettingInfo[] SettingDefinitions = new[]
         {
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "timeout.ping",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Timeouts",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Timeouts",
                 Description = "The timeout period for a successful ping before taking actions, in seconds.",
-                LegacyName = "PingTimeout",
+                Name = "PingTimeout",
                 DefaultValue = "9"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "timeout.form",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Timeouts",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Timeouts",
                 Description = "The timeout period for members to accept a group membership proposal, in seconds.",
-                LegacyName = "FormTimeout",
-                Deprecated = true,
+                Name = "FormTimeout",
+                Internal = true,
                 DefaultValue = "4"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "interval.keepalive",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Timeouts",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Timeouts",
                 Description = "The TCP keepalive interval to set on node-to-node TCP connections, in seconds.  TCP connections are deprecated in favor of UDP.",
-                LegacyName = "KeepaliveInterval",
-                Deprecated = true,
+                Name = "KeepaliveInterval",
+                Internal = true,
                 DefaultValue = "7200"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "relaybroadcast.enabled",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Broadcast Settings",
+                ID = "relaybroadcast.enabled",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Broadcast Settings",
                 Description = "Enable or Disable broadcast relay.",
-                LegacyName = "RelayBroadcast",
+                Name = "RelayBroadcast",
                 DefaultValue = "true"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "beacons.enabled",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "beacons.enabled",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Enable or Disable LAN beacons for finding peers.",
-                LegacyName = "Beacons",
+                Name = "Beacons",
                 DefaultValue = "true"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.agent",
-                TypeCode = "string",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.agent",
+                ValueType = "string",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "The comma delimited list of MatchMaking agents used to resolve cluster member servers across clouds.",
-                LegacyName = "NATMatchAgent",
+                Name = "NATMatchAgent",
                 DefaultValue = "match.example"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.enabled",
-                TypeCode = "bool",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.enabled",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Enable or Disable registration with MatchMaking agent.",
-                LegacyName = "NATEnabled",
+                Name = "NATEnabled",
                 DefaultValue = "false"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.dnsrefresh",
-                TypeCode = "int",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.dnsrefresh",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "DNS refresh interval for MatchMaking agent, in seconds.",
-                LegacyName = "NATDNSRefresh",
+                Name = "NATDNSRefresh",
                 DefaultValue = "1800"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.keepalive",
-                TypeCode = "int",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.keepalive",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Heartbeat interval for non-coordinator peers connected over NAT routes, in seconds.",
-                LegacyName = "NATKeepAlive",
+                Name = "NATKeepAlive",
                 DefaultValue = "30"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.randomport",
-                TypeCode = "string",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.randomport",
+                ValueType = "string",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Local UDP port to bind to for communication across NATs.  Can be " +
                               "0 or empty to choose a pseudorandom port based on the hostname, -1 to disable NAT " +
                               "endpoints and use the primary endpoints instead, or a specific integer port number.  " +
                               "A single value will apply to all members.  Use \"NODE1=12345,NODEX=0,NODEY=-1\" to " +
                               "specify settings for specific members.",
-                LegacyName = "NATRandomPort",
-                Deprecated = true,
+                Name = "NATRandomPort",
+                Internal = true,
                 DefaultValue = ""
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.cooldown.grace",
-                TypeCode = "int",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.cooldown.grace",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description =
                     "Time to wait without network contact before entering NAT cooldown period, in seconds.  Set to 0 to disable NAT cooldown.",
-                LegacyName = "NATCooldownGrace",
-                Deprecated = true,
+                Name = "NATCooldownGrace",
+                Internal = true,
                 DefaultValue = "300"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "nat.cooldown.wait",
-                TypeCode = "int",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "nat.cooldown.wait",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "NAT cooldown period length, in seconds.",
-                LegacyName = "NATCooldownWait",
-                Deprecated = true,
+                Name = "NATCooldownWait",
+                Internal = true,
                 DefaultValue = "300"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "natagent.heartbeat",
-                TypeCode = "int",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "natagent.heartbeat",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "How often members check in with MatchMaking agents, in seconds.",
-                LegacyName = "NATAgentHeartbeat",
+                Name = "NATAgentHeartbeat",
                 DefaultValue = "60"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "natagent.doubleping",
-                TypeCode = "int",
-                DataSType = "CLUST,NAT",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "natagent.doubleping",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,NAT",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "How often members issue a double-ping to MatchMaking agents, in seconds.",
-                LegacyName = "NATAgentDoublePing",
-                Deprecated = true,
+                Name = "NATAgentDoublePing",
+                Internal = true,
                 DefaultValue = "600"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "udp.bufsize",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "udp.bufsize",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "UDP socket buffer size, in bytes.",
-                LegacyName = "UDPBufSize",
+                Name = "UDPBufSize",
                 DefaultValue = "1048576"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "udp.rxbufsize",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "udp.rxbufsize",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "UDP socket receive buffer size, in bytes.",
-                LegacyName = "UDPRxBufSize",
-                Deprecated = true,
+                Name = "UDPRxBufSize",
+                Internal = true,
                 DefaultValue = "1048576"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "udp.txbufsize",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "udp.txbufsize",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "UDP socket transmit buffer size, in bytes.",
-                LegacyName = "UDPTxBufSize",
-                Deprecated = true,
+                Name = "UDPTxBufSize",
+                Internal = true,
                 DefaultValue = "1048576"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "udp.capture",
-                TypeCode = "string",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "udp.capture",
+                ValueType = "string",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Filename to save UDP packet captures to. Can be \"FILENAME.pcap\" to capture into " +
                               "FILENAME.pcap on all members, or \"NODE1=FILENAME.pcap,NODEX=otherfile.pcap\" to enable capture " +
                               "on select members.",
-                LegacyName = "UDPCapture",
-                Deprecated = true,
+                Name = "UDPCapture",
+                Internal = true,
                 DefaultValue = ""
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "dtls.options",
-                TypeCode = "string",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "dtls.options",
+                ValueType = "string",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "DTLS protocol options: <key>[=value][,<key>[=value]...]  Current recognized keys include \"minproto\" and " +
                               "\"maxproto\".  Recognized values include \"dtls1.0\" and \"dtls1.2\".",
-                LegacyName = "DTLSOptions",
-                Deprecated = true,
+                Name = "DTLSOptions",
+                Internal = true,
                 DefaultValue = ""
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "dtls.maxproto",
-                TypeCode = "string",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "dtls.maxproto",
+                ValueType = "string",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "[Deprecated] DTLS maximum protocol level to allow. Recognized values include " +
                               "\"dtls1.0\" and \"dtls1.2\".",
-                LegacyName = "DTLSMaxProto",
-                Deprecated = true,
+                Name = "DTLSMaxProto",
+                Internal = true,
                 DefaultValue = ""
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "debug.gmdelay",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "debug.gmdelay",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Enable delay debugging and stack trace capture for the DxCMonitor group manager thread.",
-                LegacyName = "GMDelayDebug",
-                Deprecated = true,
+                Name = "GMDelayDebug",
+                Internal = true,
                 DefaultValue = "false"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "debug.dtls",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "debug.dtls",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Enable additional logging for DTLS associations.",
-                LegacyName = "DTLSDebug",
-                Deprecated = true,
+                Name = "DTLSDebug",
+                Internal = true,
                 DefaultValue = "false"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "debug.natagent",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "debug.natagent",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Enable additional debugging for NAT Agent interactions.",
-                LegacyName = "NATAgentDebug",
-                Deprecated = true,
+                Name = "NATAgentDebug",
+                Internal = true,
                 DefaultValue = "false"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "fips.ignore",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "fips.ignore",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Do not raise alerts if DTLS is unavailable.",
-                LegacyName = "FIPSIgnore",
-                Deprecated = true,
+                Name = "FIPSIgnore",
+                Internal = true,
                 DefaultValue = "false"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "tunnel.connecttimeout",
-                TypeCode = "int",
-                DataSType = "CLUST,TUN",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "tunnel.connecttimeout",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,TUN",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Tunnel destination connection timeout, in seconds.",
-                LegacyName = "TunnelConnectTimeout",
+                Name = "TunnelConnectTimeout",
                 DefaultValue = "5"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "tunnel.maxpending",
-                TypeCode = "int",
-                DataSType = "CLUST,TUN",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "tunnel.maxpending",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,TUN",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "The maximum number of tunnels waiting to connect.",
-                LegacyName = "TunnelMaxPending",
+                Name = "TunnelMaxPending",
                 DefaultValue = "5"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "tunnel.bufsize",
-                TypeCode = "int",
-                DataSType = "CLUST,TUN",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "tunnel.bufsize",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,TUN",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "The maximum buffer size for tunnels in bytes.",
-                LegacyName = "TunnelBufSize",
+                Name = "TunnelBufSize",
                 DefaultValue = "1048576"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name = "client.heartbeat",
-                TypeCode = "int",
-                DataSType = "CLUST,TUN",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ID = "client.heartbeat",
+                ValueType = "int",
+                FeaturesRequired = "CLUST,TUN",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "The remote client heartbeat interval. How often the server checks the remote client connection for alive status, in seconds.",
-                LegacyName = "ClientHeartBeat",
+                Name = "ClientHeartBeat",
                 DefaultValue = "20",
-                RequireProducts = "DxEnterprise,DxOdyssey"
+                Products = "DxEnterprise,DxOdyssey"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "join.wait",
-                TypeCode = "int",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ValueType = "int",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "The length of time to wait for new members to join the group before responding to membership commands, in seconds.",
-                LegacyName = "JoinWait",
-                Deprecated = true,
+                Name = "JoinWait",
+                Internal = true,
                 DefaultValue = "5"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "membername.lookup",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Whether to perform hostname lookup on peer names to find addresses.",
-                LegacyName = "MemberNameLookup",
+                Name = "MemberNameLookup",
                 DefaultValue = "false"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "membername.alerts",
-                TypeCode = "bool",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ValueType = "bool",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "Whether to raise alerts for hostname lookup failures for peer names.",
-                LegacyName = "MemberNameAlerts",
+                Name = "MemberNameAlerts",
                 DefaultValue = "true"
             },
-            new DxSettingDefinition
+            new GlobalSettingInfo
             {
-                Name =
+                ID =
                     "membername.suffix",
-                TypeCode = "string",
-                DataSType = "CLUST",
-                DataSName = "dxcluster",
-                Section = "Networking",
+                ValueType = "string",
+                FeaturesRequired = "CLUST",
+                ServiceOwner = "dxcluster",
+                Category = "Networking",
                 Description = "List of suffixes to append when performing hostname lookup on members, delimited by commas (\",\").",
-                LegacyName = "MemberNameSuffix",
+                Name = "MemberNameSuffix",
                 DefaultValue = ""
             },
         };
@@ -583,7 +583,7 @@ namespace Cluster
                     int dpix = 0, port = 0;
                     var tq = q.Trim();
                     var entry = new NodeAddress();
-                    if (AppFiles.ParseEndpoint(tq, out entry.Endpoint, 0))
+                    if (Common.TryParseIPEndPoint(tq, out entry.Endpoint, 0))
                     {
                         entry.Kind = AddressKind.Endpoint;
                     }
@@ -847,7 +847,7 @@ namespace Cluster
                     }
 
                     IPEndPoint endpoint = null;
-                    if (ip != null) AppFiles.ParseEndpoint(ip, out endpoint, ret.Port);
+                    if (ip != null) Common.TryParseIPEndPoint(ip, out endpoint, ret.Port);
                     var memberInfo = new NodeEntry(cname);
                     memberInfo.Addresses = parsedIps;
                     memberInfo.Endpoint = endpoint;

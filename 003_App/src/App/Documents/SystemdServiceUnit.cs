@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 using Tmds.DBus;
+using App.Caching;
 
 namespace App.Documents
 {
@@ -184,7 +185,7 @@ namespace App.Documents
                 var files = listTask.Result;
                 foreach (var file in files)
                 {
-                    string fileName = GetFileName(file.A);
+                    string fileName = GetFileName(file.Path);
                     if (fileName.Equals(templateName, StringComparison.OrdinalIgnoreCase))
                     {
                         string candidate = fileName.Substring(0, fileName.Length - 8);
@@ -303,7 +304,7 @@ namespace App.Documents
             var names = new List<string>();
             foreach (var file in listTask.Result)
             {
-                string fileName = GetFileName(file.A);
+                string fileName = GetFileName(file.Path);
                 if (fileName.EndsWith(".service") && fileName[fileName.Length - 9] != '@')
                     names.Add(fileName);
             }
@@ -411,7 +412,7 @@ namespace App.Documents
                         try
                         {
                             var commands = GetExecCommands();
-                            status = commands[0].cnc;
+                            status = commands[0].Timeout;
                         }
                         catch
                         {
@@ -495,14 +496,14 @@ namespace App.Documents
                 user = "root";
             return user;
         }
-        private R[] GetExecCommands(string propertyName = "ExecStart")
+        private NodeRecord[] GetExecCommands(string propertyName = "ExecStart")
         {
-            var commands = new List<R>();
+            var commands = new List<NodeRecord>();
             var entries = (IEnumerable)GetServiceProperty(propertyName);
             foreach (var entry in entries)
             {
                 var source = entry;
-                var command = new R();
+                var command = new NodeRecord();
                 var sourceFields = source.GetType().GetFields().GetEnumerator();
                 var targetFields = command.GetType().GetFields().GetEnumerator();
                 while (sourceFields.MoveNext() && targetFields.MoveNext())
@@ -529,7 +530,7 @@ namespace App.Documents
         public string GetExecPath()
         {
             var commands = GetExecCommands();
-            return commands[0].A;
+            return commands[0].Title;
         }
         public string[] GetExecArguments()
         {
@@ -537,7 +538,7 @@ namespace App.Documents
             if (commands == null || commands.Length == 0)
                 return new string[0];
 
-            var arguments = new List<string>(commands[0].cmy);
+            var arguments = new List<string>(commands[0].Aliases);
             arguments.RemoveAt(0);
             return arguments.ToArray();
         }

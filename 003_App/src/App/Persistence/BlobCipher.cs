@@ -15,7 +15,7 @@ namespace App.Persistence
     static Random rnd = new Random();
 
     public Guid KeyId;
-    public Cluster.MessageCipher Transform;
+    public ObtaLio.DxComCipher Transform;
     public byte[] Payload;
 
     /// <summary>
@@ -66,7 +66,7 @@ namespace App.Persistence
 
       KeyId = DeriveKeyId(salt);
 
-      Transform = new Encryption.AesMessageCipher(128, salt, rnd, blockCiper: false, compress: false);
+      Transform = new ObtaLio.DxComCipherAes(128, salt, rnd, false, false);
     }
 
     ~BlobCipher()
@@ -98,7 +98,7 @@ namespace App.Persistence
         ms = new MemoryStream();
         byte[] empty = new byte[4];
         ms.Write(empty, 0, empty.Length);
-        cs = Transform.CreateEncryptStream(ms);
+        cs = Transform.EncryptSetup(ms);
 
         byte[] bytes = Encoding.UTF8.GetBytes(s);
         cs.Write(bytes, 0, bytes.Length);

@@ -259,7 +259,7 @@ namespace App.Persistence
 			OutgoingMessageHandler handler = OutgoingMessage;
 			if (handler != null)
 			{
-				DxComMessage message = new DxComMessage(MessageFactory.Default);
+				DxComMessage message = new DxComMessage(DxComMessageType.Status);
 				message.Action = "disconnect";
 				handler(message);
 			}
@@ -273,9 +273,9 @@ namespace App.Persistence
 				reportGeneration = sharedState.Generation;
 				reportPending = true;
 			}
-			DxComMessage message = new DxComMessage(MessageFactory.Default);
+			DxComMessage message = new DxComMessage(DxComMessageType.Status);
 			message.Action = "na-report";
-			message.Parameters.Add(reportGeneration.Value.ToString());
+			message.Params.Add(reportGeneration.Value.ToString());
 			OutgoingMessage(message);
 		}
 
@@ -284,24 +284,24 @@ namespace App.Persistence
 			SequenceNumber generation = default(SequenceNumber);
 			SequenceNumber peerGeneration = default(SequenceNumber);
 			IPEndPoint endPoint = null;
-			if ((message.Parameters.Count >= 4 && uint.TryParse(message.Parameters[0], out generation.Value) && (string.IsNullOrEmpty(message.Parameters[1]) || AppFiles.TryParseEndPoint(message.Parameters[1], out endPoint, 0))) && (!string.IsNullOrEmpty(message.Parameters[2]) && message.Parameters[2].Length <= 16) && (message.MessageGuid.Equals(Guid.Empty) || message.Parameters.Count <= 4 || string.IsNullOrEmpty(message.Parameters[4])))
+			if ((message.Params.Count >= 4 && uint.TryParse(message.Params[0], out generation.Value) && (string.IsNullOrEmpty(message.Params[1]) || Common.TryParseIPEndPoint(message.Params[1], out endPoint, 0))) && (!string.IsNullOrEmpty(message.Params[2]) && message.Params[2].Length <= 16) && (message.CorrelationId.Equals(Guid.Empty) || message.Params.Count <= 4 || string.IsNullOrEmpty(message.Params[4])))
 			{
-				string groupAddress = message.Parameters[2];
-				string[] flags = message.Parameters[3].Split(',');
+				string groupAddress = message.Params[2];
+				string[] flags = message.Params[3].Split(',');
 				List<SequenceNumber> generations = new List<SequenceNumber>();
 				bool statusChanged = false;
 				bool groupChanged = false;
 				bool peersOutdated = false;
 				bool joined = false;
 				bool direct = flags.Contains("D");
-				if (message.Parameters.Count > 4 && !string.IsNullOrEmpty(message.Parameters[4]))
+				if (message.Params.Count > 4 && !string.IsNullOrEmpty(message.Params[4]))
 				{
-					string[] values = message.Parameters[4].Split(',');
+					string[] values = message.Params[4].Split(',');
 					foreach (string value in values)
 					{
 						if (!uint.TryParse(value, out peerGeneration.Value))
 						{
-							LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+							LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 							return false;
 						}
 						generations.Add(peerGeneration);
@@ -313,7 +313,7 @@ namespace App.Persistence
 				}
 				if (groupAddress != address && (record == null || (groupAddress != record.LeaderAddress && (record.ActiveMember == null || groupAddress != record.ActiveMember.address))))
 				{
-					if (message.MessageGuid.Equals(Guid.Empty))
+					if (message.CorrelationId.Equals(Guid.Empty))
 					{
 						SendUnregister(groupAddress);
 						LogInfo(6501, "NAT agent reported registered, unregistering");
@@ -325,16 +325,16 @@ namespace App.Persistence
 						statusChanged = false;
 					}
 				}
-				if (!message.MessageGuid.Equals(Guid.Empty))
+				if (!message.CorrelationId.Equals(Guid.Empty))
 				{
 					if (record == null)
 					{
-						JoinRecord(message.MessageGuid);
+						JoinRecord(message.CorrelationId);
 					}
-					else if (!record.GroupId.Equals(message.MessageGuid))
+					else if (!record.GroupId.Equals(message.CorrelationId))
 					{
 						Leave();
-						JoinRecord(message.MessageGuid);
+						JoinRecord(message.CorrelationId);
 					}
 					confirmed = false;
 					statusChanged = true;
@@ -350,7 +350,7 @@ namespace App.Persistence
 				{
 					if (direct)
 					{
-						LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+						LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 					}
 					else if (record.IsDirect)
 					{
@@ -458,7 +458,7 @@ namespace App.Persistence
 				}
 				return true;
 			}
-			LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+			LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 			return false;
 		}
 
@@ -587,21 +587,21 @@ namespace App.Persistence
 			}
 			string target = ((record.LeaderAddress != null) ? record.LeaderAddress : record.ActiveMember.address);
 			bool requestPeers = !record.HasPeerList || record.PendingPeers != null;
-			DxComMessage message = new DxComMessage(MessageFactory.Default);
+			DxComMessage message = new DxComMessage(DxComMessageType.Status);
 			message.Action = "na-register";
-			message.Parameters.Add(record.ReportedGeneration.Value.ToString());
-			message.Parameters.Add(target!);
-			message.Parameters.Add(RegistrationTag.ToString());
+			message.Params.Add(record.ReportedGeneration.Value.ToString());
+			message.Params.Add(target!);
+			message.Params.Add(RegistrationTag.ToString());
 			if (!addressOnly && sharedState.Blobs[0] != null)
 			{
-				message.Parameters.Add(FormatBlobEntry(sharedState.Blobs[0].KeyId, !record.IsSynced, true, false, requestPeers, false));
+				message.Params.Add(FormatBlobEntry(sharedState.Blobs[0].KeyId, !record.IsSynced, true, false, requestPeers, false));
 				if (sharedState.Blobs[1] != null && sharedState.SecondaryName != null)
 				{
-					message.Parameters.Add(FormatBlobEntry(sharedState.Blobs[1].KeyId, !record.IsSynced, false, true, false, true));
+					message.Params.Add(FormatBlobEntry(sharedState.Blobs[1].KeyId, !record.IsSynced, false, true, false, true));
 				}
 				if (sharedState.Blobs[2] != null)
 				{
-					message.Parameters.Add(FormatBlobEntry(sharedState.Blobs[2].KeyId, !record.IsSynced, false, true, false, false));
+					message.Params.Add(FormatBlobEntry(sharedState.Blobs[2].KeyId, !record.IsSynced, false, true, false, false));
 				}
 				if (!record.IsSynced)
 				{
@@ -650,10 +650,10 @@ namespace App.Persistence
 				}
 				reportPending = true;
 			}
-			DxComMessage message = new DxComMessage(MessageFactory.Default);
+			DxComMessage message = new DxComMessage(DxComMessageType.Status);
 			message.Action = "na-unregister";
-			message.Parameters.Add(reportGeneration.Value.ToString());
-			message.Parameters.Add(target);
+			message.Params.Add(reportGeneration.Value.ToString());
+			message.Params.Add(target);
 			OutgoingMessage(message);
 		}
 
@@ -778,11 +778,11 @@ namespace App.Persistence
 
 		private void SendInvitation()
 		{
-			DxComMessage message = new DxComMessage(MessageFactory.Default);
+			DxComMessage message = new DxComMessage(DxComMessageType.Status);
 			message.Action = "";
-			message.Parameters.Add(invitationGeneration.Value.ToString());
-			message.Parameters.Add(address!);
-			message.Parameters.Add(invitationCipher.KeyId.ToString());
+			message.Params.Add(invitationGeneration.Value.ToString());
+			message.Params.Add(address!);
+			message.Params.Add(invitationCipher.KeyId.ToString());
 			if (sharedState.Name != null)
 			{
 				message.Attachments = new List<byte[]>();
@@ -812,9 +812,9 @@ namespace App.Persistence
 		{
 			SequenceNumber statusGeneration = default(SequenceNumber);
 			SequenceNumber peerGeneration = default(SequenceNumber);
-			if (message.Parameters.Count < 5 || !uint.TryParse(message.Parameters[0], out statusGeneration.Value) || !int.TryParse(message.Parameters[1], out var registeredFlag) || !uint.TryParse(message.Parameters[2], out peerGeneration.Value) || !int.TryParse(message.Parameters[3], out var totalCount) || !int.TryParse(message.Parameters[4], out var offset) || registeredFlag < 0 || totalCount < 0 || offset < 0 || peerGeneration.Value == 0 || (totalCount > 0 && (message.Attachments == null || message.Attachments.Count <= 0 || offset + message.Attachments.Count > totalCount || message.Parameters.Count != message.Attachments.Count + 5)))
+			if (message.Params.Count < 5 || !uint.TryParse(message.Params[0], out statusGeneration.Value) || !int.TryParse(message.Params[1], out var registeredFlag) || !uint.TryParse(message.Params[2], out peerGeneration.Value) || !int.TryParse(message.Params[3], out var totalCount) || !int.TryParse(message.Params[4], out var offset) || registeredFlag < 0 || totalCount < 0 || offset < 0 || peerGeneration.Value == 0 || (totalCount > 0 && (message.Attachments == null || message.Attachments.Count <= 0 || offset + message.Attachments.Count > totalCount || message.Params.Count != message.Attachments.Count + 5)))
 			{
-				LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+				LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 				return false;
 			}
 			if (record == null)
@@ -890,7 +890,7 @@ namespace App.Persistence
 				{
 					foreach (byte[] attachment in message.Attachments)
 					{
-						record.PendingPeers[message.Parameters[parameterIndex++]] = DecodeBlob(attachment);
+						record.PendingPeers[message.Params[parameterIndex++]] = DecodeBlob(attachment);
 					}
 				}
 				if (record.PendingPeers.Count == record.PendingCount)
@@ -940,16 +940,16 @@ namespace App.Persistence
 		{
 			SequenceNumber previousGeneration = default(SequenceNumber);
 			SequenceNumber newGeneration = default(SequenceNumber);
-			if (message.Parameters.Count < 3 || !System.Guid.TryParse(message.Parameters[0], out var groupId) || !uint.TryParse(message.Parameters[1], out previousGeneration.Value) || !uint.TryParse(message.Parameters[2], out newGeneration.Value))
+			if (message.Params.Count < 3 || !System.Guid.TryParse(message.Params[0], out var groupId) || !uint.TryParse(message.Params[1], out previousGeneration.Value) || !uint.TryParse(message.Params[2], out newGeneration.Value))
 			{
-				LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+				LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 				return false;
 			}
-			int extraCount = message.Parameters.Count - 3;
+			int extraCount = message.Params.Count - 3;
 			int eventCount = extraCount / 2;
 			if (extraCount % 2 != 0 || (eventCount > 0 && (previousGeneration == newGeneration || message.Attachments == null || message.Attachments.Count < eventCount)) || (eventCount == 0 && previousGeneration != newGeneration))
 			{
-				LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+				LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 				return false;
 			}
 			if (!(sharedState.Blobs[0] != null && sharedState.Blobs[0].KeyId.Equals(groupId) && record != null))
@@ -968,10 +968,10 @@ namespace App.Persistence
 				while (eventIndex < eventCount)
 				{
 					int eventKind;
-					string peerName = message.Parameters[parameterIndex];
-					if (!int.TryParse(message.Parameters[parameterIndex + 1], out eventKind) || eventKind < 0 || eventKind > 2)
+					string peerName = message.Params[parameterIndex];
+					if (!int.TryParse(message.Params[parameterIndex + 1], out eventKind) || eventKind < 0 || eventKind > 2)
 					{
-						LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+						LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 					}
 					else
 					{
@@ -1065,15 +1065,15 @@ namespace App.Persistence
 		private bool HandleInvitation(DxComMessage message)
 		{
 			SequenceNumber generation = new SequenceNumber(0u);
-			if (message.Parameters.Count < 2 || (!string.IsNullOrEmpty(message.Parameters[0]) && !uint.TryParse(message.Parameters[0], out generation.Value)) || !System.Guid.TryParse(message.Parameters[1], out var keyId) || message.Attachments == null || message.Attachments.Count < 1)
+			if (message.Params.Count < 2 || (!string.IsNullOrEmpty(message.Params[0]) && !uint.TryParse(message.Params[0], out generation.Value)) || !System.Guid.TryParse(message.Params[1], out var keyId) || message.Attachments == null || message.Attachments.Count < 1)
 			{
-				LogError(6500, "NAT agent sent malformed message: {0}", message.ToShortString());
+				LogError(6500, "NAT agent sent malformed message: {0}", message.ToString());
 				return false;
 			}
 			bool secondary = false;
 			bool personal;
 			BlobCipher cipher;
-			if (!string.IsNullOrEmpty(message.Parameters[0]))
+			if (!string.IsNullOrEmpty(message.Params[0]))
 			{
 				if (invitationCipher == null || !keyId.Equals(invitationCipher.KeyId) || invitationGeneration != generation)
 				{

@@ -121,7 +121,7 @@ namespace App.Persistence
 
         protected virtual void LogTestMessage()
         {
-            WriteLog(10000, b.A, "Test");
+            WriteLog(10000, b.Information, "Test");
         }
 
         protected virtual void OnShutdown()
@@ -174,12 +174,12 @@ namespace App.Persistence
 
         private void OnAssertFailed(string stackTrace, string message, string detailMessage)
         {
-            WriteLog(1001, b.B, "Assertion failed: {0}\n{1}", message, stackTrace);
+            WriteLog(1001, b.Error, "Assertion failed: {0}\n{1}", message, stackTrace);
         }
 
         private void OnAssertFailed(string stackTrace, string message, string detailMessage, string errorSource)
         {
-            WriteLog(1001, b.B, "Assertion failed: {0}\n{1}", message, stackTrace);
+            WriteLog(1001, b.Error, "Assertion failed: {0}\n{1}", message, stackTrace);
         }
 
         private void OnTerminationSignal(PosixSignalContext context)
@@ -210,7 +210,7 @@ namespace App.Persistence
                 {
                     try
                     {
-                        D.a(capabilities);
+                        ObtaLio.PosixCapabilities.ApplyToProcess(capabilities);
                     }
                     catch (Exception ex)
                     {
@@ -287,18 +287,20 @@ namespace App.Persistence
                     return true;
 
                 default:
-                    return false;
+                    PrintUsage();
+                    return true;
             }
 
             while (index < args.Length)
             {
-                string option = args[index].ToString().ToLower().Substring(0, 2);
+                string option = args[index].ToString().ToLower();
+                option = option.Substring(0, Math.Min(2, option.Length));
 
                 switch (option)
                 {
                     case "-f":
                     case "/f":
-                        B.buq = true;
+                        IsConsoleMode = true;
                         break;
 
                     case "-u":

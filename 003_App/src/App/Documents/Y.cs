@@ -1,0 +1,18 @@
+using System.Diagnostics;
+
+namespace App.Documents
+{
+    /// <summary>
+    /// A point in time on the monotonic clock, in milliseconds (006 names it Timestamp).
+    /// </summary>
+    internal struct Y
+    {
+        private long ms;
+
+        public static Y A() => new Y { ms = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency };
+
+        public static Y operator +(Y t, int milliseconds) => new Y { ms = t.ms + milliseconds };
+        public static bool operator >(Y a, Y b) => a.ms > b.ms;
+        public static bool operator <(Y a, Y b) => a.ms < b.ms;
+    }
+}
