@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml;
+using AlertSync;
+using ObtaLio;
+using Xunit;
+
+namespace Tests.DxCluster;
+
+public class DxClusterTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("dxcluster").FullName;
+    readonly List<Process> _started = new();
+
+    public void Dispose()
+    {
+        foreach (var p in _started)
+            if (!p.HasExited) { p.Kill(); p.WaitForExit(); }
+        Directory.Delete(_dir, true);
+    }
+
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    Process Start(string stdin, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = stdin != null, WorkingDirectory = _dir };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Environment["DXE_CONFIG_DIR"] = _dir;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+        var p = Process.Start(psi)!;
+        _started.Add(p);
+        if (stdin != null) { p.StandardInput.Write(stdin); p.StandardInput.Close(); }
+        return p;
+    }
+
+    // One node on 127.0.0.1 from DxCluster.xml in the work directory; returns the process and its DxCom endpoint.
+    (Process, IPEndPoint) RunNode()
+    {
+        int port = FreePort();
+        File.WriteAllText(Path.Combine(_dir, "DxCluster.xml"),
+            $"<cluster><nodes><node name=\"{Dns.GetHostName()}\" ip=\"127.0.0.1\"/></nodes><udpport>{port}</udpport>" +
+            "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid></cluster>");
+        var p = Start(null, "run-service", "-f");
+        string line = p.StandardOutput.ReadLine();
+        Assert.Contains($"listening on 127.0.0.1:{port}", line);
+        return (p, new IPEndPoint(IPAddress.Loopback, port));
+    }
+
+    static DxComSocketEndpoint Connect(IPEndPoint ep)
+    {
+        var sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        sock.Connect(ep);
+        var client = new DxComSocketEndpoint(sock);
+        client.StartAsync();
+        return client;
+    }
+
+    [Fact]
+    public void RunServiceServesUntilSigterm()
+    {
+        var (p, ep) = RunNode();
+        using (var client = Connect(ep))
+        {
+            var ctx = new DxComCommandContext(new DxComMessage("no-such-command", DxComMessageType.Command));
+            client.SubmitCommand(ctx);
+            ctx.Wait(5000);
+            Assert.Equal(1, ctx.final_response.Status);
+        }
+        Process.Start("kill", ["-TERM", p.Id.ToString()]).WaitForExit();
+        Assert.True(p.WaitForExit(10000));
+        Assert.Equal(0, p.ExitCode);
+        Assert.Contains("Stopped", p.StandardOutput.ReadToEnd());
+    }
+
+    [Fact]
+    public void AdminClientGetsTheAlertsALocalServiceRaised()
+    {
+        var (_, ep) = RunNode();
+        using var service = Connect(ep);
+        service.Submit(new AlertMessage("DiskFull", "node1", "raised", 3, "/var is full", DateTime.Now));
+        using var admin = Connect(ep);
+        string alerts = null;
+        for (int i = 0; i < 50 && (alerts == null || !alerts.Contains("DiskFull")); i++, Thread.Sleep(100))
+        {
+            var ctx = new DxComCommandContext(new DxComMessage("get-alerts", DxComMessageType.Command));
+            admin.SubmitCommand(ctx);
+            ctx.Wait(5000);
+            alerts = ctx.final_response.Params[0];
+        }
+        var xd = new XmlDocument();
+        xd.LoadXml(alerts);
+        var alert = (XmlElement)xd.SelectSingleNode("/alerts/alert");
+        Assert.Equal("DiskFull", alert.FirstChild.Value);
+        Assert.Equal("node1", alert["host"].InnerText);
+        Assert.Equal("/var is full", alert["info"].InnerText);
+    }
+
+    [Fact]
+    public void FormatXmlIndentsStdin()
+    {
+        var p = Start("<a><b x=\"1\"/></a>", "format-xml");
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.Contains("<a>\n  <b x=\"1\" />\n</a>", output);
+    }
+
+    [Fact]
+    public void UnknownArgumentPrintsTheUsage()
+    {
+        var p = Start(null, "--help");
+        string output = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(10000));
+        Assert.StartsWith("Usage: dxcluster", output);
+        Assert.Contains("run-service", output);
+    }
+}
