@@ -1,7 +1,8 @@
 // Stand-in for systemd's D-Bus API (org.freedesktop.systemd1), for machines where systemd is not PID 1.
 // It serves the Manager, Unit and Service members that DxEnterprise's unit control calls, on the bus named by
 // DBUS_SYSTEM_BUS_ADDRESS. Units are the *.service files of the directory given as the first argument; a unit's
-// ExecStart runs as a child process, so active/inactive/failed, Result and the exit status are real.
+// ExecStart (a command and its arguments, split at spaces) runs as a child process, so active/inactive/failed, Result
+// and the exit status are real; Type=oneshot units are activating until the command exits.
 using System.Diagnostics;
 using System.Text;
 using Tmds.DBus;
@@ -38,20 +39,24 @@ public class Unit : IUnit, IService
     public ObjectPath ObjectPath { get; set; }
 
     string ExecStart => System.IO.File.ReadAllLines(File).Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("ExecStart="))?.Substring(10) ?? "";
+    bool OneShot => System.IO.File.ReadAllLines(File).Select(l => l.Trim()).Contains("Type=oneshot");
     string User => System.IO.File.ReadAllLines(File).Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("User="))?.Substring(5) ?? "";
 
     public void Start()
     {
         lock (this)
         {
-            if (ActiveState == "active") return;
+            if (ActiveState == "active" || ActiveState == "activating") return;
             string[] argv = ExecStart.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var psi = new ProcessStartInfo(argv[0]);
             foreach (var a in argv.Skip(1)) psi.ArgumentList.Add(a);
             Process = Process.Start(psi);
             Process.EnableRaisingEvents = true;
             Process.Exited += (s, e) => Exited((Process)s);
-            ActiveState = "active"; SubState = "running"; Result = "success";
+            // a oneshot unit is activating until its command exits
+            if (OneShot) { ActiveState = "activating"; SubState = "start"; }
+            else { ActiveState = "active"; SubState = "running"; }
+            Result = "success";
         }
     }
 

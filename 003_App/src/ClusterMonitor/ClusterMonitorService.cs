@@ -10,6 +10,8 @@ using AlertSync;
 using App.Persistence;
 using Cluster;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace ClusterMonitor
 {
     /// <summary>

@@ -98,12 +98,12 @@ namespace App.Documents
         {
             get
             {
-                string activeState = (string)GetUnitProperty("ActiveState");
+                string activeState = (string)GetUnitProperty("UnitFileState");
                 return activeState == "disabled";
             }
             set
             {
-                string activeState = (string)GetUnitProperty("ActiveState");
+                string activeState = (string)GetUnitProperty("UnitFileState");
                 bool disabled = activeState == "disabled";
 
                 if (disabled != value)
@@ -125,7 +125,7 @@ namespace App.Documents
             get
             {
                 string fileState = (string)GetUnitProperty("UnitFileState");
-                return fileState == "active";
+                return fileState == "enabled";
             }
         }
         private string serviceName = string.Empty;
