@@ -31,7 +31,7 @@ namespace Cluster {
 				request = new RequestAwaiter(message);
 
 				try {
-					serviceChannel.Send(request);
+					serviceChannel.SubmitCommand(request);
 				}
 				catch (SocketException) {
 					request = null;
@@ -194,12 +194,12 @@ namespace Cluster {
 			{
 				DxComMessage message = command.Message;
 
-				if (message.Action() != "relay" || message.Parameters().Count < 7 || message.Parameters()[0] != record.Name)
+				if (message.Action != "relay" || message.Params.Count < 7 || message.Params[0] != record.Name)
 					continue;
 
-				string from = message.Parameters()[1];
-				string to = message.Parameters()[2];
-				string relaySyncId = message.Parameters()[5];
+				string from = message.Params[1];
+				string to = message.Params[2];
+				string relaySyncId = message.Params[5];
 
 				// Already converted to new group configuration or otherwise not in an expected state for conversion.
 				if (relaySyncId != oldSyncId || (from.StartsWith(".PEER") && to == ".COORD"))
@@ -220,14 +220,14 @@ namespace Cluster {
 
 				if (fromLost) {
 					from = ".LOST";
-					message.Parameters()[1] = from;
+					message.Params[1] = from;
 				}
 
 				if (command.IsMulticast && to == "*") {
 					if (command.UsesOldGroup && changed)
-						message.Parameters()[2] = oldList;
+						message.Params[2] = oldList;
 					else if (!command.UsesOldGroup && allKnown)
-						message.Parameters()[2] = newList;
+						message.Params[2] = newList;
 				}
 				else if (!toCoordinator && to != ".LOST") {
 					List<string> retainedTargets = new List<string>();
@@ -240,10 +240,10 @@ namespace Cluster {
 							retainedTargets.Add(target);
 
 					to = (retainedTargets.Any()) ? string.Join(",", retainedTargets) : ".LOST";
-					message.Parameters()[2] = to;
+					message.Params[2] = to;
 				}
 
-				message.Parameters()[5] = newSyncId;
+				message.Params[5] = newSyncId;
 
 				if (isTracing && (command.Source != null || from != ".LOST"))
 					Log("Updated relay command {0} from {1}: {2}", command.Id,
@@ -318,7 +318,7 @@ namespace Cluster {
 			int redirected = 0;
 			int timedOut = 0;
 
-			if (command.Message.Action() == "set-tunnel")
+			if (command.Message.Action == "set-tunnel")
 				return;
 
 			foreach (ClusterHooks target in command.Targets()) {
@@ -400,14 +400,14 @@ namespace Cluster {
 
 		void ApplyMembershipMessage(DxComMessage message) { // Processes a group membership announcement
 			// Make sure it's a valid service membership message:
-			if (message.Parameters().Count < 5)
+			if (message.Params.Count < 5)
 				throw new Exception(string.Format("Received invalid service membership message: {0}", message.ToString()));
 
-			string service = message.Parameters()[0];
-			string syncId = message.Parameters()[1];
-			string memberList = message.Parameters()[2];
-			string coordinator = message.Parameters()[3];
-			string others = message.Parameters()[4];
+			string service = message.Params[0];
+			string syncId = message.Params[1];
+			string memberList = message.Params[2];
+			string coordinator = message.Params[3];
+			string others = message.Params[4];
 
 			Dictionary<string, Member> members = new Dictionary<string, Member>();
 
@@ -462,11 +462,11 @@ namespace Cluster {
 
 		void ApplyMembershipCommit(DxComMessage message) { // Processes coordinator-generated group settings
 			// Is this service commit message well-formed?
-			if (message.Parameters().Count < 2)
+			if (message.Params.Count < 2)
 				throw new Exception(string.Format("Received invalid service membership commit message: {0}", message.ToString()));
 
-			string service = message.Parameters()[0];
-			string syncId = message.Parameters()[1];
+			string service = message.Params[0];
+			string syncId = message.Params[1];
 
 			// If we don't know the service, never mind:
 			if (!serviceGroups.TryGetValue(service, out RouteTable group)) {
@@ -539,9 +539,9 @@ namespace Cluster {
 			if (coordinatorMember != null)
 				coordinator = coordinatorMember.Name;
 
-			message.Parameters().Add(id);
-			message.Parameters().Add(list);
-			message.Parameters().Add(coordinator);
+			message.Params.Add(id);
+			message.Params.Add(list);
+			message.Params.Add(coordinator);
 		}
 
 		DxComMessage BuildSyncMessage(RouteTable group, ClusterOptions peer = null) { // Builds synchronization requests
@@ -553,10 +553,10 @@ namespace Cluster {
 			Trace.Assert(group.Service != null);
 			Trace.Assert(group.Service.IsClustered);
 			DxComMessage message = new DxComMessage();
-			message.SetAction("sync-svc");
-			message.Parameters().Add(group.Name);
-			message.Parameters().Add(group.Service.InstanceId);
-			message.Parameters().Add(group.Service.Generation.ToString());
+			message.Action = "sync-svc";
+			message.Params.Add(group.Name);
+			message.Params.Add(group.Service.InstanceId);
+			message.Params.Add(group.Service.Generation.ToString());
 
 			if (group.PendingMembers != null)
 				WriteMembers(message, group.PendingSyncId, group.PendingMembers, withFlags);
@@ -567,10 +567,10 @@ namespace Cluster {
 
 		void ApplySyncRequest(DxComMessage message, ClusterOptions peer) { // Processes incoming sync queries
 			int generation;
-			if (message.Parameters().Count < 6 || !int.TryParse(message.Parameters()[2], out generation))
+			if (message.Params.Count < 6 || !int.TryParse(message.Params[2], out generation))
 				throw new Exception("Invalid sync-svc request");
 
-			string service = message.Parameters()[0];
+			string service = message.Params[0];
 
 			ClusterTable session = null;
 			if (!syncSessions.TryGetValue(service, out session))
@@ -592,21 +592,21 @@ namespace Cluster {
 				session.Responses.Add(peer.Name, entry);
 			}
 
-			ServiceRecord state = new ServiceRecord(message.Parameters()[0]);
+			ServiceRecord state = new ServiceRecord(message.Params[0]);
 
-			string syncId = message.Parameters()[3];
-			string members = message.Parameters()[4];
-			string coordinator = message.Parameters()[5];
+			string syncId = message.Params[3];
+			string members = message.Params[4];
+			string coordinator = message.Params[5];
 
 			if (!string.IsNullOrEmpty(syncId)) {
 				state.SyncId = syncId;
 				state.Members = ParseMembers(state.Name, members, coordinator, true);
 			}
 
-			if (message.Parameters().Count >= 9) { //Does packet contain update fields?
-				string newSyncId = message.Parameters()[6];
-				string newMembers = message.Parameters()[7];
-				string newCoordinator = message.Parameters()[8];
+			if (message.Params.Count >= 9) { //Does packet contain update fields?
+				string newSyncId = message.Params[6];
+				string newMembers = message.Params[7];
+				string newCoordinator = message.Params[8];
 
 				if (!string.IsNullOrEmpty(newSyncId)) {
 					state.PendingSyncId = state.SyncId;
@@ -619,7 +619,7 @@ namespace Cluster {
 
 			entry.State = state;
 			entry.IsProcessed = false;
-			entry.Token = message.Parameters()[1];
+			entry.Token = message.Params[1];
 			entry.Generation = generation;
 			entry.Reply = null;
 		}
@@ -852,9 +852,9 @@ namespace Cluster {
 
 			string coordinator = null;
 			DxComMessage message = new DxComMessage();
-			message.SetAction("members");
-			message.Parameters().Add(record.Name);
-			message.Parameters().Add(syncId);
+			message.Action = "members";
+			message.Params.Add(record.Name);
+			message.Params.Add(syncId);
 
 			var members = new List<Member>((pending) ? record.PendingMembers.Values : record.Members.Values);
 			members.Sort(new MemberComparer());
@@ -874,15 +874,15 @@ namespace Cluster {
 			if (coordinator == null && names.Any())
 				throw new Exception("No coordinator specified");
 
-			message.Parameters().Add(string.Join(",", names));
-			message.Parameters().Add((coordinator != null) ? coordinator : "");
+			message.Params.Add(string.Join(",", names));
+			message.Params.Add((coordinator != null) ? coordinator : "");
 
 			names.Clear();
 			foreach (Member member in members)
 				if (!member.IsMember)
 					names.Add(member.Name);
 
-			message.Parameters().Add(string.Join(",", names));
+			message.Params.Add(string.Join(",", names));
 			return message;
 		}
 
@@ -894,12 +894,12 @@ namespace Cluster {
 				foreach (RouteTable group in serviceGroups.Values) {
 					if (group.Service != null && group.Service.Channel != null) {
 						DxComMessage reset = new DxComMessage();
-						reset.SetAction("reset");
-						reset.Parameters().Add(group.Name);
+						reset.Action = "reset";
+						reset.Params.Add(group.Name);
 
 						RequestAwaiter request = new RequestAwaiter(reset);
 						try {
-							group.Service.Channel.SendRequest(request);
+							group.Service.Channel.SubmitCommand(request);
 						}
 						catch
 						{
@@ -942,15 +942,15 @@ namespace Cluster {
 		}
 
 		// Applies a new cluster member list requested over the network.
-		void SetClusterMembers(RequestAwaiter request) {
-			ClusterConfig requested = ParseConfig(request.Request.Parameters()[0]);
+		internal void SetClusterMembers(RequestAwaiter request) {
+			ClusterConfig requested = ParseConfig(request.msg.Params[0]);
 			ClusterConfig current;
 
 			bool save = true;
 			bool skipValidation = true;
 			HashSet<IPEndPoint> newEndpoints = new HashSet<IPEndPoint>();
 
-			if (request.Request.Parameters().Count > 1 && int.TryParse(request.Request.Parameters()[1], out int flags)) {
+			if (request.msg.Params.Count > 1 && int.TryParse(request.msg.Params[1], out int flags)) {
 				save = ((flags & 1) == 0);
 				skipValidation = ((flags & 2) == 0);
 			}
@@ -964,10 +964,10 @@ namespace Cluster {
 						removed = false;
 
 				if (removed) {// The local node was removed from the cluster.
-					if (!lastRequestId.Equals(Guid.Empty) && lastRequestId.Equals(request.Request.MessageGuid()))
+					if (!lastRequestId.Equals(Guid.Empty) && lastRequestId.Equals(request.msg.CorrelationId))
 						return; // Avoid feedback due to 'redundant' events from broadcast
 
-					lastRequestId = request.Request.MessageGuid();
+					lastRequestId = request.msg.CorrelationId;
 					lock (stateLock) {
 						isRebuilding = true;
 					}
@@ -1001,7 +1001,7 @@ namespace Cluster {
 						}
 
 						try {
-							request.Fail(0, "Local node removed from cluster");
+							request.Complete(0, "Local node removed from cluster");
 						}
 						catch (SocketException) {
 							// Client's process/machine went down in the middle of the response.
@@ -1148,7 +1148,7 @@ namespace Cluster {
 				}
 			}
 
-			request.Fail(0, "Cluster members set");
+			request.Complete(0, "Cluster members set");
 		}
 	}
 }

@@ -95,6 +95,9 @@ namespace ClusterMonitor
                     case "get-alerts":
                         request.Complete(0, FormatAlerts());
                         break;
+                    case "set-cluster-members":
+                        Coordinator.SetClusterMembers(request);
+                        break;
                     default:
                         request.Complete(1, "Unknown command " + request.msg.Action);
                         break;
