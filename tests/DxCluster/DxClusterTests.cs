@@ -105,6 +105,36 @@ public class DxClusterTests : IDisposable
     }
 
     [Fact]
+    public void SetClusterMembersSavesAndAppliesTheNewMemberList()
+    {
+        var (_, ep) = RunNode();
+        using var admin = Connect(ep);
+        string host = Dns.GetHostName();
+        var ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = {
+            $"<cluster><nodes><node name=\"{host}\" ip=\"127.0.0.1\"/><node name=\"peer2\" ip=\"127.0.0.2\"/></nodes></cluster>" } });
+        admin.SubmitCommand(ctx);
+        ctx.Wait(10000);
+        Assert.Equal(0, ctx.final_response.Status);
+        Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
+        var xd = new XmlDocument();
+        xd.Load(Path.Combine(_dir, "DxCluster.xml"));
+        Assert.Equal(new[] { host.ToUpper(), "PEER2" }, xd.SelectNodes("/cluster/nodes/node").Cast<XmlElement>().Select(n => n.GetAttribute("name")));
+        Assert.Equal("127.0.0.2", ((XmlElement)xd.SelectSingleNode("/cluster/nodes/node[@name='PEER2']")).GetAttribute("ip"));
+        Assert.Equal("1", xd.SelectSingleNode("/cluster/seq").InnerText);
+        Assert.Equal("s3cret", xd.SelectSingleNode("/cluster/secret").InnerText);
+
+        // Without the local node: it leaves, keeping a standalone configuration with a new cluster id.
+        ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = {
+            "<cluster><nodes><node name=\"peer2\" ip=\"127.0.0.2\"/></nodes></cluster>" } });
+        admin.SubmitCommand(ctx);
+        ctx.Wait(10000);
+        Assert.Equal("Local node removed from cluster", ctx.final_response.Params[0]);
+        xd.Load(Path.Combine(_dir, "DxCluster.xml"));
+        Assert.Single(xd.SelectNodes("/cluster/nodes/node"));
+        Assert.NotEqual("6f9619ff-8b86-d011-b42d-00c04fc964ff", xd.SelectSingleNode("/cluster/clusterid").InnerText);
+    }
+
+    [Fact]
     public void FormatXmlIndentsStdin()
     {
         var p = Start("<a><b x=\"1\"/></a>", "format-xml");

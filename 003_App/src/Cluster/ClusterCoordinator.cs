@@ -54,7 +54,7 @@ namespace Cluster
         internal ClusterCoordinator(ClusterMonitorService service)
         {
             this.service = service;
-            localName = Dns.GetHostName();
+            localName = Dns.GetHostName().ToUpper(); // member names are upper case (ClusterConfig.FromXml)
         }
 
         /// <summary>
