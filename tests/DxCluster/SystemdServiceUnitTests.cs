@@ -14,6 +14,7 @@ public class SystemdServiceUnitTests : IDisposable
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS", null);
         foreach (var p in _started)
             if (!p.HasExited) { p.Kill(true); p.WaitForExit(); }
         Directory.Delete(_dir, true);
