@@ -51,6 +51,18 @@ namespace ObtaLio
 			return true;
 		}
 
+		/// Parses "address[:port]"; throws FormatException when it is not one.
+		public static IPEndPoint ParseIPEndPoint(string text, int defPort)
+		{
+			if (!TryParseIPEndPoint(text, out IPEndPoint ep, defPort)) throw new FormatException("Not an address: " + text);
+			return ep;
+		}
+
+		public static bool IsValidEmail(string email)
+		{
+			return System.Net.Mail.MailAddress.TryCreate(email, out var addr) && addr.Address == email.Trim();
+		}
+
 		public static bool TryParsePort(string text, out int port)
 		{
 			return int.TryParse(text, out port) && port > 0 && port <= 65535;

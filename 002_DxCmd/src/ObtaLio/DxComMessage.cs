@@ -12,6 +12,9 @@ using System.Xml;
 using System.Diagnostics;
 using System.Linq;
 
+// The web admin decodes the DxCom frames it gets over its WebSocket with DxComMessage.Decode.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DxWebAdmin")]
+
 namespace ObtaLio
 {
 	/// ---------------------------------------------------------------------------

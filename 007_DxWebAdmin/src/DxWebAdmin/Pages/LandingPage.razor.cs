@@ -1,8 +1,6 @@
 #nullable enable
 using System;
 using ObtaLio;
-using ObtaLio.CommonServer;
-using ObtaLio.DxEEConsole;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;

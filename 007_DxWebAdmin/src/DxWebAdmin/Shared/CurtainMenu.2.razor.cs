@@ -1,4 +1,3 @@
-using obtalio.js_bindings;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;

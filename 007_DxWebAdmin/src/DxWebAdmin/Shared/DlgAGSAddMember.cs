@@ -269,7 +269,7 @@ namespace DxWebAdmin.Shared
                     {
                         InstanceInfo ii = App.Serv.vHosts[vhostname].Instances[inst].Tag as InstanceInfo;
                         cred[node].Instances[inst].Login = ii.login;
-                        cred[node].Instances[inst].Password = await Shared.App.Decrypt(ii.password);
+                        cred[node].Instances[inst].Password = await App.Decrypt(ii.password);
                     }
 
                     showDetail = false;
@@ -556,7 +556,7 @@ namespace DxWebAdmin.Shared
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(27, "<div class=\"divider\"></div>\r\n                ");
                     __builder2.AddMarkupContent(28, "<div class=\"para-ut8small\"><div class=\"row\"><div class=\"col-2\">Role</div>\r\n                        <div class=\"col-2\">Member</div>\r\n                        <div class=\"col-3\">Instance</div>\r\n                        <div class=\"col-1\">MirrorPort</div>\r\n                        <div class=\"col-3\">Mode</div>\r\n                        <div class=\"col-1\">Valid</div></div></div>\r\n                    <div class=\"divider\"></div>\r\n            ");
-                    __builder2.OpenComponent<ObtaLio.DxDataGrid>(29);
+                    __builder2.OpenComponent<DxWebAdmin.Shared.DxDataGrid>(29);
                     __builder2.AddAttribute(30, "Contents", (object)(ObtaLio.GridData)(Contents));
                     __builder2.AddAttribute(31, "SubContents", (object)(ObtaLio.GridData)(SubContents));
                     __builder2.AddAttribute(32, "SelectedRow", (object)(ObtaLio.GridRow)(SelectedRow));

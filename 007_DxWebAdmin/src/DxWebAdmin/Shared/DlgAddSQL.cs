@@ -9,7 +9,6 @@ namespace DxWebAdmin.Shared
     using global::Microsoft.AspNetCore.Components;
     using global::Microsoft.AspNetCore.Components.Web;
 using ObtaLio;
-using ObtaLio.DxAPI;
     public class DlgAddSQL : ComponentBase
     {
         public List<string> existingPorts = new List<string>();

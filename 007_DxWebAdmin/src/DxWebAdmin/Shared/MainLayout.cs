@@ -96,7 +96,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     private void LoadEntries()
     {
       navbar.Clear();
-      if (App.ServerConn.ConnState != DxAdminConnection.ConnectionState.DISCONNECTED)
+      if (App.ServerConn.ConnState != DxAdminConnection.ConnectionState.Disconnected)
       {
         navbar.Add(new CurtainMenu.Entry() { href = "/landingpage", text = "Landing Page", icon_class = "fas fa-chart-pie" });
         navbar.Add(new CurtainMenu.Entry() { href = "/vhostview", text = App.verbVHost, icon_class = "fas fa-chart-pie" });
@@ -236,7 +236,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
     private void btnFind_Click()
     {
-      if (App.ServerConn.ConnState == DxAdminConnection.ConnectionState.DISCONNECTED)
+      if (App.ServerConn.ConnState == DxAdminConnection.ConnectionState.Disconnected)
         return;
       if (String.IsNullOrEmpty(searchText))
         searchText = "";
