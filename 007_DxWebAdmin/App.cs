@@ -1,5 +1,6 @@
 using DxWebAdmin.Shared;
 using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
 
 namespace DxWebAdmin;
 
@@ -32,6 +33,7 @@ public partial class App : ComponentBase
   }
 
   static App instance;
+  [Inject] IJSRuntime JS { get; set; }
   DynamicContainer container;
   dlgInfo modal;
   bool modal_closing;
@@ -117,7 +119,14 @@ public partial class App : ComponentBase
     AddNotification(string.IsNullOrEmpty(message) ? e.Message : message + "\n" + e.Message, "Error", NotificationList.Severity.Error);
   }
 
-  public static Task<string> Encrypt(string plain) { return Task.FromResult(Common.Encrypt(plain)); }
+  // .NET has no AES in the browser: there the same scheme runs in Web Crypto (dxSecrets in js/dxwebadmin.js).
+  public static Task<string> Encrypt(string plain)
+  {
+    return OperatingSystem.IsBrowser() ? instance.JS.InvokeAsync<string>("dxSecrets.encrypt", plain).AsTask() : Task.FromResult(Common.Encrypt(plain));
+  }
 
-  public static Task<string> Decrypt(string text) { return Task.FromResult(Common.Decrypt(text)); }
+  public static Task<string> Decrypt(string text)
+  {
+    return OperatingSystem.IsBrowser() ? instance.JS.InvokeAsync<string>("dxSecrets.decrypt", text).AsTask() : Task.FromResult(Common.Decrypt(text));
+  }
 }

@@ -63,7 +63,7 @@ namespace ObtaLio
             RaiseOnConnectionStateChanged?.Invoke(this, state);
         }
 
-        /// Opens the WebSocket at uri and signs in as dxcli does (login, get-producttype).
+        /// Opens the WebSocket at uri, signs in as dxcli does (login, get-producttype) and reads the licence features (get-features: a list).
         public async Task<DxComMessage> ConnectAsync(Uri uri, string user, string passkey)
         {
             Close();
@@ -80,6 +80,10 @@ namespace ObtaLio
                     return login;
                 }
                 var product = await ExecuteCommandAsync("get-producttype");
+                var features = await ExecuteCommandAsync("get-features");
+                Features.Clear();
+                if (features.Status == 0 && features.Params.Count > 0)
+                    Features.AddRange(features.Params[0].Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries));
                 Server = uri.Host;
                 Version = product.Params.Count > 1 ? product.Params[1] : "";
                 SetState(ConnectionState.Connected);

@@ -218,6 +218,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
         actionbar.Add(new CurtainMenu.Entry());
         actionbar.AddRange(entries);
       }
+      if (!rendered)
+        return; // the menu and bar are still the field initialisers' unattached placeholders; the first render shows actionbar
       ActionMenu.Contents = actionbar;
 
       if (actionbar.Count == 0)
@@ -231,6 +233,12 @@ public class MainLayout : LayoutComponentBase, IDisposable
           StateHasChanged();
         CurtainBar.ShowActionBar();
       }
+    }
+    bool rendered;
+
+    protected override void OnAfterRender(bool firstRender)
+    {
+      rendered = true;
     }
     private string searchText = "";
 

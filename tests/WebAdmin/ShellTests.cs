@@ -1,0 +1,21 @@
+using Bunit;
+using DxWebAdmin.Shared;
+using Xunit;
+
+namespace Tests.WebAdmin;
+
+public class ShellTests
+{
+    [Fact]
+    public void DisconnectedShellRendersWithOnlyTheConnectEntry()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+
+        var layout = ctx.Render<MainLayout>();
+
+        var nav = layout.Find("#cb-navbar");
+        Assert.Equal(new[] { "Connect" }, nav.QuerySelectorAll("a").Select(a => a.TextContent.Trim()).ToArray());
+        Assert.NotNull(layout.Find("input[placeholder=Search]"));
+    }
+}
