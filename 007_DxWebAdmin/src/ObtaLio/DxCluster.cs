@@ -82,22 +82,103 @@ namespace ObtaLio
             return doc;
         }
 
+        static DxStatus StatusOf(ConfStatus s)
+        {
+            switch (s)
+            {
+                case ConfStatus.Active: return DxStatus.Active;
+                case ConfStatus.Disabled: return DxStatus.Disabled;
+                case ConfStatus.Frozen: return DxStatus.Frozen;
+                case ConfStatus.Down: return DxStatus.Down;
+                default: return DxStatus.Inactive;
+            }
+        }
+
+        static IEnumerable<string> Names(XmlDocument doc, string xpath)
+        {
+            return doc.DocumentElement.SelectNodes(xpath).Cast<XmlAttribute>().Select(a => a.Value);
+        }
+
+        /// Reads the members (get-cluster-nodes, parsed by DxClusterInfo) and the cluster configuration (get-vhosts, parsed
+        /// by DxVhostInfo) into the records the pages show.
         public async Task Refresh()
         {
             var nodes = DxClusterInfo.Load(await GetXml("get-cluster-nodes"));
             cNodes = nodes.members.ToDictionary(m => m.name, m => new DxEntity() { Name = m.name, ID = m.name, Type = DxType.cNodes,
-                IPadders = m.address?.Address.ToString(), Port = m.address?.Port.ToString(), Version = m.version, OS = m.ostype,
+                IPadders = m.address?.Address.ToString() ?? DxClusterInfo.IPListToString(m.all_addrs), Port = m.address?.Port.ToString(), Version = m.version, OS = m.ostype,
                 ClusterCoord = m.coordinator, Status = m.accessible ? DxStatus.Active : DxStatus.Unavailable });
-            conn.DxVhost.doc = await GetXml("get-vhosts");
+
+            var doc = await GetXml("get-vhosts");
+            var info = DxVhostInfo.Load(doc);
+            conn.DxVhost.doc = doc;
             var hosts = new Dictionary<string, DxVhost>();
-            foreach (XmlElement v in conn.DxVhost.doc.DocumentElement.SelectNodes("vhosts/vhost[@name]"))
+            Dictionary<string, DxEntity> instances = new(), services = new();
+            Dictionary<string, DxDCK> dockers = new();
+            Dictionary<string, DxAG> ags = new();
+            Dictionary<string, DxFileShare> shares = new();
+            foreach (string name in Names(doc, "vhosts/vhost/@name"))
             {
-                var vh = new DxVhost() { Name = v.GetAttribute("name"), ID = v.GetAttribute("name"), Type = DxType.vHost, Description = v.GetAttribute("description") };
-                foreach (XmlElement n in v.SelectNodes("node"))
-                    vh.vHostNodes[n.GetAttribute("name")] = new DxEntity() { Name = n.GetAttribute("name"), VHostName = vh.Name, Type = DxType.vNodes };
+                if (!info.TryGetVhost(name, out var vr))
+                    continue;
+                var el = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" + name + "\"]");
+                var vh = new DxVhost() { Name = vr.Name, ID = vr.Name, Type = DxType.vHost, Status = StatusOf(vr.Status), Description = el.GetAttribute("description"),
+                    autoFailback = vr.Autofailback, priority = vr.Priority, ilbport = string.Join(",", vr.IlbPorts) };
+                foreach (var ft in vr.Members)
+                    vh.vHostNodes[ft.Name] = new DxEntity() { Name = ft.Name, ID = ft.Name, VHostName = vh.Name, Type = DxType.vNodes, Status = StatusOf(ft.Status) };
+                foreach (var app in vr.Applications.Values)
+                {
+                    DxEntity e;
+                    switch (app.Type)
+                    {
+                        case PolicyObjectType.SqlInstance: e = vh.Instances[app.Name] = instances[app.Name] = new DxEntity() { Type = DxType.vInstances }; break;
+                        case PolicyObjectType.Service: e = vh.Services[app.Name] = services[app.Name] = new DxEntity() { Type = DxType.vService }; break;
+                        case PolicyObjectType.Docker: e = vh.Docker[app.Name] = dockers[app.Name] = new DxDCK() { Type = DxType.vDocker }; break;
+                        case PolicyObjectType.Ags: e = vh.AGS[app.Name] = ags[app.Name] = new DxAG() { Type = DxType.vAgs }; break;
+                        case PolicyObjectType.FileShare: e = vh.FileShares[app.Name] = shares[app.Name] = new DxFileShare() { Type = DxType.vFileShare }; break;
+                        default: continue;
+                    }
+                    (e.Name, e.ID, e.VHostName, e.Description, e.Status) = (app.Name, vh.Name + "\\" + app.Name, vh.Name, app.Description, StatusOf(app.Status));
+                }
                 hosts[vh.Name] = vh;
             }
-            vHosts = hosts;
+
+            var tunnels = new Dictionary<string, DxTun>();
+            foreach (string name in Names(doc, "tunnels/tunnel/@name"))
+                if (info.TryGetTunnel(name, out var tr))
+                {
+                    var t = tunnels[tr.name] = new DxTun() { Name = tr.name, ID = tr.name, Type = DxType.cTunnel, Status = StatusOf(tr.status),
+                        GroupName = tr.vhost?.Name, DestinationAddress = tr.dest_addr, DestinationGateway = tr.dest_node,
+                        OriginAddress = string.Join(",", (tr.origins ?? new()).Select(o => o.node + "/" + o.listener)) };
+                    if (t.GroupName != null && hosts.TryGetValue(t.GroupName, out var vh))
+                        vh.vTunnels[t.Name] = t;
+                }
+
+            var clients = new Dictionary<string, DxClient>();
+            foreach (string name in Names(doc, "clients/client/@user"))
+                if (info.TryGetClient(name, out var cr))
+                    clients[cr.user] = new DxClient() { Name = cr.user, Description = cr.desc, Password = cr.pass, SessionCount = cr.maxsessions.ToString(),
+                        Tunnels = tunnels.Keys.Where(k => info.TryGetTunnel(k, out var tr) && (tr.clients ?? new()).Any(c => c.Item1 == cr)).ToList() };
+            var groups = new Dictionary<string, DxClientGroup>();
+            foreach (string name in Names(doc, "clients/group/@name"))
+                if (info.TryGetClientGroup(name, out var gr))
+                {
+                    groups[gr.name] = new DxClientGroup() { Name = gr.name, Description = gr.desc, Members = gr.members.Select(m => m.user).ToList(),
+                        Tunnels = tunnels.Keys.Where(k => info.TryGetTunnel(k, out var tr) && (tr.clientgroups ?? new()).Any(c => c.Item1 == gr)).ToList() };
+                    foreach (var m in gr.members.Where(m => clients.ContainsKey(m.user)))
+                        clients[m.user].Groups.Add(gr.name);
+                }
+
+            var filters = new Dictionary<string, DxSourceFilter>();
+            foreach (string name in Names(doc, "addressfilters/filter/@name"))
+                if (info.TryGetAddressFilter(name, out var f))
+                    filters[f.Name] = new DxSourceFilter() { Name = f.Name, ID = f.Name, Type = DxType.cAddressFilter, Filter = f };
+
+            var creds = new Dictionary<string, DxCred>();
+            foreach (var c in info.credentials?.Values ?? Enumerable.Empty<CredentialRecord>())
+                creds[c.name.ToUpper()] = new DxCred() { Name = c.name, CredType = c.type.ToString(), Login = c.value?.FirstOrDefault() };
+
+            (vHosts, cInstances, cServices, cDocker, cAGS, cFilshares) = (hosts, instances, services, dockers, ags, shares);
+            (cTunnels, cClients, cGroup, cAddressFilters, cCredentials) = (tunnels, clients, groups, filters, creds);
         }
 
         public void UpdateTunnelLink(string vhost, string tunnel, bool add)

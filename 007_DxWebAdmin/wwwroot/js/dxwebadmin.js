@@ -6,7 +6,17 @@ window.executeModal = function (id, action) {
     var el = document.getElementById(id);
     if (!el) return;
     var modal = bootstrap.Modal.getOrCreateInstance(el);
-    if (action === "dispose") modal.dispose(); else modal[action]();
+    if (action !== "dispose") {
+        modal[action]();
+        return;
+    }
+    modal.dispose();
+    // a modal disposed while shown (its dialog closed by Blazor) leaves the page's scroll lock behind
+    if (![].some.call(document.querySelectorAll(".modal.show"), function (m) { return m !== el; })) {
+        document.body.classList.remove("modal-open");
+        document.body.style.removeProperty("overflow");
+        document.body.style.removeProperty("padding-right");
+    }
 };
 
 // CurtainBar: show or hide a collapsible pane.
