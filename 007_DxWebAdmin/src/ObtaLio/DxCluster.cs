@@ -210,7 +210,7 @@ namespace ObtaLio
             var cmp = caseInsensitive ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
             var found = new List<FindResult>();
             foreach (var n in cNodes.Values.Where(n => n.Name.Contains(text, cmp)))
-                found.Add(new FindResult() { name = n.Name, server = this, node = n });
+                found.Add(new FindResult() { name = n.Name, Vhost = "", server = this, node = n });
             foreach (var v in (vHosts ?? new()).Values)
                 foreach (var e in new[] { v }.Concat(v.Instances.Values).Concat(v.Services.Values).Concat(v.Docker.Values).Where(e => e.Name.Contains(text, cmp)))
                     found.Add(new FindResult() { name = e.Name, Vhost = v.Name, server = this, node = e });

@@ -319,7 +319,7 @@ namespace DxWebAdmin.Shared
             {
                 cmd.Params.Add("password");
                 cmd.Params.Add(credential.Login);
-                cmd.Params.Add(await App.Encrypt(credential.Password));
+                cmd.Params.Add(credential.Password); // encrypted once, when read from the dialog
             }
 
             return await App.Serv.ExecuteCommandAsync(cmd);
@@ -339,7 +339,7 @@ namespace DxWebAdmin.Shared
             {
                 cmd.Params.Add("password");
                 cmd.Params.Add(credential.Login);
-                cmd.Params.Add(await App.Encrypt(credential.Password));
+                cmd.Params.Add(credential.Password); // encrypted once, when read from the dialog
             }
 
             return await App.Serv.ExecuteCommandAsync(cmd);

@@ -250,7 +250,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         searchText = "";
       if (!App.Serv.SearchHistory.Contains(searchText))
         App.Serv.SearchHistory.Add(searchText);
-      NavigationManager.NavigateTo("search/" + searchText);
+      NavigationManager.NavigateTo("entitiespage/Search/" + searchText);
     }
     internal void searchKey(KeyboardEventArgs s)
     {
