@@ -932,10 +932,6 @@ namespace ObtaLio
                         ActionCall(ActionMenuBuilder.ActionType.VhostStart, obj);
                         return;
                     }
-                    message = $"Freeze {obj}. Are you sure?";
-                    m.Action = "freeze-vhost";
-                    m.Params.Add(obj);
-                    App.SimpYesNo(message, title, m, false);
                     App.SimpYesNo($"Restart {App.verbVHost} {obj}",
                         title,
                         async () =>
@@ -1210,6 +1206,7 @@ namespace ObtaLio
             DxComMessage msg = new DxComMessage();
             msg.Action = "vhost-stop-node";
             msg.Params.Add(vhname);
+            msg.Params.Add(node); // the member it runs on, as VhostStop and dxcli's "vhost stop" send it
 
             if (( await App.Serv.ExecuteCommandAsync(msg)).Status == 0)
             {
