@@ -177,8 +177,42 @@ namespace ObtaLio
             foreach (var c in info.credentials?.Values ?? Enumerable.Empty<CredentialRecord>())
                 creds[c.name.ToUpper()] = new DxCred() { Name = c.name, CredType = c.type.ToString(), Login = c.value?.FirstOrDefault() };
 
+            var smtp = info.smtp;
+            SettingSMTP = new Dictionary<string, GlobalItem>();
+            foreach (var (id, value) in new[] { ("SMTPServer", smtp?.Server), ("SMTPPort", smtp == null ? "" : smtp.Port.ToString()), ("SMTPProtocol", smtp?.Protocol),
+                ("SMTPEmail", smtp?.Email), ("SMTPName", smtp?.Cred?.value?.ElementAtOrDefault(0)), ("SMTPUserPassword", smtp?.Cred?.value?.ElementAtOrDefault(1)) })
+                SettingSMTP[id] = new GlobalItem() { ID = id, Name = id, Category = "SMTP", Type = "string", Value = value ?? "", OrigValue = value ?? "" };
+            await LoadSettings();
+
             (vHosts, cInstances, cServices, cDocker, cAGS, cFilshares) = (hosts, instances, services, dockers, ags, shares);
             (cTunnels, cClients, cGroup, cAddressFilters, cCredentials) = (tunnels, clients, groups, filters, creds);
+        }
+
+        /// The global settings (list-globalsettings-xml, parsed by GlobalSettingInfo) with their values (get-globalsettings), by category.
+        async Task LoadSettings()
+        {
+            var list = await conn.ExecuteCommandAsync("list-globalsettings-xml");
+            var current = await conn.ExecuteCommandAsync("get-globalsettings");
+            if (list.Status != 0 || list.Params.Count == 0)
+                return;
+            var values = new Dictionary<string, string>();
+            if (current.Status == 0 && current.Params.Count > 0)
+            {
+                var cur = new XmlDocument();
+                cur.LoadXml(current.Params[0]);
+                foreach (XmlElement e in cur.DocumentElement.GetElementsByTagName("setting"))
+                    values.TryAdd(e.GetAttribute("name"), e.GetAttribute("value"));
+            }
+            var doc = new XmlDocument();
+            doc.LoadXml(list.Params[0]);
+            Settings = new Dictionary<string, GlobalItem>();
+            foreach (var g in GlobalSettingInfo.Load(doc))
+            {
+                string value = values.TryGetValue(g.ID, out var v) ? v : g.DefaultValue ?? ""; // absent attributes read as "", as the settings page reads them
+                Settings[g.ID] = new GlobalItem() { ID = g.ID, Name = g.Name, Category = g.Category, DefaultValue = g.DefaultValue ?? "", Description = g.Description,
+                    Type = g.ValueType, Hidden = g.Internal, Value = value, OrigValue = value };
+            }
+            Catagories = Settings.Values.GroupBy(g => g.Category ?? "").ToDictionary(c => c.Key, c => new Category() { Name = c.Key, Items = c.Select(g => g.ID).ToList() });
         }
 
         public void UpdateTunnelLink(string vhost, string tunnel, bool add)

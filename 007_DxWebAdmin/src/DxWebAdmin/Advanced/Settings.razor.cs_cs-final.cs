@@ -236,7 +236,7 @@ namespace DxWebAdmin.Advanced
                 builder.OpenElement(8, "select");
                 builder.AddAttribute(9, "class", "form-control form-select");
                 builder.AddAttribute(10, "id", "Sel" + gi.Name);
-                AddBoundValue(builder, 11, gi.Value, v => gi.Value = v);
+                AddBoundValue(builder, 11, gi.Value, v => { gi.Value = v; NewValue(gi.ID, v); });
                 RenderOption(builder, 13, "Itm" + gi.Name + "true", "true", "true");
                 RenderOption(builder, 14, "Itm" + gi.Name + "false", "false", "false");
                 builder.CloseElement();
@@ -287,7 +287,7 @@ namespace DxWebAdmin.Advanced
                     builder.AddAttribute(36, "id", "Txt" + gi.Name);
                     builder.AddAttribute(37, "autocomplete", "off");
                     builder.AddAttribute(38, "readonly", gi.Name.Equals("ClusterID"));
-                    AddBoundValue(builder, 39, gi.Value, v => gi.Value = v);
+                    AddBoundValue(builder, 39, gi.Value, v => { gi.Value = v; NewValue(gi.ID, v); });
                     builder.CloseElement();
                 }
                 if (gi.Type == "int")
@@ -297,7 +297,7 @@ namespace DxWebAdmin.Advanced
                     builder.AddAttribute(43, "class", "form-control");
                     builder.AddAttribute(44, "pattern", "[0-9]+");
                     builder.AddAttribute(45, "id", "Txt" + gi.Name);
-                    AddBoundValue(builder, 46, gi.Value, v => gi.Value = v, CultureInfo.InvariantCulture);
+                    AddBoundValue(builder, 46, gi.Value, v => { gi.Value = v; NewValue(gi.ID, v); }, CultureInfo.InvariantCulture);
                     builder.CloseElement();
                 }
                 RenderResetButton(builder, 48, gi, true);
@@ -318,7 +318,7 @@ namespace DxWebAdmin.Advanced
             builder.OpenElement(2, "button");
             builder.AddAttribute(3, "class", "btn btn-primary");
             builder.AddAttribute(4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SubmitClicked));
-            builder.AddAttribute(5, "disabled", !settings.Any(x => x.Value.OrigValue != x.Value.Value));
+            builder.AddAttribute(5, "disabled", formInvalid); // NewValue clears it for a change in either tab
             if (processing)
             {
                 builder.AddMarkupContent(6, "<span class=\"spinner-border spinner-border-sm\" role=\"status\" aria-hidden=\"true\"></span>");
