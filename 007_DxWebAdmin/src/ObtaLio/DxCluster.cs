@@ -12,6 +12,7 @@ namespace ObtaLio
     public class DxCluster
     {
         readonly DxAdminConnection conn;
+        DxVhostInfo config; // the last get-vhosts answer
 
         public DxCluster(DxAdminConnection conn) { this.conn = conn; }
 
@@ -109,7 +110,7 @@ namespace ObtaLio
                 ClusterCoord = m.coordinator, Status = m.accessible ? DxStatus.Active : DxStatus.Unavailable });
 
             var doc = await GetXml("get-vhosts");
-            var info = DxVhostInfo.Load(doc);
+            var info = config = DxVhostInfo.Load(doc);
             conn.DxVhost.doc = doc;
             var hosts = new Dictionary<string, DxVhost>();
             Dictionary<string, DxEntity> instances = new(), services = new();
@@ -215,10 +216,26 @@ namespace ObtaLio
             Catagories = Settings.Values.GroupBy(g => g.Category ?? "").ToDictionary(c => c.Key, c => new Category() { Name = c.Key, Items = c.Select(g => g.ID).ToList() });
         }
 
-        public void UpdateTunnelLink(string vhost, string tunnel, bool add)
+        /// Associates a tunnel with a vhost (or clears it) as dxcli's "tunnel update --vhost" does: update-tunnel with the
+        /// tunnel's other settings as they are.
+        public async void UpdateTunnelLink(string vhost, string tunnel, bool add)
         {
-            var m = new DxComMessage("update-tunnel-vhost") { Params = { tunnel, add ? vhost : "" } };
-            _ = ExecuteCommandAsync(m).ContinueWith(t => UpdateParent());
+            if (config == null || !config.TryGetTunnel(tunnel, out var t))
+                return;
+            var m = new DxComMessage("update-tunnel") { Params = { t.name, t.Enabled.ToString(), t.dest_node, t.dest_addr,
+                string.Join("|", (t.origins ?? new()).Select(o => o.node + "/" + o.listener + (string.IsNullOrEmpty(o.filter) ? "" : "/" + o.filter))),
+                add ? vhost : "" } };
+            try
+            {
+                var r = await ExecuteCommandAsync(m);
+                if (r.Status != 0)
+                    DxWebAdmin.App.AddNotification("Tunnel " + tunnel + " failed:\n" + string.Join("\n", r.Params), "Tunnel Maintenance", DxWebAdmin.Shared.NotificationList.Severity.Warning);
+            }
+            catch (Exception e)
+            {
+                DxWebAdmin.App.WriteError(e, "Tunnel " + tunnel);
+            }
+            UpdateParent();
         }
 
         public async Task<MarkupString> GetNodeDetails(string node)
