@@ -96,7 +96,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     private void LoadEntries()
     {
       navbar.Clear();
-      if (App.ServerConn.ConnState != DxAdminConnection.ConnectionState.DISCONNECTED)
+      if (App.ServerConn.ConnState != DxAdminConnection.ConnectionState.Disconnected)
       {
         navbar.Add(new CurtainMenu.Entry() { href = "/landingpage", text = "Landing Page", icon_class = "fas fa-chart-pie" });
         navbar.Add(new CurtainMenu.Entry() { href = "/vhostview", text = App.verbVHost, icon_class = "fas fa-chart-pie" });
@@ -218,6 +218,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
         actionbar.Add(new CurtainMenu.Entry());
         actionbar.AddRange(entries);
       }
+      if (!rendered)
+        return; // the menu and bar are still the field initialisers' unattached placeholders; the first render shows actionbar
       ActionMenu.Contents = actionbar;
 
       if (actionbar.Count == 0)
@@ -232,17 +234,23 @@ public class MainLayout : LayoutComponentBase, IDisposable
         CurtainBar.ShowActionBar();
       }
     }
+    bool rendered;
+
+    protected override void OnAfterRender(bool firstRender)
+    {
+      rendered = true;
+    }
     private string searchText = "";
 
     private void btnFind_Click()
     {
-      if (App.ServerConn.ConnState == DxAdminConnection.ConnectionState.DISCONNECTED)
+      if (App.ServerConn.ConnState == DxAdminConnection.ConnectionState.Disconnected)
         return;
       if (String.IsNullOrEmpty(searchText))
         searchText = "";
       if (!App.Serv.SearchHistory.Contains(searchText))
         App.Serv.SearchHistory.Add(searchText);
-      NavigationManager.NavigateTo("search/" + searchText);
+      NavigationManager.NavigateTo("entitiespage/Search/" + searchText);
     }
     internal void searchKey(KeyboardEventArgs s)
     {
