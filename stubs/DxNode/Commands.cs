@@ -1,6 +1,7 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the command table. Each DxCom command name maps
 // to a small handler over the XML state (NodeState); a handler returns the answer's text or throws
-// CommandResultException. A command that no handler knows is refused as not supported.
+// CommandResultException. A command that no handler knows is refused as not supported. The Commands.*.cs files hold
+// the handlers of other command groups and add them to the table through Add from their own static fields.
 using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -10,7 +11,7 @@ using static DxNode.NodeState;
 
 namespace DxNode;
 
-static class Commands
+static partial class Commands
 {
     public static readonly string Version = typeof(Commands).Assembly.GetName().Version.ToString();
     const string Product = "DxEnterprise";
@@ -20,7 +21,16 @@ static class Commands
     // Commands a connection may send before it signs in.
     static readonly HashSet<string> _open = ["dxcom-version", "login", "get-session"];
 
-    static readonly Dictionary<string, Handler> _table = new()
+    static Dictionary<string, Handler> _table;
+
+    static bool Add(Dictionary<string, Handler> entries)
+    {
+        foreach (var (name, handler) in entries)
+            (_table ??= new()).Add(name, handler);
+        return true;
+    }
+
+    static readonly bool _cluster = Add(new()
     {
         // sign-in and the cli group
         ["dxcom-version"] = (s, p) => DxComEndpoint.ProtocolVersion.ToString(),
@@ -92,7 +102,7 @@ static class Commands
         ["reload-monitored-shares"] = (s, p) => Monitors(s, p, PolicyObjectType.FileShare, true),
         ["get-interfaces"] = GetInterfaces,
         ["set-cluster-member-addresses"] = SetAddresses,
-    };
+    });
 
     public static string Run(Session s, string action, List<string> p)
     {

@@ -2,7 +2,10 @@
 // folder. DxCluster.xml is read by DxClusterInfo (members, cluster passkey, OTPK, cluster global settings; each
 // <node> also carries this stand-in's enabled/frozen/license attributes), DxVhost.xml by DxVhostInfo (contacts,
 // policies, witnesses, SMTP, credentials through its CredentialStore, the other global settings), coordinators.xml
-// holds the coordinator of each role as get-coordinators answers it, sessions.xml the sign-in cookies.
+// holds the coordinator of each role as get-coordinators answers it, sessions.xml the sign-in cookies, inventory.xml
+// what each member node has (as get-disks and cluster-get-sql-instances answer it): its block devices (<disk>, with
+// <parts><part volid>, and <volume>) and its installed SQL Server instances (<instance name data version>). On the
+// first start it lists this machine's block devices, none managed.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -15,7 +18,7 @@ class NodeState
 {
     public readonly string Folder, Name;
     public readonly X509Certificate2 Certificate;
-    public readonly XmlDocument Cluster, Vhost, Coordinators, Sessions;
+    public readonly XmlDocument Cluster, Vhost, Coordinators, Sessions, Inventory;
 
     public NodeState(string folder, string name, string passkey)
     {
@@ -34,7 +37,14 @@ class NodeState
         Coordinators = Load("coordinators.xml", $"<result><coord name=\"cluster\" node=\"{Name}\" /><coord name=\"app\" node=\"{Name}\" />" +
             $"<coord name=\"stor\" node=\"{Name}\" /></result>");
         Sessions = Load("sessions.xml", "<sessions />");
+        Inventory = Load("inventory.xml", $"<nodes><node name=\"{Name}\">{string.Concat(BlockDevices())}</node></nodes>");
     }
+
+    static IEnumerable<string> BlockDevices() =>
+        (Directory.Exists("/sys/block") ? Directory.GetDirectories("/sys/block") : [])
+            .Select(d => (id: Path.GetFileName(d), sectors: long.TryParse(File.ReadAllText(Path.Combine(d, "size")).Trim(), out var n) ? n : 0))
+            .Where(d => d.sectors > 0)
+            .Select(d => $"<disk id=\"{d.id}\" managed=\"0\" online=\"1\" unsupported=\"0\" size=\"{d.sectors * 512}\" />");
 
     XmlDocument Load(string file, string initial)
     {
@@ -57,6 +67,7 @@ class NodeState
         Vhost.Save(Path.Combine(Folder, "DxVhost.xml"));
         Coordinators.Save(Path.Combine(Folder, "coordinators.xml"));
         Sessions.Save(Path.Combine(Folder, "sessions.xml"));
+        Inventory.Save(Path.Combine(Folder, "inventory.xml"));
     }
 
     public DxClusterInfo ClusterInfo => DxClusterInfo.Load(Cluster);
