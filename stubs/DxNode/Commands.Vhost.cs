@@ -87,7 +87,7 @@ static partial class Commands
         var vhost = Vhost(s, Arg(p, 0));
         var active = ActiveMember(vhost);
         if (active == null || !active.GetAttribute("name").Equals(Arg(p, 1), StringComparison.OrdinalIgnoreCase))
-            throw Fail($"{vhost.GetAttribute("name")} is not running on '{Arg(p, 1)}'.");
+            throw Fail($"{vhost.GetAttribute("name")} is not running{(Arg(p, 1) == "" ? "" : " on " + Arg(p, 1))}.");
         if (vhost.ChildNodes.OfType<XmlElement>().Any(a => a.GetAttribute("status") == "Active" && a.Name != "nodes"))
             throw Fail($"{vhost.GetAttribute("name")} has running applications; stop them first.");
         active.RemoveAttribute("status");
@@ -249,21 +249,18 @@ static partial class Commands
         return $"Databases {(add ? "added to" : "removed from")} {ags.GetAttribute("name")}: {Arg(p, 2)}.";
     }
 
-    // VHOST ID|ID…: the disk group becomes exactly these managed disks.
+    // VHOST DISK|DISK… (IDs or labels): the disk group becomes exactly these managed disks.
     static string SetDiskgroup(Session s, List<string> p)
     {
         Vhost(s, Arg(p, 0));
         var group = "VHOST:" + Arg(p, 0).ToUpperInvariant();
-        var ids = Arg(p, 1).Split('|', StringSplitOptions.RemoveEmptyEntries);
-        foreach (var id in ids)
-            if (!ManagedDisks(s).Any(d => d.GetAttribute("id") == id))
-                throw Fail($"'{id}' is not a managed disk.");
+        var ids = Arg(p, 1).Split('|', StringSplitOptions.RemoveEmptyEntries).Select(d => Disk(s, d)[0].GetAttribute("id")).Distinct().ToList();
         foreach (var disk in ManagedDisks(s))
             if (ids.Contains(disk.GetAttribute("id")))
                 disk.SetAttribute("group", group);
             else if (disk.GetAttribute("group") == group)
                 disk.RemoveAttribute("group");
-        return $"The disk group of {Arg(p, 0).ToUpperInvariant()} has {ids.Length} disk(s).";
+        return $"The disk group of {Arg(p, 0).ToUpperInvariant()} has {ids.Count} disk(s).";
     }
 
     // The disk group is started on NODE (or stopped, null): its disks are owned by that node.

@@ -677,6 +677,7 @@ internal static class Shared
                 if (value.Equals(item.ToString(), comparisonType))
                 {
                     val.Add(value);
+                    break;
                 }
             }
         }

@@ -121,13 +121,13 @@ class VolumeSubcommand : Subcommand
 
         var blockSize = new DxOption<int>(
             ParameterType.Size, $"The block size of the volume, in bytes. Acceptable values: {string.Join(", ", blockSizes)}.",
-            "--block-size");
+            null, false, "--block-size");
         blockSize.SetDefaultValue(4096);
         blockSize.AddCompletions(blockSizes);
         blockSize.AddGenericValidator();
 
-        var quickFormat = new DxOption<bool>(ParameterType.Disable, "Disable quick formatting.", "--disable-quick-format");
-        var compression = new DxOption<bool>(ParameterType.Enable, "Enable volume compresssion.", "--enable-compression");
+        var quickFormat = new DxOption<bool>(ParameterType.Disable, "Disable quick formatting.", null, false, "--disable-quick-format");
+        var compression = new DxOption<bool>(ParameterType.Enable, "Enable volume compresssion.", null, false, "--enable-compression");
 
         var bypassPrompt = new DxOption<bool>(ParameterType.Bypass);
 

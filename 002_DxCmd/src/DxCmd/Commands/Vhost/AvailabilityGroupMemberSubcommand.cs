@@ -77,7 +77,7 @@ internal class AvailabilityGroupMemberSubcommand : Subcommand
         var (memberOpt, agOpt, vhostOpt) = CreateMemberOpts();
         cmd.AddRange(memberOpt, agOpt, vhostOpt);
 
-        cmd.SetHandler((name, vhost, ag) => cmd.Run(vhost, ag, name), memberOpt, vhostOpt, agOpt);
+        cmd.SetHandler((name, vhost, ag) => cmd.Run(1, vhost, ag, name), memberOpt, vhostOpt, agOpt);
         return cmd;
     }
 

@@ -403,7 +403,7 @@ internal class VhostSubcommand : Subcommand
                     return (int)ExitCode.Success;
                 }
             }
-            var activeNode = (await ClusterData.GetVhostRecord(name)).ActiveNode.Id;
+            var activeNode = (await ClusterData.GetVhostRecord(name)).ActiveNode?.Id ?? "";
             return await cmd.Run(name, activeNode);
         }
 
