@@ -471,6 +471,8 @@ namespace DxCmd
             foreach (var member in info.members)
             {
                 AddCompletion(ParameterType.Node, member.name);
+                AddCompletion(ParameterType.Destination, member.name);
+                AddCompletion(ParameterType.Origin, member.name);
             }
 
             if (_vhostTask == null)

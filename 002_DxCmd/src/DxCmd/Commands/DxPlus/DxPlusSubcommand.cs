@@ -52,7 +52,7 @@ namespace DxCmd.Commands.DxPlus
         [Products(Product.DxPlus)]
         static DxCommand Get()
         {
-            return new DxCommand("get", $"Get the details for all currently boosted availability groups.", "get-sqlags");
+            return new DxCommand("get", $"Get the details for all currently boosted availability groups.", "get-sqlags", setHandler: true);
         }
 
         [Products(Product.DxPlus)]

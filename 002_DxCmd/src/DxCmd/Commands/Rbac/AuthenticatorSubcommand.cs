@@ -61,11 +61,11 @@ internal class AuthenticatorSubcommand : Subcommand
         var cmd = new DxCommand(
             $"get-{type}{(isSearch ? "s" : "")}",
             desc,
-            $"get-authenticator-group{(isSearch ? "s" : "")}");
+            $"get-authenticator-{type}{(isSearch ? "s" : "")}");
 
         var name = new DxOption<string>(ParameterType.Authenticator, null, null, true) { IsHidden = true };
         name.SetDefaultValue("admin");
-        var user = new DxOption<string>(isSearch ? ParameterType.Pattern : ParameterType.Group,
+        var user = new DxOption<string>(isSearch ? ParameterType.Pattern : type == "user" ? ParameterType.Username : ParameterType.Group,
             isSearch ? "The pattern to search for." : $"The exact name of the {type} to lookup.");
         var format = new DxOption<MessageFormat>(Utils.GetAllFormats());
 

@@ -26,7 +26,7 @@ internal class LdapSubcommand : Subcommand
         dnOpt.Description = "The Distinguished Name (DN) of the user that has authorization to query the LDAP server.";
         cmd.AddRange(nameOpt, serverOpt, credOpt, dnOpt, passOpt);
 
-        async Task<Task<int>> handler(InvocationContext ctx)
+        async Task<int> handler(InvocationContext ctx)
         {
             var parseResult = ctx.ParseResult;
             string name = parseResult.GetValue(nameOpt) ?? throw new NullReferenceException(nameof(name));
@@ -46,7 +46,7 @@ internal class LdapSubcommand : Subcommand
             {
                 Utils.WriteError(e);
 
-                return Task.FromResult(1);
+                return 1;
             }
 
             if (!vhost.TryGetAuthenticator(name, out var auth) || auth is null)
@@ -54,7 +54,7 @@ internal class LdapSubcommand : Subcommand
                 Utils.WriteError(
                     $"Unable to find authenticator with name '{name}' in the {Context.Keyword.Cluster} configuration.");
 
-                return Task.FromResult(1);
+                return 1;
             }
 
             List<string> args =
@@ -80,7 +80,7 @@ internal class LdapSubcommand : Subcommand
             args.Add(user);
             args.Add(pass);
 
-            return cmd.Run(args);
+            return await cmd.Run(args);
         }
 
         cmd.SetHandler(handler);

@@ -199,7 +199,7 @@ namespace DxCmd.Commands.RemoteClient
             return new DxCommand(
                 name: "get-connections",
                 desc: $"Get the connection details for all connected clients.",
-                alias: "get-client-connections",
+                aliases: ["get-client-connections"],
                 formats: Utils.GetAllFormats(),
                 isDefault: true
             );
