@@ -5,67 +5,14 @@ using Xunit;
 
 namespace Tests.DxNode;
 
-// Runs dxcli the way a user does against the stand-in management node (stubs/DxNode), started here on a free
-// 127.0.0.1 port with a data folder of its own, and ended by its process id.
-public class DxNodeTests : IDisposable
+// Runs dxcli's cli, cluster and node groups against the stand-in node (DxNodeRun).
+public class DxNodeTests : DxNodeRun
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("dxnode").FullName;
-    readonly Process _node;
-    readonly string _port;
-
-    string Data => Path.Combine(_dir, "data");
-    string Config => Path.Combine(_dir, "cli.json");
-
-    public DxNodeTests()
+    // A vhost with a service on node1, for the node's policies and monitors; the vhost group of a later issue makes them.
+    public DxNodeTests() : base(("DxVhost.xml",
+        "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts></rss>"))
     {
-        // A vhost with a service on node1, for the node's policies and monitors; the vhost group of a later issue makes them.
-        Directory.CreateDirectory(Data);
-        File.WriteAllText(Path.Combine(Data, "DxVhost.xml"),
-            "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts></rss>");
-        _node = Start("DxNode.dll", "--port", "0", "--data", Data, "--name", "node1", "--passkey", "s3cret");
-        _port = _node.StandardOutput.ReadLine()!.Split(':', ',')[1];
     }
-
-    public void Dispose()
-    {
-        _node.Kill();
-        _node.WaitForExit();
-        Directory.Delete(_dir, true);
-    }
-
-    static Process Start(string dll, params string[] args)
-    {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
-        foreach (var a in args)
-            psi.ArgumentList.Add(a);
-        return Process.Start(psi)!;
-    }
-
-    (int rc, string output) Run(params string[] args)
-    {
-        using var p = Start("dxcli.dll", new[] { "--cli-config", Config }.Concat(args).ToArray());
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd() + err.Result;
-        p.WaitForExit();
-        return (p.ExitCode, output);
-    }
-
-    void Ok(string expected, params string[] args)
-    {
-        var (rc, output) = Run(args);
-        Assert.True(rc == 0, output);
-        Assert.Contains(expected, output);
-    }
-
-    void Refused(string expected, params string[] args)
-    {
-        var (rc, output) = Run(args);
-        Assert.True(rc != 0, output);
-        Assert.Contains(expected, output);
-    }
-
-    void Login(string passkey = "s3cret") => Ok("Login successful", "cli", "login", "-t", "127.0.0.1", "--port", _port, "-p", passkey, "-y");
 
     [Fact]
     public void LoginKeepsTheSessionInTheCliConfigUntilLogout()
