@@ -17,17 +17,17 @@ static partial class Commands
         ["get-vhost"] = (s, p) => { var info = s.State.VhostInfo; return Write(w => info.WriteRecordToXml(w, VhostRecord(info, Arg(p, 0)), null)); },
         ["vhost-start-node"] = StartVhost,
         ["vhost-stop-node"] = StopVhost,
-        ["set-script"] = (s, p) => SetScript(s, p[0], p[1], p.Count > 4 ? p[4] : "", p[3], ("filename", p[2])),
-        ["set-script-embedded"] = (s, p) => SetScript(s, p[0], p[1], p.Count > 5 ? p[5] : "", p[4], ("content", p[2]), ("extension", p[3])),
-        ["remove-script"] = (s, p) => SetScript(s, p[0], p[1], Arg(p, 3), p[2]),
+        ["set-script"] = (s, p) => SetScript(s, Arg(p, 0), Arg(p, 1), Arg(p, 4), Arg(p, 3), ("filename", Arg(p, 2))),
+        ["set-script-embedded"] = (s, p) => SetScript(s, Arg(p, 0), Arg(p, 1), Arg(p, 5), Arg(p, 4), ("content", Arg(p, 2)), ("extension", Arg(p, 3))),
+        ["remove-script"] = (s, p) => SetScript(s, Arg(p, 0), Arg(p, 1), Arg(p, 3), Arg(p, 2)),
         ["set-description"] = SetDescription,
         // availability groups: VHOST AG …; a member is NODE|INSTANCE|LOGIN|PASSWORD|[ADDRESS:]PORT|MODE[|TUNNELPORT]
         ["add-ags"] = (s, p) => AddAgs(s, p, p.Count - 1),
         ["attach-ags"] = (s, p) => AddAgs(s, p, p.Count),
-        ["detach-ags"] = (s, p) => { var ags = Ags(s, p); ags.ParentNode.RemoveChild(ags); return $"Availability group '{p[1]}' is detached from {p[0]}."; },
-        ["remove-ags"] = (s, p) => { var ags = Ags(s, p); ags.ParentNode.RemoveChild(ags); return $"Availability group '{p[1]}' is deleted."; },
+        ["detach-ags"] = (s, p) => { var ags = Ags(s, p); ags.ParentNode.RemoveChild(ags); return $"Availability group '{Arg(p, 1)}' is detached from {Arg(p, 0)}."; },
+        ["remove-ags"] = (s, p) => { var ags = Ags(s, p); ags.ParentNode.RemoveChild(ags); return $"Availability group '{Arg(p, 1)}' is deleted."; },
         ["get-ags-detail"] = (s, p) => Ags(s, p).OuterXml,
-        ["add-ags-node"] = (s, p) => AddAgsMembers(s, Ags(s, p), p.Skip(2)),
+        ["add-ags-node"] = (s, p) => $"{AddAgsMembers(s, Ags(s, p), p.Skip(2))} joined {Arg(p, 1).ToUpperInvariant()}.",
         ["demote-ags-node"] = (s, p) => AgsReplica(s, p, false),
         ["resync-ags-secondary"] = (s, p) => AgsReplica(s, p, true),
         ["set-ags-cred"] = SetAgsCredential,
@@ -38,19 +38,20 @@ static partial class Commands
         ["remove-ags-databases"] = (s, p) => SetDatabases(s, p, false),
         // disk groups: the managed disks of inventory.xml whose group is VHOST:NAME
         ["vhost-set-diskgroup"] = SetDiskgroup,
-        ["vhost-start-diskgroup"] = (s, p) => RunDiskgroup(s, p[0], p[1]),
-        ["vhost-stop-diskgroup"] = (s, p) => RunDiskgroup(s, p[0], null),
+        ["vhost-start-diskgroup"] = (s, p) => RunDiskgroup(s, Arg(p, 0), Arg(p, 1)),
+        ["vhost-stop-diskgroup"] = (s, p) => RunDiskgroup(s, Arg(p, 0), null),
         // SQL Server instances: VHOST\INSTANCE …
         ["add-instance"] = AddInstance,
-        ["get-instance-detail"] = (s, p) => { var info = s.State.VhostInfo; return Write(w => info.WriteRecordToXml(w, InstanceRecord(info, p[0]), null)); },
-        ["get-sql-paths"] = (s, p) => { var inst = InstanceRecord(s.State.VhostInfo, p[0]); return $"<paths data=\"{inst.DataRoot}\" log=\"{inst.LogRoot}\" />"; },
+        ["get-instance-detail"] = (s, p) => { var info = s.State.VhostInfo; return Write(w => info.WriteRecordToXml(w, InstanceRecord(info, Arg(p, 0)), null)); },
+        ["get-sql-paths"] = (s, p) => { var inst = InstanceRecord(s.State.VhostInfo, Arg(p, 0)); return $"<paths data=\"{inst.DataRoot}\" log=\"{inst.LogRoot}\" />"; },
         ["set-sqlcred"] = SetInstanceCredential,
-        ["start-instance"] = (s, p) => SetInstanceStatus(s, p[0], "Active"),
-        ["stop-instance"] = (s, p) => SetInstanceStatus(s, p[0], null),
-        ["remove-instance"] = (s, p) => { var e = Instance(s, p[0]); e.ParentNode.RemoveChild(e); return $"Instance '{p[0]}' is removed."; },
+        ["start-instance"] = (s, p) => SetInstanceStatus(s, Arg(p, 0), "Active"),
+        ["stop-instance"] = (s, p) => SetInstanceStatus(s, Arg(p, 0), null),
+        ["remove-instance"] = (s, p) => { var e = Instance(s, Arg(p, 0)); e.ParentNode.RemoveChild(e); return $"Instance '{Arg(p, 0)}' is removed."; },
         ["get-sql-instances"] = (s, p) => Installed(s, s.State.Name),
         ["cluster-get-sql-instances"] = (s, p) => Installed(s, null),
         ["vhost-get-sql-instances"] = AvailableInstances,
+        ["cluster-rehost-instance"] = RehostInstance,
     });
 
     static DxVhostInfo.VhostRecord VhostRecord(DxVhostInfo info, string name) =>
@@ -100,9 +101,9 @@ static partial class Commands
     {
         if (policyObject == "Vhost")
             return Vhost(s, name);
-        var element = policyObject == "Instance" || policyObject == nameof(PolicyObjectType.SqlInstance) ? "instance"
-            : DxVhostInfo.ElementNameObjectType(policyObject.ToLowerInvariant()) != PolicyObjectType.Invalid ? policyObject.ToLowerInvariant()
-            : Enum.TryParse<PolicyObjectType>(policyObject, out var t) && t == PolicyObjectType.Ags ? "ags" : throw Fail($"'{policyObject}' has no scripts.");
+        var element = policyObject is "Instance" or nameof(PolicyObjectType.SqlInstance) ? "instance" : policyObject.ToLowerInvariant();
+        if (DxVhostInfo.ElementNameObjectType(element) == PolicyObjectType.Invalid)
+            throw Fail($"'{policyObject}' has no scripts.");
         return FindChild(Vhost(s, vhost), element, name) ?? throw Fail($"No {element} named '{name}' in {vhost}.");
     }
 
@@ -153,7 +154,7 @@ static partial class Commands
         if (end < p.Count && p[end] != "")
             ags.AppendChild(s.State.Vhost.CreateElement("optional-parameters")).InnerText = p[end];
         vhost.AppendChild(ags);
-        try { return AddAgsMembers(s, ags, p.Take(end).Skip(2)).Replace("joined", "added with"); }
+        try { return $"Availability group {ags.GetAttribute("name")} is added with {AddAgsMembers(s, ags, p.Take(end).Skip(2))}."; }
         catch { vhost.RemoveChild(ags); throw; }
     }
 
@@ -175,7 +176,7 @@ static partial class Commands
                 ("tunnelport", param.TunnelPort > 0 ? param.TunnelPort.ToString() : null), ("sqllogin", f[2]), ("sqlpass", f[3])));
             added.Add(param.Node.Id);
         }
-        return $"{string.Join(", ", added)} joined {ags.GetAttribute("name")}.";
+        return string.Join(", ", added);
     }
 
     static XmlElement AgsMember(XmlElement ags, string node) =>
@@ -337,6 +338,20 @@ static partial class Commands
         else
             inst.SetAttribute("status", status);
         return $"Instance '{id}' is {(status == null ? "stopped" : "started")}.";
+    }
+
+    // SOURCE\INSTANCE TARGET\INSTANCE: a stopped instance moves to a vhost whose members all have it installed.
+    static string RehostInstance(Session s, List<string> p)
+    {
+        var inst = Instance(s, Arg(p, 0));
+        var (target, name) = SplitInstance(s, Arg(p, 1));
+        if (inst.GetAttribute("status") == "Active")
+            throw Fail($"Instance '{Arg(p, 0)}' is running; stop it first.");
+        foreach (var member in target.SelectNodes("nodes/node").OfType<XmlElement>().Select(n => n.GetAttribute("name")))
+            if (!InstalledOn(s, member).Any(i => i.GetAttribute("name").Equals(name, StringComparison.OrdinalIgnoreCase)))
+                throw Fail($"SQL Server instance '{name}' is not installed on {member}.");
+        target.AppendChild(inst);
+        return $"Instance '{name}' is moved to {target.GetAttribute("name")}.";
     }
 
     // The SQL Server instances installed on a node (inventory.xml), or on every node.

@@ -22,10 +22,11 @@ public class DxNodeGroupTests : DxNodeRun
         Ok("The PreStart script of VH1 is set", "vhost", "set-script", "-n", "VH1", "--type", "PreStart", "--path", "/bin/true");
         Ok("<script name=\"prestart\" filename=\"/bin/true\" />", "vhost", "get", "-V", "VH1", "-o", "xml");
         var member = Run("vhost", "ag", "member", "template", "-m", "node1", "--login", "sa", "-p", "pw").output.Trim();
-        Ok("NODE1 added with AG1", "vhost", "ag", "add", "--availability-group", "AG1", "-V", "VH1", "-m", member);
+        Ok("AG1 is added with NODE1", "vhost", "ag", "add", "--availability-group", "AG1", "-V", "VH1", "-m", member);
         Ok("listener of AG1 is set to port 1450", "vhost", "ag", "listener", "set", "-n", "AG1", "-V", "VH1", "--port", "1450");
         Ok("listener=\"1450\"", "vhost", "ag", "get", "-n", "AG1", "-V", "VH1", "-o", "xml");
         Refused("holds the primary replica", "vhost", "ag", "member", "resync", "-m", "node1", "--availability-group", "AG1", "-V", "VH1");
+        Refused("NODE1 is a member of AG1 already", "vhost", "ag", "member", "add", "--availability-group", "AG1", "-V", "VH1", "-m", member);
         Ok("Instance 'MSSQLSERVER' is added to VH1", "vhost", "mssql", "add", "-n", "MSSQLSERVER", "-V", "VH1", "--data-path", "/d", "--log-path", "/l", "--login", "sa", "-p", "pw");
         Ok("<dataroot>/d</dataroot>", "vhost", "mssql", "get", "-n", "MSSQLSERVER", "-V", "VH1", "-o", "xml");
         Ok("VH1 is stopped", "vhost", "stop", "VH1", "-y");

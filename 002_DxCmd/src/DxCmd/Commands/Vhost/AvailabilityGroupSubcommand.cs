@@ -211,7 +211,7 @@ internal class AvailabilityGroupSubcommand : Subcommand
             .EnableDxCompletions();
         vhostOpt.IsRequired = true;
 
-        var memberOpt = new DxOption<List<string>>(ParameterType.Member);
+        var memberOpt = new DxOption<List<string>>(ParameterType.Member, ar => ar.Tokens.Select(t => t.Value).ToList());
         memberOpt.IsRequired = true;
 
         if (action == "add")
