@@ -22,7 +22,7 @@ static partial class Commands
         ["start-disk"] = (s, p) => OwnDisk(s, Arg(p, 0), Arg(p, 1)),
         ["stop-disk"] = (s, p) => OwnDisk(s, Arg(p, 0), null),
         ["get-reservation"] = (s, p) => { var d = Disk(s, Arg(p, 0))[0]; return $"<reservation disk=\"{d.GetAttribute("id")}\" holder=\"{d.GetAttribute("owner")}\" />"; },
-        ["clear-reservation"] = (s, p) => OwnDisk(s, Arg(p, 0), null),
+        ["clear-reservation"] = (s, p) => { OwnDisk(s, Arg(p, 0), null); return $"The reservation of disk '{Arg(p, 0)}' is cleared."; },
         // volumes: an ID or a label
         ["create-volume"] = CreateVolume,
         ["delete-volume"] = DeleteVolume,

@@ -184,7 +184,11 @@ static partial class Commands
     static string GetClusterNodes(Session s, List<string> p)
     {
         var doc = new XmlDocument();
-        s.State.ClusterInfo.MergeToXml(doc, DxClusterInfo.FilterFlags.GlobalSettings);
+        var info = s.State.ClusterInfo;
+        info.MergeToXml(doc, DxClusterInfo.FilterFlags.GlobalSettings);
+        // the remote clients' secret, which remoteclient export-config hands out
+        if (info.clientsecret != null)
+            doc.DocumentElement.AppendChild(doc.CreateElement("clientsecret")).InnerText = Convert.ToBase64String(info.clientsecret);
         return doc.DocumentElement.OuterXml;
     }
 

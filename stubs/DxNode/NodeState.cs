@@ -1,11 +1,11 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the cluster's state as XML files in the data
-// folder. DxCluster.xml is read by DxClusterInfo (members, cluster passkey, OTPK, cluster global settings; each
-// <node> also carries this stand-in's enabled/frozen/license attributes), DxVhost.xml by DxVhostInfo (contacts,
-// policies, witnesses, SMTP, credentials through its CredentialStore, the other global settings), coordinators.xml
-// holds the coordinator of each role as get-coordinators answers it, sessions.xml the sign-in cookies, inventory.xml
-// what each member node has (as get-disks and cluster-get-sql-instances answer it): its block devices (<disk>, with
-// <parts><part volid>, and <volume>) and its installed SQL Server instances (<instance name data version>). On the
-// first start it lists this machine's block devices, none managed.
+// folder. DxCluster.xml is read by DxClusterInfo (members, cluster passkey, OTPK, remote clients' secret, cluster
+// global settings; each <node> also carries this stand-in's enabled/frozen/license attributes), DxVhost.xml by
+// DxVhostInfo (contacts, policies, witnesses, SMTP, credentials through its CredentialStore, the other global
+// settings), coordinators.xml holds the coordinator of each role as get-coordinators answers it, sessions.xml the
+// sign-in cookies, inventory.xml what each member node has (as get-disks and cluster-get-sql-instances answer it): its
+// block devices (<disk>, with <parts><part volid>, and <volume>) and its installed SQL Server instances (<instance name
+// data version>). On the first start it lists this machine's block devices, none managed.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -32,7 +32,8 @@ class NodeState
         var hash = Convert.ToBase64String(DxComSecurityContext.GetPublicKeyHash(Certificate));
         var secret = string.IsNullOrEmpty(passkey) ? "" : $"<secret>{Common.Encrypt(passkey)}</secret>";
         Cluster = Load("DxCluster.xml", $"<rss><nodes><node name=\"{Name}\" ip=\"127.0.0.1\" hostname=\"{Environment.MachineName}\" pubkey_hash=\"{hash}\" " +
-            $"status=\"Active\" role=\"coordinator\" os=\"Linux\" version=\"{Commands.Version}\" /></nodes>{secret}<clusterid>{Guid.NewGuid()}</clusterid></rss>");
+            $"status=\"Active\" role=\"coordinator\" os=\"Linux\" version=\"{Commands.Version}\" /></nodes>{secret}<clusterid>{Guid.NewGuid()}</clusterid>" +
+            $"<clientsecret>{Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))}</clientsecret></rss>");
         Vhost = Load("DxVhost.xml", "<rss />");
         Coordinators = Load("coordinators.xml", $"<result><coord name=\"cluster\" node=\"{Name}\" /><coord name=\"app\" node=\"{Name}\" />" +
             $"<coord name=\"stor\" node=\"{Name}\" /></result>");

@@ -53,7 +53,8 @@ public class DxNodeGroupTests : DxNodeRun
         Ok("Tunnel 'T1' is added", "tunnel", "add", "-n", "t1", "--destination", "node1", "--target-port", "22", "--origin", "node1", "--origin-port", "2222", "-F", "lan");
         Ok("Tunnel 'T1' is updated, disabled", "tunnel", "disable", "t1");
         Ok("<origin node=\"NODE1\" addr=\"127.0.0.1:2222\" filter=\"LAN\" />", "tunnel", "get", "-o", "xml");
-        Ok("status=\"Disabled\"", "tunnel", "get", "-o", "xml");
+        Ok("Tunnel 'T1' is updated", "tunnel", "update", "-n", "t1", "-V", "VH1");
+        Ok("<tunnel name=\"T1\" status=\"Disabled\" group=\"VH1\">", "tunnel", "get", "-o", "xml");
         Refused("is used by tunnel T1", "tunnel", "adf", "remove", "lan");
         Ok("<default action=\"deny\" />", "tunnel", "adf", "get", "-F", "lan", "-o", "xml");
     }
@@ -68,6 +69,7 @@ public class DxNodeGroupTests : DxNodeRun
         Ok("<members>alice,bob</members>", "rc", "get", "-o", "xml");
         Refused("exists already", "rc", "add", "-n", "alice", "-p", "x");
         Ok("<connections />", "rc", "get-connections", "-o", "xml");
+        Ok("secret=", "rc", "export-config");
     }
 
     [Fact]

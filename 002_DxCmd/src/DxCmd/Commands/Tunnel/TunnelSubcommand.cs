@@ -182,7 +182,7 @@ namespace DxCmd.Commands.Tunnel
                 $"To clear the {ParameterType.Vhost.ToHelpString().Capitalize()}, provide " +
                 $"this option without a value.", useDefaultsWhenServerDown: true);
             vhostOpt.EnableDxCompletions(true, false, null);
-            vhostOpt.Arity = ArgumentArity.ZeroOrMore;
+            vhostOpt.Arity = ArgumentArity.ZeroOrOne;
             vhostOpt.AddValidator(result =>
             {
                 if (string.IsNullOrEmpty(result.GetValueOrDefault<string>()))
