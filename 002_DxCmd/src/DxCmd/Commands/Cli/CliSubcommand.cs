@@ -17,12 +17,8 @@ namespace DxCmd.Commands.Cli
                 Encrypt,
                 Find,
                 Invoke,
-#if NAT_TRAVERSAL
                 TestNat,
-#endif
-#if DXCOM_VERSION_PROBE
                 TestConnection,
-#endif
                 ConfigSubcommand,
                 DocumentationSubcommand
             );
@@ -283,7 +279,6 @@ namespace DxCmd.Commands.Cli
             return cmd;
         }
 
-#if NAT_TRAVERSAL // DxNatTester is 001's NatDetector, which is not in the build yet
         [Products(Product.All)]
         static DxCommand TestNat()
         {
@@ -294,14 +289,14 @@ namespace DxCmd.Commands.Cli
 
             cmd.SetHandler((verbosity) =>
             {
-                Console.WriteLine("Result: {0}", DxNatTester.NatTypeString(DxNatTester.RunNatTest(verbosity ? new DxNatTester.OnLog((DxComLogSeverity _, string format, object[] args) => Console.WriteLine(format, args)) : null)));
+                string agent = Environment.GetEnvironmentVariable("DXE_NAT_AGENT"); // host[:port] of the NAT agent, else natagent.example
+                if (!string.IsNullOrEmpty(agent)) NatTraversal.NatDetector.SetDefaultServer(agent);
+                Console.WriteLine("Result: {0}", NatTraversal.NatDetector.DescribeResult(NatTraversal.NatDetector.RunNatTest(verbosity ? new NatTraversal.NatDetector.LogCallback((NatTraversal.LogLevel _, string format, object[] args) => Console.WriteLine(format, args)) : null)));
             }, verbosityOpt);
 
             return cmd;
         }
-#endif
 
-#if DXCOM_VERSION_PROBE // ObtaLio's DxComEndpoint has no version probe (SubmitVersionProbe, IsLegacy) yet
         [Products(Product.All)]
         static DxCommand TestConnection()
         {
@@ -339,7 +334,6 @@ namespace DxCmd.Commands.Cli
 
             return cmd;
         }
-#endif
 
         [Products(Product.All)]
         static Subcommand ConfigSubcommand()
@@ -404,7 +398,7 @@ namespace DxCmd.Commands.Cli
                 XmlDocument doc = new();
                 DxComCommandContext cmdCtx = new(new DxComMessage { Action = "get-cluster-nodes" });
                 ep.SubmitCommand(cmdCtx);
-                cmdCtx.Wait();
+                await cmdCtx; // a blocking wait here held the receive thread the answer needs
                 if (cmdCtx.final_response.Status == Utils.STATUS_SUCCESS)
                 {
                     doc.LoadXml(cmdCtx.final_response.Params[0]);
