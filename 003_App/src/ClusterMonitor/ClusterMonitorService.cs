@@ -10,6 +10,8 @@ using AlertSync;
 using App.Persistence;
 using Cluster;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace ClusterMonitor
 {
     /// <summary>
@@ -92,6 +94,9 @@ namespace ClusterMonitor
                 {
                     case "get-alerts":
                         request.Complete(0, FormatAlerts());
+                        break;
+                    case "set-cluster-members":
+                        Coordinator.SetClusterMembers(request);
                         break;
                     default:
                         request.Complete(1, "Unknown command " + request.msg.Action);
