@@ -6,6 +6,7 @@ using System.Text;
 using System.IO;
 using System.Xml;
 using System.Threading;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("dxvhost")]
 namespace ObtaLio
 {
     internal class ConfigWriterHandle : IDisposable
@@ -17,7 +18,7 @@ namespace ObtaLio
             {
                 filename = Path.Combine(Common.ConfigBaseDirectory, filename);
             }
-            _file = OpenFile(filename, true, create ? FileMode.Create : FileMode.Open, timeout);
+            _file = OpenFile(filename, true, create ? FileMode.OpenOrCreate : FileMode.Open, timeout);
         }
         protected ConfigWriterHandle(FileStream file)
         {

@@ -11,6 +11,7 @@ using App.Persistence;
 using Cluster;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("dxvhost")]
 
 namespace ClusterMonitor
 {

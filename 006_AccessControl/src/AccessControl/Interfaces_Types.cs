@@ -32,6 +32,7 @@ namespace AccessControl {
 	{
 		None = 0,
 		Execute = 1,
+		View = 1,
 		Write = 2,
 		Read = 4,
 		Delete = 8,

@@ -309,7 +309,7 @@ namespace VhostManagement {
                 string value = WebUtility.UrlDecode(kv[1]);
                 if (kv.Length > 2 && kv[2].Equals("true", StringComparison.OrdinalIgnoreCase)) {
                     try {
-                        value = HostUtilities.Decrypt(value);
+                        value = ObtaLio.Common.Decrypt(value);
                     } catch { }
                 }
 
@@ -351,7 +351,7 @@ namespace VhostManagement {
                             dockerPorts.Add(new Tuple<IPEndPoint, string>(new IPEndPoint(IPAddress.Any, port), sType));
                         else
                             // endpoint and port are specified
-                            if (HostUtilities.TryParseEndPoint(sEp, out IPEndPoint ep, 0) && ep.Port != 0)
+                            if (ObtaLio.Common.TryParseIPEndPoint(sEp, out IPEndPoint ep, 0) && ep.Port != 0)
                             dockerPorts.Add(new Tuple<IPEndPoint, string>(ep, sType));
 
                         break;
@@ -421,7 +421,7 @@ namespace VhostManagement {
                     if (kv.Length > 2) {
                         encrypted = kv[2];
                         if (kv[2].Equals("true", StringComparison.OrdinalIgnoreCase))
-                            decrypted = HostUtilities.Decrypt(value);
+                            decrypted = ObtaLio.Common.Decrypt(value);
                     }
                     switch (key) {
                         case "-image":
@@ -474,7 +474,7 @@ namespace VhostManagement {
                 string value = WebUtility.UrlDecode(kv[1]);
                 if (kv.Length > 2 && kv[2].Equals("true", StringComparison.OrdinalIgnoreCase)) {
                     try {
-                        value = HostUtilities.Decrypt(value);
+                        value = ObtaLio.Common.Decrypt(value);
                     } catch { }
                 }
                 if (!string.IsNullOrEmpty(key))

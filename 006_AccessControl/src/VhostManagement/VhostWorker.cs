@@ -164,13 +164,13 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q ak = new Logging.q(this.bgg, true, 30000)) {
-                    if (ak.A()) {
+                using (ObtaLio.XmlConfigWriterHandle ak = new ObtaLio.XmlConfigWriterHandle(this.bgg, true, 30000)) {
+                    if (ak.IsEmpty) {
                         this.InitializeConfigFile(ak);
                     }
 
                     XmlDocument al = new XmlDocument();
-                    ak.A(al);
+                    ak.Load(al);
                     this.ApplyDocument(al);
 
                     XmlElement am = (XmlElement)al.DocumentElement.
@@ -267,9 +267,9 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument x = new XmlDocument();
-                    w.A(x);
+                    w.Load(x);
                     this.ApplyDocument(x);
 
                     XmlNodeList y = x.GetElementsByTagName("vhost");
@@ -319,9 +319,9 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q x = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle x = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument y = new XmlDocument();
-                    x.A(y);
+                    x.Load(y);
                     this.ApplyDocument(y);
 
                     XmlNode z = y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
@@ -420,9 +420,9 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q ab = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument ac = new XmlDocument();
-                    ab.A(ac);
+                    ab.Load(ac);
                     this.ApplyDocument(ac);
 
                     var ad = ac.DocumentElement.GetElementsByTagName("vhost");
@@ -503,9 +503,9 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument x = new XmlDocument();
-                    w.A(x);
+                    w.Load(x);
                     this.ApplyDocument(x);
 
                     XmlElement y =
@@ -543,7 +543,7 @@ namespace VhostManagement {
             this.A(w, 2);
             this.C(w[0]);
 
-            this.AutoFailback = HostUtilities.C(w[1]);
+            this.AutoFailback = ObtaLio.Common.ParseBoolean(w[1]);
             this.ExecuteSetFailback();
             this.a(this.k(), new string[] {
                 string.Format("DxHostWorker completed with status {0}", this.k()) });
@@ -558,9 +558,9 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument x = new XmlDocument();
-                    w.A(x);
+                    w.Load(x);
                     this.ApplyDocument(x);
 
                     XmlNodeList y = x.GetElementsByTagName("vhost");
@@ -620,11 +620,11 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q w = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     bool x = false;
 
                     XmlDocument y = new XmlDocument();
-                    w.A(y);
+                    w.Load(y);
                     this.ApplyDocument(y);
 
                     XmlElement z =
@@ -717,8 +717,8 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q ao = new Logging.q(this.bgg, false, 30000)) {
-                    ao.A(z);
+                using (ObtaLio.XmlConfigWriterHandle ao = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    ao.Load(z);
                     this.ApplyDocument(z);
 
                     HashSet<string> ag = new HashSet<string>();
@@ -876,9 +876,9 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q ae = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ae = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument af = new XmlDocument();
-                    ae.A(af);
+                    ae.Load(af);
                     this.ApplyDocument(af);
 
                     XmlElement ag = af.DocumentElement.SelectSingleNode(
@@ -1003,8 +1003,8 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q ab = new Logging.q(this.bgg, false, 30000)) {
-                    ab.A(y);
+                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    ab.Load(y);
                     this.ApplyDocument(y);
 
                     bool ad = false;
@@ -1184,8 +1184,8 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q ab = new Logging.q(this.bgg, false, 30000)) {
-                    ab.A(x);
+                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    ab.Load(x);
 
                     string ac = this.bgh;
 
@@ -1363,7 +1363,7 @@ namespace VhostManagement {
 
             if (File.Exists(this.bgg)) {
                 try {
-                    XmlDocument w = Logging.q.A(this.bgg,
+                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.bgg,
                         30000);
 
                     this.ApplyDocument(w);
@@ -1394,7 +1394,7 @@ namespace VhostManagement {
 
             if (File.Exists(this.bgg)) {
                 try {
-                    XmlDocument w = Logging.q.A(this.bgg,
+                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.bgg,
                         30000);
 
                     this.ApplyDocument(w);
@@ -1433,9 +1433,9 @@ namespace VhostManagement {
                 if (File.Exists(this.bgg)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
-                        z.A(aa);
+                        z.Load(aa);
                         this.ApplyDocument(aa);
 
                         bool ab = false;
@@ -1551,9 +1551,9 @@ namespace VhostManagement {
                 if (File.Exists(this.bgg)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
-                        z.A(aa);
+                        z.Load(aa);
                         this.ApplyDocument(aa);
 
                         bool ab = false;
@@ -1669,9 +1669,9 @@ namespace VhostManagement {
                 if (File.Exists(this.bgg)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
-                        z.A(aa);
+                        z.Load(aa);
                         this.ApplyDocument(aa);
 
                         foreach (XmlNode ad in
@@ -1748,9 +1748,9 @@ namespace VhostManagement {
                 if (File.Exists(this.bgg)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
-                        z.A(aa);
+                        z.Load(aa);
                         this.ApplyDocument(aa);
 
                         foreach (XmlNode ac in
@@ -1824,9 +1824,9 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q y = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle y = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument z = new XmlDocument();
-                    y.A(z);
+                    y.Load(z);
                     this.ApplyDocument(z);
 
                     XmlElement ab = z.DocumentElement.
@@ -1913,9 +1913,9 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (Logging.q z = new Logging.q(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
                     XmlDocument aa = new XmlDocument();
-                    z.A(aa);
+                    z.Load(aa);
                     this.ApplyDocument(aa);
 
                     XmlElement ab = null;
@@ -2005,7 +2005,7 @@ namespace VhostManagement {
                 double.TryParse(w, out this.stopNodeDelay);
 
             if (this.A("garp.enable", out w))
-                this.garpEnabled = HostUtilities.C(w);
+                this.garpEnabled = ObtaLio.Common.ParseBoolean(w);
         }
 
         protected override void ApplyConfigElement(XmlElement w) {
@@ -2534,8 +2534,8 @@ namespace VhostManagement {
             this.A(w);
         }
 
-        private void InitializeConfigFile(Logging.q w) {
-            using (System.Xml.XmlWriter x = w.a()) {
+        private void InitializeConfigFile(ObtaLio.XmlConfigWriterHandle w) {
+            using (System.Xml.XmlWriter x = w.CreateWriter()) {
                 x.WriteStartElement("rss");
                 x.WriteAttributeString("version", "2.0");
                 x.WriteStartElement("vhosts");

@@ -81,7 +81,7 @@ namespace VhostManagement
 			SetDescription(string.Empty);
 			SetAssumeVirtualHostName(false);
 			if (paramValues.Count > 0) SetDescription(paramValues[0]);
-			if (paramValues.Count > 1) SetAssumeVirtualHostName(HostUtilities.ParseBoolean(paramValues[1]));
+			if (paramValues.Count > 1) SetAssumeVirtualHostName(ObtaLio.Common.ParseBoolean(paramValues[1]));
 			if (paramValues.Count > 2) SetRegistryKey(paramValues[2]);
 			if (paramValues.Count > 3) SetRegistryPath(paramValues[3]);
 		}
@@ -288,7 +288,7 @@ namespace VhostManagement
 
 						restartRecoveryOff();
 
-						if (SystemdUnit.GetConnection()) service_close();
+						if (SystemdUnit.GetSharedConnection) service_close();
 						removeEnvironment();
 						cleanupAfterStop();
 					}

@@ -5,8 +5,8 @@ namespace App.Caching
 {
 	internal interface IConfigWriter: IDisposable
 	{
-		void Subscribe( global::Logging.q.ChangeNotice                    read_handler );
-		void Unsubscribe( global::Logging.q.ChangeNotice                  read_handler );
+		void Subscribe( ObtaLio.XmlConfigWriterHandle.XmlSavedDelegate                   read_handler );
+		void Unsubscribe( ObtaLio.XmlConfigWriterHandle.XmlSavedDelegate                 read_handler );
 		bool IsDisposed();
 		void Load( System.Xml.XmlDocument                                 read_xml    );
 		void Save( System.Xml.XmlDocument                                 read_xml    );

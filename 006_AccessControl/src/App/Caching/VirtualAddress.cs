@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+
+namespace App.Caching
+{
+    /// <summary>
+    /// A vhost's virtual IP as &lt;vip&gt; holds it: "a,b,*c", where '*' marks an address that is not bound here.
+    /// </summary>
+    public class r
+    {
+        public IPAddress bfx;
+        public bool bfy;
+
+        public static List<r> A(string text) =>
+            (text ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0 && s != "*")
+                .Select(s => new r { bfy = !s.StartsWith("*"), bfx = IPAddress.Parse(s.TrimStart('*')) }).ToList();
+
+        public static string A(List<r> vips) => vips == null ? "" : string.Join(",", vips.Select(v => (v.bfy ? "" : "*") + v.bfx));
+
+        public override bool Equals(object obj) => obj is r o && o.bfx.Equals(bfx) && o.bfy == bfy;
+
+        public override int GetHashCode() => bfx.GetHashCode() ^ bfy.GetHashCode();
+    }
+
+    /// <summary>A failure that stops the command at once; it passes through the handlers' catch-alls.</summary>
+    public class q : System.Exception
+    {
+        public q(string text) : base(text) { }
+    }
+
+    public class ResourceException : System.Exception
+    {
+        public int Code { get; }
+
+        public ResourceException(string text) : base(text) { }
+
+        public ResourceException(int code, string format, params object[] args) : base(args.Length == 0 ? format : string.Format(format, args))
+        {
+            Code = code;
+        }
+    }
+
+}
+
+namespace AccessControl
+{
+    /// <summary>The data a socket connection carries (ISocketConnection.GetInfo/SetInfo).</summary>
+    public class n
+    {
+    }
+
+    public class ResourceException : System.Exception
+    {
+        public ResourceException(string format, params object[] args) : base(args.Length == 0 ? format : string.Format(format, args)) { }
+    }
+
+    /// <summary>Exception text helpers.</summary>
+    public static class T
+    {
+        public static string A(System.Exception ex) => ex.InnerException == null ? ex.Message : ex.Message + ": " + ex.InnerException.Message;
+    }
+
+    /// <summary>A monotonic point in time (milliseconds); the difference of two is a span.</summary>
+    public struct TimePoint
+    {
+        private long ms;
+
+        public static TimePoint A() => new TimePoint { ms = System.Environment.TickCount64 };
+
+        public static TimePoint operator +(TimePoint t, int ms) => new TimePoint { ms = t.ms + ms };
+
+        public static bool operator >(TimePoint x, TimePoint y) => x.ms > y.ms;
+
+        public static bool operator <(TimePoint x, TimePoint y) => x.ms < y.ms;
+
+        public static Span operator -(TimePoint x, TimePoint y) => new Span { ms = x.ms - y.ms };
+
+        public struct Span
+        {
+            internal long ms;
+
+            public int a() => (int)System.Math.Max(0, ms);
+        }
+    }
+}

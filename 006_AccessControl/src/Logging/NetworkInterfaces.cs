@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using AccessControl;
+
+namespace Logging
+{
+    /// <summary>
+    /// A network interface and its addresses' duplicate-address-detection state.
+    /// </summary>
+    public class K
+    {
+        /// <summary>Duplicate address detection state of an address.</summary>
+        public enum ln
+        {
+            Invalid,
+            a,  // tentative
+            B,  // duplicate
+            b,  // deprecated
+            C   // preferred
+        }
+
+        /// <summary>A unicast address and its state.</summary>
+        public class lp
+        {
+            public string A;
+            public ln axh;
+        }
+
+        public static string A(ln state) => state switch
+        {
+            ln.a => "Tentative",
+            ln.B => "Duplicate",
+            ln.b => "Deprecated",
+            ln.C => "Preferred",
+            _ => "Invalid"
+        };
+
+        public int Index;
+        public string Name;
+        public readonly List<(IPAddress Address, int Prefix)> Addresses = new List<(IPAddress, int)>();
+        internal readonly List<lp> States = new List<lp>();
+
+        private int Flags => Convert.ToInt32(File.ReadAllText("/sys/class/net/" + Name + "/flags").Trim(), 16);
+
+        /// <summary>The interface is up.</summary>
+        public bool A() => (Flags & 1) != 0;
+
+        internal bool IsLoopback => (Flags & 8) != 0;
+    }
+
+    /// <summary>
+    /// The host's network interfaces, read and changed through iproute2 (ip -o addr).
+    /// </summary>
+    public class T : K
+    {
+        private const string Ip = "ip";
+
+        private static void Run(string args)
+        {
+            var error = new List<string>();
+            int rc = HostUtilities.A(Ip, args, 30000, null, line => error.Add(line), null, null);
+            if (rc != 0)
+                throw new Exception(string.Format("ip {0}: {1}", args, string.Join(" ", error)));
+        }
+
+        /// <summary>All interfaces with their addresses.</summary>
+        public static IEnumerable<T> a()
+        {
+            var nics = new Dictionary<int, T>();
+            var lines = new List<string>();
+            HostUtilities.A(Ip, "-o addr show", 30000, line => lines.Add(line), null, null, null);
+            foreach (string line in lines)
+            {
+                // "4: eth0    inet 192.0.2.2/24 brd 192.0.2.255 scope global eth0\ valid_lft ..."
+                string[] f = line.Split(new[] { ' ', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (f.Length < 4 || !int.TryParse(f[0].TrimEnd(':'), out int index))
+                    continue;
+                if (!nics.TryGetValue(index, out T nic))
+                    nics[index] = nic = new T { Index = index, Name = f[1].Split('@')[0] };
+                string[] ap = f[3].Split('/');
+                if (!IPAddress.TryParse(ap[0], out IPAddress addr))
+                    continue;
+                nic.Addresses.Add((addr, int.Parse(ap[1])));
+                ln state = f.Contains("dadfailed") ? ln.B : f.Contains("tentative") ? ln.a : f.Contains("deprecated") ? ln.b : ln.C;
+                nic.States.Add(new lp { A = ap[0], axh = state });
+            }
+            return nics.Values;
+        }
+
+        /// <summary>The interface that holds the address or whose subnet can take it.</summary>
+        public static T a(IPAddress address)
+        {
+            int index = HostUtilities.A(address, true);
+            if (index < 0)
+                index = HostUtilities.A(address, false);
+            return a().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface for address " + address);
+        }
+
+        private static T ByIndex(int index) => a().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface with index " + index);
+
+        /// <summary>Adds an address to an interface.</summary>
+        public static void A(IPAddress address, IPAddress mask, int index) =>
+            Run(string.Format("addr add {0}/{1} dev {2}", address, HostUtilities.c(mask), ByIndex(index).Name));
+
+        /// <summary>Removes an address from an interface.</summary>
+        public static void A(IPAddress address, int index)
+        {
+            T nic = ByIndex(index);
+            var entry = nic.Addresses.FirstOrDefault(x => x.Address.Equals(address));
+            if (entry.Address == null)
+                throw new Exception(string.Format("{0} is not on {1}", address, nic.Name));
+            Run(string.Format("addr del {0}/{1} dev {2}", address, entry.Prefix, nic.Name));
+        }
+
+        /// <summary>Announces an address (gratuitous ARP); a loopback interface has no neighbours to tell.</summary>
+        public static void a(IPAddress address, int index)
+        {
+            T nic = ByIndex(index);
+            if (nic.IsLoopback)
+                return;
+            int rc = HostUtilities.A("arping", string.Format("-U -c 1 -I {0} {1}", nic.Name, address), 30000, null, null, null, null);
+            if (rc != 0)
+                throw new Exception("arping exited with status " + rc);
+        }
+
+        public IEnumerable<lp> f() => States;
+
+        public IEnumerable<IPAddress> e() => Addresses.Select(x => x.Address);
+
+        /// <summary>Flushes the interface's neighbour (ARP) cache.</summary>
+        public void B() => Run("neigh flush dev " + Name);
+
+        public string C() => Name;
+    }
+}
