@@ -96,13 +96,13 @@ static class Commands
 
     public static string Run(Session s, string action, List<string> p)
     {
-        if (!_table.TryGetValue(action, out var handler))
+        if (!_table.TryGetValue(action, out var handler) && !Forward.Handles(action))
             throw new CommandResultException(1, "Command not supported: " + action);
         if (s.User == null && !_open.Contains(action))
             throw new CommandResultException(1, "Not signed in: log in with the cluster passkey first.");
         lock (s.State)
         {
-            var result = handler(s, p);
+            var result = Forward.Handles(action) ? Forward.Run(s, action, p, handler == null ? null : (x, y) => handler(x, y)) : handler(s, p);
             s.State.Save();
             return result;
         }

@@ -304,7 +304,7 @@ namespace Server
 
         protected virtual void LoadConfig(XmlElement element)
         {
-            m_name_ = element.GetAttribute("name");
+            SetName(element.GetAttribute("name"));
             bgh = element.GetAttribute("status");
         }
 

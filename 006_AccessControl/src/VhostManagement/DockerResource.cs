@@ -584,8 +584,8 @@ namespace VhostManagement {
                 var imageIds = new List<string>();
 
                 string docker = "docker";
-                string args = "images --format \"{{.ID}}\"";
-                HostUtilities.OutputHandler outputProcessor = line => imageIds.Add(line);
+                string args = "images --format \"{{.ID}} {{.Repository}} {{.Repository}}:{{.Tag}}\"";
+                HostUtilities.OutputHandler outputProcessor = line => imageIds.AddRange(line.Split(' '));
                 int rc = HostUtilities.RunExternal(docker, args, 30000, outputProcessor, null, null, null);
                 if (rc != 0)
                     throw new System.Exception(string.Format("Docker images failed with status {0}", rc));

@@ -196,6 +196,7 @@ namespace VhostManagement {
 
                     if (ao == null) {
                         Console.WriteLine("vhosts is NULL");
+                        ao = al.DocumentElement.AppendChild(al.CreateElement("vhosts"));
                     }
 
                     XmlElement ap = al.CreateElement("vhost");
@@ -299,7 +300,7 @@ namespace VhostManagement {
 
         [CommandAttribute("update-vhost")]
         internal void HandleUpdateVhost(IList<string> w) {
-            this.A(w, 1);
+            this.A(w, 2);
             this.C(w[0]);
 
             this.Nodes = w[1];
@@ -510,7 +511,7 @@ namespace VhostManagement {
 
                     XmlElement y =
                         (XmlElement)x.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
-                            this.bgf + "\"]");
+                            this.bgf.ToUpper() + "\"]");
 
                     if (y == null) {
                         throw new System.Exception("Vhost " + this.bgf +
@@ -629,7 +630,7 @@ namespace VhostManagement {
 
                     XmlElement z =
                         (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" +
-                            this.bgf + "\"]");
+                            this.bgf.ToUpper() + "\"]");
 
                     if (z != null) {
                         var ab = (XmlElement)z.SelectSingleNode("ilbport");
@@ -733,7 +734,7 @@ namespace VhostManagement {
                     }
 
                     XmlElement ah = z.DocumentElement.SelectSingleNode(
-                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf)) as XmlElement;
+                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf.ToUpper())) as XmlElement;
 
                     if (ah == null)
                         throw new ResourceException("Vhost does not exist");
@@ -882,7 +883,7 @@ namespace VhostManagement {
                     this.ApplyDocument(af);
 
                     XmlElement ag = af.DocumentElement.SelectSingleNode(
-                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf)) as XmlElement;
+                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf.ToUpper())) as XmlElement;
 
                     if (ag == null)
                         throw new ResourceException("Vhost does not exist");
@@ -1831,7 +1832,7 @@ namespace VhostManagement {
 
                     XmlElement ab = z.DocumentElement.
                     SelectSingleNode(
-                    string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf)) as XmlElement;
+                    string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf.ToUpper())) as XmlElement;
 
                     if (ab == null) {
                         throw new System.Exception("Vhost " + this.bgf +

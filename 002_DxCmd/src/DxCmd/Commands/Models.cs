@@ -129,7 +129,7 @@ public class CredConfig {
         Members = rec.Members.Select(m => m.Id).ToList();
         IsExVhost = rec.SuperGroup;
         Priority = rec.Priority;
-        Addresses = rec.VIPs.Select(v => v.Bindable ? "" : "*" + v.Address.ToString()).ToList();
+        Addresses = rec.VIPs.Select(v => (v.Bindable ? "" : "*") + v.Address.ToString()).ToList();
         Autofailback = rec.Autofailback;
         ProbePorts = rec.IlbPorts;
         }

@@ -1,0 +1,80 @@
+// Part of the DxEnterprise management node stand-in (see Program.cs): the vhost commands whose handlers the project
+// holds in dxvhost (006's VhostWorker, DockerResource, FileShareResource, VirtualHostService) go to dxvhost, a local
+// service of the node, over DxCom. --vhost/DXNODE_VHOST (host:port) names it; without it the node answers these itself
+// where it can. dxcli's names for them map to dxvhost's (vhost-update-ex fans out to the five settings it carries).
+// dxvhost edits DxVhost.xml in the same data folder (its DXE_CONFIG_DIR): the node saves its state before and
+// reloads DxVhost.xml after.
+using System.Net;
+using System.Net.Sockets;
+using ObtaLio;
+
+namespace DxNode;
+
+static class Forward
+{
+    public static IPEndPoint Vhost;
+
+    delegate List<(string Command, List<string> Params)> Mapping(List<string> p);
+
+    static Mapping Same(string command) => p => [(command, p)];
+
+    static readonly Dictionary<string, Mapping> _map = new()
+    {
+        ["cluster-add-vhost"] = Same("add-vhost"),
+        ["cluster-remove-vhost"] = p => [("remove-vhost", p.Take(1).ToList())],
+        ["vhost-update-ex"] = p => [("update-vhost", [Arg(p, 0), Arg(p, 2)]), ("update-vhost-vips", [Arg(p, 0), Arg(p, 1)]),
+            ("set-failback", [Arg(p, 0), (Arg(p, 3) == "autofailback").ToString()]), ("set-vhost-priority", [Arg(p, 0), Arg(p, 4)]),
+            ("set-vhost-ilbports", [Arg(p, 0), Arg(p, 5)])],
+        ["vhost-start-node"] = p => [("start-node", p.Take(2).ToList())],
+        ["vhost-stop-node"] = p => [("stop-node", p.Take(1).ToList())],
+        ["vhost-set-docker-image"] = Same("set-docker-image"),
+        ["cluster-enable-node"] = Same("enable-node"),
+        ["cluster-disable-node"] = Same("disable-node"),
+    };
+
+    // dxvhost's own names, and the node commands whose cluster-side handler runs as well
+    static readonly string[] _same = ["add-vhost", "remove-vhost", "update-vhost", "update-vhost-vips", "set-vhost-priority",
+        "set-failback", "set-vhost-ilbports", "add-node", "remove-node", "start-node", "stop-node", "add-ip", "remove-ip",
+        "enable-node", "disable-node", "freeze-node", "unfreeze-node", "freeze-vhost", "unfreeze-vhost", "set-docker-image",
+        "update-share", "add-service-registry", "remove-service-registry", "add-docker", "add-service", "add-share"];
+    static readonly HashSet<string> _both = ["freeze-node", "unfreeze-node", "cluster-enable-node", "cluster-disable-node"];
+
+    static string Arg(List<string> p, int i) => i < p.Count ? p[i] : "";
+
+    public static bool Handles(string action) => Vhost != null && (_map.ContainsKey(action) || _same.Contains(action));
+
+    /// <summary>Runs the command on dxvhost (then the node's own handler where both act); the answer of the first failure, else of all.</summary>
+    public static string Run(Session s, string action, List<string> p, Func<Session, List<string>, string> handler)
+    {
+        var calls = (_map.TryGetValue(action, out var map) ? map : Same(action))(p);
+        s.State.Save();
+        var answers = new List<string>();
+        using (var sock = new Socket(Vhost.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
+        {
+            sock.Connect(Vhost);
+            var ep = new DxComSocketEndpoint(sock);
+            ep.StartAsync();
+            try
+            {
+                foreach (var (command, param) in calls)
+                {
+                    var msg = new DxComMessage(command, DxComMessageType.Command);
+                    msg.Params.AddRange(param);
+                    var ctx = new DxComCommandContext(msg);
+                    ep.SubmitCommand(ctx);
+                    ctx.Wait(600000);
+                    var reply = ctx.GetResult() ?? throw new CommandResultException(1, "dxvhost did not answer " + command);
+                    s.State.Vhost.Load(Path.Combine(s.State.Folder, "DxVhost.xml"));
+                    if (reply.Status != 0)
+                        throw new CommandResultException(reply);
+                    answers.AddRange(reply.Params);
+                }
+            }
+            finally
+            {
+                ep.Close();
+            }
+        }
+        return _both.Contains(action) && handler != null ? handler(s, p) : string.Join(Environment.NewLine, answers);
+    }
+}
