@@ -38,7 +38,7 @@ namespace Server
         /// <summary>A registered worker kind: its element in DxVhost.xml and whether it is an application.</summary>
         public class mt
         {
-            public string Prefix, Element;
+            public string Prefix, Element, AddCommand;
             public ResourceType Type;
             public bool bib;
             public Type WorkerType;
@@ -103,12 +103,16 @@ namespace Server
         /// <summary>The resource's name (the application's name attribute).</summary>
         protected string m_name_;
 
+        /// <summary>The vhost worker of the command that moves this application: its role is the application's.</summary>
+        private ServiceBase parent;
+        private bool member, passive = true;
+
         /// <summary>This node is a member of the vhost.</summary>
-        protected bool m_role_;
+        protected bool m_role_ { get => parent?.m_role_ ?? member; set => member = value; }
         protected bool isMemberNode { get => m_role_; set => m_role_ = value; }
 
         /// <summary>The vhost is not active on this node.</summary>
-        protected bool isPassive = true;
+        protected bool isPassive { get => parent?.isPassive ?? passive; set => passive = value; }
 
         /// <summary>The vhost is active on this node.</summary>
         protected bool bgo => !isPassive;
@@ -372,7 +376,8 @@ namespace Server
                 lock (locks)
                     return registry ??= typeof(ServiceBase).Assembly.GetTypes()
                         .Where(t => t.IsSubclassOf(typeof(ServiceBase)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
-                        .Select(t => ((ServiceBase)Activator.CreateInstance(t)).kind).ToList();
+                        .Select(t => (ServiceBase)Activator.CreateInstance(t))
+                        .Select(w => { w.kind.AddCommand = "add-" + w.serviceType; return w.kind; }).ToList();
             }
         }
 
@@ -392,9 +397,10 @@ namespace Server
             return worker;
         }
 
-        /// <summary>Hands this worker's settings to an application worker.</summary>
+        /// <summary>Hands this worker's settings and role to an application worker.</summary>
         protected void A(ServiceBase worker, bool load)
         {
+            worker.parent = this;
             worker.settings = settings;
             if (load)
                 worker.LoadSettings();
@@ -407,7 +413,7 @@ namespace Server
             {
                 var method = m.WorkerType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     .FirstOrDefault(x => x.GetCustomAttribute<CommandAttribute>()?.Name == command);
-                if (method == null && command != "add-" + m.Element)
+                if (method == null && command != m.AddCommand)
                     continue;
                 using (var worker = (ServiceBase)Activator.CreateInstance(m.WorkerType))
                 {
@@ -434,7 +440,7 @@ namespace Server
             return false;
         }
 
-        /// <summary>add-&lt;element&gt;: VHOST NAME [parameters...] adds the application to its vhost.</summary>
+        /// <summary>add-&lt;service type&gt; (add-docker, add-service, add-share): VHOST NAME [parameters...] adds the application to its vhost.</summary>
         private void AddCommand(IList<string> args)
         {
             A(args, 2);
