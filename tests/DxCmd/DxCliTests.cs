@@ -45,7 +45,7 @@ public class DxCliTests : IDisposable
     {
         var (rc, output) = Run("cli", "encrypt", "s3cret");
         Assert.Equal(0, rc);
-        Assert.Equal("s3cret", Common.Decrypt(output.Trim()));
+        Assert.Equal("s3cret", ObtaLio.Common.Decrypt(output.Trim()));
     }
 
     [Fact]
