@@ -55,6 +55,7 @@ public class DxVhostTests : IDisposable
         psi.Environment["DXE_NODE_NAME"] = "node1";
         psi.Environment["DXVHOST_PORT"] = "0";
         psi.Environment["DXE_LOG_DIR"] = _dir;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS"); // another test's private bus; these run without systemd
         var p = Process.Start(psi)!;
         if (dll != "dxcli.dll")
             _started.Add(p);

@@ -57,7 +57,14 @@ namespace VhostManagement
                     return;
                 }
                 client.CommandReceived += OnCommand;
-                client.StartAsync();
+                try
+                {
+                    client.StartAsync();
+                }
+                catch (DxComConnectionLostException)
+                {
+                    client.Close(); // the client left at once; the listener goes on
+                }
             }
         }
 
