@@ -142,9 +142,14 @@ namespace Server
 
         #region Replies and log
 
-        /// <summary>Adds to the final status reply of the command; a nonzero code makes it a failure.</summary>
+        /// <summary>Adds to the final status reply of the command (an application's, to its vhost worker's); a nonzero code makes it a failure.</summary>
         public void a(int code, string[] text)
         {
+            if (parent != null)
+            {
+                parent.a(code, text);
+                return;
+            }
             if (code != 0 && replyStatus == 0)
                 replyStatus = code;
             replyText.AddRange(text);
