@@ -156,6 +156,7 @@ public class DxVhostTests : IDisposable
         Assert.Equal("NODE1:,NODE3:", Members(Vhost("VH1")));
         var unknown = Send("start-node", "nope", "node1");
         Assert.Equal((1, "Vhost does not exist"), (unknown.Status, unknown.Params[0]));
+        Assert.Equal("Invalid parameters: 2 expected", Send("update-vhost", "VH1").Params[0]); // the nodes are missing
         Refused("Vhost VH1 must be active before it can be frozen", "vhost", "freeze", "VH1");
         Ok("RemoveVhost completed with status 0", "vhost", "remove", "VH1", "-y");
         Assert.Null(Vhost("VH1"));
