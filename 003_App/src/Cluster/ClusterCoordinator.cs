@@ -42,7 +42,7 @@ namespace Cluster
         const int RemovedCode = 3;
 
         /// <summary>
-        /// The local node's name in the member list: the host name.
+        /// The local node's name in the member list: DXE_NODE_NAME if set (several nodes on one machine), else the host name.
         /// </summary>
         internal string LocalName => localName;
 
@@ -54,7 +54,7 @@ namespace Cluster
         internal ClusterCoordinator(ClusterMonitorService service)
         {
             this.service = service;
-            localName = Dns.GetHostName().ToUpper(); // member names are upper case (ClusterConfig.FromXml)
+            localName = (Environment.GetEnvironmentVariable("DXE_NODE_NAME") ?? Dns.GetHostName()).ToUpper(); // member names are upper case (ClusterConfig.FromXml)
         }
 
         /// <summary>
