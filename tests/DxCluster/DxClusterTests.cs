@@ -134,6 +134,59 @@ public class DxClusterTests : IDisposable
         Assert.NotEqual("6f9619ff-8b86-d011-b42d-00c04fc964ff", xd.SelectSingleNode("/cluster/clusterid").InnerText);
     }
 
+    // Two nodes (own work directories, named by DXE_NODE_NAME) register with the stand-in NAT agent under the
+    // cluster's natsecret: each learns the other, and the first sees the second leave when it stops.
+    [Fact]
+    public void NodesRegisteredWithTheNatAgentFindEachOther()
+    {
+        var agentPsi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        agentPsi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "NatAgent.dll"));
+        agentPsi.ArgumentList.Add("127.0.0.1");
+        agentPsi.ArgumentList.Add("0");
+        var agent = Process.Start(agentPsi)!;
+        _started.Add(agent);
+        string agentEndPoint = agent.StandardOutput.ReadLine()!.Split(' ').Last();
+        int port = FreePort();
+        var output = new Dictionary<string, List<string>>();
+        Process StartNode(string name)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+            File.WriteAllText(Path.Combine(dir, "DxCluster.xml"),
+                $"<cluster><nodes><node name=\"nodea\" ip=\"127.0.0.1\"/><node name=\"nodeb\" ip=\"127.0.0.2\"/></nodes><udpport>{port}</udpport>" +
+                "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><natsecret>AAECAwQFBgcICQoLDA0ODw==</natsecret>" +
+                $"<globalsettings><setting name=\"nat.enabled\" value=\"true\"/><setting name=\"nat.agent\" value=\"{agentEndPoint}\"/></globalsettings></cluster>");
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
+            psi.ArgumentList.Add("run-service");
+            psi.ArgumentList.Add("-f");
+            psi.Environment["DXE_CONFIG_DIR"] = dir;
+            psi.Environment["DXE_NODE_NAME"] = name;
+            psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+            var lines = output[name] = new List<string>();
+            var p = Process.Start(psi)!;
+            _started.Add(p);
+            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            p.BeginOutputReadLine();
+            return p;
+        }
+        bool Logged(string name, string text)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                lock (output[name])
+                    if (output[name].Any(l => l.Contains(text)))
+                        return true;
+            return false;
+        }
+
+        StartNode("nodea");
+        Assert.True(Logged("nodea", "Registered"));
+        var b = StartNode("nodeb");
+        Assert.True(Logged("nodeb", "NAT peer NODEA at 127.0.0.1:"));
+        Assert.True(Logged("nodea", "NAT peer NODEB at 127.0.0.2:"));
+        Process.Start("kill", ["-TERM", b.Id.ToString()]).WaitForExit();
+        Assert.True(Logged("nodea", "left"));
+    }
+
     [Fact]
     public void FormatXmlIndentsStdin()
     {

@@ -18,7 +18,7 @@ namespace ClusterMonitor
     /// The cluster monitor daemon (dxcluster): loads the cluster configuration, makes the cluster certificate from its
     /// secret, starts the group manager and the coordinator, and serves admin clients and local services over DxCom.
     /// </summary>
-    public class ClusterMonitorService : ServiceRunner
+    public partial class ClusterMonitorService : ServiceRunner
     {
         public const string ConfigFileName = "DxCluster.xml";
 
@@ -54,11 +54,13 @@ namespace ClusterMonitor
             listener.Listen(16);
             new Thread(AcceptClients) { IsBackground = true, Name = "dxcluster listener" }.Start();
             Log(DxComLogSeverity.Information, "Cluster {0}: node {1} listening on {2}", Config.ClusterId, Coordinator.LocalName, listener.LocalEndPoint);
+            StartNatRegistration();
         }
 
         protected override void OnStopping()
         {
             listener?.Close();
+            StopNatRegistration();
             Coordinator?.Dispose();
             Log(DxComLogSeverity.Information, "Stopped");
         }
