@@ -111,7 +111,7 @@ public class DxClusterTests : IDisposable
         using var admin = Connect(ep);
         string host = Dns.GetHostName();
         var ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = {
-            $"<cluster><nodes><node name=\"{host}\" ip=\"127.0.0.1\"/><node name=\"peer2\" ip=\"127.0.0.2\"/></nodes></cluster>" } });
+            $"<cluster><nodes><node name=\"{host}\" ip=\"127.0.0.1\"/><node name=\"peer2\" ip=\"127.0.0.2,\"/></nodes></cluster>" } }); // an empty address entry is skipped
         admin.SubmitCommand(ctx);
         ctx.Wait(10000);
         Assert.Equal(0, ctx.final_response.Status);

@@ -582,6 +582,7 @@ namespace Cluster
                 {
                     int dpix = 0, port = 0;
                     var tq = q.Trim();
+                    if (tq.Length == 0) continue; // an empty entry, e.g. after a trailing comma
                     var entry = new NodeAddress();
                     if (Common.TryParseIPEndPoint(tq, out entry.Endpoint, 0))
                     {
