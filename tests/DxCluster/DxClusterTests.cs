@@ -42,6 +42,40 @@ public class DxClusterTests : IDisposable
         return p;
     }
 
+    readonly Dictionary<Process, List<string>> _output = new();
+
+    // dxcluster run-service -f in dir (node name: DXE_NODE_NAME, else the host name); its output is collected.
+    Process StartNode(string dir, string name = null)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
+        psi.ArgumentList.Add("run-service");
+        psi.ArgumentList.Add("-f");
+        psi.Environment["DXE_CONFIG_DIR"] = dir;
+        if (name != null)
+            psi.Environment["DXE_NODE_NAME"] = name;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+        var lines = new List<string>();
+        var p = Process.Start(psi)!;
+        _started.Add(p);
+        _output[p] = lines;
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        return p;
+    }
+
+    static bool Eventually(Func<bool> condition, int seconds = 10)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(100))
+            if (condition())
+                return true;
+        return condition();
+    }
+
+    bool Logged(Process p, string text) => Eventually(() => { lock (_output[p]) return _output[p].Any(l => l.Contains(text)); });
+
     // One node on 127.0.0.1 from DxCluster.xml in the work directory; returns the process and its DxCom endpoint.
     (Process, IPEndPoint) RunNode()
     {
@@ -49,9 +83,8 @@ public class DxClusterTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "DxCluster.xml"),
             $"<cluster><nodes><node name=\"{Dns.GetHostName()}\" ip=\"127.0.0.1\"/></nodes><udpport>{port}</udpport>" +
             "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid></cluster>");
-        var p = Start(null, "run-service", "-f");
-        string line = p.StandardOutput.ReadLine();
-        Assert.Contains($"listening on 127.0.0.1:{port}", line);
+        var p = StartNode(_dir);
+        Assert.True(Logged(p, $"listening on 127.0.0.1:{port}"));
         return (p, new IPEndPoint(IPAddress.Loopback, port));
     }
 
@@ -77,8 +110,9 @@ public class DxClusterTests : IDisposable
         }
         Process.Start("kill", ["-TERM", p.Id.ToString()]).WaitForExit();
         Assert.True(p.WaitForExit(10000));
-        Assert.Equal(0, p.ExitCode);
-        Assert.Contains("Stopped", p.StandardOutput.ReadToEnd());
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, string.Join("\n", _output[p]));
+        Assert.Contains(_output[p], l => l.Contains("Stopped"));
     }
 
     [Fact]
@@ -116,8 +150,7 @@ public class DxClusterTests : IDisposable
         ctx.Wait(10000);
         Assert.Equal(0, ctx.final_response.Status);
         Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
-        var xd = new XmlDocument();
-        xd.Load(Path.Combine(_dir, "DxCluster.xml"));
+        var xd = LoadConfig(_dir);
         Assert.Equal(new[] { host.ToUpper(), "PEER2" }, xd.SelectNodes("/cluster/nodes/node").Cast<XmlElement>().Select(n => n.GetAttribute("name")));
         Assert.Equal("127.0.0.2", ((XmlElement)xd.SelectSingleNode("/cluster/nodes/node[@name='PEER2']")).GetAttribute("ip"));
         Assert.Equal("1", xd.SelectSingleNode("/cluster/seq").InnerText);
@@ -129,7 +162,7 @@ public class DxClusterTests : IDisposable
         admin.SubmitCommand(ctx);
         ctx.Wait(10000);
         Assert.Equal("Local node removed from cluster", ctx.final_response.Params[0]);
-        xd.Load(Path.Combine(_dir, "DxCluster.xml"));
+        xd = LoadConfig(_dir);
         Assert.Single(xd.SelectNodes("/cluster/nodes/node"));
         Assert.NotEqual("6f9619ff-8b86-d011-b42d-00c04fc964ff", xd.SelectSingleNode("/cluster/clusterid").InnerText);
     }
@@ -147,44 +180,88 @@ public class DxClusterTests : IDisposable
         _started.Add(agent);
         string agentEndPoint = agent.StandardOutput.ReadLine()!.Split(' ').Last();
         int port = FreePort();
-        var output = new Dictionary<string, List<string>>();
-        Process StartNode(string name)
+        Process Start(string name)
         {
             string dir = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
             File.WriteAllText(Path.Combine(dir, "DxCluster.xml"),
                 $"<cluster><nodes><node name=\"nodea\" ip=\"127.0.0.1\"/><node name=\"nodeb\" ip=\"127.0.0.2\"/></nodes><udpport>{port}</udpport>" +
                 "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><natsecret>AAECAwQFBgcICQoLDA0ODw==</natsecret>" +
                 $"<globalsettings><setting name=\"nat.enabled\" value=\"true\"/><setting name=\"nat.agent\" value=\"{agentEndPoint}\"/></globalsettings></cluster>");
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
-            psi.ArgumentList.Add("run-service");
-            psi.ArgumentList.Add("-f");
-            psi.Environment["DXE_CONFIG_DIR"] = dir;
-            psi.Environment["DXE_NODE_NAME"] = name;
-            psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
-            var lines = output[name] = new List<string>();
-            var p = Process.Start(psi)!;
-            _started.Add(p);
-            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-            p.BeginOutputReadLine();
-            return p;
-        }
-        bool Logged(string name, string text)
-        {
-            for (int i = 0; i < 100; i++, Thread.Sleep(100))
-                lock (output[name])
-                    if (output[name].Any(l => l.Contains(text)))
-                        return true;
-            return false;
+            return StartNode(dir, name);
         }
 
-        StartNode("nodea");
-        Assert.True(Logged("nodea", "Registered"));
-        var b = StartNode("nodeb");
-        Assert.True(Logged("nodeb", "NAT peer NODEA at 127.0.0.1:"));
-        Assert.True(Logged("nodea", "NAT peer NODEB at 127.0.0.2:"));
+        var a = Start("nodea");
+        Assert.True(Logged(a, "Registered"));
+        var b = Start("nodeb");
+        Assert.True(Logged(b, "NAT peer NODEA at 127.0.0.1:"));
+        Assert.True(Logged(a, "NAT peer NODEB at 127.0.0.2:"));
         Process.Start("kill", ["-TERM", b.Id.ToString()]).WaitForExit();
-        Assert.True(Logged("nodea", "left"));
+        Assert.True(Logged(a, "left"));
+    }
+
+    // Each node's DxCluster.xml: node name -> status ("Active" or "") and role.
+    static Dictionary<string, (string, string)> NodeStatus(string dir) => LoadConfig(dir).SelectNodes("/cluster/nodes/node").Cast<XmlElement>()
+        .ToDictionary(n => n.GetAttribute("name"), n => (n.GetAttribute("status"), n.GetAttribute("role")));
+
+    // DxCluster.xml, which the node rewrites as the group changes.
+    static XmlDocument LoadConfig(string dir)
+    {
+        for (int attempt = 0; ; attempt++)
+            try
+            {
+                var xd = new XmlDocument();
+                xd.Load(Path.Combine(dir, "DxCluster.xml"));
+                return xd;
+            }
+            catch (Exception) when (attempt < 20) // being written
+            {
+                Thread.Sleep(50);
+            }
+    }
+
+    // Three nodes on 127.0.0.1/.2/.3 (own work directories, beacons off, short ping timeout) form one group over
+    // DTLS: each node's configuration shows the three active and the same coordinator. A node that stops is seen
+    // by the others and rejoins when it starts again; a member list set on the coordinator reaches all three.
+    [Fact]
+    public void ThreeNodesFormOneGroup()
+    {
+        int port = FreePort();
+        string Config(params string[] names) =>
+            "<cluster><nodes>" + string.Concat(names.Select(n => $"<node name=\"{n}\" ip=\"127.0.0.{n[^1]}\"/>")) + $"</nodes><udpport>{port}</udpport>" +
+            "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><globalsettings>" +
+            "<setting name=\"beacons.enabled\" value=\"false\"/><setting name=\"timeout.ping\" value=\"2\"/><setting name=\"timeout.form\" value=\"3\"/></globalsettings></cluster>";
+        var dirs = new Dictionary<string, string>();
+        var nodes = new Dictionary<string, Process>();
+        foreach (string name in new[] { "NODE1", "NODE2", "NODE3" })
+        {
+            dirs[name] = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+            File.WriteAllText(Path.Combine(dirs[name], "DxCluster.xml"), Config("NODE1", "NODE2", "NODE3"));
+            nodes[name] = StartNode(dirs[name], name);
+        }
+        bool Formed(params string[] members) => members.All(m =>
+        {
+            var status = NodeStatus(dirs[m]);
+            return members.All(n => status[n].Item1 == "Active") && status.Keys.Except(members).All(n => status[n].Item1 == "") &&
+                status.Values.Count(v => v.Item2 == "coordinator") == 1 &&
+                status.First(v => v.Value.Item2 == "coordinator").Key == NodeStatus(dirs[members[0]]).First(v => v.Value.Item2 == "coordinator").Key;
+        });
+        Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
+
+        Process.Start("kill", ["-KILL", nodes["NODE3"].Id.ToString()]).WaitForExit();
+        Assert.True(Eventually(() => Formed("NODE1", "NODE2"), 30));
+        nodes["NODE3"] = StartNode(dirs["NODE3"], "NODE3");
+        Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
+
+        string coordinator = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 == "coordinator").Key;
+        using (var admin = Connect(new IPEndPoint(IPAddress.Parse("127.0.0." + coordinator[^1]), port)))
+            foreach (string[] members in new[] { new[] { "NODE1", "NODE2", "NODE3", "NODE4" }, new[] { "NODE1", "NODE2", "NODE3" } })
+            {
+                var ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = { Config(members) } });
+                admin.SubmitCommand(ctx);
+                ctx.Wait(10000);
+                Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
+                Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))));
+            }
     }
 
     [Fact]

@@ -65,6 +65,7 @@ public abstract class DxComEndpoint : IDisposable
   }
 
   public bool IsActive { get { return _active; } }
+  public bool IsEncrypting { get { return _cipher != null; } }
   public IPEndPoint LocalEndPoint { get { return GetLocalEndPoint(); } }
   public IPEndPoint RemoteEndPoint { get { return GetRemoteEndPoint(); } }
 
@@ -109,8 +110,8 @@ public abstract class DxComEndpoint : IDisposable
     if (h != null) h(this);
   }
 
-  /** <summary>Send a message (command, response or status) to the remote side.</summary> */
-  public void Submit(DxComMessage msg)
+  /** <summary>Send a message (command, response or status) to the remote side (a datagram endpoint: to target).</summary> */
+  public void Submit(DxComMessage msg, IPEndPoint target = null)
   {
     lock (_sync) {
       if (!_active) ThrowDisconnect();
@@ -123,7 +124,7 @@ public abstract class DxComEndpoint : IDisposable
         Array.Copy(buf, DxComMessage.HeaderLength, dgram, 4, len);
         buf = dgram;
       }
-      SubmitLocked(buf, null);
+      SubmitLocked(buf, target);
     }
   }
 

@@ -31,6 +31,10 @@ public class DxComEventHandler
   private readonly HashSet<DxComSocketBase> _writers = new HashSet<DxComSocketBase>();
   private readonly List<TimerEntry> _timers = new List<TimerEntry>();
   private readonly Socket _wake;
+  private bool _stopped;
+
+  /** <summary>False once Stop() was called.</summary> */
+  public bool IsRunning => !_stopped;
 
   public DxComEventHandler()
   {
@@ -44,7 +48,7 @@ public class DxComEventHandler
   public void AddEndpoint(DxComSocketBase ep)
   {
     lock (_sync) {
-      _endpoints.Add(ep);
+      if (!_endpoints.Contains(ep)) _endpoints.Add(ep);
       ep.EventHandler = this;
     }
     Wake();
@@ -75,12 +79,28 @@ public class DxComEventHandler
     }
   }
 
+  /** <summary>Drops the endpoints; their owner adds those that stay.</summary> */
+  public void Clear()
+  {
+    lock (_sync) _endpoints.Clear();
+  }
+
+  /** <summary>Ends ProcessEvents().</summary> */
+  public void Stop()
+  {
+    _stopped = true;
+    Wake();
+  }
+
   private void Wake()
   {
     try { _wake.Send(new byte[1]); } catch (SocketException) {} catch (ObjectDisposedException) {}
   }
 
-  public void ProcessEvents()
+  public void ProcessEvents() => ProcessEvents(false);
+
+  /** <summary>Runs until no endpoint is active, or with untilStopped until Stop().</summary> */
+  public void ProcessEvents(bool untilStopped)
   {
     var drain = new byte[64];
     try {
@@ -90,7 +110,7 @@ public class DxComEventHandler
         int wait_us = -1;
         lock (_sync) {
           _endpoints.RemoveAll(ep => !ep.IsActive);
-          if (_endpoints.Count == 0) return;
+          if (_stopped || (_endpoints.Count == 0 && !untilStopped)) return;
           foreach (var ep in _endpoints) {
             bysock[ep.Sock] = ep;
             readers.Add(ep.Sock);

@@ -96,6 +96,26 @@ namespace Cluster
         }
 
         /// <summary>
+        /// Whether an IPv6 address names its interface (scope).
+        /// </summary>
+        public static bool HasScopeId(IPAddress address)
+        {
+            return address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && address.ScopeId != 0;
+        }
+
+        /// <summary>
+        /// The IPv6 scope (interface index) of the interface that holds the local address; -1 when none does.
+        /// </summary>
+        public static long GetScopeId(IPAddress local, bool ipv6)
+        {
+            foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
+                    if (unicast.Address.Equals(local))
+                        return ipv6 ? nic.GetIPProperties().GetIPv6Properties().Index : nic.GetIPProperties().GetIPv4Properties().Index;
+            return -1;
+        }
+
+        /// <summary>
         /// FNV-1a hash of a byte range.
         /// </summary>
         public static uint A(byte[] data, int offset, int count)

@@ -36,7 +36,10 @@ namespace Cluster
         private readonly Dictionary<string, ClusterTable> syncSessions = new Dictionary<string, ClusterTable>();
         private List<ClusterNode> interfaces = new List<ClusterNode>();
         private List<string> interfaceNames = new List<string>();
-        private readonly AddressSource addressSource = new AddressSource();
+        private readonly GroupManager addressSource;
+        private List<GroupManager.PeerInfo> groupMembers;
+        private bool statusPending;
+        private readonly object statusLock = new object();
 
         const int ReassignedCode = 2;
         const int RemovedCode = 3;
@@ -55,6 +58,9 @@ namespace Cluster
         {
             this.service = service;
             localName = (Environment.GetEnvironmentVariable("DXE_NODE_NAME") ?? Dns.GetHostName()).ToUpper(); // member names are upper case (ClusterConfig.FromXml)
+            addressSource = new GroupManager(this);
+            addressSource.LogSink = (id, level, format, args) => service.Log(level, format, args);
+            addressSource.PeerChangedEvent = OnGroupChanged;
         }
 
         /// <summary>
@@ -91,7 +97,16 @@ namespace Cluster
             clusterPort = config.Port;
             interfaces = GetListeners(config, local, null);
             interfaceNames = interfaces.Select(i => i.EndPoint.ToString()).ToList();
-            addressSource.Bind(interfaces);
+            if (int.TryParse(service.GetSetting("timeout.ping"), out int ping))
+                addressSource.ProbeTimeout = ping * 1000;
+            if (int.TryParse(service.GetSetting("timeout.form"), out int form))
+                addressSource.ConfigVersion = form * 1000;
+            addressSource.BeaconsEnabled = service.GetSetting("beacons.enabled") != "false";
+            var cipher = new DxComCipherConfig(service.ClusterKey.Certificate, config.GlobalSettings.TryGetValue("dtls.options", out string options) ? options : null);
+            addressSource.Configure(localName, interfaces, config.ClusterId, cipher);
+            byte[][] clusterKey = { DxComSecurityContext.GetPublicKeyHash(service.ClusterKey.Certificate) };
+            addressSource.SetGroupMembers(config.Nodes.Select(n => new GroupManager.ClusterDefinition(n.Name,
+                GetListeners(config, n, null).Select(l => l.EndPoint), n.PubKeyHashes ?? clusterKey)).ToList());
         }
 
         /// <summary>
@@ -114,11 +129,91 @@ namespace Cluster
         }
 
         /// <summary>
-        /// Sends the configuration to the other members; a one-node cluster has none to reach yet.
+        /// The coordinator sends the member list to the other nodes (set-cluster-members to their DxCom listener).
         /// </summary>
         void PublishConfig(ClusterConfig config)
         {
-            Log("Configuration sequence {0} published to {1} member(s)", config.Sequence, config.Nodes.Count);
+            if (!isCoordinator)
+                return;
+            string xml = config.ToString();
+            foreach (ClusterConfig.NodeEntry node in config.Nodes.Where(n => n.Name != localName))
+            {
+                ClusterNode target = GetListeners(config, node, null).FirstOrDefault();
+                if (target == null)
+                    continue;
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    try
+                    {
+                        using var socket = new System.Net.Sockets.Socket(target.EndPoint.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+                        if (!socket.ConnectAsync(target.EndPoint).Wait(5000))
+                            throw new TimeoutException("connecting to " + target.EndPoint);
+                        using var peer = new DxComSocketEndpoint(socket);
+                        peer.StartAsync();
+                        var request = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = { xml } });
+                        peer.SubmitCommand(request);
+                        request.Wait(10000);
+                        Log("Configuration sequence {0} published to {1}: {2}", config.Sequence, node.Name, request.final_response?.Params.FirstOrDefault());
+                    }
+                    catch (Exception ex)
+                    {
+                        LogEvent(0, "Configuration not published to {0}: {1}", node.Name, ex.Message);
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// A member's DTLS session with this node changed.
+        /// </summary>
+        internal void UpdateMember(GroupManager.Member member)
+        {
+            Log("Member {0} session {1}", member.Name, (object)member.Session ?? "closed");
+        }
+
+        /// <summary>
+        /// The group is active with new members or a new coordinator: the node statuses in the configuration follow.
+        /// </summary>
+        void OnGroupChanged(List<GroupManager.PeerInfo> peers)
+        {
+            lock (statusLock)
+            {
+                groupMembers = peers;
+                isCoordinator = peers.Any(p => p.IsCoordinator && p.Name == localName);
+                if (statusPending)
+                    return;
+                statusPending = true;
+            }
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                List<GroupManager.PeerInfo> members;
+                lock (statusLock)
+                {
+                    members = groupMembers;
+                    statusPending = false;
+                }
+                try
+                {
+                    lock (configLock)
+                        using (ConfigSession session = OpenConfigSession())
+                        {
+                            ClusterConfig config = LoadConfig();
+                            foreach (ClusterConfig.NodeEntry node in config.Nodes)
+                            {
+                                GroupManager.PeerInfo peer = members.FirstOrDefault(p => p.Name == node.Name);
+                                node.IsActive = peer != null;
+                                node.IsCoordinator = peer != null && peer.IsCoordinator;
+                                node.Endpoint = peer?.EndPoint;
+                            }
+                            session.Save(config, false, true);
+                        }
+                    service.Log(DxComLogSeverity.Information, "Group members: {0}", string.Join(", ", members.Select(p => p.Name + (p.IsCoordinator ? " (coordinator)" : ""))));
+                }
+                catch (Exception ex)
+                {
+                    LogException(ex);
+                }
+            });
         }
 
         internal void StartCluster()
@@ -134,6 +229,7 @@ namespace Cluster
 
         void StopCluster(bool leaving, bool wait)
         {
+            addressSource.Stop(leaving, wait);
             lock (stateLock)
             {
                 ownsCluster = false;
@@ -145,7 +241,14 @@ namespace Cluster
         {
             lock (stateLock)
             {
-                addressSource.Bind(new List<ClusterNode>());
+                try
+                {
+                    addressSource.SetGroupMembers(new List<GroupManager.ClusterDefinition>());
+                }
+                catch (Exception ex)
+                {
+                    LogException(ex);
+                }
                 interfaces = new List<ClusterNode>();
                 interfaceNames = new List<string>();
             }
@@ -285,8 +388,8 @@ namespace Cluster
 
         public void Dispose()
         {
-            StopCluster(false, false);
-            LeaveCluster();
+            StopCluster(true, true);
+            addressSource.Dispose();
         }
 
         /// <summary>
@@ -332,50 +435,6 @@ namespace Cluster
                 if (owner.openSession == this)
                     owner.openSession = null;
                 stream.Dispose();
-            }
-        }
-
-        /// <summary>
-        /// Binds the cluster interfaces and keeps those that could not be bound.
-        /// </summary>
-        class AddressSource
-        {
-            private readonly Dictionary<IPEndPoint, System.Net.Sockets.Socket> bound = new Dictionary<IPEndPoint, System.Net.Sockets.Socket>();
-            private readonly List<IPEndPoint> failed = new List<IPEndPoint>();
-
-            public void Bind(List<ClusterNode> listeners)
-            {
-                lock (bound)
-                {
-                    foreach (var stale in bound.Keys.Where(ep => !listeners.Any(l => l.EndPoint.Equals(ep))).ToList())
-                    {
-                        bound[stale].Dispose();
-                        bound.Remove(stale);
-                    }
-                    failed.Clear();
-                    foreach (ClusterNode listener in listeners)
-                    {
-                        if (bound.ContainsKey(listener.EndPoint))
-                            continue;
-                        var socket = new System.Net.Sockets.Socket(listener.EndPoint.AddressFamily, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
-                        try
-                        {
-                            socket.Bind(listener.EndPoint);
-                            bound.Add(listener.EndPoint, socket);
-                        }
-                        catch (System.Net.Sockets.SocketException)
-                        {
-                            socket.Dispose();
-                            failed.Add(listener.EndPoint);
-                        }
-                    }
-                }
-            }
-
-            public IEnumerable<IPEndPoint> GetFailedEndpoints()
-            {
-                lock (bound)
-                    return failed.ToList();
             }
         }
 

@@ -4,13 +4,12 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Text;
-using DtlsTransport;
 
 namespace Cluster
 {
     public sealed partial class GroupManager : IDisposable
     {
-        private PooledResource CreateConnection( DtlsServer server, IPEndPoint endPoint, int kind )
+        private DxComDtlsAssociation CreateConnection( DxComDtlsEndpoint server, IPEndPoint endPoint, int kind )
         {
             switch (kind) {
             case 0:
@@ -25,7 +24,7 @@ namespace Cluster
                 return new UnicastPeer(server, endPoint, kind, pair);
 
             case 2:
-                if (!this.all) return null;
+                if (!this.allowPending) return null;
                 return new PendingAssociation(this, server, endPoint, kind);
 
             default:
@@ -35,37 +34,37 @@ namespace Cluster
 
         private bool AttachDtlsPeer( DtlsPeer peer )
         {
-            Trace.Assert( peer.anx == null );
+            Trace.Assert( peer.Session == null );
             ChannelSession session;
-            if (!this.channelByTransport.TryGetValue((Channel)((PooledResource)peer).a(), out session)) {
+            if (!this.channelByTransport.TryGetValue((Channel)peer.Endpoint, out session)) {
                 this.LogDebug(1001, "Received event for DTLS association {0} on unknown endpoint {1}", new object[]{
-                    peer.B(), ((PooledResource)peer).a()
+                    peer.GetRemoteEndPoint(), peer.Endpoint
                 });
-                peer.f();
+                peer.Close();
                 return false;
-            } else if (peer.d()) return false;
+            } else if (peer.IsRemoved) return false;
             else {
-                peer.anx = session;
+                peer.Session = session;
                 Link link;
-                if (session.amz.TryGetValue(peer.B(), out link)) link.A(peer);
+                if (session.Links.TryGetValue(peer.GetRemoteEndPoint(), out link)) link.AttachPeer(peer);
                 return true;
             }
         }
 
         private void SetSubnet( DtlsPeer peer, KeyRecord record )
         {
-            Trace.Assert(record == null || !record.A());
-            if (peer.any == record && record != null) return;
-            if (peer.any != null) peer.any.apk.Remove(peer);
-            peer.any = record;
-            if (record != null) record.apk.Add(peer);
-            if (peer.anz != null) {
-                if (record == null || !record.apj.Contains(peer.anz)) {
-                    if ((object)peer.anz.aop == peer) {
-                        peer.anz.aop = null;
-                        this.clusterContext.B(peer.anz);
+            Trace.Assert(record == null || !record.IsEmpty());
+            if (peer.KeyInfo == record && record != null) return;
+            if (peer.KeyInfo != null) peer.KeyInfo.Peers.Remove(peer);
+            peer.KeyInfo = record;
+            if (record != null) record.Peers.Add(peer);
+            if (peer.Member != null) {
+                if (record == null || !record.Members.Contains(peer.Member)) {
+                    if ((object)peer.Member.Session == peer) {
+                        peer.Member.Session = null;
+                        this.clusterContext.UpdateMember(peer.Member);
                     }
-                    peer.anz = null;
+                    peer.Member = null;
                 }
             }
         }
@@ -73,16 +72,16 @@ namespace Cluster
         private void DropPeer( DtlsPeer peer )
         {
             lock (this.stateLock) {
-                if (peer.anx != null) {
-                    if (peer.btc) {
+                if (peer.Session != null) {
+                    if (peer.CertificateRejected) {
                         this.LogWarning(6243, "Pubkey rejected by peer {0}", new object[]{peer});
-                        if (peer.aoa != null) peer.aoa.E();
+                        if (peer.Link != null) peer.Link.MarkFailed();
                     }
                     this.SetSubnet(peer, null);
-                    peer.anx = null;
-                    if (peer.aoa != null) {
-                        peer.aoa.ani = null;
-                        peer.aoa = null;
+                    peer.Session = null;
+                    if (peer.Link != null) {
+                        peer.Link.Peer = null;
+                        peer.Link = null;
                     }
                 }
             }
@@ -91,18 +90,18 @@ namespace Cluster
         private void OnDtlsCompleted( DtlsPeer peer, bool force )
         {
             lock (this.stateLock) {
-                if (peer.anx == null && !this.AttachDtlsPeer(peer)) return;
-                if (!peer.D()) {
-                    peer.aoe = 0;
-                    if (peer.btc) peer.f();
+                if (peer.Session == null && !this.AttachDtlsPeer(peer)) return;
+                if (!peer.IsActive) {
+                    peer.RetryCount = 0;
+                    if (peer.CertificateRejected) peer.Close();
                     return;
                 }
-                this.LogInfo("DTLS completed with peer {0}, {1}", new object[]{peer.B().ToString(), peer.b()});
-                peer.aoc = false;
-                if (peer.anz == null && peer.C() == 0) {
-                    if (peer.aoa != null) {
-                        peer.aoa.anq = true;
-                        if (this.TryHandleLink(peer.aoa)) this.MarkStateChanged();
+                this.LogInfo("DTLS completed with peer {0}, {1}", new object[]{peer.GetRemoteEndPoint().ToString(), peer.ProtocolDetails});
+                peer.Warned = false;
+                if (peer.Member == null && peer.Channel == 0) {
+                    if (peer.Link != null) {
+                        peer.Link.HandshakeDone = true;
+                        if (this.TryHandleLink(peer.Link)) this.MarkStateChanged();
                     } else this.SendProbe(peer);
                 } else if (force) this.SendProbe(peer);
             }
@@ -111,9 +110,9 @@ namespace Cluster
         private void SchedulePoll()
         {
             lock (this.stateLock) {
-                if (!this.isDisposed && !this.pollScheduled && this.scheduler.A()) {
+                if (!this.isDisposed && !this.pollScheduled && this.scheduler.IsRunning) {
                     this.pollScheduled = true;
-                    this.scheduler.A(this.addressHandler, GroupManager.PollInterval / 2);
+                    this.scheduler.AddTimer(this.addressHandler, GroupManager.PollInterval / 2);
                 }
             }
         }
@@ -121,59 +120,59 @@ namespace Cluster
         private void CancelPoll()
         {
             this.pollScheduled = false;
-            this.scheduler.A(this.addressHandler);
+            this.scheduler.RemoveTimer(this.addressHandler);
         }
 
-        private void OnPollExpired( Scheduler sender, Scheduler.ScheduledTask task )
+        private void OnPollExpired( DxComEventHandler sender, DxComEventHandler.TimerEntry task )
         {
             lock (this.stateLock) {
                 if (!this.pollScheduled) return;
                 this.pollScheduled = false;
                 bool pending = false;
-                if (this.discovery != null && this.discovery.a()) pending = true;
-                if (this.heartbeat != null && this.heartbeat.a()) pending = true;
+                if (this.discovery != null && this.discovery.HasPending()) pending = true;
+                if (this.heartbeat != null && this.heartbeat.HasPending()) pending = true;
                 if (pending) this.SchedulePoll();
             }
         }
 
         private void ProcessInbound( DxComMessage message, Channel channel, IPEndPoint source )
         {
-            if (!message.IsStatus() || message.Action() != "group") return;
-            if (message.Parameters()[0] != "ping" && message.Parameters()[0] != "beacon") this.LogInfo("Received {0} packet from {1}", new object[]{message.Parameters()[0], source.ToString()});
+            if (!message.IsStatus || message.Action != "group") return;
+            if (message.Params[0] != "ping" && message.Params[0] != "beacon") this.LogInfo("Received {0} packet from {1}", new object[]{message.Params[0], source.ToString()});
             lock (this.stateLock) {
                 ChannelSession session;
                 if (this.isDisposed || this.isPaused || !this.channelByTransport.TryGetValue(channel, out session)) return;
                 bool foreignGroup;
-                if (this.allowsForeignGroups && !message.MessageGuid().Equals(this.clientId)) foreignGroup = !message.MessageGuid().Equals(Guid.Empty);
+                if (this.allowsForeignGroups && !message.CorrelationId.Equals(this.clientId)) foreignGroup = !message.CorrelationId.Equals(Guid.Empty);
                 else foreignGroup = false;
                 if (foreignGroup)
-                    if (message.Parameters()[0] != "probe" && message.Parameters()[0] != "refer") return;
+                    if (message.Params[0] != "probe" && message.Params[0] != "refer") return;
                 try {
-                    if (message.Parameters()[0] == "beacon") {
+                    if (message.Params[0] == "beacon") {
                         this.HandleBeacon(message, NormalizeEndPoint(source), session);
                         return;
                     }
                     if (this.allReady) return;
-                    if (!(channel.i() == message.WasEncrypted())) {
-                        this.LogInfo("Received unencrypted {0} packet from {1}", new object[]{message.Parameters()[0], source.ToString()});
+                    if (!(channel.IsEncrypting == message.IsEncrypted)) {
+                        this.LogInfo("Received unencrypted {0} packet from {1}", new object[]{message.Params[0], source.ToString()});
                         return;
                     }
                     Link link = null;
                     source = NormalizeEndPoint(source);
-                    if (!session.amz.TryGetValue(source, out link)) {
-                        if (!session.A(source.Address)) {
-                            this.LogInfo("Received {0} from address {1} on incorrect local address {2}", new object[]{message.Parameters()[0], source.ToString(), session.amq.ToString()});
+                    if (!session.Links.TryGetValue(source, out link)) {
+                        if (!session.IsLocalSubnet(source.Address)) {
+                            this.LogInfo("Received {0} from address {1} on incorrect local address {2}", new object[]{message.Params[0], source.ToString(), session.LocalEndPoint.ToString()});
                             return;
                         }
-                        if (message.Parameters().Count < 1 || message.Parameters()[0] != "probe") return;
+                        if (message.Params.Count < 1 || message.Params[0] != "probe") return;
                     }
                     Member sender;
                     message = this.BuildReply(message, source, link, out sender);
-                    if (!(sender != null && sender != this.localMember) || sender.aow > 2) return;
-                    if (message.Action() != "probe") {
-                        if (!(link != null && link.anj != null) || !this.IsAssociatedWith(link.anj, sender)) return;
+                    if (!(sender != null && sender != this.localMember) || sender.SecurityLevel > 2) return;
+                    if (message.Action != "probe") {
+                        if (!(link != null && link.Target != null) || !this.IsAssociatedWith(link.Target, sender)) return;
                     }
-                    switch (message.Action()) {
+                    switch (message.Action) {
                     case "probe":
                         this.HandleProbe(message, link, source, session, sender);
                         break;
@@ -187,27 +186,27 @@ namespace Cluster
                         break;
 
                     case "form1":
-                        this.D(message, link);
+                        this.HandleForm1(message, link);
                         break;
 
                     case "form2":
-                        this.E(message, link);
+                        this.HandleForm2(message, link);
                         break;
 
                     case "form3":
-                        this.amo(message, link);
+                        this.HandleForm3(message, link);
                         break;
 
                     case "xfer":
-                        this.d(message, link);
+                        this.HandleTransfer(message, link);
                         break;
 
                     case "ping":
-                        this.F(message, link);
+                        this.HandlePing(message, link);
                         break;
 
                     case "leave":
-                        this.f(message, link);
+                        this.HandleLeave(message, link);
                         break;
                     }
                     if (!this.isDisposed && !this.isPaused) this.OnStateChanged();
@@ -220,28 +219,28 @@ namespace Cluster
         private DxComMessage BuildOutgoingPacket( DxComMessage message, Member target, int version )
         {
             if (this.allReady) return null;
-            DxComMessage packet = new DxComMessage(MessageFactory.B);
-            packet.A("group");
-            packet.A(this.clientId);
-            packet.Parameters().Add(message.Action());
+            DxComMessage packet = new DxComMessage(DxComMessageType.Status);
+            packet.Action = "group";
+            packet.CorrelationId = this.clientId;
+            packet.Params.Add(message.Action);
             if (version == 1) {
                 int index;
                 SortedList<IPEndPoint, AddressCandidate> byEndPoint;
-                switch (message.Action()) {
+                switch (message.Action) {
                 case "form1":
                 case "form2":
                 case "form3":
                 case "xfer":
-                    packet.Parameters().Add(message.Parameters()[0]);
-                    packet.Parameters().Add(message.Parameters()[1]);
-                    byEndPoint = new SortedList<IPEndPoint, AddressCandidate>((IComparer<IPEndPoint>)EndPointComparer.bqw);
+                    packet.Params.Add(message.Params[0]);
+                    packet.Params.Add(message.Params[1]);
+                    byEndPoint = new SortedList<IPEndPoint, AddressCandidate>((IComparer<IPEndPoint>)EndPointComparer.Instance);
                     index = GroupManager.defaultStartIndex;
-                    while (index < message.Parameters().Count) {
-                        AddressCandidate candidate = new AddressCandidate(message.Parameters()[index], 3);
+                    while (index < message.Params.Count) {
+                        AddressCandidate candidate = new AddressCandidate(message.Params[index], 3);
                         AddressCandidate existing;
                         if (byEndPoint.TryGetValue(candidate.PrimaryMember.EndPoint, out existing)) {
                             if (candidate.PrimaryMember.IsStrong() && !existing.PrimaryMember.IsStrong()) {
-                                if (target != null && target.cog == candidate.Label) return null;
+                                if (target != null && target.Name == candidate.Label) return null;
                                 index++;
                                 continue;
                             } else byEndPoint.Remove(candidate.PrimaryMember.EndPoint);
@@ -249,7 +248,7 @@ namespace Cluster
                         byEndPoint.Add(candidate.PrimaryMember.EndPoint, candidate);
                         index++;
                     }
-                    foreach (KeyValuePair<IPEndPoint, AddressCandidate> entry in byEndPoint) packet.Parameters().Add(entry.Value.ToFormattedString(1));
+                    foreach (KeyValuePair<IPEndPoint, AddressCandidate> entry in byEndPoint) packet.Params.Add(entry.Value.ToFormattedString(1));
                     break;
 
                 case "probe":
@@ -257,14 +256,14 @@ namespace Cluster
                     return null;
 
                 case "ping":
-                    packet.Parameters().Add(this.localMember.cog);
-                    packet.Parameters().AddRange(message.Parameters());
+                    packet.Params.Add(this.localMember.Name);
+                    packet.Params.AddRange(message.Params);
                     break;
 
                 case "refer":
-                    packet.Parameters().Add(this.localMember.cog);
-                    packet.Parameters().Add(target.cog);
-                    packet.Parameters().AddRange(message.Parameters());
+                    packet.Params.Add(this.localMember.Name);
+                    packet.Params.Add(target.Name);
+                    packet.Params.AddRange(message.Params);
                     break;
 
                 default:
@@ -272,17 +271,17 @@ namespace Cluster
                 }
             } else if (version == 2) {
                 int index;
-                switch (message.Action()) {
+                switch (message.Action) {
                 case "form1":
                 case "form2":
                 case "form3":
                 case "xfer":
-                    packet.Parameters().Add(message.Parameters()[0]);
-                    packet.Parameters().Add(message.Parameters()[1]);
+                    packet.Params.Add(message.Params[0]);
+                    packet.Params.Add(message.Params[1]);
                     index = 2;
-                    while (index < message.Parameters().Count) {
-                        AddressCandidate candidate = new AddressCandidate(message.Parameters()[index], 3);
-                        packet.Parameters().Add(candidate.ToFormattedString(2));
+                    while (index < message.Params.Count) {
+                        AddressCandidate candidate = new AddressCandidate(message.Params[index], 3);
+                        packet.Params.Add(candidate.ToFormattedString(2));
                         index++;
                     }
                     break;
@@ -294,14 +293,14 @@ namespace Cluster
                 case "ping":
                 case "reform":
                 case "leave":
-                    packet.Parameters().Add(this.localMember.cog);
-                    packet.Parameters().AddRange(message.Parameters());
+                    packet.Params.Add(this.localMember.Name);
+                    packet.Params.AddRange(message.Params);
                     break;
 
                 case "refer":
-                    packet.Parameters().Add(this.localMember.cog);
-                    packet.Parameters().Add(target.cog);
-                    packet.Parameters().AddRange(message.Parameters());
+                    packet.Params.Add(this.localMember.Name);
+                    packet.Params.Add(target.Name);
+                    packet.Params.AddRange(message.Params);
                     break;
 
                 default:
@@ -313,14 +312,14 @@ namespace Cluster
 
         private Member FindMemberBySource( DxComMessage message, IPEndPoint source )
         {
-            string name = message.Parameters()[1];
+            string name = message.Params[1];
             Member member;
             if (!this.membersByName.TryGetValue(name, out member)) {
-                this.LogInfo("Ignoring {0} from unknown member", new object[]{message.Parameters()[0]});
+                this.LogInfo("Ignoring {0} from unknown member", new object[]{message.Params[0]});
                 return null;
-            } else if (member.aow > 2) {
+            } else if (member.SecurityLevel > 2) {
                 this.LogInfo("Received legacy {0} packet from {1}/{2} when expecting DTLS", new object[]{
-                    message.Parameters()[0], member.cog, source.ToString()
+                    message.Params[0], member.Name, source.ToString()
                 });
                 return null;
             } else return member;
@@ -328,11 +327,11 @@ namespace Cluster
 
         private Member FindMemberByLink( DxComMessage message, Link link )
         {
-            if (!(link != null && link.anj != null) || !(link.anj is Candidate)) return null;
+            if (!(link != null && link.Target != null) || !(link.Target is Candidate)) return null;
             else {
-                Member member = ((Candidate)link.anj).aog;
-                if (member.aow > 2) {
-                    this.LogInfo("Received legacy {0} packet from {1}/{2} when expecting DTLS", new object[]{message.Parameters()[0], member.cog, link.anh});
+                Member member = ((Candidate)link.Target).Owner;
+                if (member.SecurityLevel > 2) {
+                    this.LogInfo("Received legacy {0} packet from {1}/{2} when expecting DTLS", new object[]{message.Params[0], member.Name, link.RemoteEndPoint});
                     return null;
                 } else return member;
             }
@@ -340,36 +339,36 @@ namespace Cluster
 
         private DxComMessage BuildReply( DxComMessage message, IPEndPoint source, Link link, out Member sender )
         {
-            DxComMessage reply = new DxComMessage(MessageFactory.B);
-            reply.A(message.Parameters()[0]);
-            switch (reply.Action()) {
+            DxComMessage reply = new DxComMessage(DxComMessageType.Status);
+            reply.Action = message.Params[0];
+            switch (reply.Action) {
             case "probe":
-                reply.A(message.MessageGuid());
+                reply.CorrelationId = message.CorrelationId;
                 sender = this.FindMemberBySource(message, source);
-                reply.Parameters().Add(message.Parameters()[1]);
-                reply.Parameters().Add(message.Parameters()[2]);
-                if (!message.MessageGuid().Equals(Guid.Empty)) reply.Parameters().Add(message.Parameters()[3]);
-                else if (!(message.Parameters()[3] == "1")) reply.Parameters().Add("0");
-                else reply.Parameters().Add("2");
-                if (message.Parameters().Count < 6) {
+                reply.Params.Add(message.Params[1]);
+                reply.Params.Add(message.Params[2]);
+                if (!message.CorrelationId.Equals(Guid.Empty)) reply.Params.Add(message.Params[3]);
+                else if (!(message.Params[3] == "1")) reply.Params.Add("0");
+                else reply.Params.Add("2");
+                if (message.Params.Count < 6) {
                     AddressCandidate candidate = new AddressCandidate();
                     AddressEntry entry = new AddressEntry();
                     entry.EndPoint = source;
                     entry.Rank = 2;
                     candidate.Members = new AddressEntry[]{entry};
-                    reply.Parameters().Add("0");
-                    reply.Parameters().Add("");
-                    reply.Parameters().Add("");
-                    reply.Parameters().Add(candidate.ToPayload(3));
-                    reply.Parameters().Add("0");
+                    reply.Params.Add("0");
+                    reply.Params.Add("");
+                    reply.Params.Add("");
+                    reply.Params.Add(candidate.ToPayload(3));
+                    reply.Params.Add("0");
                 } else {
-                    reply.Parameters().Add(message.Parameters()[5]);
-                    reply.Parameters().Add("");
-                    reply.Parameters().Add("");
-                    reply.Parameters().Add(message.Parameters()[4]);
+                    reply.Params.Add(message.Params[5]);
+                    reply.Params.Add("");
+                    reply.Params.Add("");
+                    reply.Params.Add(message.Params[4]);
                     int index = 6;
-                    while (index < message.Parameters().Count) {
-                        reply.Parameters().Add(message.Parameters()[index]);
+                    while (index < message.Params.Count) {
+                        reply.Params.Add(message.Params[index]);
                         index++;
                     }
                 }
@@ -380,26 +379,26 @@ namespace Cluster
             case "form3":
             case "xfer":
                 sender = this.FindMemberByLink(message, link);
-                reply.A(message.MessageGuid());
-                reply.Parameters().Add(message.Parameters()[1]);
-                reply.Parameters().Add(message.Parameters()[2]);
-                if (message.MessageGuid().Equals(Guid.Empty)) {
-                    for (int legacyIndex = 3; legacyIndex < message.Parameters().Count; legacyIndex++) {
-                        AddressCandidate legacy = new AddressCandidate(message.Parameters()[legacyIndex], 1);
+                reply.CorrelationId = message.CorrelationId;
+                reply.Params.Add(message.Params[1]);
+                reply.Params.Add(message.Params[2]);
+                if (message.CorrelationId.Equals(Guid.Empty)) {
+                    for (int legacyIndex = 3; legacyIndex < message.Params.Count; legacyIndex++) {
+                        AddressCandidate legacy = new AddressCandidate(message.Params[legacyIndex], 1);
                         if (legacy.PrimaryMember == null) legacy.PrimaryMember = legacy.Members[0];
-                        reply.Parameters().Add(legacy.ToFormattedString(3));
+                        reply.Params.Add(legacy.ToFormattedString(3));
                     }
                 } else {
-                    for (int currentIndex = 3; currentIndex < message.Parameters().Count; currentIndex++) {
-                        AddressCandidate current = new AddressCandidate(message.Parameters()[currentIndex], 2);
-                        reply.Parameters().Add(current.ToFormattedString(3));
+                    for (int currentIndex = 3; currentIndex < message.Params.Count; currentIndex++) {
+                        AddressCandidate current = new AddressCandidate(message.Params[currentIndex], 2);
+                        reply.Params.Add(current.ToFormattedString(3));
                     }
                 }
                 break;
 
             default:
                 sender = this.FindMemberBySource(message, source);
-                for (int otherIndex = 2; otherIndex < message.Parameters().Count; otherIndex++) reply.Parameters().Add(message.Parameters()[otherIndex]);
+                for (int otherIndex = 2; otherIndex < message.Params.Count; otherIndex++) reply.Params.Add(message.Params[otherIndex]);
                 break;
             }
             return reply;
@@ -409,11 +408,11 @@ namespace Cluster
         {
             if (sender == null || sender == this.localMember) return;
             AddressCandidate claimed = new AddressCandidate();
-            claimed.Parse(message.Parameters()[6], 3);
+            claimed.Parse(message.Params[6], 3);
             List<AddressEntry> addresses = new List<AddressEntry>(claimed.Members);
             int sourceIndex = -1;
-            if (message.Parameters().Count > 7 && (!(int.TryParse(message.Parameters()[7], out sourceIndex) && sourceIndex >= 0) || !(sourceIndex < addresses.Count))) this.LogInfo("Member {0} reported invalid source address index {1}", new object[]{
-                sender.cog, message.Parameters()[7]
+            if (message.Params.Count > 7 && (!(int.TryParse(message.Params[7], out sourceIndex) && sourceIndex >= 0) || !(sourceIndex < addresses.Count))) this.LogInfo("Member {0} reported invalid source address index {1}", new object[]{
+                sender.Name, message.Params[7]
             });
             else {
                 bool mismatched;
@@ -430,67 +429,67 @@ namespace Cluster
                     }
                     if (!found) {
                         this.LogWarning(6206, "Member {0} probed from address {1}, claims addresses {2}", new object[]{
-                            sender.cog, source.ToString(), string.Join<AddressEntry>(",", addresses)
+                            sender.Name, source.ToString(), string.Join<AddressEntry>(",", addresses)
                         });
                         return;
                     }
                 } else if (!addresses[sourceIndex].EndPoint.Equals((object)source)) {
                     this.LogInfo("Received probe from {0}/{1}, but reports to have sent from {2}", new object[]{
-                        sender.cog, source.ToString(), addresses[sourceIndex].EndPoint.ToString()
+                        sender.Name, source.ToString(), addresses[sourceIndex].EndPoint.ToString()
                     });
                     return;
                 }
                 mismatched = false;
-                if (message.MessageGuid().Equals(Guid.Empty)) {
-                    sender.aow = 1;
+                if (message.CorrelationId.Equals(Guid.Empty)) {
+                    sender.SecurityLevel = 1;
                     mismatched = this.allowsForeignGroups;
                 } else {
-                    sender.aow = 2;
-                    mismatched = !message.MessageGuid().Equals(this.clientId);
+                    sender.SecurityLevel = 2;
+                    mismatched = !message.CorrelationId.Equals(this.clientId);
                 }
-                candidate = sender.A(source);
+                candidate = sender.FindAddress(source);
                 if (link != null) {
-                    if (link.anj != null && !this.IsAssociatedWith(link.anj, sender)) {
+                    if (link.Target != null && !this.IsAssociatedWith(link.Target, sender)) {
                         this.LogInfo("Member {0} probed from address {1}, but {2} is already active on that address", new object[]{
-                            sender.cog, source.ToString(), link.anj
+                            sender.Name, source.ToString(), link.Target
                         });
                         return;
                     }
                     if (candidate != null) {
-                        if (link.ank != null && !link.ank.Contains((Attachable)candidate)) {
+                        if (link.AllowedTargets != null && !link.AllowedTargets.Contains((Attachable)candidate)) {
                             this.LogWarning(6204, "Member {0} probed from address {1} to local address {2}, which are not routable by configuration", new object[]{
-                                sender.cog, candidate.anu.ToString(), session.amq.ToString()
+                                sender.Name, candidate.EndPoint.ToString(), session.LocalEndPoint.ToString()
                             });
                             return;
                         }
                     }
                     if (mismatched) {
-                        if (!link.A()) {
-                            this.LogWarning(6205, "Received {0} from {1} with mismatched cluster ID", new object[]{message.Action(), sender.cog});
-                            link.E();
+                        if (!link.HasFailed()) {
+                            this.LogWarning(6205, "Received {0} from {1} with mismatched cluster ID", new object[]{message.Action, sender.Name});
+                            link.MarkFailed();
                         }
                         return;
                     }
                 }
                 if (mismatched) return;
                 round = 0;
-                if (!int.TryParse(message.Parameters()[2], out round)) return;
+                if (!int.TryParse(message.Params[2], out round)) return;
                 restartFlag = 0;
-                int.TryParse(message.Parameters()[3], out restartFlag);
-                addressedToUs = message.Parameters()[1] == this.GetLocalName();
-                if ((this.groupState == ClientState.Active && sender.aoz) & addressedToUs && link != null && link.B() && restartFlag == 0) {
+                int.TryParse(message.Params[3], out restartFlag);
+                addressedToUs = message.Params[1] == this.GetLocalName();
+                if ((this.groupState == ClientState.Active && sender.InGroup) & addressedToUs && link != null && link.IsConnected() && restartFlag == 0) {
                     this.BeginFormation();
-                    if (!session.amz.TryGetValue(source, out link)) link = null;
+                    if (!session.Links.TryGetValue(source, out link)) link = null;
                 }
-                if (!sender.A((IEnumerable<AddressEntry>)addresses)) {
-                    bool hadRoute = sender.aoz && sender.aot != null;
+                if (!sender.MatchesAddresses(addresses)) {
+                    bool hadRoute = sender.InGroup && sender.ActiveCandidate != null;
                     this.ReconcileAddresses(sender, addresses, true);
-                    if (hadRoute && sender.aot == null) this.StartFormationCycle();
+                    if (hadRoute && sender.ActiveCandidate == null) this.StartFormationCycle();
                     Link current;
-                    if (!session.amz.TryGetValue(source, out current) || link != null && link != current) {
+                    if (!session.Links.TryGetValue(source, out current) || link != null && link != current) {
                         Trace.Assert(false);
                         this.LogDebug(1001, "Legacy probe source route slipped through our fingers: {0} {1} {2}", new object[]{
-                            sender.cog, source, message.Parameters()[6]
+                            sender.Name, source, message.Params[6]
                         });
                         return;
                     }
@@ -498,7 +497,7 @@ namespace Cluster
                 }
                 this.OnStateChanged();
                 if (!addressedToUs) return;
-                candidate = sender.A(source);
+                candidate = sender.FindAddress(source);
                 this.UpdateLinkState(sender, candidate, link, round);
             }
         }
@@ -510,26 +509,26 @@ namespace Cluster
             DxComMessage probe;
             AddressCandidate self;
             int sourceIndex;
-            foreach (Attachable attached in link.D()) if (attached is Candidate) {
-                    target = ((Candidate)attached).aog; break;
+            foreach (Attachable attached in link.GetTargets()) if (attached is Candidate) {
+                    target = ((Candidate)attached).Owner; break;
                 }
             if (target == null) return;
-            probe = new DxComMessage(MessageFactory.B);
-            probe.A("group");
-            probe.A(this.clientId); probe.Parameters().Add("probe");
-            probe.Parameters().Add(this.localMember.cog);
-            probe.Parameters().Add(target.cog);
-            if (target.aow < 2) {
-                if (target.aoz) return;
-                probe.Parameters().Add(link.ann > 1 ? "1" : "0");
-            } else probe.Parameters().Add(link.ann.ToString());
+            probe = new DxComMessage(DxComMessageType.Status);
+            probe.Action = "group";
+            probe.CorrelationId = this.clientId; probe.Params.Add("probe");
+            probe.Params.Add(this.localMember.Name);
+            probe.Params.Add(target.Name);
+            if (target.SecurityLevel < 2) {
+                if (target.InGroup) return;
+                probe.Params.Add(link.State > 1 ? "1" : "0");
+            } else probe.Params.Add(link.State.ToString());
             self = new AddressCandidate(this.localMember, null);
-            probe.Parameters().Add(self.ToPayload(2));
-            probe.Parameters().Add(target.aoz ? "1" : "0");
-            sourceIndex = this.localMember.aoq != null && this.localMember.aoq.Length > 1 ? link.ang.amu : 0;
-            probe.Parameters().Add(sourceIndex.ToString());
+            probe.Params.Add(self.ToPayload(2));
+            probe.Params.Add(target.InGroup ? "1" : "0");
+            sourceIndex = this.localMember.Candidates != null && this.localMember.Candidates.Length > 1 ? link.Session.Index : 0;
+            probe.Params.Add(sourceIndex.ToString());
             try {
-                ((Channel)link.ang.amt).a(probe, link.anh);
+                link.Session.Server.Submit(probe, link.RemoteEndPoint);
             } catch { }
         }
 
@@ -537,14 +536,14 @@ namespace Cluster
         {
             lock (this.stateLock) {
                 ChannelSession session;
-                if (this.channelByTransport.TryGetValue(channel, out session) && (object)session.amt == channel) {
-                    this.LogDebug(6244, "UDP endpoint {0} unexpectedly closed", new object[]{session.amq.ToString()});
-                    session.amt = null;
-                    session.ane = null;
+                if (this.channelByTransport.TryGetValue(channel, out session) && (object)session.Server == channel) {
+                    this.LogDebug(6244, "UDP endpoint {0} unexpectedly closed", new object[]{session.LocalEndPoint.ToString()});
+                    session.Server = null;
+                    session.JoinedGroups = null;
                     this.NotifyEndpointStatus();
                     bool detached = this.DetachAll();
                     if (this.localMember != null) {
-                        this.ai();
+                        this.UpdateMemberIndex();
                         if (detached) this.StartProbeTimer(0);
                         else this.RequestReevaluation();
                     }
@@ -555,10 +554,10 @@ namespace Cluster
 
         private Descriptor BuildEndpointInfo( ChannelSession session )
         {
-            Trace.Assert(session.amt == null);
+            Trace.Assert(session.Server == null);
             Descriptor info = new Descriptor();
-            info.A = session.amq;
-            info.aoo = session.anf != null ? session.anf.Message : null;
+            info.EndPoint = session.LocalEndPoint;
+            info.Error = session.LastError != null ? session.LastError.Message : null;
             return info;
         }
 
@@ -571,10 +570,10 @@ namespace Cluster
                 if (this.bindings != null) {
                     allClosed = true;
                     foreach (ChannelSession session in this.bindings) {
-                        if (session.amv || session.amy) {
+                        if (session.IsMulticast || session.IsPlaceholder) {
                             continue;
                         }
-                        if (session.amt == null) closed.Add(this.BuildEndpointInfo(session));
+                        if (session.Server == null) closed.Add(this.BuildEndpointInfo(session));
                         else allClosed = false;
                     }
                 }
@@ -582,72 +581,72 @@ namespace Cluster
             }
         }
 
-        private void OnOutboundOverrun( DtlsServer server )
+        private void OnOutboundOverrun( DxComDtlsEndpoint server )
         {
-            this.LogDebug(6245, "Outbound queue overrun on UDP endpoint {0}", new object[]{((Channel)server).K()});
+            this.LogDebug(6245, "Outbound queue overrun on UDP endpoint {0}", new object[]{server});
         }
 
         private void ProcessPacket( DxComMessage message, DtlsPeer peer, bool isClient )
         {
-            Trace.Assert(message.IsStatus());
-            Trace.Assert(peer.C() == 0);
+            Trace.Assert(message.IsStatus);
+            Trace.Assert(peer.Channel == 0);
             lock (this.stateLock) {
-                if (this.isDisposed || this.isPaused || peer.d() || peer.anx == null) return;
-                if (message.Action() == "frag") {
-                    if (peer.aob == null) peer.aob = new MessageSender();
-                    message = peer.aob.A(message);
+                if (this.isDisposed || this.isPaused || peer.IsRemoved || peer.Session == null) return;
+                if (message.Action == "frag") {
+                    if (peer.Fragments == null) peer.Fragments = new MessageSender();
+                    message = peer.Fragments.Reassemble(message);
                     if (message == null) return;
                 }
-                if (peer.any != null && peer.any.apj.Count > 0 && this.DispatchDtlsPacket(message, peer, isClient)) return;
-                if (peer.aoa != null && this.G(message, peer.aoa)) return;
+                if (peer.KeyInfo != null && peer.KeyInfo.Members.Count > 0 && this.DispatchDtlsPacket(message, peer, isClient)) return;
+                if (peer.Link != null && this.HandleAgentMessage(message, peer.Link)) return;
             }
         }
 
         private bool DispatchDtlsPacket( DxComMessage message, DtlsPeer peer, bool isClient )
         {
-            if (message.Action() != "ping") {
+            if (message.Action != "ping") {
                 this.LogInfo("Received {0} packet from {1} {2}", new object[]{
-                    message.Action(), peer, isClient ? "cli->srv" : "srv->cli"
+                    message.Action, peer, isClient ? "cli->srv" : "srv->cli"
                 });
             }
-            if (peer.aoa == null) {
-                if (message.Action() != "probe") return false;
+            if (peer.Link == null) {
+                if (message.Action != "probe") return false;
             }
-            switch (message.Action()) {
+            switch (message.Action) {
             case "probe":
                 this.ProcessProbe(message, peer, isClient);
                 break;
 
             case "refer":
-                this.HandleReferral(message, peer.aoa);
+                this.HandleReferral(message, peer.Link);
                 break;
 
             case "xfer":
-                this.d(message, peer.aoa);
+                this.HandleTransfer(message, peer.Link);
                 break;
 
             case "reform":
-                this.HandleReformRequest(message, peer.aoa);
+                this.HandleReformRequest(message, peer.Link);
                 break;
 
             case "form1":
-                this.D(message, peer.aoa);
+                this.HandleForm1(message, peer.Link);
                 break;
 
             case "form2":
-                this.E(message, peer.aoa);
+                this.HandleForm2(message, peer.Link);
                 break;
 
             case "form3":
-                this.amo(message, peer.aoa);
+                this.HandleForm3(message, peer.Link);
                 break;
 
             case "ping":
-                this.F(message, peer.aoa);
+                this.HandlePing(message, peer.Link);
                 break;
 
             case "leave":
-                this.f(message, peer.aoa);
+                this.HandleLeave(message, peer.Link);
                 break;
 
             default:
@@ -659,17 +658,17 @@ namespace Cluster
 
         private void FinalizeMember( Member member )
         {
-            this.ReconcileAddresses(member, member.aor, true);
-            this.G(member);
-            if (member.aot != null && (member.aoq == null || !member.aoq.Contains(member.aot))) member.aot = null;
+            this.ReconcileAddresses(member, member.Addresses, true);
+            this.RegisterEntry(member);
+            if (member.ActiveCandidate != null && (member.Candidates == null || !member.Candidates.Contains(member.ActiveCandidate))) member.ActiveCandidate = null;
         }
 
         private void RemoveStaleMembers()
         {
-            foreach (Member member in this.membersByName.Values) if (member.aoy && member != this.localMember) {
+            foreach (Member member in this.membersByName.Values) if (member.IsConfigured && member != this.localMember) {
                     this.FinalizeMember(member);
                     this.DetachEntry(member);
-                    this.UpdateKeys(member, member.aov, false);
+                    this.UpdateKeys(member, member.ConfiguredKeys, false);
                 }
             this.UpdateReadiness();
         }
@@ -678,7 +677,7 @@ namespace Cluster
         {
             List<Member> unreachable = new List<Member>();
             foreach (Member member in this.membersByName.Values) {
-                if (!member.aoy && (!keepActive || !member.aoz)) {
+                if (!member.IsConfigured && (!keepActive || !member.InGroup)) {
                     Trace.Assert(member != this.localMember);
                     unreachable.Add(member);
                 }
@@ -690,55 +689,55 @@ namespace Cluster
         {
             foreach (Member member in this.membersByName.Values) {
                 if (member == this.localMember) continue;
-                if (member.aoq != null) {
-                    foreach (Candidate candidate in member.aoq) if (candidate.anw != null) {
-                            foreach (Link link in candidate.anw) {
-                                link.ann = 0;
-                                if (link.ani != null) link.ani.btb = 0;
+                if (member.Candidates != null) {
+                    foreach (Candidate candidate in member.Candidates) if (candidate.Links != null) {
+                            foreach (Link link in candidate.Links) {
+                                link.State = 0;
+                                if (link.Peer != null) link.Peer.PacketsReceived = 0;
                             }
                         }
                 }
-                if (member.aos != null) {
-                    foreach (NatRoute route in member.aos) if (route.anw != null) {
-                            foreach (Link link in route.anw) if (link.A()) link.d();
+                if (member.NatRoutes != null) {
+                    foreach (NatRoute route in member.NatRoutes) if (route.Links != null) {
+                            foreach (Link link in route.Links) if (link.HasFailed()) link.ResetFailure();
                         }
                 }
-                member.apc = false;
+                member.Acknowledged = false;
             }
         }
 
         private void ClearActiveFlags()
         {
             foreach (Member member in this.membersByName.Values) if (member != this.localMember) {
-                    member.aoz = false;
-                    member.B = false;
+                    member.InGroup = false;
+                    member.IsJoined = false;
                 }
         }
 
         private void ClearProbeFlags()
         {
-            foreach (Member member in this.membersByName.Values) if (member != this.localMember) member.apc = false;
+            foreach (Member member in this.membersByName.Values) if (member != this.localMember) member.Acknowledged = false;
         }
 
         private void ClearRelayFlags()
         {
-            foreach (Member member in this.membersByName.Values) if (member != this.localMember) member.apa = false;
+            foreach (Member member in this.membersByName.Values) if (member != this.localMember) member.NeedsReferral = false;
         }
 
         private void ClearStateFlags()
         {
             foreach (Member member in this.membersByName.Values) {
-                member.apb = false;
-                member.apd = false;
+                member.HoldsLead = false;
+                member.IsCoordinator = false;
             }
         }
 
         private void ClearRoutes()
         {
             foreach (Member member in this.membersByName.Values) {
-                member.aot = null;
-                if (member != this.localMember && member.aoq != null) {
-                    foreach (Candidate candidate in member.aoq) candidate.anv = null;
+                member.ActiveCandidate = null;
+                if (member != this.localMember && member.Candidates != null) {
+                    foreach (Candidate candidate in member.Candidates) candidate.PrimaryLink = null;
                 }
             }
         }
@@ -747,7 +746,7 @@ namespace Cluster
         {
             if (this.bindings != null) {
                 foreach (ChannelSession session in this.bindings) {
-                    foreach (Link link in session.amz.Values) if (!link.B() && (link.anj == null || !(link.anj is LocalMemberAddress))) link.e();
+                    foreach (Link link in session.Links.Values) if (!link.IsConnected() && (link.Target == null || !(link.Target is LocalMemberAddress))) link.Reset();
                 }
             }
         }
@@ -755,52 +754,52 @@ namespace Cluster
         private void ResetFailedLinks()
         {
             foreach (Member member in this.membersByName.Values)
-                if (member.aoz && member.aoq != null) {
-                    foreach (Candidate candidate in member.aoq)
-                        if (candidate.anw != null && !candidate.b()) {
-                            foreach (Link link in candidate.anw) if (!link.B() && (link.anj == candidate || link.anj == null)) link.e();
+                if (member.InGroup && member.Candidates != null) {
+                    foreach (Candidate candidate in member.Candidates)
+                        if (candidate.Links != null && !candidate.IsConnected()) {
+                            foreach (Link link in candidate.Links) if (!link.IsConnected() && (link.Target == candidate || link.Target == null)) link.Reset();
                         }
                 }
         }
 
         private void ReleaseAllMembers()
         {
-            foreach (Member member in this.membersByName.Values) this.clusterContext.B(member);
+            foreach (Member member in this.membersByName.Values) this.clusterContext.UpdateMember(member);
         }
 
         private void OutboundQueue( bool finished = true )
         {
             foreach (Member member in this.membersByName.Values) {
-                if (member.aoq != null) {
-                    foreach (Candidate candidate in member.aoq) candidate.aoh = finished;
+                if (member.Candidates != null) {
+                    foreach (Candidate candidate in member.Candidates) candidate.IsFinished = finished;
                 }
-                if (member.aos != null) {
-                    foreach (NatRoute route in member.aos) route.IsFinished = finished;
+                if (member.NatRoutes != null) {
+                    foreach (NatRoute route in member.NatRoutes) route.IsFinished = finished;
                 }
             }
         }
 
         private void ReportLostContacts( Member member )
         {
-            if (member.aoq != null)
-                foreach (Candidate candidate in member.aoq) if (candidate.anw != null && !candidate.b() && !candidate.aoh) {
-                        foreach (Link link in candidate.anw) if (!link.a()) {
+            if (member.Candidates != null)
+                foreach (Candidate candidate in member.Candidates) if (candidate.Links != null && !candidate.IsConnected() && !candidate.IsFinished) {
+                        foreach (Link link in candidate.Links) if (!link.IsResponsive()) {
                                 this.LogInfo("Resetting lost contact on {0}/{1}", new object[]{
-                                    member.cog, candidate.anu
+                                    member.Name, candidate.EndPoint
                                 });
-                                link.d();
-                                link.e();
-                                candidate.aoh = true;
+                                link.ResetFailure();
+                                link.Reset();
+                                candidate.IsFinished = true;
                             }
                     }
-            if (member.aos != null)
-                foreach (NatRoute route in member.aos) if (route.anw != null && !route.b() && !route.IsFinished) {
-                        foreach (Link link in route.anw) if (!link.a()) {
+            if (member.NatRoutes != null)
+                foreach (NatRoute route in member.NatRoutes) if (route.Links != null && !route.IsConnected() && !route.IsFinished) {
+                        foreach (Link link in route.Links) if (!link.IsResponsive()) {
                                 this.LogInfo("Resetting lost contact on Nat/{0}/{1}", new object[]{
-                                    member.cog, route.anu
+                                    member.Name, route.EndPoint
                                 });
-                                link.d();
-                                link.e();
+                                link.ResetFailure();
+                                link.Reset();
                                 route.IsFinished = true;
                             }
                     }
@@ -808,46 +807,42 @@ namespace Cluster
 
         private Member FindFirstPendingMember()
         {
-            foreach (Member member in this.membersByName.Values) if (member.apb) return member;
+            foreach (Member member in this.membersByName.Values) if (member.HoldsLead) return member;
             return null;
         }
 
         private Member FindElectedMember()
         {
-            foreach (Member member in this.membersByName.Values) if (member.aoz && member.apd) return member;
+            foreach (Member member in this.membersByName.Values) if (member.InGroup && member.IsCoordinator) return member;
             return null;
-        }
-
-        private void OnStateChanged()
-        {
         }
 
         private void ResetFormationTimers()
         {
             this.isPaused = false;
             this.isLoaded = false;
-            this.scheduler.A(this.announceHandler);
+            this.scheduler.RemoveTimer(this.announceHandler);
             this.evaluationScheduled = false;
-            this.scheduler.A(this.evaluationTask);
-            this.scheduler.A(this.dataHandler);
-            this.scheduler.A(this.reformTimer);
-            this.scheduler.A(this.expiryTimer);
-            this.scheduler.A(this.ackHandler);
+            this.scheduler.RemoveTimer(this.evaluationTask);
+            this.scheduler.RemoveTimer(this.dataHandler);
+            this.scheduler.RemoveTimer(this.reformTimer);
+            this.scheduler.RemoveTimer(this.expiryTimer);
+            this.scheduler.RemoveTimer(this.ackHandler);
         }
 
         private void ResetFormationRound()
         {
             this.formationScheduled = false;
-            this.scheduler.A(this.formationTimer);
+            this.scheduler.RemoveTimer(this.formationTimer);
         }
 
         private void StartProbeTimer( int delay = 0 )
         {
             if (delay == 0) this.CancelProbeTimer();
-            if (!this.isPaused && this.scheduler.A()) {
+            if (!this.isPaused && this.scheduler.IsRunning) {
                 this.isPaused = true;
                 this.isLoaded = delay > 0;
-                this.scheduler.A(this.announceHandler, delay);
+                this.scheduler.AddTimer(this.announceHandler, delay);
             }
         }
 
@@ -856,11 +851,11 @@ namespace Cluster
             if (this.isPaused && this.isLoaded) {
                 this.isPaused = false;
                 this.isLoaded = false;
-                this.scheduler.A(this.announceHandler);
+                this.scheduler.RemoveTimer(this.announceHandler);
             }
         }
 
-        private void OnProbeTimerFired( Scheduler sender, Scheduler.ScheduledTask task )
+        private void OnProbeTimerFired( DxComEventHandler sender, DxComEventHandler.TimerEntry task )
         {
             lock (this.stateLock) {
                 if (this.isPaused) {
@@ -912,13 +907,13 @@ namespace Cluster
 
         private void ScheduleFormation( int delay )
         {
-            if (!this.formationScheduled && this.scheduler.A()) {
-                this.scheduler.A(this.formationTimer, delay);
+            if (!this.formationScheduled && this.scheduler.IsRunning) {
+                this.scheduler.AddTimer(this.formationTimer, delay);
                 this.formationScheduled = true;
             }
         }
 
-        private void OnFormationTimerFired( Scheduler sender, Scheduler.ScheduledTask task )
+        private void OnFormationTimerFired( DxComEventHandler sender, DxComEventHandler.TimerEntry task )
         {
             lock (this.stateLock) {
                 this.formationScheduled = false;
@@ -928,7 +923,7 @@ namespace Cluster
 
         private bool TryHandleLink( Link link )
         {
-            if (link.ang.amt == null || link.anp) return false;
+            if (link.Session.Server == null || link.Suspended) return false;
             else {
                 bool expired = false;
                 bool close = false;
@@ -936,23 +931,23 @@ namespace Cluster
                 bool probedDtls = false;
                 bool probedLegacy = false;
                 bool checkedNat = false;
-                expired = link.a(ProbeTimeout);
+                expired = link.ArmTimeout(ProbeTimeout);
                 if (expired) close = true;
-                if (!link.c() && link.ang.amt != null) {
-                    foreach (Attachable attached in link.D()) {
-                        if (link.B() && attached != link.anj && !link.anq) {
+                if (!link.IsClosed() && link.Session.Server != null) {
+                    foreach (Attachable attached in link.GetTargets()) {
+                        if (link.IsConnected() && attached != link.Target && !link.HandshakeDone) {
                         } else {
                             bool viaDtls = false;
-                            if (attached is Candidate && ((Candidate)attached).aog.aow > 2) {
+                            if (attached is Candidate && ((Candidate)attached).Owner.SecurityLevel > 2) {
                                 handled = true;
                                 viaDtls = true;
                             } else if (!this.pruneStale && attached is NatRoute) {
-                                bool reachable = link.anq;
+                                bool reachable = link.HandshakeDone;
                                 NatRoute route = (NatRoute)attached;
                                 if (!reachable) {
                                     foreach (Member member in route.Candidates) {
-                                        if (member.aoq != null) {
-                                            foreach (Candidate candidate in member.aoq) if (!candidate.b()) {
+                                        if (member.Candidates != null) {
+                                            foreach (Candidate candidate in member.Candidates) if (!candidate.IsConnected()) {
                                                     reachable = true;
                                                     break;
                                                 }
@@ -962,13 +957,13 @@ namespace Cluster
                                         }
                                     }
                                 }
-                                if (!reachable && !link.B() && link.ang.amw) {
+                                if (!reachable && !link.IsConnected() && link.Session.Disabled) {
                                     Link other;
-                                    ChannelSession root = link.ang;
-                                    if (root.anb != null) root = root.anb;
+                                    ChannelSession root = link.Session;
+                                    if (root.Parent != null) root = root.Parent;
                                     List<ChannelSession> sessions = new List<ChannelSession>(){root};
-                                    if (root.anc != null) sessions.AddRange(root.anc);
-                                    foreach (ChannelSession session in sessions) if (!session.amw && session.amz.TryGetValue(link.anh, out other) && other.B()) {
+                                    if (root.Aliases != null) sessions.AddRange(root.Aliases);
+                                    foreach (ChannelSession session in sessions) if (!session.Disabled && session.Links.TryGetValue(link.RemoteEndPoint, out other) && other.IsConnected()) {
                                             reachable = true;
                                             break;
                                         }
@@ -981,7 +976,7 @@ namespace Cluster
                             }
                             if (viaDtls) {
                                 if (!probedDtls) {
-                                    if (link.ani != null || !link.H() && link.ani != null) this.SendProbe(link.ani);
+                                    if (link.Peer != null || !link.ConnectFailed() && link.Peer != null) this.SendProbe(link.Peer);
                                     close = true;
                                     probedDtls = true;
                                 }
@@ -995,50 +990,50 @@ namespace Cluster
                             } else if (attached is NatAgent) {
                                 handled = true;
                                 if (!checkedNat) {
-                                    close = this.A(link, false);
+                                    close = this.ProbeNatAgent(link, false);
                                     checkedNat = true;
                                 }
                             }
                         }
                     }
                 }
-                if (close) link.f();
+                if (close) link.CompleteProbe();
                 else if (!handled && !probedDtls && !probedLegacy && !checkedNat) {
-                    link.G();
-                    if (!expired) link.f();
+                    link.SetIdle();
+                    if (!expired) link.CompleteProbe();
                 }
-                link.anq = false;
+                link.HandshakeDone = false;
                 return expired;
             }
         }
 
         private void SendBeacon( ChannelSession session )
         {
-            if (this.beaconPorts != null && session.A() && this.localMember != null && this.localMember.aou != null && this.localMember.aou.Length != 0) {
+            if (this.beaconPorts != null && session.IsActive() && this.localMember != null && this.localMember.Keys != null && this.localMember.Keys.Length != 0) {
                 StringBuilder keys = new StringBuilder();
                 AddressCandidate self = new AddressCandidate(this.localMember, null);
                 self.AppendKeys(keys);
-                DxComMessage beacon = new DxComMessage(MessageFactory.B);
-                beacon.A("group");
-                beacon.Parameters().Add("beacon");
-                beacon.Parameters().Add(keys.ToString());
-                foreach (int port in this.beaconPorts) session.amt.B(beacon, new IPEndPoint(session.ams, port));
+                DxComMessage beacon = new DxComMessage(DxComMessageType.Status);
+                beacon.Action = "group";
+                beacon.Params.Add("beacon");
+                beacon.Params.Add(keys.ToString());
+                foreach (int port in this.beaconPorts) session.Server.Submit(beacon, new IPEndPoint(session.BroadcastAddress, port));
             }
         }
 
         private void HandleBeacon( DxComMessage message, IPEndPoint source, ChannelSession session )
         {
-            if (message.Parameters().Count < 2) return;
+            if (message.Params.Count < 2) return;
             Link link;
-            if (session.amz.TryGetValue(source, out link) && link.B()) return;
-            byte[][] keys = AddressCandidate.ParseKeys(message.Parameters()[1]);
+            if (session.Links.TryGetValue(source, out link) && link.IsConnected()) return;
+            byte[][] keys = AddressCandidate.ParseKeys(message.Params[1]);
             if (keys == null) return;
             KeyRecord record;
-            foreach (byte[] key in keys) if (this.associationsByKey.TryGetValue(key, out record) && record.apj.Count > 0) {
+            foreach (byte[] key in keys) if (this.associationsByKey.TryGetValue(key, out record) && record.Members.Count > 0) {
                     Candidate match = null;
-                    Member member = record.apj.First();
-                    if (member.aoq != null) {
-                        foreach (Candidate candidate in member.aoq) if (source.Equals(candidate.anu)) {
+                    Member member = record.Members.First();
+                    if (member.Candidates != null) {
+                        foreach (Candidate candidate in member.Candidates) if (source.Equals(candidate.EndPoint)) {
                                 match = candidate;
                                 break;
                             }
@@ -1046,7 +1041,7 @@ namespace Cluster
                     if (match == null) {
                         this.ReconcileAddresses(member, new AddressEntry[]{new AddressEntry(source)}, false);
                         this.ScheduleFormation(GroupManager.MinProbeInterval);
-                    } else if (!match.B() && !match.C()) {
+                    } else if (!match.IsResponsive() && !match.IsPending()) {
                         this.MarkCandidateStale(match);
                         this.ScheduleFormation(GroupManager.MinProbeInterval);
                     }

@@ -42,7 +42,7 @@ namespace Cluster
                         continue;
                     }
 
-                    if (session.Transport == null)
+                    if (session.Server == null)
                     {
                         if (!link.HasFailed())
                         {
@@ -98,7 +98,7 @@ namespace Cluster
                     // Check if we should send a ping over a connected link.
                     //
                     else if (tick >= 0 && link.IsConnected() && owner != null && owner.InGroup) {
-                        bool isActive = (owner.ActiveAddress == link.Target) && (owner.ActiveAddress.ActiveLink == link);
+                        bool isActive = (owner.ActiveCandidate == link.Target) && (owner.ActiveCandidate.PrimaryLink == link);
                         bool isIndirect = (link.Relay != null) || (!link.RemoteEndPoint.Equals(((Candidate) (link.Target)).EndPoint));
 
                         if (isActive && (owner.HoldsLead || localMember.HoldsLead))
@@ -124,8 +124,8 @@ namespace Cluster
                         if (link.PingState != null && link.PingState.SkipNext)
                             link.PingState.SkipNext = false;
                         else {
-                            DxComMessage ping = new DxComMessage(MessageFactory.Control);
-                            ping.SetAction("ping");
+                            DxComMessage ping = new DxComMessage(DxComMessageType.Status);
+                            ping.Action = "ping";
                             SendToChannel(owner, ping, link, true);
                         }
 
@@ -156,7 +156,7 @@ namespace Cluster
             if (evaluationScheduled) {
                 // Start the regular timer again.
                 evaluationScheduled = false;
-                scheduler.Cancel(evaluationTask);
+                scheduler.RemoveTimer(evaluationTask);
             }
             EvaluateState();
         }
@@ -167,26 +167,26 @@ namespace Cluster
 
         private void SendProbe(DtlsPeer peer)
         {
-            if (localMember != null && localMember.Addresses != null)
+            if (localMember != null && localMember.Candidates != null)
             {
-                DxComMessage probe = new DxComMessage(MessageFactory.Control);
-                probe.SetAction("probe");
-                probe.SetMessageGuid(clientId);
-                probe.Parameters().Add(localMember.Name);
-                probe.Parameters().Add(peer.Member != null ? peer.Member.Name : "");
-                probe.Parameters().Add(peer.Link != null ? peer.Link.State.ToString() : "0");
+                DxComMessage probe = new DxComMessage(DxComMessageType.Status);
+                probe.Action = "probe";
+                probe.CorrelationId = clientId;
+                probe.Params.Add(localMember.Name);
+                probe.Params.Add(peer.Member != null ? peer.Member.Name : "");
+                probe.Params.Add(peer.Link != null ? peer.Link.State.ToString() : "0");
                 if (peer.Member == null)
-                    probe.Parameters().Add("-1");
+                    probe.Params.Add("-1");
                 else
-                    probe.Parameters().Add(peer.Member.InGroup ? "1" : "0");
-                probe.Parameters().Add(peer.LocalCookie.ToString());
-                probe.Parameters().Add(peer.GetRemoteEndPoint().ToString());
+                    probe.Params.Add(peer.Member.InGroup ? "1" : "0");
+                probe.Params.Add(peer.LocalCookie.ToString());
+                probe.Params.Add(peer.GetRemoteEndPoint().ToString());
 
                 AddressCandidate self = new AddressCandidate(localMember, null);
-                probe.Parameters().Add(self.ToPayload(3));
+                probe.Params.Add(self.ToPayload(3));
 
-                if (self.Members != null && localMember.Addresses.Length > 1)
-                    probe.Parameters().Add(peer.Session.Index.ToString());
+                if (self.Members != null && localMember.Candidates.Length > 1)
+                    probe.Params.Add(peer.Session.Index.ToString());
 
                 try
                 {
@@ -200,14 +200,14 @@ namespace Cluster
 
         private static Candidate FindMemberAddress(Member member, IPEndPoint endPoint)
         {
-            if (member.Addresses == null) {
+            if (member.Candidates == null) {
                 // Nothing is known yet about this member's addresses.
                 return null;
             }
 
             endPoint = NormalizeEndPoint(endPoint);
 
-            foreach (Candidate address in member.Addresses)
+            foreach (Candidate address in member.Candidates)
                 if (address.EndPoint.Equals(endPoint))
                     return address;
 
@@ -216,16 +216,16 @@ namespace Cluster
 
         private void ProcessProbe(DxComMessage message, DtlsPeer peer, bool isClient)
         {
-            if (peer.KeyInfo == null || message.Parameters().Count < 7)
+            if (peer.KeyInfo == null || message.Params.Count < 7)
                 return;
 
             // Ensure the probe comes from a known member holding the presented key,
             // and not from ourselves.
             //
             Member sender;
-            if (!membersByName.TryGetValue(message.Parameters()[0], out sender) || !peer.KeyInfo.Members.Contains(sender) || sender == localMember) {
+            if (!membersByName.TryGetValue(message.Params[0], out sender) || !peer.KeyInfo.Members.Contains(sender) || sender == localMember) {
                 if (!peer.Warned) {
-                    LogInfo("Ignoring probe from {0} using pubkey {1}", new object[] {message.Parameters()[0], Convert.ToBase64String(peer.KeyInfo.PublicKey)});
+                    LogInfo("Ignoring probe from {0} using pubkey {1}", new object[] {message.Params[0], Convert.ToBase64String(peer.KeyInfo.PublicKey)});
                     peer.Warned = true;
                 }
 
@@ -234,9 +234,9 @@ namespace Cluster
 
             // Make sure this probe is for this cluster.
             //
-            if (!message.MessageGuid().Equals(clientId)) {
+            if (!message.CorrelationId.Equals(clientId)) {
                 if (!peer.Warned) {
-                    LogWarning(6205, "Received {0} from {1} with mismatched cluster ID", new object[] {message.Action(), sender.Name});
+                    LogWarning(6205, "Received {0} from {1} with mismatched cluster ID", new object[] {message.Action, sender.Name});
                     peer.Warned = true;
                 }
 
@@ -250,16 +250,16 @@ namespace Cluster
             int linkState = 0;
             IPEndPoint observed = null;
 
-            if (!int.TryParse(message.Parameters()[2], out linkState))
+            if (!int.TryParse(message.Params[2], out linkState))
                 return;
-            if (string.IsNullOrEmpty(message.Parameters()[3]) || !int.TryParse(message.Parameters()[3], out int groupFlag))
+            if (string.IsNullOrEmpty(message.Params[3]) || !int.TryParse(message.Params[3], out int groupFlag))
                 groupFlag = -1;
-            if (!int.TryParse(message.Parameters()[4], out int cookie))
+            if (!int.TryParse(message.Params[4], out int cookie))
                 return;
-            TryParseEndPoint(message.Parameters()[5], out observed);
+            TryParseEndPoint(message.Params[5], out observed);
 
             AddressCandidate advertised = new AddressCandidate();
-            advertised.Parse(message.Parameters()[6], 3);
+            advertised.Parse(message.Params[6], 3);
 
             AddressEntry[] entries = advertised.Members;
             if (entries == null || entries.Length == 0)
@@ -267,10 +267,10 @@ namespace Cluster
 
             int sourceIndex = 0;
             if (entries.Length > 1) {
-                if (message.Parameters().Count < 8)
+                if (message.Params.Count < 8)
                     return;
-                if (!int.TryParse(message.Parameters()[7], out sourceIndex) || sourceIndex < 0 || sourceIndex >= entries.Length) {
-                    LogInfo("Member {0} reported invalid source address index {1} for {2}", new object[] {sender.Name, message.Parameters()[7], message.Parameters()[6]});
+                if (!int.TryParse(message.Params[7], out sourceIndex) || sourceIndex < 0 || sourceIndex >= entries.Length) {
+                    LogInfo("Member {0} reported invalid source address index {1} for {2}", new object[] {sender.Name, message.Params[7], message.Params[6]});
                     return;
                 }
             }
@@ -331,8 +331,8 @@ namespace Cluster
 
             peer.Member = sender;
 
-            if (sender.ActiveAddress != null && sender.ActiveAddress.ActiveLink == peer.Link) {
-                sender.ActivePeer = peer;
+            if (sender.ActiveCandidate != null && sender.ActiveCandidate.PrimaryLink == peer.Link) {
+                sender.Session = peer;
                 sender.SequenceBase = peer.GetSequence() - 2;
                 clusterContext.UpdateMember(sender);
             }
@@ -345,10 +345,10 @@ namespace Cluster
 
             // Update address list knowing that we are actively talking to this member.
             if (!sender.MatchesAddresses(entries)) {
-                LogInfo("Reconciling addresses for {0} from probe, before: {1} after: {2}", new object[] {sender.Name, sender, message.Parameters()[6]});
-                bool wasActive = sender.InGroup && sender.ActiveAddress != null;
+                LogInfo("Reconciling addresses for {0} from probe, before: {1} after: {2}", new object[] {sender.Name, sender, message.Params[6]});
+                bool wasActive = sender.InGroup && sender.ActiveCandidate != null;
                 ReconcileAddresses(sender, entries, true);
-                if (wasActive && sender.ActiveAddress == null) {
+                if (wasActive && sender.ActiveCandidate == null) {
                     LogInfo("Received probe from in-group member with no active address, resetting", Array.Empty<object>());
                     StartFormationCycle();
                 }
@@ -378,8 +378,8 @@ namespace Cluster
             // Reset failed paths to this member once one of its addresses answers again.
             // 
             if (!addressConnected && hadFailed) {
-                if (member.Addresses != null) {
-                    foreach (Candidate candidate in member.Addresses)
+                if (member.Candidates != null) {
+                    foreach (Candidate candidate in member.Candidates)
                         if (candidate.Links != null)
                             foreach (Link other in candidate.Links)
                                 if ((other.Target == null || other.Target == candidate) && !other.IsResponsive() && other.HasFailed())
@@ -419,8 +419,8 @@ namespace Cluster
             if (entries != null) {
                 foreach (AddressEntry entry in entries) {
                     Candidate match = null;
-                    if (member.Addresses != null) {
-                        foreach (Candidate existing in member.Addresses)
+                    if (member.Candidates != null) {
+                        foreach (Candidate existing in member.Candidates)
                             if (entry.EndPoint.Equals(existing.EndPoint)) {
                                 match = existing;
                                 break;
@@ -438,8 +438,8 @@ namespace Cluster
             }
 
             var removed = new List<Candidate>();
-            if (member.Addresses != null) {
-                foreach (Candidate existing in member.Addresses) {
+            if (member.Candidates != null) {
+                foreach (Candidate existing in member.Candidates) {
                     if (kept.Contains(existing))
                         continue;
 
@@ -448,8 +448,8 @@ namespace Cluster
                     else {
                         removed.Add(existing);
                         changed = true;
-                        if (existing == member.ActiveAddress) {
-                            member.ActiveAddress = null;
+                        if (existing == member.ActiveCandidate) {
+                            member.ActiveCandidate = null;
                             activeRemoved = true;
                         }
                     }
@@ -463,12 +463,12 @@ namespace Cluster
                 DetachCandidate(candidate);
 
             if (kept.Count > 0) {
-                member.Addresses = kept.ToArray();
+                member.Candidates = kept.ToArray();
                 foreach (Candidate candidate in added)
                     AttachCandidate(candidate);
             }
             else
-                member.Addresses = null;
+                member.Candidates = null;
 
             if (changed && member != localMember) {
                 // If the active address was removed, trigger formation.
@@ -486,10 +486,10 @@ namespace Cluster
         {
             bool changed = false;
             List<byte[]> merged;
-            if (member.PublicKeys == null || replace)
+            if (member.Keys == null || replace)
                 merged = new List<byte[]>();
             else
-                merged = new List<byte[]>(member.PublicKeys);
+                merged = new List<byte[]>(member.Keys);
 
             if (keys != null) {
                 foreach (byte[] key in keys) {
@@ -624,17 +624,17 @@ namespace Cluster
         private void SendReferral(Member recipient, Member subject)
         {
             Trace.Assert(recipient != localMember);
-            var referral = new DxComMessage(MessageFactory.Control);
-            referral.SetAction("refer");
+            var referral = new DxComMessage(DxComMessageType.Status);
+            referral.Action = "refer";
             var record = new AddressCandidate(subject, null);
 
-            referral.Parameters().Add(record.ToFormattedString(3));
+            referral.Params.Add(record.ToFormattedString(3));
             BroadcastMessage(recipient, referral, null);
         }
 
         private void HandleReferral(DxComMessage message, Link link)
         {
-            var record = new AddressCandidate(message.Parameters()[0], 3);
+            var record = new AddressCandidate(message.Params[0], 3);
             if (link.Target is Candidate source)
                 ProcessIntroduction(record, source.Owner);
         }
@@ -652,7 +652,7 @@ namespace Cluster
                 member = new Member(record.Label, this);
 
                 if (record.PublicKeys != null && record.PublicKeys.Length != 0)
-                    member.IdentityLevel = 3;
+                    member.SecurityLevel = 3;
 
                 AddMember(member);
             }
@@ -710,8 +710,8 @@ namespace Cluster
                 Link route = null;
 
                 // Use the link already in use for the group, if any.
-                if (leader.ActiveAddress != null)
-                    route = leader.ActiveAddress.ActiveLink;
+                if (leader.ActiveCandidate != null)
+                    route = leader.ActiveCandidate.PrimaryLink;
 
                 // Otherwise, pick a connected link of the leader's preferred address.
                 if (route == null) {
@@ -728,8 +728,8 @@ namespace Cluster
 
                 // Send the reform request.
                 if (route != null) {
-                    var reform = new DxComMessage(MessageFactory.Control);
-                    reform.SetAction("reform");
+                    var reform = new DxComMessage(DxComMessageType.Status);
+                    reform.Action = "reform";
                     SendToChannel(leader, reform, route, false);
                 }
             }
@@ -754,13 +754,13 @@ namespace Cluster
         private void ScheduleEvaluation()
         {
             // Start the evaluation timer, if there isn't one already.
-            if (!evaluationScheduled && scheduler.IsRunning()) {
+            if (!evaluationScheduled && scheduler.IsRunning) {
                 evaluationScheduled = true;
-                scheduler.Schedule(evaluationTask, 0);
+                scheduler.AddTimer(evaluationTask, 0);
             }
         }
 
-        private void OnEvaluationTimer(Scheduler source, Scheduler.ScheduledTask task)
+        private void OnEvaluationTimer(DxComEventHandler source, DxComEventHandler.TimerEntry task)
         {
             lock (stateLock)
             {
@@ -790,7 +790,7 @@ namespace Cluster
                     continue;
                 }
 
-                if (member.Addresses == null || member.Addresses.Length == 0) {
+                if (member.Candidates == null || member.Candidates.Length == 0) {
                     unaddressed++;
                     continue;
                 }
@@ -800,7 +800,7 @@ namespace Cluster
 
                 needsReferrals |= member.NeedsReferral;
 
-                foreach (Candidate address in member.Addresses)
+                foreach (Candidate address in member.Candidates)
                 {
                     if (!address.HasLinks()) {
                         continue;
@@ -994,7 +994,7 @@ namespace Cluster
                         localNames.Clear();
                         currentLeader = leader;
                         currentForm = packet;
-                        scheduler.Schedule(expiryTimer, ConfigVersion);
+                        scheduler.AddTimer(expiryTimer, ConfigVersion);
 
                         ClearRoutes();
                         ClearActiveFlags();
@@ -1017,7 +1017,7 @@ namespace Cluster
                         else {
                             LogInfo("Accepting form1 membership from {0}, seq {1}", new object[] {leader.Name, packet.Generation});
 
-                            scheduler.Cancel(dataHandler);
+                            scheduler.RemoveTimer(dataHandler);
 
                             MembershipPacket reply = CreateMembershipPacket("form2", currentForm.Generation);
                             SendPresence(reply, currentLeader);
@@ -1033,7 +1033,7 @@ namespace Cluster
                     List<Member> members = GetMembers();
                     var lossPairs = new HashSet<Tuple<string, string>>();
                     foreach (Member member in members) {
-                        if (member.IdentityLevel < 2)
+                        if (member.SecurityLevel < 2)
                             needsUpgrade = true;
 
                         if (member == localMember)
@@ -1044,8 +1044,8 @@ namespace Cluster
                                 if (!membersByName.TryGetValue(lost.MemberName, out other) || !other.InGroup || other == localMember)
                                     continue;
 
-                                Trace.Assert(other.ActiveAddress != null);
-                                if (other.ActiveAddress.EndPoint.Equals(lost.EndPoint))
+                                Trace.Assert(other.ActiveCandidate != null);
+                                if (other.ActiveCandidate.EndPoint.Equals(lost.EndPoint))
                                     lossPairs.Add(new Tuple<string, string>(member.Name, other.Name));
                             }
                         }
@@ -1078,6 +1078,8 @@ namespace Cluster
                             coordinator = member;
                     }
 
+                    foreach (Member member in members)
+                        member.IsCoordinator = member.HoldsLead = false;
                     coordinator.IsCoordinator = true;
 
                     if (needsUpgrade)
@@ -1108,17 +1110,17 @@ namespace Cluster
             {
                 var referToLeader = false;
                 foreach (Member member in membersByName.Values)
-                    if (member != localMember && member.Addresses != null)
+                    if (member != localMember && member.Candidates != null)
                         if (member.IsReachable() && member.NeedsReferral) {
                             if (currentLeader != null && currentLeader != localMember && currentLeader != member) {
                                 if (transferPacket == null)
                                     transferPacket = CreateMembershipPacket("xfer", 0);
-                                if (member.IdentityLevel < 2)
+                                if (member.SecurityLevel < 2)
                                     SendReferral(member, currentLeader);
                                 else
                                     SendPresence(transferPacket, member);
 
-                                if (currentLeader.IdentityLevel < 2)
+                                if (currentLeader.SecurityLevel < 2)
                                     SendReferral(currentLeader, member);
                                 else
                                     referToLeader = true;
@@ -1147,7 +1149,7 @@ namespace Cluster
 
         #region Private: Formation
 
-        private void OnFormTimer(Scheduler source, Scheduler.ScheduledTask task)
+        private void OnFormTimer(DxComEventHandler source, DxComEventHandler.TimerEntry task)
         {
             lock (stateLock)
             {
@@ -1178,7 +1180,7 @@ namespace Cluster
                 foreach (Member recipient in recipients)
                     SendPresence(currentForm, recipient);
 
-                scheduler.Schedule(dataHandler, FormDelay);
+                scheduler.AddTimer(dataHandler, FormDelay);
             }
         }
 
@@ -1190,8 +1192,8 @@ namespace Cluster
             foreach (Member member in membersByName.Values) {
                 var seen = new HashSet<ChannelSession>();
 
-                if (member != localMember && member.Addresses != null)
-                    foreach (Candidate address in member.Addresses) {
+                if (member != localMember && member.Candidates != null)
+                    foreach (Candidate address in member.Candidates) {
                         if (!address.HasLinks()) {
                             continue;
                         }
@@ -1244,11 +1246,11 @@ namespace Cluster
             var members = new List<Member>();
             foreach (IEnumerable<Member> group in membersByAddress.Values)
                 foreach (Member member in group) {
-                    if (member.Addresses == null || members.Contains(member))
+                    if (member.Candidates == null || members.Contains(member))
                         continue;
 
                     bool reachable = false;
-                    foreach (Candidate address in member.Addresses) {
+                    foreach (Candidate address in member.Candidates) {
                         if (address.Links == null)
                             continue;
 

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using DtlsTransport;
 
 namespace Cluster {
 	public sealed partial class GroupManager : IDisposable {
 			/// <summary>
 			/// Reconfigure the local bindings.
 			/// </summary>
-			private void ApplyLocalBindings( IEnumerable<ClusterNode> nodes, Guid protocolId, EncryptionSettings encryption ) {
+			private void ApplyLocalBindings( IEnumerable<ClusterNode> nodes, Guid protocolId, DxComCipherConfig encryption ) {
 				HashSet<System.Net.IPEndPoint> added = new HashSet<System.Net.IPEndPoint>();
 				HashSet<System.Net.IPEndPoint> removed = new HashSet<System.Net.IPEndPoint>();
 				List<ChannelSession> created = new List<ChannelSession>();
@@ -115,50 +114,49 @@ namespace Cluster {
 							if( !active.Contains( old ) && !removed.Contains( old.LocalEndPoint ) ) {
 								removed.Add( old.LocalEndPoint );
 								if( !old.IsMulticast && localMember.ActiveCandidate != null && localMember.ActiveCandidate.Links != null &&
-									localMember.ActiveCandidate.PrimaryLink != null && localMember.ActiveCandidate.PrimaryLink.Binding.LocalEndPoint.Equals( old.LocalEndPoint ) ) primaryLost = true;
+									localMember.ActiveCandidate.PrimaryLink != null && localMember.ActiveCandidate.PrimaryLink.Session.LocalEndPoint.Equals( old.LocalEndPoint ) ) primaryLost = true;
 							}
 						}
 					}
 					foreach( ChannelSession session in created ) {
 						try {
-							DtlsServer server;
+							DxComDtlsEndpoint server;
 							if( !session.IsMulticast ) {
 								System.Net.IPEndPoint normalized = NormalizeEndPoint( session.LocalEndPoint );
 								if( normalized.Address.Equals( System.Net.IPAddress.Any ) || normalized.Address.Equals( System.Net.IPAddress.IPv6Any ) )
 									throw new Exception( "Refusing to use generic address for group communication" );
 							}
-							server = DtlsServer.Create( session.LocalEndPoint.Address, session.LocalEndPoint.Port, session.BindAddress, false, encryption, true );
+							server = DxComDtlsEndpoint.CreateListener( session.LocalEndPoint.Address, session.LocalEndPoint.Port, session.BindAddress, false, encryption, true );
 							if( !session.IsMulticast ) {
 								try {
-									server.SetReceiveBufferSize( receiveBufferSize );
+									server.RxBufferSize = receiveBufferSize;
 								} catch {
 								}
 								try {
-									server.SetSendBufferSize( sendBufferSize );
+									server.TxBufferSize = sendBufferSize;
 								} catch {
 								}
 							}
-							server.AddOverrunHandler( OnReceiveOverrun );
-							server.AddReceiveHandler( ProcessInbound );
-							server.DebugLog = LogDtls;
-							server.PacketReceived = logHandler;
+							server.ReceiveBufferOverrun += OnReceiveOverrun;
+							server.StatusPacketHandler += ProcessInbound;
+							server.DebugLogger = LogDtls;
+							server.EncapPacketIntercept = logHandler;
 							if( !session.IsMulticast ) {
-								server.AddClosedHandler( OnEndpointClosed );
-								server.HandshakeStarted = VerifyPeerKey;
-								server.Factory = CreateConnection;
+								server.ConnectionLost += OnEndpointClosed;
+								server.CreateAssociation = CreateConnection;
 							}
 							session.Server = server;
 						} catch( Exception error ) {
 							LogDebug( 6202, "Failed to bind local address {0}: {1}", session.LocalEndPoint.ToString(), error.Message );
 							if( !session.IsMulticast && localMember.ActiveCandidate != null && localMember.ActiveCandidate.Links != null &&
-								localMember.ActiveCandidate.PrimaryLink != null && localMember.ActiveCandidate.PrimaryLink.Binding.LocalEndPoint.Equals( session.LocalEndPoint ) ) primaryLost = true;
+								localMember.ActiveCandidate.PrimaryLink != null && localMember.ActiveCandidate.PrimaryLink.Session.LocalEndPoint.Equals( session.LocalEndPoint ) ) primaryLost = true;
 							session.LastError = error;
 						}
 					}
 					foreach( ChannelSession session in active ) {
 						if( !created.Contains( session ) && session.Server != null ) {
 							try {
-								session.Server.ApplyCredentials( encryption );
+								session.Server.SetCipherConfig( encryption );
 							} catch( Exception error ) {
 								LogDebug( 6253, "Failed to reconfigure DTLS keys on {0}: {1}", session.LocalEndPoint.ToString(), error.Message );
 								session.Server.Dispose();
@@ -194,7 +192,7 @@ namespace Cluster {
 						foreach( System.Net.IPAddress group in wanted ) {
 							if( !stale.Remove( group ) ) {
 								try {
-									session.Server.SetMulticastMembership( group, true );
+									session.Server.SetIPv6Multicast( group, true );
 								} catch( Exception error ) {
 									LogDebug( 6252, "Failed to configure multicast on {0} using group {1}: {2}", session.LocalEndPoint, group, error.Message );
 									continue;
@@ -204,7 +202,7 @@ namespace Cluster {
 						}
 						foreach( System.Net.IPAddress group in stale ) {
 							try {
-								session.Server.SetMulticastMembership( group, false );
+								session.Server.SetIPv6Multicast( group, false );
 							} catch( Exception error ) {
 								LogException( error );
 							}
@@ -281,7 +279,7 @@ namespace Cluster {
 							( ( Attachable )localMember.Candidates[index] ).Bind( bindings );
 							if( localMember.Candidates[index].Links != null ) {
 								Trace.Assert( localMember.Candidates[index].Links.Length == 1 );
-								localMember.Candidates[index].Links[0].Binding.Index = index;
+								localMember.Candidates[index].Links[0].Session.Index = index;
 							}
 						}
 					}
@@ -297,7 +295,7 @@ namespace Cluster {
 						}
 					}
 					byte[][] keys = null;
-					if( encryption != null && encryption.Certificate() != null ) keys = new byte[][] {CertificateHelper.GetPublicKey( encryption.Certificate() ) };
+					if( encryption != null && encryption.Certificate != null ) keys = new byte[][] {DxComSecurityContext.GetPublicKeyHash( encryption.Certificate ) };
 					localMember.Keys = keys;
 					foreach( Member member in membersByName.Values ) {
 						if( member.Keys != null && keys != null ) {
@@ -325,7 +323,7 @@ namespace Cluster {
 						scheduler.Clear();
 						if( bindings != null )
 							foreach( ChannelSession session in bindings )
-								if( session.Server != null ) scheduler.Add( ( Channel )session.Server );
+								if( session.Server != null ) scheduler.AddEndpoint( session.Server );
 						if( worker == null ) {
 							System.Threading.Thread thread = new System.Threading.Thread( PollTransport );
 							thread.Start();
@@ -381,7 +379,7 @@ namespace Cluster {
 					if( excludedNames.Count == 0 && localMember != null ) RequestReevaluation();
 				}
 			}
-			public void Configure( string name, IEnumerable<ClusterNode> nodes, Guid protocolId = new Guid(), EncryptionSettings encryption = null ) {
+			public void Configure( string name, IEnumerable<ClusterNode> nodes, Guid protocolId = new Guid(), DxComCipherConfig encryption = null ) {
 				if( protocolId.Equals( System.Guid.Empty ) ) protocolId = GetProtocolId();
 				lock( stateLock ) {
 					if( ( localMember != null && localMember.Name != name ) || protocolId != clientId ) {
@@ -392,8 +390,8 @@ namespace Cluster {
 						localMember = new Member( name, this );
 						localMember.Name = name;
 						localMember.IsConfigured = true;
-						localMember.IsActive = true;
-						localMember.IsLocal = true;
+						localMember.InGroup = true;
+						localMember.Acknowledged = true;
 						localMember.SecurityLevel = 2;
 						localMember.IsJoined = false;
 						membersByName.Add( localMember.Name, localMember );
@@ -408,7 +406,7 @@ namespace Cluster {
 						ClearStateFlags();
 						ClearRoutes();
 						if( bindings != null ) {
-							foreach( ChannelSession session in bindings ) if( session.Server != null ) session.Server.SetShuttingDown( false );
+							foreach( ChannelSession session in bindings ) if( session.Server != null ) session.Server.ContextCreationBlocked = false;
 						}
 					}
 					stopRequested = false;
@@ -440,7 +438,7 @@ namespace Cluster {
 					pendingFormPacket = null;
 				}
 				UpdateKeys( member, null, true );
-				clusterContext.Release( member );
+				clusterContext.UpdateMember( member );
 			}
 			private bool ActivateChannels( Member member ) {
 				bool primaryReset = false;
@@ -448,7 +446,7 @@ namespace Cluster {
 					foreach( Candidate candidate in member.Candidates ) {
 						if( candidate.Links != null ) {
 							foreach( Link link in candidate.Links ) {
-								if( link.Owner == candidate && link.IsIdle() && link.Peer == null ) {
+								if( link.Target == candidate && link.IsIdle() && link.Peer == null ) {
 									link.Reset();
 									if( link == candidate.PrimaryLink && candidate == member.ActiveCandidate ) primaryReset = true;
 								}
@@ -463,7 +461,7 @@ namespace Cluster {
 				if( peer.Member != null ) {
 					if( peer.Member.Session == peer ) {
 						peer.Member.Session = null;
-						clusterContext.Release( peer.Member );
+						clusterContext.UpdateMember( peer.Member );
 					}
 					peer.Member = null;
 				}
@@ -506,11 +504,11 @@ namespace Cluster {
 						if( record.IsEmpty() ) associationsByKey.Remove( key );
 						foreach( DtlsPeer peer in record.Peers ) if( peer.Member == member || record.IsEmpty() ) {
 							closing.Add( peer );
-							if( peer.RemotePeer != null ) peer.RemotePeer.Invalidate();
+							if( peer.Link != null ) peer.Link.Invalidate();
 						}
 						if( !record.IsEmpty() && !removing && member.Candidates != null ) {
 							foreach( Candidate candidate in member.Candidates ) if( candidate.Links != null ) {
-								foreach( Link link in candidate.Links ) if( link.Peer != null && link.Peer.KeyRecord == record ) link.Invalidate();
+								foreach( Link link in candidate.Links ) if( link.Peer != null && link.Peer.KeyInfo == record ) link.Invalidate();
 							}
 						}
 					}
@@ -572,8 +570,8 @@ namespace Cluster {
 							member.Form = null;
 							member.ActiveCandidate = null;
 							member.IsJoined = false;
-							member.IsActive = false;
-							member.IsReferred = false;
+							member.InGroup = false;
+							member.NeedsReferral = false;
 							member.PendingMessages.Clear();
 							if( currentLeader == member ) {
 								currentLeader = null;
@@ -592,7 +590,7 @@ namespace Cluster {
 					Member member;
 					if( !membersByName.TryGetValue( entry.Key, out member ) ) {
 						member = new Member( entry.Key, this );
-						member.IsActive = false;
+						member.InGroup = false;
 						membersByName.Add( member.Name, member );
 					}
 					member.IsConfigured = true;
@@ -602,7 +600,7 @@ namespace Cluster {
 					if( addresses.Count > 0 ) member.Addresses = addresses.ToArray();
 					if( !member.IsConnected() ) {
 						FinalizeMember( member );
-						if( member.IsActive && member.ActiveCandidate == null ) changed = true;
+						if( member.InGroup && member.ActiveCandidate == null ) changed = true;
 					}
 					member.ConfiguredKeys = entry.Value.Keys;
 					UpdateKeys( member, entry.Value.Keys, false );
@@ -620,14 +618,14 @@ namespace Cluster {
 				}
 			}
 			public void NotifyChannels( int value ) {
-				Timer2 timer = Timer2.StartNew();
+				Stopwatch timer = Stopwatch.StartNew();
 				lock( stateLock ) {
 					if( bindings != null ) {
 						foreach( ChannelSession session in bindings ) {
 							if( session.IsMulticast || session.Server == null ) continue;
 							foreach( Link link in session.Links.Values ) {
 								if( link.IsConnected() || link.IsClosed() ) continue;
-								if( link.Owner != null && IsAssociatedWith( link.Owner, localMember ) ) continue;
+								if( link.Target != null && IsAssociatedWith( link.Target, localMember ) ) continue;
 								link.Notify( value );
 							}
 						}
@@ -680,9 +678,9 @@ namespace Cluster {
 					if( bindings != null ) {
 						foreach( ChannelSession session in bindings ) if( session.Server != null && !session.IsMulticast ) {
 								try {
-									session.Server.SetReceiveBufferSize( value );
+									session.Server.RxBufferSize = value;
 								} catch( Exception error ) {
-									if( Channel.ExceptionHandler != null ) Channel.ExceptionHandler( error );
+									if( Channel.UnhandledExceptionHandler != null ) Channel.UnhandledExceptionHandler( error );
 								}
 							}
 					}
@@ -695,9 +693,9 @@ namespace Cluster {
 					if( bindings != null ) {
 						foreach( ChannelSession session in bindings ) if( session.Server != null && !session.IsMulticast ) {
 								try {
-									session.Server.SetSendBufferSize( value );
+									session.Server.TxBufferSize = value;
 								} catch( Exception error ) {
-									if( Channel.ExceptionHandler != null ) Channel.ExceptionHandler( error );
+									if( Channel.UnhandledExceptionHandler != null ) Channel.UnhandledExceptionHandler( error );
 								}
 							}
 					}
@@ -721,7 +719,7 @@ namespace Cluster {
 			private static int GetReadyState( Attachable attachable ) {
 				if( !attachable.HasLinks() ) return -1;
 				foreach( Link link in attachable.Links ) {
-					if( link.Owner != null && link.Owner != attachable ) continue;
+					if( link.Target != null && link.Target != attachable ) continue;
 					if( link.IsClosed() ) continue;
 					if( link.IsConnected() ) return 1;
 					if( !link.IsPending() ) return 0;
@@ -730,13 +728,13 @@ namespace Cluster {
 			}
 			private int CountPendingMembers() {
 				int count = 0;
-				foreach( Member member in membersByName.Values ) if( member.IsActive && !member.IsLocal ) count++;
+				foreach( Member member in membersByName.Values ) if( member.InGroup && !member.Acknowledged ) count++;
 				return count;
 			}
 			private List<Member> GetMembers() {
 				List<Member> result = new List<Member>();
 				foreach( IEnumerable<Member> members in membersByAddress.Values ) {
-					foreach( Member member in members ) if( member.IsActive && !result.Contains( member ) ) result.Add( member );
+					foreach( Member member in members ) if( member.InGroup && !result.Contains( member ) ) result.Add( member );
 				}
 				return result;
 			}
@@ -747,11 +745,11 @@ namespace Cluster {
 			}
 			private void SendPresence( MembershipPacket packet, Member member ) {
 				if( packet.Payload == null ) {
-					DxComMessage message = new DxComMessage( MessageFactory.Command );
-					message.SetAction( packet.GroupName );
-					message.Parameters().Add( packet.Generation.ToString() );
-					message.Parameters().Add( packet.GroupName == "form2" ? packet.Sequence.ToString() : "" );
-					foreach( AddressCandidate record in packet.Records ) message.Parameters().Add( record.ToFormattedString( 3 ) );
+					DxComMessage message = new DxComMessage(DxComMessageType.Status);
+					message.Action = packet.GroupName;
+					message.Params.Add( packet.Generation.ToString() );
+					message.Params.Add( packet.GroupName == "form2" ? packet.Sequence.ToString() : "" );
+					foreach( AddressCandidate record in packet.Records ) message.Params.Add( record.ToFormattedString( 3 ) );
 					packet.Payload = message;
 					packet.Source = MessageSender.Create( message, null, 900 );
 				}
@@ -811,44 +809,44 @@ namespace Cluster {
 					}
 				}
 			}
-			private void OnReceiveOverrun( UdpBroadcaster socket, int received, int capacity ) {
+			private void OnReceiveOverrun( DxComDatagramEndpoint socket, int received, int capacity ) {
 				DateTime now = DateTime.Now;
 				if( ( now - lastOverrunLog ).TotalMilliseconds >= 1000 ) {
 					LogWarning( 6247, "UDP receive overrun on {0}, {1}/{2} bytes", socket, received, capacity );
 					lastOverrunLog = now;
 				}
 			}
-			private void OnSlowOperation( Scheduler source, string operation, object target, int elapsed, string detail ) {
+			private void OnSlowOperation( DxComEventHandler source, string operation, object target, int elapsed, string detail ) {
 				DateTime now = DateTime.Now;
 				if( ( now - lastSlowLog ).TotalMilliseconds >= 1000 ) {
 					LogWarning( 6248, "Excessively long {0} on {1}: {2}ms {3}", operation, target, elapsed, !string.IsNullOrEmpty( detail ) ? detail : "" );
 					lastSlowLog = now;
 				}
 			}
-			private void OnSocketClosed( Scheduler source, Channel channel, Exception error ) {
+			private void OnSocketClosed( DxComEventHandler source, Channel channel, Exception error ) {
 				LogInfo( "Socket closed on {0}: {1}", channel, error );
 			}
 			private void LogDtls( string text ) {
 				if( Verbose ) LogInfo( "DTLS: {0}", text );
 			}
 			private bool VerifyPeerKey( DtlsPeer peer, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, bool isClient ) {
-				byte[] key = certificate != null ? CertificateHelper.GetPublicKey( certificate ) : null;
+				byte[] key = certificate != null ? DxComSecurityContext.GetPublicKeyHash( certificate ) : null;
 				bool accepted = false;
 				lock( stateLock ) {
 					if( !isDisposed ) {
-						if( peer.Association == null && !AttachDtlsPeer( peer ) ) return false;
+						if( peer.Session == null && !AttachDtlsPeer( peer ) ) return false;
 						KeyRecord record;
 						if( key != null && associationsByKey.TryGetValue( key, out record ) ) accepted = true;
 						else {
 							record = null;
-							if( !isClient && peer.RemotePeer != null ) {
-								foreach( Attachable attachable in peer.RemotePeer.GetAttachments() ) if( attachable is NatAgent ) {
+							if( !isClient && peer.Link != null ) {
+								foreach( Attachable attachable in peer.Link.GetTargets() ) if( attachable is NatAgent ) {
 										accepted = true;
 										break;
 									}
 							}
 						}
-						if( !accepted && peer.RemotePeer != null ) peer.RemotePeer.Reject();
+						if( !accepted && peer.Link != null ) peer.Link.MarkFailed();
 						SetSubnet( peer, record );
 					}
 				}
