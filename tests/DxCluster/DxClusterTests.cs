@@ -260,7 +260,8 @@ public class DxClusterTests : IDisposable
                 admin.SubmitCommand(ctx);
                 ctx.Wait(10000);
                 Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
-                Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))));
+                Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))),
+                    coordinator + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
             }
     }
 

@@ -168,7 +168,8 @@ namespace Cluster
 
         private void RaiseReadyChanged() => ReadyChanged?.Invoke(allReady);
 
-        private long ComputeSeniority() => (long)(DateTime.UtcNow - startTime).TotalMilliseconds;
+        // The earlier a node started, the more senior it is: the same value whenever it is asked.
+        private long ComputeSeniority() => -(long)(startTime - DateTime.UnixEpoch).TotalMilliseconds;
 
         #endregion
 

@@ -81,7 +81,14 @@ namespace ClusterMonitor
                 }
                 client.CommandReceived += OnCommand;
                 Alerts.RegisterOwnPeer(client);
-                client.StartAsync();
+                try
+                {
+                    client.StartAsync();
+                }
+                catch (DxComConnectionLostException)
+                {
+                    // the client left at once
+                }
             }
         }
 
