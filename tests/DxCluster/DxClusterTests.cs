@@ -42,6 +42,40 @@ public class DxClusterTests : IDisposable
         return p;
     }
 
+    readonly Dictionary<Process, List<string>> _output = new();
+
+    // dxcluster run-service -f in dir (node name: DXE_NODE_NAME, else the host name); its output is collected.
+    Process StartNode(string dir, string name = null)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
+        psi.ArgumentList.Add("run-service");
+        psi.ArgumentList.Add("-f");
+        psi.Environment["DXE_CONFIG_DIR"] = dir;
+        if (name != null)
+            psi.Environment["DXE_NODE_NAME"] = name;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+        var lines = new List<string>();
+        var p = Process.Start(psi)!;
+        _started.Add(p);
+        _output[p] = lines;
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        return p;
+    }
+
+    static bool Eventually(Func<bool> condition, int seconds = 10)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(100))
+            if (condition())
+                return true;
+        return condition();
+    }
+
+    bool Logged(Process p, string text) => Eventually(() => { lock (_output[p]) return _output[p].Any(l => l.Contains(text)); });
+
     // One node on 127.0.0.1 from DxCluster.xml in the work directory; returns the process and its DxCom endpoint.
     (Process, IPEndPoint) RunNode()
     {
@@ -49,9 +83,8 @@ public class DxClusterTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "DxCluster.xml"),
             $"<cluster><nodes><node name=\"{Dns.GetHostName()}\" ip=\"127.0.0.1\"/></nodes><udpport>{port}</udpport>" +
             "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid></cluster>");
-        var p = Start(null, "run-service", "-f");
-        string line = p.StandardOutput.ReadLine();
-        Assert.Contains($"listening on 127.0.0.1:{port}", line);
+        var p = StartNode(_dir);
+        Assert.True(Logged(p, $"listening on 127.0.0.1:{port}"));
         return (p, new IPEndPoint(IPAddress.Loopback, port));
     }
 
@@ -77,8 +110,9 @@ public class DxClusterTests : IDisposable
         }
         Process.Start("kill", ["-TERM", p.Id.ToString()]).WaitForExit();
         Assert.True(p.WaitForExit(10000));
-        Assert.Equal(0, p.ExitCode);
-        Assert.Contains("Stopped", p.StandardOutput.ReadToEnd());
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, string.Join("\n", _output[p]));
+        Assert.Contains(_output[p], l => l.Contains("Stopped"));
     }
 
     [Fact]
@@ -111,13 +145,12 @@ public class DxClusterTests : IDisposable
         using var admin = Connect(ep);
         string host = Dns.GetHostName();
         var ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = {
-            $"<cluster><nodes><node name=\"{host}\" ip=\"127.0.0.1\"/><node name=\"peer2\" ip=\"127.0.0.2\"/></nodes></cluster>" } });
+            $"<cluster><nodes><node name=\"{host}\" ip=\"127.0.0.1\"/><node name=\"peer2\" ip=\"127.0.0.2,\"/></nodes></cluster>" } }); // an empty address entry is skipped
         admin.SubmitCommand(ctx);
         ctx.Wait(10000);
         Assert.Equal(0, ctx.final_response.Status);
         Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
-        var xd = new XmlDocument();
-        xd.Load(Path.Combine(_dir, "DxCluster.xml"));
+        var xd = LoadConfig(_dir);
         Assert.Equal(new[] { host.ToUpper(), "PEER2" }, xd.SelectNodes("/cluster/nodes/node").Cast<XmlElement>().Select(n => n.GetAttribute("name")));
         Assert.Equal("127.0.0.2", ((XmlElement)xd.SelectSingleNode("/cluster/nodes/node[@name='PEER2']")).GetAttribute("ip"));
         Assert.Equal("1", xd.SelectSingleNode("/cluster/seq").InnerText);
@@ -129,9 +162,107 @@ public class DxClusterTests : IDisposable
         admin.SubmitCommand(ctx);
         ctx.Wait(10000);
         Assert.Equal("Local node removed from cluster", ctx.final_response.Params[0]);
-        xd.Load(Path.Combine(_dir, "DxCluster.xml"));
+        xd = LoadConfig(_dir);
         Assert.Single(xd.SelectNodes("/cluster/nodes/node"));
         Assert.NotEqual("6f9619ff-8b86-d011-b42d-00c04fc964ff", xd.SelectSingleNode("/cluster/clusterid").InnerText);
+    }
+
+    // Two nodes (own work directories, named by DXE_NODE_NAME) register with the stand-in NAT agent under the
+    // cluster's natsecret: each learns the other, and the first sees the second leave when it stops.
+    [Fact]
+    public void NodesRegisteredWithTheNatAgentFindEachOther()
+    {
+        var agentPsi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        agentPsi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "NatAgent.dll"));
+        agentPsi.ArgumentList.Add("127.0.0.1");
+        agentPsi.ArgumentList.Add("0");
+        var agent = Process.Start(agentPsi)!;
+        _started.Add(agent);
+        string agentEndPoint = agent.StandardOutput.ReadLine()!.Split(' ').Last();
+        int port = FreePort();
+        Process Start(string name)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+            File.WriteAllText(Path.Combine(dir, "DxCluster.xml"),
+                $"<cluster><nodes><node name=\"nodea\" ip=\"127.0.0.1\"/><node name=\"nodeb\" ip=\"127.0.0.2\"/></nodes><udpport>{port}</udpport>" +
+                "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><natsecret>AAECAwQFBgcICQoLDA0ODw==</natsecret>" +
+                $"<globalsettings><setting name=\"nat.enabled\" value=\"true\"/><setting name=\"nat.agent\" value=\"{agentEndPoint}\"/></globalsettings></cluster>");
+            return StartNode(dir, name);
+        }
+
+        var a = Start("nodea");
+        Assert.True(Logged(a, "Registered"));
+        var b = Start("nodeb");
+        Assert.True(Logged(b, "NAT peer NODEA at 127.0.0.1:"));
+        Assert.True(Logged(a, "NAT peer NODEB at 127.0.0.2:"));
+        Process.Start("kill", ["-TERM", b.Id.ToString()]).WaitForExit();
+        Assert.True(Logged(a, "left"));
+    }
+
+    // Each node's DxCluster.xml: node name -> status ("Active" or "") and role.
+    static Dictionary<string, (string, string)> NodeStatus(string dir) => LoadConfig(dir).SelectNodes("/cluster/nodes/node").Cast<XmlElement>()
+        .ToDictionary(n => n.GetAttribute("name"), n => (n.GetAttribute("status"), n.GetAttribute("role")));
+
+    // DxCluster.xml, which the node rewrites as the group changes.
+    static XmlDocument LoadConfig(string dir)
+    {
+        for (int attempt = 0; ; attempt++)
+            try
+            {
+                var xd = new XmlDocument();
+                xd.Load(Path.Combine(dir, "DxCluster.xml"));
+                return xd;
+            }
+            catch (Exception) when (attempt < 20) // being written
+            {
+                Thread.Sleep(50);
+            }
+    }
+
+    // Three nodes on 127.0.0.1/.2/.3 (own work directories, beacons off, short ping timeout) form one group over
+    // DTLS: each node's configuration shows the three active and the same coordinator. A node that stops is seen
+    // by the others and rejoins when it starts again; a member list set on the coordinator reaches all three.
+    [Fact]
+    public void ThreeNodesFormOneGroup()
+    {
+        int port = FreePort();
+        string Config(params string[] names) =>
+            "<cluster><nodes>" + string.Concat(names.Select(n => $"<node name=\"{n}\" ip=\"127.0.0.{n[^1]}\"/>")) + $"</nodes><udpport>{port}</udpport>" +
+            "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><globalsettings>" +
+            "<setting name=\"beacons.enabled\" value=\"false\"/><setting name=\"timeout.ping\" value=\"2\"/><setting name=\"timeout.form\" value=\"3\"/></globalsettings></cluster>";
+        var dirs = new Dictionary<string, string>();
+        var nodes = new Dictionary<string, Process>();
+        foreach (string name in new[] { "NODE1", "NODE2", "NODE3" })
+        {
+            dirs[name] = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+            File.WriteAllText(Path.Combine(dirs[name], "DxCluster.xml"), Config("NODE1", "NODE2", "NODE3"));
+            nodes[name] = StartNode(dirs[name], name);
+        }
+        bool Formed(params string[] members) => members.All(m =>
+        {
+            var status = NodeStatus(dirs[m]);
+            return members.All(n => status[n].Item1 == "Active") && status.Keys.Except(members).All(n => status[n].Item1 == "") &&
+                status.Values.Count(v => v.Item2 == "coordinator") == 1 &&
+                status.First(v => v.Value.Item2 == "coordinator").Key == NodeStatus(dirs[members[0]]).First(v => v.Value.Item2 == "coordinator").Key;
+        });
+        Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
+
+        Process.Start("kill", ["-KILL", nodes["NODE3"].Id.ToString()]).WaitForExit();
+        Assert.True(Eventually(() => Formed("NODE1", "NODE2"), 30));
+        nodes["NODE3"] = StartNode(dirs["NODE3"], "NODE3");
+        Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
+
+        string coordinator = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 == "coordinator").Key;
+        using (var admin = Connect(new IPEndPoint(IPAddress.Parse("127.0.0." + coordinator[^1]), port)))
+            foreach (string[] members in new[] { new[] { "NODE1", "NODE2", "NODE3", "NODE4" }, new[] { "NODE1", "NODE2", "NODE3" } })
+            {
+                var ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = { Config(members) } });
+                admin.SubmitCommand(ctx);
+                ctx.Wait(10000);
+                Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
+                Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))),
+                    coordinator + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
+            }
     }
 
     [Fact]
