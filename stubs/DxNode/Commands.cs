@@ -88,7 +88,7 @@ static partial class Commands
         ["set-license"] = SetLicense,
         ["get-license"] = GetLicense,
         ["get-license-detail"] = (s, p) => LicenseXml(s.State.Node(Arg(p, 0))),
-        ["cluster-get-licenses"] = (s, p) => $"<licenses>{string.Concat(s.State.Cluster.SelectNodes("/rss/nodes/node").OfType<XmlElement>().Select(LicenseXml))}</licenses>",
+        ["cluster-get-licenses"] = (s, p) => $"<licenses>{string.Concat(s.State.Cluster.SelectNodes("/*/nodes/node").OfType<XmlElement>().Select(LicenseXml))}</licenses>",
         ["cluster-get-features"] = GetFeatures,
         ["get-monitored-apps"] = (s, p) => Monitors(s, p, null, false),
         ["get-monitored-dockers"] = (s, p) => Monitors(s, p, PolicyObjectType.Docker, false),
@@ -112,6 +112,7 @@ static partial class Commands
             throw new CommandResultException(1, "Not signed in: log in with the cluster passkey first.");
         lock (s.State)
         {
+            s.State.LoadCluster();
             var result = Forward.Handles(action) ? Forward.Run(s, action, p, handler == null ? null : (x, y) => handler(x, y)) : handler(s, p);
             s.State.Save();
             return result;
@@ -442,7 +443,7 @@ static partial class Commands
     }
 
     static IEnumerable<XmlElement> Nodes(Session s, string names) =>
-        names == "" ? s.State.Cluster.SelectNodes("/rss/nodes/node").OfType<XmlElement>() : names.Split(',').Select(s.State.Node).ToList();
+        names == "" ? s.State.Cluster.SelectNodes("/*/nodes/node").OfType<XmlElement>() : names.Split(',').Select(s.State.Node).ToList();
 
     static string RemoveMembers(Session s, List<string> p)
     {
@@ -472,7 +473,7 @@ static partial class Commands
     static string LicenseRequest(Session s, List<string> p)
     {
         var node = s.State.Node(Arg(p, 1));
-        var request = $"<request key=\"{Arg(p, 0)}\" node=\"{node.GetAttribute("name")}\" cluster=\"{s.State.Cluster.SelectSingleNode("/rss/clusterid")?.InnerText}\" />";
+        var request = $"<request key=\"{Arg(p, 0)}\" node=\"{node.GetAttribute("name")}\" cluster=\"{s.State.Cluster.SelectSingleNode("/*/clusterid")?.InnerText}\" />";
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(request));
     }
 

@@ -4,6 +4,12 @@
 // where it can. dxcli's names for them map to dxvhost's (vhost-update-ex fans out to the five settings it carries).
 // dxvhost edits DxVhost.xml in the same data folder (its DXE_CONFIG_DIR): the node saves its state before and
 // reloads DxVhost.xml after.
+// --cluster/DXNODE_CLUSTER (host:port) names dxcluster's listener (003's ClusterMonitorService), whose data folder
+// the node shares: dxcli's node add and remove (and network set-network) change the member list of DxCluster.xml with
+// the node's own checks, and the new list goes to dxcluster as set-cluster-members (the <nodes> list, as the web admin
+// sends it; the coordinator passes it on to the other nodes); get-alerts goes as it is. The node then reads
+// DxCluster.xml as dxcluster saved it. A node added takes the name and address that dxcli's target gives: this
+// stand-in does not reach the new node's management service, so its passkey is not checked there.
 using System.Net;
 using System.Net.Sockets;
 using ObtaLio;
@@ -12,7 +18,7 @@ namespace DxNode;
 
 static class Forward
 {
-    public static IPEndPoint Vhost;
+    public static IPEndPoint Vhost, Cluster;
 
     delegate List<(string Command, List<string> Params)> Mapping(List<string> p);
 
@@ -39,19 +45,48 @@ static class Forward
         "update-share", "add-service-registry", "remove-service-registry", "add-docker", "add-service", "add-share"];
     static readonly HashSet<string> _both = ["freeze-node", "unfreeze-node", "cluster-enable-node", "cluster-disable-node"];
 
+    static readonly HashSet<string> _cluster = ["export-cluster-members", "remove-cluster-members", "set-cluster-member-addresses", "get-alerts"];
+
     static string Arg(List<string> p, int i) => i < p.Count ? p[i] : "";
 
-    public static bool Handles(string action) => Vhost != null && (_map.ContainsKey(action) || _same.Contains(action));
+    public static bool Handles(string action) => Vhost != null && (_map.ContainsKey(action) || _same.Contains(action)) || Cluster != null && _cluster.Contains(action);
 
-    /// <summary>Runs the command on dxvhost (then the node's own handler where both act); the answer of the first failure, else of all.</summary>
+    /// <summary>Runs the command on dxvhost (then the node's own handler where both act), or on dxcluster; the answer of the first failure, else of all.</summary>
     public static string Run(Session s, string action, List<string> p, Func<Session, List<string>, string> handler)
     {
+        if (Cluster != null && _cluster.Contains(action))
+        {
+            if (action == "get-alerts")
+                return string.Join(Environment.NewLine, Send(Cluster, [(action, p)], () => { }));
+            var done = action == "export-cluster-members" ? AddMember(s, Arg(p, 0)) : handler(s, p);
+            var nodes = s.State.Cluster.DocumentElement["nodes"].OuterXml;
+            s.State.LoadCluster(); // dxcluster saves the new list
+            Send(Cluster, [("set-cluster-members", [nodes])], s.State.LoadCluster);
+            return done;
+        }
         var calls = (_map.TryGetValue(action, out var map) ? map : Same(action))(p);
         s.State.Save();
+        var answers = Send(Vhost, calls, () => s.State.Vhost.Load(Path.Combine(s.State.Folder, "DxVhost.xml")));
+        return _both.Contains(action) && handler != null ? handler(s, p) : string.Join(Environment.NewLine, answers);
+    }
+
+    // export-cluster-members TARGET "" PASSKEY ...: the node that TARGET (its host name or address) names.
+    static string AddMember(Session s, string target)
+    {
+        var name = target.ToUpperInvariant();
+        if (s.State.ClusterInfo.members.Any(m => m.name == name))
+            throw new CommandResultException(1, $"{name} is a member of this cluster already.");
+        s.State.Cluster.DocumentElement["nodes"].AppendChild(NodeState.Element(s.State.Cluster, "node", ("name", name), ("ip", target)));
+        return $"{name} is added to the cluster.";
+    }
+
+    /// <summary>Sends the commands in turn, reloading the file the program edits after each; the answers, or the first failure.</summary>
+    static List<string> Send(IPEndPoint to, List<(string Command, List<string> Params)> calls, Action reload)
+    {
         var answers = new List<string>();
-        using (var sock = new Socket(Vhost.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
+        using (var sock = new Socket(to.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
         {
-            sock.Connect(Vhost);
+            sock.Connect(to);
             var ep = new DxComSocketEndpoint(sock);
             ep.StartAsync();
             try
@@ -63,8 +98,8 @@ static class Forward
                     var ctx = new DxComCommandContext(msg);
                     ep.SubmitCommand(ctx);
                     ctx.Wait(600000);
-                    var reply = ctx.GetResult() ?? throw new CommandResultException(1, "dxvhost did not answer " + command);
-                    s.State.Vhost.Load(Path.Combine(s.State.Folder, "DxVhost.xml"));
+                    var reply = ctx.GetResult() ?? throw new CommandResultException(1, $"{to} did not answer " + command);
+                    reload();
                     if (reply.Status != 0)
                         throw new CommandResultException(reply);
                     answers.AddRange(reply.Params);
@@ -75,6 +110,6 @@ static class Forward
                 ep.Close();
             }
         }
-        return _both.Contains(action) && handler != null ? handler(s, p) : string.Join(Environment.NewLine, answers);
+        return answers;
     }
 }

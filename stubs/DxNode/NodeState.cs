@@ -5,7 +5,9 @@
 // settings), coordinators.xml holds the coordinator of each role as get-coordinators answers it, sessions.xml the
 // sign-in cookies, inventory.xml what each member node has (as get-disks and cluster-get-sql-instances answer it): its
 // block devices (<disk>, with <parts><part volid>, and <volume>) and its installed SQL Server instances (<instance name
-// data version>). On the first start it lists this machine's block devices, none managed.
+// data version>). On the first start it lists this machine's block devices, none managed. With --cluster the data folder
+// is dxcluster's work directory, whose DxCluster.xml dxcluster writes too: the files are read under dxcluster's lock
+// (Common.OpenConfigFile); DxCluster.xml is read again before each command, and written, locked, only when it changed.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -19,6 +21,7 @@ class NodeState
     public readonly string Folder, Name;
     public readonly X509Certificate2 Certificate;
     public readonly XmlDocument Cluster, Vhost, Coordinators, Sessions, Inventory;
+    string _clusterXml; // DxCluster.xml as last read or written
 
     public NodeState(string folder, string name, string passkey)
     {
@@ -39,6 +42,7 @@ class NodeState
             $"<coord name=\"stor\" node=\"{Name}\" /></result>");
         Sessions = Load("sessions.xml", "<sessions />");
         Inventory = Load("inventory.xml", $"<nodes><node name=\"{Name}\">{string.Concat(BlockDevices())}</node></nodes>");
+        _clusterXml = Cluster.OuterXml;
     }
 
     static IEnumerable<string> BlockDevices() =>
@@ -52,7 +56,8 @@ class NodeState
         var doc = new XmlDocument();
         var path = Path.Combine(Folder, file);
         if (File.Exists(path))
-            doc.Load(path);
+            using (var f = Common.OpenConfigFile(path, FileMode.Open, false, 30000))
+                doc.Load(f);
         else
         {
             doc.LoadXml(initial);
@@ -64,11 +69,25 @@ class NodeState
     /// <summary>Writes the documents back to their files.</summary>
     public void Save()
     {
-        Cluster.Save(Path.Combine(Folder, "DxCluster.xml"));
+        if (Cluster.OuterXml != _clusterXml)
+            using (var f = Common.OpenConfigFile(Path.Combine(Folder, "DxCluster.xml"), FileMode.OpenOrCreate, true, 30000))
+            {
+                f.SetLength(0);
+                Cluster.Save(f);
+                _clusterXml = Cluster.OuterXml;
+            }
         Vhost.Save(Path.Combine(Folder, "DxVhost.xml"));
         Coordinators.Save(Path.Combine(Folder, "coordinators.xml"));
         Sessions.Save(Path.Combine(Folder, "sessions.xml"));
         Inventory.Save(Path.Combine(Folder, "inventory.xml"));
+    }
+
+    /// <summary>Reads DxCluster.xml again (dxcluster may have changed it).</summary>
+    public void LoadCluster()
+    {
+        using (var f = Common.OpenConfigFile(Path.Combine(Folder, "DxCluster.xml"), FileMode.Open, false, 30000))
+            Cluster.Load(f);
+        _clusterXml = Cluster.OuterXml;
     }
 
     public DxClusterInfo ClusterInfo => DxClusterInfo.Load(Cluster);
@@ -81,7 +100,7 @@ class NodeState
     public XmlElement Node(string name)
     {
         name = string.IsNullOrEmpty(name) ? Name : name.ToUpperInvariant();
-        return Cluster.SelectNodes("/rss/nodes/node").OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("name") == name)
+        return Cluster.SelectNodes("/*/nodes/node").OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("name") == name)
             ?? throw new CommandResultException(1, name + " is not a member of this cluster.");
     }
 

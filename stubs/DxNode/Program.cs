@@ -6,7 +6,8 @@
 // their handlers. Licence activation is always refused.
 // Settings (argument, else environment): --port/DXNODE_PORT (7979; 0 picks a free port), --data/DXNODE_DATA (folder
 // of the state, ./dxnode-data), --name/DXNODE_NAME (this node's name, the host name), --passkey/DXNODE_PASSKEY (the
-// cluster passkey written on the first start), --vhost/DXNODE_VHOST (host:port of dxvhost, Forward.cs).
+// cluster passkey written on the first start), --vhost/DXNODE_VHOST (host:port of dxvhost, Forward.cs),
+// --cluster/DXNODE_CLUSTER (host:port of dxcluster's listener, Forward.cs; the data folder is then dxcluster's).
 using System.Net;
 using System.Net.Sockets;
 using ObtaLio;
@@ -27,6 +28,8 @@ static class Program
             Setting(args, "name", "DXNODE_NAME", Environment.MachineName), Setting(args, "passkey", "DXNODE_PASSKEY", null));
         var vhost = Setting(args, "vhost", "DXNODE_VHOST", null);
         Forward.Vhost = vhost == null ? null : IPEndPoint.Parse(vhost);
+        var cluster = Setting(args, "cluster", "DXNODE_CLUSTER", null);
+        Forward.Cluster = cluster == null ? null : IPEndPoint.Parse(cluster);
         using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         listener.Bind(new IPEndPoint(IPAddress.Loopback, int.Parse(Setting(args, "port", "DXNODE_PORT", "7979"))));
         listener.Listen(16);

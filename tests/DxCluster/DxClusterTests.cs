@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Xml;
 using AlertSync;
 using ObtaLio;
+using Tests.DxNode;
 using Xunit;
 
 namespace Tests.DxCluster;
@@ -115,21 +116,18 @@ public class DxClusterTests : IDisposable
         Assert.Contains(_output[p], l => l.Contains("Stopped"));
     }
 
+    // dxcli's cluster alerts get, through the stand-in node (stubs/DxNode) on the node's work directory with --cluster.
     [Fact]
     public void AdminClientGetsTheAlertsALocalServiceRaised()
     {
         var (_, ep) = RunNode();
         using var service = Connect(ep);
         service.Submit(new AlertMessage("DiskFull", "node1", "raised", 3, "/var is full", DateTime.Now));
-        using var admin = Connect(ep);
-        string alerts = null;
-        for (int i = 0; i < 50 && (alerts == null || !alerts.Contains("DiskFull")); i++, Thread.Sleep(100))
-        {
-            var ctx = new DxComCommandContext(new DxComMessage("get-alerts", DxComMessageType.Command));
-            admin.SubmitCommand(ctx);
-            ctx.Wait(5000);
-            alerts = ctx.final_response.Params[0];
-        }
+        using var node = new DxNodeRun(_dir, Dns.GetHostName(), ["--cluster", ep.ToString()]);
+        node.Login();
+        string alerts = "";
+        for (int i = 0; i < 50 && !alerts.Contains("DiskFull"); i++, Thread.Sleep(100))
+            alerts = node.Run("cluster", "alerts", "get", "-o", "xml").output;
         var xd = new XmlDocument();
         xd.LoadXml(alerts);
         var alert = (XmlElement)xd.SelectSingleNode("/alerts/alert");
@@ -252,17 +250,18 @@ public class DxClusterTests : IDisposable
         nodes["NODE3"] = StartNode(dirs["NODE3"], "NODE3");
         Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
 
+        // dxcli's node add and remove through the stand-in node on the coordinator's work directory
         string coordinator = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 == "coordinator").Key;
-        using (var admin = Connect(new IPEndPoint(IPAddress.Parse("127.0.0." + coordinator[^1]), port)))
-            foreach (string[] members in new[] { new[] { "NODE1", "NODE2", "NODE3", "NODE4" }, new[] { "NODE1", "NODE2", "NODE3" } })
-            {
-                var ctx = new DxComCommandContext(new DxComMessage("set-cluster-members", DxComMessageType.Command) { Params = { Config(members) } });
-                admin.SubmitCommand(ctx);
-                ctx.Wait(10000);
-                Assert.Equal("Cluster members set", ctx.final_response.Params[0]);
-                Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))),
-                    coordinator + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
-            }
+        using var node = new DxNodeRun(dirs[coordinator], coordinator, ["--cluster", $"127.0.0.{coordinator[^1]}:{port}"]);
+        node.Login();
+        foreach (var (command, members) in new[] { (new[] { "add", "-t", "node4", "-p", "s3cret" }, new[] { "NODE1", "NODE2", "NODE3", "NODE4" }),
+            (["remove", "node4"], ["NODE1", "NODE2", "NODE3"]) })
+        {
+            node.Ok("NODE4", ["node", .. command, "-y"]);
+            Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))),
+                coordinator + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
+        }
+        node.Refused("NODE9 is not a member of this cluster", "node", "remove", "node9", "-y");
     }
 
     [Fact]

@@ -4,22 +4,28 @@ using Xunit;
 namespace Tests.DxNode;
 
 // Runs dxcli the way a user does against the stand-in management node (stubs/DxNode), started here on a free
-// 127.0.0.1 port with a data folder of its own (seeded with the given state files), and ended by its process id.
-public abstract class DxNodeRun : IDisposable
+// 127.0.0.1 port with a data folder of its own (seeded with the given state files), or on dxcluster's work directory
+// with --cluster, and ended by its process id.
+public class DxNodeRun : IDisposable
 {
     protected readonly string _dir = Directory.CreateTempSubdirectory("dxnode").FullName;
     readonly Process _node;
     protected readonly string _port;
 
-    protected string Data => Path.Combine(_dir, "data");
+    protected readonly string Data;
     protected string Config => Path.Combine(_dir, "cli.json");
 
-    protected DxNodeRun(params (string file, string xml)[] state)
+    protected DxNodeRun(params (string file, string xml)[] state) : this(null, "node1", [], state)
     {
+    }
+
+    public DxNodeRun(string data, string name, string[] args, params (string file, string xml)[] state)
+    {
+        Data = data ?? Path.Combine(_dir, "data");
         Directory.CreateDirectory(Data);
         foreach (var (file, xml) in state)
             File.WriteAllText(Path.Combine(Data, file), xml);
-        _node = Start("DxNode.dll", "--port", "0", "--data", Data, "--name", "node1", "--passkey", "s3cret");
+        _node = Start("DxNode.dll", ["--port", "0", "--data", Data, "--name", name, "--passkey", "s3cret", .. args]);
         _port = _node.StandardOutput.ReadLine()!.Split(':', ',')[1];
     }
 
@@ -39,7 +45,7 @@ public abstract class DxNodeRun : IDisposable
         return Process.Start(psi)!;
     }
 
-    protected (int rc, string output) Run(params string[] args)
+    public (int rc, string output) Run(params string[] args)
     {
         using var p = Start("dxcli.dll", new[] { "--cli-config", Config }.Concat(args).ToArray());
         var err = p.StandardError.ReadToEndAsync();
@@ -48,19 +54,19 @@ public abstract class DxNodeRun : IDisposable
         return (p.ExitCode, output);
     }
 
-    protected void Ok(string expected, params string[] args)
+    public void Ok(string expected, params string[] args)
     {
         var (rc, output) = Run(args);
         Assert.True(rc == 0, output);
         Assert.Contains(expected, output);
     }
 
-    protected void Refused(string expected, params string[] args)
+    public void Refused(string expected, params string[] args)
     {
         var (rc, output) = Run(args);
         Assert.True(rc != 0, output);
         Assert.Contains(expected, output);
     }
 
-    protected void Login(string passkey = "s3cret") => Ok("Login successful", "cli", "login", "-t", "127.0.0.1", "--port", _port, "-p", passkey, "-y");
+    public void Login(string passkey = "s3cret") => Ok("Login successful", "cli", "login", "-t", "127.0.0.1", "--port", _port, "-p", passkey, "-y");
 }
