@@ -217,6 +217,22 @@ public class DxClusterTests : IDisposable
             }
     }
 
+    // The node and dxcluster share DxCluster.xml: a reader waits while the writer holds the lock, and a writer times out
+    // while it is read.
+    [Fact]
+    public void ConfigReaderWaitsForTheWriterLock()
+    {
+        string path = Path.Combine(_dir, "DxCluster.xml");
+        File.WriteAllText(path, "<cluster />");
+        var writer = ObtaLio.Common.OpenConfigFile(path, FileMode.Open, true, 0);
+        var reader = Task.Run(() => ObtaLio.Common.OpenConfigFile(path, FileMode.Open, false, 10000));
+        Thread.Sleep(300);
+        Assert.False(reader.IsCompleted);
+        writer.Dispose();
+        using var stream = reader.Result;
+        Assert.Throws<TimeoutException>(() => ObtaLio.Common.OpenConfigFile(path, FileMode.Open, true, 100));
+    }
+
     // Three nodes on 127.0.0.1/.2/.3 (own work directories, beacons off, short ping timeout) form one group over
     // DTLS: each node's configuration shows the three active and the same coordinator. A node that stops is seen
     // by the others and rejoins when it starts again; a member list set on the coordinator reaches all three.
@@ -250,15 +266,18 @@ public class DxClusterTests : IDisposable
         nodes["NODE3"] = StartNode(dirs["NODE3"], "NODE3");
         Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
 
-        // dxcli's node add and remove through the stand-in node on the coordinator's work directory
+        // dxcli's node add, network set-network and remove through the stand-in node on the coordinator's work directory
         string coordinator = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 == "coordinator").Key;
         using var node = new DxNodeRun(dirs[coordinator], coordinator, ["--cluster", $"127.0.0.{coordinator[^1]}:{port}"]);
         node.Login();
-        foreach (var (command, members) in new[] { (new[] { "add", "-t", "node4", "-p", "s3cret" }, new[] { "NODE1", "NODE2", "NODE3", "NODE4" }),
-            (["remove", "node4"], ["NODE1", "NODE2", "NODE3"]) })
+        bool Members(string dir, params string[] members) => NodeStatus(dir).Keys.OrderBy(n => n).SequenceEqual(members);
+        foreach (var (command, done) in new (string[], Func<string, bool>)[] {
+            (["add", "-t", "node4", "-p", "s3cret", "-y"], d => Members(d, "NODE1", "NODE2", "NODE3", "NODE4")),
+            (["network", "set-network", "-n", "node4", "--ip-address", "127.0.0.4"], d => LoadConfig(d).SelectSingleNode("//node[@name='NODE4']/@ip")?.Value == "127.0.0.4"),
+            (["remove", "node4", "-y"], d => Members(d, "NODE1", "NODE2", "NODE3")) })
         {
-            node.Ok("NODE4", ["node", .. command, "-y"]);
-            Assert.True(Eventually(() => dirs.Values.All(d => NodeStatus(d).Keys.OrderBy(n => n).SequenceEqual(members))),
+            node.Ok("NODE4", ["node", .. command]);
+            Assert.True(Eventually(() => dirs.Values.All(done)),
                 coordinator + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
         }
         node.Refused("NODE9 is not a member of this cluster", "node", "remove", "node9", "-y");

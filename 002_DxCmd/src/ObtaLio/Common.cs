@@ -20,15 +20,20 @@ namespace ObtaLio
 		/// write), waiting up to timeoutMs (-1 forever) before throwing TimeoutException.
 		public static FileStream OpenConfigFile(string filename, FileMode mode, bool write, int timeoutMs)
 		{
-			FileStream fs = new FileStream(filename, mode, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.ReadWrite);
 			DateTime until = timeoutMs < 0 ? DateTime.MaxValue : DateTime.UtcNow.AddMilliseconds(timeoutMs);
 			for (;;) {
-				if (flock((int)fs.SafeFileHandle.DangerousGetHandle(), (write ? LOCK_EX : LOCK_SH) | LOCK_NB) == 0)
-					return fs;
-				if (DateTime.UtcNow >= until) {
-					fs.Dispose();
-					throw new TimeoutException("Timeout waiting for lock on " + filename);
+				FileStream fs = null;
+				try {
+					// .NET takes a shared flock of its own on opening, which fails at once while another process holds the lock
+					fs = new FileStream(filename, mode, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.ReadWrite);
+					if (flock((int)fs.SafeFileHandle.DangerousGetHandle(), (write ? LOCK_EX : LOCK_SH) | LOCK_NB) == 0)
+						return fs;
 				}
+				catch (IOException e) when (e is not FileNotFoundException && e is not DirectoryNotFoundException) {
+				}
+				fs?.Dispose();
+				if (DateTime.UtcNow >= until)
+					throw new TimeoutException("Timeout waiting for lock on " + filename);
 				Thread.Sleep(50);
 			}
 		}
