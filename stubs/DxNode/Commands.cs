@@ -10,7 +10,7 @@ using static DxNode.NodeState;
 
 namespace DxNode;
 
-static class Commands
+static partial class Commands
 {
     public static readonly string Version = typeof(Commands).Assembly.GetName().Version.ToString();
     const string Product = "DxEnterprise";
@@ -96,7 +96,7 @@ static class Commands
 
     public static string Run(Session s, string action, List<string> p)
     {
-        if (!_table.TryGetValue(action, out var handler))
+        if (!_table.TryGetValue(action, out var handler) && !_webAdmin.TryGetValue(action, out handler))
             throw new CommandResultException(1, "Command not supported: " + action);
         if (s.User == null && !_open.Contains(action))
             throw new CommandResultException(1, "Not signed in: log in with the cluster passkey first.");

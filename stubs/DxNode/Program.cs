@@ -6,7 +6,7 @@
 // their handlers. Licence activation is always refused.
 // Settings (argument, else environment): --port/DXNODE_PORT (7979; 0 picks a free port), --data/DXNODE_DATA (folder
 // of the state, ./dxnode-data), --name/DXNODE_NAME (this node's name, the host name), --passkey/DXNODE_PASSKEY (the
-// cluster passkey written on the first start).
+// cluster passkey written on the first start); the web admin's settings are in WebAdmin.cs.
 using System.Net;
 using System.Net.Sockets;
 using ObtaLio;
@@ -29,6 +29,7 @@ static class Program
         listener.Bind(new IPEndPoint(IPAddress.Loopback, int.Parse(Setting(args, "port", "DXNODE_PORT", "7979"))));
         listener.Listen(16);
         Console.WriteLine($"DxNode {state.Name} listening on {listener.LocalEndPoint}, state in {state.Folder}");
+        WebAdmin.Start(state, Setting(args, "web-port", "DXNODE_WEB_PORT", null), Setting(args, "webroot", "DXNODE_WEBROOT", null));
         for (;;)
         {
             var sock = listener.Accept();
@@ -44,9 +45,10 @@ class Session
     public readonly NodeState State;
     public string User, Cookie;
 
-    public Session(NodeState state, Socket sock)
+    public Session(NodeState state) => State = state;
+
+    public Session(NodeState state, Socket sock) : this(state)
     {
-        State = state;
         var ep = new DxComSocketEndpoint(sock, new DxComCipherConfig(state.Certificate));
         ep.CommandReceived += OnCommand;
         ep.PrepareStartTlsServer();

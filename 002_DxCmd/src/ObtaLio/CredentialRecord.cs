@@ -28,6 +28,10 @@ namespace ObtaLio
                 #pragma warning disable CA1806
                 Common.Decrypt(password);
             }
+            catch (PlatformNotSupportedException)
+            {
+                // no AES where this runs (the web admin in a browser): the password stays as the node wrote it
+            }
             catch
             {
                 password = Common.Encrypt(password);

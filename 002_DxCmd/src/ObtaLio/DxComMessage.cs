@@ -14,6 +14,7 @@ using System.Linq;
 
 // The web admin decodes the DxCom frames it gets over its WebSocket with DxComMessage.Decode.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DxWebAdmin")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DxNode")]
 
 namespace ObtaLio
 {

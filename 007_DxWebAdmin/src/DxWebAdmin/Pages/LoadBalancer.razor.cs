@@ -275,7 +275,7 @@ namespace DxWebAdmin.Pages
                 string Status = vh.Status.ToString();
                 DataRow newRow = instances.NewRow();
                 newRow[0] = Name;
-                newRow[1] = Status;
+                newRow[2] = Status;
                 instances.Rows.Add(newRow);
             }
 
