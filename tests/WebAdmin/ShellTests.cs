@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Tests.WebAdmin;
 
+[Collection("WebAdmin")]
 public class ShellTests
 {
     [Fact]
