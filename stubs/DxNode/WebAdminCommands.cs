@@ -1,6 +1,5 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the commands that the web admin (WebAdmin.cs)
 // sends and dxcli does not, applied to the same XML state as the rest of the command table.
-using System.Xml;
 using static DxNode.NodeState;
 
 namespace DxNode;
@@ -13,8 +12,6 @@ static partial class Commands
             .SelectMany(g => (g.FeaturesRequired ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)).Distinct()),
         ["cluster-add-vhost"] = AddVhost,
         ["cluster-remove-vhost"] = (s, p) => Remove(s.State.VhostContainer("vhosts"), "vhost", Arg(p, 0)),
-        ["add-group"] = (s, p) => SetGroup(s, p, false),
-        ["update-group"] = (s, p) => SetGroup(s, p, true),
     };
 
     // NAME MEMBERS: a vhost with its members, comma-separated.
@@ -29,17 +26,5 @@ static partial class Commands
         foreach (var node in Arg(p, 1).Split(',', StringSplitOptions.RemoveEmptyEntries))
             nodes.AppendChild(Element(s.State.Vhost, "node", ("name", s.State.Node(node).GetAttribute("name"))));
         return $"Vhost '{name}' is added.";
-    }
-
-    // NAME DESCRIPTION: a client group (its members are set by update-client-group).
-    static string SetGroup(Session s, List<string> p, bool update)
-    {
-        var clients = s.State.VhostContainer("clients");
-        var e = FindChild(clients, "group", Arg(p, 0));
-        if (Arg(p, 0) == "" || update != (e != null))
-            throw Fail(update ? $"No client group named '{Arg(p, 0)}'." : $"A client group named '{Arg(p, 0)}' exists already.");
-        e ??= (XmlElement)clients.AppendChild(Element(s.State.Vhost, "group", ("name", Arg(p, 0))));
-        e.SetAttribute("desc", Arg(p, 1));
-        return $"Client group '{Arg(p, 0)}' is {(update ? "updated" : "added")}.";
     }
 }

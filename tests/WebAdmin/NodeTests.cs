@@ -84,9 +84,9 @@ public class NodeTests : IDisposable
     {
         SignIn();
         var page = _ctx.Render<DebugCommand>();
-        page.Find("#TxtDebug").Change("add-group NEWGROUP Nights");
+        page.Find("#TxtDebug").Change("add-contact ops ops@example.org");
         page.Find("#BtnDebug").Click();
-        page.WaitForAssertion(() => Assert.Contains("Client group 'NEWGROUP' is added.", page.Markup), TimeSpan.FromSeconds(10));
-        Assert.Contains("<group name=\"NEWGROUP\" desc=\"Nights\"", Vhost);
+        page.WaitForAssertion(() => Assert.Contains("Contact 'ops' is added.", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost);
     }
 }

@@ -540,22 +540,22 @@ namespace ObtaLio
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Remove {name}",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.SimpYesNo($"Remove client {name}?", "Client Maintenance", new DxComMessage("remove-client") { Params = { name } }),
                         });
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Edit {name}",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.AddComponent(typeof(DlgAddClient), "ClientName", name),
                         });
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Add {name} to Group",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.AddComponent(typeof(DlgClientAddGroup), "ClientName", name),
                         });
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Add {name} to Tunnel",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.AddComponent(typeof(DlgClientAddTunnel), "ClientName", name),
                         });
                     }
                     break;
@@ -571,17 +571,17 @@ namespace ObtaLio
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Remove {name}",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.SimpYesNo($"Remove client group {name}?", "Client Group Maintenance", new DxComMessage("remove-client-group") { Params = { name } }),
                         });
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Edit {name}",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.AddComponent(typeof(DlgAddGroup), "GroupName", name),
                         });
                         menu.Add(new CurtainMenu.Entry()
                         {
                             text = $"Add {name} to Tunnel",
-                            onclick = () => App.AddComponent(typeof(DlgAddClient)),
+                            onclick = () => App.AddComponent(typeof(DlgGroupAddTunnel), "GroupName", name),
                         });
                     }
                     break;
@@ -825,7 +825,7 @@ namespace ObtaLio
                     menu.Add(new CurtainMenu.Entry()
                     {
                         text = $"Manage License",
-                        onclick = () => ActionCall(ActionMenuBuilder.ActionType.NodeDisable, name),
+                        onclick = () => App.AddComponent(typeof(DlgManualActivation), "ManualActivate", new Dictionary<string, string>(), "targetNode", name),
                     });
                     menu.Add(new CurtainMenu.Entry()
                     {

@@ -166,7 +166,7 @@ namespace DxWebAdmin.Shared
                 LoadNextLic();
             }
             else { 
-                App.ShowAlert("Activaton failed. " + msg.Params[0]);
+                App.ShowAlert("Activaton failed. " + results.Params[0]);
             }
 
         }
