@@ -131,7 +131,11 @@ namespace ObtaLio
                     DxEntity e;
                     switch (app.Type)
                     {
-                        case PolicyObjectType.SqlInstance: e = vh.Instances[app.Name] = instances[app.Name] = new DxEntity() { Type = DxType.vInstances }; break;
+                        case PolicyObjectType.SqlInstance:
+                            var ir = (DxVhostInfo.InstanceRecord)app;
+                            e = vh.Instances[app.Name] = instances[app.Name] = new DxEntity() { Type = DxType.vInstances, Version = ir.Version, Port = ir.TcpPort.ToString(),
+                                Tag = new InstanceInfo() { vhost = vh.Name, instancename = app.Name, tcpport = ir.TcpPort.ToString(), datapath = ir.DataRoot, logpath = ir.LogRoot, description = app.Description } };
+                            break;
                         case PolicyObjectType.Service: e = vh.Services[app.Name] = services[app.Name] = new DxEntity() { Type = DxType.vService }; break;
                         case PolicyObjectType.Docker: e = vh.Docker[app.Name] = dockers[app.Name] = new DxDCK() { Type = DxType.vDocker }; break;
                         case PolicyObjectType.Ags: e = vh.AGS[app.Name] = ags[app.Name] = new DxAG() { Type = DxType.vAgs }; break;
