@@ -35,6 +35,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
       __builder.AddAttribute(3, "TopBar", (RenderFragment)((__builder2) => {
         __builder2.OpenElement(4, "form");
         __builder2.AddAttribute(5, "class", "d-flex my-0 mx-1 flex-nowrap");
+        __builder2.AddAttribute(5, "onsubmit", EventCallback.Factory.Create(this, btnFind_Click)); // Enter searches; the form is not posted (that reloads the app)
         __builder2.OpenElement(6, "input");
         __builder2.AddAttribute(7, "class", "form-control");
         __builder2.AddAttribute(8, "type", "text");
