@@ -849,6 +849,7 @@ namespace DxWebAdmin.Advanced
 
         public void Dispose()
         {
+            App.Serv.RaiseOnTreeUpdate -= ConnectionChanged;
         }
         internal async void SubmitClicked()
         {
