@@ -115,6 +115,21 @@ public class NodeTests : IDisposable
     }
 
     [Fact]
+    public void MemberPagesShowTheNodeAndCollectLogsGathersItsBundle()
+    {
+        SignIn();
+        Go("/nodesview");
+        _app.WaitForAssertion(() => Assert.Contains("NODE1", _app.Find("#cb-main-container table, #cb-main-container").TextContent), Wait);
+        Go("/loadbalancer");
+        _app.WaitForAssertion(() => Assert.Contains("CRON", _app.Find("#cb-main-container").TextContent), Wait);
+
+        Go("/collectlogs");
+        _app.WaitForAssertion(() => Text("button", "Get Logs").Click(), Wait);
+        _app.WaitForAssertion(() => Text("button", "Yes").Click(), Wait);
+        _app.WaitForAssertion(() => Assert.Single(Directory.GetDirectories(Path.Combine(_dir, "support"), "NODE1", SearchOption.AllDirectories)), Wait);
+    }
+
+    [Fact]
     public void SettingsApplySendsTheChangedValueToTheNode()
     {
         SignIn();
