@@ -5,9 +5,9 @@ namespace DxNode;
 
 static partial class Commands
 {
-    static readonly Dictionary<string, Handler> _webAdmin = new()
+    static readonly bool _webAdmin = Add(new()
     {
         ["get-features"] = (s, p) => string.Join(",", KnownSettings.Where(g => string.IsNullOrEmpty(g.Products) || g.Products.Split(',').Contains(Product))
             .SelectMany(g => (g.FeaturesRequired ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)).Distinct()),
-    };
+    });
 }
