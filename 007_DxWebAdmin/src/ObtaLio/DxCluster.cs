@@ -48,10 +48,14 @@ namespace ObtaLio
 
         public bool HasFeature(string feature) { return conn.HasFeature(feature); }
 
-        public Task<DxComMessage> ExecuteCommandAsync(DxComMessage msg)
+        /// Sends a command; a change that the node takes is read back into the pages (the dialogs do not ask for it).
+        public async Task<DxComMessage> ExecuteCommandAsync(DxComMessage msg)
         {
             DebugCom.Add(msg.Action);
-            return conn.ExecuteCommandAsync(msg);
+            var r = await conn.ExecuteCommandAsync(msg);
+            if (r.Status == 0 && !new[] { "get", "list", "test" }.Any(w => msg.Action.Split('-').Contains(w)))
+                UpdateParent();
+            return r;
         }
 
         public Task<DxComMessage> ExecuteCommandAsync(DxComCommandContext context)

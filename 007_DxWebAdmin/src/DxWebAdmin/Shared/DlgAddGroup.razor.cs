@@ -62,17 +62,12 @@ namespace DxWebAdmin.Shared
             DxClientGroup newGroup = new DxClientGroup();
             newGroup.Description = this.Description;
             newGroup.Name = this.GroupName.ToUpper();
-            foreach(var member in this._AddMembers)
-            {
-                newGroup.Members.Add("+" + member);
-            }
-            foreach (var member in this._RemoveMembers)
-            {
-                newGroup.Members.Add("-" + member);
-            }
+            // the node (as dxcli's group commands) takes the group's whole member list, and add-client-group for a new group
+            bool exists = App.Serv.cGroup.TryGetValue(GroupName, out var current);
+            newGroup.Members.AddRange((exists ? current.Members : new List<string>()).Union(_AddMembers).Except(_RemoveMembers));
 
             DxComMessage msg = new DxComMessage();
-            msg.Action = "update-client-group";
+            msg.Action = exists ? "update-client-group" : "add-client-group";
             msg.Params.Add(newGroup.Name);
             var members = String.Join(",", newGroup.Members.ToArray());
             msg.Params.Add(members);
