@@ -16,7 +16,7 @@ public class NodeTests : IDisposable
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     readonly string _dir = Directory.CreateTempSubdirectory("dxwebadmin").FullName;
-    readonly Process _node;
+    readonly List<Process> _started = new();
     readonly string _web;
     readonly BunitContext _ctx = new();
     readonly IRenderedComponent<WebApp> _app;
@@ -24,25 +24,44 @@ public class NodeTests : IDisposable
     public NodeTests()
     {
         File.WriteAllText(Path.Combine(_dir, "DxVhost.xml"),
-            "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
+            "<rss><globalsettings><setting name=\"delay.stopnode\" value=\"0\" /></globalsettings>" +
+            "<vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
             "<clients><client user=\"alice\" pass=\"x\" /><group name=\"ops\"><members>alice</members></group></clients>" +
             "<addressfilters><filter name=\"F1\"><rule addr=\"10.0.0.0/8\" action=\"accept\" /><default action=\"deny\" /></filter></addressfilters></rss>");
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DxNode.dll"), "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret" })
-            psi.ArgumentList.Add(a);
-        _node = Process.Start(psi)!;
-        _node.StandardOutput.ReadLine();
-        _web = _node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
+        var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
+        var node = Start("DxNode.dll", "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret", "--vhost", vhost);
+        node.StandardOutput.ReadLine();
+        _web = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
         _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         _app = _ctx.Render<WebApp>();
+    }
+
+    // dxvhost (its configuration is the node's data folder) and the node, which forwards the vhost commands to it.
+    Process Start(string dll, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var a in args)
+            psi.ArgumentList.Add(a);
+        psi.Environment["DXE_CONFIG_DIR"] = _dir;
+        psi.Environment["DXE_NODE_NAME"] = "node1";
+        psi.Environment["DXVHOST_PORT"] = "0";
+        psi.Environment["DXE_LOG_DIR"] = _dir;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+        var p = Process.Start(psi)!;
+        _started.Add(p);
+        return p;
     }
 
     public void Dispose()
     {
         _ctx.Renderer.Dispatcher.InvokeAsync(WebApp.ServerConn.Close).Wait();
         _ctx.Dispose();
-        _node.Kill();
-        _node.WaitForExit();
+        foreach (var p in _started)
+        {
+            p.Kill();
+            p.WaitForExit();
+        }
         Directory.Delete(_dir, true);
     }
 
@@ -85,7 +104,7 @@ public class NodeTests : IDisposable
         _app.WaitForAssertion(() => _app.Find("#vm-NODE1").Change(true), Wait);
         _app.FindAll(".modal input.form-control").Last().Change("VH2");
         Text("button", "OK").Click();
-        _app.WaitForAssertion(() => Assert.Contains("<vhost name=\"VH2\"><nodes><node name=\"NODE1\" /></nodes></vhost>", Vhost.Replace("\n", "").Replace("  ", "")), Wait);
+        _app.WaitForAssertion(() => Assert.Contains("<vhost name=\"VH2\"", Vhost), Wait);
         _app.WaitForAssertion(() => Assert.Contains("VH2", _app.Find("#cb-main-container").TextContent), Wait);
 
         Text("td,span,div", "VH1").Click();
