@@ -1591,9 +1591,11 @@ namespace DxWebAdmin.Advanced
                     App.AddNotification("Error getting Authenticator", "Authentictor Manager", DxWebAdmin.Shared.NotificationList.Severity.Error);
                     ErrorAuth = "Error getting Authenticator";
                 }
-                if (bs != null && (bs.Status == 0) && App.Serv.GetXMlVhosts.HasChildNodes)
+                if (bs != null && (bs.Status == 0) && bs.Params.Count > 0)
                 {
-                    foreach (XmlNode n in App.Serv.GetXMlVhosts.DocumentElement["authenticators"].ChildNodes)
+                    var answer = new XmlDocument(); // the get-authenticators answer, not the vhosts read before it
+                    answer.LoadXml(bs.Params[0]);
+                    foreach (XmlNode n in answer.SelectNodes("//authenticator"))
                     {
                         var name = n.Attributes["name"].InnerText;
                         var type = n.Attributes["type"].InnerText;
