@@ -72,15 +72,24 @@ public class NodeTests : IDisposable
     void Go(string page) => Nav.NavigateTo(page);
 
     IElement Text(string selector, string text) =>
-        _app.FindAll(selector).FirstOrDefault(e => e.TextContent.Trim() == text) ?? throw new Xunit.Sdk.XunitException($"no {selector} '{text}'");
+        _app.FindAll(selector).LastOrDefault(e => e.TextContent.Trim() == text) ?? throw new Xunit.Sdk.XunitException($"no {selector} '{text}'");
+
+    // The pages re-render whenever the node's answers come in: each step finds its element afresh until it takes.
+    void Do(Action step) => _app.WaitForAssertion(step, Wait);
+
+    void Click(string selector, string text) => Do(() => Text(selector, text).Click());
+
+    void Change(string selector, object value, int index = 0) => Do(() => _app.FindAll(selector)[index].Change(value));
+
+    const string Pane = "#cb-actionpane a, #cb-actionpane span";
 
     void SignIn(string passkey = "s3cret")
     {
         Go("/");
-        _app.Find("#dx-node").Change(_web);
-        _app.Find("#dx-pass").Change(passkey);
-        Text("button", "Connect").Click();
-        _app.WaitForAssertion(() => Assert.True(_app.FindAll(".alert-danger").Count > 0 || Nav.Uri.EndsWith("/landingpage")), Wait);
+        Change("#dx-node", _web);
+        Change("#dx-pass", passkey);
+        Click("button", "Connect");
+        Do(() => Assert.True(_app.FindAll(".alert-danger").Count > 0 || Nav.Uri.EndsWith("/landingpage")));
     }
 
     [Fact]
@@ -90,7 +99,7 @@ public class NodeTests : IDisposable
         Assert.Equal(ObtaLio.DxAdminConnection.ConnectionState.Disconnected, WebApp.ServerConn.ConnState);
 
         SignIn();
-        _app.WaitForAssertion(() => Assert.Contains("CRON", _app.Markup), Wait);
+        Do(() => Assert.Contains("CRON", _app.Markup));
         Assert.Contains("VH1", _app.Markup);
         Assert.Contains("Tunnels", Text("#cb-navbar a", "Tunnels").TextContent); // feature TUN from get-features
     }
@@ -99,18 +108,18 @@ public class NodeTests : IDisposable
     public void VhostAddedThroughItsDialogAndRemovedThroughTheActionPane()
     {
         SignIn();
-        _app.WaitForAssertion(() => Text("td,span,div", "Cluster").Click(), Wait);
-        Text("#cb-actionpane a, #cb-actionpane span", "Add Vhost").Click();
-        _app.WaitForAssertion(() => _app.Find("#vm-NODE1").Change(true), Wait);
-        _app.FindAll(".modal input.form-control").Last().Change("VH2");
-        Text("button", "OK").Click();
-        _app.WaitForAssertion(() => Assert.Contains("<vhost name=\"VH2\"", Vhost), Wait);
-        _app.WaitForAssertion(() => Assert.Contains("VH2", _app.Find("#cb-main-container").TextContent), Wait);
+        Click("td,span,div", "Cluster");
+        Click(Pane, "Add Vhost");
+        Change("#vm-NODE1", true);
+        Change(".modal input.form-control", "VH2");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<vhost name=\"VH2\"", Vhost));
+        Do(() => Assert.Contains("VH2", _app.Find("#cb-main-container").TextContent));
 
-        Text("td,span,div", "VH1").Click();
-        _app.WaitForAssertion(() => Text("#cb-actionpane a, #cb-actionpane span", "Remove vhost from the cluster").Click(), Wait);
-        _app.WaitForAssertion(() => Text("button", "Yes").Click(), Wait);
-        _app.WaitForAssertion(() => Assert.DoesNotContain("\"VH1\"", Vhost), Wait);
+        Click("td,span,div", "VH1");
+        Click(Pane, "Remove vhost from the cluster");
+        Click("button", "Yes");
+        Do(() => Assert.DoesNotContain("\"VH1\"", Vhost));
     }
 
     [Fact]
@@ -118,19 +127,43 @@ public class NodeTests : IDisposable
     {
         SignIn();
         Go("/clientmanager");
-        _app.WaitForAssertion(() => Assert.Contains("alice", _app.Markup), Wait);
+        Do(() => Assert.Contains("alice", _app.Markup));
         Go("/filterview");
-        _app.WaitForAssertion(() => Assert.Contains("10.0.0.0/8(accept)", _app.Markup), Wait);
+        Do(() => Assert.Contains("10.0.0.0/8(accept)", _app.Markup));
 
         Go("/credentials");
-        _app.WaitForAssertion(() => Text("#cb-actionpane a, #cb-actionpane span", "Add New Credential").Click(), Wait);
-        _app.WaitForAssertion(() => _app.Find("#CredName").Change("web1"), Wait);
-        _app.Find(".modal select").Change("1");
-        _app.Find("#Login").Change("webuser");
-        _app.Find("#Pass").Change("pw1");
-        Text("button", "Ok").Click();
-        _app.WaitForAssertion(() => Assert.Contains("<credential name=\"web1\" login=\"webuser\" password=\"$dxe1$", Vhost), Wait);
-        _app.WaitForAssertion(() => Assert.Contains("web1", _app.Find("#cb-main-container").TextContent), Wait);
+        Click(Pane, "Add New Credential");
+        Change("#CredName", "web1");
+        Change(".modal select", "1");
+        Change("#Login", "webuser");
+        Change("#Pass", "pw1");
+        Click("button", "Ok");
+        Do(() => Assert.Contains("<credential name=\"web1\" login=\"webuser\" password=\"$dxe1$", Vhost));
+        Do(() => Assert.Contains("web1", _app.Find("#cb-main-container").TextContent));
+    }
+
+    [Fact]
+    public void TunnelDialogAddsATunnelWithItsOriginAndGroupEditKeepsTheMembers()
+    {
+        SignIn();
+        Click("td,span,div", "Cluster");
+        Click(Pane, "Add Tunnel");
+        Click("button", "Add Origin");
+        Change(".modal input[type=text]", "T1", 0);
+        Change(".modal select", "NODE1", 1);
+        Change(".modal input[type=text]", "127.0.0.1", 1);
+        Change(".modal input[type=text]", "1433", 2);
+        Change(".modal input[type=text]", "11433", 4);
+        Click("button", "OK");
+        Do(() => Assert.Contains("<origin node=\"NODE1\" addr=\"0.0.0.0:11433\"", Vhost));
+
+        Go("/clientmanager");
+        Click("div,span,td", "Groups");
+        Click("td,span,div", "ops");
+        Click(Pane, "Edit ops");
+        Change(".modal textarea", "Night shift");
+        Click("button", "OK");
+        Do(() => Assert.Matches("<group name=\"ops\" desc=\"Night shift\">\\s*<members>alice</members>", Vhost));
     }
 
     [Fact]
@@ -138,14 +171,14 @@ public class NodeTests : IDisposable
     {
         SignIn();
         Go("/nodesview");
-        _app.WaitForAssertion(() => Assert.Contains("NODE1", _app.Find("#cb-main-container table, #cb-main-container").TextContent), Wait);
+        Do(() => Assert.Contains("NODE1", _app.Find("#cb-main-container").TextContent));
         Go("/loadbalancer");
-        _app.WaitForAssertion(() => Assert.Contains("CRON", _app.Find("#cb-main-container").TextContent), Wait);
+        Do(() => Assert.Contains("CRON", _app.Find("#cb-main-container").TextContent));
 
         Go("/collectlogs");
-        _app.WaitForAssertion(() => Text("button", "Get Logs").Click(), Wait);
-        _app.WaitForAssertion(() => Text("button", "Yes").Click(), Wait);
-        _app.WaitForAssertion(() => Assert.Single(Directory.GetDirectories(Path.Combine(_dir, "support"), "NODE1", SearchOption.AllDirectories)), Wait);
+        Click("button", "Get Logs");
+        Click("button", "Yes");
+        Do(() => Assert.Single(Directory.GetDirectories(Path.Combine(_dir, "support"), "NODE1", SearchOption.AllDirectories)));
     }
 
     [Fact]
@@ -154,11 +187,10 @@ public class NodeTests : IDisposable
         SignIn();
         WebApp.isAdvanced = true;
         Go("/settings");
-        _app.WaitForAssertion(() => Assert.Equal("900", _app.FindAll("input.form-control")[1].GetAttribute("value")), Wait);
-        Thread.Sleep(500);
-        _app.FindAll("input.form-control")[1].Change("1200");
-        Text("button", "Apply").Click();
-        _app.WaitForAssertion(() => Assert.Contains("name=\"admin.session.maxage\" value=\"1200\"", Vhost), Wait);
+        Do(() => Assert.Equal("900", _app.FindAll("input.form-control")[1].GetAttribute("value")));
+        Change("input.form-control", "1200", 1);
+        Click("button", "Apply");
+        Do(() => Assert.Contains("name=\"admin.session.maxage\" value=\"1200\"", Vhost));
     }
 
     [Fact]
@@ -166,9 +198,9 @@ public class NodeTests : IDisposable
     {
         SignIn();
         Go("/debug");
-        _app.WaitForAssertion(() => _app.Find("#TxtDebug").Change("add-contact ops ops@example.org"), Wait);
-        _app.Find("#BtnDebug").Click();
-        _app.WaitForAssertion(() => Assert.Contains("Contact 'ops' is added.", _app.Markup), Wait);
-        _app.WaitForAssertion(() => Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost), Wait);
+        Change("#TxtDebug", "add-contact ops ops@example.org");
+        Click("button", "Submit");
+        Do(() => Assert.Contains("Contact 'ops' is added.", _app.Markup));
+        Do(() => Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost));
     }
 }
