@@ -130,6 +130,8 @@ public class NodeTests : IDisposable
         Do(() => Assert.Contains("alice", _app.Markup));
         Go("/filterview");
         Do(() => Assert.Contains("10.0.0.0/8(accept)", _app.Markup));
+        Go("/entitiespage/Filters");
+        Do(() => Assert.Contains("10.0.0.0/8[accept]", _app.Find("#cb-main-container").TextContent));
 
         Go("/credentials");
         Click(Pane, "Add New Credential");

@@ -128,6 +128,7 @@ namespace DxWebAdmin.Pages
                 SubContents.Rows.Clear();
                 Contents.Headers.Clear();
                 SubContents.Headers.Clear();
+                dataModel.Clear();
                 SelectedRow = null;
 
 
@@ -436,6 +437,7 @@ namespace DxWebAdmin.Pages
                         }
                         break;
                 }
+                ShowDataModel();
                 
             
            }
@@ -501,6 +503,7 @@ namespace DxWebAdmin.Pages
                         Type = DxType.cNodes 
                     });
                 }
+                ShowDataModel();
                 StateHasChanged();
             }
             catch (Exception e)
@@ -509,6 +512,24 @@ namespace DxWebAdmin.Pages
                 StateHasChanged();
             }
 
+        }
+
+        // The entities gathered in dataModel, as rows of the grid this page renders.
+        void ShowDataModel()
+        {
+            if (dataModel.Count == 0)
+                return;
+            Contents.Rows.Clear();
+            Contents.Headers.Clear();
+            foreach (var h in new[] { "Name", "Status", "Address", App.verbVHost })
+                Contents.Headers.Add(new GridHeader { HeaderText = h, isSortable = true, icon_class = "col-3 borderfull" });
+            foreach (var d in dataModel)
+            {
+                var row = new GridRow();
+                foreach (var text in new[] { d.Name, d.Status, d.IPAddress, d.VHost })
+                    row.CellValue.Add(new Entry { text = text, icon_class = "col-3 borderfull" });
+                Contents.Rows.Add(row);
+            }
         }
 
         internal void SetCoord(string node)
