@@ -130,6 +130,10 @@ namespace ObtaLio
                     autoFailback = vr.Autofailback, priority = vr.Priority, ilbport = string.Join(",", vr.IlbPorts) };
                 foreach (var ft in vr.Members)
                     vh.vHostNodes[ft.Name] = new DxEntity() { Name = ft.Name, ID = ft.Name, VHostName = vh.Name, Type = DxType.vNodes, Status = StatusOf(ft.Status) };
+                // a vhost is where its members say it runs: frozen or active on one of them (dxvhost records it per member)
+                foreach (var st in new[] { DxStatus.Frozen, DxStatus.Active })
+                    if (vh.Status != DxStatus.Frozen && vh.vHostNodes.Values.Any(m => m.Status == st))
+                        vh.Status = st;
                 foreach (var app in vr.Applications.Values)
                 {
                     DxEntity e;
