@@ -45,6 +45,7 @@ static class WebAdmin
             app.MapFallbackToFile("index.html", new StaticFileOptions { FileProvider = files });
         }
         app.StartAsync().Wait();
+        app.Lifetime.ApplicationStopping.Register(() => Environment.Exit(0)); // SIGTERM ends the node, not only the web host
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
         Console.WriteLine($"DxNode web admin on {address}, serving {webroot}");
     }

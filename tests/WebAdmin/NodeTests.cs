@@ -28,12 +28,20 @@ public class NodeTests : IDisposable
             "<vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
             "<clients><client user=\"alice\" pass=\"x\" /><group name=\"ops\"><members>alice</members></group></clients>" +
             "<addressfilters><filter name=\"F1\"><rule addr=\"10.0.0.0/8\" action=\"accept\" /><default action=\"deny\" /></filter></addressfilters></rss>");
-        var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
-        var node = Start("DxNode.dll", "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret", "--vhost", vhost);
-        node.StandardOutput.ReadLine();
-        _web = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
-        _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        _app = _ctx.Render<WebApp>();
+        try
+        {
+            var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
+            var node = Start("DxNode.dll", "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret", "--vhost", vhost);
+            node.StandardOutput.ReadLine();
+            _web = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
+            _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            _app = _ctx.Render<WebApp>();
+        }
+        catch
+        {
+            Dispose(); // xunit does not dispose a test whose constructor failed
+            throw;
+        }
     }
 
     // dxvhost (its configuration is the node's data folder) and the node, which forwards the vhost commands to it.
