@@ -48,10 +48,14 @@ namespace ObtaLio
 
         public bool HasFeature(string feature) { return conn.HasFeature(feature); }
 
-        public Task<DxComMessage> ExecuteCommandAsync(DxComMessage msg)
+        /// Sends a command; a change that the node takes is read back into the pages (the dialogs do not ask for it).
+        public async Task<DxComMessage> ExecuteCommandAsync(DxComMessage msg)
         {
             DebugCom.Add(msg.Action);
-            return conn.ExecuteCommandAsync(msg);
+            var r = await conn.ExecuteCommandAsync(msg);
+            if (r.Status == 0 && !new[] { "get", "list", "test" }.Any(w => msg.Action.Split('-').Contains(w)))
+                UpdateParent();
+            return r;
         }
 
         public Task<DxComMessage> ExecuteCommandAsync(DxComCommandContext context)
@@ -126,12 +130,20 @@ namespace ObtaLio
                     autoFailback = vr.Autofailback, priority = vr.Priority, ilbport = string.Join(",", vr.IlbPorts) };
                 foreach (var ft in vr.Members)
                     vh.vHostNodes[ft.Name] = new DxEntity() { Name = ft.Name, ID = ft.Name, VHostName = vh.Name, Type = DxType.vNodes, Status = StatusOf(ft.Status) };
+                // a vhost is where its members say it runs: frozen or active on one of them (dxvhost records it per member)
+                foreach (var st in new[] { DxStatus.Frozen, DxStatus.Active })
+                    if (vh.Status != DxStatus.Frozen && vh.vHostNodes.Values.Any(m => m.Status == st))
+                        vh.Status = st;
                 foreach (var app in vr.Applications.Values)
                 {
                     DxEntity e;
                     switch (app.Type)
                     {
-                        case PolicyObjectType.SqlInstance: e = vh.Instances[app.Name] = instances[app.Name] = new DxEntity() { Type = DxType.vInstances }; break;
+                        case PolicyObjectType.SqlInstance:
+                            var ir = (DxVhostInfo.InstanceRecord)app;
+                            e = vh.Instances[app.Name] = instances[app.Name] = new DxEntity() { Type = DxType.vInstances, Version = ir.Version, Port = ir.TcpPort.ToString(),
+                                Tag = new InstanceInfo() { vhost = vh.Name, instancename = app.Name, tcpport = ir.TcpPort.ToString(), datapath = ir.DataRoot, logpath = ir.LogRoot, description = app.Description } };
+                            break;
                         case PolicyObjectType.Service: e = vh.Services[app.Name] = services[app.Name] = new DxEntity() { Type = DxType.vService }; break;
                         case PolicyObjectType.Docker: e = vh.Docker[app.Name] = dockers[app.Name] = new DxDCK() { Type = DxType.vDocker }; break;
                         case PolicyObjectType.Ags: e = vh.AGS[app.Name] = ags[app.Name] = new DxAG() { Type = DxType.vAgs }; break;

@@ -1,0 +1,216 @@
+using System.Diagnostics;
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using WebApp = DxWebAdmin.App;
+
+namespace Tests.WebAdmin;
+
+// The whole web admin (App: router, layout, action pane, dialogs) against the stand-in node (stubs/DxNode), started
+// here with its web admin on a free 127.0.0.1 port: the app's DxAdminConnection talks DxCom over the node's /ws
+// WebSocket. App's statics are process-wide, so these tests share a collection with the shell test.
+[Collection("WebAdmin")]
+public class NodeTests : IDisposable
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    readonly string _dir = Directory.CreateTempSubdirectory("dxwebadmin").FullName;
+    readonly List<Process> _started = new();
+    readonly string _web;
+    readonly BunitContext _ctx = new();
+    readonly IRenderedComponent<WebApp> _app;
+
+    public NodeTests()
+    {
+        File.WriteAllText(Path.Combine(_dir, "DxVhost.xml"),
+            "<rss><globalsettings><setting name=\"delay.stopnode\" value=\"0\" /></globalsettings>" +
+            "<vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
+            "<clients><client user=\"alice\" pass=\"x\" /><group name=\"ops\"><members>alice</members></group></clients>" +
+            "<addressfilters><filter name=\"F1\"><rule addr=\"10.0.0.0/8\" action=\"accept\" /><default action=\"deny\" /></filter></addressfilters></rss>");
+        try
+        {
+            var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
+            var node = Start("DxNode.dll", "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret", "--vhost", vhost);
+            node.StandardOutput.ReadLine();
+            _web = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
+            _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            _app = _ctx.Render<WebApp>();
+        }
+        catch
+        {
+            Dispose(); // xunit does not dispose a test whose constructor failed
+            throw;
+        }
+    }
+
+    // dxvhost (its configuration is the node's data folder) and the node, which forwards the vhost commands to it.
+    Process Start(string dll, params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var a in args)
+            psi.ArgumentList.Add(a);
+        psi.Environment["DXE_CONFIG_DIR"] = _dir;
+        psi.Environment["DXE_NODE_NAME"] = "node1";
+        psi.Environment["DXVHOST_PORT"] = "0";
+        psi.Environment["DXE_LOG_DIR"] = _dir;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+        var p = Process.Start(psi)!;
+        _started.Add(p);
+        return p;
+    }
+
+    public void Dispose()
+    {
+        _ctx.Renderer.Dispatcher.InvokeAsync(WebApp.ServerConn.Close).Wait();
+        _ctx.Dispose();
+        foreach (var p in _started)
+        {
+            p.Kill();
+            p.WaitForExit();
+        }
+        Directory.Delete(_dir, true);
+    }
+
+    string Vhost => File.ReadAllText(Path.Combine(_dir, "DxVhost.xml"));
+
+    NavigationManager Nav => _ctx.Services.GetRequiredService<NavigationManager>();
+
+    void Go(string page) => Nav.NavigateTo(page);
+
+    IElement Text(string selector, string text) =>
+        _app.FindAll(selector).LastOrDefault(e => e.TextContent.Trim() == text) ?? throw new Xunit.Sdk.XunitException($"no {selector} '{text}'");
+
+    // The pages re-render whenever the node's answers come in: each step finds its element afresh until it takes.
+    void Do(Action step) => _app.WaitForAssertion(step, Wait);
+
+    void Click(string selector, string text) => Do(() => Text(selector, text).Click());
+
+    void Change(string selector, object value, int index = 0) => Do(() => _app.FindAll(selector)[index].Change(value));
+
+    const string Pane = "#cb-actionpane a, #cb-actionpane span";
+
+    void SignIn(string passkey = "s3cret")
+    {
+        Go("/");
+        Change("#dx-node", _web);
+        Change("#dx-pass", passkey);
+        Click("button", "Connect");
+        Do(() => Assert.True(_app.FindAll(".alert-danger").Count > 0 || Nav.Uri.EndsWith("/landingpage")));
+    }
+
+    [Fact]
+    public void SignInReadsTheClusterIntoTheLandingPageAndRefusesAWrongPasskey()
+    {
+        SignIn("wrong");
+        Assert.Equal(ObtaLio.DxAdminConnection.ConnectionState.Disconnected, WebApp.ServerConn.ConnState);
+
+        SignIn();
+        Do(() => Assert.Contains("CRON", _app.Markup));
+        Assert.Contains("VH1", _app.Markup);
+        Assert.Contains("Tunnels", Text("#cb-navbar a", "Tunnels").TextContent); // feature TUN from get-features
+    }
+
+    [Fact]
+    public void VhostAddedThroughItsDialogAndRemovedThroughTheActionPane()
+    {
+        SignIn();
+        Click("td,span,div", "Cluster");
+        Click(Pane, "Add Vhost");
+        Change("#vm-NODE1", true);
+        Change(".modal input.form-control", "VH2");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<vhost name=\"VH2\"", Vhost));
+        Do(() => Assert.Contains("VH2", _app.Find("#cb-main-container").TextContent));
+
+        Click("td,span,div", "VH1");
+        Click(Pane, "Remove vhost from the cluster");
+        Click("button", "Yes");
+        Do(() => Assert.DoesNotContain("\"VH1\"", Vhost));
+    }
+
+    [Fact]
+    public void ClientsFiltersAndCredentialsPagesShowTheNodeAndACredentialDialogAddsOne()
+    {
+        SignIn();
+        Go("/clientmanager");
+        Do(() => Assert.Contains("alice", _app.Markup));
+        Go("/filterview");
+        Do(() => Assert.Contains("10.0.0.0/8(accept)", _app.Markup));
+        Go("/entitiespage/Filters");
+        Do(() => Assert.Contains("10.0.0.0/8[accept]", _app.Find("#cb-main-container").TextContent));
+
+        Go("/credentials");
+        Click(Pane, "Add New Credential");
+        Change("#CredName", "web1");
+        Change(".modal select", "1");
+        Change("#Login", "webuser");
+        Change("#Pass", "pw1");
+        Click("button", "Ok");
+        Do(() => Assert.Contains("<credential name=\"web1\" login=\"webuser\" password=\"$dxe1$", Vhost));
+        Do(() => Assert.Contains("web1", _app.Find("#cb-main-container").TextContent));
+    }
+
+    [Fact]
+    public void TunnelDialogAddsATunnelWithItsOriginAndGroupEditKeepsTheMembers()
+    {
+        SignIn();
+        Click("td,span,div", "Cluster");
+        Click(Pane, "Add Tunnel");
+        Click("button", "Add Origin");
+        Change(".modal input[type=text]", "T1", 0);
+        Change(".modal select", "NODE1", 1);
+        Change(".modal input[type=text]", "127.0.0.1", 1);
+        Change(".modal input[type=text]", "1433", 2);
+        Change(".modal input[type=text]", "11433", 4);
+        Click("button", "OK");
+        Do(() => Assert.Contains("<origin node=\"NODE1\" addr=\"0.0.0.0:11433\"", Vhost));
+
+        Go("/clientmanager");
+        Click("div,span,td", "Groups");
+        Click("td,span,div", "ops");
+        Click(Pane, "Edit ops");
+        Change(".modal textarea", "Night shift");
+        Click("button", "OK");
+        Do(() => Assert.Matches("<group name=\"ops\" desc=\"Night shift\">\\s*<members>alice</members>", Vhost));
+    }
+
+    [Fact]
+    public void MemberPagesShowTheNodeAndCollectLogsGathersItsBundle()
+    {
+        SignIn();
+        Go("/nodesview");
+        Do(() => Assert.Contains("NODE1", _app.Find("#cb-main-container").TextContent));
+        Go("/loadbalancer");
+        Do(() => Assert.Contains("CRON", _app.Find("#cb-main-container").TextContent));
+
+        Go("/collectlogs");
+        Click("button", "Get Logs");
+        Click("button", "Yes");
+        Do(() => Assert.Single(Directory.GetDirectories(Path.Combine(_dir, "support"), "NODE1", SearchOption.AllDirectories)));
+    }
+
+    [Fact]
+    public void SettingsApplySendsTheChangedValueToTheNode()
+    {
+        SignIn();
+        WebApp.isAdvanced = true;
+        Go("/settings");
+        Do(() => Assert.Equal("900", _app.FindAll("input.form-control")[1].GetAttribute("value")));
+        Change("input.form-control", "1200", 1);
+        Click("button", "Apply");
+        Do(() => Assert.Contains("name=\"admin.session.maxage\" value=\"1200\"", Vhost));
+    }
+
+    [Fact]
+    public void DebugCommandRunsOnTheNodeAndShowsItsAnswer()
+    {
+        SignIn();
+        Go("/debug");
+        Change("#TxtDebug", "add-contact ops ops@example.org");
+        Click("button", "Submit");
+        Do(() => Assert.Contains("Contact 'ops' is added.", _app.Markup));
+        Do(() => Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost));
+    }
+}
