@@ -1,6 +1,7 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the command table. Each DxCom command name maps
 // to a small handler over the XML state (NodeState); a handler returns the answer's text or throws
-// CommandResultException. A command that no handler knows is refused as not supported.
+// CommandResultException. A command that no handler knows is refused as not supported. The Commands.*.cs files hold
+// the handlers of other command groups and add them to the table through Add from their own static fields.
 using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -20,7 +21,16 @@ static partial class Commands
     // Commands a connection may send before it signs in.
     static readonly HashSet<string> _open = ["dxcom-version", "login", "get-session"];
 
-    static readonly Dictionary<string, Handler> _table = new()
+    static Dictionary<string, Handler> _table;
+
+    static bool Add(Dictionary<string, Handler> entries)
+    {
+        foreach (var (name, handler) in entries)
+            (_table ??= new()).Add(name, handler);
+        return true;
+    }
+
+    static readonly bool _cluster = Add(new()
     {
         // sign-in and the cli group
         ["dxcom-version"] = (s, p) => DxComEndpoint.ProtocolVersion.ToString(),
@@ -92,7 +102,7 @@ static partial class Commands
         ["reload-monitored-shares"] = (s, p) => Monitors(s, p, PolicyObjectType.FileShare, true),
         ["get-interfaces"] = GetInterfaces,
         ["set-cluster-member-addresses"] = SetAddresses,
-    };
+    });
 
     public static string Run(Session s, string action, List<string> p)
     {
@@ -174,7 +184,11 @@ static partial class Commands
     static string GetClusterNodes(Session s, List<string> p)
     {
         var doc = new XmlDocument();
-        s.State.ClusterInfo.MergeToXml(doc, DxClusterInfo.FilterFlags.GlobalSettings);
+        var info = s.State.ClusterInfo;
+        info.MergeToXml(doc, DxClusterInfo.FilterFlags.GlobalSettings);
+        // the remote clients' secret, which remoteclient export-config hands out
+        if (info.clientsecret != null)
+            doc.DocumentElement.AppendChild(doc.CreateElement("clientsecret")).InnerText = Convert.ToBase64String(info.clientsecret);
         return doc.DocumentElement.OuterXml;
     }
 

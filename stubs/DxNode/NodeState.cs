@@ -1,8 +1,11 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the cluster's state as XML files in the data
-// folder. DxCluster.xml is read by DxClusterInfo (members, cluster passkey, OTPK, cluster global settings; each
-// <node> also carries this stand-in's enabled/frozen/license attributes), DxVhost.xml by DxVhostInfo (contacts,
-// policies, witnesses, SMTP, credentials through its CredentialStore, the other global settings), coordinators.xml
-// holds the coordinator of each role as get-coordinators answers it, sessions.xml the sign-in cookies.
+// folder. DxCluster.xml is read by DxClusterInfo (members, cluster passkey, OTPK, remote clients' secret, cluster
+// global settings; each <node> also carries this stand-in's enabled/frozen/license attributes), DxVhost.xml by
+// DxVhostInfo (contacts, policies, witnesses, SMTP, credentials through its CredentialStore, the other global
+// settings), coordinators.xml holds the coordinator of each role as get-coordinators answers it, sessions.xml the
+// sign-in cookies, inventory.xml what each member node has (as get-disks and cluster-get-sql-instances answer it): its
+// block devices (<disk>, with <parts><part volid>, and <volume>) and its installed SQL Server instances (<instance name
+// data version>). On the first start it lists this machine's block devices, none managed.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -15,7 +18,7 @@ class NodeState
 {
     public readonly string Folder, Name;
     public readonly X509Certificate2 Certificate;
-    public readonly XmlDocument Cluster, Vhost, Coordinators, Sessions;
+    public readonly XmlDocument Cluster, Vhost, Coordinators, Sessions, Inventory;
 
     public NodeState(string folder, string name, string passkey)
     {
@@ -29,12 +32,20 @@ class NodeState
         var hash = Convert.ToBase64String(DxComSecurityContext.GetPublicKeyHash(Certificate));
         var secret = string.IsNullOrEmpty(passkey) ? "" : $"<secret>{Common.Encrypt(passkey)}</secret>";
         Cluster = Load("DxCluster.xml", $"<rss><nodes><node name=\"{Name}\" ip=\"127.0.0.1\" hostname=\"{Environment.MachineName}\" pubkey_hash=\"{hash}\" " +
-            $"status=\"Active\" role=\"coordinator\" os=\"Linux\" version=\"{Commands.Version}\" /></nodes>{secret}<clusterid>{Guid.NewGuid()}</clusterid></rss>");
+            $"status=\"Active\" role=\"coordinator\" os=\"Linux\" version=\"{Commands.Version}\" /></nodes>{secret}<clusterid>{Guid.NewGuid()}</clusterid>" +
+            $"<clientsecret>{Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))}</clientsecret></rss>");
         Vhost = Load("DxVhost.xml", "<rss />");
         Coordinators = Load("coordinators.xml", $"<result><coord name=\"cluster\" node=\"{Name}\" /><coord name=\"app\" node=\"{Name}\" />" +
             $"<coord name=\"stor\" node=\"{Name}\" /></result>");
         Sessions = Load("sessions.xml", "<sessions />");
+        Inventory = Load("inventory.xml", $"<nodes><node name=\"{Name}\">{string.Concat(BlockDevices())}</node></nodes>");
     }
+
+    static IEnumerable<string> BlockDevices() =>
+        (Directory.Exists("/sys/block") ? Directory.GetDirectories("/sys/block") : [])
+            .Select(d => (id: Path.GetFileName(d), sectors: long.TryParse(File.ReadAllText(Path.Combine(d, "size")).Trim(), out var n) ? n : 0))
+            .Where(d => d.sectors > 0)
+            .Select(d => $"<disk id=\"{d.id}\" managed=\"0\" online=\"1\" unsupported=\"0\" size=\"{d.sectors * 512}\" />");
 
     XmlDocument Load(string file, string initial)
     {
@@ -57,6 +68,7 @@ class NodeState
         Vhost.Save(Path.Combine(Folder, "DxVhost.xml"));
         Coordinators.Save(Path.Combine(Folder, "coordinators.xml"));
         Sessions.Save(Path.Combine(Folder, "sessions.xml"));
+        Inventory.Save(Path.Combine(Folder, "inventory.xml"));
     }
 
     public DxClusterInfo ClusterInfo => DxClusterInfo.Load(Cluster);
