@@ -137,7 +137,7 @@ namespace ObtaLio
                                 Tag = new InstanceInfo() { vhost = vh.Name, instancename = app.Name, tcpport = ir.TcpPort.ToString(), datapath = ir.DataRoot, logpath = ir.LogRoot, description = app.Description } };
                             break;
                         case PolicyObjectType.Service: e = vh.Services[app.Name] = services[app.Name] = new DxEntity() { Type = DxType.vService }; break;
-                        case PolicyObjectType.Docker: e = vh.Docker[app.Name] = dockers[app.Name] = new DxDCK() { Type = DxType.vDocker }; break;
+                        case PolicyObjectType.Docker: e = vh.Docker[app.Name] = dockers[app.Name] = new DxDCK() { Type = DxType.vDocker, DockerImage = ((DxVhostInfo.DockerRecord)app).Image }; break;
                         case PolicyObjectType.Ags: e = vh.AGS[app.Name] = ags[app.Name] = new DxAG() { Type = DxType.vAgs }; break;
                         case PolicyObjectType.FileShare: e = vh.FileShares[app.Name] = shares[app.Name] = new DxFileShare() { Type = DxType.vFileShare }; break;
                         default: continue;
