@@ -85,9 +85,10 @@ static partial class Commands
         var tunnel = Tunnel(s, Arg(p, 0));
         var info = s.State.VhostInfo;
         foreach (var (attr, specs) in new[] { ("user", Arg(p, 1)), ("group", Arg(p, 2)) })
+            // -NAME:… takes a client off the tunnel; NAME:… or +NAME:… (the web admin's form) adds it or sets its address
             foreach (var spec in specs.Split(',', StringSplitOptions.RemoveEmptyEntries))
             {
-                var (remove, parts) = (spec.StartsWith('-'), spec.TrimStart('-').Split(':', 2));
+                var (remove, parts) = (spec.StartsWith('-'), spec.TrimStart('-', '+').Split(':', 2));
                 if (parts.Length != 2 || !Common.TryParseIPEndPoint(parts[1], out var listen, 0) || listen.Port == 0)
                     throw Fail($"'{spec}' is not NAME:ADDRESS:PORT.");
                 if (attr == "user" ? !info.TryGetClient(parts[0], out _) : !info.TryGetClientGroup(parts[0], out _))

@@ -18,7 +18,7 @@ namespace DxWebAdmin.Shared
         internal static bool CmdAction = false;
 
         [Inject]
-        private JSRuntime JSRuntime { get; set; }
+        private IJSRuntime JSRuntime { get; set; }
 
         [Parameter]
         public string ExportFileName { get; set; } = "ExportFile.obtalio";

@@ -141,7 +141,14 @@ namespace DxWebAdmin.Shared
         {
             base.OnInitialized();
             title = TunnelName + ": Manage Clients";
- 
+            // every client and group to start with; a click on one takes it out of the list the tunnel is given
+            foreach (var (grid, names) in new (ObtaLio.GridData, IEnumerable<string>)[] { (dataClients, App.Serv.cClients.Keys), (dataGroups, App.Serv.cGroup.Keys) })
+                foreach (var name in names)
+                {
+                    var row = new ObtaLio.GridRow();
+                    row.CellValue.Add(new ObtaLio.Entry() { text = name, onclick = () => { grid.Rows.Remove(row); StateHasChanged(); } });
+                    grid.Rows.Add(row);
+                }
         }
         public object selectedListValue { get; set; } = 3;
         public void MyListValueChangedHandler(object newValue) => selectedListValue = newValue;
@@ -257,6 +264,7 @@ namespace DxWebAdmin.Shared
                 {
                     App.AddNotification(TunnelName + " successfully updated", "Tunnel Maintenance", NotificationList.Severity.Success);
                     HideModal();
+                    App.Serv.UpdateParent();
                 }
                 else
                 {
