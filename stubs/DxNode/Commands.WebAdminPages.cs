@@ -23,7 +23,12 @@ static partial class Commands
         {
             w.WriteStartElement("images");
             foreach (var image in DockerImages(s, Arg(p, 0)))
-                image.WriteTo(w);
+            {
+                w.WriteStartElement("docker");
+                foreach (XmlAttribute a in image.Attributes)
+                    w.WriteAttributeString(a.Name, a.Value);
+                w.WriteEndElement();
+            }
             w.WriteEndElement();
         }),
         ["vhost-set-docker-image"] = SetDockerImage,

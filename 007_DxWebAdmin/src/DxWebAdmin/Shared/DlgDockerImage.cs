@@ -55,6 +55,17 @@ namespace DxWebAdmin.Shared
                         image.Created = el.GetAttribute("created");
                         DockerImages.Add(image.ID, image);
                     }
+                    // the images to choose from; a click on one selects it
+                    Contents = new GridData() { Header_Row_Class = "row" };
+                    foreach (var h in new[] { "Image", "Tag", "ID", "Created" })
+                        Contents.Headers.Add(new GridHeader() { HeaderText = h, icon_class = "col borderfull" });
+                    foreach (var image in DockerImages.Values)
+                    {
+                        var row = new GridRow() { icon_class = "row" };
+                        foreach (var text in new[] { image.Name, image.Tag, image.ID, image.Created })
+                            row.CellValue.Add(new Entry() { text = text, icon_class = "col borderfull", onclick = () => { selectedDocker = image; SelectedRow = row; StateHasChanged(); } });
+                        Contents.Rows.Add(row);
+                    }
                 }
                 else
                 {
@@ -125,6 +136,7 @@ namespace DxWebAdmin.Shared
             if (msgRet.Status == 0)
             {
                 App.AddNotification("Docker image updated successfully", "Docker Maintenance", NotificationList.Severity.Success);
+                App.Serv.UpdateParent();
             }
             else
             {

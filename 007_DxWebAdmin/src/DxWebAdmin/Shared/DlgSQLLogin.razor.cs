@@ -103,7 +103,7 @@ namespace DxWebAdmin.Shared
 
             DxComMessage cmd = new DxComMessage();
             cmd.Action = "set-sqlcred";
-            cmd.Params.Add(InstanceID);
+            cmd.Params.Add(App.Serv.cInstances[InstanceID].ID); // VHOST\INSTANCE
             cmd.Params.Add(SQLLogin);
             cmd.Params.Add(passwrd);
             DxComMessage resp = await App.Serv.ExecuteCommandAsync(cmd);
