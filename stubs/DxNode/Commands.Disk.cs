@@ -245,9 +245,10 @@ static partial class Commands
 
     static string SetMountpoint(Session s, List<string> p)
     {
-        var mount = Arg(p, 1);
-        if (!mount.StartsWith('/') && !(mount.Length == 2 && char.IsLetter(mount[0]) && mount[1] == ':'))
-            throw Fail($"'{mount}' is not an absolute path or a drive letter.");
+        var mount = Arg(p, 1); // the web admin sends its paths joined by '|', a drive as its root (E:\)
+        foreach (var m in mount.Split('|'))
+            if (!m.StartsWith('/') && !((m.Length == 2 || m.Length == 3 && m[2] == '\\') && char.IsLetter(m[0]) && m[1] == ':'))
+                throw Fail($"'{m}' is not an absolute path or a drive letter.");
         return ForVolume(s, Arg(p, 0), v => v.SetAttribute("mountpoint", mount), $"Volume '{Arg(p, 0)}' is mounted at {mount}.");
     }
 
