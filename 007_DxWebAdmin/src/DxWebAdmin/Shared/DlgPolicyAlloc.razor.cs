@@ -677,6 +677,7 @@ namespace DxWebAdmin.Shared
             {
                 HideModal();
                 App.AddNotification(statusMessage, "Policy Maintenance", NotificationList.Severity.Success);
+                App.Serv.UpdateParent();
             }
             else
             {

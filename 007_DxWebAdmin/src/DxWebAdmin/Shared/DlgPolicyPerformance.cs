@@ -238,8 +238,8 @@ namespace DxWebAdmin.Shared
 				if(bNew) {
 					__builder2.OpenElement(131, "select");
 					__builder2.AddAttribute(132, "TValue", "string");
-					__builder2.AddAttribute(133, "SelectedValue", counterItem);
-					__builder2.AddAttribute(134, "SelectedValueChanged", (Action<string>)CounterChanged);
+					__builder2.AddAttribute(133, "value", counterItem);
+					__builder2.AddAttribute(134, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, e => CounterChanged(e.Value?.ToString() ?? "")));
 					__builder2.OpenElement(135, "option");
 					__builder2.AddAttribute(136, "value", "");
 					__builder2.CloseElement();
@@ -552,6 +552,7 @@ namespace DxWebAdmin.Shared
 			} else {
 				App.AddNotification($"{msg.Action} completed successfully.", "Policy Maintenance", NotificationList.Severity.Success);
 				HideModal();
+				App.Serv.UpdateParent();
 			}
 		}catch(Exception e) {
 			App.WriteError(e, msg.Action);
