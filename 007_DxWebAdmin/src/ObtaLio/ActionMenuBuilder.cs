@@ -825,7 +825,7 @@ namespace ObtaLio
                     menu.Add(new CurtainMenu.Entry()
                     {
                         text = $"Manage License",
-                        onclick = () => App.AddComponent(typeof(DlgManualActivation), "ManualActivate", new Dictionary<string, string>(), "targetNode", name),
+                        onclick = () => App.AddComponent(typeof(DlgManualActivation), "ManualActivate", new Dictionary<string, string>() { [name] = "" }, "targetNode", name),
                     });
                     menu.Add(new CurtainMenu.Entry()
                     {
