@@ -45,7 +45,7 @@ static class Forward
         "update-share", "add-service-registry", "remove-service-registry", "add-docker", "add-service", "add-share"];
     static readonly HashSet<string> _both = ["freeze-node", "unfreeze-node", "cluster-enable-node", "cluster-disable-node"];
 
-    static readonly HashSet<string> _cluster = ["export-cluster-members", "remove-cluster-members", "set-cluster-member-addresses", "get-alerts"];
+    static readonly HashSet<string> _cluster = ["export-cluster-members", "remove-cluster-members", "set-cluster-member-addresses", "set-cluster-members", "get-alerts"];
 
     static string Arg(List<string> p, int i) => i < p.Count ? p[i] : "";
 
