@@ -543,7 +543,7 @@ namespace Cluster
 
             protected override void StateChanged(bool deactivated_context) => manager.OnDtlsCompleted(this, false);
 
-            protected override void StatusHandler(DxComMessage msg, bool from_server_assoc) => manager.ProcessPacket(msg, this, !from_server_assoc);
+            protected override void StatusHandler(DxComMessage msg, bool from_server_assoc) => manager.ProcessPacket(msg, this, from_server_assoc);
 
             protected override void Removed() => manager.DropPeer(this);
         }
