@@ -56,19 +56,9 @@ static class WebAdmin
         var buf = new byte[64 * 1024];
         while (ws.State == WebSocketState.Open)
         {
-            int len = 0;
-            WebSocketReceiveResult r;
-            do
-            {
-                if (len == buf.Length)
-                    Array.Resize(ref buf, buf.Length * 2);
-                r = await ws.ReceiveAsync(new ArraySegment<byte>(buf, len, buf.Length - len), CancellationToken.None);
-                len += r.Count;
-            } while (!r.EndOfMessage);
-            if (r.MessageType == WebSocketMessageType.Close)
+            var msg = await DxComMessage.ReceiveAsync(ws, buf);
+            if (msg == null)
                 break;
-            var msg = new DxComMessage();
-            msg.Decode(buf, len);
             if (!msg.IsCommand)
                 continue;
             var response = msg.CreateResponse();

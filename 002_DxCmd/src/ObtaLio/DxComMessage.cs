@@ -375,6 +375,25 @@ namespace ObtaLio
 			}
 		}
 
+		/// <summary>Reads one WebSocket message, which carries one DxCom frame; null when the socket closes.</summary>
+		internal static async System.Threading.Tasks.Task<DxComMessage> ReceiveAsync(System.Net.WebSockets.WebSocket ws, byte[] buf)
+		{
+			int len = 0;
+			System.Net.WebSockets.WebSocketReceiveResult r;
+			do
+			{
+				if (len == buf.Length)
+					Array.Resize(ref buf, buf.Length * 2);
+				r = await ws.ReceiveAsync(new ArraySegment<byte>(buf, len, buf.Length - len), System.Threading.CancellationToken.None);
+				len += r.Count;
+			} while (!r.EndOfMessage);
+			if (r.MessageType == System.Net.WebSockets.WebSocketMessageType.Close)
+				return null;
+			var m = new DxComMessage();
+			m.Decode(buf, len);
+			return m;
+		}
+
 		internal int Decode(byte[] buf, int bufLen = -1, int offset = 0, DxComCipher cipher = null)
 		{
 			if (bufLen < 0)

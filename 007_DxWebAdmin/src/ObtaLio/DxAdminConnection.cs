@@ -114,19 +114,9 @@ namespace ObtaLio
             {
                 while (ws.State == WebSocketState.Open)
                 {
-                    int len = 0;
-                    WebSocketReceiveResult r;
-                    do
-                    {
-                        if (len == buf.Length)
-                            Array.Resize(ref buf, buf.Length * 2);
-                        r = await ws.ReceiveAsync(new ArraySegment<byte>(buf, len, buf.Length - len), CancellationToken.None);
-                        len += r.Count;
-                    } while (!r.EndOfMessage);
-                    if (r.MessageType == WebSocketMessageType.Close)
+                    var m = await DxComMessage.ReceiveAsync(ws, buf);
+                    if (m == null)
                         break;
-                    var m = new DxComMessage();
-                    m.Decode(buf, len);
                     Dispatch(m);
                 }
             }
