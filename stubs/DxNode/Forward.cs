@@ -42,7 +42,8 @@ static class Forward
     static readonly string[] _same = ["add-vhost", "remove-vhost", "update-vhost", "update-vhost-vips", "set-vhost-priority",
         "set-failback", "set-vhost-ilbports", "add-node", "remove-node", "start-node", "stop-node", "add-ip", "remove-ip",
         "enable-node", "disable-node", "freeze-node", "unfreeze-node", "freeze-vhost", "unfreeze-vhost", "set-docker-image",
-        "update-share", "add-service-registry", "remove-service-registry", "add-docker", "add-service", "add-share"];
+        "update-share", "add-service-registry", "remove-service-registry", "add-docker", "add-service", "add-share",
+        "start-docker", "stop-docker", "remove-docker", "start-service", "stop-service", "remove-service", "remove-share", "vhost-get-services"];
     static readonly HashSet<string> _both = ["freeze-node", "unfreeze-node", "cluster-enable-node", "cluster-disable-node"];
 
     static readonly HashSet<string> _cluster = ["export-cluster-members", "remove-cluster-members", "set-cluster-member-addresses", "set-cluster-members", "get-alerts"];

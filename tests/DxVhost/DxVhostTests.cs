@@ -207,6 +207,23 @@ public class DxVhostTests : IDisposable
     }
 
     [Fact]
+    public void DockerOfAStartedVhostIsStoppedStartedAndDeleted()
+    {
+        Docker("pull", "nginx");
+        Ok("AddVhost completed", "vhost", "add", "-V", "vh1", "-m", "node1");
+        Ok("Add docker completed with status 0", "vhost", "docker", "create", "-n", "web", "-V", "vh1", "--image", "nginx", "--", "-p", "8080:80");
+        Ok("StartNode completed with status 0", "vhost", "start", "-V", "vh1", "-m", "node1", "-y");
+        Ok("StopDocker completed with status 0", "vhost", "docker", "stop", "-n", "web", "-V", "vh1");
+        Assert.Equal("", Docker("ps", "-a"));
+        Ok("StartDocker completed with status 0", "vhost", "docker", "start", "-n", "web", "-V", "vh1");
+        Assert.Contains("WEB nginx running", Docker("ps"));
+        Assert.Equal("docker nope does not exist in vhost VH1", Send("stop-docker", "VH1", "nope").Params[0]);
+        Ok("RemoveDocker completed with status 0", "vhost", "docker", "delete", "-n", "web", "-V", "vh1");
+        Assert.Equal("", Docker("ps", "-a"));
+        Assert.Null(Vhost("VH1").SelectSingleNode("docker"));
+    }
+
+    [Fact]
     public void FileShareIsConfiguredAndItsCreationIsNotSupported()
     {
         Ok("AddVhost completed", "vhost", "add", "-V", "vh1", "-m", "node1");

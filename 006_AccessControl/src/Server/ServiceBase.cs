@@ -337,7 +337,7 @@ namespace Server
                 a(0, "Configuration changed{0}", notifyArgs == null ? "" : ": " + string.Join(",", notifyArgs));
         }
 
-        /// <summary>Edits this application's element of its vhost under the file lock (Add makes it).</summary>
+        /// <summary>Edits this application's element of its vhost under the file lock (Add makes it, Remove takes it out after the callback).</summary>
         protected void editConfig(EditAction action, EditCallback callback, bool notify)
         {
             using (var file = new XmlConfigWriterHandle(bgg, false, 30000))
@@ -359,10 +359,9 @@ namespace Server
                 }
                 else if (element == null)
                     throw new ResourceException(1, "{0} {1} does not exist in vhost {2}", kind.Element, GetName(), bgf);
+                callback(element);
                 if (action == EditAction.Remove)
                     vhost.RemoveChild(element);
-                else
-                    callback(element);
                 A(file, doc, notify);
             }
         }
@@ -456,6 +455,19 @@ namespace Server
             LoadParameters(rest, new List<byte[]>());
             Add();
             a(k(), new[] { string.Format("Add {0} completed with status {1}", kind.Element, k()) });
+        }
+
+        /// <summary>start-/stop-/remove-&lt;service type&gt;: VHOST NAME loads the application from its vhost (remove: takes it out)
+        /// and, where the vhost is active on this node, runs the step on it.</summary>
+        protected void RunCommand(IList<string> args, EditAction action, Action step, string name)
+        {
+            A(args, 2);
+            C(args[0]);
+            SetName(args[1]);
+            editConfig(action, LoadFromXml, action == EditAction.Remove);
+            if (!isPassive)
+                step();
+            a(k(), new[] { string.Format("{0} completed with status {1}", name, k()) });
         }
 
         protected virtual void LoadArguments(IList<string> args, IList<byte[]> data)

@@ -183,6 +183,15 @@ namespace VhostManagement {
             }
         }
 
+        [Command("start-docker")]
+        internal void StartDockerCommand(IList<string> args) => RunCommand(args, EditAction.Edit, StartDocker, "StartDocker");
+
+        [Command("stop-docker")]
+        internal void StopDockerCommand(IList<string> args) => RunCommand(args, EditAction.Edit, StopDocker, "StopDocker");
+
+        [Command("remove-docker")]
+        internal void RemoveDockerCommand(IList<string> args) => RunCommand(args, EditAction.Remove, Devirtualize, "RemoveDocker");
+
         public void Reactivate() => ReactivateInstance();
 
         /// <summary>

@@ -244,6 +244,11 @@ namespace VhostManagement {
             IncVersion(GetStatus(), string.Format("UpdateShare completed with status {0}", GetStatus()));
         }
 
+        /// <summary>remove-share VHOST NAME: takes the share out of its vhost; where the vhost is active, reverts the share.</summary>
+        [Command("remove-share")]
+        internal void RemoveShareCommand(IList<string> args) =>
+            RunCommand(args, EditAction.Remove, () => { ThrowNotSupported(); RevertFriendlyShare(); }, "RemoveShare");
+
         /// <summary>
         /// Resets and configures local FileShare configuration
         /// </summary>

@@ -313,6 +313,27 @@ namespace VhostManagement
 
 		public void ForwardBaseRefresh() { base.Refresh(); }
 
+		[Command("start-service")]
+		internal void StartServiceCommand(IList<string> paramValues) => RunCommand(paramValues, EditAction.Edit, StartService, "StartService");
+
+		[Command("stop-service")]
+		internal void StopServiceCommand(IList<string> paramValues) => RunCommand(paramValues, EditAction.Edit, StopService, "StopService");
+
+		[Command("remove-service")]
+		internal void RemoveServiceCommand(IList<string> paramValues) => RunCommand(paramValues, EditAction.Remove, RemoveService, "RemoveService");
+
+		/// <summary>vhost-get-services VHOST: this node's service units, as &lt;services&gt;&lt;service name="..."/&gt;...</summary>
+		[Command("vhost-get-services")]
+		internal void GetServicesCommand(IList<string> paramValues)
+		{
+			checkParameters(paramValues, 1);
+			var doc = new XmlDocument();
+			var services = doc.AppendChild(doc.CreateElement("services"));
+			foreach (var unit in SystemdUnit.EnumerateServices())
+				((XmlElement)services.AppendChild(doc.CreateElement("service"))).SetAttribute("name", unit.Name);
+			logEx(0, new[] { doc.OuterXml });
+		}
+
 		[Command("add-service-registry")]
 		internal void AddServiceRegistry(IList<string> paramValues)
 		{
