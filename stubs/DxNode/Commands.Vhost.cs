@@ -1,8 +1,9 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the commands of dxcli's vhost group that the
 // management node answers itself, over the <vhost> records of DxVhost.xml (DxVhostInfo): get, start/stop on a member,
-// scripts and descriptions, availability groups (<ags>), disk groups and SQL Server instances (<instance>). The
-// commands that dxvhost's VhostWorker, DockerResource, FileShareResource and VirtualHostService handle (add-vhost,
-// add-node, freeze-vhost, set-docker-image, update-share, add-service-registry, …) are not answered here.
+// scripts, descriptions and dependencies, docker and service details, availability groups (<ags>), disk groups and SQL
+// Server instances (<instance>). The commands that dxvhost's VhostWorker, DockerResource, FileShareResource and
+// VirtualHostService handle (add-vhost, add-node, freeze-vhost, set-docker-image, update-share, add-service-registry, …)
+// are not answered here.
 // SQL Server itself is not reached: replica roles, databases and certificates stay what the commands record.
 using System.Xml;
 using ObtaLio;
@@ -21,6 +22,9 @@ static partial class Commands
         ["set-script-embedded"] = (s, p) => SetScript(s, Arg(p, 0), Arg(p, 1), Arg(p, 5), Arg(p, 4), ("content", Arg(p, 2)), ("extension", Arg(p, 3))),
         ["remove-script"] = (s, p) => SetScript(s, Arg(p, 0), Arg(p, 1), Arg(p, 3), Arg(p, 2)),
         ["set-description"] = SetDescription,
+        ["set-depends"] = SetDepends,
+        ["get-docker-detail"] = (s, p) => AppDetail<DxVhostInfo.DockerRecord>(s, p),
+        ["get-service-detail"] = (s, p) => AppDetail<DxVhostInfo.ServiceRecord>(s, p),
         // availability groups: VHOST AG …; a member is NODE|INSTANCE|LOGIN|PASSWORD|[ADDRESS:]PORT|MODE[|TUNNELPORT]
         ["add-ags"] = (s, p) => AddAgs(s, p, p.Count - 1),
         ["attach-ags"] = (s, p) => AddAgs(s, p, p.Count),
@@ -126,19 +130,45 @@ static partial class Commands
         return $"The {type} script of {name} is set.";
     }
 
-    // VHOST APP-IDENTITY DESCRIPTION
-    static string SetDescription(Session s, List<string> p)
+    // VHOST APP-IDENTITY (TYPE:NAME): the application's element
+    static XmlElement App(Session s, List<string> p)
     {
         var id = Arg(p, 1).Split(':', 2);
         var prefix = new Dictionary<string, string> { ["SQL"] = "instance", ["AGS"] = "ags", ["SVC"] = "service", ["DCK"] = "docker", ["VFS"] = "fileshare" };
         var app = id.Length == 2 && prefix.TryGetValue(id[0], out var element) ? FindChild(Vhost(s, Arg(p, 0)), element, id[1]) : null;
-        if (app == null)
-            throw Fail($"No application '{Arg(p, 1)}' in {Arg(p, 0)}.");
+        return app ?? throw Fail($"No application '{Arg(p, 1)}' in {Arg(p, 0)}.");
+    }
+
+    // VHOST APP-IDENTITY DESCRIPTION
+    static string SetDescription(Session s, List<string> p)
+    {
+        var app = App(s, p);
         if (string.IsNullOrWhiteSpace(Arg(p, 2)))
             app.RemoveAttribute("description");
         else
             app.SetAttribute("description", Arg(p, 2));
         return $"The description of {Arg(p, 1)} is set.";
+    }
+
+    // VHOST APP-IDENTITY DEPENDS: the applications (TYPE:NAME,…) it starts after, each written as the record model writes
+    // it (DxVhostInfo.ApplicationRecord's depends attribute); none clears them.
+    static string SetDepends(Session s, List<string> p)
+    {
+        var app = App(s, p);
+        var depends = Arg(p, 2).Split(',', StringSplitOptions.RemoveEmptyEntries);
+        if (depends.Length == 0)
+            app.RemoveAttribute("depends");
+        else
+            app.SetAttribute("depends", string.Join(",", depends.Select(XmlConvert.EncodeName)));
+        return $"The dependencies of {Arg(p, 1)} are set.";
+    }
+
+    // VHOST NAME: an application's record, as get-instance-detail writes an instance's
+    static string AppDetail<T>(Session s, List<string> p) where T : DxVhostInfo.ApplicationRecord
+    {
+        var info = s.State.VhostInfo;
+        return VhostRecord(info, Arg(p, 0)).TryGetApplication<T>(Arg(p, 1), out var app) ? Write(w => info.WriteRecordToXml(w, app, null))
+            : throw Fail($"No application '{Arg(p, 1)}' in {Arg(p, 0)}.");
     }
 
     static XmlElement Ags(Session s, List<string> p) =>
