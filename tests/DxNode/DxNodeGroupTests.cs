@@ -33,6 +33,19 @@ public class DxNodeGroupTests : DxNodeRun
         Refused("VH1 is not running", "vhost", "stop", "VH1", "-y");
     }
 
+    // A docker option stored encrypted whose value does not decrypt here is left out and the rest of the vhost is read
+    // (the reader stayed on the option and read it again forever); a node of its own, as the hang would stop this one.
+    [Fact]
+    public void DockerOptionThatDoesNotDecryptIsLeftOut()
+    {
+        using var node = new DxNodeRun(null, "node1", [], ("DxVhost.xml", "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes>" +
+            "<docker name=\"WEB\" image=\"nginx\"><param name=\"-p\" value=\"8080:80\" encrypted=\"True\" /></docker></vhost></vhosts></rss>"));
+        node.Login();
+        var get = Task.Run(() => node.Run("vhost", "get", "-V", "VH1", "-o", "xml"));
+        Assert.True(get.Wait(TimeSpan.FromSeconds(30)), "vhost get did not end");
+        Assert.Contains("<docker name=\"WEB\"", get.Result.output);
+    }
+
     [Fact]
     public void DisksVolumesAndDiskGroupsAreReadBack()
     {

@@ -440,6 +440,7 @@ namespace ObtaLio {
                                 Common.Decrypt(v);
                             }
                             catch {
+                                xr.Skip();
                                 return true;
                             }
                         }
