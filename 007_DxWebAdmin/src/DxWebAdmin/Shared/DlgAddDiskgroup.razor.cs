@@ -91,6 +91,8 @@ namespace DxWebAdmin.Shared
         {
             try
             {
+                if (App.ServerConn.DxStor.doc.DocumentElement == null) // the storage page loads it; this dialog opens from a vhost
+                    await DxWebAdmin.Pages.StorTree.Load();
                 //Map volume ids to mount points
                 foreach (XmlElement volume in App.ServerConn.DxStor.doc.DocumentElement.SelectNodes("./volumes/volume"))
                 {

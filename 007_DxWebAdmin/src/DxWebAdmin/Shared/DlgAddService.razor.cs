@@ -67,7 +67,7 @@ namespace DxWebAdmin.Shared
             msg.Action = "add-service";
             msg.Params.Add(VhostName);
             msg.Params.Add(newService);
-            msg.Params.Add(ServiceDescription);
+            msg.Params.Add(ServiceDescription ?? "");
             msg.Params.Add(serviceAssumeVHost ? "true" : "false");
             if (String.IsNullOrEmpty(serviceRegKey) == false)
             {

@@ -13,9 +13,9 @@ namespace DxWebAdmin.Shared;
 
 public class DlgDependancies : ComponentBase
 {
-    private IReadOnlyList<string> avail = new List<string>();
+    private string[] avail = Array.Empty<string>();
 
-    private IReadOnlyList<string> sel = new List<string>();
+    private string[] sel = Array.Empty<string>();
 
     private List<string> _items = new List<string>();
 
@@ -100,8 +100,8 @@ public class DlgDependancies : ComponentBase
             __builder2.OpenElement(11, "select");
             __builder2.AddAttribute(12, "TValue", "string");
             __builder2.AddAttribute(13, "Multiple", "true");
-            __builder2.AddAttribute(14, "value", BindConverter.FormatValue<IReadOnlyList<string>>(avail, null));
-            __builder2.AddAttribute(15, "onchange", EventCallback.Factory.CreateBinder<IReadOnlyList<string>>(this, (__value) => avail = __value, avail, (CultureInfo) null));
+            __builder2.AddAttribute(14, "value", BindConverter.FormatValue<string[]>(avail, null));
+            __builder2.AddAttribute(15, "onchange", EventCallback.Factory.CreateBinder<string[]>(this, (__value) => avail = __value, avail, (CultureInfo) null));
             __builder2.SetUpdatesAttributeName("value");
             foreach (string item in _items)
             {
@@ -137,8 +137,8 @@ public class DlgDependancies : ComponentBase
             __builder2.OpenElement(35, "select");
             __builder2.AddAttribute(36, "TValue", "string");
             __builder2.AddAttribute(37, "Multiple", "true");
-            __builder2.AddAttribute(38, "value", BindConverter.FormatValue<IReadOnlyList<string>>(sel, null));
-            __builder2.AddAttribute(39, "onchange", EventCallback.Factory.CreateBinder<IReadOnlyList<string>>(this, (__value) => sel = __value, sel, (CultureInfo) null));
+            __builder2.AddAttribute(38, "value", BindConverter.FormatValue<string[]>(sel, null));
+            __builder2.AddAttribute(39, "onchange", EventCallback.Factory.CreateBinder<string[]>(this, (__value) => sel = __value, sel, (CultureInfo) null));
             __builder2.SetUpdatesAttributeName("value");
             foreach (string item in _selected)
             {
@@ -187,7 +187,7 @@ public class DlgDependancies : ComponentBase
 
     private async void AddSelection()
     {
-        if (avail.Count > 0)
+        if (avail.Length > 0)
         {
             foreach (string item in avail)
             {
@@ -200,7 +200,7 @@ public class DlgDependancies : ComponentBase
 
     private async void RemoveSelection()
     {
-        if (sel.Count > 0)
+        if (sel.Length > 0)
         {
             foreach (string item in sel)
             {
@@ -217,7 +217,7 @@ public class DlgDependancies : ComponentBase
 
     private async void PromoteSelection()
     {
-        if (sel.Count <= 0)
+        if (sel.Length <= 0)
         {
             return;
         }
@@ -233,7 +233,7 @@ public class DlgDependancies : ComponentBase
 
     private async void DemoteSelection()
     {
-        if (sel.Count <= 0 || sel.Count <= 0)
+        if (sel.Length <= 0 || sel.Length <= 0)
         {
             return;
         }
