@@ -112,6 +112,7 @@ namespace ObtaLio
             cNodes = nodes.members.ToDictionary(m => m.name, m => new DxEntity() { Name = m.name, ID = m.name, Type = DxType.cNodes,
                 IPadders = m.address?.Address.ToString() ?? DxClusterInfo.IPListToString(m.all_addrs), Port = m.address?.Port.ToString(), Version = m.version, OS = m.ostype,
                 ClusterCoord = m.coordinator, Status = m.accessible ? DxStatus.Active : DxStatus.Unavailable });
+            await GetNodeVersion();
 
             var doc = await GetXml("get-vhosts");
             var info = config = DxVhostInfo.Load(doc);
@@ -262,7 +263,19 @@ namespace ObtaLio
             return new MarkupString(WebUtility.HtmlEncode(string.Join("\n", r.Params)));
         }
 
-        public void GetNodeVersion() { }
+        /// Each member's operating system and version as the node's details of it give them (get-node-detail-xml: <node os version>).
+        public async Task GetNodeVersion()
+        {
+            foreach (var name in cNodes.Keys.ToList())
+            {
+                var r = await conn.ExecuteCommandAsync(new DxComMessage("get-node-detail-xml") { Params = { name } });
+                if (r.Status != 0 || r.Params.Count == 0)
+                    continue;
+                var doc = new XmlDocument();
+                doc.LoadXml(r.Params[0]);
+                cNodeOSVersion[name] = (doc.DocumentElement.GetAttribute("os"), doc.DocumentElement.GetAttribute("version"));
+            }
+        }
 
         public VhostType GetVhostType(string vhost) { return VhostType.DxEnterprise; }
 
