@@ -62,5 +62,8 @@ public class SystemdServiceUnitTests : IDisposable
         var ex = Assert.Throws<ServiceStartFailureException>(() => bad.StartWithTimeout(10000));
         Assert.Equal(3, ex.Status);
         Assert.Contains("exit-code", ex.Message);
+
+        // dxvhost names a vhost's service upper case: its unit file is found without regard to case
+        Assert.Equal("demo", new SystemdServiceUnit("DEMO").Name);
     }
 }
