@@ -58,12 +58,12 @@ namespace Cluster
         {
             StringBuilder sb = new StringBuilder();
 
-            sb.AppendFormat("Usage: {0} [command] [options]\n", Path.GetFileName(typeof(ServiceRunner).GetTypeInfo().Assembly.Location));
+            sb.AppendFormat("Usage: {0} [command] [options]\n", Path.GetFileName(Assembly.GetEntryAssembly().Location));
 
             if (ShowXmlOption)
-                sb.AppendFormat("\nOr to view result as formatted XML\n\nUsage: {0} [command] [options] | {0} format-xml\n", Path.GetFileName(typeof(ServiceRunner).GetTypeInfo().Assembly.Location));
+                sb.AppendFormat("\nOr to view result as formatted XML\n\nUsage: {0} [command] [options] | {0} format-xml\n", Path.GetFileName(Assembly.GetEntryAssembly().Location));
             if (ShowJsonOption)
-                sb.AppendFormat("\nOr to view result as formatted JSON\n\nUsage: {0} [command] [options] | {0} format-json\n", Path.GetFileName(typeof(ServiceRunner).GetTypeInfo().Assembly.Location));
+                sb.AppendFormat("\nOr to view result as formatted JSON\n\nUsage: {0} [command] [options] | {0} format-json\n", Path.GetFileName(Assembly.GetEntryAssembly().Location));
 
             foreach (var section in Sections)
             {
