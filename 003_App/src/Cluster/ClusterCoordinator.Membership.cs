@@ -1110,7 +1110,7 @@ namespace Cluster {
 					}
 
 					if (ownsCluster)
-						PublishConfig(requested);
+						PublishConfig(requested, current);
 
 					if (!skipValidation) {
 						List<string> failures = new List<string>();
@@ -1140,7 +1140,7 @@ namespace Cluster {
 							}
 
 							if (ownsCluster)
-								PublishConfig(current);
+								PublishConfig(current, requested);
 
 							throw new ClusterException("Failed to bind: {0}", string.Join(", ", failures));
 						}

@@ -129,14 +129,15 @@ namespace Cluster
         }
 
         /// <summary>
-        /// The coordinator sends the member list to the other nodes (set-cluster-members to their DxCom listener).
+        /// The coordinator sends the member list to the other nodes (set-cluster-members to their DxCom listener), and
+        /// to those of the previous list that it leaves out, which then leave the cluster.
         /// </summary>
-        void PublishConfig(ClusterConfig config)
+        void PublishConfig(ClusterConfig config, ClusterConfig previous)
         {
             if (!isCoordinator)
                 return;
             string xml = config.ToString();
-            foreach (ClusterConfig.NodeEntry node in config.Nodes.Where(n => n.Name != localName))
+            foreach (ClusterConfig.NodeEntry node in config.Nodes.Concat(previous.Nodes.Where(p => !config.TryGetNode(p.Name, out _))).Where(n => n.Name != localName))
             {
                 ClusterNode target = GetListeners(config, node, null).FirstOrDefault();
                 if (target == null)
