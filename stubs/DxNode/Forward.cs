@@ -9,7 +9,8 @@
 // the node's own checks, and the new list goes to dxcluster as set-cluster-members (the <nodes> list, as the web admin
 // sends it; the coordinator passes it on to the other nodes); get-alerts goes as it is. The node then reads
 // DxCluster.xml as dxcluster saved it. A node added takes the name and address that dxcli's target gives: this
-// stand-in does not reach the new node's management service, so its passkey is not checked there.
+// stand-in does not reach the new node's management service, so its passkey is not checked there. The node keeps a
+// connection to dxcluster open for the alerts that it sends its clients, which go to the signed-in web admins.
 using System.Net;
 using System.Net.Sockets;
 using ObtaLio;
@@ -112,4 +113,20 @@ static class Forward
         }
         return answers;
     }
+
+    /// <summary>The node's own connection to dxcluster, kept open (again after it drops): the alert changes that dxcluster
+    /// sends its clients (Status messages "alert") go to the handler.</summary>
+    public static void Listen(Action<DxComMessage> alert) => new Thread(() =>
+    {
+        for (;; Thread.Sleep(1000))
+            try
+            {
+                using var sock = new Socket(Cluster.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                sock.Connect(Cluster);
+                var ep = new DxComSocketEndpoint(sock);
+                ep.StatusMessageReceived += (msg, _) => { if (msg.Action == "alert") alert(msg); };
+                ep.SyncReceiveLoop();
+            }
+            catch (Exception) { } // dxcluster not (yet) listening
+    }) { IsBackground = true }.Start();
 }

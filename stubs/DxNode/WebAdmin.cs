@@ -1,6 +1,7 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the web admin's side of the node. Kestrel on
 // 127.0.0.1 serves the published DxWebAdmin (its wwwroot; page addresses fall back to index.html) and a WebSocket at
-// /ws carrying DxCom messages, one frame per binary message, to the same command table that dxcli reaches.
+// /ws carrying DxCom messages, one frame per binary message, to the same command table that dxcli reaches; with
+// --cluster, the alert changes that dxcluster sends go to the signed-in web admins (Forward.Listen).
 // Settings: --web-port/DXNODE_WEB_PORT (0 picks a free port; no web admin when unset), --webroot/DXNODE_WEBROOT (the
 // published wwwroot, ./wwwroot).
 using System.Net;
@@ -48,12 +49,37 @@ static class WebAdmin
         app.Lifetime.ApplicationStopping.Register(() => Environment.Exit(0)); // SIGTERM ends the node, not only the web host
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
         Console.WriteLine($"DxNode web admin on {address}, serving {webroot}");
+        if (Forward.Cluster != null)
+            Forward.Listen(Alert);
+    }
+
+    static readonly Dictionary<WebSocket, Session> _open = new();
+
+    // An alert change from dxcluster goes to each signed-in web admin, as the Status message it came in.
+    static void Alert(DxComMessage msg)
+    {
+        lock (_open)
+            foreach (var (ws, session) in _open.ToList())
+                if (ws.State != WebSocketState.Open)
+                    _open.Remove(ws); // Serve ended on an error
+                else if (session.User != null)
+                    try { Send(ws, msg); }
+                    catch (Exception) { } // closing
+    }
+
+    // One message at a time on a socket: the answers of Serve and the alerts.
+    static void Send(WebSocket ws, DxComMessage msg)
+    {
+        lock (ws)
+            ws.SendAsync((byte[])msg, WebSocketMessageType.Binary, true, CancellationToken.None).Wait();
     }
 
     // Each command is answered in the order it came, with its XID and the final flag.
     static async Task Serve(Session session, WebSocket ws)
     {
         var buf = new byte[64 * 1024];
+        lock (_open)
+            _open[ws] = session;
         while (ws.State == WebSocketState.Open)
         {
             var msg = await DxComMessage.ReceiveAsync(ws, buf);
@@ -75,7 +101,9 @@ static class WebAdmin
             {
                 (response.Status, response.Params) = (1, [e.Message]);
             }
-            await ws.SendAsync((byte[])response, WebSocketMessageType.Binary, true, CancellationToken.None);
+            Send(ws, response);
         }
+        lock (_open)
+            _open.Remove(ws);
     }
 }

@@ -121,6 +121,9 @@ public class DxClusterTests : IDisposable
     public void AdminClientGetsTheAlertsALocalServiceRaised()
     {
         var (_, ep) = RunNode();
+        using var admin = Connect(ep); // a client of dxcluster is sent each alert change
+        var changes = new System.Collections.Concurrent.BlockingCollection<DxComMessage>();
+        admin.StatusMessageReceived += (msg, _) => changes.Add(msg);
         using var service = Connect(ep);
         service.Submit(new AlertMessage("DiskFull", "node1", "raised", 3, "/var is full", DateTime.Now));
         using var node = new DxNodeRun(_dir, Dns.GetHostName(), ["--cluster", ep.ToString()]);
@@ -134,6 +137,12 @@ public class DxClusterTests : IDisposable
         Assert.Equal("DiskFull", alert.FirstChild.Value);
         Assert.Equal("node1", alert["host"].InnerText);
         Assert.Equal("/var is full", alert["info"].InnerText);
+
+        Assert.True(changes.TryTake(out var raised, 10000));
+        Assert.Equal(("alert", "DiskFull", "3"), (raised.Action, raised.Params[0], raised.Params[3]));
+        service.Close(); // the raiser leaves: its alert is cleared
+        Assert.True(changes.TryTake(out var cleared, 10000));
+        Assert.Equal(("DiskFull", "0"), (cleared.Params[0], cleared.Params[3]));
     }
 
     [Fact]

@@ -85,6 +85,7 @@ namespace ClusterMonitor
                 try
                 {
                     client.StartAsync();
+                    Alerts.SyncPeer(client); // the alerts raised so far, then each change (AlertManager.Broadcast skips unsynced peers)
                 }
                 catch (DxComConnectionLostException)
                 {
