@@ -291,10 +291,11 @@ public class DxClusterTests : IDisposable
         }
         node.Refused("NODE9 is not a member of this cluster", "node", "remove", "node9", "-y");
 
-        // A running member that is removed is told: it leaves, with a standalone configuration under a new cluster id.
+        // A running member that is removed is told: it leaves, with a standalone configuration of itself under a new cluster id.
         string removed = dirs.Keys.Last(n => n != coordinator), other = dirs.Keys.First(n => n != coordinator && n != removed);
         node.Ok("Removed " + removed, "node", "remove", removed.ToLower(), "-y");
         Assert.True(Eventually(() => new[] { coordinator, other }.All(n => Members(dirs[n], new[] { coordinator, other }.Order().ToArray())) &&
+            Members(dirs[removed], removed) &&
             LoadConfig(dirs[removed]).SelectSingleNode("/cluster/clusterid").InnerText != "6f9619ff-8b86-d011-b42d-00c04fc964ff"), string.Join("\n", _output[nodes[removed]].TakeLast(40)));
     }
 

@@ -125,7 +125,7 @@ namespace Cluster
 
         ClusterConfig.NodeEntry FindCoordinatorNode(ClusterConfig config)
         {
-            return config.Nodes.FirstOrDefault(n => n.IsCoordinator) ?? config.Nodes.FirstOrDefault(n => n.Name == localName);
+            return config.Nodes.FirstOrDefault(n => n.Name == localName); // the node this coordinator runs on
         }
 
         /// <summary>
