@@ -125,18 +125,19 @@ namespace Cluster
 
         ClusterConfig.NodeEntry FindCoordinatorNode(ClusterConfig config)
         {
-            return config.Nodes.FirstOrDefault(n => n.IsCoordinator) ?? config.Nodes.FirstOrDefault(n => n.Name == localName);
+            return config.Nodes.FirstOrDefault(n => n.Name == localName); // the node this coordinator runs on
         }
 
         /// <summary>
-        /// The coordinator sends the member list to the other nodes (set-cluster-members to their DxCom listener).
+        /// The coordinator sends the member list to the other nodes (set-cluster-members to their DxCom listener), and
+        /// to those of the previous list that it leaves out, which then leave the cluster.
         /// </summary>
-        void PublishConfig(ClusterConfig config)
+        void PublishConfig(ClusterConfig config, ClusterConfig previous)
         {
             if (!isCoordinator)
                 return;
             string xml = config.ToString();
-            foreach (ClusterConfig.NodeEntry node in config.Nodes.Where(n => n.Name != localName))
+            foreach (ClusterConfig.NodeEntry node in config.Nodes.Concat(previous.Nodes.Where(p => !config.TryGetNode(p.Name, out _))).Where(n => n.Name != localName))
             {
                 ClusterNode target = GetListeners(config, node, null).FirstOrDefault();
                 if (target == null)
