@@ -73,6 +73,15 @@ public class DxNodeGroupTests : DxNodeRun
     }
 
     [Fact]
+    public void AnUpdatedRemoteClientPasswordIsHashedFromItsPlainText()
+    {
+        Ok("Remote client 'bob' is added", "rc", "add", "-n", "bob", "-p", "pw");
+        Ok("Remote client 'bob' is updated", "rc", "update", "-n", "bob", "-p", "pw2");
+        var hash = Run("rc", "get", "-o", "xml").output.Split("pass=\"")[1].Split('"')[0];
+        Assert.Equal(hash, new ObtaLio.PasswordHash("pw2", Convert.FromBase64String(hash.Split('$')[2])).ToString());
+    }
+
+    [Fact]
     public void AuthenticatorsAreKeptAndLookedUp()
     {
         Ok("LDAP authenticator 'admin' is added", "rbac", "auth", "ldap", "add", "--server", "ldap.example.com", "-u", "cn=admin,dc=example,dc=com", "-p", "secret");

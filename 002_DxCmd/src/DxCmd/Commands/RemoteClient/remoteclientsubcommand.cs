@@ -290,7 +290,7 @@ namespace DxCmd.Commands.RemoteClient
                                     {
                                         if(reader.MoveToAttribute("pass") && ObtaLio.PasswordHash.TryParse(reader.Value, out ObtaLio.PasswordHash ph))
                                         {
-                                            argv.Add(!string.IsNullOrEmpty(passwd) ? new ObtaLio.PasswordHash(passwd, null).ToString() : ph.ToString());
+                                            argv.Add(!string.IsNullOrEmpty(passwd) ? new ObtaLio.PasswordHash(Common.Decrypt(passwd), null).ToString() : ph.ToString());
                                         }
                                         else
                                         {
