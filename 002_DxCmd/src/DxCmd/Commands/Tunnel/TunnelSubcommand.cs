@@ -266,7 +266,7 @@ namespace DxCmd.Commands.Tunnel
 
                 var command = new List<string>() { name, tunnel.Enabled.ToString() };
                 command.Add(dest ?? tunnel.dest_node);
-                command.Add(address ?? $"{listens[0]}:{(port == 0 ? listens[1] : port.ToString())}");
+                command.Add($"{address ?? listens[0]}:{(port == 0 ? listens[1] : port.ToString())}");
 
                 var origins = new List<string>();
                 foreach (var o in tunnel.origins)
