@@ -207,6 +207,21 @@ public class DxVhostTests : IDisposable
     }
 
     [Fact]
+    public void EveryDockerOptionIsKeptAndRun()
+    {
+        // each value is sent encrypted; about every other cipher text holds a '+'
+        string[] options = ["-p", "8080:80", .. Enumerable.Range(1, 10).SelectMany(i => new[] { "-e", $"V{i}={i}" })];
+        Docker("pull", "nginx");
+        Ok("AddVhost completed", "vhost", "add", "-V", "vh1", "-m", "node1");
+        Ok("Add docker completed with status 0", ["vhost", "docker", "create", "-n", "web", "-V", "vh1", "--image", "nginx", "--", .. options]);
+        var kept = Vhost("VH1").SelectNodes("docker/param").OfType<XmlElement>()
+            .SelectMany(p => new[] { p.GetAttribute("name"), ObtaLio.Common.Decrypt(p.GetAttribute("value")) });
+        Assert.Equal(options, kept);
+        Ok("StartNode completed with status 0", "vhost", "start", "-V", "vh1", "-m", "node1", "-y");
+        Assert.Contains("WEB nginx running 8080:80", Docker("ps"));
+    }
+
+    [Fact]
     public void FileShareIsConfiguredAndItsCreationIsNotSupported()
     {
         Ok("AddVhost completed", "vhost", "add", "-V", "vh1", "-m", "node1");

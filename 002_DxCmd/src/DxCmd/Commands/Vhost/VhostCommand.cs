@@ -169,7 +169,7 @@ namespace DxCmd.Commands.Vhost
                         if (i < len && !dArgs[i + 1].StartsWith("-"))
                         {
                             // Encrypt the value
-                            runParams.Add(dArgs[i] + "|" + Utils.EncryptPassword(dArgs[i + 1], true) + "|" + true);
+                            runParams.Add(dArgs[i] + "|" + System.Net.WebUtility.UrlEncode(Utils.EncryptPassword(dArgs[i + 1], true)) + "|" + true);
                         }
                         else
                         {
