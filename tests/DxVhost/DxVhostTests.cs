@@ -222,6 +222,18 @@ public class DxVhostTests : IDisposable
     }
 
     [Fact]
+    public void VhostStartChecksItsMemberBeforeItIsSent()
+    {
+        Ok("AddVhost completed", "vhost", "add", "-V", "vh1", "-m", "node1");
+        Refused("'nodex' is not a member of this Vhost", "vhost", "start", "-V", "vh1", "-m", "nodex", "-y");
+        for (var i = 0; i < 3; i++)
+        {
+            var (rc, output) = Run("vhost", "start", "-V", "nope", "-m", "node1", "-y");
+            Assert.True(rc == 1 && output.Contains("Vhost does not exist"), output);
+        }
+    }
+
+    [Fact]
     public void FileShareIsConfiguredAndItsCreationIsNotSupported()
     {
         Ok("AddVhost completed", "vhost", "add", "-V", "vh1", "-m", "node1");

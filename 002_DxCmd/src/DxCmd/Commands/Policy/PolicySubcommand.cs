@@ -244,11 +244,11 @@ namespace DxCmd.Commands.Policy
                 },
                 multi: false, helpText: "The performance threshold that triggers an alert.");
 
-            thresholdOpt.AddValidator(async result =>
+            thresholdOpt.AddValidator(result =>
             {
                 string? guid = result.GetValue(guidOpt);
                 string? counter = result.GetValue(counterOpt);
-                if (counter is null) counter = (await ClusterData.TryGetPolicyRecord(counters.Key, guid))?.Counter;
+                if (counter is null) counter = ClusterData.TryGetPolicyRecord(counters.Key, guid).Result?.Counter;
                 var thresh = result.GetValue(thresholdOpt);
                 if (counter is null || thresh is null) return;
                 bool validity = DxVhostInfo.ValidatePolicyThreshold(counters.Key, counter, thresh);
@@ -283,10 +283,10 @@ namespace DxCmd.Commands.Policy
 
             cmd.AddRange(priorityOpt, scriptOpt, descOpt, emailOpt, disabledOpt);
             
-            cmd.AddValidator(async result =>  // validation to ensure guid checks out
+            cmd.AddValidator(result =>  // validation to ensure guid checks out
             {
                 string? guid = result.GetValue(guidOpt);
-                DxVhostInfo.PolicyRecord? record = await ClusterData.TryGetPolicyRecord(counters.Key, guid);
+                DxVhostInfo.PolicyRecord? record = ClusterData.TryGetPolicyRecord(counters.Key, guid).Result;
                 if (record is null && action.Equals("update"))
                 {
                     result.ErrorMessage = $"Could not retrieve policy information using ID {guid}"; return;

@@ -45,7 +45,7 @@ internal class MemberSubcommand : Subcommand
 
 		if (action.Equals("add"))
 		{
-			membersOpt.AddValidator(async result =>
+			membersOpt.AddValidator(result =>
 			{
 				var members = result.GetValue(membersOpt);
 				var name = result.GetValue(nameOpt);
@@ -57,9 +57,9 @@ internal class MemberSubcommand : Subcommand
 				ObtaLio.DxClusterInfo clusterInfo;
 				try
 				{
-					rec = await ClusterData.GetVhostRecord(name);
-					vhostInfo = await ClusterData.Vhosts;
-					clusterInfo = await ClusterData.Cluster;
+					rec = ClusterData.GetVhostRecord(name).Result;
+					vhostInfo = ClusterData.Vhosts.Result;
+					clusterInfo = ClusterData.Cluster.Result;
 				}
 				catch
 				{

@@ -182,16 +182,15 @@ internal class VhostSubcommand : Subcommand
         portOpt.FromRange(1, 65535);
         portOpt.AllowZeroArity();
 
-        memberOpt.AddValidator(async result =>
+        memberOpt.AddValidator(result =>
         {
             var members = result.GetValue(memberOpt);
             var vhostName = result.GetValue(nameOpt);
 
-            if (members is null || string.IsNullOrEmpty(vhostName))
+            if (members is null || string.IsNullOrEmpty(vhostName) || !ClusterData.Vhosts.Result.TryGetVhost(vhostName, out var record))
             {
                 return;
             }
-            var record = await ClusterData.GetVhostRecord(vhostName);
             foreach (var member in members)
             {
                 if (!record.Members.Any(m => m.Id.Equals(member, StringComparison.OrdinalIgnoreCase)))
@@ -335,17 +334,16 @@ internal class VhostSubcommand : Subcommand
         memberOpt.EnableDxCompletions();
         memberOpt.IsRequired = true;
 
-        memberOpt.AddValidator(async result =>
+        memberOpt.AddValidator(result =>
         {
             var member = result.GetValue(memberOpt);
             var vhostName = result.GetValue(nameOpt);
 
-            if (string.IsNullOrEmpty(member) || string.IsNullOrEmpty(vhostName))
+            if (string.IsNullOrEmpty(member) || string.IsNullOrEmpty(vhostName) || !ClusterData.Vhosts.Result.TryGetVhost(vhostName, out var record))
             {
                 return;
             }
 
-            var record = await ClusterData.GetVhostRecord(vhostName);
             if (!record.Members.Any(m => m.Id.Equals(member, StringComparison.OrdinalIgnoreCase)))
             {
                 result.ErrorMessage = $"'{member}' is not a member of this {(record.SuperGroup ? "ex" : "")}{Context.Keyword.Vhost}. Must be any of:";
