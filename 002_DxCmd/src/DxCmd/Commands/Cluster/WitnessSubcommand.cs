@@ -95,7 +95,9 @@ namespace DxCmd.Commands.Cluster
                             foreach (var i in witness_paths.Split(' '))
                                 paths.Add(i);
 
-                        if (cmd.Name == Remove().Name && !paths.Remove(path))
+                        // the password is encrypted anew each time: compare what it decrypts to
+                        string Plain(string w) => string.Join("|", w.Split('|').Select(Utils.DecryptPassword));
+                        if (cmd.Name == Remove().Name && paths.RemoveAll(p => Plain(p) == Plain(path)) == 0)
                         {
                             Utils.WriteError("Could not find the given witness configuration '" + path + "'.");
                             return 1;
