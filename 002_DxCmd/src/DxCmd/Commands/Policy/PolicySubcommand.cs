@@ -237,7 +237,14 @@ namespace DxCmd.Commands.Policy
                             return thresh;
                         case var c when c.Contains("disk") || c.Contains("network"):
                         case var c2 when (c2.Contains("memory") || c2.Contains("working-set")) && !thresh.Contains("%"):
-                            return new ByteSize(thresh).ConvertAndRound(counter.Contains("memory") ? ByteSize.SizeUnit.MB : ByteSize.SizeUnit.GB).ToString();
+                            try
+                            {
+                                return new ByteSize(thresh).ConvertAndRound(counter.Contains("memory") ? ByteSize.SizeUnit.MB : ByteSize.SizeUnit.GB).ToString();
+                            }
+                            catch (FormatException)
+                            {
+                                return thresh; // not a size: the validator below refuses it
+                            }
                         default:
                             return thresh;
                     }
