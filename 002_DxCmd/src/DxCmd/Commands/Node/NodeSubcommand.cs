@@ -188,7 +188,7 @@ namespace DxCmd.Commands.Node
               new String[] { "import-cluster-members", "join-cluster-ex", "join-cluster", "join-gateway-group", "join-gateway-group-ex" });
 
             var pkOpt = new DxOption<string>(ParameterType.Passkey, 
-              ar => Utils.EncryptPassword(ar), false, $"The passkey or OTPK for the {Context.Keyword.Cluster}.") { IsRequired = true };
+              ar => Utils.EncryptPassword(ar, false), false, $"The passkey or OTPK for the {Context.Keyword.Cluster}.") { IsRequired = true };
 
             var targetOpt = new DxOption<string>(ParameterType.Target, $"The IP address or hostname of any" +
               $" {ParameterType.Node.ToHelpString()} in the target {Context.Keyword.Cluster}.");
