@@ -303,5 +303,5 @@ class LicenseSubcommand : Subcommand
 
 	[Products(Product.DxEnterprise | Product.DxOdyssey)]
 	private static DxCommand List() => new DxCommand("list", $"List the licenses for all {Context.Keyword.Node}s in the {Context.Keyword.Cluster}.",
-		"cluster-get-licenses", hidden: true, formats: Utils.GetAllFormats());
+		"cluster-get-licenses", hidden: true, formats: Utils.GetAllFormats(), isDefault: true);
 }

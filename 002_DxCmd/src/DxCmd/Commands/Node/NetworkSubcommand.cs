@@ -27,7 +27,7 @@ class NetworkSubcommand : Subcommand
 
 	[Products(Product.All)]
 	private static DxCommand List() => new DxCommand("list", $"List all available network interfaces for all {Context.Keyword.Node}s.",
-		new[] { "get-interfaces" }, hidden: true, formats: Utils.GetAllFormats());
+		new[] { "get-interfaces" }, hidden: true, formats: Utils.GetAllFormats(), isDefault: true);
 
 	[Products(Product.All)]
 	private static DxCommand Set()
