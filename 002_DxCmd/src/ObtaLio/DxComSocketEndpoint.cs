@@ -27,7 +27,7 @@ public class DxComSecurityException : Exception
    * <summary>Constructor.  Include a description of the security failure</summary>
    * <param name="description">Description of the failiure.</param>
    */
-  public DxComSecurityException(string description)
+  public DxComSecurityException(string description) : base(description)
   {
     Description = description;
   }
