@@ -164,7 +164,7 @@ public static class Utils
       }
     } catch (Exception e) {
       WriteError(msg);
-      WriteError(e);
+      if (msg.Status == 0) WriteError(e);
       return msg.Status == 0 ? 1 : msg.Status;
     }
 
