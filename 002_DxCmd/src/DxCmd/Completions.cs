@@ -560,7 +560,7 @@ namespace DxCmd
                 AddCompletion(ParameterType.DiskLabel, disk.ID, $"hidden={hide}|{detail}");
                 if (hide)
                 {
-                    AddCompletion(ParameterType.DiskLabel, disk.Label, $"hidden={hide}|{detail}", disk.ID);
+                    AddCompletion(ParameterType.DiskLabel, disk.Label, detail, disk.ID);
                 }
             }
 
@@ -568,6 +568,10 @@ namespace DxCmd
             {
                 string detail = $"managed={volume.Managed}";
                 AddCompletion(ParameterType.Volume, volume.ID, detail, volume.Label);
+                if (!string.IsNullOrEmpty(volume.Label))
+                {
+                    AddCompletion(ParameterType.Volume, volume.Label, $"hidden=True|{detail}", volume.ID);
+                }
             }
         }
 

@@ -276,8 +276,8 @@ class DiskSubcommand : Subcommand
 
     static (DxCommand, DxArgument<string>) CreateFilteredDiskArgTuple(string name, string description, string[] dxComCommand, ParameterType obj1, Product[]? appliesTo = null)
     {
-        var (cmd, arg) = Shared.CreateArgTuple(name, description, dxComCommand, obj1);
-        arg.EnableDxCompletions(cluster: true, cache: false, filter: Utils._managedDiskFilter);
+        var (cmd, arg) = Shared.CreateArgTuple(name, description, dxComCommand, obj1, false);
+        arg.EnableDxCompletions(true, cluster: true, cache: false, filter: Utils._managedDiskFilter);
 
         return (cmd, arg);
     }
