@@ -1,7 +1,8 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the vhost commands whose handlers the project
 // holds in dxvhost (006's VhostWorker, DockerResource, FileShareResource, VirtualHostService) go to dxvhost, a local
 // service of the node, over DxCom. --vhost/DXNODE_VHOST (host:port) names it; without it the node answers these itself
-// where it can. dxcli's names for them map to dxvhost's (vhost-update-ex fans out to the five settings it carries).
+// where it can. dxcli's names for them map to dxvhost's (vhost-update-ex fans out to the five settings it carries;
+// cluster-remove-vhost first stops the vhost here, as vhost stop does, so that its applications and addresses go).
 // dxvhost edits DxVhost.xml in the same data folder (its DXE_CONFIG_DIR): the node saves its state before and
 // reloads DxVhost.xml after.
 // --cluster/DXNODE_CLUSTER (host:port) names dxcluster's listener (003's ClusterMonitorService), whose data folder
@@ -27,7 +28,7 @@ static class Forward
     static readonly Dictionary<string, Mapping> _map = new()
     {
         ["cluster-add-vhost"] = Same("add-vhost"),
-        ["cluster-remove-vhost"] = p => [("remove-vhost", p.Take(1).ToList())],
+        ["cluster-remove-vhost"] = p => [("stop-node", p.Take(1).ToList()), ("remove-vhost", p.Take(1).ToList())],
         ["vhost-update-ex"] = p => [("update-vhost", [Arg(p, 0), Arg(p, 2)]), ("update-vhost-vips", [Arg(p, 0), Arg(p, 1)]),
             ("set-failback", [Arg(p, 0), (Arg(p, 3) == "autofailback").ToString()]), ("set-vhost-priority", [Arg(p, 0), Arg(p, 4)]),
             ("set-vhost-ilbports", [Arg(p, 0), Arg(p, 5)])],

@@ -185,12 +185,13 @@ public class DxVhostTests : IDisposable
 
             Ok("FreezeVhost completed with status 0", "vhost", "freeze", "vh1");
             Assert.Equal("NODE1:Frozen", Members(Vhost("VH1")));
+            Refused("Vhost VH1 is frozen", "vhost", "remove", "VH1", "-y");
             Ok("UnfreezeVhost completed with status 0", "vhost", "unfreeze", "vh1");
 
-            Ok("StopNode completed with status 0", "vhost", "stop", "VH1", "-y");
+            Ok("StopNode completed with status 0", "vhost", "remove", "VH1", "-y"); // stopped here, then removed
             Assert.DoesNotContain("198.51.100.10", Exec("ip", "-o", "addr", "show", "dev", "lo"));
             Assert.Equal("", Docker("ps", "-a"));
-            Assert.Equal("NODE1:", Members(Vhost("VH1")));
+            Assert.Null(Vhost("VH1"));
 
             Assert.Equal(0, Send("add-ip", "198.51.100.11").Status);
             Assert.Contains("198.51.100.11/24", Exec("ip", "-o", "addr", "show", "dev", "lo"));

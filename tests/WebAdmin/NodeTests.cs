@@ -25,7 +25,7 @@ public class NodeTests : IDisposable
     {
         File.WriteAllText(Path.Combine(_dir, "DxVhost.xml"),
             "<rss><globalsettings><setting name=\"delay.stopnode\" value=\"0\" /></globalsettings>" +
-            "<vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
+            "<vhosts><vhost name=\"VH1\"><vip /><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
             "<clients><client user=\"alice\" pass=\"x\" /><group name=\"ops\"><members>alice</members></group></clients>" +
             "<addressfilters><filter name=\"F1\"><rule addr=\"10.0.0.0/8\" action=\"accept\" /><default action=\"deny\" /></filter></addressfilters></rss>");
         try

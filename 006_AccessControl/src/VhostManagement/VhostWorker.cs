@@ -1333,6 +1333,8 @@ namespace VhostManagement {
 
             } catch (System.Exception bn) {
                 this.A(bn);
+                this.bgm = 1;
+                this.a(1, new string[] { bn.Message });
 
             } finally {
                 this.A("Flushing ARP cache", 15, 300);
