@@ -1,7 +1,8 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the commands that the dialogs of the web admin's
 // list and details pages send and dxcli does not (DlgPolicyPerformance, DlgDockerImage, DlgFormatVolume, DlgSortList),
-// applied to the same XML state. A member's docker images are <image id name tag created> entries of its node in
-// inventory.xml, as its installed SQL Server instances are; no docker daemon is reached.
+// applied to the same XML state. The docker images are those that this machine's docker lists (`docker images`, as
+// 006's DockerCli.ListImages asks it), answered as <docker id name tag created> entries.
+using System.Diagnostics;
 using System.Xml;
 using ObtaLio;
 using static DxNode.NodeState;
@@ -19,18 +20,8 @@ static partial class Commands
                 w.WriteElementString("counter", c.performance_policy_type);
             w.WriteEndElement();
         }),
-        ["vhost-get-docker-images"] = (s, p) => Write(w =>
-        {
-            w.WriteStartElement("images");
-            foreach (var image in DockerImages(s, Arg(p, 0)))
-            {
-                w.WriteStartElement("docker");
-                foreach (XmlAttribute a in image.Attributes)
-                    w.WriteAttributeString(a.Name, a.Value);
-                w.WriteEndElement();
-            }
-            w.WriteEndElement();
-        }),
+        ["vhost-get-docker-images"] = (s, p) => { Vhost(s, Arg(p, 0)); return DockerImages().OuterXml; },
+        ["cluster-get-docker-images"] = (s, p) => DockerImages().OuterXml,
         ["vhost-set-docker-image"] = SetDockerImage,
         ["volume-get-format-options"] = (s, p) =>
         {
@@ -43,22 +34,29 @@ static partial class Commands
         ["set-cluster-members"] = SetClusterMembers,
     });
 
-    // The images that every member of the vhost has, each once.
-    static IEnumerable<XmlElement> DockerImages(Session s, string vhost)
+    // <images><docker id name tag created /></images>: the images docker lists here.
+    static XmlElement DockerImages()
     {
-        var members = Vhost(s, vhost).SelectNodes("nodes/node/@name").OfType<XmlAttribute>().Select(a => a.Value.ToUpperInvariant()).ToList();
-        var nodes = s.State.Inventory.SelectNodes("/nodes/node").OfType<XmlElement>().Where(n => members.Contains(n.GetAttribute("name"))).ToList();
-        return nodes.SelectMany(n => n.SelectNodes("image").OfType<XmlElement>()).DistinctBy(i => i.GetAttribute("id"))
-            .Where(i => nodes.All(n => n.SelectSingleNode($"image[@id='{i.GetAttribute("id")}']") != null));
+        var psi = new ProcessStartInfo("docker", "images --no-trunc --format \"{{.Repository}}|{{.ID}}|{{.CreatedAt}}|{{.Tag}}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var docker = Process.Start(psi);
+        var lines = docker.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        docker.WaitForExit();
+        if (docker.ExitCode != 0)
+            throw Fail("docker images failed: " + docker.StandardError.ReadToEnd().Trim());
+        var doc = new XmlDocument();
+        var images = doc.AppendChild(doc.CreateElement("images"));
+        foreach (var f in lines.Select(l => l.Split('|', 4)).Where(f => f.Length == 4))
+            images.AppendChild(Element(doc, "docker", ("id", f[1]), ("name", f[0]), ("tag", f[3]), ("created", f[2])));
+        return doc.DocumentElement;
     }
 
-    // VHOST DOCKER NAME@ID: the docker's image, one that the vhost's members have (ID is the start of its id's digest).
+    // VHOST DOCKER NAME@ID: the docker's image, one that docker has (ID is the start of its id's digest).
     static string SetDockerImage(Session s, List<string> p)
     {
         var docker = FindChild(Vhost(s, Arg(p, 0)), "docker", Arg(p, 1)) ?? throw Fail($"No docker '{Arg(p, 1)}' in vhost {Arg(p, 0)}.");
         var (name, id) = (Arg(p, 2).Split('@')[0], Arg(p, 2).Split('@').ElementAtOrDefault(1) ?? "");
-        var image = DockerImages(s, Arg(p, 0)).FirstOrDefault(i => i.GetAttribute("name") == name && id != "" && i.GetAttribute("id").Split(':').Last().StartsWith(id))
-            ?? throw Fail($"The members of vhost {Arg(p, 0)} have no image '{Arg(p, 2)}'.");
+        var image = DockerImages().ChildNodes.OfType<XmlElement>().FirstOrDefault(i => i.GetAttribute("name") == name && id != "" && i.GetAttribute("id").Split(':').Last().StartsWith(id))
+            ?? throw Fail($"Docker has no image '{Arg(p, 2)}'.");
         docker.SetAttribute("image", name + ":" + image.GetAttribute("tag"));
         return $"The image of docker '{Arg(p, 1)}' is {docker.GetAttribute("image")}.";
     }

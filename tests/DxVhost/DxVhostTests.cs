@@ -17,7 +17,7 @@ public class DxVhostTests : IDisposable
     readonly string _nodePort;
     readonly IPEndPoint _vhost;
 
-    static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/bin"));
+    internal static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/bin"));
     string Data => Path.Combine(_dir, "data");
 
     public DxVhostTests()

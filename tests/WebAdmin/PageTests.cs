@@ -20,11 +20,15 @@ public class PageTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "DxVhost.xml"),
             "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><docker name=\"web\" image=\"nginx:1.27\" /></vhost></vhosts></rss>");
         File.WriteAllText(Path.Combine(_dir, "inventory.xml"), "<nodes><node name=\"NODE1\">" +
-            "<disk id=\"vdb\" managed=\"1\" label=\"data\" size=\"10737418240\" />" +
-            "<image id=\"sha256:0123456789abcdef01\" name=\"nginx\" tag=\"1.27\" /><image id=\"sha256:fedcba9876543210fe\" name=\"nginx\" tag=\"1.28\" /></node></nodes>");
+            "<disk id=\"vdb\" managed=\"1\" label=\"data\" size=\"10737418240\" /></node></nodes>");
+        // docker (the stand-in stubs/bin/docker, first on PATH) has two nginx images
+        foreach (var image in new[] { "nginx:1.27", "nginx:1.28" })
+            Process.Start(new ProcessStartInfo(Path.Combine(Tests.DxVhost.DxVhostTests.Stubs, "docker"), ["pull", image]) { Environment = { ["DOCKER_STUB_STATE"] = Path.Combine(_dir, "docker") } })!.WaitForExit();
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DxNode.dll"), "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret" })
             psi.ArgumentList.Add(a);
+        psi.Environment["PATH"] = Tests.DxVhost.DxVhostTests.Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.Environment["DOCKER_STUB_STATE"] = Path.Combine(_dir, "docker");
         _node = Process.Start(psi)!;
         _node.StandardOutput.ReadLine();
         var web = _node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
@@ -70,7 +74,7 @@ public class PageTests : IDisposable
         Shows(page, "Inactive");
     }
 
-    // A docker's details page shows its image; the image dialog offers the members' images and the picked one replaces it.
+    // A docker's details page shows its image; the image dialog offers docker's images and the picked one replaces it.
     [Fact]
     public void DockerDetailsChangeTheImageToOneTheMembersHave()
     {
