@@ -2,6 +2,8 @@
 // <sqlags> of DxVhost.xml (DxVhostInfo.SqlAgRecord): a boosted availability group with one replica per cluster member,
 // each tunnelled from its own port upwards. SQL Server is not reached: a replica's saved endpoint is the member's
 // default mirroring endpoint (port 5022), which revert gives back.
+using System.Net;
+using System.Net.Sockets;
 using ObtaLio;
 using static DxNode.NodeState;
 
@@ -30,13 +32,21 @@ static partial class Commands
         return info.TryGetSqlAg(Arg(p, 2), out var ag) ? (info, ag) : throw Fail($"Availability group '{Arg(p, 2)}' is not boosted.");
     }
 
-    // NODE INSTANCE AG LOGIN PASSWORD FIRST-PORT
+    // NODE INSTANCE AG LOGIN PASSWORD FIRST-PORT; 0: the node picks it, a port free on this machine.
     static string BoostSqlAg(Session s, List<string> p)
     {
         var primary = s.State.Node(Arg(p, 0)).GetAttribute("name");
         if (Arg(p, 3) == "" || Arg(p, 4) == "")
             throw Fail("Boosting needs the SQL Server login and password of the primary replica.");
-        if (!Common.TryParsePort(Arg(p, 5), out var port))
+        int port;
+        if (Arg(p, 5) == "0")
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+        }
+        else if (!Common.TryParsePort(Arg(p, 5), out port))
             throw Fail($"'{Arg(p, 5)}' is not a port.");
         var container = s.State.VhostContainer("sqlags");
         if (FindChild(container, "sqlag", Arg(p, 2)) != null)

@@ -93,5 +93,6 @@ public class DxNodeGroupTests : DxNodeRun
         Refused("is boosted already", ["dxplus", "boost", .. ag, "--port", "7200"]);
         Ok("reverted to its saved endpoints: TCP://NODE1:5022", ["dxplus", "revert", .. ag]);
         Refused("is not boosted", ["dxplus", "get-detail", .. ag]);
+        Ok("AG1 is boosted through 1 tunnel(s) from port", ["dxplus", "boost", .. ag]); // the node picks the port
     }
 }
