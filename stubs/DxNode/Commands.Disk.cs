@@ -14,6 +14,7 @@ static partial class Commands
         ["get-disks"] = GetDisks,
         ["get-cluster-disks"] = ClusterDisks,
         ["get-disk-detail"] = (s, p) => Disk(s, Arg(p, 0), false)[0].OuterXml,
+        ["get-diskinfo"] = DiskInfo,
         ["add-disk"] = AddDisk,
         ["remove-disk"] = RemoveDisk,
         ["update-disk"] = (s, p) => ForDisk(s, Arg(p, 0), d => d.SetAttribute("label", Label(Arg(p, 1))), $"The label of disk '{Arg(p, 0)}' is {Arg(p, 1)}."),
@@ -93,6 +94,24 @@ static partial class Commands
         w.WriteEndElement();
         w.WriteEndElement();
     });
+
+    // DISK [NODE]: what NODE (this node) knows of a managed disk, in the fields of DxDiskTool's device description.
+    static string DiskInfo(Session s, List<string> p)
+    {
+        var node = s.State.Node(Arg(p, 1)).GetAttribute("name");
+        var disk = Disk(s, Arg(p, 0)).FirstOrDefault(d => ((XmlElement)d.ParentNode).GetAttribute("name") == node)
+            ?? throw Fail($"{node} does not see disk '{Arg(p, 0)}'.");
+        return Write(w =>
+        {
+            w.WriteStartElement("disk");
+            w.WriteElementString("DevicePath", "/dev/" + disk.GetAttribute("id"));
+            w.WriteElementString("DeviceNumber", disk.GetAttribute("id"));
+            w.WriteStartElement("reservation");
+            w.WriteElementString("Owner", disk.HasAttribute("owner") ? disk.GetAttribute("owner") : "NONE");
+            w.WriteEndElement();
+            w.WriteEndElement();
+        });
+    }
 
     static string AddDisk(Session s, List<string> p)
     {

@@ -1,8 +1,9 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the commands of dxcli's vhost group that the
 // management node answers itself, over the <vhost> records of DxVhost.xml (DxVhostInfo): get, start/stop on a member,
-// scripts and descriptions, availability groups (<ags>), disk groups and SQL Server instances (<instance>). The
-// commands that dxvhost's VhostWorker, DockerResource, FileShareResource and VirtualHostService handle (add-vhost,
-// add-node, freeze-vhost, set-docker-image, update-share, add-service-registry, …) are not answered here.
+// scripts and descriptions, availability groups (<ags>), disk groups, SQL Server instances (<instance>) and the moves
+// of applications between vhosts. The commands that dxvhost's VhostWorker, DockerResource, FileShareResource and
+// VirtualHostService handle (add-vhost, add-node, freeze-vhost, set-docker-image, update-share, add-service-registry,
+// …) are not answered here.
 // SQL Server itself is not reached: replica roles, databases and certificates stay what the commands record.
 using System.Xml;
 using ObtaLio;
@@ -32,6 +33,8 @@ static partial class Commands
         ["resync-ags-secondary"] = (s, p) => AgsReplica(s, p, true),
         ["set-ags-cred"] = SetAgsCredential,
         ["set-ags-node-availability-mode"] = SetAgsMode,
+        ["get-ags-dbmirror"] = DbMirror,
+        ["copy-ags-cert"] = CopyCertificate,
         ["add-ags-listener"] = (s, p) => SetListener(s, p, true),
         ["remove-ags-listener"] = (s, p) => SetListener(s, p, false),
         ["add-ags-databases"] = (s, p) => SetDatabases(s, p, true),
@@ -48,10 +51,13 @@ static partial class Commands
         ["start-instance"] = (s, p) => SetInstanceStatus(s, Arg(p, 0), "Active"),
         ["stop-instance"] = (s, p) => SetInstanceStatus(s, Arg(p, 0), null),
         ["remove-instance"] = (s, p) => { var e = Instance(s, Arg(p, 0)); e.ParentNode.RemoveChild(e); return $"Instance '{Arg(p, 0)}' is removed."; },
-        ["get-sql-instances"] = (s, p) => Installed(s, s.State.Name),
+        ["get-sql-instances"] = (s, p) => Installed(s, [s.State.Name]),
         ["cluster-get-sql-instances"] = (s, p) => Installed(s, null),
         ["vhost-get-sql-instances"] = AvailableInstances,
         ["cluster-rehost-instance"] = RehostInstance,
+        ["relocate-systemdatabases"] = RelocateSystemDatabases,
+        ["cluster-rehost-docker"] = (s, p) => RehostApplication(s, p, "docker"),
+        ["cluster-rehost-service"] = (s, p) => RehostApplication(s, p, "service"),
     });
 
     static DxVhostInfo.VhostRecord VhostRecord(DxVhostInfo info, string name) =>
@@ -218,6 +224,50 @@ static partial class Commands
         return $"The replica on {member.GetAttribute("node")} is {mode}.";
     }
 
+    // The installed instance (inventory.xml) and the availability group replicas recorded on it.
+    static (XmlElement installed, List<XmlElement> replicas) SqlInstance(Session s, string node, string instance)
+    {
+        node = s.State.Node(node).GetAttribute("name");
+        var installed = InstalledOn(s, node).FirstOrDefault(i => i.GetAttribute("name").Equals(instance, StringComparison.OrdinalIgnoreCase))
+            ?? throw Fail($"SQL Server instance '{instance}' is not installed on {node}.");
+        return (installed, s.State.VhostContainer("vhosts").SelectNodes("vhost/ags/instance").OfType<XmlElement>()
+            .Where(i => i.GetAttribute("node") == node && i.GetAttribute("name").Equals(instance, StringComparison.OrdinalIgnoreCase)).ToList());
+    }
+
+    // NODE INSTANCE LOGIN PASSWORD: the instance's database mirroring endpoint, as its replicas record it (an empty
+    // <detail> when it has none), and the endpoint certificates copied to it.
+    static string DbMirror(Session s, List<string> p)
+    {
+        var (installed, replicas) = SqlInstance(s, Arg(p, 0), Arg(p, 1));
+        s.State.VhostInfo.GetCredential(Arg(p, 2), Arg(p, 3));
+        return Write(w =>
+        {
+            w.WriteStartElement("dbmirror");
+            w.WriteStartElement("detail");
+            if (replicas.Count > 0)
+                w.WriteElementString("port", replicas[0].GetAttribute("port"));
+            foreach (XmlElement cert in installed.SelectNodes("certificate"))
+                w.WriteElementString("certificate", cert.GetAttribute("from"));
+            w.WriteEndElement();
+            w.WriteEndElement();
+        });
+    }
+
+    // NODE INSTANCE LOGIN PASSWORD (source, whose endpoint has the certificate) NODE INSTANCE LOGIN PASSWORD (destination)
+    static string CopyCertificate(Session s, List<string> p)
+    {
+        var (_, replicas) = SqlInstance(s, Arg(p, 0), Arg(p, 1));
+        var (to, _) = SqlInstance(s, Arg(p, 4), Arg(p, 5));
+        s.State.VhostInfo.GetCredential(Arg(p, 2), Arg(p, 3));
+        s.State.VhostInfo.GetCredential(Arg(p, 6), Arg(p, 7));
+        if (replicas.Count == 0)
+            throw Fail($"{Arg(p, 0).ToUpperInvariant()}\\{Arg(p, 1)} has no database mirroring endpoint.");
+        var from = $"{replicas[0].GetAttribute("node")}\\{replicas[0].GetAttribute("name")}";
+        if (FindChild(to, "certificate", from, "from") == null)
+            to.AppendChild(Element(s.State.Inventory, "certificate", ("from", from)));
+        return $"The endpoint certificate of {from} is copied to {((XmlElement)to.ParentNode).GetAttribute("name")}\\{to.GetAttribute("name")}.";
+    }
+
     // VHOST AG PORT
     static string SetListener(Session s, List<string> p, bool set)
     {
@@ -354,15 +404,45 @@ static partial class Commands
         return $"Instance '{name}' is moved to {target.GetAttribute("name")}.";
     }
 
-    // The SQL Server instances installed on a node (inventory.xml), or on every node.
+    // VHOST\INSTANCE DATA LOG DB,DB…: master, and msdb, model or tempdb as listed, move to the instance's new paths.
+    static string RelocateSystemDatabases(Session s, List<string> p)
+    {
+        var inst = Instance(s, Arg(p, 0));
+        var other = Arg(p, 3).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var wrong = other.FirstOrDefault(d => d.ToLowerInvariant() is not ("msdb" or "model" or "tempdb"));
+        if (wrong != null)
+            throw Fail($"'{wrong}' is not a system database to move: msdb, model or tempdb.");
+        if (Arg(p, 1) == "" || Arg(p, 2) == "")
+            throw Fail("The system databases need a data path and a log path.");
+        foreach (var (element, value) in new[] { ("dataroot", Arg(p, 1)), ("logroot", Arg(p, 2)) })
+            ((XmlElement)inst.SelectSingleNode(element) ?? (XmlElement)inst.AppendChild(s.State.Vhost.CreateElement(element))).InnerText = value;
+        return $"The system databases of '{Arg(p, 0)}' ({string.Join(", ", other.Prepend("master"))}) are moved to {Arg(p, 1)} and {Arg(p, 2)}.";
+    }
+
+    // SOURCE\NAME TARGET\NAME: a docker or service moves to another vhost. It runs with its vhost, so both vhosts run
+    // on the same member (where it goes on running) or neither runs.
+    static string RehostApplication(Session s, List<string> p, string element)
+    {
+        var (source, name) = SplitInstance(s, Arg(p, 0));
+        var (target, _) = SplitInstance(s, Arg(p, 1));
+        var app = FindChild(source, element, name) ?? throw Fail($"No {element} '{name}' in {source.GetAttribute("name")}.");
+        if (FindChild(target, element, name) != null)
+            throw Fail($"{target.GetAttribute("name")} has a {element} '{name}' already.");
+        if (ActiveMember(source)?.GetAttribute("name") != ActiveMember(target)?.GetAttribute("name"))
+            throw Fail($"The {element} '{name}' runs with its vhost: {source.GetAttribute("name")} and {target.GetAttribute("name")} must run on the same member, or both be stopped.");
+        target.AppendChild(app);
+        return $"The {element} '{name}' is moved to {target.GetAttribute("name")}.";
+    }
+
+    // The SQL Server instances installed on the nodes (inventory.xml), or on every node.
     static IEnumerable<XmlElement> InstalledOn(Session s, string node) =>
         s.State.Inventory.SelectNodes("/nodes/node").OfType<XmlElement>().Where(n => n.GetAttribute("name").Equals(node, StringComparison.OrdinalIgnoreCase))
             .SelectMany(n => n.SelectNodes("instance").OfType<XmlElement>());
 
-    static string Installed(Session s, string node) => Write(w =>
+    static string Installed(Session s, List<string> nodes) => Write(w =>
     {
         w.WriteStartElement("nodes");
-        foreach (var n in s.State.Inventory.SelectNodes("/nodes/node").OfType<XmlElement>().Where(n => node == null || n.GetAttribute("name") == node))
+        foreach (var n in s.State.Inventory.SelectNodes("/nodes/node").OfType<XmlElement>().Where(n => nodes == null || nodes.Contains(n.GetAttribute("name"))))
         {
             w.WriteStartElement("node");
             w.WriteAttributeString("name", n.GetAttribute("name"));

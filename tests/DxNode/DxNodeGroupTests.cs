@@ -6,9 +6,10 @@ namespace Tests.DxNode;
 // change is read back through dxcli, and a mistake the code checks is refused.
 public class DxNodeGroupTests : DxNodeRun
 {
-    // Node1 is a member of VH1, sees disk sdb and has SQL Server's default instance installed.
+    // Node1 is a member of VH1 and of VH2 (with a docker), sees disk sdb and has SQL Server's default instance installed.
     public DxNodeGroupTests() : base(
-        ("DxVhost.xml", "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes></vhost></vhosts></rss>"),
+        ("DxVhost.xml", "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes></vhost>" +
+            "<vhost name=\"VH2\"><nodes><node name=\"NODE1\" /></nodes><docker name=\"WEB\" /></vhost></vhosts></rss>"),
         ("inventory.xml", "<nodes><node name=\"NODE1\"><disk id=\"sdb\" managed=\"0\" online=\"1\" unsupported=\"0\" size=\"10737418240\" />" +
             "<instance name=\"MSSQLSERVER\" data=\"/var/opt/mssql\" version=\"16.0\" /></node></nodes>"))
     {
@@ -27,16 +28,22 @@ public class DxNodeGroupTests : DxNodeRun
         Ok("listener=\"1450\"", "vhost", "ag", "get", "-n", "AG1", "-V", "VH1", "-o", "xml");
         Refused("holds the primary replica", "vhost", "ag", "member", "resync", "-m", "node1", "--availability-group", "AG1", "-V", "VH1");
         Refused("NODE1 is a member of AG1 already", "vhost", "ag", "member", "add", "--availability-group", "AG1", "-V", "VH1", "-m", member);
+        Ok("port: 5022", "vhost", "ag", "get-dbmirror", "-s", "MSSQLSERVER", "-m", "node1", "-l", "sa", "-p", "pw");
+        Refused("must run on the same member", "vhost", "docker", "rehost", "-n", "web", "--source-vhost", "VH2", "--target-vhost", "VH1");
         Ok("Instance 'MSSQLSERVER' is added to VH1", "vhost", "mssql", "add", "-n", "MSSQLSERVER", "-V", "VH1", "--data-path", "/d", "--log-path", "/l", "--login", "sa", "-p", "pw");
         Ok("<dataroot>/d</dataroot>", "vhost", "mssql", "get", "-n", "MSSQLSERVER", "-V", "VH1", "-o", "xml");
+        Ok("(master, tempdb) are moved", "vhost", "mssql", "relocate-system-databases", "-n", "MSSQLSERVER", "-V", "VH1", "--data-path", "/s", "--log-path", "/t", "--database", "tempdb");
+        Ok("log: /t", "vhost", "mssql", "get-paths", "-n", "MSSQLSERVER", "-V", "VH1");
         Ok("VH1 is stopped", "vhost", "stop", "VH1", "-y");
         Refused("VH1 is not running", "vhost", "stop", "VH1", "-y");
+        Ok("The docker 'WEB' is moved to VH1", "vhost", "docker", "rehost", "-n", "web", "--source-vhost", "VH2", "--target-vhost", "VH1");
     }
 
     [Fact]
     public void DisksVolumesAndDiskGroupsAreReadBack()
     {
         Ok("Disk 'sdb' is managed", "disk", "add", "-I", "sdb", "-L", "data1");
+        Ok("DevicePath: /dev/sdb", "disk", "get-scsidetail", "-L", "data1");
         var volume = Run("disk", "volume", "create", "-L", "data1", "--size", "1Gi").output.Split("Volume ID: ")[1].Split('\n')[0].Trim();
         Ok("formatted XFS with 8192-byte blocks", "disk", "volume", "format", "-I", volume, "--filesystem", "XFS", "--block-size", "8192", "-y");
         Ok("fstype=\"XFS\" blocksize=\"8192\"", "disk", "volume", "get", volume, "-o", "xml");

@@ -109,7 +109,8 @@ public class NodeTests : IDisposable
         SignIn();
         Do(() => Assert.Contains("CRON", _app.Markup));
         Assert.Contains("VH1", _app.Markup);
-        Assert.Contains("Tunnels", Text("#cb-navbar a", "Tunnels").TextContent); // feature TUN from get-features
+        Do(() => Text("#cb-navbar a", "Members"));
+        Assert.DoesNotContain(_app.FindAll("#cb-navbar a"), a => a.TextContent.Trim() is "Tunnels" or "Storage"); // no licence: get-features gives none
     }
 
     [Fact]
