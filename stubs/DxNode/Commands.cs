@@ -454,20 +454,31 @@ static partial class Commands
         return $"Removed {string.Join(", ", nodes.Select(n => n.GetAttribute("name")))}.";
     }
 
-    // The log bundle of a node: the configuration files it runs with, in support/<time>/<node>.
+    // The log bundle of a node: the configuration files it runs with, in support/<time>[-n]/<node>; <logs><log node path>.
     static string CollectLog(Session s, List<string> p)
     {
-        var dir = Path.Combine(s.State.Folder, "support", DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
-        var lines = new List<string>();
-        foreach (var node in Nodes(s, Arg(p, 0)))
+        string stamp = Path.Combine(s.State.Folder, "support", DateTime.UtcNow.ToString("yyyyMMddHHmmss")), dir = stamp;
+        for (int n = 1; Directory.Exists(dir); n++)
+            dir = $"{stamp}-{n}";
+        var nodes = Nodes(s, Arg(p, 0)).Select(n => n.GetAttribute("name")).ToList();
+        foreach (var node in nodes)
         {
-            var to = Path.Combine(dir, node.GetAttribute("name"));
-            Directory.CreateDirectory(to);
+            Directory.CreateDirectory(Path.Combine(dir, node));
             foreach (var file in new[] { "DxCluster.xml", "DxVhost.xml", "coordinators.xml" })
-                File.Copy(Path.Combine(s.State.Folder, file), Path.Combine(to, file));
-            lines.Add($"{node.GetAttribute("name")}: {to}");
+                File.Copy(Path.Combine(s.State.Folder, file), Path.Combine(dir, node, file));
         }
-        return string.Join(Environment.NewLine, lines);
+        return Write(w =>
+        {
+            w.WriteStartElement("logs");
+            foreach (var node in nodes)
+            {
+                w.WriteStartElement("log");
+                w.WriteAttributeString("node", node);
+                w.WriteAttributeString("path", Path.Combine(dir, node));
+                w.WriteEndElement();
+            }
+            w.WriteEndElement();
+        });
     }
 
     static string LicenseRequest(Session s, List<string> p)

@@ -77,8 +77,10 @@ public class DxNodeTests : DxNodeRun
         Ok("<monitor app=\"SVC:CRON\" vhost=\"VH1\" name=\"DxRegMonitor\" />", "node", "monitor", "get", "--service", "service", "--monitor", "registry", "-o", "xml");
         Refused("licence server refused", "node", "license", "activate", "--license", "AAAA-BBBB-CCCC-DDDD", "--accept-eula");
         Ok("response: Unlicensed", "node", "license", "get-features");
-        var (_, logs) = Run("node", "get-logs");
-        Assert.True(File.Exists(Path.Combine(logs.Split(": ")[1].Trim(), "DxCluster.xml")), logs);
+        var logs = new XmlDocument();
+        logs.LoadXml(Run("node", "get-logs", "-o", "Xml").output);
+        Assert.True(File.Exists(Path.Combine(logs.SelectSingleNode("/logs/log/@path")!.Value, "DxCluster.xml")), logs.OuterXml);
+        Ok("path: ", "node", "get-logs"); // a second bundle in the same second has a folder of its own
     }
 
     [Fact]
