@@ -7,10 +7,11 @@
 // reloads DxVhost.xml after.
 // --cluster/DXNODE_CLUSTER (host:port) names dxcluster's listener (003's ClusterMonitorService), whose data folder
 // the node shares: dxcli's node add and remove (and network set-network) change the member list of DxCluster.xml with
-// the node's own checks, and the new list goes to dxcluster as set-cluster-members (the <nodes> list, as the web admin
-// sends it; the coordinator passes it on to the other nodes); get-alerts goes as it is. The node then reads
-// DxCluster.xml as dxcluster saved it. A node added takes the name and address that dxcli's target gives: this
-// stand-in does not reach the new node's management service, so its passkey is not checked there.
+// the node's own checks, and the new list goes to the coordinator's dxcluster (the member DxCluster.xml marks so, at
+// its address) as set-cluster-members (the <nodes> list, as the web admin sends it; the coordinator passes it on to the
+// other nodes); get-alerts goes to this node's dxcluster as it is. The node then reads DxCluster.xml as dxcluster saved
+// it. A node added takes the name and address that dxcli's target gives: this stand-in does not reach the new node's
+// management service, so its passkey is not checked there.
 using System.Net;
 using System.Net.Sockets;
 using ObtaLio;
@@ -62,7 +63,7 @@ static class Forward
             var done = action == "export-cluster-members" ? AddMember(s, Arg(p, 0)) : handler(s, p);
             var nodes = s.State.Cluster.DocumentElement["nodes"].OuterXml;
             s.State.LoadCluster(); // dxcluster saves the new list
-            Send(Cluster, [("set-cluster-members", [nodes])], s.State.LoadCluster);
+            Send(Coordinator(s.State.ClusterInfo) ?? Cluster, [("set-cluster-members", [nodes])], s.State.LoadCluster);
             return done;
         }
         var calls = (_map.TryGetValue(action, out var map) ? map : Same(action))(p);
@@ -79,6 +80,13 @@ static class Forward
             throw new CommandResultException(1, $"{name} is a member of this cluster already.");
         s.State.Cluster.DocumentElement["nodes"].AppendChild(NodeState.Element(s.State.Cluster, "node", ("name", name), ("ip", target)));
         return $"{name} is added to the cluster.";
+    }
+
+    /// <summary>The coordinator's dxcluster listener: the first address of the member DxCluster.xml marks so, at the cluster port.</summary>
+    public static IPEndPoint Coordinator(DxClusterInfo info)
+    {
+        var ep = info.members.FirstOrDefault(m => m.coordinator)?.all_addrs.FirstOrDefault(a => a.type == DxClusterInfo.BindingType.Address)?.ep;
+        return ep == null ? null : new IPEndPoint(ep.Address, ep.Port != 0 ? ep.Port : info.udpport);
     }
 
     /// <summary>Sends the commands in turn, reloading the file the program edits after each; the answers, or the first failure.</summary>

@@ -233,32 +233,42 @@ public class DxClusterTests : IDisposable
         Assert.Throws<TimeoutException>(() => ObtaLio.Common.OpenConfigFile(path, FileMode.Open, true, 100));
     }
 
-    // Three nodes on 127.0.0.1/.2/.3 (own work directories, beacons off, short ping timeout) form one group over
-    // DTLS: each node's configuration shows the three active and the same coordinator. A node that stops is seen
-    // by the others and rejoins when it starts again; a member list set on the coordinator reaches all three.
+    // NODEn's work directory with DxCluster.xml listing the named nodes (at 127.0.0.n), all at one port, beacons off,
+    // short ping timeout.
+    Dictionary<string, string> Dirs(int port, params string[][] members)
+    {
+        var dirs = new Dictionary<string, string>();
+        foreach (var names in members)
+            foreach (string name in names)
+            {
+                dirs[name] = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
+                File.WriteAllText(Path.Combine(dirs[name], "DxCluster.xml"),
+                    "<cluster><nodes>" + string.Concat(names.Select(n => $"<node name=\"{n}\" ip=\"127.0.0.{n[^1]}\"/>")) + $"</nodes><udpport>{port}</udpport>" +
+                    "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><globalsettings>" +
+                    "<setting name=\"beacons.enabled\" value=\"false\"/><setting name=\"timeout.ping\" value=\"2\"/><setting name=\"timeout.form\" value=\"3\"/></globalsettings></cluster>");
+            }
+        return dirs;
+    }
+
+    // Each member's configuration shows the members active, the others not, and the same one coordinator.
+    static bool Formed(Dictionary<string, string> dirs, params string[] members) => members.All(m =>
+    {
+        var status = NodeStatus(dirs[m]);
+        return members.All(n => status[n].Item1 == "Active") && status.Keys.Except(members).All(n => status[n].Item1 == "") &&
+            status.Values.Count(v => v.Item2 == "coordinator") == 1 &&
+            status.First(v => v.Value.Item2 == "coordinator").Key == NodeStatus(dirs[members[0]]).First(v => v.Value.Item2 == "coordinator").Key;
+    });
+
+    // Three nodes on 127.0.0.1/.2/.3 (own work directories) form one group over DTLS: each node's configuration shows
+    // the three active and the same coordinator. A node that stops is seen by the others and rejoins when it starts
+    // again; a member list set through a node that does not coordinate reaches all three.
     [Fact]
     public void ThreeNodesFormOneGroup()
     {
         int port = FreePort();
-        string Config(params string[] names) =>
-            "<cluster><nodes>" + string.Concat(names.Select(n => $"<node name=\"{n}\" ip=\"127.0.0.{n[^1]}\"/>")) + $"</nodes><udpport>{port}</udpport>" +
-            "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid><globalsettings>" +
-            "<setting name=\"beacons.enabled\" value=\"false\"/><setting name=\"timeout.ping\" value=\"2\"/><setting name=\"timeout.form\" value=\"3\"/></globalsettings></cluster>";
-        var dirs = new Dictionary<string, string>();
-        var nodes = new Dictionary<string, Process>();
-        foreach (string name in new[] { "NODE1", "NODE2", "NODE3" })
-        {
-            dirs[name] = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
-            File.WriteAllText(Path.Combine(dirs[name], "DxCluster.xml"), Config("NODE1", "NODE2", "NODE3"));
-            nodes[name] = StartNode(dirs[name], name);
-        }
-        bool Formed(params string[] members) => members.All(m =>
-        {
-            var status = NodeStatus(dirs[m]);
-            return members.All(n => status[n].Item1 == "Active") && status.Keys.Except(members).All(n => status[n].Item1 == "") &&
-                status.Values.Count(v => v.Item2 == "coordinator") == 1 &&
-                status.First(v => v.Value.Item2 == "coordinator").Key == NodeStatus(dirs[members[0]]).First(v => v.Value.Item2 == "coordinator").Key;
-        });
+        var dirs = Dirs(port, ["NODE1", "NODE2", "NODE3"]);
+        var nodes = dirs.ToDictionary(d => d.Key, d => StartNode(d.Value, d.Key));
+        bool Formed(params string[] members) => DxClusterTests.Formed(dirs, members);
         Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
 
         Process.Start("kill", ["-KILL", nodes["NODE3"].Id.ToString()]).WaitForExit();
@@ -266,9 +276,9 @@ public class DxClusterTests : IDisposable
         nodes["NODE3"] = StartNode(dirs["NODE3"], "NODE3");
         Assert.True(Eventually(() => Formed("NODE1", "NODE2", "NODE3"), 30));
 
-        // dxcli's node add, network set-network and remove through the stand-in node on the coordinator's work directory
-        string coordinator = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 == "coordinator").Key;
-        using var node = new DxNodeRun(dirs[coordinator], coordinator, ["--cluster", $"127.0.0.{coordinator[^1]}:{port}"]);
+        // dxcli's node add, network set-network and remove through the stand-in node on a follower's work directory
+        string follower = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 != "coordinator").Key;
+        using var node = new DxNodeRun(dirs[follower], follower, ["--cluster", $"127.0.0.{follower[^1]}:{port}"]);
         node.Login();
         bool Members(string dir, params string[] members) => NodeStatus(dir).Keys.OrderBy(n => n).SequenceEqual(members);
         foreach (var (command, done) in new (string[], Func<string, bool>)[] {
@@ -278,7 +288,7 @@ public class DxClusterTests : IDisposable
         {
             node.Ok("NODE4", ["node", .. command]);
             Assert.True(Eventually(() => dirs.Values.All(done)),
-                coordinator + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
+                follower + "\n" + string.Join("\n", nodes.Select(n => n.Key + ": " + string.Join(",", NodeStatus(dirs[n.Key]).Keys) + "\n" + string.Join("\n", _output[n.Value].TakeLast(40)))));
         }
         node.Refused("NODE9 is not a member of this cluster", "node", "remove", "node9", "-y");
     }
