@@ -3,6 +3,7 @@
 // CommandResultException. A command that no handler knows is refused as not supported. The Commands.*.cs files hold
 // the handlers of other command groups and add them to the table through Add from their own static fields.
 using System.Globalization;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Xml;
@@ -83,6 +84,9 @@ static partial class Commands
         ["freeze-node"] = (s, p) => SetNodeState(s, Arg(p, 0), "frozen", "true", "frozen"),
         ["unfreeze-node"] = (s, p) => SetNodeState(s, Arg(p, 0), "frozen", null, "unfrozen"),
         ["remove-cluster-members"] = RemoveMembers,
+        ["import-cluster-members"] = Join,
+        ["resync"] = (s, p) => Resync(s, false),
+        ["cluster-resync"] = (s, p) => Resync(s, true),
         ["collect-log"] = CollectLog,
         ["get-license-request"] = LicenseRequest,
         ["set-license"] = SetLicense,
@@ -452,6 +456,41 @@ static partial class Commands
             throw Fail($"{s.State.Name} cannot remove itself.");
         nodes.ForEach(n => n.ParentNode.RemoveChild(n));
         return $"Removed {string.Join(", ", nodes.Select(n => n.GetAttribute("name")))}.";
+    }
+
+    // HOST "" PASSKEY …: signs in with PASSKEY to the management node at HOST (at this node's port) and joins its cluster:
+    // its member list with this node goes to this node's dxcluster and to its coordinator, which passes it on.
+    static string Join(Session s, List<string> p)
+    {
+        if (Forward.Cluster == null)
+            throw Fail("This node runs without dxcluster (--cluster): it has no cluster membership to change.");
+        var target = new IPEndPoint(Dns.GetHostAddresses(Arg(p, 0), System.Net.Sockets.AddressFamily.InterNetwork).First(), Forward.Node.Port);
+        if (target.Equals(Forward.Node))
+            throw Fail($"{s.State.Name} is a member of that cluster already.");
+        var cluster = Forward.Members(target, Plain(Arg(p, 2)));
+        var nodes = cluster.DocumentElement["nodes"];
+        if (nodes.SelectSingleNode($"node[@name='{s.State.Name}']") != null)
+            throw Fail($"{s.State.Name} is a member of that cluster already.");
+        var coordinator = Forward.Coordinator(DxClusterInfo.Load(cluster)) ?? throw Fail($"The cluster of {Arg(p, 0)} has no coordinator.");
+        nodes.AppendChild(cluster.ImportNode(s.State.Node(""), false));
+        Forward.Send(Forward.Cluster, [("set-cluster-members", [nodes.OuterXml])], s.State.LoadCluster);
+        Forward.Send(coordinator, [("set-cluster-members", [nodes.OuterXml])], () => { });
+        return $"{s.State.Name} joined the cluster of {Arg(p, 0)}: {string.Join(", ", nodes.SelectNodes("node/@name").OfType<XmlAttribute>().Select(a => a.Value))}.";
+    }
+
+    // The coordinator's member list (from its management node, at this node's port) goes to this node's dxcluster or,
+    // for all nodes, to the coordinator's, which passes it on.
+    static string Resync(Session s, bool all)
+    {
+        if (Forward.Cluster == null)
+            throw Fail("This node runs without dxcluster (--cluster): it has no cluster membership to resynchronize.");
+        var info = s.State.ClusterInfo;
+        var coordinator = Forward.Coordinator(info) ?? throw Fail("No member is the coordinator.");
+        var name = info.members.First(m => m.coordinator).name;
+        var nodes = (name == s.State.Name ? s.State.Cluster : Forward.Members(new IPEndPoint(coordinator.Address, Forward.Node.Port), Plain(info.secret ?? "")))
+            .DocumentElement["nodes"].OuterXml;
+        Forward.Send(all ? coordinator : Forward.Cluster, [("set-cluster-members", [nodes])], s.State.LoadCluster);
+        return $"{(all ? "Every node" : s.State.Name)} is resynchronized with the member list of {name}.";
     }
 
     // The log bundle of a node: the configuration files it runs with, in support/<time>[-n]/<node>; <logs><log node path>.

@@ -11,16 +11,18 @@
 // its address) as set-cluster-members (the <nodes> list, as the web admin sends it; the coordinator passes it on to the
 // other nodes); get-alerts goes to this node's dxcluster as it is. The node then reads DxCluster.xml as dxcluster saved
 // it. A node added takes the name and address that dxcli's target gives: this stand-in does not reach the new node's
-// management service, so its passkey is not checked there.
+// management service, so its passkey is not checked there. node join and resync do reach another node's management
+// service (Commands.cs), over TLS at that node's address and this node's port.
 using System.Net;
 using System.Net.Sockets;
+using System.Xml;
 using ObtaLio;
 
 namespace DxNode;
 
 static class Forward
 {
-    public static IPEndPoint Vhost, Cluster;
+    public static IPEndPoint Vhost, Cluster, Node;
 
     delegate List<(string Command, List<string> Params)> Mapping(List<string> p);
 
@@ -89,15 +91,26 @@ static class Forward
         return ep == null ? null : new IPEndPoint(ep.Address, ep.Port != 0 ? ep.Port : info.udpport);
     }
 
-    /// <summary>Sends the commands in turn, reloading the file the program edits after each; the answers, or the first failure.</summary>
-    static List<string> Send(IPEndPoint to, List<(string Command, List<string> Params)> calls, Action reload)
+    /// <summary>The cluster document of the management node at <paramref name="node"/>, signed in with the passkey.</summary>
+    public static XmlDocument Members(IPEndPoint node, string passkey)
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml(Send(node, [("login", ["admin", passkey]), ("get-cluster-nodes", [])], () => { }, true).Last());
+        return doc;
+    }
+
+    /// <summary>Sends the commands in turn (over TLS to another node's management service), reloading the file the
+    /// program edits after each; the answers, or the first failure.</summary>
+    public static List<string> Send(IPEndPoint to, List<(string Command, List<string> Params)> calls, Action reload, bool tls = false)
     {
         var answers = new List<string>();
         using (var sock = new Socket(to.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
         {
             sock.Connect(to);
-            var ep = new DxComSocketEndpoint(sock);
+            var ep = new DxComSocketEndpoint(sock) { ValidateCertificate = (_, _, _) => true }; // a node's key is not pinned here
             ep.StartAsync();
+            if (tls)
+                ep.StartTlsClient(30000);
             try
             {
                 foreach (var (command, param) in calls)

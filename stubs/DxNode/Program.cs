@@ -7,8 +7,8 @@
 // Settings (argument, else environment): --port/DXNODE_PORT (7979; 0 picks a free port), --data/DXNODE_DATA (folder
 // of the state, ./dxnode-data), --name/DXNODE_NAME (this node's name, the host name), --passkey/DXNODE_PASSKEY (the
 // cluster passkey written on the first start), --vhost/DXNODE_VHOST (host:port of dxvhost, Forward.cs),
-// --cluster/DXNODE_CLUSTER (host:port of dxcluster's listener, Forward.cs; the data folder is then dxcluster's); the web
-// admin's settings are in WebAdmin.cs.
+// --cluster/DXNODE_CLUSTER (host:port of dxcluster's listener, Forward.cs; the data folder is then dxcluster's, and the
+// node listens at dxcluster's address); the web admin's settings are in WebAdmin.cs.
 using System.Net;
 using System.Net.Sockets;
 using ObtaLio;
@@ -32,8 +32,9 @@ static class Program
         var cluster = Setting(args, "cluster", "DXNODE_CLUSTER", null);
         Forward.Cluster = cluster == null ? null : IPEndPoint.Parse(cluster);
         using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        listener.Bind(new IPEndPoint(IPAddress.Loopback, int.Parse(Setting(args, "port", "DXNODE_PORT", "7979"))));
+        listener.Bind(new IPEndPoint(Forward.Cluster?.Address ?? IPAddress.Loopback, int.Parse(Setting(args, "port", "DXNODE_PORT", "7979"))));
         listener.Listen(16);
+        Forward.Node = (IPEndPoint)listener.LocalEndPoint;
         Console.WriteLine($"DxNode {state.Name} listening on {listener.LocalEndPoint}, state in {state.Folder}");
         WebAdmin.Start(state, Setting(args, "web-port", "DXNODE_WEB_PORT", null), Setting(args, "webroot", "DXNODE_WEBROOT", null));
         for (;;)

@@ -293,6 +293,39 @@ public class DxClusterTests : IDisposable
         node.Refused("NODE9 is not a member of this cluster", "node", "remove", "node9", "-y");
     }
 
+    // dxcli's node join and resync through the stand-in nodes on NODE3 and on the coordinator of NODE1 and NODE2 (each
+    // at its node's address, at one port): NODE3, alone with the cluster's secret, joins their group with the passkey
+    // (a wrong one is refused); NODE2's addresses change while NODE3 is down, and resync takes them back onto NODE3.
+    [Fact]
+    public void NodeJoinsTheGroupAndResyncsTheCoordinatorsMemberList()
+    {
+        int port = FreePort();
+        string admin = FreePort().ToString();
+        var dirs = Dirs(port, ["NODE1", "NODE2"], ["NODE3"]);
+        var nodes = dirs.ToDictionary(d => d.Key, d => StartNode(d.Value, d.Key));
+        Assert.True(Eventually(() => Formed(dirs, "NODE1", "NODE2"), 30));
+        string coordinator = NodeStatus(dirs["NODE1"]).First(v => v.Value.Item2 == "coordinator").Key;
+        using var first = new DxNodeRun(dirs[coordinator], coordinator, ["--port", admin, "--cluster", $"127.0.0.{coordinator[^1]}:{port}"]);
+        using var third = new DxNodeRun(dirs["NODE3"], "NODE3", ["--port", admin, "--cluster", $"127.0.0.3:{port}"]);
+        first.Login();
+        third.Login();
+
+        third.Refused("Sign-in refused", "node", "join", "-t", $"127.0.0.{coordinator[^1]}", "-p", "wrong");
+        third.Ok($"NODE3 joined the cluster of 127.0.0.{coordinator[^1]}: NODE1, NODE2, NODE3", "node", "join", "-t", $"127.0.0.{coordinator[^1]}", "-p", "s3cret");
+        Assert.True(Eventually(() => Formed(dirs, "NODE1", "NODE2", "NODE3"), 30));
+
+        string Addresses(string dir) => LoadConfig(dir).SelectSingleNode("//node[@name='NODE2']/@ip")?.Value;
+        Process.Start("kill", ["-KILL", nodes["NODE3"].Id.ToString()]).WaitForExit();
+        Assert.True(Eventually(() => Formed(dirs, "NODE1", "NODE2"), 30));
+        first.Ok("Addresses of NODE2 are set", "node", "network", "set-network", "-n", "node2", "--ip-address", "127.0.0.2,{lo}");
+        Assert.True(Eventually(() => Addresses(dirs["NODE1"]) + Addresses(dirs["NODE2"]) == "127.0.0.2,{lo}127.0.0.2,{lo}"));
+        StartNode(dirs["NODE3"], "NODE3");
+        Assert.True(Eventually(() => Formed(dirs, "NODE1", "NODE2", "NODE3"), 30));
+        Assert.Equal("127.0.0.2", Addresses(dirs["NODE3"]));
+        third.Ok($"NODE3 is resynchronized with the member list of {coordinator}", "node", "resync");
+        Assert.Equal("127.0.0.2,{lo}", Addresses(dirs["NODE3"]));
+    }
+
     [Fact]
     public void FormatXmlIndentsStdin()
     {

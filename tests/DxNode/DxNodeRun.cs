@@ -5,12 +5,12 @@ namespace Tests.DxNode;
 
 // Runs dxcli the way a user does against the stand-in management node (stubs/DxNode), started here on a free
 // 127.0.0.1 port with a data folder of its own (seeded with the given state files), or on dxcluster's work directory
-// with --cluster, and ended by its process id.
+// with --cluster (at dxcluster's address; args may name the port), and ended by its process id.
 public class DxNodeRun : IDisposable
 {
     protected readonly string _dir = Directory.CreateTempSubdirectory("dxnode").FullName;
     readonly Process _node;
-    protected readonly string _port;
+    protected readonly string _host, _port;
 
     protected readonly string Data;
     protected string Config => Path.Combine(_dir, "cli.json");
@@ -25,8 +25,9 @@ public class DxNodeRun : IDisposable
         Directory.CreateDirectory(Data);
         foreach (var (file, xml) in state)
             File.WriteAllText(Path.Combine(Data, file), xml);
-        _node = Start("DxNode.dll", ["--port", "0", "--data", Data, "--name", name, "--passkey", "s3cret", .. args]);
-        _port = _node.StandardOutput.ReadLine()!.Split(':', ',')[1];
+        _node = Start("DxNode.dll", [.. args, "--port", "0", "--data", Data, "--name", name, "--passkey", "s3cret"]);
+        var listening = System.Net.IPEndPoint.Parse(_node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(','));
+        (_host, _port) = (listening.Address.ToString(), listening.Port.ToString());
     }
 
     public void Dispose()
@@ -68,5 +69,5 @@ public class DxNodeRun : IDisposable
         Assert.Contains(expected, output);
     }
 
-    public void Login(string passkey = "s3cret") => Ok("Login successful", "cli", "login", "-t", "127.0.0.1", "--port", _port, "-p", passkey, "-y");
+    public void Login(string passkey = "s3cret") => Ok("Login successful", "cli", "login", "-t", _host, "--port", _port, "-p", passkey, "-y");
 }
