@@ -1,25 +1,29 @@
 // Part of the DxEnterprise management node stand-in (see Program.cs): the vhost commands whose handlers the project
 // holds in dxvhost (006's VhostWorker, DockerResource, FileShareResource, VirtualHostService) go to dxvhost, a local
 // service of the node, over DxCom. --vhost/DXNODE_VHOST (host:port) names it; without it the node answers these itself
-// where it can. dxcli's names for them map to dxvhost's (vhost-update-ex fans out to the five settings it carries).
+// where it can. dxcli's names for them map to dxvhost's (vhost-update-ex fans out to the five settings it carries;
+// cluster-remove-vhost first stops the vhost here, as vhost stop does, so that its applications and addresses go).
 // dxvhost edits DxVhost.xml in the same data folder (its DXE_CONFIG_DIR): the node saves its state before and
 // reloads DxVhost.xml after.
 // --cluster/DXNODE_CLUSTER (host:port) names dxcluster's listener (003's ClusterMonitorService), whose data folder
 // the node shares: dxcli's node add and remove (and network set-network) change the member list of DxCluster.xml with
-// the node's own checks, and the new list goes to dxcluster as set-cluster-members (the <nodes> list, as the web admin
-// sends it; the coordinator passes it on to the other nodes); get-alerts goes as it is. The node then reads
-// DxCluster.xml as dxcluster saved it. A node added takes the name and address that dxcli's target gives: this
-// stand-in does not reach the new node's management service, so its passkey is not checked there. The node keeps a
-// connection to dxcluster open for the alerts that it sends its clients, which go to the signed-in web admins.
+// the node's own checks, and the new list goes to the coordinator's dxcluster (the member DxCluster.xml marks so, at
+// its address) as set-cluster-members (the <nodes> list, as the web admin sends it; the coordinator passes it on to the
+// other nodes); get-alerts goes to this node's dxcluster as it is. The node then reads DxCluster.xml as dxcluster saved
+// it. A node added takes the name and address that dxcli's target gives: this stand-in does not reach the new node's
+// management service, so its passkey is not checked there. node join and resync do reach another node's management
+// service (Commands.cs), over TLS at that node's address and this node's port. The node keeps a connection to
+// dxcluster open for the alerts that it sends its clients, which go to the signed-in web admins.
 using System.Net;
 using System.Net.Sockets;
+using System.Xml;
 using ObtaLio;
 
 namespace DxNode;
 
 static class Forward
 {
-    public static IPEndPoint Vhost, Cluster;
+    public static IPEndPoint Vhost, Cluster, Node;
 
     delegate List<(string Command, List<string> Params)> Mapping(List<string> p);
 
@@ -28,7 +32,7 @@ static class Forward
     static readonly Dictionary<string, Mapping> _map = new()
     {
         ["cluster-add-vhost"] = Same("add-vhost"),
-        ["cluster-remove-vhost"] = p => [("remove-vhost", p.Take(1).ToList())],
+        ["cluster-remove-vhost"] = p => [("stop-node", p.Take(1).ToList()), ("remove-vhost", p.Take(1).ToList())],
         ["vhost-update-ex"] = p => [("update-vhost", [Arg(p, 0), Arg(p, 2)]), ("update-vhost-vips", [Arg(p, 0), Arg(p, 1)]),
             ("set-failback", [Arg(p, 0), (Arg(p, 3) == "autofailback").ToString()]), ("set-vhost-priority", [Arg(p, 0), Arg(p, 4)]),
             ("set-vhost-ilbports", [Arg(p, 0), Arg(p, 5)])],
@@ -63,7 +67,7 @@ static class Forward
             var done = action == "export-cluster-members" ? AddMember(s, Arg(p, 0)) : handler(s, p);
             var nodes = s.State.Cluster.DocumentElement["nodes"].OuterXml;
             s.State.LoadCluster(); // dxcluster saves the new list
-            Send(Cluster, [("set-cluster-members", [nodes])], s.State.LoadCluster);
+            Send(Coordinator(s.State.ClusterInfo) ?? Cluster, [("set-cluster-members", [nodes])], s.State.LoadCluster);
             return done;
         }
         var calls = (_map.TryGetValue(action, out var map) ? map : Same(action))(p);
@@ -82,15 +86,33 @@ static class Forward
         return $"{name} is added to the cluster.";
     }
 
-    /// <summary>Sends the commands in turn, reloading the file the program edits after each; the answers, or the first failure.</summary>
-    static List<string> Send(IPEndPoint to, List<(string Command, List<string> Params)> calls, Action reload)
+    /// <summary>The coordinator's dxcluster listener: the first address of the member DxCluster.xml marks so, at the cluster port.</summary>
+    public static IPEndPoint Coordinator(DxClusterInfo info)
+    {
+        var ep = info.members.FirstOrDefault(m => m.coordinator)?.all_addrs.FirstOrDefault(a => a.type == DxClusterInfo.BindingType.Address)?.ep;
+        return ep == null ? null : new IPEndPoint(ep.Address, ep.Port != 0 ? ep.Port : info.udpport);
+    }
+
+    /// <summary>The cluster document of the management node at <paramref name="node"/>, signed in with the passkey.</summary>
+    public static XmlDocument Members(IPEndPoint node, string passkey)
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml(Send(node, [("login", ["admin", passkey]), ("get-cluster-nodes", [])], () => { }, true).Last());
+        return doc;
+    }
+
+    /// <summary>Sends the commands in turn (over TLS to another node's management service), reloading the file the
+    /// program edits after each; the answers, or the first failure.</summary>
+    public static List<string> Send(IPEndPoint to, List<(string Command, List<string> Params)> calls, Action reload, bool tls = false)
     {
         var answers = new List<string>();
         using (var sock = new Socket(to.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
         {
             sock.Connect(to);
-            var ep = new DxComSocketEndpoint(sock);
+            var ep = new DxComSocketEndpoint(sock) { ValidateCertificate = (_, _, _) => true }; // a node's key is not pinned here
             ep.StartAsync();
+            if (tls)
+                ep.StartTlsClient(30000);
             try
             {
                 foreach (var (command, param) in calls)
