@@ -106,7 +106,8 @@ namespace ObtaLio
     {
         public string DockerName, VhostName;
         public List<ParamInfo> ParamInfos = new List<ParamInfo>();
-        public List<string> Params = new List<string>();
+        // add-docker's NAME|VALUE|ENCRYPTED entries, the value URL-encoded as dxvhost reads each field (as dxcli sends them)
+        public List<string> Params => ParamInfos.Select(p => p.name + "|" + System.Net.WebUtility.UrlEncode(p.value) + "|" + p.encrypted).ToList();
     }
 
     public class scripItem
