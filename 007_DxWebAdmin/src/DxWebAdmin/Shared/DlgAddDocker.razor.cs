@@ -48,7 +48,7 @@ namespace DxWebAdmin.Shared
         private GridData ContentsImage = new GridData();
         private GridData SubContentsImage = new GridData();
         private Dictionary<string, DIClass> DockerImages = new Dictionary<string, DIClass>();
-        private DIClass selectedDocker = new DIClass();
+        private DIClass selectedDocker; // the image picked from the list, run by its ID; a typed image is run by name
 
         private Boolean dockerActive = false;
 
