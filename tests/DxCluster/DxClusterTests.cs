@@ -30,28 +30,12 @@ public class DxClusterTests : IDisposable
         return port;
     }
 
-    Process Start(string stdin, params string[] args)
-    {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = stdin != null, WorkingDirectory = _dir };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        psi.Environment["DXE_CONFIG_DIR"] = _dir;
-        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
-        var p = Process.Start(psi)!;
-        _started.Add(p);
-        if (stdin != null) { p.StandardInput.Write(stdin); p.StandardInput.Close(); }
-        return p;
-    }
-
     readonly Dictionary<Process, List<string>> _output = new();
 
     // dxcluster run-service -f in dir (node name: DXE_NODE_NAME, else the host name); its output is collected.
     Process StartNode(string dir, string name = null)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "dxcluster.dll"));
-        psi.ArgumentList.Add("run-service");
-        psi.ArgumentList.Add("-f");
+        var psi = DxNodeRun.Dotnet("dxcluster.dll", "run-service", "-f");
         psi.Environment["DXE_CONFIG_DIR"] = dir;
         if (name != null)
             psi.Environment["DXE_NODE_NAME"] = name;
@@ -179,11 +163,7 @@ public class DxClusterTests : IDisposable
     [Fact]
     public void NodesRegisteredWithTheNatAgentFindEachOther()
     {
-        var agentPsi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        agentPsi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "NatAgent.dll"));
-        agentPsi.ArgumentList.Add("127.0.0.1");
-        agentPsi.ArgumentList.Add("0");
-        var agent = Process.Start(agentPsi)!;
+        var agent = Process.Start(DxNodeRun.Dotnet("NatAgent.dll", "127.0.0.1", "0"))!;
         _started.Add(agent);
         string agentEndPoint = agent.StandardOutput.ReadLine()!.Split(' ').Last();
         int port = FreePort();
@@ -346,18 +326,14 @@ public class DxClusterTests : IDisposable
     [Fact]
     public void FormatXmlIndentsStdin()
     {
-        var p = Start("<a><b x=\"1\"/></a>", "format-xml");
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
+        string output = DxNodeRun.Run(DxNodeRun.Dotnet("dxcluster.dll", "format-xml"), "<a><b x=\"1\"/></a>").output;
         Assert.Contains("<a>\n  <b x=\"1\" />\n</a>", output);
     }
 
     [Fact]
     public void UnknownArgumentPrintsTheUsage()
     {
-        var p = Start(null, "--help");
-        string output = p.StandardOutput.ReadToEnd();
-        Assert.True(p.WaitForExit(10000));
+        string output = DxNodeRun.Run(DxNodeRun.Dotnet("dxcluster.dll", "--help")).output;
         Assert.StartsWith("Usage: dxcluster", output);
         Assert.Contains("run-service", output);
     }

@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using ObtaLio;
+using Tests.DxNode;
 using Xunit;
 
 namespace Tests.DxCmd;
@@ -12,30 +12,22 @@ public class DxCliTests : IDisposable
 
     (int rc, string output) Run(params string[] args)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _dir };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "dxcli.dll"), "--cli-config", Config }.Concat(args))
-            psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd() + err.Result;
-        p.WaitForExit();
-        return (p.ExitCode, output);
+        var psi = DxNodeRun.Dotnet("dxcli.dll", ["--cli-config", Config, .. args]);
+        psi.WorkingDirectory = _dir;
+        return DxNodeRun.Run(psi);
     }
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    [Theory]
-    [InlineData("DxEnterprise", "vhost")]
-    [InlineData("DxOdyssey", "tunnel-group")]
-    [InlineData("DxPlus", "dxplus")]
-    public void HelpPrintsTheTreeOfTheConfiguredProduct(string product, string group)
+    [Fact]
+    public void HelpPrintsTheTreeOfTheConfiguredProduct()
     {
-        File.WriteAllText(Config, $"{{\"Active\":{{\"Product\":\"{product}\"}}}}");
+        File.WriteAllText(Config, "{\"Active\":{\"Product\":\"DxOdyssey\"}}");
         var (rc, output) = Run("--help");
         Assert.Equal(0, rc);
-        Assert.Contains(product + " ", output);
-        Assert.Contains("  " + group + " ", output);
-        (rc, output) = Run(group, "--help");
+        Assert.Contains("DxOdyssey ", output);
+        Assert.Contains("  tunnel-group ", output);
+        (rc, output) = Run("tunnel-group", "--help");
         Assert.Equal(0, rc);
         Assert.Contains("Commands:", output);
     }

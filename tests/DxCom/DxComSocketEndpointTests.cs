@@ -100,4 +100,13 @@ public class DxComSocketEndpointTests
         Assert.Equal(cert.Thumbprint, client.RemoteCertificate.Thumbprint);
         server.Stop(); client.Stop();
     }
+
+    [Fact]
+    public void AnEndpointThatRefusesTheVersionProbeIsLegacy()
+    {
+        var (server, client, _) = Pair();
+        client.SubmitVersionProbe().Wait(5000);
+        Assert.True(client.IsLegacy);
+        server.Stop(); client.Stop();
+    }
 }

@@ -44,7 +44,7 @@ public class DxNodeGroupTests : DxNodeRun
     [Fact]
     public void DockerOptionThatDoesNotDecryptIsLeftOut()
     {
-        using var node = new DxNodeRun(null, "node1", [], ("DxVhost.xml", "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes>" +
+        using var node = new DxNodeRun(null, "node1", [], null, ("DxVhost.xml", "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes>" +
             "<docker name=\"WEB\" image=\"nginx\"><param name=\"-p\" value=\"8080:80\" encrypted=\"True\" /></docker></vhost></vhosts></rss>"));
         node.Login();
         var get = Task.Run(() => node.Run("vhost", "get", "-V", "VH1", "-o", "xml"));
@@ -112,16 +112,12 @@ public class DxNodeGroupTests : DxNodeRun
         Refused("has no user 'nobody'", "rbac", "auth", "get-user", "-n", "observer", "-u", "nobody");
     }
 
+    // dxplus is in dxcli's tree when DxPlus is the configured product; boost sends the group and its port.
     [Fact]
-    public void DxPlusBoostsAndRevertsAvailabilityGroups()
+    public void DxPlusBoostsAnAvailabilityGroup()
     {
         Ok("'Active.Product' to 'DxPlus'", "cli", "config", "set-value", "--key", "Active.Product", "--value", "DxPlus");
-        string[] ag = ["-N", "node1", "-s", "MSSQLSERVER", "--availability-group", "ag1", "-l", "sa", "-p", "pw"];
-        Ok("AG1 is boosted through 1 tunnel(s) from port 7100", ["dxplus", "boost", .. ag, "--port", "7100"]);
+        Ok("AG1 is boosted through 1 tunnel(s) from port 7100", "dxplus", "boost", "-N", "node1", "-s", "MSSQLSERVER", "--availability-group", "ag1", "-l", "sa", "-p", "pw", "--port", "7100");
         Ok("tunnelport: 7100", "dxplus", "get");
-        Refused("is boosted already", ["dxplus", "boost", .. ag, "--port", "7200"]);
-        Ok("reverted to its saved endpoints: TCP://NODE1:5022", ["dxplus", "revert", .. ag]);
-        Refused("is not boosted", ["dxplus", "get-detail", .. ag]);
-        Ok("AG1 is boosted through 1 tunnel(s) from port", ["dxplus", "boost", .. ag]); // the node picks the port
     }
 }

@@ -1,5 +1,4 @@
 using System.Xml;
-using ObtaLio;
 using Xunit;
 
 namespace Tests.DxNode;
@@ -81,14 +80,5 @@ public class DxNodeTests : DxNodeRun
         logs.LoadXml(Run("node", "get-logs", "-o", "Xml").output);
         Assert.True(File.Exists(Path.Combine(logs.SelectSingleNode("/logs/log/@path")!.Value, "DxCluster.xml")), logs.OuterXml);
         Ok("path: ", "node", "get-logs"); // a second bundle in the same second has a folder of its own
-    }
-
-    [Fact]
-    public void AnEndpointThatRefusesTheVersionProbeIsLegacy()
-    {
-        var (server, client, _) = Tests.DxCom.DxComSocketEndpointTests.Pair();
-        client.SubmitVersionProbe().Wait(5000);
-        Assert.True(client.IsLegacy);
-        server.Stop(); client.Stop();
     }
 }

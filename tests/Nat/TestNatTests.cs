@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Tests.DxNode;
 using Xunit;
 
 namespace Tests.Nat;
@@ -10,29 +11,17 @@ public class TestNatTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    static ProcessStartInfo Dotnet(string dll, params string[] args)
-    {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        return psi;
-    }
-
     string TestNat(string agent)
     {
-        var psi = Dotnet("dxcli.dll", "--cli-config", Path.Combine(_dir, "cli.json"), "cli", "test-nat", "-v");
+        var psi = DxNodeRun.Dotnet("dxcli.dll", "--cli-config", Path.Combine(_dir, "cli.json"), "cli", "test-nat", "-v");
         psi.Environment["DXE_NAT_AGENT"] = agent;
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd() + err.Result;
-        p.WaitForExit();
-        return output;
+        return DxNodeRun.Run(psi).output;
     }
 
     [Fact]
     public void OnLoopbackTheStandInAgentSeesNoNat()
     {
-        using var agent = Process.Start(Dotnet("NatAgent.dll", "127.0.0.1", "0"))!;
+        using var agent = Process.Start(DxNodeRun.Dotnet("NatAgent.dll", "127.0.0.1", "0"))!;
         try
         {
             string endpoint = agent.StandardOutput.ReadLine()!.Split(' ').Last(); // "NatAgent listening on 127.0.0.1:port"
