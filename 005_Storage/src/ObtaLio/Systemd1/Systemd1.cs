@@ -1,3 +1,5 @@
+// ISystemdJob is built once, in dxcluster from 006's Systemd_DBus_Binding.cs: this twin stays out of the build (README).
+#if SYSTEMD_JOB_TWIN
 namespace ObtaLio.Systemd1
 {
     [Tmds.DBus.DBusInterfaceAttribute("org.freedesktop.systemd1.Job")]
@@ -15,6 +17,7 @@ namespace ObtaLio.Systemd1
         void SetProperties(bool runtime, Storage.SystemdProperty[] properties);
     }
 }
+#endif
 
 namespace Storage
 {
