@@ -131,6 +131,25 @@ public class NodeTests : IDisposable
         Do(() => Assert.DoesNotContain("\"VH1\"", Vhost));
     }
 
+    // The Add Docker dialog's options, its password encrypted, reach dxvhost's add-docker; a typed image is run by name.
+    [Fact]
+    public void DockerAddedThroughItsDialogKeepsItsOptions()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Add Docker");
+        Change("#MySQL", "MySQL");
+        foreach (var (value, index) in new[] { ("db1", 0), ("mysql", 1), ("3306", 2), ("3306", 3) })
+            Change(".modal input[role=textbox]", value, index);
+        Change(".modal input[type=password]", "Passw0rd+1/2x");
+        Click("button", "OK");
+        System.Xml.Linq.XElement docker = null;
+        Do(() => docker = System.Xml.Linq.XElement.Parse(Vhost).Descendants("docker").Single());
+        Assert.Equal("mysql", (string)docker.Attribute("image"));
+        Assert.Equal(["-e:MYSQL_ROOT_PASSWORD=Passw0rd+1/2x", "-p:3306:3306", "-h:VH1"], docker.Elements("param")
+            .Select(p => p.Attribute("name").Value + ":" + ((string)p.Attribute("encrypted") == "True" ? ObtaLio.Common.Decrypt(p.Attribute("value").Value) : p.Attribute("value").Value)));
+    }
+
     [Fact]
     public void ClientsFiltersAndCredentialsPagesShowTheNodeAndACredentialDialogAddsOne()
     {
