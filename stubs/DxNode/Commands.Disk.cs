@@ -265,7 +265,7 @@ static partial class Commands
     static string SetMountpoint(Session s, List<string> p)
     {
         var mount = Arg(p, 1); // the web admin sends its paths joined by '|', a drive as its root (E:\)
-        foreach (var m in mount.Split('|'))
+        foreach (var m in mount.Split('|', StringSplitOptions.RemoveEmptyEntries)) // none: the volume is not mounted
             if (!m.StartsWith('/') && !((m.Length == 2 || m.Length == 3 && m[2] == '\\') && char.IsLetter(m[0]) && m[1] == ':'))
                 throw Fail($"'{m}' is not an absolute path or a drive letter.");
         return ForVolume(s, Arg(p, 0), v => v.SetAttribute("mountpoint", mount), $"Volume '{Arg(p, 0)}' is mounted at {mount}.");

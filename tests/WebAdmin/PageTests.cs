@@ -20,7 +20,10 @@ public class PageTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "DxVhost.xml"),
             "<rss><vhosts><vhost name=\"VH1\"><nodes><node name=\"NODE1\" /></nodes><docker name=\"web\" image=\"nginx:1.27\" /></vhost></vhosts></rss>");
         File.WriteAllText(Path.Combine(_dir, "inventory.xml"), "<nodes><node name=\"NODE1\">" +
-            "<disk id=\"vdb\" managed=\"1\" label=\"data\" size=\"10737418240\" /></node></nodes>");
+            "<disk id=\"vdb\" managed=\"1\" label=\"data\" size=\"10737418240\" group=\"VHOST:VH1\" />" +
+            "<disk id=\"vdc\" managed=\"1\" label=\"other\" size=\"1073741824\" group=\"VHOST:VH2\" />" +
+            "<disk id=\"vdd\" managed=\"1\" label=\"free\" size=\"1073741824\"><parts><part volid=\"v1\" /></parts></disk>" +
+            "<volume id=\"v1\" size=\"1048576\" status=\"Online\" mountpoint=\"/mnt/a|/mnt/b\" /></node></nodes>");
         // docker (the stand-in stubs/bin/docker, first on PATH) has two nginx images
         foreach (var image in new[] { "nginx:1.27", "nginx:1.28" })
             Process.Start(new ProcessStartInfo(Path.Combine(Tests.DxVhost.DxVhostTests.Stubs, "docker"), ["pull", image]) { Environment = { ["DOCKER_STUB_STATE"] = Path.Combine(_dir, "docker") } })!.WaitForExit();
@@ -49,10 +52,10 @@ public class PageTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    void Saved(string file, string text)
+    void Saved(string file, string text, bool present = true)
     {
-        SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(_dir, file)).Contains(text), TimeSpan.FromSeconds(10));
-        Assert.Contains(text, File.ReadAllText(Path.Combine(_dir, file)));
+        SpinWait.SpinUntil(() => File.ReadAllText(Path.Combine(_dir, file)).Contains(text) == present, TimeSpan.FromSeconds(10));
+        Assert.Equal(present, File.ReadAllText(Path.Combine(_dir, file)).Contains(text));
     }
 
     static void Click(IRenderedComponent<IComponent> c, string text, string selector = "button") =>
@@ -86,5 +89,34 @@ public class PageTests : IDisposable
         Click(dialog, "Yes");
         Saved("DxVhost.xml", "image=\"nginx:1.28\"");
         Shows(page, "nginx:1.28");
+    }
+
+    // Manage diskgroup (behind the STO gate: opened as the vhost's action opens it): the header's box takes the free
+    // disks and not another vhost's, OK sends the checked ones, and a box cleared drops its disk.
+    [Fact]
+    public void DiskgroupTakesTheCheckedDisksAndNotAnotherVhostsDisk()
+    {
+        foreach (var box in new[] { 0, 1 }) // the header's box, then vdb's (vdc's is grey: VH2's)
+        {
+            IRenderedComponent<IComponent> dialog = _ctx.Render<DxWebAdmin.Shared.DlgAddDiskgroup>(p => p.Add(d => d.VhostName, "VH1"));
+            Shows(dialog, "vdd");
+            dialog.FindAll("img[src*=checkbox]")[box].ParentElement.Click();
+            Click(dialog, "OK");
+            Saved("inventory.xml", "label=\"free\" size=\"1073741824\" group=\"VHOST:VH1\"");
+            Saved("inventory.xml", "label=\"data\" size=\"10737418240\" group=\"VHOST:VH1\"", box == 0);
+            Saved("inventory.xml", "label=\"other\" size=\"1073741824\" group=\"VHOST:VH2\"");
+        }
+    }
+
+    // Drive Paths lists the volume's mount paths; one clicked away is no longer sent.
+    [Fact]
+    public void DrivePathsSendOnlyThePathsKept()
+    {
+        IRenderedComponent<IComponent> page = _ctx.Render<DxWebAdmin.Pages.StorTree>();
+        Shows(page, "/mnt/a, /mnt/b");
+        IRenderedComponent<IComponent> dialog = _ctx.Render<DxWebAdmin.Shared.DlgSetDriveVolume>(p => p.Add(d => d.VolumeID, "v1"));
+        Click(dialog, "/mnt/a", "div");
+        Click(dialog, "OK");
+        Saved("inventory.xml", "mountpoint=\"/mnt/b\"");
     }
 }

@@ -124,6 +124,7 @@ namespace DxWebAdmin.Shared
                         disks.Add(diskid);
                     }
                 }
+                dataList.Headers.Add(new GridHeader { isCheckbox = true, onclick = ClickAll, icon_class = col1 });
                 dataList.Headers.Add(new GridHeader { HeaderText = "DiskID", isSortable = true, icon_class = col1 });
                 dataList.Headers.Add(new GridHeader { HeaderText = "Label", isSortable = true, icon_class = col1 });
                 dataList.Headers.Add(new GridHeader { HeaderText = "ScsiPath", isSortable = true, icon_class = col1 });
@@ -210,7 +211,18 @@ namespace DxWebAdmin.Shared
                             {
                                 defaultbox.isChecked = CheckState.TRUE;
                             }
+                            else
+                            {
+                                defaultbox.isChecked = CheckState.INVALID; // in another vhost's group
+                            }
                         }
+                        defaultbox.icon_class = col1;
+                        defaultbox.onclick = () =>
+                        {
+                            defaultbox.isChecked = defaultbox.isChecked == CheckState.TRUE ? CheckState.FALSE : CheckState.TRUE;
+                            this.NoChange = false;
+                            StateHasChanged();
+                        };
 
                         row.CellValue.Add(defaultbox);
                         row.CellValue.Add(diskidStruct);
@@ -293,19 +305,20 @@ namespace DxWebAdmin.Shared
         {
             if (clickall)
             {
-                foreach (GridRow row in dataList.Rows)
+                foreach (GridRow row in dataList.Rows.Where(r => r.CellValue[0].isChecked != CheckState.INVALID))
                 {
                     row.CellValue[0].isChecked = CheckState.FALSE;
                 }
             }
             else
             {
-                foreach (GridRow row in dataList.Rows)
+                foreach (GridRow row in dataList.Rows.Where(r => r.CellValue[0].isChecked != CheckState.INVALID))
                 {
                     row.CellValue[0].isChecked = CheckState.TRUE;
                 }
             }
             clickall = !clickall;
+            dataList.Headers[0].isChecked = clickall;
             this.NoChange = false;
             StateHasChanged();
         }
@@ -317,7 +330,7 @@ namespace DxWebAdmin.Shared
                 List<string> partitiondisks = new List<string>();
                 foreach (GridRow row in dataList.Rows)
                 {
-                    if (row.CellValue[0].isChecked == CheckState.FALSE)
+                    if (row.CellValue[0].isChecked == CheckState.TRUE)
                     {
                         var thedisk = new disks
                         {

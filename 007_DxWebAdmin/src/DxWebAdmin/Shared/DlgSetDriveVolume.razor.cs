@@ -264,6 +264,14 @@ namespace DxWebAdmin.Shared
                         mountData.Add(new mounts() { mount = mpnt, id = mpnt });
                 }
             }
+            // the paths kept: a click on one takes it out of those OK sends
+            Contents.Headers.Add(new GridHeader { HeaderText = "Paths", icon_class = "col-12" });
+            foreach (var path in mountData)
+            {
+                var row = new GridRow();
+                row.CellValue.Add(new Entry { text = path.mount, icon_class = "col-12", onclick = () => { mountData.Remove(path); Contents.Rows.Remove(row); StateHasChanged(); } });
+                Contents.Rows.Add(row);
+            }
             StateHasChanged();
         }
 
