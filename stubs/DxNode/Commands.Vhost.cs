@@ -31,7 +31,7 @@ static partial class Commands
         ["detach-ags"] = (s, p) => { var ags = Ags(s, p); ags.ParentNode.RemoveChild(ags); return $"Availability group '{Arg(p, 1)}' is detached from {Arg(p, 0)}."; },
         ["remove-ags"] = (s, p) => { var ags = Ags(s, p); ags.ParentNode.RemoveChild(ags); return $"Availability group '{Arg(p, 1)}' is deleted."; },
         ["get-ags-detail"] = (s, p) => Ags(s, p).OuterXml,
-        ["add-ags-node"] = (s, p) => $"{AddAgsMembers(s, Ags(s, p), p.Skip(2))} joined {Arg(p, 1).ToUpperInvariant()}.",
+        ["add-ags-node"] = (s, p) => $"{AddAgsMembers(s, Ags(s, p), p.Skip(2), true)} joined {Arg(p, 1).ToUpperInvariant()}.",
         ["demote-ags-node"] = (s, p) => AgsReplica(s, p, false),
         ["resync-ags-secondary"] = (s, p) => AgsReplica(s, p, true),
         ["set-ags-cred"] = SetAgsCredential,
@@ -193,7 +193,8 @@ static partial class Commands
         catch { vhost.RemoveChild(ags); throw; }
     }
 
-    static string AddAgsMembers(Session s, XmlElement ags, IEnumerable<string> members)
+    // join: a cluster node that is not a member of the vhost becomes one (a replica added to a group joins its vhost)
+    static string AddAgsMembers(Session s, XmlElement ags, IEnumerable<string> members, bool join = false)
     {
         var vhost = (XmlElement)ags.ParentNode;
         var info = s.State.VhostInfo;
@@ -202,6 +203,8 @@ static partial class Commands
         {
             if (!DxVhostInfo.AgsNodeParam.TryParse(member, info, out var param))
                 throw Fail($"'{member}' is not an availability group member; make one with 'vhost ag member template'.");
+            if (join && !vhost.SelectNodes("nodes/node").OfType<XmlElement>().Any(n => n.GetAttribute("name").Equals(param.Node.Id, StringComparison.OrdinalIgnoreCase)))
+                vhost["nodes"].AppendChild(Element(s.State.Vhost, "node", ("name", s.State.Node(param.Node.Id).GetAttribute("name"))));
             VhostMember(vhost, param.Node.Id);
             if (ags.SelectNodes("instance").OfType<XmlElement>().Any(i => i.GetAttribute("node") == param.Node.Id))
                 throw Fail($"{param.Node.Id} is a member of {ags.GetAttribute("name")} already.");

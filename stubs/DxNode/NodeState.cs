@@ -5,7 +5,7 @@
 // settings), coordinators.xml holds the coordinator of each role as get-coordinators answers it, sessions.xml the
 // sign-in cookies, inventory.xml what each member node has (as get-disks and cluster-get-sql-instances answer it): its
 // block devices (<disk>, with <parts><part volid>, and <volume>) and its installed SQL Server instances (<instance name
-// data version>). On the first start it lists this machine's block devices, none managed. With --cluster the data folder
+// data version>, with their <database name>). On the first start it lists this machine's block devices, none managed. With --cluster the data folder
 // is dxcluster's work directory, whose DxCluster.xml dxcluster writes too: the files are read under dxcluster's lock
 // (Common.OpenConfigFile); DxCluster.xml is read again before each command, and written, locked, only when it changed.
 using System.Security.Cryptography;

@@ -44,19 +44,21 @@ static partial class Commands
     }
 
     // The databases of the availability groups in the vhost of AG (found by name; the dialog sends no vhost), each
-    // with the group it is in.
+    // with the group it is in, and those of the instances its replicas run on (inventory.xml) that are in none.
     static string AgsDatabases(Session s, List<string> p)
     {
         var ags = s.State.VhostContainer("vhosts").SelectNodes("vhost/ags").OfType<XmlElement>()
             .FirstOrDefault(a => a.GetAttribute("name").Equals(Arg(p, 1), StringComparison.OrdinalIgnoreCase)) ?? throw Fail($"No availability group '{Arg(p, 1)}'.");
+        var installed = ags.SelectNodes("instance").OfType<XmlElement>().SelectMany(r => InstalledOn(s, r.GetAttribute("node"))
+            .Where(i => i.GetAttribute("name").Equals(r.GetAttribute("name"), StringComparison.OrdinalIgnoreCase)).SelectMany(i => i.SelectNodes("database").OfType<XmlElement>()));
         return Write(w =>
         {
             w.WriteStartElement("databases");
-            foreach (XmlElement db in ags.ParentNode.SelectNodes("ags/database"))
+            foreach (var db in ags.ParentNode.SelectNodes("ags/database").OfType<XmlElement>().Concat(installed).DistinctBy(d => d.GetAttribute("name").ToUpperInvariant()))
             {
                 w.WriteStartElement("detail");
                 w.WriteElementString("name", db.GetAttribute("name"));
-                w.WriteElementString("agsname", ((XmlElement)db.ParentNode).GetAttribute("name"));
+                w.WriteElementString("agsname", db.ParentNode.Name == "ags" ? ((XmlElement)db.ParentNode).GetAttribute("name") : "");
                 w.WriteEndElement();
             }
             w.WriteEndElement();

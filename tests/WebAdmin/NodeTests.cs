@@ -25,9 +25,15 @@ public class NodeTests : IDisposable
     {
         File.WriteAllText(Path.Combine(_dir, "DxVhost.xml"),
             "<rss><globalsettings><setting name=\"delay.stopnode\" value=\"0\" /></globalsettings>" +
-            "<vhosts><vhost name=\"VH1\"><vip /><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost></vhosts>" +
+            "<vhosts><vhost name=\"VH1\"><vip /><nodes><node name=\"NODE1\" /></nodes><service name=\"cron\" /></vhost>" +
+            "<vhost name=\"AGVH\"><nodes><node name=\"NODE1\" /></nodes><ags name=\"AG1\"><instance node=\"NODE1\" name=\"MSSQLSERVER\" port=\"5022\" /><database name=\"db1\" /></ags></vhost></vhosts>" +
             "<clients><client user=\"alice\" pass=\"x\" /><group name=\"ops\"><members>alice</members></group></clients>" +
             "<addressfilters><filter name=\"F1\"><rule addr=\"10.0.0.0/8\" action=\"accept\" /><default action=\"deny\" /></filter></addressfilters></rss>");
+        // NODE2 has SQL Server installed and is in no vhost; NODE1's instance holds db1 (in AG1) and db2
+        File.WriteAllText(Path.Combine(_dir, "DxCluster.xml"), "<rss><nodes><node name=\"NODE1\" ip=\"127.0.0.1\" status=\"Active\" role=\"coordinator\" />" +
+            "<node name=\"NODE2\" ip=\"127.0.0.2\" /></nodes><secret>s3cret</secret></rss>");
+        File.WriteAllText(Path.Combine(_dir, "inventory.xml"), "<nodes><node name=\"NODE1\"><instance name=\"MSSQLSERVER\" version=\"16.0\"><database name=\"db1\" />" +
+            "<database name=\"db2\" /></instance></node><node name=\"NODE2\"><instance name=\"MSSQLSERVER\" version=\"16.0\" /></node></nodes>");
         try
         {
             var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
@@ -232,5 +238,38 @@ public class NodeTests : IDisposable
         Click("button", "Submit");
         Do(() => Assert.Contains("Contact 'ops' is added.", _app.Markup));
         Do(() => Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost));
+    }
+
+    // Manage Databases lists the databases of AG1's replica instance: one checked joins the group, one cleared leaves it.
+    [Fact]
+    public void AgDatabasesJoinAndLeaveThroughManageDatabases()
+    {
+        SignIn();
+        Click("td,span,div", "AG1");
+        Click(Pane, "Manage Databases");
+        foreach (var box in new[] { 1, 2 }) // db1's (in AG1), then db2's
+            Do(() => _app.FindAll(".modal img[src*=checkbox]")[box].ParentElement.Click());
+        Click("button", "OK");
+        Do(() => Assert.Contains("<database name=\"db2\" />", Vhost));
+        Assert.DoesNotContain("db1", Vhost);
+    }
+
+    // Add AGS Member offers NODE2's instance; its login checked (get-ags-dbmirror), NODE2 joins AG1 and its vhost.
+    [Fact]
+    public void AgMemberAddedOnceItsLoginIsChecked()
+    {
+        SignIn();
+        Click("td,span,div", "AGVH");
+        Click(Pane, "Add AGS Member");
+        Change(".modal select", "MSSQLSERVER");
+        Change(".modal input[placeholder=Login]", "sa");
+        Change(".modal input[type=password]", "pw");
+        Click("button", "Validate");
+        Do(() => Assert.Contains("checkbox_checked", _app.Find(".check-button").InnerHtml));
+        Click("button", "OK");
+        Click("button", "Yes");
+        Do(() => Assert.Contains("<instance node=\"NODE2\" name=\"MSSQLSERVER\" port=\"5022\" availabilitymode=\"SYNCHRONOUS_COMMIT\"", Vhost));
+        Assert.Contains("<node name=\"NODE2\" />", Vhost);
+        Do(() => Assert.False(_app.FindComponent<DxWebAdmin.Shared.MessageBox>().FindComponent<DxWebAdmin.Shared.Dialog>().Instance.Show)); // the confirmation closes, not made anew when the dialog under it goes
     }
 }

@@ -126,12 +126,32 @@ namespace DxWebAdmin.Shared
                         }
                         AvailableDBs.Add(availableDB);
                     }
-
+                    FillGrid();
                 }
             }
             catch (Exception e)
             {
                 App.WriteError(e, "");
+            }
+            StateHasChanged();
+        }
+
+        // a row a database, its box showing and flipping whether it is to be in the group; the header's box picks all or none
+        void FillGrid()
+        {
+            Contents.Headers.Clear();
+            Contents.Rows.Clear();
+            Contents.Headers.Add(new GridHeader { isCheckbox = true, isChecked = clickall, onclick = ClickAll, icon_class = "col-1" });
+            foreach (var header in new[] { "Name", "ID", "State", "Group" })
+                Contents.Headers.Add(new GridHeader { HeaderText = header, isSortable = true, icon_class = "col-2" });
+            foreach (AvailDB availDB in AvailableDBs)
+            {
+                GridRow row = new GridRow();
+                row.CellValue.Add(new Entry { isCheckbox = true, isChecked = availDB.selected ? CheckState.TRUE : CheckState.FALSE, icon_class = "col-1",
+                    onclick = () => { availDB.selected = !availDB.selected; FillGrid(); } });
+                foreach (var text in new[] { availDB.Name, availDB.ID, availDB.State, availDB.Group })
+                    row.CellValue.Add(new Entry { text = text, icon_class = "col-2" });
+                Contents.Rows.Add(row);
             }
             StateHasChanged();
         }
@@ -154,7 +174,7 @@ namespace DxWebAdmin.Shared
                     availDB.selected = true;
                 }
             }
-            StateHasChanged();
+            FillGrid();
         }
 
          /// <summary>

@@ -527,7 +527,7 @@ namespace DxWebAdmin.Shared
                     __builder2.OpenElement(9, "input");
                     __builder2.AddAttribute(10, "type", "text");
                     __builder2.AddAttribute(11, "role", "textbox");
-                    __builder2.AddAttribute(12, "Text", ((string)AGSName.ToUpper()));
+                    __builder2.AddAttribute(12, "value", ((string)AGSName.ToUpper()));
                     __builder2.AddAttribute(13, "maxlength", "63");
                     __builder2.AddAttribute(14, "readonly", "readonly");
                     __builder2.CloseElement();
@@ -556,11 +556,91 @@ namespace DxWebAdmin.Shared
                     __builder2.CloseElement();
                     __builder2.AddMarkupContent(27, "<div class=\"divider\"></div>\r\n                ");
                     __builder2.AddMarkupContent(28, "<div class=\"para-ut8small\"><div class=\"row\"><div class=\"col-2\">Role</div>\r\n                        <div class=\"col-2\">Member</div>\r\n                        <div class=\"col-3\">Instance</div>\r\n                        <div class=\"col-1\">MirrorPort</div>\r\n                        <div class=\"col-3\">Mode</div>\r\n                        <div class=\"col-1\">Valid</div></div></div>\r\n                    <div class=\"divider\"></div>\r\n            ");
-                    __builder2.OpenComponent<DxWebAdmin.Shared.DxDataGrid>(29);
-                    __builder2.AddAttribute(30, "Contents", (object)(ObtaLio.GridData)(Contents));
-                    __builder2.AddAttribute(31, "SubContents", (object)(ObtaLio.GridData)(SubContents));
-                    __builder2.AddAttribute(32, "SelectedRow", (object)(ObtaLio.GridRow)(SelectedRow));
-                    __builder2.CloseComponent();
+                    // a row each candidate member, as DlgImportAGS renders its replicas
+                    foreach (var c in cred.Values)
+                    {
+                        var inst = c.Instances[c.selectedInst];
+                        __builder2.OpenElement(29, "div");
+                        __builder2.AddAttribute(30, "class", "row para-ut8small");
+                        __builder2.OpenElement(31, "div");
+                        __builder2.AddAttribute(32, "class", "col-2");
+                        __builder2.AddContent(44, c.Role);
+                        __builder2.CloseElement();
+                        __builder2.OpenElement(45, "div");
+                        __builder2.AddAttribute(46, "class", "col-2");
+                        __builder2.AddContent(47, c.Node);
+                        __builder2.CloseElement();
+                        __builder2.OpenElement(48, "div");
+                        __builder2.AddAttribute(49, "class", "col-3");
+                        __builder2.OpenElement(50, "select");
+                        __builder2.AddAttribute(51, "value", c.selectedInst);
+                        __builder2.AddAttribute(52, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => changeSelectedInstance(c.Node, e.Value?.ToString())));
+                        foreach (var name in c.Instances.Keys)
+                        {
+                            __builder2.OpenElement(53, "option");
+                            __builder2.AddAttribute(54, "value", name);
+                            __builder2.AddContent(55, name);
+                            __builder2.CloseElement();
+                        }
+                        __builder2.CloseElement();
+                        __builder2.CloseElement();
+                        __builder2.OpenElement(56, "div");
+                        __builder2.AddAttribute(57, "class", "col-1");
+                        __builder2.AddContent(58, inst.MirrorPort);
+                        __builder2.CloseElement();
+                        __builder2.OpenElement(59, "div");
+                        __builder2.AddAttribute(60, "class", "col-3");
+                        __builder2.OpenElement(61, "select");
+                        __builder2.AddAttribute(62, "value", c.Mode);
+                        __builder2.AddAttribute(63, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { currentCred = c; OnSelectedValueChanged(e.Value?.ToString()); }));
+                        foreach (var mode in _availabilitymodes.Prepend(""))
+                        {
+                            __builder2.OpenElement(64, "option");
+                            __builder2.AddAttribute(65, "value", mode);
+                            __builder2.AddContent(66, mode);
+                            __builder2.CloseElement();
+                        }
+                        __builder2.CloseElement();
+                        __builder2.CloseElement();
+                        __builder2.OpenElement(67, "div");
+                        __builder2.AddAttribute(68, "class", "col-1");
+                        __builder2.OpenElement(69, "button");
+                        __builder2.AddAttribute(70, "class", "check-button");
+                        __builder2.AddAttribute(71, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Authenticatedb(c.Node, c.selectedInst)));
+                        __builder2.AddMarkupContent(72, inst.Authenticated ? "<img src=\"/images/dxodyssey_checkbox_checked.png\">" : "<img src=\"/images/dxodyssey_checkbox_empty.png\">");
+                        __builder2.CloseElement();
+                        __builder2.CloseElement();
+                        __builder2.CloseElement();
+                        if (inst.addCred)
+                        {
+                            __builder2.OpenElement(73, "div");
+                            __builder2.AddAttribute(74, "class", "row para-ut8small");
+                            __builder2.OpenElement(75, "input");
+                            __builder2.AddAttribute(76, "class", "col-4");
+                            __builder2.AddAttribute(77, "placeholder", "Login");
+                            __builder2.AddAttribute(78, "value", inst.Login);
+                            __builder2.AddAttribute(79, "onchange", EventCallback.Factory.CreateBinder(this, value => inst.Login = value, inst.Login));
+                            __builder2.CloseElement();
+                            __builder2.OpenElement(80, "input");
+                            __builder2.AddAttribute(81, "class", "col-4");
+                            __builder2.AddAttribute(82, "type", "password");
+                            __builder2.AddAttribute(83, "placeholder", "Password");
+                            __builder2.AddAttribute(84, "value", inst.Password);
+                            __builder2.AddAttribute(85, "onchange", EventCallback.Factory.CreateBinder(this, value => inst.Password = value, inst.Password));
+                            __builder2.CloseElement();
+                            __builder2.OpenElement(86, "button");
+                            __builder2.AddAttribute(87, "class", "col-2");
+                            __builder2.AddAttribute(88, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ValidateLogin(c.Node, c.selectedInst)));
+                            __builder2.AddContent(89, "Validate");
+                            __builder2.CloseElement();
+                            __builder2.OpenElement(90, "button");
+                            __builder2.AddAttribute(91, "class", "col-2");
+                            __builder2.AddAttribute(92, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => inst.addCred = false));
+                            __builder2.AddContent(93, "Cancel");
+                            __builder2.CloseElement();
+                            __builder2.CloseElement();
+                        }
+                    }
                 }
                 else
                 {

@@ -17,7 +17,7 @@ namespace DxWebAdmin.Shared
         {
             foreach (DynamicComponent dc in ActiveComponents)
             {
-                __builder.AddContent(0, dc.GetRender());
+                dc.Render(__builder); // keyed: a component removed before another does not make that one anew
             }
         }
         //----------------------------------------------------------------
@@ -115,6 +115,7 @@ namespace DxWebAdmin.Shared
             public void Render(RenderTreeBuilder builder)
             {
                 builder.OpenComponent(0, cls);
+                builder.SetKey(this);
                 builder.AddMultipleAttributes(1, parms);
                 builder.AddComponentReferenceCapture(2, (obj) => { instance = obj; });
                 builder.CloseComponent();
