@@ -233,4 +233,26 @@ public class NodeTests : IDisposable
         Do(() => Assert.Contains("Contact 'ops' is added.", _app.Markup));
         Do(() => Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost));
     }
+
+    // The bell's list in the action pane, opened once a notification that starts with text has come: its entry.
+    IElement Notified(string text)
+    {
+        SpinWait.SpinUntil(() => WebApp.Notifications.GetNew().Any(n => n.text.Trim().StartsWith(text)), Wait);
+        _app.Find("button .badge-pill").ParentElement.Click();
+        IElement entry = null;
+        Do(() => entry = _app.FindAll(Pane).Last(e => e.TextContent.Trim().StartsWith(text)));
+        return entry;
+    }
+
+    // Add Service's OK with no service picked: the node's refusal is the dialog's failure notification, and the app runs on.
+    [Fact]
+    public void AddServiceWithNoServiceShowsTheRefusal()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Add Service");
+        Click("button", "OK");
+        Assert.Contains("a service name expected", Notified("addd Failed").TextContent);
+        Assert.NotNull(_app.Find("#ServiceOK"));
+    }
 }

@@ -448,6 +448,8 @@ namespace Server
         private void AddCommand(IList<string> args)
         {
             A(args, 2);
+            if (string.IsNullOrEmpty(args[1]))
+                throw new ResourceException(1, "Invalid parameters: a {0} name expected", kind.Element);
             C(args[0]);
             SetName(args[1]);
             var rest = args.Skip(2).ToList();

@@ -66,13 +66,13 @@ namespace DxWebAdmin.Shared
             DxComMessage msg = new DxComMessage();
             msg.Action = "add-service";
             msg.Params.Add(VhostName);
-            msg.Params.Add(newService);
+            msg.Params.Add(newService ?? "");
             msg.Params.Add(ServiceDescription ?? "");
             msg.Params.Add(serviceAssumeVHost ? "true" : "false");
             if (String.IsNullOrEmpty(serviceRegKey) == false)
             {
                 msg.Params.Add(serviceRegKey);
-                msg.Params.Add(serviceRegPath);
+                msg.Params.Add(serviceRegPath ?? "");
             }
             DxComMessage rc = await App.Serv.ExecuteCommandAsync(msg);
             if (rc.Status == 0)
