@@ -255,4 +255,20 @@ public class NodeTests : IDisposable
         Assert.Contains("a service name expected", Notified("addd Failed").TextContent);
         Assert.NotNull(_app.Find("#ServiceOK"));
     }
+
+    int Bell() => int.Parse(_app.Find("button .badge-pill").TextContent);
+
+    // An entry of the bell's list, clicked, is seen: the bell's count falls by one.
+    [Fact]
+    public void BellCountFallsWhenANotificationIsClicked()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Freeze vhost");
+        Click("button", "Yes");
+        var entry = Notified("Vhost Maintenance");
+        var count = Bell();
+        entry.Click();
+        Do(() => Assert.Equal(count - 1, Bell()));
+    }
 }

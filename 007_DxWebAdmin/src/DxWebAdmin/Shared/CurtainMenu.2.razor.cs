@@ -192,7 +192,7 @@ namespace DxWebAdmin.Shared
                             break;
                     }
                 }
-                e.onclick = () => { App.SimpMsg(n.text, n.title, "sm"); };
+                e.onclick = () => { n.seen = true; UpdateNotification(n); App.SimpMsg(n.text, n.title, "sm"); };
                 l.Add(e);
             }
             return l;
