@@ -271,4 +271,16 @@ public class NodeTests : IDisposable
         entry.Click();
         Do(() => Assert.Equal(count - 1, Bell()));
     }
+
+    // A service's description set from its action pane entry.
+    [Fact]
+    public void ServiceDescriptionSetFromTheActionPane()
+    {
+        SignIn();
+        Click("td,span,div", "CRON");
+        Click(Pane, "Set description for CRON");
+        Change(".modal input[type=text]", "Nightly jobs");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<service name=\"cron\" description=\"Nightly jobs\"", Vhost));
+    }
 }

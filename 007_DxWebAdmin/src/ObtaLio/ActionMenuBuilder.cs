@@ -483,6 +483,11 @@ namespace ObtaLio
                         text = $"Manage Databases",
                         onclick = () => ManageAGS(name, info.name),
                     });
+                    menu.Add(new CurtainMenu.Entry()
+                    {
+                        text = $"Set description for {name}",
+                        onclick = () => ActionCall(ActionMenuBuilder.ActionType.AGSUpdateDescription, name, info)
+                    });
                     break;
                 case DxType.cAddressFilter:
                     menu.Add(new CurtainMenu.Entry());
@@ -663,6 +668,11 @@ namespace ObtaLio
                     });
                     menu.Add(new CurtainMenu.Entry()
                     {
+                        text = $"Set description for {name}",
+                        onclick = () => ActionCall(ActionMenuBuilder.ActionType.ServiceDescripttion, name, info)
+                    });
+                    menu.Add(new CurtainMenu.Entry()
+                    {
                         text = $"Migrate {name} to a new {App.verbVHost}",
                         onclick = () => ActionCall(ActionMenuBuilder.ActionType.ServiceMigrate, name, info)
                     });
@@ -702,6 +712,11 @@ namespace ObtaLio
                     });
                     menu.Add(new CurtainMenu.Entry()
                     {
+                        text = $"Set description for {name}",
+                        onclick = () => ActionCall(ActionMenuBuilder.ActionType.SQLDescription, name, info)
+                    });
+                    menu.Add(new CurtainMenu.Entry()
+                    {
                         text = $"Migrate {name} to a new {App.verbVHost}",
                         onclick = () => ActionCall(ActionMenuBuilder.ActionType.SQLMigrate, name, info)
                     });
@@ -727,6 +742,11 @@ namespace ObtaLio
                     {
                         text = $"Set dependencies for {name}",
                         onclick = () => ActionCall(ActionMenuBuilder.ActionType.DockerDepends, name, info)
+                    });
+                    menu.Add(new CurtainMenu.Entry()
+                    {
+                        text = $"Set description for {name}",
+                        onclick = () => ActionCall(ActionMenuBuilder.ActionType.DockerDescription, name, info)
                     });
                     menu.Add(new CurtainMenu.Entry()
                     {
@@ -1126,6 +1146,13 @@ namespace ObtaLio
                 case ActionType.SQLRelocate:
                     App.AddComponent(typeof(DlgRelocateDB),"Instance", context.name + "\\" + obj);
                     break;
+                case ActionType.DockerDescription:
+                case ActionType.ServiceDescripttion:
+                case ActionType.SQLDescription:
+                case ActionType.AGSUpdateDescription:
+                    string apptype = c == ActionType.DockerDescription ? "DCK" : c == ActionType.ServiceDescripttion ? "SVC" : c == ActionType.SQLDescription ? "SQL" : "AGS";
+                    App.AddComponent(typeof(DlgTextString), "dlgTitle", $"Set {obj} Description", "OnResult", new Func<string, Task>(text => SetDescription(context.name, text, apptype, obj)));
+                    break;
                 case ActionType.SQLRemove:
                     title = "Instance Maintenance";
                     message = $"Remove Instance {context.name}\\{obj}?";
@@ -1432,7 +1459,6 @@ namespace ObtaLio
             msg.Action = "set-description";
             msg.Params.Add(vhost);
             msg.Params.Add(string.IsNullOrEmpty(appname) ? "" : string.Format("{0}:{1}", apptype, appname));
-            msg.Params.Add(vhost);
             msg.Params.Add(description);
 
             DxComMessage response = await App.Serv.ExecuteCommandAsync(msg);
