@@ -234,15 +234,17 @@ public class NodeTests : IDisposable
         Do(() => Assert.Contains("<contact name=\"ops\" email=\"ops@example.org\"", Vhost));
     }
 
-    // The bell's list in the action pane, opened once a notification that starts with text has come: its entry.
-    IElement Notified(string text)
+    // Runs the step, waits for the notification it adds (its text starts with text) and opens the bell's list.
+    void Notified(string text, Action step)
     {
-        SpinWait.SpinUntil(() => WebApp.Notifications.GetNew().Any(n => n.text.Trim().StartsWith(text)), Wait);
-        _app.Find("button .badge-pill").ParentElement.Click();
-        IElement entry = null;
-        Do(() => entry = _app.FindAll(Pane).Last(e => e.TextContent.Trim().StartsWith(text)));
-        return entry;
+        int Matching() => WebApp.Notifications.GetNew().Count(n => n.text.Trim().StartsWith(text));
+        var before = Matching();
+        step();
+        SpinWait.SpinUntil(() => Matching() > before, Wait);
+        Do(() => _app.Find("button .badge-pill").ParentElement.Click());
     }
+
+    IElement Entry(string text) => _app.FindAll(Pane).Last(e => e.TextContent.Trim().StartsWith(text));
 
     // Add Service's OK with no service picked: the node's refusal is the dialog's failure notification, and the app runs on.
     [Fact]
@@ -251,8 +253,8 @@ public class NodeTests : IDisposable
         SignIn();
         Click("td,span,div", "VH1");
         Click(Pane, "Add Service");
-        Click("button", "OK");
-        Assert.Contains("a service name expected", Notified("addd Failed").TextContent);
+        Notified("addd Failed", () => Click("button", "OK"));
+        Do(() => Assert.Contains("a service name expected", Entry("addd Failed").TextContent));
         Assert.NotNull(_app.Find("#ServiceOK"));
     }
 
@@ -265,10 +267,9 @@ public class NodeTests : IDisposable
         SignIn();
         Click("td,span,div", "VH1");
         Click(Pane, "Freeze vhost");
-        Click("button", "Yes");
-        var entry = Notified("Vhost Maintenance");
+        Notified("Vhost Maintenance", () => Click("button", "Yes"));
         var count = Bell();
-        entry.Click();
+        Do(() => Entry("Vhost Maintenance").Click());
         Do(() => Assert.Equal(count - 1, Bell()));
     }
 
