@@ -108,7 +108,7 @@ static partial class Commands
     // The record a script or description is for: the vhost itself (policy object "Vhost"), or an application of it.
     static XmlElement ScriptOwner(Session s, string name, string policyObject, string vhost)
     {
-        if (policyObject == "Vhost")
+        if (policyObject.Equals("Vhost", StringComparison.OrdinalIgnoreCase)) // the web admin names it "vhost"
             return Vhost(s, name);
         var element = policyObject is "Instance" or nameof(PolicyObjectType.SqlInstance) ? "instance" : policyObject.ToLowerInvariant();
         if (DxVhostInfo.ElementNameObjectType(element) == PolicyObjectType.Invalid)

@@ -284,4 +284,23 @@ public class NodeTests : IDisposable
         Click("button", "OK");
         Do(() => Assert.Contains("<service name=\"cron\" description=\"Nightly jobs\"", Vhost));
     }
+
+    // A vhost's PreStart script typed in its Advanced Scripts row (embedded) and its PostStop script named as a file.
+    [Fact]
+    public void AdvancedScriptsSetAnEmbeddedScriptAndAScriptFile()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Addvanced Scripts Vhost");
+        Do(() => _app.Find("#ScriptPre-Start").Click());
+        Change("#ScriptExt", "sh");
+        Change("#ScriptText", "echo up");
+        Click("button", "Save");
+        Do(() => Assert.Contains("<script name=\"prestart\" content=\"echo up\" extension=\"sh\"", Vhost));
+
+        Do(() => _app.Find("#SetPost-Stop").Click());
+        Change(".modal input:not([id])", "/opt/poststop.sh");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<script name=\"poststop\" filename=\"/opt/poststop.sh\"", Vhost));
+    }
 }

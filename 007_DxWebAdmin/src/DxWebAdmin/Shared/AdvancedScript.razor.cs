@@ -81,7 +81,7 @@ public partial class AdvancedScript
             if (ScriptItems.ContainsKey(ScriptKey))
             {
                 ScriptItem sc = new ScriptItem();
-                sc.ScriptContent = ScriptText;
+                sc.ScriptContent = ScriptText ?? "";
                 sc.ScriptExtension = ScriptExt;
                 ScriptItems[ScriptKey].Script = sc;
             }
@@ -234,6 +234,8 @@ public partial class AdvancedScript
 
     internal void SetFile(String s)
     {
+        ScriptKey = s;
+        IsScriptFile = true;
         App.AddComponent(typeof(DlgTextString), "dlgTitle", "Set " + ScriptItems[s].Name + " File Name", "TextString", ScriptItems[s].FileName, "OnResult", new Func<string, Task>(SetScriptFile));
     }
 
