@@ -170,6 +170,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
       App.Notifications.AddNotification(new NotificationList.NotificationEntry() { text = alert.info, title = (String.IsNullOrEmpty(alert.alert) ? "Alert" : alert.alert), seen = false, severity = sev });
       StateHasChanged();
     }
+    void NotificationsChanged(object sender, EventArgs e) => InvokeAsync(StateHasChanged); // the bell's count
+
     internal void OnStateChanged(DxAdminConnection srv, DxAdminConnection.ConnectionState state)
     {
       ConnectChange();
@@ -200,6 +202,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
       App.ServerConn.AlertManager.RaiseOnAlertStateEx += AlertChange;
       App.Serv.RaiseOnTreeUpdate += ConnectChange;
       App.ServerConn.RaiseOnConnectionStateChanged += OnStateChanged;
+      App.Notifications.StateHasChanged += NotificationsChanged;
       ActionAttach();
     }
 
@@ -263,6 +266,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
       App.ServerConn.AlertManager.RaiseOnAlertStateEx -= AlertChange;
       App.Serv.RaiseOnTreeUpdate -= ConnectChange;
       App.ServerConn.RaiseOnConnectionStateChanged -= OnStateChanged;
+      App.Notifications.StateHasChanged -= NotificationsChanged;
       App.ActionBar.MenuContentsChanged -= MenuContentsChanged;
     }
 }
