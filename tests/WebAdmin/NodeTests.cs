@@ -3,6 +3,7 @@ using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Tests.DxNode;
 using Xunit;
 using WebApp = DxWebAdmin.App;
 
@@ -17,7 +18,7 @@ public class NodeTests : IDisposable
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     readonly string _dir = Directory.CreateTempSubdirectory("dxwebadmin").FullName;
     readonly List<Process> _started = new();
-    readonly string _web;
+    readonly string _web, _port;
     readonly BunitContext _ctx = new();
     readonly IRenderedComponent<WebApp> _app;
 
@@ -32,7 +33,7 @@ public class NodeTests : IDisposable
         {
             var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
             var node = Start("DxNode.dll", "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret", "--vhost", vhost);
-            node.StandardOutput.ReadLine();
+            _port = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Split(':')[1];
             _web = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
             _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
             _app = _ctx.Render<WebApp>();
@@ -302,5 +303,23 @@ public class NodeTests : IDisposable
         Change(".modal input:not([id])", "/opt/poststop.sh");
         Click("button", "OK");
         Do(() => Assert.Contains("<script name=\"poststop\" filename=\"/opt/poststop.sh\"", Vhost));
+    }
+
+    // The passkey typed twice in Settings (Categories, Cluster Passkey) and applied: dxcli signs in with it, not the old one.
+    [Fact]
+    public void SettingsPasskeyChangedSignsDxcliInWithTheNewOne()
+    {
+        SignIn();
+        WebApp.isAdvanced = true;
+        Go("/settings");
+        Click("div", "Categories");
+        Click("div", "Cluster Passkey");
+        Change("input[type=password]", "n3w", 0);
+        Change("input[type=password]", "n3w", 1);
+        Click("button", "Apply");
+        string Login(string passkey) => DxNodeRun.Run(DxNodeRun.Dotnet("dxcli.dll", "--cli-config", Path.Combine(_dir, "cli.json"),
+            "cli", "login", "-t", "127.0.0.1", "--port", _port, "-p", passkey, "-y")).output;
+        Assert.True(SpinWait.SpinUntil(() => Login("n3w").Contains("Login successful"), Wait));
+        Assert.Contains("Sign-in refused", Login("s3cret"));
     }
 }

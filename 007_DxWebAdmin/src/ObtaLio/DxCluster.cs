@@ -226,6 +226,8 @@ namespace ObtaLio
                 Settings[g.ID] = new GlobalItem() { ID = g.ID, Name = g.Name, Category = g.Category, DefaultValue = g.DefaultValue ?? "", Description = g.Description,
                     Type = g.ValueType, Hidden = g.Internal, Value = value, OrigValue = value };
             }
+            // the passkey the settings page changes (cluster-set-secret; the node does not tell it: shown as set)
+            Settings["frontEnd.passkey"] = new GlobalItem() { ID = "frontEnd.passkey", Name = "PassKey", Category = "Cluster Passkey", DefaultValue = "", Description = "The cluster passkey.", Type = "pass", Value = "********", OrigValue = "********" };
             Catagories = Settings.Values.GroupBy(g => g.Category ?? "").ToDictionary(c => c.Key, c => new Category() { Name = c.Key, Items = c.Select(g => g.ID).ToList() });
         }
 

@@ -251,7 +251,38 @@ namespace DxWebAdmin.Advanced
             {
                 builder.OpenElement(17, "div");
                 builder.AddAttribute(18, "autocomplete", "new-password");
-                RenderValueRow(builder, 19, gi, "col-3", "col-3");
+                builder.OpenRegion(19); // the passkey and its confirmation, which SubmitClicked sends when they match
+                builder.OpenElement(0, "div");
+                builder.AddAttribute(1, "class", "row borderfull");
+                RenderNameCell(builder, 2, gi);
+                builder.OpenElement(3, "div");
+                builder.AddAttribute(4, "class", "col-3");
+                builder.OpenElement(5, "div");
+                builder.AddAttribute(6, "class", "input-group");
+                builder.OpenElement(7, "input");
+                builder.AddAttribute(8, "type", "password");
+                builder.AddAttribute(9, "class", "form-control");
+                builder.AddAttribute(10, "id", "TxtPass1");
+                builder.AddAttribute(11, "placeholder", "New passkey");
+                AddBoundValue(builder, 12, pass1, changePass1);
+                builder.CloseElement();
+                builder.OpenElement(14, "input");
+                builder.AddAttribute(15, "type", "password");
+                builder.AddAttribute(16, "class", "form-control");
+                builder.AddAttribute(17, "id", "TxtPass2");
+                builder.AddAttribute(18, "placeholder", "Confirm passkey");
+                AddBoundValue(builder, 19, pass2, changePass2);
+                builder.CloseElement();
+                builder.OpenElement(21, "button");
+                builder.AddAttribute(22, "class", "btn btn-primary");
+                builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, resetPasskey));
+                builder.AddContent(24, "Reset");
+                builder.CloseElement();
+                builder.CloseElement();
+                builder.CloseElement();
+                RenderDescription(builder, 25, gi.Description);
+                builder.CloseElement();
+                builder.CloseRegion();
                 builder.CloseElement();
             }
             else if (gi.Type == "clusterid")
