@@ -263,14 +263,14 @@ namespace DxWebAdmin.Advanced
                 builder.AddAttribute(8, "type", "password");
                 builder.AddAttribute(9, "class", "form-control");
                 builder.AddAttribute(10, "id", "TxtPass1");
-                builder.AddAttribute(11, "placeholder", "New passkey");
+                builder.AddAttribute(11, "placeholder", "Passkey");
                 AddBoundValue(builder, 12, pass1, changePass1);
                 builder.CloseElement();
                 builder.OpenElement(14, "input");
                 builder.AddAttribute(15, "type", "password");
                 builder.AddAttribute(16, "class", "form-control");
                 builder.AddAttribute(17, "id", "TxtPass2");
-                builder.AddAttribute(18, "placeholder", "Confirm passkey");
+                builder.AddAttribute(18, "placeholder", "Confirm");
                 AddBoundValue(builder, 19, pass2, changePass2);
                 builder.CloseElement();
                 builder.OpenElement(21, "button");
