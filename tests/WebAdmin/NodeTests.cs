@@ -3,6 +3,7 @@ using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Tests.DxNode;
 using Xunit;
 using WebApp = DxWebAdmin.App;
 
@@ -17,7 +18,7 @@ public class NodeTests : IDisposable
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     readonly string _dir = Directory.CreateTempSubdirectory("dxwebadmin").FullName;
     readonly List<Process> _started = new();
-    readonly string _web;
+    readonly string _web, _port;
     readonly BunitContext _ctx = new();
     readonly IRenderedComponent<WebApp> _app;
 
@@ -38,7 +39,7 @@ public class NodeTests : IDisposable
         {
             var vhost = Start("dxvhost.dll", "run-service", "-f").StandardOutput.ReadLine()!.Split(' ').Last();
             var node = Start("DxNode.dll", "--port", "0", "--web-port", "0", "--data", _dir, "--name", "node1", "--passkey", "s3cret", "--vhost", vhost);
-            node.StandardOutput.ReadLine();
+            _port = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Split(':')[1];
             _web = node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
             _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
             _app = _ctx.Render<WebApp>();
@@ -271,5 +272,93 @@ public class NodeTests : IDisposable
         Do(() => Assert.Contains("<instance node=\"NODE2\" name=\"MSSQLSERVER\" port=\"5022\" availabilitymode=\"SYNCHRONOUS_COMMIT\"", Vhost));
         Assert.Contains("<node name=\"NODE2\" />", Vhost);
         Do(() => Assert.False(_app.FindComponent<DxWebAdmin.Shared.MessageBox>().FindComponent<DxWebAdmin.Shared.Dialog>().Instance.Show)); // the confirmation closes, not made anew when the dialog under it goes
+    }
+
+    // Runs the step, waits for the notification it adds (its text starts with text) and opens the bell's list.
+    void Notified(string text, Action step)
+    {
+        int Matching() => WebApp.Notifications.GetNew().Count(n => n.text.Trim().StartsWith(text));
+        var before = Matching();
+        step();
+        SpinWait.SpinUntil(() => Matching() > before, Wait);
+        Do(() => _app.Find("button .badge-pill").ParentElement.Click());
+    }
+
+    IElement Entry(string text) => _app.FindAll(Pane).Last(e => e.TextContent.Trim().StartsWith(text));
+
+    // Add Service's OK with no service picked: the node's refusal is the dialog's failure notification, and the app runs on.
+    [Fact]
+    public void AddServiceWithNoServiceShowsTheRefusal()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Add Service");
+        Notified("addd Failed", () => Click("button", "OK"));
+        Do(() => Assert.Contains("a service name expected", Entry("addd Failed").TextContent));
+        Assert.NotNull(_app.Find("#ServiceOK"));
+    }
+
+    int Bell() => int.Parse(_app.Find("button .badge-pill").TextContent);
+
+    // An entry of the bell's list, clicked, is seen: the bell's count falls by one.
+    [Fact]
+    public void BellCountFallsWhenANotificationIsClicked()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Freeze vhost");
+        Notified("Vhost Maintenance", () => Click("button", "Yes"));
+        var count = Bell();
+        Do(() => Entry("Vhost Maintenance").Click());
+        Do(() => Assert.Equal(count - 1, Bell()));
+    }
+
+    // A service's description set from its action pane entry.
+    [Fact]
+    public void ServiceDescriptionSetFromTheActionPane()
+    {
+        SignIn();
+        Click("td,span,div", "CRON");
+        Click(Pane, "Set description for CRON");
+        Change(".modal input[type=text]", "Nightly jobs");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<service name=\"cron\" description=\"Nightly jobs\"", Vhost));
+    }
+
+    // A vhost's PreStart script typed in its Advanced Scripts row (embedded) and its PostStop script named as a file.
+    [Fact]
+    public void AdvancedScriptsSetAnEmbeddedScriptAndAScriptFile()
+    {
+        SignIn();
+        Click("td,span,div", "VH1");
+        Click(Pane, "Addvanced Scripts Vhost");
+        Do(() => _app.Find("#ScriptPre-Start").Click());
+        Change("#ScriptExt", "sh");
+        Change("#ScriptText", "echo up");
+        Click("button", "Save");
+        Do(() => Assert.Contains("<script name=\"prestart\" content=\"echo up\" extension=\"sh\"", Vhost));
+
+        Do(() => _app.Find("#SetPost-Stop").Click());
+        Change(".modal input:not([id])", "/opt/poststop.sh");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<script name=\"poststop\" filename=\"/opt/poststop.sh\"", Vhost));
+    }
+
+    // The passkey typed twice in Settings (Categories, Cluster Passkey) and applied: dxcli signs in with it, not the old one.
+    [Fact]
+    public void SettingsPasskeyChangedSignsDxcliInWithTheNewOne()
+    {
+        SignIn();
+        WebApp.isAdvanced = true;
+        Go("/settings");
+        Click("div", "Categories");
+        Click("div", "Cluster Passkey");
+        Change("input[type=password]", "n3w", 0);
+        Change("input[type=password]", "n3w", 1);
+        Click("button", "Apply");
+        string Login(string passkey) => DxNodeRun.Run(DxNodeRun.Dotnet("dxcli.dll", "--cli-config", Path.Combine(_dir, "cli.json"),
+            "cli", "login", "-t", "127.0.0.1", "--port", _port, "-p", passkey, "-y")).output;
+        Assert.True(SpinWait.SpinUntil(() => Login("n3w").Contains("Login successful"), Wait));
+        Assert.Contains("Sign-in refused", Login("s3cret"));
     }
 }
