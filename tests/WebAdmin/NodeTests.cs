@@ -251,8 +251,12 @@ public class NodeTests : IDisposable
         foreach (var box in new[] { 1, 2 }) // db1's (in AG1), then db2's
             Do(() => _app.FindAll(".modal img[src*=checkbox]")[box].ParentElement.Click());
         Click("button", "OK");
-        Do(() => Assert.Contains("<database name=\"db2\" />", Vhost));
-        Assert.DoesNotContain("db1", Vhost);
+        Do(() =>
+        {
+            var vhost = Vhost; // read once: the node may be writing it
+            Assert.Contains("<database name=\"db2\" />", vhost);
+            Assert.DoesNotContain("db1", vhost); // removed after db2 is added
+        });
     }
 
     // Add AGS Member offers NODE2's instance; its login checked (get-ags-dbmirror), NODE2 joins AG1 and its vhost.
@@ -269,8 +273,12 @@ public class NodeTests : IDisposable
         Do(() => Assert.Contains("checkbox_checked", _app.Find(".check-button").InnerHtml));
         Click("button", "OK");
         Click("button", "Yes");
-        Do(() => Assert.Contains("<instance node=\"NODE2\" name=\"MSSQLSERVER\" port=\"5022\" availabilitymode=\"SYNCHRONOUS_COMMIT\"", Vhost));
-        Assert.Contains("<node name=\"NODE2\" />", Vhost);
+        Do(() =>
+        {
+            var vhost = Vhost; // read once: the node may be writing it
+            Assert.Contains("<instance node=\"NODE2\" name=\"MSSQLSERVER\" port=\"5022\" availabilitymode=\"SYNCHRONOUS_COMMIT\"", vhost);
+            Assert.Contains("<node name=\"NODE2\" />", vhost);
+        });
         Do(() => Assert.False(_app.FindComponent<DxWebAdmin.Shared.MessageBox>().FindComponent<DxWebAdmin.Shared.Dialog>().Instance.Show)); // the confirmation closes, not made anew when the dialog under it goes
     }
 
