@@ -572,17 +572,7 @@ namespace DxWebAdmin.Shared
                         __builder2.CloseElement();
                         __builder2.OpenElement(48, "div");
                         __builder2.AddAttribute(49, "class", "col-3");
-                        __builder2.OpenElement(50, "select");
-                        __builder2.AddAttribute(51, "value", c.selectedInst);
-                        __builder2.AddAttribute(52, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => changeSelectedInstance(c.Node, e.Value?.ToString())));
-                        foreach (var name in c.Instances.Keys)
-                        {
-                            __builder2.OpenElement(53, "option");
-                            __builder2.AddAttribute(54, "value", name);
-                            __builder2.AddContent(55, name);
-                            __builder2.CloseElement();
-                        }
-                        __builder2.CloseElement();
+                        Select(__builder2, c.selectedInst, c.Instances.Keys, value => changeSelectedInstance(c.Node, value));
                         __builder2.CloseElement();
                         __builder2.OpenElement(56, "div");
                         __builder2.AddAttribute(57, "class", "col-1");
@@ -590,17 +580,7 @@ namespace DxWebAdmin.Shared
                         __builder2.CloseElement();
                         __builder2.OpenElement(59, "div");
                         __builder2.AddAttribute(60, "class", "col-3");
-                        __builder2.OpenElement(61, "select");
-                        __builder2.AddAttribute(62, "value", c.Mode);
-                        __builder2.AddAttribute(63, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { currentCred = c; OnSelectedValueChanged(e.Value?.ToString()); }));
-                        foreach (var mode in _availabilitymodes.Prepend(""))
-                        {
-                            __builder2.OpenElement(64, "option");
-                            __builder2.AddAttribute(65, "value", mode);
-                            __builder2.AddContent(66, mode);
-                            __builder2.CloseElement();
-                        }
-                        __builder2.CloseElement();
+                        Select(__builder2, c.Mode, _availabilitymodes.Prepend(""), value => { currentCred = c; OnSelectedValueChanged(value); });
                         __builder2.CloseElement();
                         __builder2.OpenElement(67, "div");
                         __builder2.AddAttribute(68, "class", "col-1");
@@ -664,6 +644,21 @@ namespace DxWebAdmin.Shared
             }
             ));
             __builder.CloseComponent();
+        }
+        // a select of the options, showing value; changed takes the pick
+        void Select(RenderTreeBuilder builder, string value, IEnumerable<string> options, Action<string> changed)
+        {
+            builder.OpenElement(0, "select");
+            builder.AddAttribute(1, "value", value);
+            builder.AddAttribute(2, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => changed(e.Value?.ToString())));
+            foreach (var option in options)
+            {
+                builder.OpenElement(3, "option");
+                builder.AddAttribute(4, "value", option);
+                builder.AddContent(5, option);
+                builder.CloseElement();
+            }
+            builder.CloseElement();
         }
         public class Credentials
         {

@@ -120,10 +120,6 @@ namespace DxWebAdmin.Shared
                 builder.AddComponentReferenceCapture(2, (obj) => { instance = obj; });
                 builder.CloseComponent();
             }
-            public RenderFragment GetRender()
-            {
-                return Render;
-            }
         }
     }
 }
