@@ -34,13 +34,21 @@ public class PageTests : IDisposable
         psi.Environment["DOCKER_STUB_STATE"] = Path.Combine(_dir, "docker");
         _node = Process.Start(psi)!;
         _node.StandardOutput.ReadLine();
-        var web = _node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
-        _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var connect = _ctx.Render<DxWebAdmin.Pages.Connect>();
-        connect.Find("#dx-node").Change(web);
-        connect.Find("#dx-pass").Change("s3cret");
-        connect.Find("button").Click();
-        connect.WaitForAssertion(() => Assert.EndsWith("/landingpage", _ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(10));
+        try
+        {
+            var web = _node.StandardOutput.ReadLine()!.Split(' ')[4].TrimEnd(',').Replace("http://", "ws://") + "/ws";
+            _ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            var connect = _ctx.Render<DxWebAdmin.Pages.Connect>();
+            connect.Find("#dx-node").Change(web);
+            connect.Find("#dx-pass").Change("s3cret");
+            connect.Find("button").Click();
+            connect.WaitForAssertion(() => Assert.EndsWith("/landingpage", _ctx.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(10));
+        }
+        catch
+        {
+            Dispose(); // xunit does not dispose a test whose constructor failed: the node is ended here
+            throw;
+        }
     }
 
     public void Dispose()
