@@ -71,6 +71,7 @@ public class NodeTests : IDisposable
     public void Dispose()
     {
         _ctx.Renderer.Dispatcher.InvokeAsync(WebApp.ServerConn.Close).Wait();
+        _ctx.DisposeComponentsAsync().Wait(); // bUnit's Dispose only queues the components' disposal on the dispatcher: the layout's handlers on App's statics would outlive the test
         _ctx.Dispose();
         foreach (var p in _started)
         {

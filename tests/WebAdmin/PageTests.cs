@@ -54,6 +54,7 @@ public class PageTests : IDisposable
     public void Dispose()
     {
         DxWebAdmin.App.ServerConn.Close();
+        _ctx.DisposeComponentsAsync().Wait(); // as NodeTests: the pages' handlers on App's statics go with the test
         _ctx.Dispose();
         _node.Kill();
         _node.WaitForExit();

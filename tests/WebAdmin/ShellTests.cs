@@ -8,7 +8,7 @@ namespace Tests.WebAdmin;
 public class ShellTests
 {
     [Fact]
-    public void DisconnectedShellRendersWithOnlyTheConnectEntry()
+    public async Task DisconnectedShellRendersWithOnlyTheConnectEntry()
     {
         using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -18,5 +18,6 @@ public class ShellTests
         var nav = layout.Find("#cb-navbar");
         Assert.Equal(new[] { "Connect" }, nav.QuerySelectorAll("a").Select(a => a.TextContent.Trim()).ToArray());
         Assert.NotNull(layout.Find("input[placeholder=Search]"));
+        await ctx.DisposeComponentsAsync(); // as NodeTests: the layout's handlers on App's statics go with the test
     }
 }
