@@ -70,15 +70,21 @@ public class NodeTests : IDisposable
 
     public void Dispose()
     {
-        _ctx.Renderer.Dispatcher.InvokeAsync(WebApp.ServerConn.Close).Wait();
-        _ctx.DisposeComponentsAsync().Wait(); // bUnit's Dispose only queues the components' disposal on the dispatcher: the layout's handlers on App's statics would outlive the test
-        _ctx.Dispose();
-        foreach (var p in _started)
+        try
         {
-            p.Kill();
-            p.WaitForExit();
+            _ctx.Renderer.Dispatcher.InvokeAsync(WebApp.ServerConn.Close).Wait();
+            _ctx.DisposeComponentsAsync().Wait(); // bUnit's Dispose only queues the components' disposal on the dispatcher: the layout's handlers on App's statics would outlive the test
+            _ctx.Dispose();
         }
-        Directory.Delete(_dir, true);
+        finally // the node and dxvhost end even when the app's close throws
+        {
+            foreach (var p in _started)
+            {
+                p.Kill();
+                p.WaitForExit();
+            }
+            Directory.Delete(_dir, true);
+        }
     }
 
     string Vhost => File.ReadAllText(Path.Combine(_dir, "DxVhost.xml"));

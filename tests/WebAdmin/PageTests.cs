@@ -53,12 +53,18 @@ public class PageTests : IDisposable
 
     public void Dispose()
     {
-        DxWebAdmin.App.ServerConn.Close();
-        _ctx.DisposeComponentsAsync().Wait(); // as NodeTests: the pages' handlers on App's statics go with the test
-        _ctx.Dispose();
-        _node.Kill();
-        _node.WaitForExit();
-        Directory.Delete(_dir, true);
+        try
+        {
+            DxWebAdmin.App.ServerConn.Close();
+            _ctx.DisposeComponentsAsync().Wait(); // as NodeTests: the pages' handlers on App's statics go with the test
+            _ctx.Dispose();
+        }
+        finally
+        {
+            _node.Kill();
+            _node.WaitForExit();
+            Directory.Delete(_dir, true);
+        }
     }
 
     void Saved(string file, string text, bool present = true)
