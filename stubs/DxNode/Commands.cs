@@ -200,7 +200,8 @@ static partial class Commands
     static string SetSecret(Session s, List<string> p)
     {
         var info = s.State.ClusterInfo;
-        info.secret = Plain(Arg(p, 0)) == "" ? null : Common.Encrypt(Plain(p[0])); // the web admin sends an empty passkey encrypted
+        var passkey = Plain(Arg(p, 0)); // the web admin sends an empty passkey encrypted
+        info.secret = passkey == "" ? null : Common.Encrypt(passkey);
         s.State.Merge(info);
         return info.secret == null ? "The cluster passkey is cleared." : "The cluster passkey is set.";
     }
