@@ -860,7 +860,7 @@ namespace NatTraversal
             DxNatTesterState result = null;
             if (status == DxNatTesterFailureState.None)
             {
-                ServerGroup group = groups[0];
+                ServerGroup group = groups.FirstOrDefault(g => g.Classification != DxNatTesterNatType.Unknown) ?? groups[0];
                 result = new DxNatTesterState(status, group.Classification, group.LocalAddress);
             }
             else result = new DxNatTesterState(status, DxNatTesterNatType.Failed, null);

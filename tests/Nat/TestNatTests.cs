@@ -41,4 +41,20 @@ public class TestNatTests : IDisposable
     {
         Assert.Contains("Result: Test failed: Unable to resolve NAT agent using DNS", TestNat("nat-agent.invalid"));
     }
+
+    [Fact]
+    public void OnIPv6LoopbackTheStandInAgentSeesNoNat()
+    {
+        using var agent = Process.Start(DxNodeRun.Dotnet("NatAgent.dll", "::1", "0"))!;
+        try
+        {
+            string endpoint = agent.StandardOutput.ReadLine()!.Split(' ').Last(); // "NatAgent listening on [::1]:port"
+            Assert.Contains("Result: No NAT detected", TestNat(endpoint));
+        }
+        finally
+        {
+            agent.Kill();
+            agent.WaitForExit();
+        }
+    }
 }
