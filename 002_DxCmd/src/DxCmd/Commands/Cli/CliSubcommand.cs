@@ -407,23 +407,23 @@ namespace DxCmd.Commands.Cli
                         {
                             var keyBase64 = Convert.ToBase64String(pubkeyHash);
                             if (!Context.Config.Active.Pubkeys.Contains(keyBase64))
-                                newKeys.Add(item.name, keyBase64);
+                                newKeys.TryAdd(keyBase64, item.name);
                         }
 
                     if (connConfig.BypassTls)
                     {
-                        Context.Config.Active.Pubkeys.AddRange(newKeys.Values.ToList());
+                        Context.Config.Active.Pubkeys.AddRange(newKeys.Keys.ToList());
                     }
                     else
                     {
                         Console.Write("Additional pubkeys to save:");
                         foreach (var keyItem in newKeys)
-                            Console.Write("\n\t" + keyItem.Key + ": " + keyItem.Value);
+                            Console.Write("\n\t" + keyItem.Value + ": " + keyItem.Key);
 
                         Console.WriteLine("\nDo you want to trust these keys [Y/N]?");
                         string? resp = Console.ReadLine();
                         if (resp != null && (resp.ToUpper() == "Y" || resp.ToUpper() == "YES"))
-                            Context.Config.Active.Pubkeys.AddRange(newKeys.Values.ToList());
+                            Context.Config.Active.Pubkeys.AddRange(newKeys.Keys.ToList());
                     }
                 }
             }
