@@ -120,4 +120,13 @@ public class DxNodeGroupTests : DxNodeRun
         Ok("AG1 is boosted through 1 tunnel(s) from port 7100", "dxplus", "boost", "-N", "node1", "-s", "MSSQLSERVER", "--availability-group", "ag1", "-l", "sa", "-p", "pw", "--port", "7100");
         Ok("tunnelport: 7100", "dxplus", "get");
     }
+
+    // Removing the only rule of a deny-all filter keeps the filter and its default.
+    [Fact]
+    public void RemovingTheLastRuleKeepsADenyAllFilter()
+    {
+        Ok("Address filter 'LAN' is added", "tunnel", "adf", "add", "-n", "lan", "-a", "10.0.0.0/8", "--deny-all");
+        Ok("Address filter 'LAN' is updated", "tunnel", "adf", "remove-rule", "-n", "lan", "-a", "10.0.0.0/8");
+        Ok("<default action=\"deny\" />", "tunnel", "adf", "get", "-F", "lan", "-o", "xml");
+    }
 }

@@ -309,6 +309,10 @@ namespace DxCmd.Commands.Tunnel
                             }
                         }
 
+                    }
+
+                    if (filter.Length > 2)
+                    {
                         writer.WriteStartElement("default");
                         writer.WriteAttributeString("action", filter[2].ToUpper());
                         writer.WriteEndElement();
