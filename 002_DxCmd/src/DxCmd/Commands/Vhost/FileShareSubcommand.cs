@@ -111,7 +111,7 @@ internal class FileShareSubcommand : Subcommand
 			List<string> args = new() { vhost, name };
 			args.Add(desc is "" or null ? String.Empty : "/remarks:" + desc);
 			args.Add(maxUsers.ToLower() == "unlimited" ? "/unlimited" : "/users:" + maxUsers);
-			args.Add("/cache:" + pr.GetValue(cacheOpt));
+			args.Add("/cache:" + (pr.GetValue(cacheOpt) ?? record.Cache));
 			args.AddRange(record.Grants.Select(s => "/grant:" + s));
 			return await cmd.Run(args);
 		};
