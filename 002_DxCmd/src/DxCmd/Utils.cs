@@ -28,7 +28,7 @@ public static class Utils
 
     var error = ex!.FullMessage();
     Console.ForegroundColor = ConsoleColor.Red;
-    Console.WriteLine(error, ConsoleColor.Red);
+    Console.WriteLine(error);
     Console.ForegroundColor = original;
   }
 
@@ -44,7 +44,7 @@ public static class Utils
     var original = Console.ForegroundColor;
     var error    = str;
     Console.ForegroundColor = ConsoleColor.Red;
-    Console.WriteLine(error, ConsoleColor.Red);
+    Console.WriteLine(error);
     Console.ForegroundColor = original;
   }
 
@@ -52,7 +52,7 @@ public static class Utils
     var original = Console.ForegroundColor;
     var warning  = str;
     Console.ForegroundColor = ConsoleColor.Yellow;
-    Console.WriteLine(warning, ConsoleColor.Yellow);
+    Console.WriteLine(warning);
     Console.ForegroundColor = original;
   }
 
@@ -60,7 +60,7 @@ public static class Utils
     var original = Console.ForegroundColor;
     var debug    = $"[DEBUG] {str}";
     Console.ForegroundColor = ConsoleColor.Yellow;
-    Console.WriteLine(debug, ConsoleColor.Yellow);
+    Console.WriteLine(debug);
     Console.ForegroundColor = original;
   }
 
@@ -144,7 +144,7 @@ public static class Utils
             if (msg.Status != 0) {
               var error = msg.Params[0];
               Console.ForegroundColor = ConsoleColor.Red;
-              Console.WriteLine(error, ConsoleColor.Red);
+              Console.WriteLine(error);
             } else {
               Console.WriteLine(msg.Params[0]);
             }
