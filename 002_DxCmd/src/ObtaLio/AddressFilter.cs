@@ -594,6 +594,8 @@ namespace ObtaLio
                 else if (obj.Mask != null)
                     return false;
             }
+            else if (obj.Address != null)
+                return false;
 
             return true;
         }
@@ -785,7 +787,7 @@ namespace ObtaLio
 
             List<AddressFilterRule> list = new List<AddressFilterRule>();
 
-            bool wereErrors = true;
+            bool wereErrors = false;
 
             if (!reader.IsEmptyElement)
             {
