@@ -118,7 +118,7 @@ public class DxClusterInfo {
 			if (this.type != other.type) {
 				return false;
 			}
-			if (this.ep != null && !this.ep.Equals(other.ep)) {
+			if (!object.Equals(this.ep, other.ep)) {
 				return false;
 			}
 			if (this.text != other.text) {
@@ -229,6 +229,9 @@ public class DxClusterInfo {
 				int port = 0;
 				string s;
 				var trimmed = ip.Trim();
+				if (trimmed.Length == 0) {
+					continue;
+				}
 				var binding_record = new BindingRecord();
 				IPEndPoint ep;
 				if (Common.TryParseIPEndPoint(trimmed, out ep, 0)) {
