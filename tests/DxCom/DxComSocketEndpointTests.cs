@@ -109,4 +109,17 @@ public class DxComSocketEndpointTests
         Assert.True(client.IsLegacy);
         server.Stop(); client.Stop();
     }
+
+    [Fact]
+    public void CommandGoesOverTcpEncryptedWithA256BitKey() // the 32-byte client secret a node writes
+    {
+        var (server, client, _) = Pair(key: Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
+        server.CommandReceived += cmd => cmd.Complete(0, cmd.msg.Action + ":" + cmd.msg.Params[0]);
+        var ctx = new DxComCommandContext(new DxComMessage("ping", DxComMessageType.Command) { Params = { "x" } });
+        client.SubmitCommand(ctx);
+        ctx.Wait(5000);
+        Assert.True(ctx.final_response.IsEncrypted);
+        Assert.Equal(new[] { "ping:x" }, ctx.final_response.Params);
+        server.Stop(); client.Stop();
+    }
 }

@@ -80,7 +80,7 @@ namespace ObtaLio
 				strm.Write(rand, 0, rand.Length);
 
 				byte[] hash = _sha.ComputeHash(rand);
-				ive = new byte[_aes.KeySize / 8];
+				ive = new byte[_aes.BlockSize / 8];
 				Array.Copy(hash, ive, ive.Length);
 				if (_stream)
 					_ive = ive;
@@ -118,7 +118,7 @@ namespace ObtaLio
 				offset += saltlen;
 				paylen -= saltlen;
 
-				_ivd = new byte[_aes.KeySize / 8];
+				_ivd = new byte[_aes.BlockSize / 8];
 				Array.Copy(hash, _ivd, _ivd.Length);
 			}
 
