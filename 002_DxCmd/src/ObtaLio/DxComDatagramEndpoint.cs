@@ -231,8 +231,9 @@ namespace ObtaLio {
 			public int Size { get { return (buffer != null) ? buffer.Length : 0; } }
 			void Allocate(AddressFamily family, int size) {
 				buffer = new byte[((size / IntPtr.Size) + 2) * IntPtr.Size];
-				buffer[0] = (byte) family;
-				buffer[1] = (byte) ((int) family >> 8);
+				int fam = (family == AddressFamily.InterNetworkV6) ? AF_INET6 : (int) family;
+				buffer[0] = (byte) fam;
+				buffer[1] = (byte) (fam >> 8);
 			}
 			public InternalSockaddr(AddressFamily fam) {
 				/* Use sizeof(struct sockaddr_in6) because that's the largest.
@@ -471,7 +472,7 @@ namespace ObtaLio {
 						return;
 					_outbuf = null;
 					PushQueueLocked();
-					if(_async_mode && !just_stopped && _outbuf != null) {
+					if(_async_mode && !just_stopped && _outbuf != null && _pending_send == null) {
 						RestartAsyncSend();
 					}
 				} catch(SocketException) {
