@@ -29,7 +29,7 @@ namespace ObtaLio {
 		private string _tls_options;
 		public X509Certificate2 Certificate {
 			get {
-				return this._cred_client.Certificate;
+				return this._cred_client?.Certificate;
 			}
 		}
 		public IPAddress Netmask {
@@ -162,7 +162,11 @@ namespace ObtaLio {
 
 		protected override void Dispose(bool disposing) {
 // make sure any active callout calls re-verify the inactive state and abort
+			DxComSecurityContext.Credential cred_server;
+			DxComSecurityContext.Credential cred_client;
 			lock(this._sync) {
+				cred_server = _cred_server;
+				cred_client = _cred_client;
 				_cred_server = null;
 				_cred_client = null;
 			}
@@ -171,6 +175,12 @@ namespace ObtaLio {
 // the keep alives in our association threads could have put their associations back into the queue after they have terminated.  Unlikely but we must check for and destroy any stray associations
 			ResetAssociationCredentials(true);
 			ReleaseCredentials();
+			if(cred_server != null) {
+				cred_server.Dispose();
+			}
+			if(cred_client != null) {
+				cred_client.Dispose();
+			}
 		}
 
 		private void ResetAssociationCredentials(bool wipe_all, DxComSecurityContext.TlsOptions opt = null) {

@@ -16,7 +16,7 @@ namespace DtlsTransport
 		private void SetSubnetMask(IPAddress mask) => subnetMask = mask;
 		public X509Certificate2 GetCertificate()
 		{
-			return clientContext.A();
+			return clientContext?.A();
 		}
 
 		public bool IsShuttingDown() => shuttingDown;
@@ -442,8 +442,11 @@ namespace DtlsTransport
 		}
 		protected override void Dispose(bool disposing)
 		{
+			CertificateHelper.nb oldServerContext, oldClientContext;
 			lock (bbr)
 			{
+				oldServerContext = serverContext;
+				oldClientContext = clientContext;
 				serverContext = null;
 				clientContext = null;
 			}
@@ -451,6 +454,8 @@ namespace DtlsTransport
 			base.Dispose(disposing);
 			CloseSessions(true);
 			ReleaseContexts();
+			oldServerContext?.Dispose();
+			oldClientContext?.Dispose();
 		}
 		private void ReleaseContexts()
 		{

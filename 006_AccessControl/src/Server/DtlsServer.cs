@@ -111,7 +111,7 @@ namespace Server {
         /// <summary>Current X.509 server certificate.</summary>
         /// <value><see cref="X509Certificate2"/>.</value>
         public X509Certificate2 GetLocalCertificate() {
-            return this.clientContext.GetCertificate();
+            return this.clientContext?.GetCertificate();
         }
 
         /// <summary>Gets the address mask used to filter clients.</summary>
