@@ -116,7 +116,7 @@ public class DxComEventHandler
             readers.Add(ep.Sock);
             if (_writers.Contains(ep)) writers.Add(ep.Sock);
           }
-          _writers.Clear();
+          _writers.RemoveWhere(ep => !ep.IsActive);
           if (_timers.Count > 0) {
             double ms = (_timers.Min(t => t.due) - DateTime.UtcNow).TotalMilliseconds;
             wait_us = (int)Math.Max(0, Math.Min(ms, 60000)) * 1000;
@@ -129,6 +129,7 @@ public class DxComEventHandler
         } catch (SocketException) {
           continue;
         }
+        lock (_sync) foreach (var s in writers) _writers.Remove(bysock[s]);
         foreach (var s in readers) {
           if (s == _wake) { while (_wake.Available > 0) _wake.Receive(drain); continue; }
           Run(bysock[s], true);
@@ -137,7 +138,7 @@ public class DxComEventHandler
         RunTimers();
       }
     } finally {
-      _wake.Dispose();
+      if (_stopped) _wake.Dispose();
     }
   }
 
