@@ -383,7 +383,11 @@ namespace ObtaLio
 			do
 			{
 				if (len == buf.Length)
+				{
+					if (len >= HeaderLength + MaxPayloadLength)
+						throw new DxComProtocolError(string.Format("Inbound message too large: {0}", len));
 					Array.Resize(ref buf, buf.Length * 2);
+				}
 				r = await ws.ReceiveAsync(new ArraySegment<byte>(buf, len, buf.Length - len), System.Threading.CancellationToken.None);
 				len += r.Count;
 			} while (!r.EndOfMessage);
@@ -489,7 +493,7 @@ namespace ObtaLio
 
 		public int GetFrameSize(int paddingLen = 4)
 		{
-			return HeaderLength + packSize(m_uMessageId) + stringSize(m_strAction) + extensionSize();
+			return HeaderLength + packSize(m_uMessageId) + (m_iMsgType == DxComMessageType.Response ? stringSize(m_iStatus.ToString()) : stringSize(m_strAction)) + extensionSize();
 		}
 
 		public static int GetAttachmentsSize(IEnumerable<string> packetList)
@@ -504,7 +508,7 @@ namespace ObtaLio
 
 			foreach(byte[] data in packetList)
 			{
-				result += dataSize(data);
+				result += packSize((uint)ExtensionKind.Attachment) + dataSize(data);
 				extensionCount++;
 			}
 
@@ -736,7 +740,7 @@ namespace ObtaLio
 				foreach(byte[] data in m_vData)
 				{
 					extensionCount++;
-					result += dataSize(data);
+					result += packSize((uint)ExtensionKind.Attachment) + dataSize(data);
 				}
 			}
 
