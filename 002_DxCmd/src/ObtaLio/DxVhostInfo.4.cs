@@ -11,7 +11,7 @@ namespace ObtaLio
 			bool access_ok = wc.PushObjectCheckAccess(id, read_priv);
 			wc.xw.WriteStartElement(name);
 			wc.WritePrivilegeAttr();
-			if (read_priv == AclPrivilege.Read || wc.CheckAccess(AclPrivilege.Read))
+			if (wc.CheckAccess(AclPrivilege.Read))
 				WriteAclToXml(wc.xw, id);
 			if (access_ok && objs != null)
 			{
