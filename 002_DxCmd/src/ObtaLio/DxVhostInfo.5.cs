@@ -346,7 +346,7 @@ namespace ObtaLio
 					if (pr.Enabled && pr.ObjectIdentity == app_identity)
 					{
 						SetResourcePriority(pr.ResourceType, pr.QosPriority);
-						break;
+						continue;
 					}
 				}
 				return true;
@@ -1029,8 +1029,7 @@ namespace ObtaLio
 						{
 							// that referenced vhost doesn't exist any longer
 							// remove it from the list of members
-							_members.Remove(target);
-							_members_byid.Remove(target.Id);
+							_RemoveMember(target);
 						}
 					}
 				}
