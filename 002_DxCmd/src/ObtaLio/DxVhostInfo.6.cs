@@ -888,6 +888,7 @@ namespace ObtaLio {
                 }
 
                 _params = f;
+                _params_unused = nf;
 
                 return true;
             }

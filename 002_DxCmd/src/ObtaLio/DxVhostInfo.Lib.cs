@@ -34,7 +34,7 @@ namespace ObtaLio {
 					wc.xw.WriteEndElement();
 				}
 
-				foreach (var memberParam in Params) {
+				foreach (var memberParam in Params.Concat(ParamsUnused)) {
 					wc.xw.WriteStartElement("member");
 					wc.xw.WriteAttributeString("name", memberParam.Node.Id);
 					wc.xw.WriteAttributeString("servicename", memberParam.ServiceName);
