@@ -129,4 +129,14 @@ public class DxNodeGroupTests : DxNodeRun
         Ok("Address filter 'LAN' is updated", "tunnel", "adf", "remove-rule", "-n", "lan", "-a", "10.0.0.0/8");
         Ok("<default action=\"deny\" />", "tunnel", "adf", "get", "-F", "lan", "-o", "xml");
     }
+
+    // The ACL that DxVhost.xml keeps for the remote clients is read back with them (it was taken for the witnesses').
+    [Fact]
+    public void RemoteClientsAclIsReadBackWithTheClients()
+    {
+        using var node = new DxNodeRun(null, "node1", [], null, ("DxVhost.xml",
+            "<rss><clients><acl><allow group=\"ops\" privs=\"r\" /></acl><client user=\"alice\" /></clients></rss>"));
+        node.Login();
+        node.Ok("<allow group=\"ops\" privs=\"r\" />", "rc", "get", "-o", "xml");
+    }
 }

@@ -596,7 +596,7 @@ namespace ObtaLio
 							switch (c2)
 							{
 								case "acl":
-									this.ParseContainerAcl(xr, AclContainerId.Witnesses);
+									this.ParseContainerAcl(xr, AclContainerId.Clients);
 									break;
 								case "client":
 									{
@@ -636,7 +636,7 @@ namespace ObtaLio
 							switch (c2)
 							{
 								case "acl":
-									this.ParseContainerAcl(xr, AclContainerId.Witnesses);
+									this.ParseContainerAcl(xr, AclContainerId.Tunnels);
 									break;
 								case "tunnel":
 									{
@@ -665,7 +665,7 @@ namespace ObtaLio
 							switch (c2)
 							{
 								case "acl":
-									this.ParseContainerAcl(xr, AclContainerId.Witnesses);
+									this.ParseContainerAcl(xr, AclContainerId.AddressFilters);
 									break;
 								case "filter":
 									{
@@ -694,7 +694,7 @@ namespace ObtaLio
 							switch (c2)
 							{
 								case "acl":
-									this.ParseContainerAcl(xr, AclContainerId.Witnesses);
+									this.ParseContainerAcl(xr, AclContainerId.SqlAgs);
 									break;
 								case "sqlag":
 									{
