@@ -258,6 +258,7 @@ namespace ObtaLio
         }
         public XmlWriter CreateWriter()
         {
+            _file.Seek(0, SeekOrigin.Begin);
             Truncate();
             _file.Seek(0, SeekOrigin.Begin);
             return XmlWriter.Create(_file);
