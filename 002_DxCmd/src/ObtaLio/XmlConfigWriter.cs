@@ -229,7 +229,7 @@ namespace ObtaLio
             {
                 contents.AppendLine(line);
             }
-            byte[] data = Encoding.ASCII.GetBytes(contents.ToString());
+            byte[] data = Encoding.Default.GetBytes(contents.ToString());
             _file.Seek(0, SeekOrigin.Begin);
             _file.Write(data, 0, data.Length);
             _file.SetLength(data.Length);

@@ -115,7 +115,7 @@ namespace App.Documents
       foreach (string line in lines) {
         sb.AppendLine(line);
       }
-      byte[] data = Encoding.ASCII.GetBytes(sb.ToString());
+      byte[] data = Encoding.Default.GetBytes(sb.ToString());
       BaseStream.Seek(0, SeekOrigin.Begin);
       BaseStream.Write(data, 0, data.Length);
       BaseStream.SetLength(data.Length);
