@@ -9,7 +9,11 @@ namespace App.Documents
     {
         private long ms;
 
-        public static Y A() => new Y { ms = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency };
+        public static Y A()
+        {
+            long t = Stopwatch.GetTimestamp();
+            return new Y { ms = t / Stopwatch.Frequency * 1000 + t % Stopwatch.Frequency * 1000 / Stopwatch.Frequency };
+        }
 
         public static Y operator +(Y t, int milliseconds) => new Y { ms = t.ms + milliseconds };
         public static bool operator >(Y a, Y b) => a.ms > b.ms;
