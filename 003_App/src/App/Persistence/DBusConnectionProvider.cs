@@ -13,9 +13,10 @@ namespace App.Persistence
             {
                 if (sharedConnection == null)
                 {
-                    sharedConnection = new Connection(Address.System);
-                    var connectTask = sharedConnection.ConnectAsync();
+                    var connection = new Connection(Address.System);
+                    var connectTask = connection.ConnectAsync();
                     connectTask.Wait();
+                    sharedConnection = connection;
                 }
 
                 return sharedConnection;

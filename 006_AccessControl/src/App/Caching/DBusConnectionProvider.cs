@@ -10,9 +10,10 @@ namespace App.Caching
 			{
 				if (DBusConnectionProvider.connection == null)
 				{
-					DBusConnectionProvider.connection = new Connection(Address.System);
-					System.Threading.Tasks.Task ad = DBusConnectionProvider.connection.ConnectAsync();
+					Connection c = new Connection(Address.System);
+					System.Threading.Tasks.Task ad = c.ConnectAsync();
 					ad.Wait();
+					DBusConnectionProvider.connection = c;
 				}
 				return DBusConnectionProvider.connection;
 			}
