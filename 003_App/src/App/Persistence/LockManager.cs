@@ -129,6 +129,8 @@ internal class LockManager
                 CancelRequest(qReq);
                 ProcessQueue();
             }
+            else if (qReq.grants.All(g => g.request == null))
+                return true;
         }
 
         return false;
@@ -215,7 +217,7 @@ internal class LockManager
 
     public void VerifyLockHeld(object owner, IEnumerable<Checksum> locks)
     {
-        if (!TryUnlock(owner, locks))
+        if (!IsLockHeld(owner, locks))
             throw new Exception("Lock is not held");
     }
 
@@ -1082,7 +1084,7 @@ internal class LockManager
                 if (qLock.request == null
                     || qLock.bucket == qLock.resource.head
                     || !(qLock.resource.Name.StartsWith(relInitial))
-                    || !(CoversAll(qLock, qRelLock.counts))
+                    || !(CoversAll(qRelLock, qLock.counts))
                 )
                     continue;
 
@@ -1112,6 +1114,7 @@ internal class LockManager
                     pLevel = CreateBucket(qLock.resource, qRelLock.owner);
 
                 pLevel.grants.Add(qLock);
+                qLock.bucket = pLevel;
 
                 DecrementWait(qLock);
             }
