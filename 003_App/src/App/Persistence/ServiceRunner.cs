@@ -100,7 +100,8 @@ namespace App.Persistence
         public void Stop()
         {
             stopRequested = true;
-            Kill(processId, SigTerm);
+            if (processId != 0)
+                Kill(processId, SigTerm);
         }
 
         protected virtual void OnStarting()

@@ -75,7 +75,8 @@ namespace App.Caching
 		public void Stop()
 		{
 			this.stopRequested = true;
-			kill(this.processId, 15);
+			if (this.processId != 0)
+				kill(this.processId, 15);
 		}
 
 		protected virtual void OnStarting()
