@@ -337,4 +337,27 @@ public class DxClusterTests : IDisposable
         Assert.StartsWith("Usage: dxcluster", output);
         Assert.Contains("run-service", output);
     }
+
+    // run-service -u USER, started by root with its group 0 (as from a root shell): the service keeps none of root's groups.
+    [Fact]
+    public void RunServiceAsAUserDropsRootsGroups()
+    {
+        File.WriteAllText(Path.Combine(_dir, "DxCluster.xml"),
+            $"<cluster><nodes><node name=\"{Dns.GetHostName()}\" ip=\"127.0.0.1\"/></nodes><udpport>{FreePort()}</udpport>" +
+            "<secret>s3cret</secret><clusterid>6f9619ff-8b86-d011-b42d-00c04fc964ff</clusterid></cluster>");
+        Process.Start("chmod", ["-R", "a+rwX", _dir]).WaitForExit();
+        var psi = DxNodeRun.Dotnet("dxcluster.dll", "run-service", "-f", "-u", "nobody");
+        psi.ArgumentList.Insert(0, psi.FileName);
+        psi.ArgumentList.Insert(0, "--groups=0");
+        psi.FileName = "setpriv";
+        psi.Environment["DXE_CONFIG_DIR"] = _dir;
+        psi.Environment.Remove("DBUS_SYSTEM_BUS_ADDRESS");
+        var p = Process.Start(psi)!;
+        _started.Add(p);
+        string line;
+        do line = p.StandardOutput.ReadLine(); while (line != null && !line.Contains("listening on"));
+        Assert.NotNull(line);
+        string groups = File.ReadLines($"/proc/{p.Id}/status").First(l => l.StartsWith("Groups:"));
+        Assert.DoesNotContain("0", groups.Split().Skip(1));
+    }
 }

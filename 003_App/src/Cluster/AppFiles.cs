@@ -45,6 +45,9 @@ namespace Cluster
         private static extern IntPtr getpwnam(string name);
 
         [DllImport("libc.so.6", SetLastError = true)]
+        private static extern int initgroups(string user, uint group);
+
+        [DllImport("libc.so.6", SetLastError = true)]
         private static extern int setgid(uint gid);
 
         [DllImport("libc.so.6", SetLastError = true)]
@@ -62,7 +65,7 @@ namespace Cluster
             if (pw == IntPtr.Zero)
                 throw new Exception("Unknown user " + user);
             var entry = Marshal.PtrToStructure<Passwd>(pw);
-            if (setgid(entry.Gid) != 0 || setuid(entry.Uid) != 0)
+            if (initgroups(user, entry.Gid) != 0 || setgid(entry.Gid) != 0 || setuid(entry.Uid) != 0)
                 throw new Exception("Failed to run as user " + user + ": error " + Marshal.GetLastPInvokeError());
         }
 
