@@ -1055,7 +1055,7 @@ namespace Cluster
                     modified = true;
                 }
 
-                if (curIp != newIp)
+                if (newIp == null ? elm.HasAttribute("active_ip") : curIp != newIp)
                 {
                     if (newIp == null && elm.HasAttribute("active_ip"))
                         elm.RemoveAttribute("active_ip");
@@ -1063,7 +1063,7 @@ namespace Cluster
                     modified = true;
                 }
 
-                if (curOs != newOs)
+                if (newOs == null ? elm.HasAttribute("os") : curOs != newOs)
                 {
                     if (newOs == null && elm.HasAttribute("os"))
                         elm.RemoveAttribute("os");
@@ -1496,7 +1496,7 @@ namespace Cluster
                 var cmp = obj as NodeAddress;
                 if (cmp == null) return false;
                 if (this.Kind != cmp.Kind) return false;
-                if (this.Endpoint != null && !this.Endpoint.Equals(cmp.Endpoint)) return false;
+                if (!object.Equals(this.Endpoint, cmp.Endpoint)) return false;
                 if (this.Host != cmp.Host) return false;
                 return true;
             }
