@@ -275,7 +275,7 @@ namespace Cluster {
 					Log("Abandoning local service command for {0}", command.Id);
 
 					// Free the tracking slot so that it can be re-used, and release the command:
-					if (localTarget.TrackingKey != null && group.Service.TrackedRequests.Contains(localTarget.TrackingKey))
+					if (localTarget.TrackingKey != null && group != null && group.Service != null && group.Service.TrackedRequests.Contains(localTarget.TrackingKey))
 						group.Service.TrackedRequests.Remove(localTarget.TrackingKey);
 
 					ReleaseCommand(command);
