@@ -89,7 +89,7 @@ namespace Cluster
                                     break;
                                 }
 
-                            if ((viaNat && linkIndex%spread == phase) || (!viaNat && linkIndex%slotCount == slot))
+                            if ((viaNat && linkIndex%spread == phase) || (!viaNat && slot >= 0 && linkIndex%slotCount == slot))
                                 sendProbe = true;
                         }
                     }
