@@ -6,7 +6,7 @@ namespace Cluster
     {
         public new string Message;
 
-        public TransportException(string message)
+        public TransportException(string message) : base(message)
         {
 			Message = message;
         }
