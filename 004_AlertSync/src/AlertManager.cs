@@ -391,7 +391,7 @@ namespace AlertSync
                 }
                 else
                 {
-                    previous = sourceAlerts[key];
+                    previous = sourceAlerts[key].Clone();
 
                     int previousSeverity = Convert.ToInt32(previous.Params[3]);
 
