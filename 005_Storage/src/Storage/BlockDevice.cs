@@ -540,6 +540,7 @@ namespace Storage
 		{
 			EnsureBlockHandle(false);
 			LibcNative.IoControl(blockFd, LibcNative.BlockFlushBuffers, IntPtr.Zero);
+			LibcNative.IoControl(blockFd, LibcNative.BlockRescanPartitions, IntPtr.Zero);
 		}
 
 		public void FlushAndRereadPartitions()
@@ -1400,8 +1401,8 @@ namespace Storage
 				}
 
 				if (position == -1) {
+					partition.Index = Partitions.Count > 0 ? Partitions.Max(p => p.Index) + 1 : 1;
 					Partitions.Add(partition);
-					partition.Index = 1;
 				} else {
 					if (position == 0) {
 						partition.Index = 1;
