@@ -53,7 +53,7 @@ namespace Storage
 
         public static int BlockControlCode = 769;
 
-        public const int CurrentDirectoryFd = -1;
+        public const int CurrentDirectoryFd = -100;
 
         public const int ReadOnlyNone = 0;
         public const int ReadOnlyFlag = 1;
