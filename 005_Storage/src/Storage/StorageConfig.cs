@@ -128,7 +128,11 @@ namespace Storage {
         disksByLabel.Add(disk.Label.ToUpper(), disk);
     }
 
-    public void RemoveDisk(Guid id) => disksById.Remove(id);
+    public void RemoveDisk(Guid id) {
+      if (disksById.TryGetValue(id, out var disk) && !string.IsNullOrEmpty(disk.Label))
+        disksByLabel.Remove(disk.Label.ToUpper());
+      disksById.Remove(id);
+    }
 
     public bool TryGetVolume(Guid id, out VolumeEntry volume) => volumesById.TryGetValue(id, out volume);
 
