@@ -21,7 +21,7 @@ namespace Storage2 {
 
         IEnumerator IEnumerable.GetEnumerator() {
             stream.Seek(0, SeekOrigin.Begin);
-            return new LineReader(new StreamReader(stream));
+            return new LineReader(new StreamReader(stream, Encoding.Default, true, 1, true));
         }
 
 
@@ -88,7 +88,7 @@ namespace Storage2 {
         public void WriteLines(IEnumerable<string> items) {
             StringBuilder sb = new StringBuilder();
             foreach (string item in items) sb.AppendLine(item);
-            byte[] data = Encoding.ASCII.GetBytes(sb.ToString());
+            byte[] data = Encoding.Default.GetBytes(sb.ToString());
             stream.Seek(0, SeekOrigin.Begin);
             stream.Write(data, 0, data.Length);
             stream.SetLength(data.Length);
