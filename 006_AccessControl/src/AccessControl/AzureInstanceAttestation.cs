@@ -98,7 +98,7 @@ namespace AccessControl
                 try
                 {
                     var trustedMSCachain = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(MSroot));
-                    cms.CheckSignature(new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(trustedMSCachain), verifySignatureOnly: true);
+                    cms.CheckSignature(new System.Security.Cryptography.X509Certificates.X509Certificate2Collection(trustedMSCachain), verifySignatureOnly: false);
                     fCertChainOK = true;
                     break;
                 }
@@ -117,6 +117,10 @@ namespace AccessControl
             var content = System.Text.Encoding.UTF8.GetString(cms.ContentInfo.Content);
 
             var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(content);
+            if (result == null || !result.TryGetValue("nonce", out object? signedNonce) || signedNonce?.ToString() != nonce.ToString())
+            {
+                return null;
+            }
             return result;
         }
 
