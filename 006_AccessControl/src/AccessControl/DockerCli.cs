@@ -95,7 +95,7 @@ namespace AccessControl {
             string s = line;
             try {
                 if (SecretVariables.Any(key => line.Contains(key))) {
-                    var parts = line.Split('=');
+                    var parts = line.Split(new[] {'='}, 2);
                     parts[1] = "******\"";
                     s = string.Join('=', parts);
                 }
