@@ -748,6 +748,12 @@ namespace AccessControl
 
 				var accessxml = AccessRule.ParsePrivileges(actualNode.GetAttribute("privs"));
 
+				var bInheritsxml = true;
+				var bInheritsAllxml = true;
+
+				if (actualNode.HasAttribute("inherit"))
+					AccessRule.ParseInheritFlags(actualNode.GetAttribute("inherit").ToLower(), out bInheritsxml, out bInheritsAllxml);
+
 				if (Rules.Length <= i)
 				{
 					bChange = true;
@@ -756,7 +762,8 @@ namespace AccessControl
 
 				var expected = Rules[i++];
 
-				if (expected.IsDeny != bDenyxml || expected.Privileges != accessxml || !expected.MatchesPrincipal(id, bGroupxml))
+				if (expected.IsDeny != bDenyxml || expected.Privileges != accessxml || !expected.MatchesPrincipal(id, bGroupxml)
+					|| expected.Inherits != bInheritsxml || expected.InheritsAll != bInheritsAllxml)
 				{
 					bChange = true;
 					break;
