@@ -86,20 +86,20 @@ namespace Logging
 		[System.Runtime.CompilerServices.SpecialName]
 		public bool IsDisabled()
 		{
-			string l = (string)this.GetUnitProperty("ActiveState");
+			string l = (string)this.GetUnitProperty("UnitFileState");
 			return l == "disabled";
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
 		public void SetEnabled(bool l)
 		{
-			string m = (string)this.GetUnitProperty("ActiveState");
-			bool n = m == "disabled";
+			string m = (string)this.GetUnitProperty("UnitFileState");
+			bool n = m == "enabled";
 			if (n != l)
 			{
 				string[] p = new string[]{ this.unitFileName };
 				Task r;
-				if (!l) r = GetManager().EnableUnitFilesAsync(p, false, true);
+				if (l) r = GetManager().EnableUnitFilesAsync(p, false, true);
 				else r = GetManager().DisableUnitFilesAsync(p, false);
 
 				WaitTask(r);
@@ -110,7 +110,7 @@ namespace Logging
 		public bool IsEnabled()
 		{
 			string l = (string)this.GetUnitProperty("UnitFileState");
-			return l == "active";
+			return l == "enabled";
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
