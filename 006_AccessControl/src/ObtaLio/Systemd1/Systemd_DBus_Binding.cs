@@ -32,7 +32,7 @@ namespace ObtaLio.Systemd1
 		Task<JobStatus[]> ListJobsAsync ();
 		Task SubscribeAsync ();
 		Task UnsubscribeAsync ();
-		Task<ObjectPath> CreateSnapshotAsync (uint name, bool cleanup);
+		Task<ObjectPath> CreateSnapshotAsync (string name, bool cleanup);
 		Task RemoveSnapshotAsync (string name);
 		Task ReloadAsync ();
 		Task ReexecuteAsync ();
@@ -44,7 +44,7 @@ namespace ObtaLio.Systemd1
 		Task SwitchRootAsync (string new_root, string init);
 		Task SetEnvironmentAsync (string[] names);
 		Task UnsetEnvironmentAsync (string[] names);
-		Task UnsetAndSetEnvironmentAsync (string[] set, string[] unset);
+		Task UnsetAndSetEnvironmentAsync (string[] unset, string[] set);
 		Task<UnitFileEntry[]> ListUnitFilesAsync ();
 		Task<string> GetUnitFileStateAsync (string unitfile);
 		Task<UnitFileChanges> EnableUnitFilesAsync (string[] files, bool runtime, bool force);
