@@ -278,7 +278,11 @@ namespace Server {
         /// Release DTLS server resources - destroy server and client X.509 contexts.
         /// </summary>
         protected override void ReleaseResources(bool disposing) {
+            TlsSession.ServerContext oldServerContext;
+            TlsSession.ServerContext oldClientContext;
             lock (this.SyncRoot) {
+                oldServerContext = this.serverContext;
+                oldClientContext = this.clientContext;
                 this.serverContext = null;
                 this.clientContext = null;
             }
@@ -287,6 +291,8 @@ namespace Server {
             base.ReleaseResources(disposing);
             this.CloseSessions(true);
             this.DisposeContexts();
+            if (oldServerContext != null) oldServerContext.Dispose();
+            if (oldClientContext != null) oldClientContext.Dispose();
         }
 
         /// <summary>Close DTLS server session.</summary>
