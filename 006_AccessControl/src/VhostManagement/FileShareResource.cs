@@ -63,6 +63,10 @@ namespace VhostManagement {
 
         public void SetOptions(List<string> options) {
             permissions = options;
+            if (options.Any(o => o.ToLower().StartsWith("/grant"))) {
+                grants.Clear();
+                bWritable = false;
+            }
             foreach (string option in options) {
                 if (option.ToLower().StartsWith("/unlimited")) {
                     bAllowMaximumUsers = true;
