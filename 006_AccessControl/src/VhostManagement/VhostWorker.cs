@@ -291,6 +291,8 @@ namespace VhostManagement {
 
             } catch (System.Exception ad) {
                 this.A(ad);
+                this.bgm = 1;
+                this.a(1, new string[] { ad.Message });
 
             } finally {
                 this.v();
