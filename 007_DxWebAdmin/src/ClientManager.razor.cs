@@ -42,14 +42,12 @@ using ObtaLio; using System.Reflection; using Obfuscator = System.Reflection.Obf
 
     public enum ActionType { remove, addTunnel, addGroup, addClient, update, undefined }
     public static string[] ClientsArray = App.Serv.cClients.Keys.ToArray();
-    public static string[] GroupsArray = App.Serv.cGroup.Keys.ToArray(); private static AppType TabType = AppType.NONE;
+    public static string[] GroupsArray = App.Serv.cGroup.Keys.ToArray(); private AppType TabType = AppType.NONE;
     public bool isClientDetails = false; public GridRow selectedRow; public object? clientSearchValue { get; set; }
     public object? groupSearchValue { get; set; }
  
 
     protected override void OnInitialized() {
-      if (String.IsNullOrEmpty(GridType) || GridType == "Client") { GridType = "Client"; TabType = AppType.CLT; }
-      else if (GridType == "Group") {  GridType = "Group";  TabType = AppType.GRP; }
       base.OnInitialized();
       App.Serv.RaiseOnTreeUpdate += UpdateData;
     }
@@ -57,6 +55,8 @@ using ObtaLio; using System.Reflection; using Obfuscator = System.Reflection.Obf
     protected override void OnParametersSet()
     {
       base.OnParametersSet();
+      if (String.IsNullOrEmpty(GridType) || GridType == "Client") { GridType = "Client"; TabType = AppType.CLT; }
+      else if (GridType == "Group") {  GridType = "Group";  TabType = AppType.GRP; }
       UpdateData();
     }
 
