@@ -376,4 +376,20 @@ public class NodeTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => Login("n3w").Contains("Login successful"), Wait));
         Assert.Contains("Sign-in refused", Login("s3cret"));
     }
+
+    // A setting changed and then Reset in the Alphabetical tab is not sent by Apply; the other change is.
+    [Fact]
+    public void SettingsResetKeepsTheSettingOutOfApply()
+    {
+        SignIn();
+        WebApp.isAdvanced = true;
+        Do(() => Assert.True(WebApp.Serv.Settings.ContainsKey("admin.session.maxage"))); // the page starts from the settings the app read
+        Go("/settings");
+        Change("#TxtAdminSessionMaxAge", "1200");
+        Do(() => _app.Find("#TxtAdminSessionMaxAge").ParentElement.QuerySelector("button").Click());
+        Change("#TxtDelayStartNode", "5");
+        Click("button", "Apply");
+        Do(() => Assert.Contains("name=\"delay.startnode\" value=\"5\"", Vhost));
+        Assert.DoesNotContain("admin.session.maxage", Vhost);
+    }
 }

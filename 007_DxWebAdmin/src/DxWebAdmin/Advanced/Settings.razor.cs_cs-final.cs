@@ -515,7 +515,7 @@ namespace DxWebAdmin.Advanced
             builder.CloseElement();
             builder.OpenElement(84, "button");
             builder.AddAttribute(85, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Addwitness));
-            builder.AddAttribute(86, "readonly", "WitnessTest");
+            builder.AddAttribute(86, "disabled", WitnessTest);
             builder.AddContent(87, "Accept");
             builder.CloseElement();
             builder.CloseElement();
@@ -1024,7 +1024,7 @@ namespace DxWebAdmin.Advanced
 
                 responseM = await App.ServerConn.ExecuteCommandAsync("get-globalsettings");
 
-                if (responseM.Status == 0)
+                if (responseM != null && responseM.Status == 0)
                 {
                     doc.LoadXml(responseM.Params[0]);
                     foreach (XmlElement e in doc.DocumentElement.GetElementsByTagName("setting"))
@@ -1206,7 +1206,7 @@ namespace DxWebAdmin.Advanced
             if (s != gi.Value)
             {
                 gi.Value = s;
-                ItemChanged(gi.ID);
+                NewValue(gi.ID, s);
             }
         }
 
