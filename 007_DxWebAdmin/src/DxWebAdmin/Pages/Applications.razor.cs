@@ -351,10 +351,13 @@ namespace DxWebAdmin.Pages
                             if (v.Status == DxStatus.Active)
                             {
                                 var node = v.vHostNodes.Values.FirstOrDefault(n => n.Status == DxStatus.Active);
-                                e4.onclick = new Action(() => {
-                                    App.ActionBar.SetTree(node.Name, node.Status, node.Type);
-                                });
-                                e4.text = node.Name;
+                                if (node != null)
+                                {
+                                    e4.onclick = new Action(() => {
+                                        App.ActionBar.SetTree(node.Name, node.Status, node.Type);
+                                    });
+                                    e4.text = node.Name;
+                                }
                             }
                         }
                         e5.text = i.ilbport;
@@ -412,10 +415,13 @@ namespace DxWebAdmin.Pages
                             if (v.Status == DxStatus.Active)
                             {
                                 var node = v.vHostNodes.Values.FirstOrDefault(n => n.Status == DxStatus.Active);
-                                e4.onclick = new Action(() => {
-                                    App.ActionBar.SetTree(node.Name, node.Status, node.Type);
-                                });
-                                e4.text = node.Name;
+                                if (node != null)
+                                {
+                                    e4.onclick = new Action(() => {
+                                        App.ActionBar.SetTree(node.Name, node.Status, node.Type);
+                                    });
+                                    e4.text = node.Name;
+                                }
                             }
                         }
                         e5.text = i.Description;
@@ -471,8 +477,11 @@ namespace DxWebAdmin.Pages
                             if (v.Status == DxStatus.Active)
                             {
                                 var node = v.vHostNodes.Values.FirstOrDefault(n => n.Status == DxStatus.Active);
-                                e4.onclick = new Action(() => { App.ActionBar.SetTree(node.Name, node.Status, node.Type); });
-                                e4.text = node.Name;
+                                if (node != null)
+                                {
+                                    e4.onclick = new Action(() => { App.ActionBar.SetTree(node.Name, node.Status, node.Type); });
+                                    e4.text = node.Name;
+                                }
                             }
                         }
                         e5.text = i.DockerImage;
