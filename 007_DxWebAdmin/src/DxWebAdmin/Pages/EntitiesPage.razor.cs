@@ -521,15 +521,21 @@ namespace DxWebAdmin.Pages
                 return;
             Contents.Rows.Clear();
             Contents.Headers.Clear();
-            foreach (var h in new[] { "Name", "Status", "Address", App.verbVHost })
+            foreach (var h in new[] { "Name", "Status", "Address", App.verbVHost, "Details" })
                 Contents.Headers.Add(new GridHeader { HeaderText = h, isSortable = true, icon_class = "col-3 borderfull" });
             foreach (var d in dataModel)
             {
                 var row = new GridRow();
-                foreach (var text in new[] { d.Name, d.Status, d.IPAddress, d.VHost })
+                foreach (var text in new[] { d.Name, d.Status, d.IPAddress, d.VHost, DetailsOf(d) })
                     row.CellValue.Add(new Entry { text = text, icon_class = "col-3 borderfull" });
                 Contents.Rows.Add(row);
             }
+        }
+
+        private static string DetailsOf(dataElement d)
+        {
+            var parts = new[] { d.Label, d.Cluster ? App.verbCluster + " Coordinator" : "", d.App ? "App Coordinator" : "", d.Stor ? "Stor Coordinator" : "" };
+            return string.Join(",", parts.Where(p => !string.IsNullOrEmpty(p)));
         }
 
         internal void SetCoord(string node)
