@@ -102,7 +102,7 @@ namespace DxWebAdmin.Pages
                         {
                             foreach (DxEntity vhostNode in vh.vHostNodes.Values)
                             {
-                                if (vhostNode.Status == DxStatus.Active)
+                                if (vhostNode.Status == DxStatus.Active && vhostNode.Name.StartsWith("VHOST:"))
                                 {
                                     string parentVhost = vhostNode.Name.Substring(6);
                                     try
