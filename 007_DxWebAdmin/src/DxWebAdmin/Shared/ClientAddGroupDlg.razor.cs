@@ -91,18 +91,19 @@ namespace DxWebAdmin.Shared
                 if (App.Serv.cGroup.ContainsKey(GroupName))
                 {
                     ObtaLio.DxClientGroup dxEntity = App.Serv.cGroup[GroupName];
-                    dxEntity.Members.Add("+" + ClientName);
+                    var members = new System.Collections.Generic.List<string>(dxEntity.Members) { "+" + ClientName };
 
                     ObtaLio.DxComMessage cmd = new ObtaLio.DxComMessage();
                     cmd.Action = "update-client-group";
                     cmd.Params.Add(GroupName);
-                    String clientString = String.Join(",", dxEntity.Members.ToArray());
+                    String clientString = String.Join(",", members.ToArray());
                     cmd.Params.Add(clientString);
                     cmd.Params.Add(dxEntity.Description);
                     var resp = await App.Serv.ExecuteCommandAsync(cmd);                    
 
                     if (resp.Status == 0)
                     {
+                        dxEntity.Members.Add("+" + ClientName);
                         App.AddNotification("Client added to group", "Client Maintenance", NotificationList.Severity.Success);
                         HideModal();
                         return;
