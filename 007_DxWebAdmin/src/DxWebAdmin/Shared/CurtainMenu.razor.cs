@@ -133,7 +133,7 @@ namespace DxWebAdmin.Shared
                         {
                             builder.OpenElement(36, "a");
                             builder.AddAttribute(37, "class", "list-group-item list-group-item-action " + (separator_follows ? "border-top-0 border-bottom" : "border-top-0 border-bottom-0"));
-                            builder.AddAttribute(38, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => EntryClicked(entry)));
+                            builder.AddAttribute(38, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (string.IsNullOrEmpty(entry.href)) EntryClicked(entry); }));
                             if (!string.IsNullOrEmpty(entry.href))
                             {
                                 builder.OpenComponent<NavLink>(39);
