@@ -27,7 +27,8 @@ namespace DxWebAdmin.Shared
         public string selectedDb = "";
         public string selectedNode = "";
         public int _tunnelport = 47979;
-        public static Dictionary<string, Credentials> cred = new Dictionary<string, Credentials>();
+        private readonly TaskCompletionSource<bool> _tunnelPortsRead = new TaskCompletionSource<bool>();
+        public Dictionary<string, Credentials> cred = new Dictionary<string, Credentials>();
 
         public string ActiveNode = "";
         public DxEntity ags = new DxEntity();
@@ -74,6 +75,7 @@ namespace DxWebAdmin.Shared
         {
             _tunnel = App.Serv.vHosts[VhostName].AGS[AGSName].Tunnel;
             _vhost_type = App.Serv.vHosts[VhostName].vHostNodes.Keys.Any(n => n.StartsWith("VHOST:"));
+            await _tunnelPortsRead.Task;
             if (!_vhost_type)
             {
                 cred.Clear();
@@ -147,6 +149,7 @@ namespace DxWebAdmin.Shared
             }
             else
             {
+                cred.Clear();
                 List<string> usedVhosts = new List<string>();
                 foreach (var key in App.Serv.vHosts[VhostName].vHostNodes.Keys)
                 {
@@ -164,6 +167,11 @@ namespace DxWebAdmin.Shared
                                 instcmd.Action = "get-instance-detail";
                                 instcmd.Params.Add(vhost + "\\" + instance.Name);
                                 var detailResults = await App.Serv.ExecuteCommandAsync(instcmd);
+                                if (detailResults.Status != (int)CommandResponseStatus.COMMAND_RESPONSE_SUCCEEDED)
+                                {
+                                    ErrorDetails += "\n" + detailResults.Params[0];
+                                    continue;
+                                }
                                 XmlDocument detail = new XmlDocument();
                                 detail.LoadXml(detailResults.Params[0]);
                                 foreach (XmlNode node in detail.DocumentElement.GetElementsByTagName("instance"))
@@ -405,6 +413,10 @@ namespace DxWebAdmin.Shared
             catch (Exception ex)
             {
                 App.WriteError(ex, "");
+            }
+            finally
+            {
+                _tunnelPortsRead.TrySetResult(true);
             }
         }
         internal void HideModal()
