@@ -20,6 +20,7 @@ namespace DxWebAdmin.Shared
 
         public bool bTunnels = false;
         public int _tunnelport = 47979;
+        private TaskCompletionSource<bool> _tunnelPortDone = new TaskCompletionSource<bool>();
 
         public string AGSName = "";
 
@@ -30,7 +31,7 @@ namespace DxWebAdmin.Shared
 
         public DxEntity ags = new DxEntity();
 
-        public static Dictionary<string, Credentials> cred = new Dictionary<string, Credentials>();
+        public Dictionary<string, Credentials> cred = new Dictionary<string, Credentials>();
 
         public Credentials currentCred = new Credentials();
 
@@ -197,6 +198,7 @@ namespace DxWebAdmin.Shared
         {
             // get the instance names from the node running the vhost
             AdminLog.Log("GetVhostAgsInstances for {0}", VhostName);
+            await _tunnelPortDone.Task;
 
             _vhost_type = App.Serv.vHosts[VhostName].vHostNodes.Keys.Any(n => n.StartsWith("VHOST:"));
 
@@ -204,14 +206,13 @@ namespace DxWebAdmin.Shared
 
             if (!_vhost_type)
             {
-                cred.Clear();
-
                 DxComMessage msg = new DxComMessage();
                 msg.Action = "vhost-get-ags-instances";
 
                 msg.Params.Add(VhostName);
 
                 DxComMessage ret = await App.Serv.ExecuteCommandAsync(msg);
+                cred.Clear();
 
                 if (ret.Status == 0)
                 {
@@ -474,6 +475,7 @@ namespace DxWebAdmin.Shared
 
         private async void GetNextTunnelPort()
         {
+            _tunnelPortDone = new TaskCompletionSource<bool>();
             try
             {
                 // get the tunnel list
@@ -513,6 +515,10 @@ namespace DxWebAdmin.Shared
             {
                 App.WriteError(ex);
             }
+            finally
+            {
+                _tunnelPortDone.TrySetResult(true);
+            }
         }
      
         private void HideModal()
@@ -543,7 +549,7 @@ namespace DxWebAdmin.Shared
                         return;
                 }
  
-                if (!string.IsNullOrEmpty(sqluser) || App.Serv.cNodeOSVersion[node].OS.Contains("Windows", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(sqluser) || App.Serv.cNodeOSVersion[nodename].OS.Contains("Windows", StringComparison.OrdinalIgnoreCase))
                 {
                     DxComMessage xmsg = new DxComMessage();
                     xmsg.Action = "get-ags-dbmirror";
