@@ -392,4 +392,19 @@ public class NodeTests : IDisposable
         Do(() => Assert.Contains("name=\"delay.startnode\" value=\"5\"", Vhost));
         Assert.DoesNotContain("admin.session.maxage", Vhost);
     }
+    // Add Client after a client's Edit dialog: the new client's name is typed and the node gets add-client, not update-client.
+    [Fact]
+    public void ClientAddedAfterAnotherClientsEdit()
+    {
+        SignIn();
+        Go("/clientmanager");
+        Click("td,span,div", "alice");
+        Click(Pane, "Edit alice");
+        Click("button", "Cancel");
+        Click(Pane, "Add Client");
+        Change(".modal input[role=textbox]", "bob");
+        Change(".modal input[type=password]", "pw");
+        Click("button", "OK");
+        Do(() => Assert.Contains("<client user=\"bob\"", Vhost));
+    }
 }

@@ -8,7 +8,7 @@ namespace DxWebAdmin.Shared
 {
     public class DlgAddClient : ComponentBase
     {
-        string title = (DlgAddClient.bUpdate ? "Update" : "Add") + " Client";
+        string title => (bUpdate ? "Update" : "Add") + " Client";
         [System.Reflection.Obfuscation(Exclude = true, Feature = "renaming")]
         [Parameter]
         public string ClientName { get; set; } = "";
@@ -17,7 +17,7 @@ namespace DxWebAdmin.Shared
         public bool bUnlimited = false;
         public string Description = "";
         public string Password = "";
-        public static bool bUpdate = false;
+        public bool bUpdate = false;
         public bool closing = false;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -171,7 +171,7 @@ namespace DxWebAdmin.Shared
                 sessioncount = -1;
             }
             _client.SessionCount = sessioncount.ToString();
-            if ((!DlgAddClient.bUpdate) && App.Serv.cClients.ContainsKey(_client.Name))
+            if ((!bUpdate) && App.Serv.cClients.ContainsKey(_client.Name))
             {
                 App.SimpYesNo(String.Format("Client {0} already exists.\nDo you want to overwrite the old data with this data?", _client.Name),
                         "Client Exists",
@@ -179,7 +179,7 @@ namespace DxWebAdmin.Shared
             }
             else
             {
-                UpdateData(!DlgAddClient.bUpdate);
+                UpdateData(!bUpdate);
             }
         }
 

@@ -13,9 +13,9 @@ namespace DxWebAdmin.Shared
         public ClientElement selectedClient = new ClientElement();
         public DxClientGroup _group = new DxClientGroup();
         private ObtaLio.GridRow SelectedRow;
-        private string title = (DlgAddGroup.bUpdate ? "Update" : "Add") + " Group";
+        private string title => (bUpdate ? "Update" : "Add") + " Group";
         public static bool EditVisibility = true;
-        public static bool bUpdate = false;
+        public bool bUpdate = false;
         public object selectedListValue { get; set; } = (object)GridSelectionMode.MultipleRow;
         public object selectedDropValue { get; set; } = (object)SelectDataItemBy.Index;
         public string Description = "";
@@ -98,10 +98,10 @@ namespace DxWebAdmin.Shared
             this._group.Name = this.GroupName;
             this._group.Description = this.Description;
 
-            if (!DlgAddGroup.bUpdate && App.Serv.cGroup.ContainsKey(this._group.Name))
+            if (!bUpdate && App.Serv.cGroup.ContainsKey(this._group.Name))
             {
                 App.SimpYesNo($"Group {this._group.Name} already exists.\nDo you want to overwrite the old data with this data?", "Group Exists", () => { return UpdateData(false);  }, false);
-            } else UpdateData(!DlgAddGroup.bUpdate);
+            } else UpdateData(!bUpdate);
         }
 
         internal void HideModal()
