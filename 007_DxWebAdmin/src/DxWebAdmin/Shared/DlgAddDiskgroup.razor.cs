@@ -259,7 +259,13 @@ namespace DxWebAdmin.Shared
                         Entry volids = new Entry();
                         Entry defaultbox = new Entry();
                         defaultbox.isCheckbox = true;
-                        defaultbox.isChecked = CheckState.TRUE;
+                        defaultbox.isChecked = String.IsNullOrEmpty(diskgroup) ? CheckState.FALSE : diskgroup.Equals("VHOST:" + VhostName, StringComparison.OrdinalIgnoreCase) ? CheckState.TRUE : CheckState.INVALID;
+                        defaultbox.onclick = () =>
+                        {
+                            defaultbox.isChecked = defaultbox.isChecked == CheckState.TRUE ? CheckState.FALSE : CheckState.TRUE;
+                            this.NoChange = false;
+                            StateHasChanged();
+                        };
                         diskidStruct.text = diskid;
                         diskllabel.text = label;
                         scsi.text = "UNKNOWN";
