@@ -280,7 +280,12 @@ namespace DxWebAdmin.Shared
                     {
                         request.Params.AddRange(di.Params);
                     }
-                    await App.Serv.ExecuteCommandAsync(request);
+                    DxComMessage response = await App.Serv.ExecuteCommandAsync(request);
+                    if (response.Status != RPCCode.OK)
+                    {
+                        App.ShowAlert("Failed to add docker.");
+                        return;
+                    }
                     HideModal();
                 }
                 catch (Exception ex)
