@@ -43,6 +43,9 @@ namespace DxWebAdmin.Shared
         protected override void OnInitialized()
         {
             base.OnInitialized();
+            ClientsArray = App.Serv.cClients.Keys.ToArray<string>();
+            string[] clients = ClientsArray;
+            ieClients = Enumerable.Range(1, clients.Length).Select(x => new MySelectModel { MyTextField = clients[x - 1], MyValueField = x });
             if (App.Serv.cGroup.ContainsKey(GroupName))
             {
                 bUpdate = true;
