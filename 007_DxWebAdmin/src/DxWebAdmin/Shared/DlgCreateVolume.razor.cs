@@ -146,6 +146,11 @@ namespace DxWebAdmin.Shared
         }
         async void CreateDisk()
         {
+            if (frmtActive)
+            {
+                return;
+            }
+            frmtActive = true;
 
             DxComMessage message = new DxComMessage();
 

@@ -152,6 +152,11 @@ namespace DxWebAdmin.Shared
 
         private async void ExtendDisk()
         {
+            if (frmtActive)
+            {
+                return;
+            }
+            frmtActive = true;
             DxComMessage cmd = new DxComMessage();
             cmd.Action = "extend-volume";
             ulong diskSize = (ulong)(sliderValue * (1024 * 1024));
