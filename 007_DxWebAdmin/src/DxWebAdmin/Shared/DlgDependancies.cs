@@ -191,7 +191,10 @@ public class DlgDependancies : ComponentBase
         {
             foreach (string item in avail)
             {
-                Selected.Add(item);
+                if (!Selected.Contains(item))
+                {
+                    Selected.Add(item);
+                }
             }
             await SelectedChanged.InvokeAsync(Selected);
             StateHasChanged();
