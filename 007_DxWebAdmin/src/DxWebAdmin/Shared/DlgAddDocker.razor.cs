@@ -93,7 +93,7 @@ namespace DxWebAdmin.Shared
                         di.Name = node.GetAttribute("name");
                         di.Tag = node.GetAttribute("tag");
                         di.Created = node.GetAttribute("created");
-                        DockerImages.Add(di.ID, di);
+                        DockerImages[di.ID + " " + di.Name + ":" + di.Tag] = di;
                     }
                 }
             }

@@ -53,7 +53,7 @@ namespace DxWebAdmin.Shared
                         image.Name = el.GetAttribute("name");
                         image.Tag = el.GetAttribute("tag");
                         image.Created = el.GetAttribute("created");
-                        DockerImages.Add(image.ID, image);
+                        DockerImages[image.ID + " " + image.Name + ":" + image.Tag] = image;
                     }
                     // the images to choose from; a click on one selects it
                     Contents = new GridData() { Header_Row_Class = "row" };
