@@ -15,7 +15,7 @@ namespace DxWebAdmin.Shared
 
         internal static bool isCentered = true;
 
-        internal static bool CmdAction = false;
+        internal bool CmdAction = false;
 
         [Inject]
         private IJSRuntime JSRuntime { get; set; }
@@ -36,10 +36,22 @@ namespace DxWebAdmin.Shared
         internal async void RunExportFile()
         {
             CmdAction = true;
-            string str = await this.GetData();
-            await this.JSRuntime.InvokeAsync<string>("saveAsFile", (object) this.ExportFileName, (object) str);
-            this.HideModalModalExportFile();
-            CmdAction = false;
+            try
+            {
+                string str = await this.GetData();
+                await this.JSRuntime.InvokeAsync<string>("saveAsFile", (object) this.ExportFileName, (object) str);
+                this.HideModalModalExportFile();
+            }
+            catch (Exception ex)
+            {
+                App.WriteError(ex);
+                CmdAction = false;
+                this.StateHasChanged();
+            }
+            finally
+            {
+                CmdAction = false;
+            }
         }
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
