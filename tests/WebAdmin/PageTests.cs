@@ -134,4 +134,16 @@ public class PageTests : IDisposable
         Click(dialog, "OK");
         Saved("inventory.xml", "mountpoint=\"/mnt/b\"");
     }
+
+    // The size typed into the extend dialog is the size the volume grows by.
+    [Fact]
+    public void ExtendVolumeGrowsByTheTypedSize()
+    {
+        IRenderedComponent<IComponent> page = _ctx.Render<DxWebAdmin.Pages.StorTree>();
+        Shows(page, "/mnt/a, /mnt/b");
+        IRenderedComponent<IComponent> dialog = _ctx.Render<DxWebAdmin.Shared.DlgExtendVolume>(p => p.Add(d => d.DiskName, "vdd").Add(d => d.VolumeID, "v1"));
+        dialog.Find("input[type=number]").Change("100");
+        Click(dialog, "OK");
+        Saved("inventory.xml", "size=\"105906176\"");
+    }
 }

@@ -83,7 +83,7 @@ namespace DxWebAdmin.Shared
                 body.AddAttribute(35, "type", "number");
                 body.AddAttribute(36, "role", "spinbutton");
                 body.AddAttribute(37, "value", VolumeSize);
-                body.AddAttribute(38, "onchange", new Action<long>(TextSlider));
+                body.AddAttribute(38, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { if (long.TryParse(e.Value?.ToString(), out long v)) TextSlider(v); }));
                 body.AddAttribute(39, "TValue", "long");
                 body.CloseElement();
                 body.CloseElement();
@@ -106,7 +106,7 @@ namespace DxWebAdmin.Shared
                 body.AddAttribute(54, "value", sliderValue);
                 body.AddAttribute(55, "max", maxSize);
                 body.AddAttribute(56, "min", minSize);
-                body.AddAttribute(57, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, SliderChanged));
+                body.AddAttribute(57, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => { if (long.TryParse(e.Value?.ToString(), out long v)) sliderValue = v; SliderChanged(); }));
                 body.CloseElement();
                 body.CloseElement();
                 body.OpenElement(59, "div");
