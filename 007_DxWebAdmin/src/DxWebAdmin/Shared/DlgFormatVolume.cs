@@ -86,7 +86,7 @@ namespace DxWebAdmin.Shared
                     body.OpenElement(34, "select");
                     body.AddAttribute(35, "TValue", "string");
                     body.AddAttribute(36, "value", BindConverter.FormatValue(FileSystem));
-                    body.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this, value => FileSystem = value, FileSystem));
+                    body.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(this, value => updateFileSystem(value), FileSystem));
                     body.SetUpdatesAttributeName("value");
                     foreach (string fs in _fs.Keys)
                     {
