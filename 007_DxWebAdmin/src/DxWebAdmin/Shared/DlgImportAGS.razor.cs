@@ -41,7 +41,7 @@ namespace DxWebAdmin.Shared
         public bool bTunnels = false;
         public string _activenode = "";
         public Dictionary<string, availableAGS> availAGS = new Dictionary<string, availableAGS>();
-        public static Dictionary<string, Credentials> cred = new Dictionary<string, Credentials>();
+        public static Dictionary<string, Credentials> cred = new Dictionary<string, Credentials>(StringComparer.OrdinalIgnoreCase);
         public List<string> allnodes = new List<string>();
         public List<string> initialselection = new List<string>();
         public IList<string> selectednodes;
