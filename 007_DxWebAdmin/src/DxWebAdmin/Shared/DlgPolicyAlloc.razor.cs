@@ -210,7 +210,6 @@ namespace DxWebAdmin.Shared
                 {
                     bChangeMatch = false;
                 }
-                else
                 {
                     var emailsplit = emailPer.Split(',');
                     foreach (var email in emailsplit)
@@ -280,7 +279,6 @@ namespace DxWebAdmin.Shared
                 {
                     bChangeMatch = false;
                 }
-                else
                 {
                     var emailsplit = emailMem.Split(',');
                     foreach (var email in emailsplit)
@@ -349,7 +347,6 @@ namespace DxWebAdmin.Shared
                 {
                     bChangeMatch = false;
                 }
-                else
                 {
                     var emailsplit = emailDisk.Split(',');
                     foreach (var email in emailsplit)
@@ -418,7 +415,6 @@ namespace DxWebAdmin.Shared
                 {
                     bChangeMatch = false;
                 }
-                else
                 {
                     var emailsplit = emailNet.Split(',');
                     foreach (var email in emailsplit)
