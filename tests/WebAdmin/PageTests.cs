@@ -146,4 +146,21 @@ public class PageTests : IDisposable
         Click(dialog, "OK");
         Saved("inventory.xml", "size=\"105906176\"");
     }
+
+    // A new performance policy whose Load Balance, checked with priority 2, is cleared again is saved with priority 0.
+    [Fact]
+    public void PerformancePolicyWithLoadBalanceClearedSavesPriorityZero()
+    {
+        IRenderedComponent<IComponent> dialog = _ctx.Render<DxWebAdmin.Shared.DlgPolicyPerformance>();
+        dialog.Find("#System").Change("System");
+        Shows(dialog, ">Processor-Consumption<");
+        dialog.InvokeAsync(() => dialog.FindAll("select")[0].Change("NODE1")).Wait();
+        dialog.InvokeAsync(() => dialog.FindAll("select")[1].Change("Processor-Consumption")).Wait();
+        dialog.InvokeAsync(() => dialog.FindAll("input[role=textbox]")[2].Change("80")).Wait();
+        Click(dialog, "Load Balance");
+        dialog.InvokeAsync(() => dialog.FindAll("select")[2].Change("2")).Wait();
+        Click(dialog, "Load Balance");
+        Click(dialog, "OK");
+        Saved("DxVhost.xml", "<action type=\"qos\" value=\"0\"");
+    }
 }

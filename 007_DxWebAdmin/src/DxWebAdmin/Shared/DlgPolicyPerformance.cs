@@ -682,6 +682,7 @@ namespace DxWebAdmin.Shared
 			bPriority = false;
 		} else {
 			bPriority = true;
+			Priority = "0";
 		}
 	}
 	#endregion
