@@ -163,4 +163,14 @@ public class PageTests : IDisposable
         Click(dialog, "OK");
         Saved("DxVhost.xml", "<action type=\"qos\" value=\"0\"");
     }
+
+    // Relocate System DBs: its Include boxes render, and Msdb's, cleared, leaves msdb out of the databases moved.
+    [Fact]
+    public void RelocateSystemDatabasesLeavesOutAClearedDatabase()
+    {
+        var dialog = _ctx.Render<DxWebAdmin.Shared.DlgRelocateDB>(p => p.Add(d => d.VHostName, "VH1"));
+        dialog.FindAll("input[type=checkbox]")[1].Change(false);
+        dialog.WaitForAssertion(() => Assert.False(dialog.Instance.Msdb), TimeSpan.FromSeconds(10));
+        Assert.True(dialog.Instance.Modeldb);
+    }
 }

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 using ObtaLio;
 using System;
 using System.IO;
+using System.Linq.Expressions;
 using System.Collections.Generic;
 
 namespace DxWebAdmin.Shared
@@ -151,8 +152,20 @@ namespace DxWebAdmin.Shared
             RenderFragment content = c => c.AddContent(seq + 3, label);
 
             b.OpenComponent<InputCheckbox>(seq);
+            Expression<Func<bool>> expr;
+            Action<bool> setter;
+            switch (label)
+            {
+                case "Msdb": expr = () => Msdb; setter = v => Msdb = v; break;
+                case "Model": expr = () => Modeldb; setter = v => Modeldb = v; break;
+                case "Tempdb": expr = () => Tempdb; setter = v => Tempdb = v; break;
+                default: expr = () => value; setter = v => value = v; break;
+            }
+
             b.AddAttribute(seq + 1, "Value", value);
             b.AddAttribute(seq + 2, "ChildContent", content);
+            b.AddAttribute(seq + 4, "ValueChanged", EventCallback.Factory.Create<bool>(this, setter));
+            b.AddAttribute(seq + 5, "ValueExpression", expr);
             b.CloseComponent();
         }
 
