@@ -182,6 +182,9 @@ namespace DxWebAdmin.Shared
         }
         async void CreateDisk()
         {
+            if (frmtActive)
+                return;
+            frmtActive = true;
             DxComMessage cmd = new DxComMessage();
             cmd.Action = "shrink-volume";
 
