@@ -453,7 +453,8 @@ namespace DxWebAdmin.Shared
         }
         private void UpdatePageIndex(ChangeEventArgs e)
         {
-            PageIndex = Convert.ToInt32(e.Value.ToString());
+            if (!int.TryParse(e.Value?.ToString(), out int nPage)) return;
+            PageIndex = Math.Max(1, Math.Min(nPage, PageTotal));
             UpdatePage();
         }
         private void UpdatePage()
