@@ -91,12 +91,11 @@ namespace DxWebAdmin.Shared
             dc.parms = new KeyValuePair<string, object>[] {
                     new KeyValuePair<string, object>("Dismisable", true),
                     new KeyValuePair<string, object>("Visible", true),
+                    new KeyValuePair<string, object>("Clicked", EventCallback.Factory.Create(this, () => {
+                            RemoveComponent(dc);
+                        })),
                     new KeyValuePair<string, object>("ChildContent", (RenderFragment)((builder) => {
                         builder.AddMarkupContent(0,markup);
-                        builder.AddAttribute(2, "Clicked", EventCallback.Factory.Create(this, () => {
-                            RemoveComponent(dc);
-                        }));
-                        builder.CloseComponent();
                     }))
                 };
             AddComponent(dc);
