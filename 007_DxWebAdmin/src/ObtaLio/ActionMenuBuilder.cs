@@ -183,6 +183,9 @@ namespace ObtaLio
             {
                 VHInfo vhinfo;
                 AddVhostMenuItems(name, entries, out vhinfo);
+                vhname = name;
+                subj_type = dxtype;
+                subj_name = name;
             }
             else
             {
