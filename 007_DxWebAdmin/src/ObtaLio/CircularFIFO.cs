@@ -58,7 +58,7 @@ namespace ObtaLio
                 Remove(item.Length - init);
                 while (init < item.Length)
                 {
-                    CircularBuffer.Enqueue(item[init]);
+                    Add(item[init]);
                     init++;
                 }
             }
