@@ -7,88 +7,88 @@ namespace NatTraversal {
     internal partial class OpenSslLoader {
         public static int InitFlags = 0x1000000;
 
-        public const int BlockSize4K = 0x1000;
-        public const int BlockSize8K = 0x2000;
-        public const int MaskLow12 = 0xfff;
-        public const int MaskBit12288 = 0x3000;
-        public const int Flag16384 = 0x4000;
-        public const int Value3 = 3;
-        public const int Mask12292 = 0x3004;
-        public const int Value5 = 5;
-        public const int Value8468 = 0x2114;
-        public const int Value8496 = 0x2130;
-        public const int Size8K = 0x2000;
-        public const int Size16K = 0x4000;
+        public const int SSL_ST_CONNECT = 0x1000;
+        public const int SSL_ST_ACCEPT = 0x2000;
+        public const int SSL_ST_MASK = 0xfff;
+        public const int SSL_ST_INIT = 0x3000;
+        public const int SSL_ST_BEFORE = 0x4000;
+        public const int SSL_ST_OK = 3;
+        public const int SSL_ST_RENEGOTIATE = 0x3004;
+        public const int SSL_ST_ERR = 5;
+        public const int DTLS1_ST_SW_HELLO_VERIFY_REQUEST_B = 0x2114;
+        public const int SSL3_ST_SW_SRVR_HELLO_A = 0x2130;
+        public const int SSL_OP_COOKIE_EXCHANGE = 0x2000;
+        public const int SSL_OP_NO_TICKET = 0x4000;
 
-        public const int Flag32M = 0x02000000;
-        public const int Flag4M = 0x00400000;
-        public const int FlagBit1 = 0x00000001;
-        public const int FlagBit2 = 0x00000002;
-        public const int FlagBit4 = 0x00000004;
-        public const int FlagBit8 = 0x00000008;
-        public const int FlagBit16 = 0x00000010;
-        public const int FlagBit32 = 0x00000020;
-        public const int FlagBit64 = 0x00000040;
+        public const int SSL_OP_NO_SSLv3 = 0x02000000;
+        public const int SSL_OP_CIPHER_SERVER_PREFERENCE = 0x00400000;
+        public const int SSL_MODE_ENABLE_PARTIAL_WRITE = 0x00000001;
+        public const int SSL_MODE_ACCEPT_MOVING_WRITE_BUFFER = 0x00000002;
+        public const int SSL_MODE_AUTO_RETRY = 0x00000004;
+        public const int SSL_MODE_NO_AUTO_CHAIN = 0x00000008;
+        public const int SSL_MODE_RELEASE_BUFFERS = 0x00000010;
+        public const int SSL_MODE_SEND_CLIENTHELLO_TIME = 0x00000020;
+        public const int SSL_MODE_SEND_SERVERHELLO_TIME = 0x00000040;
 
-        public const int ValueZeroA = 0;
-        public const int ValueOneA = 1;
-        public const int ValueTwoA = 2;
-        public const int ValueFourA = 4;
-        public const int ValueZeroB = 0;
-        public const int ValueOneB = 1;
-        public const int ValueTwoB = 2;
-        public const int ValueThree = 3;
+        public const int SSL_VERIFY_NONE = 0;
+        public const int SSL_VERIFY_PEER = 1;
+        public const int SSL_VERIFY_FAIL_IF_NO_PEER_CERT = 2;
+        public const int SSL_VERIFY_CLIENT_ONCE = 4;
+        public const int SSL_SESS_CACHE_OFF = 0;
+        public const int SSL_SESS_CACHE_CLIENT = 1;
+        public const int SSL_SESS_CACHE_SERVER = 2;
+        public const int SSL_SESS_CACHE_BOTH = 3;
 
-        public const int Value128 = 128;
-        public const int Value256 = 256;
-        public const int Value512 = 512;
+        public const int SSL_SESS_CACHE_NO_AUTO_CLEAR = 128;
+        public const int SSL_SESS_CACHE_NO_INTERNAL_LOOKUP = 256;
+        public const int SSL_SESS_CACHE_NO_INTERNAL_STORE = 512;
 
-        public const int Value16 = 16;
-        public const int Value32 = 0x20;
-        public const int Value33 = Value32 | 0x01;
-        public const int Value41 = Value32 | 0x09;
-        public const int Value44 = Value32 | 0x0c;
-        public const int Value75 = 75;
-        public const int Value123 = 123;
-        public const int Value124 = 124;
-        public const int Value65279 = 65279;
-        public const int Value65277 = 0xfefd;
-        public const int Value769 = 769;
-        public const int Value770 = 770;
-        public const int Value771 = 771;
-        public const int Value772 = 772;
-        public const int Value128B = 0x80;
+        public const int SSL_CTRL_SET_MSG_CALLBACK_ARG = 16;
+        public const int SSL_CTRL_OPTIONS = 0x20;
+        public const int SSL_CTRL_MODE = SSL_CTRL_OPTIONS | 0x01;
+        public const int SSL_CTRL_SET_READ_AHEAD = SSL_CTRL_OPTIONS | 0x09;
+        public const int SSL_CTRL_SET_SESS_CACHE_MODE = SSL_CTRL_OPTIONS | 0x0c;
+        public const int DTLS_CTRL_LISTEN = 75;
+        public const int SSL_CTRL_SET_MIN_PROTO_VERSION = 123;
+        public const int SSL_CTRL_SET_MAX_PROTO_VERSION = 124;
+        public const int DTLS1_VERSION = 65279;
+        public const int DTLS1_2_VERSION = 0xfefd;
+        public const int TLS1_VERSION = 769;
+        public const int TLS1_1_VERSION = 770;
+        public const int TLS1_2_VERSION = 771;
+        public const int TLS1_3_VERSION = 772;
+        public const int ERR_LIB_USER = 0x80;
 
-        public const int Value170 = 170;
+        public const int ERR_LIB_OBTALIO = 170;
 
-        public const int Size4096A = 4096;
-        public const int Size4096B = 4096;
+        public const int MBSTRING_FLAG = 4096;
+        public const int MBSTRING_UTF8 = 4096;
 
-        public const int Value4097 = 4097;
+        public const int MBSTRING_ASC = 4097;
 
-        public const int Value4098 = 4098;
+        public const int MBSTRING_BMP = 4098;
 
-        public const int Value4100 = 4100;
+        public const int MBSTRING_UNIV = 4100;
 
-        public const int Index0 = 0;
+        public const int SSL_ERROR_NONE = 0;
 
-        public const int Index1 = 1;
+        public const int SSL_ERROR_SSL = 1;
 
-        public const int Index2 = 2;
+        public const int SSL_ERROR_WANT_READ = 2;
 
-        public const int Index3 = 3;
+        public const int SSL_ERROR_WANT_WRITE = 3;
 
-        public const int Index4 = 4;
+        public const int SSL_ERROR_WANT_X509_LOOKUP = 4;
 
-        public const int Index5 = 5;
+        public const int SSL_ERROR_SYSCALL = 5;
 
-        public const int Index6 = 6;
+        public const int SSL_ERROR_ZERO_RETURN = 6;
 
-        public const int Index7 = 7;
+        public const int SSL_ERROR_WANT_CONNECT = 7;
 
-        public const int Index8 = 8;
+        public const int SSL_ERROR_WANT_ACCEPT = 8;
 
-        public const int ZeroDefault = 0;
+        public const int OPENSSL_VERSION = 0;
 
         public const string RsaModulusName = "n";
         public const string RsaExponentName = "e";
@@ -356,29 +356,29 @@ namespace NatTraversal {
         [Symbol(2, "OpenSSL_version", true)]
         public static GetVersionFunc OpenSslVersion;
 
-        public const int Flag1 = 1;
-        public const int Flag2 = 2;
-        public const int Flag4 = 4;
+        public const int BIO_FLAGS_READ = 1;
+        public const int BIO_FLAGS_WRITE = 2;
+        public const int BIO_FLAGS_IO_SPECIAL = 4;
 
-        public const int Flag7 = 7;
+        public const int BIO_FLAGS_RWS = 7;
 
-        public const int Flag8 = 8;
+        public const int BIO_FLAGS_SHOULD_RETRY = 8;
 
-        public const int Value3B = 3;
-        public const int Value6 = 6;
-        public const int Value7 = 7;
-        public const int Value11 = 11;
-        public const int Value13 = 13;
-        public const int Value40 = 40;
-        public const int Value47 = 47;
-        public const int Value41B = 41;
-        public const int Value42 = 42;
-        public const int Value43 = 43;
-        public const int Value44B = 44;
-        public const int Value46 = 46;
-        public const int Value45 = 45;
-        public const int Value49 = 49;
-        public const int Value71 = 71;
+        public const int BIO_CTRL_INFO = 3;
+        public const int BIO_CTRL_PUSH = 6;
+        public const int BIO_CTRL_POP = 7;
+        public const int BIO_CTRL_FLUSH = 11;
+        public const int BIO_CTRL_WPENDING = 13;
+        public const int BIO_CTRL_DGRAM_QUERY_MTU = 40;
+        public const int BIO_CTRL_DGRAM_GET_FALLBACK_MTU = 47;
+        public const int BIO_CTRL_DGRAM_GET_MTU = 41;
+        public const int BIO_CTRL_DGRAM_SET_MTU = 42;
+        public const int BIO_CTRL_DGRAM_MTU_EXCEEDED = 43;
+        public const int BIO_CTRL_DGRAM_SET_PEER = 44;
+        public const int BIO_CTRL_DGRAM_GET_PEER = 46;
+        public const int BIO_CTRL_DGRAM_SET_NEXT_TIMEOUT = 45;
+        public const int BIO_CTRL_DGRAM_GET_MTU_OVERHEAD = 49;
+        public const int BIO_CTRL_DGRAM_SET_PEEK_MODE = 71;
 
         private static int BioInitOffset;
         private static int BioPtrOffset;
@@ -396,14 +396,14 @@ namespace NatTraversal {
 
         public static int GetContextOption(nint ctx, int value) => ContextCtrl(ctx, 32, value, System.IntPtr.Zero).ToInt32();
         public static int SetContextOption(nint ctx, int value) => ContextCtrl(ctx, 33, value, System.IntPtr.Zero).ToInt32();
-        public static int SetContextMode(nint ctx, int value) => ContextCtrl(ctx, Value44B, value, System.IntPtr.Zero).ToInt32();
+        public static int SetContextMode(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_SET_SESS_CACHE_MODE, value, System.IntPtr.Zero).ToInt32();
         public static bool IsSslFlagSet(nint bio) => TestBioFlags(bio, 8) != 0;
         public static int GetStateCode(nint ssl) => SslState(ssl);
         public static bool IsHandshakeComplete(nint ssl) => GetStateCode(ssl) == 3;
         public static bool HasStatusBits(nint ssl) => (GetStateCode(ssl) & 0x3000) != 0;
         public static bool IsInExpectedState(nint ssl) => GetStateCode(ssl) == ExpectedState;
         public static int GetSslCtrlValue(nint ssl) => (int)SslCtrl(ssl, 75, 0, System.IntPtr.Zero).ToInt64();
-        public static void SetSslFlag(nint ssl, bool enabled) => SslCtrl(ssl, Value41B, enabled ? 1 : 0, System.IntPtr.Zero);
+        public static void SetSslFlag(nint ssl, bool enabled) => SslCtrl(ssl, SSL_CTRL_SET_READ_AHEAD, enabled ? 1 : 0, System.IntPtr.Zero);
         public static void SetSslData(nint ssl, nint data) => SslCtrl(ssl, 16, 0, data);
         private static int DispatchCallback(nint ssl, int where, int ret, nint handle)
         {
