@@ -394,23 +394,23 @@ namespace NatTraversal {
         [DllImport(LibDl, EntryPoint = "dlclose")]
         private static extern void DlClose(nint handle);
 
-        public static int GetContextOption(nint ctx, int value) => ContextCtrl(ctx, 32, value, System.IntPtr.Zero).ToInt32();
-        public static int SetContextOption(nint ctx, int value) => ContextCtrl(ctx, 33, value, System.IntPtr.Zero).ToInt32();
+        public static int GetContextOption(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_OPTIONS, value, System.IntPtr.Zero).ToInt32();
+        public static int SetContextOption(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_MODE, value, System.IntPtr.Zero).ToInt32();
         public static int SetContextMode(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_SET_SESS_CACHE_MODE, value, System.IntPtr.Zero).ToInt32();
-        public static bool IsSslFlagSet(nint bio) => TestBioFlags(bio, 8) != 0;
+        public static bool IsSslFlagSet(nint bio) => TestBioFlags(bio, BIO_FLAGS_SHOULD_RETRY) != 0;
         public static int GetStateCode(nint ssl) => SslState(ssl);
         public static bool IsHandshakeComplete(nint ssl) => GetStateCode(ssl) == 3;
-        public static bool HasStatusBits(nint ssl) => (GetStateCode(ssl) & 0x3000) != 0;
+        public static bool HasStatusBits(nint ssl) => (GetStateCode(ssl) & SSL_ST_INIT) != 0;
         public static bool IsInExpectedState(nint ssl) => GetStateCode(ssl) == ExpectedState;
-        public static int GetSslCtrlValue(nint ssl) => (int)SslCtrl(ssl, 75, 0, System.IntPtr.Zero).ToInt64();
+        public static int GetSslCtrlValue(nint ssl) => (int)SslCtrl(ssl, DTLS_CTRL_LISTEN, 0, System.IntPtr.Zero).ToInt64();
         public static void SetSslFlag(nint ssl, bool enabled) => SslCtrl(ssl, SSL_CTRL_SET_READ_AHEAD, enabled ? 1 : 0, System.IntPtr.Zero);
-        public static void SetSslData(nint ssl, nint data) => SslCtrl(ssl, 16, 0, data);
+        public static void SetSslData(nint ssl, nint data) => SslCtrl(ssl, SSL_CTRL_SET_MSG_CALLBACK_ARG, 0, data);
         private static int DispatchCallback(nint ssl, int where, int ret, nint handle)
         {
             CallbackState state = (CallbackState)GCHandle.FromIntPtr(handle).Target;
             return state.Callback(ssl, where, ret, state.State);
         }
-        private static nint OpenLibrary(string name) => DlOpen(name, 257);
+        private static nint OpenLibrary(string name) => DlOpen(name, RtldLazy | RtldGlobal);
 
         //
         // Symbol lookup, and attempted replacement for OpenSSL 1.1.x
@@ -572,7 +572,7 @@ namespace NatTraversal {
                     IsInitFinished = IsHandshakeComplete;
                     SetContextOptions = GetContextOption;
                     CertOffset = Marshal.OffsetOf<SslContextRecord>("cert").ToInt32();
-                    ExpectedState = 8496;
+                    ExpectedState = SSL3_ST_SW_SRVR_HELLO_A;
                     GetNotBefore = GetX509Certificate;
                     GetNotAfter = GetX509CertificateAlt;
                     GetRsaKey = GetCertInfoFields;
