@@ -146,7 +146,7 @@ namespace NatTraversal
             timerCallback = new DxComEventHandler.TimerEntry(new DxComEventHandler.TimerEntry.TimerFunction(OnTimer));
         }
 
-        public void SetServers(IEnumerable<IPEndPoint> addrs)
+        public void SetLocalEndPoints(IEnumerable<IPEndPoint> addrs)
         {
             if (addrs == null || addrs.Count() == 0) addrs = AnyEndPoints;
             lock (lockObj)
@@ -161,21 +161,21 @@ namespace NatTraversal
             if (isStarted) BindLocalAddresses(localEndPoints);
         }
 
-        public void SetServers(IEnumerable<IPAddress> addrs)
+        public void SetLocalEndPoints(IEnumerable<IPAddress> addrs)
         {
             List<IPEndPoint> endPoints = new List<IPEndPoint>();
             foreach (var addr in addrs) endPoints.Add(new IPEndPoint(addr, 0));
-            SetServers(endPoints);
+            SetLocalEndPoints(endPoints);
         }
 
-        public void SetServers(params IPEndPoint[] addrs)
+        public void SetLocalEndPoints(params IPEndPoint[] addrs)
         {
-            SetServers((IEnumerable<IPEndPoint>)addrs);
+            SetLocalEndPoints((IEnumerable<IPEndPoint>)addrs);
         }
 
-        public void SetServers(params IPAddress[] addrs)
+        public void SetLocalEndPoints(params IPAddress[] addrs)
         {
-            SetServers((IEnumerable<IPAddress>)addrs);
+            SetLocalEndPoints((IEnumerable<IPAddress>)addrs);
         }
 
         public void Start()
@@ -429,10 +429,10 @@ namespace NatTraversal
                 {
                     if (group.Endpoint == null) continue;
                     List<ServerGroup> list;
-                    if (!reusable.TryGetValue(group.RemoteAddress, out list))
+                    if (!reusable.TryGetValue(group.BindAddress, out list))
                     {
                         list = new List<ServerGroup>();
-                        reusable.Add(group.RemoteAddress, list);
+                        reusable.Add(group.BindAddress, list);
                     }
                     list.Add(group);
                     if (group.LocalAddress != null) existing.Add(group.LocalAddress, group);
@@ -448,10 +448,10 @@ namespace NatTraversal
                 {
                     existing.Remove(addr);
                     List<ServerGroup> list;
-                    if (reusable.TryGetValue(group.RemoteAddress, out list))
+                    if (reusable.TryGetValue(group.BindAddress, out list))
                     {
                         list.Remove(group);
-                        if (list.Count == 0) reusable.Remove(group.RemoteAddress);
+                        if (list.Count == 0) reusable.Remove(group.BindAddress);
                     }
                 }
                 else group = CreateGroup(addr);
@@ -998,7 +998,7 @@ namespace NatTraversal
         private class ServerGroup
         {
             public NatDetector Owner;
-            public IPEndPoint RemoteAddress;
+            public IPEndPoint BindAddress;
             public IPEndPoint LocalAddress;
             public DxComDtlsEndpoint Endpoint;
             public Dictionary<IPEndPoint, AgentSession> Sessions;
@@ -1009,7 +1009,7 @@ namespace NatTraversal
             public ServerGroup(NatDetector owner, IPEndPoint address)
             {
                 Owner = owner;
-                RemoteAddress = address;
+                BindAddress = address;
                 Sessions = new Dictionary<IPEndPoint, AgentSession>();
                 Classification = DxNatTesterNatType.Unknown;
                 IsAnyAddress = address.Address.Equals(IPAddress.Any) || address.Address.Equals(IPAddress.IPv6Any);
