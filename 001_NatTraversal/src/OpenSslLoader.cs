@@ -428,8 +428,8 @@ namespace NatTraversal {
 
         private static void InitBioShims()
         {
-            BioInitOffset = Marshal.OffsetOf<BioData>("init").ToInt32();
-            BioPtrOffset = Marshal.OffsetOf<BioData>("ptr").ToInt32();
+            BioInitOffset = Marshal.OffsetOf<BIO10>("init").ToInt32();
+            BioPtrOffset = Marshal.OffsetOf<BIO10>("ptr").ToInt32();
             if (CreateBioMethod == null) {
                 CreateBioMethod = CreateBioMethod10;
                 SetBioMethodWrite = SetBioMethod10Write;
@@ -473,17 +473,17 @@ namespace NatTraversal {
         }
 
         public static nint GetCertHandle(nint ssl) => Marshal.ReadIntPtr(System.IntPtr.Add(ssl, CertOffset));
-        public static nint GetX509Certificate(nint ptr) => ReadCipherInfo(ptr).CipherNamePtr;
-        public static nint GetX509CertificateAlt(nint ptr) => ReadCipherInfo(ptr).CipherIdPtr;
+        public static nint GetX509Certificate(nint ptr) => ReadCipherInfo(ptr).notBefore;
+        public static nint GetX509CertificateAlt(nint ptr) => ReadCipherInfo(ptr).notAfter;
 
-        private static SslCipherInfo ReadCipherInfo(nint ptr)
+        private static X509_VAL ReadCipherInfo(nint ptr)
         {
-            SslHeader header = new SslHeader();
-            Marshal.PtrToStructure<SslHeader>(ptr, header);
-            SslMethodTable table = new SslMethodTable();
-            Marshal.PtrToStructure<SslMethodTable>(header.MethodPtr, table);
-            SslCipherInfo info = new SslCipherInfo();
-            Marshal.PtrToStructure<SslCipherInfo>(table.ChainPtr, info);
+            X509 header = new X509();
+            Marshal.PtrToStructure<X509>(ptr, header);
+            X509_CINF table = new X509_CINF();
+            Marshal.PtrToStructure<X509_CINF>(header.cert_info, table);
+            X509_VAL info = new X509_VAL();
+            Marshal.PtrToStructure<X509_VAL>(table.validity, info);
             return info;
         }
 
@@ -515,39 +515,39 @@ namespace NatTraversal {
         public static int GetRsaKeySizeBytes(nint bn) => (BnNumBits(bn) + 7) / 8;
 
         public static void GetCertInfoFields(nint ptr, out nint first, out nint second, out nint third) {
-            CertInfoBlock block = new CertInfoBlock();
-            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
-            first = block.IssuerPtr;
-            second = block.SerialPtr;
-            third = block.PublicKeyPtr;
+            RSA block = new RSA();
+            Marshal.PtrToStructure<RSA>(ptr, block);
+            first = block.n;
+            second = block.e;
+            third = block.d;
         }
 
         public static int SetCertInfoFields(nint ptr, nint first, nint second, nint third) {
-            CertInfoBlock block = new CertInfoBlock();
-            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
-            block.IssuerPtr = first;
-            block.SerialPtr = second;
-            block.PublicKeyPtr = third;
-            Marshal.StructureToPtr<CertInfoBlock>(block, ptr, false);
+            RSA block = new RSA();
+            Marshal.PtrToStructure<RSA>(ptr, block);
+            block.n = first;
+            block.e = second;
+            block.d = third;
+            Marshal.StructureToPtr<RSA>(block, ptr, false);
             return 1;
         }
 
         public static int SetCertInfoPair(nint ptr, nint first, nint second) {
-            CertInfoBlock block = new CertInfoBlock();
-            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
-            block.NotBeforePtr = first;
-            block.NotAfterPtr = second;
-            Marshal.StructureToPtr<CertInfoBlock>(block, ptr, false);
+            RSA block = new RSA();
+            Marshal.PtrToStructure<RSA>(ptr, block);
+            block.p = first;
+            block.q = second;
+            Marshal.StructureToPtr<RSA>(block, ptr, false);
             return 1;
         }
 
         public static int SetCertInfoTriple(nint ptr, nint first, nint second, nint third) {
-            CertInfoBlock block = new CertInfoBlock();
-            Marshal.PtrToStructure<CertInfoBlock>(ptr, block);
-            block.ExtensionsPtr = first;
-            block.SignaturePtr = second;
-            block.ExtraPtr = third;
-            Marshal.StructureToPtr<CertInfoBlock>(block, ptr, false);
+            RSA block = new RSA();
+            Marshal.PtrToStructure<RSA>(ptr, block);
+            block.dmp1 = first;
+            block.dmq1 = second;
+            block.iqmp = third;
+            Marshal.StructureToPtr<RSA>(block, ptr, false);
             return 1;
         }
 
@@ -561,7 +561,7 @@ namespace NatTraversal {
                     InitFlags = 0;
                     ProtocolLevel = 110;
                     if (GetPeerCertificate1 != null) ProtocolLevel = 300;
-                    CertOffset = Marshal.OffsetOf<SslCertRecord>("cert").ToInt32();
+                    CertOffset = Marshal.OffsetOf<X509_STORE_CTX11>("cert").ToInt32();
                     ExpectedState = 0;
                 } else if (InitSslLibrary != null && LoadErrorStrings != null && LegacyServerMethod != null && SslState != null) {
                     InitSslLibrary();
@@ -571,7 +571,7 @@ namespace NatTraversal {
                     IsInInit = HasStatusBits;
                     IsInitFinished = IsHandshakeComplete;
                     SetContextOptions = GetContextOption;
-                    CertOffset = Marshal.OffsetOf<SslContextRecord>("cert").ToInt32();
+                    CertOffset = Marshal.OffsetOf<X509_STORE_CTX10>("cert").ToInt32();
                     ExpectedState = SSL3_ST_SW_SRVR_HELLO_A;
                     GetNotBefore = GetX509Certificate;
                     GetNotAfter = GetX509CertificateAlt;
@@ -623,96 +623,96 @@ namespace NatTraversal {
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class BioData {
-            public nint ContextPtr;
-            public TimerUpdateFunc MethodRef;
-            public nint OwnerPtr;
+        public class BIO10 {
+            public nint method;
+            public TimerUpdateFunc callback;
+            public nint cb_arg;
             public int init;
-            public int Flags;
-            public int Retries;
-            public int StatePtr;
-            public int Counter;
+            public int shutdown;
+            public int flags;
+            public int retry_reason;
+            public int num;
             public nint ptr;
-            public nint NextPtr;
-            public nint PrevPtr;
-            public int Reserved;
+            public nint next_bio;
+            public nint prev_bio;
+            public int references;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class SslHeader {
-            public nint MethodPtr;
-            public nint DataPtr;
-            public nint NextPtr;
-            public int Count;
-            public int Size;
+        public class X509 {
+            public nint cert_info;
+            public nint sig_alg;
+            public nint signature;
+            public int valid;
+            public int references;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class SslMethodTable {
-            public nint SessionPtr;
-            public nint CipherPtr;
-            public nint CertPtr;
-            public nint KeyPtr;
-            public nint ChainPtr;
-            public nint ExtraPtr;
-            public nint BufferPtr;
-            public nint StatePtr2;
-            public nint ConfigPtr;
+        public class X509_CINF {
+            public nint version;
+            public nint serialNumber;
+            public nint signature;
+            public nint issuer;
+            public nint validity;
+            public nint subject;
+            public nint key;
+            public nint issuerUID;
+            public nint subjectUID;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class SslCipherInfo {
-            public nint CipherNamePtr;
-            public nint CipherIdPtr;
+        public class X509_VAL {
+            public nint notBefore;
+            public nint notAfter;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class SslContextRecord {
-            public nint HeaderPtr;
-            public int Length;
+        public class X509_STORE_CTX10 {
+            public nint ctx;
+            public int current_method;
             public nint cert;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class SslCertRecord {
-            public nint Header;
+        public class X509_STORE_CTX11 {
+            public nint ctx;
             public nint cert;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class KeyParamBlock {
-            public int Version;
-            public nint Flags;
-            public nint KeyPtr;
-            public nint PrivatePtr;
-            public nint ExponentPtr;
-            public nint ModulusPtr;
-            public nint PrimePtr;
+        public class X509V3_CTX {
+            public int flags;
+            public nint issuer_cert;
+            public nint subject_cert;
+            public nint subject_req;
+            public nint crl;
+            public nint db_meth;
+            public nint db;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        public class CertInfoBlock {
-            public int Version;
-            public nint ReservedPtr;
-            public nint ParamPtr;
-            public nint SubjectPtr;
-            public nint IssuerPtr;
-            public nint SerialPtr;
-            public nint PublicKeyPtr;
-            public nint NotBeforePtr;
-            public nint NotAfterPtr;
-            public nint ExtensionsPtr;
-            public nint SignaturePtr;
-            public nint ExtraPtr;
+        public class RSA {
+            public int pad;
+            public nint version;
+            public nint meth;
+            public nint engine;
+            public nint n;
+            public nint e;
+            public nint d;
+            public nint p;
+            public nint q;
+            public nint dmp1;
+            public nint dmq1;
+            public nint iqmp;
         }
 
-        public enum HandshakeCode : int {
-            CodeSix = 6,
-            CodeSeventyOne = 71,
-            CodeSeventyEight = 78,
-            CodeEightyTwo = 82,
-            CodeEightyThree = 83,
-            CodeEightySeven = 87,
+        public enum NID : int {
+            rsaEncryption = 6,
+            netscape_cert_type = 71,
+            netscape_comment = 78,
+            subject_key_identifier = 82,
+            key_usage = 83,
+            basic_constraints = 87,
         }
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
