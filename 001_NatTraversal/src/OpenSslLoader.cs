@@ -226,7 +226,7 @@ namespace NatTraversal {
         [Symbol(2, "X509_STORE_CTX_get_current_cert")]
         public static PtrFromPtrFunc GetStoreCurrentCert;
         [Symbol(2, "X509_NAME_add_entry_by_txt")]
-        public static ReadBytesFunc GetStoreCurrentCertRaw;
+        public static ReadBytesFunc AddNameEntryByText;
         [Symbol(2, "X509_add_ext")]
         public static ReadWriteFunc AddX509Ext;
         [Symbol(2, "X509_new")]
@@ -383,7 +383,7 @@ namespace NatTraversal {
         private static int BioInitOffset;
         private static int BioPtrOffset;
         private static int CertOffset;
-        private static int ExpectedState;
+        private static int DtlsServerInitialState;
 
         [DllImport(LibDl, EntryPoint = "dlopen", CharSet = CharSet.Ansi)]
         private static extern nint DlOpen(string fileName, int flags);
@@ -394,17 +394,17 @@ namespace NatTraversal {
         [DllImport(LibDl, EntryPoint = "dlclose")]
         private static extern void DlClose(nint handle);
 
-        public static int GetContextOption(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_OPTIONS, value, System.IntPtr.Zero).ToInt32();
-        public static int SetContextOption(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_MODE, value, System.IntPtr.Zero).ToInt32();
-        public static int SetContextMode(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_SET_SESS_CACHE_MODE, value, System.IntPtr.Zero).ToInt32();
-        public static bool IsSslFlagSet(nint bio) => TestBioFlags(bio, BIO_FLAGS_SHOULD_RETRY) != 0;
+        public static int SetContextOptions10(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_OPTIONS, value, System.IntPtr.Zero).ToInt32();
+        public static int SetContextMode(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_MODE, value, System.IntPtr.Zero).ToInt32();
+        public static int SetSessionCacheMode(nint ctx, int value) => ContextCtrl(ctx, SSL_CTRL_SET_SESS_CACHE_MODE, value, System.IntPtr.Zero).ToInt32();
+        public static bool ShouldRetry(nint bio) => TestBioFlags(bio, BIO_FLAGS_SHOULD_RETRY) != 0;
         public static int GetStateCode(nint ssl) => SslState(ssl);
-        public static bool IsHandshakeComplete(nint ssl) => GetStateCode(ssl) == 3;
-        public static bool HasStatusBits(nint ssl) => (GetStateCode(ssl) & SSL_ST_INIT) != 0;
-        public static bool IsInExpectedState(nint ssl) => GetStateCode(ssl) == ExpectedState;
-        public static int GetSslCtrlValue(nint ssl) => (int)SslCtrl(ssl, DTLS_CTRL_LISTEN, 0, System.IntPtr.Zero).ToInt64();
-        public static void SetSslFlag(nint ssl, bool enabled) => SslCtrl(ssl, SSL_CTRL_SET_READ_AHEAD, enabled ? 1 : 0, System.IntPtr.Zero);
-        public static void SetSslData(nint ssl, nint data) => SslCtrl(ssl, SSL_CTRL_SET_MSG_CALLBACK_ARG, 0, data);
+        public static bool IsInitFinished10(nint ssl) => GetStateCode(ssl) == 3;
+        public static bool IsInInit10(nint ssl) => (GetStateCode(ssl) & SSL_ST_INIT) != 0;
+        public static bool IsDtlsServerInitialState(nint ssl) => GetStateCode(ssl) == DtlsServerInitialState;
+        public static int DtlsListen10(nint ssl) => (int)SslCtrl(ssl, DTLS_CTRL_LISTEN, 0, System.IntPtr.Zero).ToInt64();
+        public static void SetReadAhead(nint ssl, bool enabled) => SslCtrl(ssl, SSL_CTRL_SET_READ_AHEAD, enabled ? 1 : 0, System.IntPtr.Zero);
+        public static void SetMsgCallbackArg(nint ssl, nint data) => SslCtrl(ssl, SSL_CTRL_SET_MSG_CALLBACK_ARG, 0, data);
         private static int DispatchCallback(nint ssl, int where, int ret, nint handle)
         {
             CallbackState state = (CallbackState)GCHandle.FromIntPtr(handle).Target;
@@ -472,11 +472,11 @@ namespace NatTraversal {
             Marshal.WriteIntPtr(System.IntPtr.Add(method, Marshal.OffsetOf(typeof(BIO_METHOD10), field).ToInt32()), function);
         }
 
-        public static nint GetCertHandle(nint ssl) => Marshal.ReadIntPtr(System.IntPtr.Add(ssl, CertOffset));
-        public static nint GetX509Certificate(nint ptr) => ReadCipherInfo(ptr).notBefore;
-        public static nint GetX509CertificateAlt(nint ptr) => ReadCipherInfo(ptr).notAfter;
+        public static nint GetStoreCtxCert(nint ssl) => Marshal.ReadIntPtr(System.IntPtr.Add(ssl, CertOffset));
+        public static nint GetNotBefore10(nint ptr) => ReadValidity(ptr).notBefore;
+        public static nint GetNotAfter10(nint ptr) => ReadValidity(ptr).notAfter;
 
-        private static X509_VAL ReadCipherInfo(nint ptr)
+        private static X509_VAL ReadValidity(nint ptr)
         {
             X509 header = new X509();
             Marshal.PtrToStructure<X509>(ptr, header);
@@ -487,8 +487,8 @@ namespace NatTraversal {
             return info;
         }
 
-        public static int AssignPkeyType(nint pkey, nint key) {
-            return AssignPkey(pkey, 6, key);
+        public static int AssignRsaPkey(nint pkey, nint key) {
+            return AssignPkey(pkey, (int)NID.rsaEncryption, key);
         }
 
         public static int GetRsaKeyParts(nint pkey, out nint modulus, out nint exponent, out nint privateExponent) {
@@ -514,7 +514,7 @@ namespace NatTraversal {
 
         public static int GetRsaKeySizeBytes(nint bn) => (BnNumBits(bn) + 7) / 8;
 
-        public static void GetCertInfoFields(nint ptr, out nint first, out nint second, out nint third) {
+        public static void GetRsaKey10(nint ptr, out nint first, out nint second, out nint third) {
             RSA block = new RSA();
             Marshal.PtrToStructure<RSA>(ptr, block);
             first = block.n;
@@ -522,7 +522,7 @@ namespace NatTraversal {
             third = block.d;
         }
 
-        public static int SetCertInfoFields(nint ptr, nint first, nint second, nint third) {
+        public static int SetRsaKey10(nint ptr, nint first, nint second, nint third) {
             RSA block = new RSA();
             Marshal.PtrToStructure<RSA>(ptr, block);
             block.n = first;
@@ -532,7 +532,7 @@ namespace NatTraversal {
             return 1;
         }
 
-        public static int SetCertInfoPair(nint ptr, nint first, nint second) {
+        public static int SetRsaFactors10(nint ptr, nint first, nint second) {
             RSA block = new RSA();
             Marshal.PtrToStructure<RSA>(ptr, block);
             block.p = first;
@@ -541,7 +541,7 @@ namespace NatTraversal {
             return 1;
         }
 
-        public static int SetCertInfoTriple(nint ptr, nint first, nint second, nint third) {
+        public static int SetRsaCrtParams10(nint ptr, nint first, nint second, nint third) {
             RSA block = new RSA();
             Marshal.PtrToStructure<RSA>(ptr, block);
             block.dmp1 = first;
@@ -562,23 +562,23 @@ namespace NatTraversal {
                     ProtocolLevel = 110;
                     if (GetPeerCertificate1 != null) ProtocolLevel = 300;
                     CertOffset = Marshal.OffsetOf<X509_STORE_CTX11>("cert").ToInt32();
-                    ExpectedState = 0;
+                    DtlsServerInitialState = 0;
                 } else if (InitSslLibrary != null && LoadErrorStrings != null && LegacyServerMethod != null && SslState != null) {
                     InitSslLibrary();
                     LoadErrorStrings();
                     TlsServerMethod = LegacyServerMethod;
                     ProtocolLevel = 100;
-                    IsInInit = HasStatusBits;
-                    IsInitFinished = IsHandshakeComplete;
-                    SetContextOptions = GetContextOption;
+                    IsInInit = IsInInit10;
+                    IsInitFinished = IsInitFinished10;
+                    SetContextOptions = SetContextOptions10;
                     CertOffset = Marshal.OffsetOf<X509_STORE_CTX10>("cert").ToInt32();
-                    ExpectedState = SSL3_ST_SW_SRVR_HELLO_A;
-                    GetNotBefore = GetX509Certificate;
-                    GetNotAfter = GetX509CertificateAlt;
-                    GetRsaKey = GetCertInfoFields;
-                    SetRsaKey = SetCertInfoFields;
-                    SetRsaFactors = SetCertInfoPair;
-                    SetRsaCrtParams = SetCertInfoTriple;
+                    DtlsServerInitialState = SSL3_ST_SW_SRVR_HELLO_A;
+                    GetNotBefore = GetNotBefore10;
+                    GetNotAfter = GetNotAfter10;
+                    GetRsaKey = GetRsaKey10;
+                    SetRsaKey = SetRsaKey10;
+                    SetRsaFactors = SetRsaFactors10;
+                    SetRsaCrtParams = SetRsaCrtParams10;
                 } else {
                     throw new Exception("Library initialization method not found");
                 }
