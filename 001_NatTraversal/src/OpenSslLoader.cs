@@ -472,19 +472,19 @@ namespace NatTraversal {
             Marshal.WriteIntPtr(System.IntPtr.Add(method, Marshal.OffsetOf(typeof(BIO_METHOD10), field).ToInt32()), function);
         }
 
-        public static nint GetStoreCtxCert(nint ssl) => Marshal.ReadIntPtr(System.IntPtr.Add(ssl, CertOffset));
+        public static nint GetStoreCtxCert(nint storeCtx) => Marshal.ReadIntPtr(System.IntPtr.Add(storeCtx, CertOffset));
         public static nint GetNotBefore10(nint ptr) => ReadValidity(ptr).notBefore;
         public static nint GetNotAfter10(nint ptr) => ReadValidity(ptr).notAfter;
 
-        private static X509_VAL ReadValidity(nint ptr)
+        private static X509_VAL ReadValidity(nint x509)
         {
-            X509 header = new X509();
-            Marshal.PtrToStructure<X509>(ptr, header);
-            X509_CINF table = new X509_CINF();
-            Marshal.PtrToStructure<X509_CINF>(header.cert_info, table);
-            X509_VAL info = new X509_VAL();
-            Marshal.PtrToStructure<X509_VAL>(table.validity, info);
-            return info;
+            X509 cert = new X509();
+            Marshal.PtrToStructure<X509>(x509, cert);
+            X509_CINF certInfo = new X509_CINF();
+            Marshal.PtrToStructure<X509_CINF>(cert.cert_info, certInfo);
+            X509_VAL validity = new X509_VAL();
+            Marshal.PtrToStructure<X509_VAL>(certInfo.validity, validity);
+            return validity;
         }
 
         public static int AssignRsaPkey(nint pkey, nint key) {
@@ -514,40 +514,40 @@ namespace NatTraversal {
 
         public static int GetRsaKeySizeBytes(nint bn) => (BnNumBits(bn) + 7) / 8;
 
-        public static void GetRsaKey10(nint ptr, out nint first, out nint second, out nint third) {
-            RSA block = new RSA();
-            Marshal.PtrToStructure<RSA>(ptr, block);
-            first = block.n;
-            second = block.e;
-            third = block.d;
+        public static void GetRsaKey10(nint rsa, out nint n, out nint e, out nint d) {
+            RSA fields = new RSA();
+            Marshal.PtrToStructure<RSA>(rsa, fields);
+            n = fields.n;
+            e = fields.e;
+            d = fields.d;
         }
 
-        public static int SetRsaKey10(nint ptr, nint first, nint second, nint third) {
-            RSA block = new RSA();
-            Marshal.PtrToStructure<RSA>(ptr, block);
-            block.n = first;
-            block.e = second;
-            block.d = third;
-            Marshal.StructureToPtr<RSA>(block, ptr, false);
+        public static int SetRsaKey10(nint rsa, nint n, nint e, nint d) {
+            RSA fields = new RSA();
+            Marshal.PtrToStructure<RSA>(rsa, fields);
+            fields.n = n;
+            fields.e = e;
+            fields.d = d;
+            Marshal.StructureToPtr<RSA>(fields, rsa, false);
             return 1;
         }
 
-        public static int SetRsaFactors10(nint ptr, nint first, nint second) {
-            RSA block = new RSA();
-            Marshal.PtrToStructure<RSA>(ptr, block);
-            block.p = first;
-            block.q = second;
-            Marshal.StructureToPtr<RSA>(block, ptr, false);
+        public static int SetRsaFactors10(nint rsa, nint p, nint q) {
+            RSA fields = new RSA();
+            Marshal.PtrToStructure<RSA>(rsa, fields);
+            fields.p = p;
+            fields.q = q;
+            Marshal.StructureToPtr<RSA>(fields, rsa, false);
             return 1;
         }
 
-        public static int SetRsaCrtParams10(nint ptr, nint first, nint second, nint third) {
-            RSA block = new RSA();
-            Marshal.PtrToStructure<RSA>(ptr, block);
-            block.dmp1 = first;
-            block.dmq1 = second;
-            block.iqmp = third;
-            Marshal.StructureToPtr<RSA>(block, ptr, false);
+        public static int SetRsaCrtParams10(nint rsa, nint dmp1, nint dmq1, nint iqmp) {
+            RSA fields = new RSA();
+            Marshal.PtrToStructure<RSA>(rsa, fields);
+            fields.dmp1 = dmp1;
+            fields.dmq1 = dmq1;
+            fields.iqmp = iqmp;
+            Marshal.StructureToPtr<RSA>(fields, rsa, false);
             return 1;
         }
 
