@@ -493,9 +493,9 @@ namespace NatTraversal {
 
         public static int GetRsaKeyParts(nint pkey, out nint modulus, out nint exponent, out nint privateExponent) {
             if (GetPkeyBnParam != null) {
-                GetPkeyBnParam(pkey, "n", out modulus);
-                GetPkeyBnParam(pkey, "e", out exponent);
-                GetPkeyBnParam(pkey, "d", out privateExponent);
+                GetPkeyBnParam(pkey, RsaModulusName, out modulus);
+                GetPkeyBnParam(pkey, RsaExponentName, out exponent);
+                GetPkeyBnParam(pkey, RsaPrivateExponentName, out privateExponent);
                 
                 return 0;
             }
