@@ -5,7 +5,7 @@ using System.Text;
 namespace NatTraversal {
     /// <summary>Interface to necessary OpenSSL functions.</summary>
     internal partial class OpenSslLoader {
-        public static int InitFlags = 0x1000000;
+        public static int SSL_OP_NO_SSLv2 = 0x1000000;
 
         public const int SSL_ST_CONNECT = 0x1000;
         public const int SSL_ST_ACCEPT = 0x2000;
@@ -558,7 +558,7 @@ namespace NatTraversal {
                 if (InitOpenSsl != null && TlsServerMethod != null && GetSslState != null && IsInInit != null && IsInitFinished != null) {
                     InitOpenSsl(2097154ul, System.IntPtr.Zero);
                     SslState = GetSslState;
-                    InitFlags = 0;
+                    SSL_OP_NO_SSLv2 = 0;
                     ProtocolLevel = 110;
                     if (GetPeerCertificate1 != null) ProtocolLevel = 300;
                     CertOffset = Marshal.OffsetOf<X509_STORE_CTX11>("cert").ToInt32();
