@@ -18,11 +18,6 @@ public partial class App : ComponentBase
   public static bool isAdvanced, isCaseSen;
   public static ProductType Product = ProductType.DxEnterprise;
 
-  public static class plat
-  {
-    public const VhostType seLF = VhostType.DxEnterprise;
-  }
-
   public class dlgInfo
   {
     public string Header, Message, Title, iconsrc, mdSize;

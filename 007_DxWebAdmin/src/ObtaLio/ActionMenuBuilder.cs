@@ -390,7 +390,7 @@ namespace ObtaLio
                                 text = $"Add Service",
                                 onclick = () => addService(name),
                             });
-                            if (App.Serv.GetVhostType(name) == App.plat.seLF)
+                            if (App.Serv.GetVhostType(name) == VhostType.DxEnterprise)
                             {
                                 //add fileshare
                                 menu.Add(new CurtainMenu.Entry()
