@@ -211,8 +211,8 @@ namespace DxWebAdmin.Pages
                                 list.Add(afr.AddressString + "[" + afr.ActionString + "]");
                             }
                             string str = string.Join(",", list);
-                            string Derfaith = sf.Filter.DefaultAction.ToString();
-                            dataModel.Add(new dataElement { Name = sf.Name, IPAddress = str, Type = DxType.cAddressFilter, Label = Derfaith });
+                            string defaultAction = sf.Filter.DefaultAction.ToString();
+                            dataModel.Add(new dataElement { Name = sf.Name, IPAddress = str, Type = DxType.cAddressFilter, Label = defaultAction });
                         }
                         break;
 
