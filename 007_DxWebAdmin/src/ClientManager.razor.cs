@@ -1,9 +1,9 @@
-using ObtaLio; using System.Reflection; using Obfuscator = System.Reflection.ObfuscationAttribute; namespace DxWebAdmin.Pages { 
+using ObtaLio; using System.Reflection; namespace DxWebAdmin.Pages { 
   [Route("/clientmanager")]
   [Route("/clientmanager/{GridType}")] public partial class ClientManager : ComponentBase, IDisposable {
     [Inject] NavigationManager NavigationManager { get; set; } = null!;
     [Parameter]
-    [Obfuscator(Feature="renaming", Exclude = true)] public string GridType { get; set; } = "Client";
+    [Obfuscation(Feature="renaming", Exclude = true)] public string GridType { get; set; } = "Client";
     public GridData Contents = new GridData();
     public GridData SubContents = new GridData();
     public string ClientDetails = "";
@@ -31,13 +31,13 @@ using ObtaLio; using System.Reflection; using Obfuscator = System.Reflection.Obf
     public DxNameIP selectedde = new DxNameIP();
     public class dataElement
     {
-      [Obfuscator(Feature="renaming", Exclude = true)] public string Name = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public string Description = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public string MemberGroup = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public string Tunnels = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public List<DxNameIP> tunnelDetails = new List<DxNameIP>();
-      [Obfuscator(Feature="renaming", Exclude = true)] public List<DxNameIP> memberDetails = new List<DxNameIP>();
-      [Obfuscator(Feature="renaming", Exclude = true)] public List<DxNameIP> clientDetails = new List<DxNameIP>(); 
+      [Obfuscation(Feature="renaming", Exclude = true)] public string Name = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string Description = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string MemberGroup = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string Tunnels = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public List<DxNameIP> tunnelDetails = new List<DxNameIP>();
+      [Obfuscation(Feature="renaming", Exclude = true)] public List<DxNameIP> memberDetails = new List<DxNameIP>();
+      [Obfuscation(Feature="renaming", Exclude = true)] public List<DxNameIP> clientDetails = new List<DxNameIP>(); 
 	}
 
     public enum ActionType { remove, addTunnel, addGroup, addClient, update, undefined }

@@ -1,4 +1,4 @@
-using ObtaLio; using System.Reflection; using Obfuscator = System.Reflection.ObfuscationAttribute; namespace DxWebAdmin.Pages {
+using ObtaLio; using System.Reflection; namespace DxWebAdmin.Pages {
 
   [Route("/credentials")]
   public partial class Credentials : ComponentBase, IDisposable {
@@ -9,10 +9,10 @@ using ObtaLio; using System.Reflection; using Obfuscator = System.Reflection.Obf
 
     public class dataElement
     {
-      [Obfuscator(Feature="renaming", Exclude = true)] public string Name = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public string Description = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public string Login = "";
-      [Obfuscator(Feature="renaming", Exclude = true)] public string CredType = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string Name = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string Description = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string Login = "";
+      [Obfuscation(Feature="renaming", Exclude = true)] public string CredType = "";
     }
 
  
