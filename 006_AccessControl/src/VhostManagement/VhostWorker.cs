@@ -16,7 +16,7 @@ using Server;
 namespace VhostManagement {
     public class VhostWorker : ServiceBase {
         private string nodes;
-        private List<r> vips;
+        private List<VirtualAddress> vips;
         private List<int> ilbPorts;
         private string nodeName = string.Empty;
         private int priority = 0;
@@ -37,10 +37,10 @@ namespace VhostManagement {
 
         public string Vips {
             get {
-                return r.A(this.vips);
+                return VirtualAddress.Format(this.vips);
             }
             set {
-                this.vips = r.A(value);
+                this.vips = VirtualAddress.Parse(value);
             }
         }
 
@@ -148,8 +148,8 @@ namespace VhostManagement {
                     throw new System.Exception("Invalid parameters");
                 }
 
-                foreach (r ae in this.vips) {
-                    if (ae.bfy && VhostWorker.IsLoopback(ae.bfx)) {
+                foreach (VirtualAddress ae in this.vips) {
+                    if (ae.Bindable && VhostWorker.IsLoopback(ae.Address)) {
                         throw new System.Exception("Invalid parameters");
                     }
                 }
@@ -409,11 +409,11 @@ namespace VhostManagement {
             this.A(4149, "[{0}] Starting update-vhost-vips", this.bgf);
 
             try {
-                List<r> w = new List<r>();
+                List<VirtualAddress> w = new List<VirtualAddress>();
 
-                foreach (r y in this.vips) {
-                    if (y.bfy) {
-                        if (VhostWorker.IsLoopback(y.bfx)) {
+                foreach (VirtualAddress y in this.vips) {
+                    if (y.Bindable) {
+                        if (VhostWorker.IsLoopback(y.Address)) {
                             throw new System.Exception("Invalid parameters");
                         }
 
@@ -438,9 +438,9 @@ namespace VhostManagement {
                         XmlElement aj = (XmlElement)ah.SelectSingleNode("vip");
 
                         if (aj != null) {
-                            List<r> al = r.A(aj.InnerText);
+                            List<VirtualAddress> al = VirtualAddress.Parse(aj.InnerText);
 
-                            List<r> am = Enumerable.ToList(Enumerable.Intersect(al, w));
+                            List<VirtualAddress> am = Enumerable.ToList(Enumerable.Intersect(al, w));
 
                             if (Enumerable.Any(am))
                                 throw new System.Exception("VIPs already in use by " +
@@ -2180,19 +2180,19 @@ namespace VhostManagement {
 
         private void BindAddresses(bool w) {
             int x = 8;
-            List<Tuple<r, int>> y = new List<Tuple<r, int>>();
-            List<Tuple<r, int>> z = new List<Tuple<r, int>>();
+            List<Tuple<VirtualAddress, int>> y = new List<Tuple<VirtualAddress, int>>();
+            List<Tuple<VirtualAddress, int>> z = new List<Tuple<VirtualAddress, int>>();
 
             try {
-                List<Tuple<r, int>> aa =
-                    new List<Tuple<r, int>>();
-                List<Tuple<r, int>> ab =
-                    new List<Tuple<r, int>>();
+                List<Tuple<VirtualAddress, int>> aa =
+                    new List<Tuple<VirtualAddress, int>>();
+                List<Tuple<VirtualAddress, int>> ab =
+                    new List<Tuple<VirtualAddress, int>>();
 
-                foreach (r ad in this.vips) {
-                    IPAddress ae = ad.bfx;
+                foreach (VirtualAddress ad in this.vips) {
+                    IPAddress ae = ad.Address;
 
-                    if (ad.bfy && VhostWorker.IsLoopback(ad.bfx)) {
+                    if (ad.Bindable && VhostWorker.IsLoopback(ad.Address)) {
                         continue;
                     }
 
@@ -2202,8 +2202,8 @@ namespace VhostManagement {
                         int ag = HostUtilities.A(ae, true);
 
                         if (ag >= 0) {
-                            ab.Add(new Tuple<r, int>(ad, ag));
-                        } else if (!ad.bfy) {
+                            ab.Add(new Tuple<VirtualAddress, int>(ad, ag));
+                        } else if (!ad.Bindable) {
                             continue;
                         } else {
                             ag = HostUtilities.A(ae, false);
@@ -2213,7 +2213,7 @@ namespace VhostManagement {
                                     " to bind address " + ae.ToString() + " for [" +
                                     this.bgf + "]");
 
-                            aa.Add(new Tuple<r, int>(ad, ag));
+                            aa.Add(new Tuple<VirtualAddress, int>(ad, ag));
                         }
 
                     } catch (App.Caching.q) {
@@ -2229,15 +2229,15 @@ namespace VhostManagement {
                 if (ab.Count > 0) {
                     List<IPAddress> am = new List<IPAddress>();
 
-                    foreach (Tuple<r, int> ap in ab)
-                        am.Add(ap.Item1.bfx);
+                    foreach (Tuple<VirtualAddress, int> ap in ab)
+                        am.Add(ap.Item1.Address);
 
                     List<IPAddress> an = this.DetectDuplicateAddresses(am);
 
-                    foreach (Tuple<r, int> ar in ab) {
-                        r @as = ar.Item1;
+                    foreach (Tuple<VirtualAddress, int> ar in ab) {
+                        VirtualAddress @as = ar.Item1;
                         int at = ar.Item2;
-                        IPAddress au = @as.bfx;
+                        IPAddress au = @as.Address;
 
                         if (an == null || !an.Contains(au)) {
                             y.Add(ar);
@@ -2245,7 +2245,7 @@ namespace VhostManagement {
                         }
 
                         try {
-                            if (!@as.bfy)
+                            if (!@as.Bindable)
                                 throw new System.Exception(
                                     string.Format("Static address" +
                                     " {0} is bound but in unusable state," +
@@ -2256,7 +2256,7 @@ namespace VhostManagement {
                                 15, 300);
                             Logging.T.A(au, at);
 
-                            aa.Add(new Tuple<r, int>(@as, at));
+                            aa.Add(new Tuple<VirtualAddress, int>(@as, at));
 
                         } catch (System.Exception ax) {
                             this.A(ax);
@@ -2279,10 +2279,10 @@ namespace VhostManagement {
                         }
                     };
 
-                    foreach (Tuple<r, int> bd in aa)
-                        if (!pendingAddresses.Contains(bd.Item1.bfx))
+                    foreach (Tuple<VirtualAddress, int> bd in aa)
+                        if (!pendingAddresses.Contains(bd.Item1.Address))
                             pendingAddresses.
-                                Add(bd.Item1.bfx);
+                                Add(bd.Item1.Address);
 
                     for (int bf = 0; bf < x; bf++) {
                         List<IDisposable> bg = new List<IDisposable>();
@@ -2317,16 +2317,16 @@ namespace VhostManagement {
                         }
                     }
 
-                    List<Tuple<r, int>> ba =
-                        new List<Tuple<r, int>>();
+                    List<Tuple<VirtualAddress, int>> ba =
+                        new List<Tuple<VirtualAddress, int>>();
                     List<IPAddress> bb =
                         new List<IPAddress>();
 
-                    foreach (Tuple<r, int> bs in aa) {
-                        r bt = bs.Item1;
+                    foreach (Tuple<VirtualAddress, int> bs in aa) {
+                        VirtualAddress bt = bs.Item1;
 
-                        if (!pendingAddresses.Contains(bt.bfx))
-                            bb.Add(bt.bfx);
+                        if (!pendingAddresses.Contains(bt.Address))
+                            bb.Add(bt.Address);
                         else
                             ba.Add(bs);
 
@@ -2336,10 +2336,10 @@ namespace VhostManagement {
                                 string.Join(", ", bb));
                     }
 
-                    foreach (Tuple<r, int> bx in ba) {
-                        r by = bx.Item1;
+                    foreach (Tuple<VirtualAddress, int> bx in ba) {
+                        VirtualAddress by = bx.Item1;
                         int bz = bx.Item2;
-                        IPAddress ca = by.bfx;
+                        IPAddress ca = by.Address;
                         IPAddress cb = HostUtilities.D(ca);
 
                         try {
@@ -2387,8 +2387,8 @@ namespace VhostManagement {
 
                     List<IPAddress> ch = new List<IPAddress>();
 
-                    foreach (Tuple<r, int> ck in y)
-                        ch.Add(ck.Item1.bfx);
+                    foreach (Tuple<VirtualAddress, int> ck in y)
+                        ch.Add(ck.Item1.Address);
 
                     if (this.DetectDuplicateAddresses(ch) != null)
                         throw new System.Exception(
@@ -2397,8 +2397,8 @@ namespace VhostManagement {
                     if (this.garpEnabled) {
                         int cn = 1;
 
-                        foreach (Tuple<r, int> cp in y) {
-                            IPAddress cq = cp.Item1.bfx;
+                        foreach (Tuple<VirtualAddress, int> cp in y) {
+                            IPAddress cq = cp.Item1.Address;
                             int cr = cp.Item2;
 
                             this.A("Sending gratuitous ARP for address: " +
@@ -2426,9 +2426,9 @@ namespace VhostManagement {
                 this.v();
 
                 if (w) {
-                    foreach (Tuple<r, int> cv in z) {
+                    foreach (Tuple<VirtualAddress, int> cv in z) {
                         try {
-                            IPAddress cw = cv.Item1.bfx;
+                            IPAddress cw = cv.Item1.Address;
                             int cx = cv.Item2;
 
                             this.A("Unbinding address (API): " + cw.ToString(),
@@ -2453,13 +2453,13 @@ namespace VhostManagement {
         private bool UnbindAddresses() {
             bool w = false;
 
-            foreach (r y in this.vips) {
-                if (!y.bfy || VhostWorker.IsLoopback(y.bfx)) {
+            foreach (VirtualAddress y in this.vips) {
+                if (!y.Bindable || VhostWorker.IsLoopback(y.Address)) {
                     continue;
                 }
 
                 try {
-                    IPAddress aa = y.bfx;
+                    IPAddress aa = y.Address;
 
                     this.A("Finding NIC for address: " + aa.ToString(), 15,
                         300);
@@ -2505,12 +2505,12 @@ namespace VhostManagement {
             return w;
         }
 
-        private bool AreAddressesBound(IEnumerable<r> w) {
+        private bool AreAddressesBound(IEnumerable<VirtualAddress> w) {
             bool x = true;
 
             try {
-                foreach (r z in w) {
-                    IPAddress aa = z.bfx;
+                foreach (VirtualAddress z in w) {
+                    IPAddress aa = z.Address;
 
                     this.A("Finding NIC for address: " + aa.ToString(), 15,
                         300);

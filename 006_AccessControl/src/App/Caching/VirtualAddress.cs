@@ -7,20 +7,20 @@ namespace App.Caching
     /// <summary>
     /// A vhost's virtual IP as &lt;vip&gt; holds it: "a,b,*c", where '*' marks an address that is not bound here.
     /// </summary>
-    public class r
+    public class VirtualAddress
     {
-        public IPAddress bfx;
-        public bool bfy;
+        public IPAddress Address;
+        public bool Bindable;
 
-        public static List<r> A(string text) =>
+        public static List<VirtualAddress> Parse(string text) =>
             (text ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0 && s != "*")
-                .Select(s => new r { bfy = !s.StartsWith("*"), bfx = IPAddress.Parse(s.TrimStart('*')) }).ToList();
+                .Select(s => new VirtualAddress { Bindable = !s.StartsWith("*"), Address = IPAddress.Parse(s.TrimStart('*')) }).ToList();
 
-        public static string A(List<r> vips) => vips == null ? "" : string.Join(",", vips.Select(v => (v.bfy ? "" : "*") + v.bfx));
+        public static string Format(List<VirtualAddress> vips) => vips == null ? "" : string.Join(",", vips.Select(v => (v.Bindable ? "" : "*") + v.Address));
 
-        public override bool Equals(object obj) => obj is r o && o.bfx.Equals(bfx) && o.bfy == bfy;
+        public override bool Equals(object obj) => obj is VirtualAddress o && o.Address.Equals(Address) && o.Bindable == Bindable;
 
-        public override int GetHashCode() => bfx.GetHashCode() ^ bfy.GetHashCode();
+        public override int GetHashCode() => Address.GetHashCode() ^ Bindable.GetHashCode();
     }
 
     /// <summary>A failure that stops the command at once; it passes through the handlers' catch-alls.</summary>
