@@ -2216,7 +2216,7 @@ namespace VhostManagement {
                             aa.Add(new Tuple<VirtualAddress, int>(ad, ag));
                         }
 
-                    } catch (App.Caching.q) {
+                    } catch (App.Caching.FatalException) {
                         throw;
 
                     } catch (System.Exception ak) {
@@ -2349,7 +2349,7 @@ namespace VhostManagement {
                                 this.A("Binding address (API): " + ca.ToString(),
                                     15, 300);
                                 Logging.T.A(ca, cb, bz);
-                            } catch (App.Caching.q) {
+                            } catch (App.Caching.FatalException) {
                                 throw;
                             } catch (System.Exception cc) {
                             this.B(4139, "[{0}] Could not bind {1}. API error: {2}", this.bgf, ca.ToString(), cc.Message);
@@ -2370,7 +2370,7 @@ namespace VhostManagement {
                             z.Add(bx);
                             this.A(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.bgf, ca.ToString(), cb.ToString(), bz);
 
-                        } catch (App.Caching.q) {
+                        } catch (App.Caching.FatalException) {
                             throw;
                         } catch (System.Exception cf) {
                             this.A(cf);
@@ -2419,7 +2419,7 @@ namespace VhostManagement {
                     }
                 }
 
-            } catch (App.Caching.q) {
+            } catch (App.Caching.FatalException) {
                 throw;
 
             } catch {
@@ -2435,7 +2435,7 @@ namespace VhostManagement {
                                 15, 300);
                             Logging.T.A(cw, cx);
 
-                        } catch (App.Caching.q) {
+                        } catch (App.Caching.FatalException) {
                             throw;
 
                         } catch (System.Exception cy) {
@@ -2472,7 +2472,7 @@ namespace VhostManagement {
                             this.A("Unbinding address (API): " + aa.ToString(),
                                 15, 300);
                             Logging.T.A(aa, ab);
-                        } catch (App.Caching.q) {
+                        } catch (App.Caching.FatalException) {
                             throw;
                         } catch (System.Exception ad) {
                             this.B(4144, "[{0}] Could not remove {1}. API error: {2}", this.bgf, aa.ToString(), ad.Message);
@@ -2495,7 +2495,7 @@ namespace VhostManagement {
                     }
 
                     this.v();
-                } catch (App.Caching.q) {
+                } catch (App.Caching.FatalException) {
                     throw;
                 } catch (System.Exception ag) {
                     this.A(ag);
@@ -2524,7 +2524,7 @@ namespace VhostManagement {
                     }
                 }
 
-            } catch (App.Caching.q) {
+            } catch (App.Caching.FatalException) {
                 throw;
 
             } catch (System.Exception ad) {

@@ -24,9 +24,9 @@ namespace App.Caching
     }
 
     /// <summary>A failure that stops the command at once; it passes through the handlers' catch-alls.</summary>
-    public class q : System.Exception
+    public class FatalException : System.Exception
     {
-        public q(string text) : base(text) { }
+        public FatalException(string text) : base(text) { }
     }
 
     public class ResourceException : System.Exception
