@@ -8,9 +8,9 @@ namespace AccessControl {
 
 		Socket GetSocket();
 
-		n GetInfo();
+		ConnectionInfo GetInfo();
 
-		void SetInfo( n value );
+		void SetInfo( ConnectionInfo value );
 
 		void Start();
 

@@ -46,7 +46,7 @@ namespace App.Caching
 namespace AccessControl
 {
     /// <summary>The data a socket connection carries (ISocketConnection.GetInfo/SetInfo).</summary>
-    public class n
+    public class ConnectionInfo
     {
     }
 
