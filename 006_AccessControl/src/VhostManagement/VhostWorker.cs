@@ -2411,7 +2411,7 @@ namespace VhostManagement {
                                 this.A(new System.Exception(
                                     string.Format("Failed to send gratuitous" +
                                     " ARP for address {0}: {1}", cq,
-                                    AccessControl.T.A(cs)), cs));
+                                    AccessControl.ExceptionText.Describe(cs)), cs));
                             }
                         }
 

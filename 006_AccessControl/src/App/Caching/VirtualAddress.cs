@@ -56,9 +56,9 @@ namespace AccessControl
     }
 
     /// <summary>Exception text helpers.</summary>
-    public static class T
+    public static class ExceptionText
     {
-        public static string A(System.Exception ex) => ex.InnerException == null ? ex.Message : ex.Message + ": " + ex.InnerException.Message;
+        public static string Describe(System.Exception ex) => ex.InnerException == null ? ex.Message : ex.Message + ": " + ex.InnerException.Message;
     }
 
     /// <summary>A monotonic point in time (milliseconds); the difference of two is a span.</summary>
