@@ -106,7 +106,7 @@ namespace App.Caching
         private void Start()
         {
             // Сохранить время
-            Endss = TimePoint.A() + Intervalф;
+            Endss = TimePoint.Now() + Intervalф;
 
             // Запустить таймер
             Timer.Change(Intervalф, 0);
@@ -142,13 +142,13 @@ namespace App.Caching
                 if (Intervalф <= 0) return;
 
                 // Время
-                TimePoint Time = TimePoint.A();
+                TimePoint Time = TimePoint.Now();
 
                 // Проверка
                 if (Endss > Time)
                 {
                     // Таймер
-                    Timer.Change((Endss - Time).a(), 0);
+                    Timer.Change((Endss - Time).Milliseconds(), 0);
                 }
                 else
                 {

@@ -66,7 +66,7 @@ namespace AccessControl
     {
         private long ms;
 
-        public static TimePoint A() => new TimePoint { ms = System.Environment.TickCount64 };
+        public static TimePoint Now() => new TimePoint { ms = System.Environment.TickCount64 };
 
         public static TimePoint operator +(TimePoint t, int ms) => new TimePoint { ms = t.ms + ms };
 
@@ -80,7 +80,7 @@ namespace AccessControl
         {
             internal long ms;
 
-            public int a() => (int)System.Math.Max(0, ms);
+            public int Milliseconds() => (int)System.Math.Max(0, ms);
         }
     }
 }
