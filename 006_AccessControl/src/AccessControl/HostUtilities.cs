@@ -37,7 +37,7 @@ namespace AccessControl
         /// <summary>The index of the interface that holds the address (bound) or whose subnet can take it; -1 if none.</summary>
         public static int A(IPAddress address, bool bound)
         {
-            foreach (var nic in Logging.T.a())
+            foreach (var nic in Logging.IpNetworkInterface.GetAll())
                 foreach (var (addr, prefix) in nic.Addresses)
                     if (bound ? addr.Equals(address) : InSubnet(addr, prefix, address))
                         return nic.Index;
@@ -61,7 +61,7 @@ namespace AccessControl
         /// <summary>The subnet mask of the interface network that holds or can take the address.</summary>
         public static IPAddress D(IPAddress address)
         {
-            foreach (var nic in Logging.T.a())
+            foreach (var nic in Logging.IpNetworkInterface.GetAll())
                 foreach (var (addr, prefix) in nic.Addresses)
                     if (addr.Equals(address) || InSubnet(addr, prefix, address))
                         return Mask(prefix);

@@ -10,43 +10,43 @@ namespace Logging
     /// <summary>
     /// A network interface and its addresses' duplicate-address-detection state.
     /// </summary>
-    public class K
+    public class NetworkInterface
     {
         /// <summary>Duplicate address detection state of an address.</summary>
-        public enum ln
+        public enum DuplicateAddressState
         {
             Invalid,
-            a,  // tentative
-            B,  // duplicate
-            b,  // deprecated
-            C   // preferred
+            Tentative,
+            Duplicate,
+            Deprecated,
+            Preferred
         }
 
         /// <summary>A unicast address and its state.</summary>
-        public class lp
+        public class UnicastAddress
         {
-            public string A;
-            public ln axh;
+            public string Address;
+            public DuplicateAddressState State;
         }
 
-        public static string A(ln state) => state switch
+        public static string StateName(DuplicateAddressState state) => state switch
         {
-            ln.a => "Tentative",
-            ln.B => "Duplicate",
-            ln.b => "Deprecated",
-            ln.C => "Preferred",
+            DuplicateAddressState.Tentative => "Tentative",
+            DuplicateAddressState.Duplicate => "Duplicate",
+            DuplicateAddressState.Deprecated => "Deprecated",
+            DuplicateAddressState.Preferred => "Preferred",
             _ => "Invalid"
         };
 
         public int Index;
         public string Name;
         public readonly List<(IPAddress Address, int Prefix)> Addresses = new List<(IPAddress, int)>();
-        internal readonly List<lp> States = new List<lp>();
+        internal readonly List<UnicastAddress> States = new List<UnicastAddress>();
 
         private int Flags => Convert.ToInt32(File.ReadAllText("/sys/class/net/" + Name + "/flags").Trim(), 16);
 
         /// <summary>The interface is up.</summary>
-        public bool A() => (Flags & 1) != 0;
+        public bool IsUp() => (Flags & 1) != 0;
 
         internal bool IsLoopback => (Flags & 8) != 0;
     }
@@ -54,7 +54,7 @@ namespace Logging
     /// <summary>
     /// The host's network interfaces, read and changed through iproute2 (ip -o addr).
     /// </summary>
-    public class T : K
+    public class IpNetworkInterface : NetworkInterface
     {
         private const string Ip = "ip";
 
@@ -67,9 +67,9 @@ namespace Logging
         }
 
         /// <summary>All interfaces with their addresses.</summary>
-        public static IEnumerable<T> a()
+        public static IEnumerable<IpNetworkInterface> GetAll()
         {
-            var nics = new Dictionary<int, T>();
+            var nics = new Dictionary<int, IpNetworkInterface>();
             var lines = new List<string>();
             HostUtilities.A(Ip, "-o addr show", 30000, line => lines.Add(line), null, null, null);
             foreach (string line in lines)
@@ -78,37 +78,37 @@ namespace Logging
                 string[] f = line.Split(new[] { ' ', '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length < 4 || !int.TryParse(f[0].TrimEnd(':'), out int index))
                     continue;
-                if (!nics.TryGetValue(index, out T nic))
-                    nics[index] = nic = new T { Index = index, Name = f[1].Split('@')[0] };
+                if (!nics.TryGetValue(index, out IpNetworkInterface nic))
+                    nics[index] = nic = new IpNetworkInterface { Index = index, Name = f[1].Split('@')[0] };
                 string[] ap = f[3].Split('/');
                 if (!IPAddress.TryParse(ap[0], out IPAddress addr))
                     continue;
                 nic.Addresses.Add((addr, int.Parse(ap[1])));
-                ln state = f.Contains("dadfailed") ? ln.B : f.Contains("tentative") ? ln.a : f.Contains("deprecated") ? ln.b : ln.C;
-                nic.States.Add(new lp { A = ap[0], axh = state });
+                DuplicateAddressState state = f.Contains("dadfailed") ? DuplicateAddressState.Duplicate : f.Contains("tentative") ? DuplicateAddressState.Tentative : f.Contains("deprecated") ? DuplicateAddressState.Deprecated : DuplicateAddressState.Preferred;
+                nic.States.Add(new UnicastAddress { Address = ap[0], State = state });
             }
             return nics.Values;
         }
 
         /// <summary>The interface that holds the address or whose subnet can take it.</summary>
-        public static T a(IPAddress address)
+        public static IpNetworkInterface ForAddress(IPAddress address)
         {
             int index = HostUtilities.A(address, true);
             if (index < 0)
                 index = HostUtilities.A(address, false);
-            return a().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface for address " + address);
+            return GetAll().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface for address " + address);
         }
 
-        private static T ByIndex(int index) => a().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface with index " + index);
+        private static IpNetworkInterface ByIndex(int index) => GetAll().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface with index " + index);
 
         /// <summary>Adds an address to an interface.</summary>
-        public static void A(IPAddress address, IPAddress mask, int index) =>
+        public static void AddAddress(IPAddress address, IPAddress mask, int index) =>
             Run(string.Format("addr add {0}/{1} dev {2}", address, HostUtilities.c(mask), ByIndex(index).Name));
 
         /// <summary>Removes an address from an interface.</summary>
-        public static void A(IPAddress address, int index)
+        public static void RemoveAddress(IPAddress address, int index)
         {
-            T nic = ByIndex(index);
+            IpNetworkInterface nic = ByIndex(index);
             var entry = nic.Addresses.FirstOrDefault(x => x.Address.Equals(address));
             if (entry.Address == null)
                 throw new Exception(string.Format("{0} is not on {1}", address, nic.Name));
@@ -116,9 +116,9 @@ namespace Logging
         }
 
         /// <summary>Announces an address (gratuitous ARP); a loopback interface has no neighbours to tell.</summary>
-        public static void a(IPAddress address, int index)
+        public static void Announce(IPAddress address, int index)
         {
-            T nic = ByIndex(index);
+            IpNetworkInterface nic = ByIndex(index);
             if (nic.IsLoopback)
                 return;
             int rc = HostUtilities.A("arping", string.Format("-U -c 1 -I {0} {1}", nic.Name, address), 30000, null, null, null, null);
@@ -126,13 +126,13 @@ namespace Logging
                 throw new Exception("arping exited with status " + rc);
         }
 
-        public IEnumerable<lp> f() => States;
+        public IEnumerable<UnicastAddress> GetUnicastAddresses() => States;
 
-        public IEnumerable<IPAddress> e() => Addresses.Select(x => x.Address);
+        public IEnumerable<IPAddress> GetAddresses() => Addresses.Select(x => x.Address);
 
         /// <summary>Flushes the interface's neighbour (ARP) cache.</summary>
-        public void B() => Run("neigh flush dev " + Name);
+        public void FlushNeighbours() => Run("neigh flush dev " + Name);
 
-        public string C() => Name;
+        public string GetName() => Name;
     }
 }

@@ -2254,7 +2254,7 @@ namespace VhostManagement {
 
                             this.A("Unbinding address (API): " + au.ToString(),
                                 15, 300);
-                            Logging.T.A(au, at);
+                            Logging.IpNetworkInterface.RemoveAddress(au, at);
 
                             aa.Add(new Tuple<VirtualAddress, int>(@as, at));
 
@@ -2348,7 +2348,7 @@ namespace VhostManagement {
                                     this.bgf, ca.ToString());
                                 this.A("Binding address (API): " + ca.ToString(),
                                     15, 300);
-                                Logging.T.A(ca, cb, bz);
+                                Logging.IpNetworkInterface.AddAddress(ca, cb, bz);
                             } catch (App.Caching.FatalException) {
                                 throw;
                             } catch (System.Exception cc) {
@@ -2405,7 +2405,7 @@ namespace VhostManagement {
                                 cq.ToString(), 10, 15);
 
                             try {
-                                Logging.T.a(cq, cr);
+                                Logging.IpNetworkInterface.Announce(cq, cr);
 
                             } catch (System.Exception cs) {
                                 this.A(new System.Exception(
@@ -2433,7 +2433,7 @@ namespace VhostManagement {
 
                             this.A("Unbinding address (API): " + cw.ToString(),
                                 15, 300);
-                            Logging.T.A(cw, cx);
+                            Logging.IpNetworkInterface.RemoveAddress(cw, cx);
 
                         } catch (App.Caching.FatalException) {
                             throw;
@@ -2471,7 +2471,7 @@ namespace VhostManagement {
                             this.bgf, aa.ToString());
                             this.A("Unbinding address (API): " + aa.ToString(),
                                 15, 300);
-                            Logging.T.A(aa, ab);
+                            Logging.IpNetworkInterface.RemoveAddress(aa, ab);
                         } catch (App.Caching.FatalException) {
                             throw;
                         } catch (System.Exception ad) {
@@ -2567,9 +2567,9 @@ namespace VhostManagement {
                 ab.Clear();
                 ac = 0;
 
-                foreach (Logging.T ad in Logging.T.a()) {
-                    foreach (K.lp ae in ad.f()) {
-                        IPAddress ag = HostUtilities.A(ae.A);
+                foreach (Logging.IpNetworkInterface ad in Logging.IpNetworkInterface.GetAll()) {
+                    foreach (NetworkInterface.UnicastAddress ae in ad.GetUnicastAddresses()) {
+                        IPAddress ag = HostUtilities.A(ae.Address);
 
                         if (!y.Contains(ag)) {
                             continue;
@@ -2577,27 +2577,27 @@ namespace VhostManagement {
 
                         aa.Add(ag);
 
-                        switch (ae.axh) {
-                            case K.ln.B:
+                        switch (ae.State) {
+                            case NetworkInterface.DuplicateAddressState.Duplicate:
                                 ab.Add(ag);
                                 ac++;
                                 break;
 
-                            case K.ln.C:
+                            case NetworkInterface.DuplicateAddressState.Preferred:
                                 break;
 
-                            case K.ln.a:
+                            case NetworkInterface.DuplicateAddressState.Tentative:
                                 ac++;
                                 break;
 
-                            case K.ln.b:
+                            case NetworkInterface.DuplicateAddressState.Deprecated:
                                 this.B(4151, "[{0}] Address {1} lease expired",
                                     this.bgf, ag);
                                 aa.Remove(ag);
                                 break;
 
                             default:
-                            this.B(4152, "[{0}] Address {1} duplicate address state is {2}", this.bgf, ag, K.A(ae.axh));
+                            this.B(4152, "[{0}] Address {1} duplicate address state is {2}", this.bgf, ag, NetworkInterface.StateName(ae.State));
                                 break;
                         }
                     }
@@ -2647,15 +2647,15 @@ namespace VhostManagement {
         }
 
         private void FlushArpCache() {
-            foreach (Logging.T aa in Logging.T.a()) {
-                if (!((K)aa).A()) {
+            foreach (Logging.IpNetworkInterface aa in Logging.IpNetworkInterface.GetAll()) {
+                if (!((NetworkInterface)aa).IsUp()) {
                     continue;
                 }
 
                 bool ab = false;
 
                 foreach (IPAddress af in
-                    aa.e()) {
+                    aa.GetAddresses()) {
                     if (af.AddressFamily ==
                             System.Net.Sockets.AddressFamily.
                                 InterNetwork) {
@@ -2669,7 +2669,7 @@ namespace VhostManagement {
                 }
 
                 try {
-                    aa.B();
+                    aa.FlushNeighbours();
 
                 } catch (System.Exception ac) {
                     this.A(ac);
@@ -2683,11 +2683,11 @@ namespace VhostManagement {
 
                 string aa;
                 byte ab = HostUtilities.c(x);
-                Logging.T ac = Logging.T.a(w);
+                Logging.IpNetworkInterface ac = Logging.IpNetworkInterface.ForAddress(w);
 
                 aa = string.Format(@"addr add {0}/{1} dev {2}",
                     w, Convert.ToInt32(ab),
-                    ac.C());
+                    ac.GetName());
 
                 this.A(1004, "Execute: {0} {1}", z, aa);
                 return HostUtilities.A(z, aa, -1, null, null, null, null);
@@ -2705,11 +2705,11 @@ namespace VhostManagement {
                 string z;
                 IPAddress aa = HostUtilities.D(w);
                 byte ab = HostUtilities.c(aa);
-                Logging.T ac = Logging.T.a(w);
+                Logging.IpNetworkInterface ac = Logging.IpNetworkInterface.ForAddress(w);
 
                 z = string.Format(@"addr del {0}/{1} dev {2}",
                     w, Convert.ToInt32(ab),
-                    ac.C());
+                    ac.GetName());
 
                 this.A(1004, "Execute: {0} {1}", y, z);
                 return HostUtilities.A(y, z, -1, null, null, null, null);
