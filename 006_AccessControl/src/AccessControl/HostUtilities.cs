@@ -32,8 +32,6 @@ namespace AccessControl
 
         public static bool TryParseInt(string text, out int value) => int.TryParse(text, out value);
 
-        public static IPAddress A(string text) => IPAddress.Parse(text);
-
         /// <summary>The index of the interface that holds the address (bound) or whose subnet can take it; -1 if none.</summary>
         public static int A(IPAddress address, bool bound)
         {

@@ -2569,7 +2569,7 @@ namespace VhostManagement {
 
                 foreach (Logging.IpNetworkInterface ad in Logging.IpNetworkInterface.GetAll()) {
                     foreach (NetworkInterface.UnicastAddress ae in ad.GetUnicastAddresses()) {
-                        IPAddress ag = HostUtilities.A(ae.Address);
+                        IPAddress ag = IPAddress.Parse(ae.Address);
 
                         if (!y.Contains(ag)) {
                             continue;
