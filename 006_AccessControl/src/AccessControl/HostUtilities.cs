@@ -33,7 +33,7 @@ namespace AccessControl
         public static bool TryParseInt(string text, out int value) => int.TryParse(text, out value);
 
         /// <summary>The index of the interface that holds the address (bound) or whose subnet can take it; -1 if none.</summary>
-        public static int A(IPAddress address, bool bound)
+        public static int InterfaceIndex(IPAddress address, bool bound)
         {
             foreach (var nic in Logging.IpNetworkInterface.GetAll())
                 foreach (var (addr, prefix) in nic.Addresses)
@@ -80,7 +80,7 @@ namespace AccessControl
         public static void RemoveOutputHandler(OutputHandler handler) => outputHandlers -= handler;
 
         /// <summary>Runs a program, handing each line of its output to the handlers; its exit code (timeoutMs -1: no limit).</summary>
-        public static int A(string exe, string args, int timeoutMs, OutputHandler output, OutputHandler error, object state, object environment)
+        public static int RunExternal(string exe, string args, int timeoutMs, OutputHandler output, OutputHandler error, object state, object environment)
         {
             var psi = new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             using (var p = new Process { StartInfo = psi })
@@ -100,10 +100,7 @@ namespace AccessControl
             }
         }
 
-        public static int RunExternal(string exe, string args, int timeoutMs, OutputHandler output, OutputHandler error, object state, object environment) =>
-            A(exe, args, timeoutMs, output, error, state, environment);
-
-        public static int Execute(string exe, string args, int timeoutMs, OutputHandler output) => A(exe, args, timeoutMs, output, null, null, null);
+        public static int Execute(string exe, string args, int timeoutMs, OutputHandler output) => RunExternal(exe, args, timeoutMs, output, null, null, null);
 
         [DllImport("libc", SetLastError = true)]
         private static extern int chown(string path, int owner, int group);

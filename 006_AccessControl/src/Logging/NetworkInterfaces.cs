@@ -61,7 +61,7 @@ namespace Logging
         private static void Run(string args)
         {
             var error = new List<string>();
-            int rc = HostUtilities.A(Ip, args, 30000, null, line => error.Add(line), null, null);
+            int rc = HostUtilities.RunExternal(Ip, args, 30000, null, line => error.Add(line), null, null);
             if (rc != 0)
                 throw new Exception(string.Format("ip {0}: {1}", args, string.Join(" ", error)));
         }
@@ -71,7 +71,7 @@ namespace Logging
         {
             var nics = new Dictionary<int, IpNetworkInterface>();
             var lines = new List<string>();
-            HostUtilities.A(Ip, "-o addr show", 30000, line => lines.Add(line), null, null, null);
+            HostUtilities.RunExternal(Ip, "-o addr show", 30000, line => lines.Add(line), null, null, null);
             foreach (string line in lines)
             {
                 // "4: eth0    inet 192.0.2.2/24 brd 192.0.2.255 scope global eth0\ valid_lft ..."
@@ -93,9 +93,9 @@ namespace Logging
         /// <summary>The interface that holds the address or whose subnet can take it.</summary>
         public static IpNetworkInterface ForAddress(IPAddress address)
         {
-            int index = HostUtilities.A(address, true);
+            int index = HostUtilities.InterfaceIndex(address, true);
             if (index < 0)
-                index = HostUtilities.A(address, false);
+                index = HostUtilities.InterfaceIndex(address, false);
             return GetAll().FirstOrDefault(n => n.Index == index) ?? throw new Exception("No interface for address " + address);
         }
 
@@ -121,7 +121,7 @@ namespace Logging
             IpNetworkInterface nic = ByIndex(index);
             if (nic.IsLoopback)
                 return;
-            int rc = HostUtilities.A("arping", string.Format("-U -c 1 -I {0} {1}", nic.Name, address), 30000, null, null, null, null);
+            int rc = HostUtilities.RunExternal("arping", string.Format("-U -c 1 -I {0} {1}", nic.Name, address), 30000, null, null, null, null);
             if (rc != 0)
                 throw new Exception("arping exited with status " + rc);
         }

@@ -629,7 +629,7 @@ namespace Server
         #region Processes and ports
 
         protected int ExecuteProcess(string exe, string args, int timeoutMs, object state) =>
-            HostUtilities.A(exe, args, timeoutMs, line => a(0, "{0}", line), line => a(0, "{0}", line), state, null);
+            HostUtilities.RunExternal(exe, args, timeoutMs, line => a(0, "{0}", line), line => a(0, "{0}", line), state, null);
 
         protected int RunProcess(string exe, string args, int timeoutMs, object state) => ExecuteProcess(exe, args, timeoutMs, state);
 

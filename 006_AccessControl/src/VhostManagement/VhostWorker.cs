@@ -2199,14 +2199,14 @@ namespace VhostManagement {
                     try {
                         this.A("Finding NIC for address: " + ae.ToString(),
                             15, 300);
-                        int ag = HostUtilities.A(ae, true);
+                        int ag = HostUtilities.InterfaceIndex(ae, true);
 
                         if (ag >= 0) {
                             ab.Add(new Tuple<VirtualAddress, int>(ad, ag));
                         } else if (!ad.Bindable) {
                             continue;
                         } else {
-                            ag = HostUtilities.A(ae, false);
+                            ag = HostUtilities.InterfaceIndex(ae, false);
 
                             if (ag < 0)
                                 throw new System.Exception("Could not find suitable adapter" +
@@ -2463,7 +2463,7 @@ namespace VhostManagement {
 
                     this.A("Finding NIC for address: " + aa.ToString(), 15,
                         300);
-                    int ab = HostUtilities.A(aa, true);
+                    int ab = HostUtilities.InterfaceIndex(aa, true);
 
                     if (ab >= 0) {
                         try {
@@ -2514,7 +2514,7 @@ namespace VhostManagement {
 
                     this.A("Finding NIC for address: " + aa.ToString(), 15,
                         300);
-                    int ab = HostUtilities.A(aa, true);
+                    int ab = HostUtilities.InterfaceIndex(aa, true);
 
                     if (ab < 0) {
                         this.A(new System.Exception("Address " + aa.ToString() +
@@ -2690,7 +2690,7 @@ namespace VhostManagement {
                     ac.GetName());
 
                 this.A(1004, "Execute: {0} {1}", z, aa);
-                return HostUtilities.A(z, aa, -1, null, null, null, null);
+                return HostUtilities.RunExternal(z, aa, -1, null, null, null, null);
 
             } catch (System.Exception ae) {
                 this.A(ae);
@@ -2712,7 +2712,7 @@ namespace VhostManagement {
                     ac.GetName());
 
                 this.A(1004, "Execute: {0} {1}", y, z);
-                return HostUtilities.A(y, z, -1, null, null, null, null);
+                return HostUtilities.RunExternal(y, z, -1, null, null, null, null);
 
             } catch (System.Exception ae) {
                 this.A(ae);
