@@ -21,7 +21,7 @@ namespace AccessControl
         private static OutputHandler outputHandlers;
 
         /// <summary>This node's name as the vhosts' &lt;node&gt; elements hold it: DXE_NODE_NAME, else the host name.</summary>
-        public static string a() => (Environment.GetEnvironmentVariable("DXE_NODE_NAME") ?? Environment.MachineName).ToUpper();
+        public static string LocalNodeName() => (Environment.GetEnvironmentVariable("DXE_NODE_NAME") ?? Environment.MachineName).ToUpper();
 
         public static string GetHostName() => Environment.MachineName;
 
@@ -57,7 +57,7 @@ namespace AccessControl
         }
 
         /// <summary>The subnet mask of the interface network that holds or can take the address.</summary>
-        public static IPAddress D(IPAddress address)
+        public static IPAddress SubnetMask(IPAddress address)
         {
             foreach (var nic in Logging.IpNetworkInterface.GetAll())
                 foreach (var (addr, prefix) in nic.Addresses)
@@ -73,7 +73,7 @@ namespace AccessControl
         }
 
         /// <summary>The prefix length of a mask.</summary>
-        public static byte c(IPAddress mask) => (byte)mask.GetAddressBytes().Sum(x => System.Numerics.BitOperations.PopCount(x));
+        public static byte PrefixLength(IPAddress mask) => (byte)mask.GetAddressBytes().Sum(x => System.Numerics.BitOperations.PopCount(x));
 
         public static void AddOutputHandler(OutputHandler handler) => outputHandlers += handler;
 

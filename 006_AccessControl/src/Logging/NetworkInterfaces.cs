@@ -103,7 +103,7 @@ namespace Logging
 
         /// <summary>Adds an address to an interface.</summary>
         public static void AddAddress(IPAddress address, IPAddress mask, int index) =>
-            Run(string.Format("addr add {0}/{1} dev {2}", address, HostUtilities.c(mask), ByIndex(index).Name));
+            Run(string.Format("addr add {0}/{1} dev {2}", address, HostUtilities.PrefixLength(mask), ByIndex(index).Name));
 
         /// <summary>Removes an address from an interface.</summary>
         public static void RemoveAddress(IPAddress address, int index)

@@ -136,7 +136,7 @@ namespace Server
         protected void SetServiceName(string name) => SetName(name);
 
         /// <summary>This node's name as the vhost's &lt;node&gt; elements hold it.</summary>
-        public string N() => HostUtilities.a();
+        public string N() => HostUtilities.LocalNodeName();
 
         #endregion
 

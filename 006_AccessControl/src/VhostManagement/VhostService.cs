@@ -35,7 +35,7 @@ namespace VhostManagement
             listener.Bind(new IPEndPoint(IPAddress.Loopback, int.Parse(Environment.GetEnvironmentVariable("DXVHOST_PORT") ?? "7980")));
             listener.Listen(16);
             new Thread(AcceptClients) { IsBackground = true, Name = "dxvhost listener" }.Start();
-            Console.WriteLine("dxvhost: node {0}, {1}, listening on {2}", AccessControl.HostUtilities.a(), ObtaLio.Common.ConfigBaseDirectory, listener.LocalEndPoint);
+            Console.WriteLine("dxvhost: node {0}, {1}, listening on {2}", AccessControl.HostUtilities.LocalNodeName(), ObtaLio.Common.ConfigBaseDirectory, listener.LocalEndPoint);
         }
 
         protected override void OnStopping()

@@ -155,7 +155,7 @@ namespace VhostManagement {
                 }
 
                 foreach (string ai in w) {
-                    if (ai.Equals(HostUtilities.a(), StringComparison.OrdinalIgnoreCase)) {
+                    if (ai.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
                         if (!this.a((string)null, 0)) {
                             return;
                         }
@@ -709,7 +709,7 @@ namespace VhostManagement {
                 string[] w = this.SplitNames(this.nodes);
 
                 foreach (string ac in w) {
-                    if (ac.Equals(HostUtilities.a(), StringComparison.OrdinalIgnoreCase)) {
+                    if (ac.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
                         if (!this.a((string)null, 0)) {
                             return;
                         }
@@ -800,7 +800,7 @@ namespace VhostManagement {
                     }
 
                     an = Enumerable.Contains(addedNodes,
-                            HostUtilities.a().ToUpper());
+                            HostUtilities.LocalNodeName().ToUpper());
 
                     am = new VhostScope(ah);
                     this.CollectWorkers(am, false, (worker, element) => worker.A(element, addedNodes));
@@ -866,7 +866,7 @@ namespace VhostManagement {
                 string[] nodeNames = this.SplitNames(this.nodes);
 
                 foreach (string ac in nodeNames) {
-                    if (ac.Equals(HostUtilities.a(),
+                    if (ac.Equals(HostUtilities.LocalNodeName(),
                         StringComparison.OrdinalIgnoreCase)) {
                         removesActive = true;
                         break;
@@ -1431,7 +1431,7 @@ namespace VhostManagement {
 
             List<VhostScope> w = new List<VhostScope>();
 
-            bool x = this.nodeName.Equals(HostUtilities.a(),
+            bool x = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
             try {
@@ -1549,7 +1549,7 @@ namespace VhostManagement {
 
             List<VhostScope> w = new List<VhostScope>();
 
-            bool x = this.nodeName.Equals(HostUtilities.a(),
+            bool x = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
             try {
@@ -1665,7 +1665,7 @@ namespace VhostManagement {
                 "Starting freeze-node: {0}",
                 this.nodeName);
 
-            bool targetIsSelf = this.nodeName.Equals(HostUtilities.a(),
+            bool targetIsSelf = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
             List<VhostScope> w = new List<VhostScope>();
@@ -1744,7 +1744,7 @@ namespace VhostManagement {
                 "Starting unfreeze-node: {0}",
                 this.nodeName);
 
-            bool targetIsSelf = this.nodeName.Equals(HostUtilities.a(),
+            bool targetIsSelf = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
             List<VhostScope> w = new List<VhostScope>();
@@ -2340,7 +2340,7 @@ namespace VhostManagement {
                         VirtualAddress by = bx.Item1;
                         int bz = bx.Item2;
                         IPAddress ca = by.Address;
-                        IPAddress cb = HostUtilities.D(ca);
+                        IPAddress cb = HostUtilities.SubnetMask(ca);
 
                         try {
                             try {
@@ -2682,7 +2682,7 @@ namespace VhostManagement {
                 string z = "/sbin/ip";
 
                 string aa;
-                byte ab = HostUtilities.c(x);
+                byte ab = HostUtilities.PrefixLength(x);
                 Logging.IpNetworkInterface ac = Logging.IpNetworkInterface.ForAddress(w);
 
                 aa = string.Format(@"addr add {0}/{1} dev {2}",
@@ -2703,8 +2703,8 @@ namespace VhostManagement {
                 string y = "/sbin/ip";
 
                 string z;
-                IPAddress aa = HostUtilities.D(w);
-                byte ab = HostUtilities.c(aa);
+                IPAddress aa = HostUtilities.SubnetMask(w);
+                byte ab = HostUtilities.PrefixLength(aa);
                 Logging.IpNetworkInterface ac = Logging.IpNetworkInterface.ForAddress(w);
 
                 z = string.Format(@"addr del {0}/{1} dev {2}",
