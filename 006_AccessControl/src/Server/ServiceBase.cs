@@ -36,11 +36,11 @@ namespace Server
     public class ServiceBase : IDisposable
     {
         /// <summary>A registered worker kind: its element in DxVhost.xml and whether it is an application.</summary>
-        public class mt
+        public class WorkerKind
         {
             public string Prefix, Element, AddCommand;
             public ResourceType Type;
-            public bool bib;
+            public bool IsApplication;
             public Type WorkerType;
         }
 
@@ -61,9 +61,9 @@ namespace Server
         public static readonly HashSet<string> Monitored = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         private static readonly Dictionary<string, SemaphoreSlim> locks = new Dictionary<string, SemaphoreSlim>();
-        private static List<mt> registry;
+        private static List<WorkerKind> registry;
 
-        private readonly mt kind;
+        private readonly WorkerKind kind;
         private readonly List<SemaphoreSlim> held = new List<SemaphoreSlim>();
         private Dictionary<string, string> settings = new Dictionary<string, string>();
         private int replyStatus;
@@ -78,7 +78,7 @@ namespace Server
 
         public ServiceBase(string prefix, string element, ResourceType type, bool isApp, bool commandOnly)
         {
-            kind = new mt { Prefix = prefix, Element = element, Type = type, bib = isApp, WorkerType = GetType() };
+            kind = new WorkerKind { Prefix = prefix, Element = element, Type = type, IsApplication = isApp, WorkerType = GetType() };
             serviceType = element;
             b_commandOnly_ = commandOnly;
         }
@@ -283,9 +283,9 @@ namespace Server
         {
             settings = DxVhostInfo.Load(doc).globalsettings;
             LoadSettings();
-            if (kind.bib && element != null)
+            if (kind.IsApplication && element != null)
                 LoadFromXml(element);
-            var v = vhost ?? (kind.bib ? element?.ParentNode as XmlElement : element);
+            var v = vhost ?? (kind.IsApplication ? element?.ParentNode as XmlElement : element);
             if (v != null)
                 B(v);
         }
@@ -300,7 +300,7 @@ namespace Server
             isPassive = !local.Equals(m_activeNode_, StringComparison.OrdinalIgnoreCase);
             m_role_ = vhost.SelectNodes("nodes/node").OfType<XmlElement>()
                 .Any(n => n.GetAttribute("name").Equals(local, StringComparison.OrdinalIgnoreCase));
-            if (!kind.bib)
+            if (!kind.IsApplication)
                 ApplyConfigElement(vhost);
         }
 
@@ -373,7 +373,7 @@ namespace Server
         #region Worker registry and the vhost's applications
 
         /// <summary>The worker kinds, found among ServiceBase's subclasses.</summary>
-        private static List<mt> Registry
+        private static List<WorkerKind> Registry
         {
             get
             {
@@ -386,13 +386,13 @@ namespace Server
         }
 
         /// <summary>The worker kind stored as this element; null if none.</summary>
-        public static mt b(string element) => Registry.FirstOrDefault(m => m.Element == element);
+        public static WorkerKind FindKind(string element) => Registry.FirstOrDefault(m => m.Element == element);
 
         /// <summary>A worker for an application element of a vhost; null for other elements.</summary>
         protected ServiceBase A(XmlNode node)
         {
-            var m = b(node.Name);
-            if (m == null || !m.bib)
+            var m = FindKind(node.Name);
+            if (m == null || !m.IsApplication)
                 return null;
             var worker = (ServiceBase)Activator.CreateInstance(m.WorkerType);
             worker.bgf = bgf;

@@ -2025,10 +2025,10 @@ namespace VhostManagement {
 
                 var z = (XmlElement)y;
 
-                ServiceBase.mt aa =
-                    ServiceBase.b(z.Name);
+                ServiceBase.WorkerKind aa =
+                    ServiceBase.FindKind(z.Name);
 
-                if (aa != null && aa.bib) {
+                if (aa != null && aa.IsApplication) {
                     if (z.HasAttribute("status") &&
                         z.GetAttribute("status").Equals("Active",
                         StringComparison.OrdinalIgnoreCase)) {
