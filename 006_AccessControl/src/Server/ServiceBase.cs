@@ -71,7 +71,7 @@ namespace Server
         private int verbose;
 
         /// <summary>The configuration file, DxVhost.xml under DXE_CONFIG_DIR.</summary>
-        protected string bgg = Path.Combine(ObtaLio.Common.ConfigBaseDirectory, "DxVhost.xml");
+        protected string configPath = Path.Combine(ObtaLio.Common.ConfigBaseDirectory, "DxVhost.xml");
 
         protected string serviceType;
         protected System.Text.StringBuilder parameters = new System.Text.StringBuilder();
@@ -86,19 +86,17 @@ namespace Server
         #region State (one field, three names)
 
         /// <summary>The vhost's name.</summary>
-        protected string bgf;
-        protected string m_HostName_ { get => bgf; set => bgf = value; }
-        protected string displayName { get => bgf; set => bgf = value; }
+        protected string vhostName;
+        protected string m_HostName_ { get => vhostName; set => vhostName = value; }
+        protected string displayName { get => vhostName; set => vhostName = value; }
 
         /// <summary>The command's status (0 = success).</summary>
-        protected int bgm;
-        protected int m_errCode_ { get => bgm; set => bgm = value; }
-        protected int statusCode { get => bgm; set => bgm = value; }
+        protected int statusCode;
+        protected int m_errCode_ { get => statusCode; set => statusCode = value; }
 
         /// <summary>The status text written to the element.</summary>
-        protected string bgh;
-        protected string m_state_command_ { get => bgh; set => bgh = value; }
-        protected string statusText { get => bgh; set => bgh = value; }
+        protected string statusText;
+        protected string m_state_command_ { get => statusText; set => statusText = value; }
 
         /// <summary>The resource's name (the application's name attribute).</summary>
         protected string m_name_;
@@ -115,21 +113,21 @@ namespace Server
         protected bool isPassive { get => parent?.isPassive ?? passive; set => passive = value; }
 
         /// <summary>The vhost is active on this node.</summary>
-        protected bool bgo => !isPassive;
+        protected bool isActive => !isPassive;
 
         protected string m_activeNode_;
         protected bool b_commandOnly_;
 
-        public int k() => bgm;
-        protected int errCode() => bgm;
-        public int GetStatus() => bgm;
+        public int k() => statusCode;
+        protected int errCode() => statusCode;
+        public int GetStatus() => statusCode;
 
-        public void C(string vhost) => bgf = vhost;
-        protected void setSequence(string vhost) => bgf = vhost;
-        protected void SetVhostName(string vhost) => bgf = vhost;
+        public void C(string vhost) => vhostName = vhost;
+        protected void setSequence(string vhost) => vhostName = vhost;
+        protected void SetVhostName(string vhost) => vhostName = vhost;
 
         /// <summary>Sets the status text (stop-node's status argument).</summary>
-        protected void c(string status) => bgh = status;
+        protected void c(string status) => statusText = status;
 
         public virtual string GetName() => m_name_;
         public virtual void SetName(string name) => m_name_ = name;
@@ -159,7 +157,7 @@ namespace Server
         protected void IncVersion(int code, string text) => a(code, new[] { text });
 
         /// <summary>The final status reply: its code and text.</summary>
-        public (int Status, string[] Text) Reply => (replyStatus != 0 ? replyStatus : bgm, replyText.ToArray());
+        public (int Status, string[] Text) Reply => (replyStatus != 0 ? replyStatus : statusCode, replyText.ToArray());
 
         private void Write(string level, string text) => LogSink(string.Format("{0} [{1}] {2}", level, kind.Prefix, text));
 
@@ -211,7 +209,7 @@ namespace Server
 
         #region Locks and health monitor
 
-        private string LockName(string what) => string.Join(":", what ?? kind.Prefix, bgf?.ToUpper(), m_name_?.ToUpper());
+        private string LockName(string what) => string.Join(":", what ?? kind.Prefix, vhostName?.ToUpper(), m_name_?.ToUpper());
 
         /// <summary>Takes the resource's lock, waiting up to timeoutMs (0 = as long as it takes).</summary>
         protected bool a(string what, int timeoutMs)
@@ -245,7 +243,7 @@ namespace Server
             held.Clear();
         }
 
-        private string MonitorName(string name) => name ?? string.Join(":", kind.Prefix, bgf?.ToUpper(), m_name_?.ToUpper());
+        private string MonitorName(string name) => name ?? string.Join(":", kind.Prefix, vhostName?.ToUpper(), m_name_?.ToUpper());
 
         protected void H(string name)
         {
@@ -314,7 +312,7 @@ namespace Server
         protected virtual void LoadConfig(XmlElement element)
         {
             SetName(element.GetAttribute("name"));
-            bgh = element.GetAttribute("status");
+            statusText = element.GetAttribute("status");
         }
 
         protected void loadElement(XmlElement element) => LoadFromXml(element);
@@ -326,7 +324,7 @@ namespace Server
         protected virtual void SaveConfig(XmlElement element)
         {
             element.SetAttribute("name", m_name_?.ToUpper());
-            element.SetAttribute("status", bgh ?? "");
+            element.SetAttribute("status", statusText ?? "");
         }
 
         /// <summary>Saves the edited configuration; notify broadcasts the change to the cluster (here: the log).</summary>
@@ -340,25 +338,25 @@ namespace Server
         /// <summary>Edits this application's element of its vhost under the file lock (Add makes it, Remove takes it out after the callback).</summary>
         protected void editConfig(EditAction action, EditCallback callback, bool notify)
         {
-            using (var file = new XmlConfigWriterHandle(bgg, false, 30000))
+            using (var file = new XmlConfigWriterHandle(configPath, false, 30000))
             {
                 var doc = new XmlDocument();
                 file.Load(doc);
                 settings = DxVhostInfo.Load(doc).globalsettings;
                 LoadSettings();
-                var vhost = doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + bgf?.ToUpper() + "\"]") as XmlElement
-                    ?? throw new ResourceException(1, "Vhost {0} does not exist", bgf);
+                var vhost = doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + vhostName?.ToUpper() + "\"]") as XmlElement
+                    ?? throw new ResourceException(1, "Vhost {0} does not exist", vhostName);
                 B(vhost);
                 var element = vhost.ChildNodes.OfType<XmlElement>().FirstOrDefault(e =>
                     e.Name == kind.Element && e.GetAttribute("name").Equals(GetName(), StringComparison.OrdinalIgnoreCase));
                 if (action == EditAction.Add)
                 {
                     if (element != null)
-                        throw new ResourceException(1, "[{0}] already exists in {1}", GetName(), bgf);
+                        throw new ResourceException(1, "[{0}] already exists in {1}", GetName(), vhostName);
                     element = (XmlElement)vhost.AppendChild(doc.CreateElement(kind.Element));
                 }
                 else if (element == null)
-                    throw new ResourceException(1, "{0} {1} does not exist in vhost {2}", kind.Element, GetName(), bgf);
+                    throw new ResourceException(1, "{0} {1} does not exist in vhost {2}", kind.Element, GetName(), vhostName);
                 callback(element);
                 if (action == EditAction.Remove)
                     vhost.RemoveChild(element);
@@ -395,7 +393,7 @@ namespace Server
             if (m == null || !m.IsApplication)
                 return null;
             var worker = (ServiceBase)Activator.CreateInstance(m.WorkerType);
-            worker.bgf = bgf;
+            worker.vhostName = vhostName;
             worker.LoadFromXml((XmlElement)node);
             worker.B((XmlElement)node.ParentNode);
             return worker;
@@ -553,14 +551,14 @@ namespace Server
         /// <summary>The vhost started here: start the application.</summary>
         public void G()
         {
-            bgm = 0;
+            statusCode = 0;
             Stop();
         }
 
         /// <summary>The vhost stops: stop the application.</summary>
         public void A(string status)
         {
-            bgh = status;
+            statusText = status;
             Refresh();
         }
 

@@ -131,9 +131,9 @@ namespace VhostManagement {
         }
 
         public void ExecuteAddVhost() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
-            this.A(4101, "[{0}] Starting add-vhost", this.bgf);
+            this.A(4101, "[{0}] Starting add-vhost", this.vhostName);
 
             try {
                 string[] w = this.SplitNames(this.nodes);
@@ -164,7 +164,7 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ak = new ObtaLio.XmlConfigWriterHandle(this.bgg, true, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ak = new ObtaLio.XmlConfigWriterHandle(this.configPath, true, 30000)) {
                     if (ak.IsEmpty) {
                         this.InitializeConfigFile(ak);
                     }
@@ -175,11 +175,11 @@ namespace VhostManagement {
 
                     XmlElement am = (XmlElement)al.DocumentElement.
                         SelectSingleNode("vhosts/vhost[@name = \"" +
-                        this.bgf.ToUpper() + "\"]");
+                        this.vhostName.ToUpper() + "\"]");
 
                     if (am != null)
                         throw new ResourceException(4156, "[{0}] already exists.",
-                                this.bgf.ToUpper());
+                                this.vhostName.ToUpper());
 
                     HashSet<string> an = new HashSet<string>();
 
@@ -200,12 +200,12 @@ namespace VhostManagement {
                     }
 
                     XmlElement ap = al.CreateElement("vhost");
-                    ap.SetAttribute("name", this.bgf.ToUpper());
+                    ap.SetAttribute("name", this.vhostName.ToUpper());
                     ap.SetAttribute("type", "");
                     ap.SetAttribute("priority", this.priority.ToString());
 
-                    ap.SetAttribute("status", this.bgh != null
-                        ? this.bgh : "");
+                    ap.SetAttribute("status", this.statusText != null
+                        ? this.statusText : "");
 
 
                     ap.SetAttribute("autofailback", this.autoFailback.ToString());
@@ -237,11 +237,11 @@ namespace VhostManagement {
                 }
 
                 this.A(4102,
-                    "[{0}] Add vhost complete", this.bgf);
+                    "[{0}] Add vhost complete", this.vhostName);
 
             } catch (System.Exception bi) {
                 this.A(bi);
-                this.bgm = 1;
+                this.statusCode = 1;
                 this.a(1, new string[] { bi.Message });
 
             } finally {
@@ -261,14 +261,14 @@ namespace VhostManagement {
         }
 
         public void ExecuteRemoveVhost() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
-            this.A(4103, "[{0}] Starting remove-vhost", this.bgf);
+            this.A(4103, "[{0}] Starting remove-vhost", this.vhostName);
 
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument x = new XmlDocument();
                     w.Load(x);
                     this.ApplyDocument(x);
@@ -276,7 +276,7 @@ namespace VhostManagement {
                     XmlNodeList y = x.GetElementsByTagName("vhost");
 
                     foreach (XmlNode aa in y) {
-                        if (aa.Attributes["name"].InnerText.Equals(this.bgf,
+                        if (aa.Attributes["name"].InnerText.Equals(this.vhostName,
                             StringComparison.OrdinalIgnoreCase)) {
                             aa.ParentNode.RemoveChild(aa);
                             break;
@@ -287,11 +287,11 @@ namespace VhostManagement {
                 }
 
                 this.A(4104,
-                    "[{0}] Remove vhost complete", this.bgf);
+                    "[{0}] Remove vhost complete", this.vhostName);
 
             } catch (System.Exception ad) {
                 this.A(ad);
-                this.bgm = 1;
+                this.statusCode = 1;
                 this.a(1, new string[] { ad.Message });
 
             } finally {
@@ -313,22 +313,22 @@ namespace VhostManagement {
         }
 
         public void ExecuteUpdateVhost() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
-            this.A(4105, "[{0}] Starting update-vhost", this.bgf);
+            this.A(4105, "[{0}] Starting update-vhost", this.vhostName);
 
             try {
                 string[] w = this.SplitNames(this.nodes);
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle x = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle x = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument y = new XmlDocument();
                     x.Load(y);
                     this.ApplyDocument(y);
 
                     XmlNode z = y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
-                        this.bgf.ToUpper() + "\"]");
+                        this.vhostName.ToUpper() + "\"]");
 
                     if (z != null) {
                         if (Enumerable.Any(w)) {
@@ -358,7 +358,7 @@ namespace VhostManagement {
 
                                 if (al == null)
                                     throw new System.Exception("Vhost " +
-                                        this.bgf + " does not have existing record for node " +
+                                        this.vhostName + " does not have existing record for node " +
                                         ak.ToUpper());
 
                                 ad.Add(al);
@@ -373,17 +373,17 @@ namespace VhostManagement {
                         this.A(x, y, true);
 
                         this.A(4106,
-                            "[{0}] Update vhost complete", this.bgf);
+                            "[{0}] Update vhost complete", this.vhostName);
 
                     } else {
                         throw new System.Exception("Vhost " +
-                            this.bgf + " does not exist");
+                            this.vhostName + " does not exist");
                     }
                 }
 
             } catch (System.Exception ap) {
                 this.A(ap);
-                this.bgm = 1;
+                this.statusCode = 1;
                 this.a(1, new string[] { ap.Message });
 
             } finally {
@@ -404,9 +404,9 @@ namespace VhostManagement {
         }
 
         public void ExecuteUpdateVhostVips() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
-            this.A(4149, "[{0}] Starting update-vhost-vips", this.bgf);
+            this.A(4149, "[{0}] Starting update-vhost-vips", this.vhostName);
 
             try {
                 List<VirtualAddress> w = new List<VirtualAddress>();
@@ -423,7 +423,7 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument ac = new XmlDocument();
                     ab.Load(ac);
                     this.ApplyDocument(ac);
@@ -431,7 +431,7 @@ namespace VhostManagement {
                     var ad = ac.DocumentElement.GetElementsByTagName("vhost");
 
                     foreach (XmlElement ah in ad) {
-                        if (ah.GetAttribute("name").Equals(this.bgf,
+                        if (ah.GetAttribute("name").Equals(this.vhostName,
                             StringComparison.OrdinalIgnoreCase))
                             continue;
 
@@ -450,7 +450,7 @@ namespace VhostManagement {
 
                     var ae =
                         (XmlElement)ac.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
-                            this.bgf.ToUpper() + "\"]");
+                            this.vhostName.ToUpper() + "\"]");
 
                     if (ae == null)
                         throw new System.Exception("Unknown vhost");
@@ -466,12 +466,12 @@ namespace VhostManagement {
 
                     this.A(ab, ac, true);
 
-                    this.A(4150, "[{0}] Update vhost VIPs complete", this.bgf);
+                    this.A(4150, "[{0}] Update vhost VIPs complete", this.vhostName);
                 }
 
             } catch (System.Exception ar) {
                 this.A(ar);
-                this.bgm = 1;
+                this.statusCode = 1;
                 this.a(1, new string[] { ar.Message });
 
             } finally {
@@ -498,25 +498,25 @@ namespace VhostManagement {
         }
 
         public void ExecuteSetVhostPriority() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4107, "[{0}] Starting set-vhost-priority",
-                this.bgf);
+                this.vhostName);
 
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument x = new XmlDocument();
                     w.Load(x);
                     this.ApplyDocument(x);
 
                     XmlElement y =
                         (XmlElement)x.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
-                            this.bgf.ToUpper() + "\"]");
+                            this.vhostName.ToUpper() + "\"]");
 
                     if (y == null) {
-                        throw new System.Exception("Vhost " + this.bgf +
+                        throw new System.Exception("Vhost " + this.vhostName +
                             " was not found in the configuration");
                     }
 
@@ -529,7 +529,7 @@ namespace VhostManagement {
                 }
 
                 this.A(4106,
-                    "[{0}] Failover priority is updated", this.bgf);
+                    "[{0}] Failover priority is updated", this.vhostName);
 
             } catch (System.Exception ac) {
                 this.A(ac);
@@ -553,15 +553,15 @@ namespace VhostManagement {
         }
 
         public void ExecuteSetFailback() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4109, "[{0}] Starting set-failback",
-                this.bgf);
+                this.vhostName);
 
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument x = new XmlDocument();
                     w.Load(x);
                     this.ApplyDocument(x);
@@ -570,7 +570,7 @@ namespace VhostManagement {
 
                     foreach (XmlNode aa in y) {
                         if (aa.Attributes["name"].InnerText.
-                            Equals(this.bgf, StringComparison.OrdinalIgnoreCase)) {
+                            Equals(this.vhostName, StringComparison.OrdinalIgnoreCase)) {
 
                             XmlNode ac = aa.Attributes["autofailback"];
 
@@ -591,7 +591,7 @@ namespace VhostManagement {
                 }
 
                 this.A(4110,
-                    "[{0}] Autofailback policy is updated", this.bgf);
+                    "[{0}] Autofailback policy is updated", this.vhostName);
 
             } catch (System.Exception ag) {
                 this.A(ag);
@@ -615,15 +615,15 @@ namespace VhostManagement {
         }
 
         public void ExecuteSetVhostIlbports() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4109, "[{0}] Starting set-vhost-ilbports",
-                this.bgf);
+                this.vhostName);
 
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     bool x = false;
 
                     XmlDocument y = new XmlDocument();
@@ -632,7 +632,7 @@ namespace VhostManagement {
 
                     XmlElement z =
                         (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" +
-                            this.bgf.ToUpper() + "\"]");
+                            this.vhostName.ToUpper() + "\"]");
 
                     if (z != null) {
                         var ab = (XmlElement)z.SelectSingleNode("ilbport");
@@ -671,7 +671,7 @@ namespace VhostManagement {
                 }
 
                 this.A(4110,
-                    "[{0}] ilbport is updated", this.bgf);
+                    "[{0}] ilbport is updated", this.vhostName);
 
             } catch (System.Exception ak) {
                 this.A(ak);
@@ -695,11 +695,11 @@ namespace VhostManagement {
         }
 
         public void ExecuteAddNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4111,
                 "[{0}] Starting add-node: {1}",
-                this.bgf, this.nodes);
+                this.vhostName, this.nodes);
 
             VhostScope am = null;
 
@@ -720,7 +720,7 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ao = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ao = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     ao.Load(z);
                     this.ApplyDocument(z);
 
@@ -736,7 +736,7 @@ namespace VhostManagement {
                     }
 
                     XmlElement ah = z.DocumentElement.SelectSingleNode(
-                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf.ToUpper())) as XmlElement;
+                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
                     if (ah == null)
                         throw new ResourceException("Vhost does not exist");
@@ -778,7 +778,7 @@ namespace VhostManagement {
                         if (bd != null) {
                             if (!aj) {
                                 this.a(4112, "[{0}] Failover target {1} already exists.  Add-node is ignored",
-                                this.bgf,
+                                this.vhostName,
                                 bc);
 
                             } else {
@@ -814,7 +814,7 @@ namespace VhostManagement {
                         try {
                             bk.b(an);
 
-                            if (this.bgm != 0)
+                            if (this.statusCode != 0)
                                 return;
 
                         } finally {
@@ -824,7 +824,7 @@ namespace VhostManagement {
                 }
 
                 this.A(4113, "[{0}] Adding of failover target(s) {1} complete",
-                    this.bgf,
+                    this.vhostName,
                     this.nodes);
 
             } catch (System.Exception bm) {
@@ -852,11 +852,11 @@ namespace VhostManagement {
         }
 
         public void ExecuteRemoveNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4114,
                 "[{0}] Starting remove-node: {1}",
-                this.bgf, this.nodes);
+                this.vhostName, this.nodes);
 
             VhostScope w = null;
 
@@ -879,13 +879,13 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ae = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ae = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument af = new XmlDocument();
                     ae.Load(af);
                     this.ApplyDocument(af);
 
                     XmlElement ag = af.DocumentElement.SelectSingleNode(
-                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf.ToUpper())) as XmlElement;
+                        string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
                     if (ag == null)
                         throw new ResourceException("Vhost does not exist");
@@ -960,7 +960,7 @@ namespace VhostManagement {
                 }
 
                 this.A(4115, "[{0}] Removal of failover target(s) {1} complete",
-                    this.bgf,
+                    this.vhostName,
                     this.nodes);
 
             } catch (System.Exception bb) {
@@ -988,25 +988,25 @@ namespace VhostManagement {
         }
 
         public void ExecuteStartNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             bool w = false;
             this.A(4116,
                 "[{0}] Starting start-node {1}",
-                this.bgf, this.nodeName);
+                this.vhostName, this.nodeName);
 
             VhostScope x = null;
 
             try {
-                if (!File.Exists(this.bgg))
-                    throw new FileNotFoundException(this.bgg + " is not found.");
+                if (!File.Exists(this.configPath))
+                    throw new FileNotFoundException(this.configPath + " is not found.");
 
                 XmlDocument y = new XmlDocument();
                 XmlNode z = null;
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     ab.Load(y);
                     this.ApplyDocument(y);
 
@@ -1014,7 +1014,7 @@ namespace VhostManagement {
 
                     XmlElement ac =
                         (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
-                        this.bgf.ToUpper() + "\"]");
+                        this.vhostName.ToUpper() + "\"]");
 
                     if (ac == null)
                         throw new ResourceException("Vhost does not exist");
@@ -1029,7 +1029,7 @@ namespace VhostManagement {
                          ".//node[@status = \"Frozen\"]");
 
                     if (ae != null) {
-                        throw new System.Exception("Vhost " + this.bgf +
+                        throw new System.Exception("Vhost " + this.vhostName +
                             " is frozen");
                     }
 
@@ -1042,7 +1042,7 @@ namespace VhostManagement {
 
                         if (aj != this.nodeName) {
                             this.B(4117, "[{0}] previous active failover target found: {1}",
-                                this.bgf,
+                                this.vhostName,
                                 aj);
                         }
 
@@ -1055,7 +1055,7 @@ namespace VhostManagement {
 
                     if (ae == null) {
                         throw new System.Exception("Node " + this.nodeName.ToUpper() +
-                            " is not part of vhost " + this.bgf.ToUpper());
+                            " is not part of vhost " + this.vhostName.ToUpper());
                     }
 
                     string af = ae.
@@ -1064,7 +1064,7 @@ namespace VhostManagement {
                     if (af.Equals("disabled",
                         StringComparison.OrdinalIgnoreCase)) {
                         throw new System.Exception("Node " + this.nodeName.ToUpper() +
-                            " is disabled for vhost " + this.bgf.ToUpper());
+                            " is disabled for vhost " + this.vhostName.ToUpper());
                     }
 
                     ae.Attributes["status"].InnerText = "Active";
@@ -1073,10 +1073,10 @@ namespace VhostManagement {
 
                     ad = true;
 
-                    if (!string.IsNullOrEmpty(this.bgh)) {
+                    if (!string.IsNullOrEmpty(this.statusText)) {
                         if (!ac.HasAttribute("status") ||
-                            ac.GetAttribute("status") != this.bgh) {
-                            ac.SetAttribute("status", this.bgh);
+                            ac.GetAttribute("status") != this.statusText) {
+                            ac.SetAttribute("status", this.statusText);
                             ad = true;
                         }
 
@@ -1095,13 +1095,13 @@ namespace VhostManagement {
                             ((int)ResourceType.vNodes).ToString(),
                             string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
                             ((int)NodeStatus.Active).ToString(),
-                            string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                            string.IsNullOrEmpty(this.vhostName) ? "" : this.vhostName
                             });
                         this.B(ac);
                     }
                 }
 
-                if (this.bgo && z != null) {
+                if (this.isActive && z != null) {
                     if (!this.i((string)null))
                         return;
 
@@ -1126,18 +1126,18 @@ namespace VhostManagement {
 
                     this.s();
 
-                    this.d("Task: " + this.bgf + " is started.");
+                    this.d("Task: " + this.vhostName + " is started.");
 
                 } else {
                     this.h((string)null);
                     this.UnbindAddresses();
                 }
 
-                this.A(4118, "[{0}] Vhost is started", this.bgf);
+                this.A(4118, "[{0}] Vhost is started", this.vhostName);
 
             } catch (System.Exception bd) {
                 this.A(bd);
-                this.bgm = 1;
+                this.statusCode = 1;
                 this.a(1, new string[] { bd.Message });
 
             } finally {
@@ -1168,17 +1168,17 @@ namespace VhostManagement {
         }
 
         public void ExecuteStopNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4119,
                 "[{0}] Starting stop-node",
-                this.bgf);
+                this.vhostName);
 
             VhostScope w = null;
 
             try {
-                if (!File.Exists(this.bgg))
-                    throw new FileNotFoundException(this.bgg + " is not found.");
+                if (!File.Exists(this.configPath))
+                    throw new FileNotFoundException(this.configPath + " is not found.");
 
                 XmlDocument x = new XmlDocument();
                 XmlElement vhost = null;
@@ -1187,18 +1187,18 @@ namespace VhostManagement {
 
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     ab.Load(x);
 
-                    string ac = this.bgh;
+                    string ac = this.statusText;
 
                     this.ApplyDocument(x);
 
-                    this.bgh = ac;
+                    this.statusText = ac;
 
                     vhost = (XmlElement)x.DocumentElement.SelectSingleNode(
                         "vhosts/vhost[@name = \"" +
-                        this.bgf.ToUpper() + "\"]");
+                        this.vhostName.ToUpper() + "\"]");
 
                     if (vhost == null)
                         throw new ResourceException("Vhost does not exist");
@@ -1211,7 +1211,7 @@ namespace VhostManagement {
                          ".//node[@status = \"Frozen\"]");
 
                     if (y != null) {
-                        throw new System.Exception("Vhost " + this.bgf.ToUpper() +
+                        throw new System.Exception("Vhost " + this.vhostName.ToUpper() +
                             " is frozen");
                     }
 
@@ -1235,8 +1235,8 @@ namespace VhostManagement {
                         ad = true;
                     }
 
-                    if (this.bgh != null && vhost.GetAttribute("status") != this.bgh) {
-                        vhost.SetAttribute("status", this.bgh);
+                    if (this.statusText != null && vhost.GetAttribute("status") != this.statusText) {
+                        vhost.SetAttribute("status", this.statusText);
                         ad = true;
                     }
 
@@ -1252,7 +1252,7 @@ namespace VhostManagement {
                         var an =
                             (XmlElement)am.SelectSingleNode(
                             @"nodes/node[@name = ""VHOST:" +
-                            this.bgf.ToUpper() + @"""]");
+                            this.vhostName.ToUpper() + @"""]");
 
                         if (an == null || !an.HasAttribute("status")) {
                             continue;
@@ -1282,7 +1282,7 @@ namespace VhostManagement {
                             ((int)ResourceType.vNodes).ToString(),
                             string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
                             ((int)NodeStatus.NoService).ToString(),
-                            string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                            string.IsNullOrEmpty(this.vhostName) ? "" : this.vhostName
                             });
                     }
                 }
@@ -1290,13 +1290,13 @@ namespace VhostManagement {
                 this.h((string)null);
 
                 if (vhost != null) {
-                    if (this.bgo)
+                    if (this.isActive)
                         this.T();
 
                     if (w != null) {
                         foreach (ServiceBase bg in w.Workers) {
                             try {
-                                bg.A(this.bgh);
+                                bg.A(this.statusText);
 
                             } catch (System.Exception bh) {
                                 this.A(bh);
@@ -1311,8 +1311,8 @@ namespace VhostManagement {
 
                     bool bc = this.UnbindAddresses();
 
-                    if (y != null && this.bgo) {
-                        this.d("Task: " + this.bgf + " is stopped.");
+                    if (y != null && this.isActive) {
+                        this.d("Task: " + this.vhostName + " is stopped.");
                     }
 
                     if (bc) {
@@ -1320,7 +1320,7 @@ namespace VhostManagement {
                         Thread.Sleep((int)(this.stopNodeDelay * 1000));
                     }
 
-                    if (this.bgo) {
+                    if (this.isActive) {
                         this.t();
 
                         foreach (KeyValuePair<string, string> bm in z) {
@@ -1331,11 +1331,11 @@ namespace VhostManagement {
                 }
 
                 this.v();
-                this.A(4120, "[{0}] Vhost stopped", this.bgf);
+                this.A(4120, "[{0}] Vhost stopped", this.vhostName);
 
             } catch (System.Exception bn) {
                 this.A(bn);
-                this.bgm = 1;
+                this.statusCode = 1;
                 this.a(1, new string[] { bn.Message });
 
             } finally {
@@ -1366,9 +1366,9 @@ namespace VhostManagement {
                 "Starting add-ip: {0}",
                 this.Vips);
 
-            if (File.Exists(this.bgg)) {
+            if (File.Exists(this.configPath)) {
                 try {
-                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.bgg,
+                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.configPath,
                         30000);
 
                     this.ApplyDocument(w);
@@ -1397,9 +1397,9 @@ namespace VhostManagement {
                 "Starting remove-ip: {0}",
                 this.Vips);
 
-            if (File.Exists(this.bgg)) {
+            if (File.Exists(this.configPath)) {
                 try {
-                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.bgg,
+                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.configPath,
                         30000);
 
                     this.ApplyDocument(w);
@@ -1423,7 +1423,7 @@ namespace VhostManagement {
         }
 
         public void ExecuteEnableNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4123,
                 "Starting enable-node: {0}",
@@ -1435,10 +1435,10 @@ namespace VhostManagement {
                 StringComparison.OrdinalIgnoreCase);
 
             try {
-                if (File.Exists(this.bgg)) {
+                if (File.Exists(this.configPath)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
                         z.Load(aa);
                         this.ApplyDocument(aa);
@@ -1494,7 +1494,7 @@ namespace VhostManagement {
                                 ((int)ResourceType.cNodes).ToString(),
                                 string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
                                 ((int)NodeStatus.Inactive).ToString(),
-                                string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                                string.IsNullOrEmpty(this.vhostName) ? "" : this.vhostName
                                 });
                         }
                     }
@@ -1553,10 +1553,10 @@ namespace VhostManagement {
                 StringComparison.OrdinalIgnoreCase);
 
             try {
-                if (File.Exists(this.bgg)) {
+                if (File.Exists(this.configPath)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
                         z.Load(aa);
                         this.ApplyDocument(aa);
@@ -1611,7 +1611,7 @@ namespace VhostManagement {
                                 ((int)ResourceType.cNodes).ToString(),
                                 string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
                                 ((int)NodeStatus.Disabled).ToString(),
-                                string.IsNullOrEmpty(this.bgf) ? "" : this.bgf
+                                string.IsNullOrEmpty(this.vhostName) ? "" : this.vhostName
                                 });
                         }
                     }
@@ -1659,7 +1659,7 @@ namespace VhostManagement {
         }
 
         public void ExecuteFreezeNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4127,
                 "Starting freeze-node: {0}",
@@ -1671,10 +1671,10 @@ namespace VhostManagement {
             List<VhostScope> w = new List<VhostScope>();
 
             try {
-                if (File.Exists(this.bgg)) {
+                if (File.Exists(this.configPath)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
                         z.Load(aa);
                         this.ApplyDocument(aa);
@@ -1738,7 +1738,7 @@ namespace VhostManagement {
         }
 
         public void ExecuteUnfreezeNode() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4129,
                 "Starting unfreeze-node: {0}",
@@ -1750,10 +1750,10 @@ namespace VhostManagement {
             List<VhostScope> w = new List<VhostScope>();
 
             try {
-                if (File.Exists(this.bgg)) {
+                if (File.Exists(this.configPath)) {
                     this.A("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
                         z.Load(aa);
                         this.ApplyDocument(aa);
@@ -1816,11 +1816,11 @@ namespace VhostManagement {
         }
 
         public void ExecuteFreezeVhost() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4131,
                 "[{0}] Starting freeze-vhost",
-                this.bgf);
+                this.vhostName);
 
             VhostScope w = null;
 
@@ -1829,17 +1829,17 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle y = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle y = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument z = new XmlDocument();
                     y.Load(z);
                     this.ApplyDocument(z);
 
                     XmlElement ab = z.DocumentElement.
                     SelectSingleNode(
-                    string.Format("vhosts/vhost[@name=\"{0}\"]", this.bgf.ToUpper())) as XmlElement;
+                    string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
                     if (ab == null) {
-                        throw new System.Exception("Vhost " + this.bgf +
+                        throw new System.Exception("Vhost " + this.vhostName +
                             " does not exist");
                     }
 
@@ -1852,11 +1852,11 @@ namespace VhostManagement {
 
                         if (ac != null) {
                             this.a(4132, "[{0}] Vhost is already frozen",
-                                this.bgf);
+                                this.vhostName);
                             return;
                         }
 
-                        throw new System.Exception("Vhost " + this.bgf +
+                        throw new System.Exception("Vhost " + this.vhostName +
                         " must be active before it can be frozen");
                     }
 
@@ -1879,7 +1879,7 @@ namespace VhostManagement {
                     this.FreezeWorkers(w, targetIsSelf);
 
                 this.A(4133, "[{0}] Vhost freeze complete",
-                    this.bgf);
+                    this.vhostName);
 
             } catch (System.Exception ai) {
                 this.A(ai);
@@ -1905,11 +1905,11 @@ namespace VhostManagement {
         }
 
         public void ExecuteUnfreezeVhost() {
-            this.a(this.bgf);
+            this.a(this.vhostName);
             this.isComplete = false;
             this.A(4134,
                 "[{0}] Starting unfreeze-vhost",
-                this.bgf);
+                this.vhostName);
 
             VhostScope w = null;
 
@@ -1918,7 +1918,7 @@ namespace VhostManagement {
             try {
                 this.A("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.bgg, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument aa = new XmlDocument();
                     z.Load(aa);
                     this.ApplyDocument(aa);
@@ -1930,7 +1930,7 @@ namespace VhostManagement {
                         aa.DocumentElement.SelectNodes("vhosts/vhost")) {
                         ac = ae.GetAttribute("name");
 
-                        if (!ac.Equals(this.bgf,
+                        if (!ac.Equals(this.vhostName,
                             StringComparison.OrdinalIgnoreCase)) {
                             continue;
                         }
@@ -1941,13 +1941,13 @@ namespace VhostManagement {
 
                     if (ab == null)
                         throw new System.Exception("Vhost " +
-                            this.bgf + " does not exist");
+                            this.vhostName + " does not exist");
 
                     var ag = (XmlElement)ab.
                         SelectSingleNode("nodes/node[@status = \"Frozen\"]");
 
                     if (ag == null || !ag.HasAttribute("name")) {
-                        throw new System.Exception("Vhost " + this.bgf +
+                        throw new System.Exception("Vhost " + this.vhostName +
                             " is not frozen");
                     }
 
@@ -1971,7 +1971,7 @@ namespace VhostManagement {
                     this.UnfreezeWorkers(w, targetIsSelf);
 
                 this.A(4136, "[{0}] Vhost unfreeze complete",
-                    this.bgf);
+                    this.vhostName);
 
             } catch (System.Exception an) {
                 this.A(an);
@@ -1989,10 +1989,10 @@ namespace VhostManagement {
         private void ApplyDocument(XmlDocument w) {
             XmlElement x = null;
 
-            if (!string.IsNullOrEmpty(this.bgf)) {
+            if (!string.IsNullOrEmpty(this.vhostName)) {
                 x = (XmlElement)w.DocumentElement.
                     SelectSingleNode("vhosts/vhost[@name = \"" +
-                        this.bgf.ToUpper() + "\"]");
+                        this.vhostName.ToUpper() + "\"]");
             }
 
             this.A(w, x, (XmlElement)null);
@@ -2144,7 +2144,7 @@ namespace VhostManagement {
 
                 y.Dispose();
 
-                if (this.bgm != 0)
+                if (this.statusCode != 0)
                     return;
             }
 
@@ -2211,7 +2211,7 @@ namespace VhostManagement {
                             if (ag < 0)
                                 throw new System.Exception("Could not find suitable adapter" +
                                     " to bind address " + ae.ToString() + " for [" +
-                                    this.bgf + "]");
+                                    this.vhostName + "]");
 
                             aa.Add(new Tuple<VirtualAddress, int>(ad, ag));
                         }
@@ -2332,7 +2332,7 @@ namespace VhostManagement {
 
                         if (bb.Count > 0)
                             this.B(4154, "[{0}] Duplicate address(es) detected: {1}",
-                                this.bgf,
+                                this.vhostName,
                                 string.Join(", ", bb));
                     }
 
@@ -2345,30 +2345,30 @@ namespace VhostManagement {
                         try {
                             try {
                                 this.A(4138, "[{0}] Attempting to bind {1} via API",
-                                    this.bgf, ca.ToString());
+                                    this.vhostName, ca.ToString());
                                 this.A("Binding address (API): " + ca.ToString(),
                                     15, 300);
                                 Logging.IpNetworkInterface.AddAddress(ca, cb, bz);
                             } catch (App.Caching.FatalException) {
                                 throw;
                             } catch (System.Exception cc) {
-                            this.B(4139, "[{0}] Could not bind {1}. API error: {2}", this.bgf, ca.ToString(), cc.Message);
+                            this.B(4139, "[{0}] Could not bind {1}. API error: {2}", this.vhostName, ca.ToString(), cc.Message);
                             this.A(4140, "[{0}] Attempting to bind {1} via netsh/ip",
-                                this.bgf, ca.ToString());
+                                this.vhostName, ca.ToString());
                                 this.A("Binding address (netsh): " + ca.ToString(),
                                     15, 300);
                                 int cd = this.RunAddAddress(ca, cb, bz.ToString());
 
                                 if (cd != 0) {
-                                this.B(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.bgf, ca.ToString(), cd.ToString());
+                                this.B(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString());
                                     throw new System.Exception(
-                                        string.Format("[{0}] Could not bind {1}. Netsh/ip error: {2}", this.bgf, ca.ToString(), cd.ToString()));
+                                        string.Format("[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString()));
                                 }
                             }
 
                             y.Add(bx);
                             z.Add(bx);
-                            this.A(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.bgf, ca.ToString(), cb.ToString(), bz);
+                            this.A(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.vhostName, ca.ToString(), cb.ToString(), bz);
 
                         } catch (App.Caching.FatalException) {
                             throw;
@@ -2468,30 +2468,30 @@ namespace VhostManagement {
                     if (ab >= 0) {
                         try {
                             this.A(4143, "[{0}] Attempting to remove {1} via API",
-                            this.bgf, aa.ToString());
+                            this.vhostName, aa.ToString());
                             this.A("Unbinding address (API): " + aa.ToString(),
                                 15, 300);
                             Logging.IpNetworkInterface.RemoveAddress(aa, ab);
                         } catch (App.Caching.FatalException) {
                             throw;
                         } catch (System.Exception ad) {
-                            this.B(4144, "[{0}] Could not remove {1}. API error: {2}", this.bgf, aa.ToString(), ad.Message);
+                            this.B(4144, "[{0}] Could not remove {1}. API error: {2}", this.vhostName, aa.ToString(), ad.Message);
                             this.A(4145, "[{0}] Attempting to remove {1} via netsh/ip",
-                                this.bgf, aa.ToString());
+                                this.vhostName, aa.ToString());
                             this.A("Unbinding address (netsh): " + aa.ToString(),
                                 15, 300);
                             int ae = this.RunRemoveAddress(aa, ab.ToString());
 
                             if (ae != 0) {
-                            this.B(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.bgf, aa.ToString(), ae.ToString());
+                            this.B(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.vhostName, aa.ToString(), ae.ToString());
                             }
                         }
 
-                        this.A(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.bgf, aa.ToString(), ab);
+                        this.A(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.vhostName, aa.ToString(), ab);
                         w = true;
 
                     } else {
-                        this.A(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.bgf, aa.ToString());
+                        this.A(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.vhostName, aa.ToString());
                     }
 
                     this.v();
@@ -2518,7 +2518,7 @@ namespace VhostManagement {
 
                     if (ab < 0) {
                         this.A(new System.Exception("Address " + aa.ToString() +
-                            " is not bound for [" + this.bgf + "]"));
+                            " is not bound for [" + this.vhostName + "]"));
 
                         x = false;
                     }
@@ -2592,12 +2592,12 @@ namespace VhostManagement {
 
                             case NetworkInterface.DuplicateAddressState.Deprecated:
                                 this.B(4151, "[{0}] Address {1} lease expired",
-                                    this.bgf, ag);
+                                    this.vhostName, ag);
                                 aa.Remove(ag);
                                 break;
 
                             default:
-                            this.B(4152, "[{0}] Address {1} duplicate address state is {2}", this.bgf, ag, NetworkInterface.StateName(ae.State));
+                            this.B(4152, "[{0}] Address {1} duplicate address state is {2}", this.vhostName, ag, NetworkInterface.StateName(ae.State));
                                 break;
                         }
                     }
@@ -2612,7 +2612,7 @@ namespace VhostManagement {
                             ap.Add(ar);
 
                     this.B(4153, "[{0}] Address(es) unexpectedly unbound: {1}",
-                     this.bgf,
+                     this.vhostName,
                      string.Join(", ", ap));
 
                     return ap;
@@ -2625,14 +2625,14 @@ namespace VhostManagement {
 
                 if (--x == 0) {
                     if (Enumerable.Any(ab)) {
-                    this.B(4154, "[{0}] Duplicate address(es) detected: {1}", this.bgf, string.Join(", ", ab));
+                    this.B(4154, "[{0}] Duplicate address(es) detected: {1}", this.vhostName, string.Join(", ", ab));
 
                         return ab;
                     }
 
                     this.B(4155, "[{0}] Duplicate address detection" +
                         " exceeded retry limit, skipping",
-                        this.bgf);
+                        this.vhostName);
 
                     return new List<IPAddress>(y);
                 }
