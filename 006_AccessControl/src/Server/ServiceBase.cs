@@ -118,23 +118,21 @@ namespace Server
         protected string m_activeNode_;
         protected bool b_commandOnly_;
 
-        public int k() => statusCode;
-        protected int errCode() => statusCode;
         public int GetStatus() => statusCode;
+        protected int errCode() => statusCode;
 
-        public void C(string vhost) => vhostName = vhost;
+        public void SetVhostName(string vhost) => vhostName = vhost;
         protected void setSequence(string vhost) => vhostName = vhost;
-        protected void SetVhostName(string vhost) => vhostName = vhost;
 
         /// <summary>Sets the status text (stop-node's status argument).</summary>
-        protected void c(string status) => statusText = status;
+        protected void SetStatusText(string status) => statusText = status;
 
         public virtual string GetName() => m_name_;
         public virtual void SetName(string name) => m_name_ = name;
         protected void SetServiceName(string name) => SetName(name);
 
         /// <summary>This node's name as the vhost's &lt;node&gt; elements hold it.</summary>
-        public string N() => HostUtilities.LocalNodeName();
+        public string LocalNodeName() => HostUtilities.LocalNodeName();
 
         #endregion
 
@@ -291,7 +289,7 @@ namespace Server
         /// <summary>Takes the vhost's element: this node's role in it, and the vhost's own settings.</summary>
         protected void B(XmlElement vhost)
         {
-            string local = N();
+            string local = LocalNodeName();
             var active = vhost.SelectNodes("nodes/node").OfType<XmlElement>()
                 .FirstOrDefault(n => n.GetAttribute("status") is "Active" or "Frozen");
             m_activeNode_ = active?.GetAttribute("name");
@@ -448,13 +446,13 @@ namespace Server
             A(args, 2);
             if (string.IsNullOrEmpty(args[1]))
                 throw new ResourceException(1, "Invalid parameters: a {0} name expected", kind.Element);
-            C(args[0]);
+            SetVhostName(args[0]);
             SetName(args[1]);
             var rest = args.Skip(2).ToList();
             LoadArguments(rest, new List<byte[]>());
             LoadParameters(rest, new List<byte[]>());
             Add();
-            a(k(), new[] { string.Format("Add {0} completed with status {1}", kind.Element, k()) });
+            a(GetStatus(), new[] { string.Format("Add {0} completed with status {1}", kind.Element, GetStatus()) });
         }
 
         /// <summary>start-/stop-/remove-&lt;service type&gt;: VHOST NAME loads the application from its vhost (remove: takes it out)
@@ -462,12 +460,12 @@ namespace Server
         protected void RunCommand(IList<string> args, EditAction action, Action step, string name)
         {
             A(args, 2);
-            C(args[0]);
+            SetVhostName(args[0]);
             SetName(args[1]);
             editConfig(action, LoadFromXml, action == EditAction.Remove);
             if (!isPassive)
                 step();
-            a(k(), new[] { string.Format("{0} completed with status {1}", name, k()) });
+            a(GetStatus(), new[] { string.Format("{0} completed with status {1}", name, GetStatus()) });
         }
 
         protected virtual void LoadArguments(IList<string> args, IList<byte[]> data)

@@ -111,7 +111,7 @@ namespace VhostManagement {
         [CommandAttribute("add-vhost")]
         internal void HandleAddVhost(IList<string> w) {
             this.A(w, 3);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
             this.Vips = w[1];
             this.Nodes = w[2];
 
@@ -126,8 +126,8 @@ namespace VhostManagement {
                 this.IlbPorts = w[5];
 
             this.ExecuteAddVhost();
-            this.a(this.k(), new string[] {
-                string.Format("AddVhost completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("AddVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteAddVhost() {
@@ -253,11 +253,11 @@ namespace VhostManagement {
         [CommandAttribute("remove-vhost")]
         internal void HandleRemoveVhost(IList<string> w) {
             this.A(w, 1);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             this.ExecuteRemoveVhost();
-            this.a(this.k(), new string[] {
-                string.Format("RemoveVhost completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("RemoveVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteRemoveVhost() {
@@ -303,13 +303,13 @@ namespace VhostManagement {
         [CommandAttribute("update-vhost")]
         internal void HandleUpdateVhost(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             this.Nodes = w[1];
 
             this.ExecuteUpdateVhost();
-            this.a(this.k(), new string[] {
-                string.Format("UpdateVhost completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("UpdateVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUpdateVhost() {
@@ -395,12 +395,12 @@ namespace VhostManagement {
         [CommandAttribute("update-vhost-vips")]
         internal void HandleUpdateVhostVips(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
             this.Vips = w[1];
 
             this.ExecuteUpdateVhostVips();
-            this.a(this.k(), new string[] {
-                string.Format("UpdateVhostVips completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("UpdateVhostVips completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUpdateVhostVips() {
@@ -489,12 +489,12 @@ namespace VhostManagement {
             if (!int.TryParse(w[1], out x))
                 throw new ResourceException("Invalid priority");
 
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
             this.Priority = x;
 
             this.ExecuteSetVhostPriority();
-            this.a(this.k(), new string[] {
-                string.Format("DxHostWorker completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteSetVhostPriority() {
@@ -544,12 +544,12 @@ namespace VhostManagement {
         [CommandAttribute("set-failback")]
         internal void HandleSetFailback(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             this.AutoFailback = ObtaLio.Common.ParseBoolean(w[1]);
             this.ExecuteSetFailback();
-            this.a(this.k(), new string[] {
-                string.Format("DxHostWorker completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteSetFailback() {
@@ -606,12 +606,12 @@ namespace VhostManagement {
         [CommandAttribute("set-vhost-ilbports")]
         internal void HandleSetVhostIlbports(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             this.IlbPorts = w[1];
             this.ExecuteSetVhostIlbports();
-            this.a(this.k(), new string[] {
-                string.Format("DxHostWorker completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteSetVhostIlbports() {
@@ -686,12 +686,12 @@ namespace VhostManagement {
         [CommandAttribute("add-node")]
         internal void HandleAddNode(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
             this.Nodes = w[1];
 
             this.ExecuteAddNode();
-            this.a(this.k(), new string[] {
-                string.Format("AddNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("AddNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteAddNode() {
@@ -843,12 +843,12 @@ namespace VhostManagement {
         [CommandAttribute("remove-node")]
         internal void HandleRemoveNode(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
             this.Nodes = w[1];
 
             this.ExecuteRemoveNode();
-            this.a(this.k(), new string[] {
-                string.Format("RemoveNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("RemoveNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteRemoveNode() {
@@ -979,12 +979,12 @@ namespace VhostManagement {
         [CommandAttribute("start-node")]
         internal void HandleStartNode(IList<string> w) {
             this.A(w, 2);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
             this.NodeName = w[1];
 
             this.ExecuteStartNode();
-            this.a(this.k(), new string[] {
-                string.Format("StartNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("StartNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteStartNode() {
@@ -1157,14 +1157,14 @@ namespace VhostManagement {
         [CommandAttribute("stop-node")]
         internal void HandleStopNode(IList<string> w) {
             this.A(w, 1);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             if (w.Count > 2)
-                this.c(w[2]);
+                this.SetStatusText(w[2]);
 
             this.ExecuteStopNode();
-            this.a(this.k(), new string[] {
-                string.Format("StopNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("StopNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteStopNode() {
@@ -1356,8 +1356,8 @@ namespace VhostManagement {
             this.Vips = w[0];
 
             this.ExecuteAddIp();
-            this.a(this.k(), new string[] {
-                string.Format("AddIP completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("AddIP completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteAddIp() {
@@ -1387,8 +1387,8 @@ namespace VhostManagement {
             this.Vips = w[0];
 
             this.ExecuteRemoveIp();
-            this.a(this.k(), new string[] {
-                string.Format("RemoveIP completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("RemoveIP completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteRemoveIp() {
@@ -1418,8 +1418,8 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteEnableNode();
-            this.a(this.k(), new string[] {
-                string.Format("EnableNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("EnableNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteEnableNode() {
@@ -1537,8 +1537,8 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteDisableNode();
-            this.a(this.k(), new string[] {
-                string.Format("DisableNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("DisableNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteDisableNode() {
@@ -1654,8 +1654,8 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteFreezeNode();
-            this.a(this.k(), new string[] {
-                string.Format("FreezeNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("FreezeNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteFreezeNode() {
@@ -1733,8 +1733,8 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteUnfreezeNode();
-            this.a(this.k(), new string[] {
-                string.Format("UnfreezeNode completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("UnfreezeNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUnfreezeNode() {
@@ -1808,11 +1808,11 @@ namespace VhostManagement {
         [CommandAttribute("freeze-vhost")]
         internal void HandleFreezeVhost(IList<string> w) {
             this.A(w, 1);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             this.ExecuteFreezeVhost();
-            this.a(this.k(), new string[] {
-                string.Format("FreezeVhost completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("FreezeVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteFreezeVhost() {
@@ -1864,7 +1864,7 @@ namespace VhostManagement {
 
                     this.nodeName = ac.GetAttribute("name");
 
-                    if (this.nodeName.Equals(this.N(),
+                    if (this.nodeName.Equals(this.LocalNodeName(),
                         StringComparison.OrdinalIgnoreCase)) {
                         targetIsSelf = true;
                     }
@@ -1897,11 +1897,11 @@ namespace VhostManagement {
         [CommandAttribute("unfreeze-vhost")]
         internal void HandleUnfreezeVhost(IList<string> w) {
             this.A(w, 1);
-            this.C(w[0]);
+            this.SetVhostName(w[0]);
 
             this.ExecuteUnfreezeVhost();
-            this.a(this.k(), new string[] {
-                string.Format("UnfreezeVhost completed with status {0}", this.k()) });
+            this.a(this.GetStatus(), new string[] {
+                string.Format("UnfreezeVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUnfreezeVhost() {
@@ -1955,7 +1955,7 @@ namespace VhostManagement {
 
                     this.nodeName = ag.GetAttribute("name");
 
-                    if (this.nodeName.Equals(this.N(),
+                    if (this.nodeName.Equals(this.LocalNodeName(),
                         StringComparison.OrdinalIgnoreCase)) {
                         targetIsSelf = true;
                     }
