@@ -139,11 +139,11 @@ namespace Server
         #region Replies and log
 
         /// <summary>Adds to the final status reply of the command (an application's, to its vhost worker's); a nonzero code makes it a failure.</summary>
-        public void a(int code, string[] text)
+        public void AddReply(int code, string[] text)
         {
             if (parent != null)
             {
-                parent.a(code, text);
+                parent.AddReply(code, text);
                 return;
             }
             if (code != 0 && replyStatus == 0)
@@ -151,8 +151,8 @@ namespace Server
             replyText.AddRange(text);
         }
 
-        protected void logEx(int code, string[] text) => a(code, text);
-        protected void IncVersion(int code, string text) => a(code, new[] { text });
+        protected void logEx(int code, string[] text) => AddReply(code, text);
+        protected void IncVersion(int code, string text) => AddReply(code, new[] { text });
 
         /// <summary>The final status reply: its code and text.</summary>
         public (int Status, string[] Text) Reply => (replyStatus != 0 ? replyStatus : statusCode, replyText.ToArray());
@@ -161,37 +161,37 @@ namespace Server
 
         private static string Format(string format, object[] args) => args == null || args.Length == 0 ? format : string.Format(format, args);
 
-        protected void A(int code, string format, params object[] args) => Write("Info", Format(format, args));
-        protected void B(int code, string format, params object[] args) => Write("Warning", Format(format, args));
-        protected void a(int code, string format, params object[] args) => Write("Debug", Format(format, args));
-        protected void writeDebugEx(int code, string format, object[] args) => a(code, format, args);
-        protected void LogVL(int code, string format, params object[] args) => a(code, format, args);
-        protected void LogFormat(string format, params object[] args) => a(0, format, args);
+        protected void LogInfo(int code, string format, params object[] args) => Write("Info", Format(format, args));
+        protected void LogWarning(int code, string format, params object[] args) => Write("Warning", Format(format, args));
+        protected void LogDebug(int code, string format, params object[] args) => Write("Debug", Format(format, args));
+        protected void writeDebugEx(int code, string format, object[] args) => LogDebug(code, format, args);
+        protected void LogVL(int code, string format, params object[] args) => LogDebug(code, format, args);
+        protected void LogFormat(string format, params object[] args) => LogDebug(0, format, args);
 
-        protected void d(string text) => Write("Info", text);
-        protected void logInfo(string text) => d(text);
-        protected void Log2(string text) => d(text);
+        protected void LogInfo(string text) => Write("Info", text);
+        protected void logInfo(string text) => LogInfo(text);
+        protected void Log2(string text) => LogInfo(text);
 
-        protected void A(Exception ex) => Write("Error", ex.Message);
-        protected void setError(Exception ex) => A(ex);
-        protected void Log(Exception ex) => A(ex);
+        protected void LogException(Exception ex) => Write("Error", ex.Message);
+        protected void setError(Exception ex) => LogException(ex);
+        protected void Log(Exception ex) => LogException(ex);
 
         /// <summary>A progress line: the step and how long it may take.</summary>
-        protected void A(string step, int seconds, int maxSeconds)
+        protected void LogProgress(string step, int seconds, int maxSeconds)
         {
             if (verbose > 0)
                 Write("Debug", step);
         }
 
-        protected void setStatusListener(string step, int seconds, int maxSeconds) => A(step, seconds, maxSeconds);
-        protected void LogV(string step, int seconds, int maxSeconds) => A(step, seconds, maxSeconds);
+        protected void setStatusListener(string step, int seconds, int maxSeconds) => LogProgress(step, seconds, maxSeconds);
+        protected void LogV(string step, int seconds, int maxSeconds) => LogProgress(step, seconds, maxSeconds);
 
         /// <summary>Begins and ends the verbose progress of a step.</summary>
-        protected void a(string name) => verbose++;
-        protected void v() => verbose = Math.Max(0, verbose - 1);
+        protected void BeginVerbose(string name) => verbose++;
+        protected void EndVerbose() => verbose = Math.Max(0, verbose - 1);
         protected void writeDebug(bool on) => verbose++;
         protected void enableVerbose(bool on) => verbose++;
-        protected void disableVerbose() => v();
+        protected void disableVerbose() => EndVerbose();
 
         protected void RequireArguments(IList<string> args, int count) => A(args, count);
         protected void checkParameters(IList<string> args, int count) => A(args, count);
@@ -247,14 +247,14 @@ namespace Server
         {
             lock (Monitored)
                 Monitored.Add(MonitorName(name));
-            a(0, "Health monitor started for {0}", MonitorName(name));
+            LogDebug(0, "Health monitor started for {0}", MonitorName(name));
         }
 
         protected void h(string name)
         {
             lock (Monitored)
                 Monitored.Remove(MonitorName(name));
-            a(0, "Health monitor stopped for {0}", MonitorName(name));
+            LogDebug(0, "Health monitor stopped for {0}", MonitorName(name));
         }
 
         protected void startMonitor(string name) => H(name);
@@ -330,7 +330,7 @@ namespace Server
         {
             file.Save(doc);
             if (notify || notifyArgs != null)
-                a(0, "Configuration changed{0}", notifyArgs == null ? "" : ": " + string.Join(",", notifyArgs));
+                LogDebug(0, "Configuration changed{0}", notifyArgs == null ? "" : ": " + string.Join(",", notifyArgs));
         }
 
         /// <summary>Edits this application's element of its vhost under the file lock (Add makes it, Remove takes it out after the callback).</summary>
@@ -426,11 +426,11 @@ namespace Server
                     }
                     catch (TargetInvocationException ex)
                     {
-                        worker.a(1, new[] { ex.InnerException.Message });
+                        worker.AddReply(1, new[] { ex.InnerException.Message });
                     }
                     catch (Exception ex)
                     {
-                        worker.a(1, new[] { ex.Message });
+                        worker.AddReply(1, new[] { ex.Message });
                     }
                     reply = worker.Reply;
                     return true;
@@ -452,7 +452,7 @@ namespace Server
             LoadArguments(rest, new List<byte[]>());
             LoadParameters(rest, new List<byte[]>());
             Add();
-            a(GetStatus(), new[] { string.Format("Add {0} completed with status {1}", kind.Element, GetStatus()) });
+            AddReply(GetStatus(), new[] { string.Format("Add {0} completed with status {1}", kind.Element, GetStatus()) });
         }
 
         /// <summary>start-/stop-/remove-&lt;service type&gt;: VHOST NAME loads the application from its vhost (remove: takes it out)
@@ -465,7 +465,7 @@ namespace Server
             editConfig(action, LoadFromXml, action == EditAction.Remove);
             if (!isPassive)
                 step();
-            a(GetStatus(), new[] { string.Format("{0} completed with status {1}", name, GetStatus()) });
+            AddReply(GetStatus(), new[] { string.Format("{0} completed with status {1}", name, GetStatus()) });
         }
 
         protected virtual void LoadArguments(IList<string> args, IList<byte[]> data)
@@ -625,13 +625,13 @@ namespace Server
         #region Processes and ports
 
         protected int ExecuteProcess(string exe, string args, int timeoutMs, object state) =>
-            HostUtilities.RunExternal(exe, args, timeoutMs, line => a(0, "{0}", line), line => a(0, "{0}", line), state, null);
+            HostUtilities.RunExternal(exe, args, timeoutMs, line => LogDebug(0, "{0}", line), line => LogDebug(0, "{0}", line), state, null);
 
         protected int RunProcess(string exe, string args, int timeoutMs, object state) => ExecuteProcess(exe, args, timeoutMs, state);
 
         /// <summary>Opens or closes a port in the firewall (firewalld, absent here: logged).</summary>
         protected void MapPort(bool add, int port, string name) =>
-            a(0, "{0} port {1} for {2}: no firewall to configure", add ? "Open" : "Close", port, name);
+            LogDebug(0, "{0} port {1} for {2}: no firewall to configure", add ? "Open" : "Close", port, name);
 
         #endregion
 

@@ -126,14 +126,14 @@ namespace VhostManagement {
                 this.IlbPorts = w[5];
 
             this.ExecuteAddVhost();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("AddVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteAddVhost() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4101, "[{0}] Starting add-vhost", this.vhostName);
+            this.LogInfo(4101, "[{0}] Starting add-vhost", this.vhostName);
 
             try {
                 string[] w = this.SplitNames(this.nodes);
@@ -162,7 +162,7 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle ak = new ObtaLio.XmlConfigWriterHandle(this.configPath, true, 30000)) {
                     if (ak.IsEmpty) {
@@ -236,16 +236,16 @@ namespace VhostManagement {
                     this.A(ak, al, true);
                 }
 
-                this.A(4102,
+                this.LogInfo(4102,
                     "[{0}] Add vhost complete", this.vhostName);
 
             } catch (System.Exception bi) {
-                this.A(bi);
+                this.LogException(bi);
                 this.statusCode = 1;
-                this.a(1, new string[] { bi.Message });
+                this.AddReply(1, new string[] { bi.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -256,17 +256,17 @@ namespace VhostManagement {
             this.SetVhostName(w[0]);
 
             this.ExecuteRemoveVhost();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("RemoveVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteRemoveVhost() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4103, "[{0}] Starting remove-vhost", this.vhostName);
+            this.LogInfo(4103, "[{0}] Starting remove-vhost", this.vhostName);
 
             try {
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument x = new XmlDocument();
@@ -286,16 +286,16 @@ namespace VhostManagement {
                     this.A(w, x, true);
                 }
 
-                this.A(4104,
+                this.LogInfo(4104,
                     "[{0}] Remove vhost complete", this.vhostName);
 
             } catch (System.Exception ad) {
-                this.A(ad);
+                this.LogException(ad);
                 this.statusCode = 1;
-                this.a(1, new string[] { ad.Message });
+                this.AddReply(1, new string[] { ad.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -308,19 +308,19 @@ namespace VhostManagement {
             this.Nodes = w[1];
 
             this.ExecuteUpdateVhost();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("UpdateVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUpdateVhost() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4105, "[{0}] Starting update-vhost", this.vhostName);
+            this.LogInfo(4105, "[{0}] Starting update-vhost", this.vhostName);
 
             try {
                 string[] w = this.SplitNames(this.nodes);
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle x = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument y = new XmlDocument();
@@ -372,7 +372,7 @@ namespace VhostManagement {
 
                         this.A(x, y, true);
 
-                        this.A(4106,
+                        this.LogInfo(4106,
                             "[{0}] Update vhost complete", this.vhostName);
 
                     } else {
@@ -382,12 +382,12 @@ namespace VhostManagement {
                 }
 
             } catch (System.Exception ap) {
-                this.A(ap);
+                this.LogException(ap);
                 this.statusCode = 1;
-                this.a(1, new string[] { ap.Message });
+                this.AddReply(1, new string[] { ap.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -399,14 +399,14 @@ namespace VhostManagement {
             this.Vips = w[1];
 
             this.ExecuteUpdateVhostVips();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("UpdateVhostVips completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUpdateVhostVips() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4149, "[{0}] Starting update-vhost-vips", this.vhostName);
+            this.LogInfo(4149, "[{0}] Starting update-vhost-vips", this.vhostName);
 
             try {
                 List<VirtualAddress> w = new List<VirtualAddress>();
@@ -421,7 +421,7 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument ac = new XmlDocument();
@@ -466,16 +466,16 @@ namespace VhostManagement {
 
                     this.A(ab, ac, true);
 
-                    this.A(4150, "[{0}] Update vhost VIPs complete", this.vhostName);
+                    this.LogInfo(4150, "[{0}] Update vhost VIPs complete", this.vhostName);
                 }
 
             } catch (System.Exception ar) {
-                this.A(ar);
+                this.LogException(ar);
                 this.statusCode = 1;
-                this.a(1, new string[] { ar.Message });
+                this.AddReply(1, new string[] { ar.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -493,18 +493,18 @@ namespace VhostManagement {
             this.Priority = x;
 
             this.ExecuteSetVhostPriority();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteSetVhostPriority() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4107, "[{0}] Starting set-vhost-priority",
+            this.LogInfo(4107, "[{0}] Starting set-vhost-priority",
                 this.vhostName);
 
             try {
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument x = new XmlDocument();
@@ -528,15 +528,15 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A(4106,
+                this.LogInfo(4106,
                     "[{0}] Failover priority is updated", this.vhostName);
 
             } catch (System.Exception ac) {
-                this.A(ac);
-                this.a(1, new string[] { ac.Message });
+                this.LogException(ac);
+                this.AddReply(1, new string[] { ac.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -548,18 +548,18 @@ namespace VhostManagement {
 
             this.AutoFailback = ObtaLio.Common.ParseBoolean(w[1]);
             this.ExecuteSetFailback();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteSetFailback() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4109, "[{0}] Starting set-failback",
+            this.LogInfo(4109, "[{0}] Starting set-failback",
                 this.vhostName);
 
             try {
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument x = new XmlDocument();
@@ -590,15 +590,15 @@ namespace VhostManagement {
                     this.A(w, x, true);
                 }
 
-                this.A(4110,
+                this.LogInfo(4110,
                     "[{0}] Autofailback policy is updated", this.vhostName);
 
             } catch (System.Exception ag) {
-                this.A(ag);
-                this.a(1, new string[] { ag.Message });
+                this.LogException(ag);
+                this.AddReply(1, new string[] { ag.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -610,18 +610,18 @@ namespace VhostManagement {
 
             this.IlbPorts = w[1];
             this.ExecuteSetVhostIlbports();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteSetVhostIlbports() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4109, "[{0}] Starting set-vhost-ilbports",
+            this.LogInfo(4109, "[{0}] Starting set-vhost-ilbports",
                 this.vhostName);
 
             try {
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     bool x = false;
@@ -670,15 +670,15 @@ namespace VhostManagement {
                         this.A(w, y, true);
                 }
 
-                this.A(4110,
+                this.LogInfo(4110,
                     "[{0}] ilbport is updated", this.vhostName);
 
             } catch (System.Exception ak) {
-                this.A(ak);
-                this.a(1, new string[] { ak.Message });
+                this.LogException(ak);
+                this.AddReply(1, new string[] { ak.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -690,14 +690,14 @@ namespace VhostManagement {
             this.Nodes = w[1];
 
             this.ExecuteAddNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("AddNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteAddNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4111,
+            this.LogInfo(4111,
                 "[{0}] Starting add-node: {1}",
                 this.vhostName, this.nodes);
 
@@ -718,7 +718,7 @@ namespace VhostManagement {
 
                 XmlDocument z = new XmlDocument();
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle ao = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     ao.Load(z);
@@ -777,7 +777,7 @@ namespace VhostManagement {
 
                         if (bd != null) {
                             if (!aj) {
-                                this.a(4112, "[{0}] Failover target {1} already exists.  Add-node is ignored",
+                                this.LogDebug(4112, "[{0}] Failover target {1} already exists.  Add-node is ignored",
                                 this.vhostName,
                                 bc);
 
@@ -807,7 +807,7 @@ namespace VhostManagement {
                     this.A(ao, z, true);
                 }
 
-                this.v();
+                this.EndVerbose();
 
                 if (am != null) {
                     foreach (ServiceBase bk in am.Workers) {
@@ -823,16 +823,16 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A(4113, "[{0}] Adding of failover target(s) {1} complete",
+                this.LogInfo(4113, "[{0}] Adding of failover target(s) {1} complete",
                     this.vhostName,
                     this.nodes);
 
             } catch (System.Exception bm) {
-                this.A(bm);
-                this.a(1, new string[] { bm.Message });
+                this.LogException(bm);
+                this.AddReply(1, new string[] { bm.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
 
                 if (am != null)
@@ -847,14 +847,14 @@ namespace VhostManagement {
             this.Nodes = w[1];
 
             this.ExecuteRemoveNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("RemoveNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteRemoveNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4114,
+            this.LogInfo(4114,
                 "[{0}] Starting remove-node: {1}",
                 this.vhostName, this.nodes);
 
@@ -877,7 +877,7 @@ namespace VhostManagement {
 
                 XmlElement z = null;
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle ae = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument af = new XmlDocument();
@@ -959,16 +959,16 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A(4115, "[{0}] Removal of failover target(s) {1} complete",
+                this.LogInfo(4115, "[{0}] Removal of failover target(s) {1} complete",
                     this.vhostName,
                     this.nodes);
 
             } catch (System.Exception bb) {
-                this.A(bb);
-                this.a(1, new string[] { bb.Message });
+                this.LogException(bb);
+                this.AddReply(1, new string[] { bb.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
 
                 if (w != null)
@@ -983,15 +983,15 @@ namespace VhostManagement {
             this.NodeName = w[1];
 
             this.ExecuteStartNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("StartNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteStartNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
             bool w = false;
-            this.A(4116,
+            this.LogInfo(4116,
                 "[{0}] Starting start-node {1}",
                 this.vhostName, this.nodeName);
 
@@ -1004,7 +1004,7 @@ namespace VhostManagement {
                 XmlDocument y = new XmlDocument();
                 XmlNode z = null;
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     ab.Load(y);
@@ -1041,7 +1041,7 @@ namespace VhostManagement {
                             Attributes["name"].InnerText;
 
                         if (aj != this.nodeName) {
-                            this.B(4117, "[{0}] previous active failover target found: {1}",
+                            this.LogWarning(4117, "[{0}] previous active failover target found: {1}",
                                 this.vhostName,
                                 aj);
                         }
@@ -1116,7 +1116,7 @@ namespace VhostManagement {
                                 bb.G();
 
                             } catch (System.Exception bc) {
-                                this.A(bc);
+                                this.LogException(bc);
 
                             } finally {
                                 bb.Dispose();
@@ -1126,22 +1126,22 @@ namespace VhostManagement {
 
                     this.s();
 
-                    this.d("Task: " + this.vhostName + " is started.");
+                    this.LogInfo("Task: " + this.vhostName + " is started.");
 
                 } else {
                     this.h((string)null);
                     this.UnbindAddresses();
                 }
 
-                this.A(4118, "[{0}] Vhost is started", this.vhostName);
+                this.LogInfo(4118, "[{0}] Vhost is started", this.vhostName);
 
             } catch (System.Exception bd) {
-                this.A(bd);
+                this.LogException(bd);
                 this.statusCode = 1;
-                this.a(1, new string[] { bd.Message });
+                this.AddReply(1, new string[] { bd.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
 
                 if (x != null) {
@@ -1163,14 +1163,14 @@ namespace VhostManagement {
                 this.SetStatusText(w[2]);
 
             this.ExecuteStopNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("StopNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteStopNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4119,
+            this.LogInfo(4119,
                 "[{0}] Starting stop-node",
                 this.vhostName);
 
@@ -1185,7 +1185,7 @@ namespace VhostManagement {
                 XmlElement y = null;
                 Dictionary<string, string> z = new Dictionary<string, string>();
 
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     ab.Load(x);
@@ -1299,7 +1299,7 @@ namespace VhostManagement {
                                 bg.A(this.statusText);
 
                             } catch (System.Exception bh) {
-                                this.A(bh);
+                                this.LogException(bh);
 
                             } finally {
                                 bg.Dispose();
@@ -1312,11 +1312,11 @@ namespace VhostManagement {
                     bool bc = this.UnbindAddresses();
 
                     if (y != null && this.isActive) {
-                        this.d("Task: " + this.vhostName + " is stopped.");
+                        this.LogInfo("Task: " + this.vhostName + " is stopped.");
                     }
 
                     if (bc) {
-                        this.v();
+                        this.EndVerbose();
                         Thread.Sleep((int)(this.stopNodeDelay * 1000));
                     }
 
@@ -1330,19 +1330,19 @@ namespace VhostManagement {
                     }
                 }
 
-                this.v();
-                this.A(4120, "[{0}] Vhost stopped", this.vhostName);
+                this.EndVerbose();
+                this.LogInfo(4120, "[{0}] Vhost stopped", this.vhostName);
 
             } catch (System.Exception bn) {
-                this.A(bn);
+                this.LogException(bn);
                 this.statusCode = 1;
-                this.a(1, new string[] { bn.Message });
+                this.AddReply(1, new string[] { bn.Message });
 
             } finally {
-                this.A("Flushing ARP cache", 15, 300);
+                this.LogProgress("Flushing ARP cache", 15, 300);
                 this.FlushArpCache();
 
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
 
                 if (w != null)
@@ -1356,13 +1356,13 @@ namespace VhostManagement {
             this.Vips = w[0];
 
             this.ExecuteAddIp();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("AddIP completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteAddIp() {
             this.isComplete = false;
-            this.A(4121,
+            this.LogInfo(4121,
                 "Starting add-ip: {0}",
                 this.Vips);
 
@@ -1377,7 +1377,7 @@ namespace VhostManagement {
             }
 
             this.BindAddresses(false);
-            this.v();
+            this.EndVerbose();
             this.isComplete = true;
         }
 
@@ -1387,13 +1387,13 @@ namespace VhostManagement {
             this.Vips = w[0];
 
             this.ExecuteRemoveIp();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("RemoveIP completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteRemoveIp() {
             this.isComplete = false;
-            this.A(4122,
+            this.LogInfo(4122,
                 "Starting remove-ip: {0}",
                 this.Vips);
 
@@ -1408,7 +1408,7 @@ namespace VhostManagement {
             }
 
             this.UnbindAddresses();
-            this.v();
+            this.EndVerbose();
             this.isComplete = true;
         }
 
@@ -1418,14 +1418,14 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteEnableNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("EnableNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteEnableNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4123,
+            this.LogInfo(4123,
                 "Starting enable-node: {0}",
                 this.nodeName);
 
@@ -1436,7 +1436,7 @@ namespace VhostManagement {
 
             try {
                 if (File.Exists(this.configPath)) {
-                    this.A("Updating DxVhost file", 15, 300);
+                    this.LogProgress("Updating DxVhost file", 15, 300);
 
                     using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
@@ -1506,7 +1506,7 @@ namespace VhostManagement {
                             ao.C(x);
 
                         } catch (System.Exception ap) {
-                            this.A(ap);
+                            this.LogException(ap);
 
                         } finally {
                             ao.Dispose();
@@ -1514,15 +1514,15 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A(4124, "Node: {0} is enabled.",
+                this.LogInfo(4124, "Node: {0} is enabled.",
                     this.nodeName);
 
             } catch (System.Exception ar) {
-                this.A(ar);
-                this.a(1, new string[] { ar.Message });
+                this.LogException(ar);
+                this.AddReply(1, new string[] { ar.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
 
                 foreach (VhostScope @as in w)
                     @as.Dispose();
@@ -1537,13 +1537,13 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteDisableNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("DisableNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteDisableNode() {
             this.isComplete = false;
-            this.A(4125,
+            this.LogInfo(4125,
                 "Starting disable-node: {0}",
                 this.nodeName);
 
@@ -1554,7 +1554,7 @@ namespace VhostManagement {
 
             try {
                 if (File.Exists(this.configPath)) {
-                    this.A("Updating DxVhost file", 15, 300);
+                    this.LogProgress("Updating DxVhost file", 15, 300);
 
                     using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
@@ -1623,7 +1623,7 @@ namespace VhostManagement {
                             ao.c(x);
 
                         } catch (System.Exception ap) {
-                            this.A(ap);
+                            this.LogException(ap);
 
                         } finally {
                             ao.Dispose();
@@ -1631,15 +1631,15 @@ namespace VhostManagement {
                     }
                 }
 
-                this.A(4126,
+                this.LogInfo(4126,
                     "Node: {0} is disabled.", this.nodeName);
 
             } catch (System.Exception ar) {
-                this.A(ar);
-                this.a(1, new string[] { ar.Message });
+                this.LogException(ar);
+                this.AddReply(1, new string[] { ar.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
 
                 foreach (VhostScope @as in w)
                     @as.Dispose();
@@ -1654,14 +1654,14 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteFreezeNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("FreezeNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteFreezeNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4127,
+            this.LogInfo(4127,
                 "Starting freeze-node: {0}",
                 this.nodeName);
 
@@ -1672,7 +1672,7 @@ namespace VhostManagement {
 
             try {
                 if (File.Exists(this.configPath)) {
-                    this.A("Updating DxVhost file", 15, 300);
+                    this.LogProgress("Updating DxVhost file", 15, 300);
 
                     using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
@@ -1713,14 +1713,14 @@ namespace VhostManagement {
                         this.FreezeWorkers(an, targetIsSelf);
                 }
 
-                this.A(4128, "Node: {0} is frozen.", this.nodeName);
+                this.LogInfo(4128, "Node: {0} is frozen.", this.nodeName);
 
             } catch (System.Exception ao) {
-                this.A(ao);
-                this.a(1, new string[] { ao.Message });
+                this.LogException(ao);
+                this.AddReply(1, new string[] { ao.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
                 foreach (IDisposable aq in w)
                     aq.Dispose();
@@ -1733,14 +1733,14 @@ namespace VhostManagement {
             this.NodeName = w[0];
 
             this.ExecuteUnfreezeNode();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("UnfreezeNode completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUnfreezeNode() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4129,
+            this.LogInfo(4129,
                 "Starting unfreeze-node: {0}",
                 this.nodeName);
 
@@ -1751,7 +1751,7 @@ namespace VhostManagement {
 
             try {
                 if (File.Exists(this.configPath)) {
-                    this.A("Updating DxVhost file", 15, 300);
+                    this.LogProgress("Updating DxVhost file", 15, 300);
 
                     using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                         XmlDocument aa = new XmlDocument();
@@ -1792,15 +1792,15 @@ namespace VhostManagement {
                         this.UnfreezeWorkers(am, targetIsSelf);
                 }
 
-                this.A(4130, "Node: {0} is unfrozen.",
+                this.LogInfo(4130, "Node: {0} is unfrozen.",
                     this.nodeName);
 
             } catch (System.Exception an) {
-                this.A(an);
-                this.a(1, new string[] { an.Message });
+                this.LogException(an);
+                this.AddReply(1, new string[] { an.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
             }
         }
@@ -1811,14 +1811,14 @@ namespace VhostManagement {
             this.SetVhostName(w[0]);
 
             this.ExecuteFreezeVhost();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("FreezeVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteFreezeVhost() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4131,
+            this.LogInfo(4131,
                 "[{0}] Starting freeze-vhost",
                 this.vhostName);
 
@@ -1827,7 +1827,7 @@ namespace VhostManagement {
             bool targetIsSelf = false;
 
             try {
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle y = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument z = new XmlDocument();
@@ -1851,7 +1851,7 @@ namespace VhostManagement {
                         "nodes/node[@status = \"Frozen\"]");
 
                         if (ac != null) {
-                            this.a(4132, "[{0}] Vhost is already frozen",
+                            this.LogDebug(4132, "[{0}] Vhost is already frozen",
                                 this.vhostName);
                             return;
                         }
@@ -1878,15 +1878,15 @@ namespace VhostManagement {
                 if (w != null)
                     this.FreezeWorkers(w, targetIsSelf);
 
-                this.A(4133, "[{0}] Vhost freeze complete",
+                this.LogInfo(4133, "[{0}] Vhost freeze complete",
                     this.vhostName);
 
             } catch (System.Exception ai) {
-                this.A(ai);
-                this.a(1, new string[] { ai.Message });
+                this.LogException(ai);
+                this.AddReply(1, new string[] { ai.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
 
                 if (w != null)
@@ -1900,14 +1900,14 @@ namespace VhostManagement {
             this.SetVhostName(w[0]);
 
             this.ExecuteUnfreezeVhost();
-            this.a(this.GetStatus(), new string[] {
+            this.AddReply(this.GetStatus(), new string[] {
                 string.Format("UnfreezeVhost completed with status {0}", this.GetStatus()) });
         }
 
         public void ExecuteUnfreezeVhost() {
-            this.a(this.vhostName);
+            this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            this.A(4134,
+            this.LogInfo(4134,
                 "[{0}] Starting unfreeze-vhost",
                 this.vhostName);
 
@@ -1916,7 +1916,7 @@ namespace VhostManagement {
             bool targetIsSelf = false;
 
             try {
-                this.A("Updating DxVhost file", 15, 300);
+                this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     XmlDocument aa = new XmlDocument();
@@ -1970,15 +1970,15 @@ namespace VhostManagement {
                 if (w != null)
                     this.UnfreezeWorkers(w, targetIsSelf);
 
-                this.A(4136, "[{0}] Vhost unfreeze complete",
+                this.LogInfo(4136, "[{0}] Vhost unfreeze complete",
                     this.vhostName);
 
             } catch (System.Exception an) {
-                this.A(an);
-                this.a(1, new string[] { an.Message });
+                this.LogException(an);
+                this.AddReply(1, new string[] { an.Message });
 
             } finally {
-                this.v();
+                this.EndVerbose();
                 this.isComplete = true;
 
                 if (w != null)
@@ -2139,7 +2139,7 @@ namespace VhostManagement {
                     y.a(x);
 
                 } catch (System.Exception z) {
-                    this.A(z);
+                    this.LogException(z);
                 }
 
                 y.Dispose();
@@ -2171,7 +2171,7 @@ namespace VhostManagement {
                     y.B(x);
 
                 } catch (System.Exception z) {
-                    this.A(z);
+                    this.LogException(z);
                 }
 
                 y.Dispose();
@@ -2197,7 +2197,7 @@ namespace VhostManagement {
                     }
 
                     try {
-                        this.A("Finding NIC for address: " + ae.ToString(),
+                        this.LogProgress("Finding NIC for address: " + ae.ToString(),
                             15, 300);
                         int ag = HostUtilities.InterfaceIndex(ae, true);
 
@@ -2220,10 +2220,10 @@ namespace VhostManagement {
                         throw;
 
                     } catch (System.Exception ak) {
-                        this.A(ak);
+                        this.LogException(ak);
                     }
 
-                    this.v();
+                    this.EndVerbose();
                 }
 
                 if (ab.Count > 0) {
@@ -2252,18 +2252,18 @@ namespace VhostManagement {
                                     " skipping",
                                     au.ToString()));
 
-                            this.A("Unbinding address (API): " + au.ToString(),
+                            this.LogProgress("Unbinding address (API): " + au.ToString(),
                                 15, 300);
                             Logging.IpNetworkInterface.RemoveAddress(au, at);
 
                             aa.Add(new Tuple<VirtualAddress, int>(@as, at));
 
                         } catch (System.Exception ax) {
-                            this.A(ax);
+                            this.LogException(ax);
                         }
                     }
 
-                    this.v();
+                    this.EndVerbose();
                 }
 
                 if (aa.Count > 0) {
@@ -2331,7 +2331,7 @@ namespace VhostManagement {
                             ba.Add(bs);
 
                         if (bb.Count > 0)
-                            this.B(4154, "[{0}] Duplicate address(es) detected: {1}",
+                            this.LogWarning(4154, "[{0}] Duplicate address(es) detected: {1}",
                                 this.vhostName,
                                 string.Join(", ", bb));
                     }
@@ -2344,23 +2344,23 @@ namespace VhostManagement {
 
                         try {
                             try {
-                                this.A(4138, "[{0}] Attempting to bind {1} via API",
+                                this.LogInfo(4138, "[{0}] Attempting to bind {1} via API",
                                     this.vhostName, ca.ToString());
-                                this.A("Binding address (API): " + ca.ToString(),
+                                this.LogProgress("Binding address (API): " + ca.ToString(),
                                     15, 300);
                                 Logging.IpNetworkInterface.AddAddress(ca, cb, bz);
                             } catch (App.Caching.FatalException) {
                                 throw;
                             } catch (System.Exception cc) {
-                            this.B(4139, "[{0}] Could not bind {1}. API error: {2}", this.vhostName, ca.ToString(), cc.Message);
-                            this.A(4140, "[{0}] Attempting to bind {1} via netsh/ip",
+                            this.LogWarning(4139, "[{0}] Could not bind {1}. API error: {2}", this.vhostName, ca.ToString(), cc.Message);
+                            this.LogInfo(4140, "[{0}] Attempting to bind {1} via netsh/ip",
                                 this.vhostName, ca.ToString());
-                                this.A("Binding address (netsh): " + ca.ToString(),
+                                this.LogProgress("Binding address (netsh): " + ca.ToString(),
                                     15, 300);
                                 int cd = this.RunAddAddress(ca, cb, bz.ToString());
 
                                 if (cd != 0) {
-                                this.B(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString());
+                                this.LogWarning(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString());
                                     throw new System.Exception(
                                         string.Format("[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString()));
                                 }
@@ -2368,15 +2368,15 @@ namespace VhostManagement {
 
                             y.Add(bx);
                             z.Add(bx);
-                            this.A(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.vhostName, ca.ToString(), cb.ToString(), bz);
+                            this.LogInfo(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.vhostName, ca.ToString(), cb.ToString(), bz);
 
                         } catch (App.Caching.FatalException) {
                             throw;
                         } catch (System.Exception cf) {
-                            this.A(cf);
+                            this.LogException(cf);
                         }
 
-                        this.v();
+                        this.EndVerbose();
                     }
                 }
 
@@ -2401,14 +2401,14 @@ namespace VhostManagement {
                             IPAddress cq = cp.Item1.Address;
                             int cr = cp.Item2;
 
-                            this.A("Sending gratuitous ARP for address: " +
+                            this.LogProgress("Sending gratuitous ARP for address: " +
                                 cq.ToString(), 10, 15);
 
                             try {
                                 Logging.IpNetworkInterface.Announce(cq, cr);
 
                             } catch (System.Exception cs) {
-                                this.A(new System.Exception(
+                                this.LogException(new System.Exception(
                                     string.Format("Failed to send gratuitous" +
                                     " ARP for address {0}: {1}", cq,
                                     AccessControl.ExceptionText.Describe(cs)), cs));
@@ -2423,7 +2423,7 @@ namespace VhostManagement {
                 throw;
 
             } catch {
-                this.v();
+                this.EndVerbose();
 
                 if (w) {
                     foreach (Tuple<VirtualAddress, int> cv in z) {
@@ -2431,7 +2431,7 @@ namespace VhostManagement {
                             IPAddress cw = cv.Item1.Address;
                             int cx = cv.Item2;
 
-                            this.A("Unbinding address (API): " + cw.ToString(),
+                            this.LogProgress("Unbinding address (API): " + cw.ToString(),
                                 15, 300);
                             Logging.IpNetworkInterface.RemoveAddress(cw, cx);
 
@@ -2439,11 +2439,11 @@ namespace VhostManagement {
                             throw;
 
                         } catch (System.Exception cy) {
-                            this.A(cy);
+                            this.LogException(cy);
                         }
                     }
 
-                    this.v();
+                    this.EndVerbose();
                 }
 
                 throw;
@@ -2461,44 +2461,44 @@ namespace VhostManagement {
                 try {
                     IPAddress aa = y.Address;
 
-                    this.A("Finding NIC for address: " + aa.ToString(), 15,
+                    this.LogProgress("Finding NIC for address: " + aa.ToString(), 15,
                         300);
                     int ab = HostUtilities.InterfaceIndex(aa, true);
 
                     if (ab >= 0) {
                         try {
-                            this.A(4143, "[{0}] Attempting to remove {1} via API",
+                            this.LogInfo(4143, "[{0}] Attempting to remove {1} via API",
                             this.vhostName, aa.ToString());
-                            this.A("Unbinding address (API): " + aa.ToString(),
+                            this.LogProgress("Unbinding address (API): " + aa.ToString(),
                                 15, 300);
                             Logging.IpNetworkInterface.RemoveAddress(aa, ab);
                         } catch (App.Caching.FatalException) {
                             throw;
                         } catch (System.Exception ad) {
-                            this.B(4144, "[{0}] Could not remove {1}. API error: {2}", this.vhostName, aa.ToString(), ad.Message);
-                            this.A(4145, "[{0}] Attempting to remove {1} via netsh/ip",
+                            this.LogWarning(4144, "[{0}] Could not remove {1}. API error: {2}", this.vhostName, aa.ToString(), ad.Message);
+                            this.LogInfo(4145, "[{0}] Attempting to remove {1} via netsh/ip",
                                 this.vhostName, aa.ToString());
-                            this.A("Unbinding address (netsh): " + aa.ToString(),
+                            this.LogProgress("Unbinding address (netsh): " + aa.ToString(),
                                 15, 300);
                             int ae = this.RunRemoveAddress(aa, ab.ToString());
 
                             if (ae != 0) {
-                            this.B(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.vhostName, aa.ToString(), ae.ToString());
+                            this.LogWarning(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.vhostName, aa.ToString(), ae.ToString());
                             }
                         }
 
-                        this.A(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.vhostName, aa.ToString(), ab);
+                        this.LogInfo(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.vhostName, aa.ToString(), ab);
                         w = true;
 
                     } else {
-                        this.A(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.vhostName, aa.ToString());
+                        this.LogInfo(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.vhostName, aa.ToString());
                     }
 
-                    this.v();
+                    this.EndVerbose();
                 } catch (App.Caching.FatalException) {
                     throw;
                 } catch (System.Exception ag) {
-                    this.A(ag);
+                    this.LogException(ag);
                 }
             }
 
@@ -2512,12 +2512,12 @@ namespace VhostManagement {
                 foreach (VirtualAddress z in w) {
                     IPAddress aa = z.Address;
 
-                    this.A("Finding NIC for address: " + aa.ToString(), 15,
+                    this.LogProgress("Finding NIC for address: " + aa.ToString(), 15,
                         300);
                     int ab = HostUtilities.InterfaceIndex(aa, true);
 
                     if (ab < 0) {
-                        this.A(new System.Exception("Address " + aa.ToString() +
+                        this.LogException(new System.Exception("Address " + aa.ToString() +
                             " is not bound for [" + this.vhostName + "]"));
 
                         x = false;
@@ -2528,7 +2528,7 @@ namespace VhostManagement {
                 throw;
 
             } catch (System.Exception ad) {
-                this.A(ad);
+                this.LogException(ad);
                 x = false;
             }
 
@@ -2536,7 +2536,7 @@ namespace VhostManagement {
         }
 
         private void LogError(System.Exception w) {
-            this.A(w);
+            this.LogException(w);
         }
 
         private void InitializeConfigFile(ObtaLio.XmlConfigWriterHandle w) {
@@ -2561,7 +2561,7 @@ namespace VhostManagement {
             int ac = 0;
 
             while (true) {
-                this.A("Checking for duplicate addresses", 15, 300);
+                this.LogProgress("Checking for duplicate addresses", 15, 300);
 
                 aa.Clear();
                 ab.Clear();
@@ -2591,13 +2591,13 @@ namespace VhostManagement {
                                 break;
 
                             case NetworkInterface.DuplicateAddressState.Deprecated:
-                                this.B(4151, "[{0}] Address {1} lease expired",
+                                this.LogWarning(4151, "[{0}] Address {1} lease expired",
                                     this.vhostName, ag);
                                 aa.Remove(ag);
                                 break;
 
                             default:
-                            this.B(4152, "[{0}] Address {1} duplicate address state is {2}", this.vhostName, ag, NetworkInterface.StateName(ae.State));
+                            this.LogWarning(4152, "[{0}] Address {1} duplicate address state is {2}", this.vhostName, ag, NetworkInterface.StateName(ae.State));
                                 break;
                         }
                     }
@@ -2611,7 +2611,7 @@ namespace VhostManagement {
                         if (!aa.Contains(ar))
                             ap.Add(ar);
 
-                    this.B(4153, "[{0}] Address(es) unexpectedly unbound: {1}",
+                    this.LogWarning(4153, "[{0}] Address(es) unexpectedly unbound: {1}",
                      this.vhostName,
                      string.Join(", ", ap));
 
@@ -2625,19 +2625,19 @@ namespace VhostManagement {
 
                 if (--x == 0) {
                     if (Enumerable.Any(ab)) {
-                    this.B(4154, "[{0}] Duplicate address(es) detected: {1}", this.vhostName, string.Join(", ", ab));
+                    this.LogWarning(4154, "[{0}] Duplicate address(es) detected: {1}", this.vhostName, string.Join(", ", ab));
 
                         return ab;
                     }
 
-                    this.B(4155, "[{0}] Duplicate address detection" +
+                    this.LogWarning(4155, "[{0}] Duplicate address detection" +
                         " exceeded retry limit, skipping",
                         this.vhostName);
 
                     return new List<IPAddress>(y);
                 }
 
-                this.v();
+                this.EndVerbose();
                 Thread.Sleep(500);
             }
         }
@@ -2672,7 +2672,7 @@ namespace VhostManagement {
                     aa.FlushNeighbours();
 
                 } catch (System.Exception ac) {
-                    this.A(ac);
+                    this.LogException(ac);
                 }
             }
         }
@@ -2689,11 +2689,11 @@ namespace VhostManagement {
                     w, Convert.ToInt32(ab),
                     ac.GetName());
 
-                this.A(1004, "Execute: {0} {1}", z, aa);
+                this.LogInfo(1004, "Execute: {0} {1}", z, aa);
                 return HostUtilities.RunExternal(z, aa, -1, null, null, null, null);
 
             } catch (System.Exception ae) {
-                this.A(ae);
+                this.LogException(ae);
                 return 33;
             }
         }
@@ -2711,11 +2711,11 @@ namespace VhostManagement {
                     w, Convert.ToInt32(ab),
                     ac.GetName());
 
-                this.A(1004, "Execute: {0} {1}", y, z);
+                this.LogInfo(1004, "Execute: {0} {1}", y, z);
                 return HostUtilities.RunExternal(y, z, -1, null, null, null, null);
 
             } catch (System.Exception ae) {
-                this.A(ae);
+                this.LogException(ae);
                 return 33;
             }
         }
