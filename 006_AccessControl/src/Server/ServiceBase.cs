@@ -193,11 +193,10 @@ namespace Server
         protected void enableVerbose(bool on) => verbose++;
         protected void disableVerbose() => EndVerbose();
 
-        protected void RequireArguments(IList<string> args, int count) => A(args, count);
-        protected void checkParameters(IList<string> args, int count) => A(args, count);
+        protected void checkParameters(IList<string> args, int count) => RequireArguments(args, count);
 
         /// <summary>Refuses a command with fewer parameters than it needs.</summary>
-        protected void A(IList<string> args, int count)
+        protected void RequireArguments(IList<string> args, int count)
         {
             if (args == null || args.Count < count)
                 throw new ResourceException(1, "Invalid parameters: {0} expected", count);
@@ -210,7 +209,7 @@ namespace Server
         private string LockName(string what) => string.Join(":", what ?? kind.Prefix, vhostName?.ToUpper(), m_name_?.ToUpper());
 
         /// <summary>Takes the resource's lock, waiting up to timeoutMs (0 = as long as it takes).</summary>
-        protected bool a(string what, int timeoutMs)
+        protected bool AcquireLock(string what, int timeoutMs)
         {
             SemaphoreSlim sem;
             lock (locks)
@@ -227,12 +226,10 @@ namespace Server
         }
 
         /// <summary>Takes the resource's lock if it is free.</summary>
-        protected bool i(string what) => a(what, 1);
+        protected bool TryAcquireLock(string what) => AcquireLock(what, 1);
 
-        protected bool checkApplication(string what, int timeoutMs) => a(what, timeoutMs);
-        protected bool AcquireLock(string what, int timeoutMs) => a(what, timeoutMs);
-        protected bool checkResource(string what) => i(what);
-        protected bool TryAcquireLock(string what) => i(what);
+        protected bool checkApplication(string what, int timeoutMs) => AcquireLock(what, timeoutMs);
+        protected bool checkResource(string what) => TryAcquireLock(what);
 
         protected void ReleaseLock()
         {
@@ -243,32 +240,29 @@ namespace Server
 
         private string MonitorName(string name) => name ?? string.Join(":", kind.Prefix, vhostName?.ToUpper(), m_name_?.ToUpper());
 
-        protected void H(string name)
+        protected void StartHealthMonitor(string name)
         {
             lock (Monitored)
                 Monitored.Add(MonitorName(name));
             LogDebug(0, "Health monitor started for {0}", MonitorName(name));
         }
 
-        protected void h(string name)
+        protected void StopHealthMonitor(string name)
         {
             lock (Monitored)
                 Monitored.Remove(MonitorName(name));
             LogDebug(0, "Health monitor stopped for {0}", MonitorName(name));
         }
 
-        protected void startMonitor(string name) => H(name);
-        protected void stopMonitor(string name) => h(name);
-        protected void StartHealthMonitor(string name) => H(name);
-        protected void StopHealthMonitor(string name) => h(name);
+        protected void startMonitor(string name) => StartHealthMonitor(name);
+        protected void stopMonitor(string name) => StopHealthMonitor(name);
 
         #endregion
 
         #region Settings and configuration
 
         /// <summary>A global setting (DxVhost.xml &lt;globalsettings&gt;) by its id.</summary>
-        protected bool A(string key, out string value) => settings.TryGetValue(key, out value);
-        protected bool TryGetSetting(string key, out string value) => A(key, out value);
+        protected bool TryGetSetting(string key, out string value) => settings.TryGetValue(key, out value);
 
         protected virtual void LoadSettings()
         {
@@ -443,7 +437,7 @@ namespace Server
         /// <summary>add-&lt;service type&gt; (add-docker, add-service, add-share): VHOST NAME [parameters...] adds the application to its vhost.</summary>
         private void AddCommand(IList<string> args)
         {
-            A(args, 2);
+            RequireArguments(args, 2);
             if (string.IsNullOrEmpty(args[1]))
                 throw new ResourceException(1, "Invalid parameters: a {0} name expected", kind.Element);
             SetVhostName(args[0]);
@@ -459,7 +453,7 @@ namespace Server
         /// and, where the vhost is active on this node, runs the step on it.</summary>
         protected void RunCommand(IList<string> args, EditAction action, Action step, string name)
         {
-            A(args, 2);
+            RequireArguments(args, 2);
             SetVhostName(args[0]);
             SetName(args[1]);
             editConfig(action, LoadFromXml, action == EditAction.Remove);
@@ -571,7 +565,7 @@ namespace Server
         public void A(string[] nodes, bool local)
         {
             if (local)
-                h(null);
+                StopHealthMonitor(null);
         }
 
         /// <summary>The vhost is frozen or unfrozen: health monitoring stops or starts.</summary>
@@ -598,18 +592,14 @@ namespace Server
         public void a(XmlElement element, bool local) => B((XmlElement)element.ParentNode);
 
         /// <summary>Steps around starting and stopping the vhost's resources; nothing to do on one node.</summary>
-        protected void S() { }
-        protected void s() { }
-        protected void T() { }
-        protected void t() { }
-        protected void assumeVirtualHost() => S();
-        protected void releaseVirtualHost() => s();
-        protected void restartRecoveryOff() => T();
-        protected void cleanupAfterStop() => t();
-        protected void PrepareStart() => S();
-        protected void WaitForStartup() => s();
-        protected void PrepareStop() => T();
-        protected void CompleteStop() => t();
+        protected void PrepareStart() { }
+        protected void WaitForStartup() { }
+        protected void PrepareStop() { }
+        protected void CompleteStop() { }
+        protected void assumeVirtualHost() => PrepareStart();
+        protected void releaseVirtualHost() => WaitForStartup();
+        protected void restartRecoveryOff() => PrepareStop();
+        protected void cleanupAfterStop() => CompleteStop();
         protected void priorityChange() { }
         protected void SetAutoStart(bool on) { }
         protected void SetAutoRecover(bool on) { }

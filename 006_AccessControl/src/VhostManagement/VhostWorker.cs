@@ -110,7 +110,7 @@ namespace VhostManagement {
 
         [CommandAttribute("add-vhost")]
         internal void HandleAddVhost(IList<string> w) {
-            this.A(w, 3);
+            this.RequireArguments(w, 3);
             this.SetVhostName(w[0]);
             this.Vips = w[1];
             this.Nodes = w[2];
@@ -156,7 +156,7 @@ namespace VhostManagement {
 
                 foreach (string ai in w) {
                     if (ai.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
-                        if (!this.a((string)null, 0)) {
+                        if (!this.AcquireLock((string)null, 0)) {
                             return;
                         }
                     }
@@ -252,7 +252,7 @@ namespace VhostManagement {
 
         [CommandAttribute("remove-vhost")]
         internal void HandleRemoveVhost(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.SetVhostName(w[0]);
 
             this.ExecuteRemoveVhost();
@@ -302,7 +302,7 @@ namespace VhostManagement {
 
         [CommandAttribute("update-vhost")]
         internal void HandleUpdateVhost(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
 
             this.Nodes = w[1];
@@ -394,7 +394,7 @@ namespace VhostManagement {
 
         [CommandAttribute("update-vhost-vips")]
         internal void HandleUpdateVhostVips(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
             this.Vips = w[1];
 
@@ -482,7 +482,7 @@ namespace VhostManagement {
 
         [CommandAttribute("set-vhost-priority")]
         internal void HandleSetVhostPriority(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
 
             int x;
 
@@ -543,7 +543,7 @@ namespace VhostManagement {
 
         [CommandAttribute("set-failback")]
         internal void HandleSetFailback(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
 
             this.AutoFailback = ObtaLio.Common.ParseBoolean(w[1]);
@@ -605,7 +605,7 @@ namespace VhostManagement {
 
         [CommandAttribute("set-vhost-ilbports")]
         internal void HandleSetVhostIlbports(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
 
             this.IlbPorts = w[1];
@@ -685,7 +685,7 @@ namespace VhostManagement {
 
         [CommandAttribute("add-node")]
         internal void HandleAddNode(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
             this.Nodes = w[1];
 
@@ -710,7 +710,7 @@ namespace VhostManagement {
 
                 foreach (string ac in w) {
                     if (ac.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
-                        if (!this.a((string)null, 0)) {
+                        if (!this.AcquireLock((string)null, 0)) {
                             return;
                         }
                     }
@@ -842,7 +842,7 @@ namespace VhostManagement {
 
         [CommandAttribute("remove-node")]
         internal void HandleRemoveNode(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
             this.Nodes = w[1];
 
@@ -940,7 +940,7 @@ namespace VhostManagement {
                 }
 
                 if (y) {
-                    this.h((string)null);
+                    this.StopHealthMonitor((string)null);
                     this.UnbindAddresses();
                 }
 
@@ -978,7 +978,7 @@ namespace VhostManagement {
 
         [CommandAttribute("start-node")]
         internal void HandleStartNode(IList<string> w) {
-            this.A(w, 2);
+            this.RequireArguments(w, 2);
             this.SetVhostName(w[0]);
             this.NodeName = w[1];
 
@@ -1102,12 +1102,12 @@ namespace VhostManagement {
                 }
 
                 if (this.isActive && z != null) {
-                    if (!this.i((string)null))
+                    if (!this.TryAcquireLock((string)null))
                         return;
 
                     w = true;
 
-                    this.S();
+                    this.PrepareStart();
                     this.BindAddresses(true);
 
                     if (x != null) {
@@ -1124,12 +1124,12 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.s();
+                    this.WaitForStartup();
 
                     this.LogInfo("Task: " + this.vhostName + " is started.");
 
                 } else {
-                    this.h((string)null);
+                    this.StopHealthMonitor((string)null);
                     this.UnbindAddresses();
                 }
 
@@ -1149,14 +1149,14 @@ namespace VhostManagement {
                 }
 
                 if (w) {
-                    this.H((string)null);
+                    this.StartHealthMonitor((string)null);
                 }
             }
         }
 
         [CommandAttribute("stop-node")]
         internal void HandleStopNode(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.SetVhostName(w[0]);
 
             if (w.Count > 2)
@@ -1287,11 +1287,11 @@ namespace VhostManagement {
                     }
                 }
 
-                this.h((string)null);
+                this.StopHealthMonitor((string)null);
 
                 if (vhost != null) {
                     if (this.isActive)
-                        this.T();
+                        this.PrepareStop();
 
                     if (w != null) {
                         foreach (ServiceBase bg in w.Workers) {
@@ -1321,7 +1321,7 @@ namespace VhostManagement {
                     }
 
                     if (this.isActive) {
-                        this.t();
+                        this.CompleteStop();
 
                         foreach (KeyValuePair<string, string> bm in z) {
                             this.Vips = bm.Value;
@@ -1352,7 +1352,7 @@ namespace VhostManagement {
 
         [CommandAttribute("add-ip")]
         internal void HandleAddIp(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.Vips = w[0];
 
             this.ExecuteAddIp();
@@ -1383,7 +1383,7 @@ namespace VhostManagement {
 
         [CommandAttribute("remove-ip")]
         internal void HandleRemoveIp(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.Vips = w[0];
 
             this.ExecuteRemoveIp();
@@ -1414,7 +1414,7 @@ namespace VhostManagement {
 
         [CommandAttribute("enable-node")]
         internal void HandleEnableNode(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.NodeName = w[0];
 
             this.ExecuteEnableNode();
@@ -1533,7 +1533,7 @@ namespace VhostManagement {
 
         [CommandAttribute("disable-node")]
         internal void HandleDisableNode(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.NodeName = w[0];
 
             this.ExecuteDisableNode();
@@ -1650,7 +1650,7 @@ namespace VhostManagement {
 
         [CommandAttribute("freeze-node")]
         internal void HandleFreezeNode(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.NodeName = w[0];
 
             this.ExecuteFreezeNode();
@@ -1729,7 +1729,7 @@ namespace VhostManagement {
 
         [CommandAttribute("unfreeze-node")]
         internal void HandleUnfreezeNode(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.NodeName = w[0];
 
             this.ExecuteUnfreezeNode();
@@ -1807,7 +1807,7 @@ namespace VhostManagement {
 
         [CommandAttribute("freeze-vhost")]
         internal void HandleFreezeVhost(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.SetVhostName(w[0]);
 
             this.ExecuteFreezeVhost();
@@ -1896,7 +1896,7 @@ namespace VhostManagement {
 
         [CommandAttribute("unfreeze-vhost")]
         internal void HandleUnfreezeVhost(IList<string> w) {
-            this.A(w, 1);
+            this.RequireArguments(w, 1);
             this.SetVhostName(w[0]);
 
             this.ExecuteUnfreezeVhost();
@@ -2003,13 +2003,13 @@ namespace VhostManagement {
 
             string w;
 
-            if (this.A("delay.startnode", out w))
+            if (this.TryGetSetting("delay.startnode", out w))
                 double.TryParse(w, out this.startNodeDelay);
 
-            if (this.A("delay.stopnode", out w))
+            if (this.TryGetSetting("delay.stopnode", out w))
                 double.TryParse(w, out this.stopNodeDelay);
 
-            if (this.A("garp.enable", out w))
+            if (this.TryGetSetting("garp.enable", out w))
                 this.garpEnabled = ObtaLio.Common.ParseBoolean(w);
         }
 
@@ -2148,7 +2148,7 @@ namespace VhostManagement {
                     return;
             }
 
-            if (x) this.h("VH:" + w.Name);
+            if (x) this.StopHealthMonitor("VH:" + w.Name);
         }
 
         private void UnfreezeWorkers(VhostScope w, bool x) {
@@ -2163,7 +2163,7 @@ namespace VhostManagement {
                     }
                 }
 
-                this.H("VH:" + w.Name);
+                this.StartHealthMonitor("VH:" + w.Name);
             }
 
             foreach (ServiceBase y in w.Workers) {
