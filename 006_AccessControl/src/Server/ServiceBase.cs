@@ -269,7 +269,7 @@ namespace Server
         }
 
         /// <summary>Loads the configuration: the settings from the document, then the vhost's element and this worker's.</summary>
-        public void A(XmlDocument doc, XmlElement element, XmlElement vhost)
+        public void LoadConfiguration(XmlDocument doc, XmlElement element, XmlElement vhost)
         {
             settings = DxVhostInfo.Load(doc).globalsettings;
             LoadSettings();
@@ -277,11 +277,11 @@ namespace Server
                 LoadFromXml(element);
             var v = vhost ?? (kind.IsApplication ? element?.ParentNode as XmlElement : element);
             if (v != null)
-                B(v);
+                LoadVhostElement(v);
         }
 
         /// <summary>Takes the vhost's element: this node's role in it, and the vhost's own settings.</summary>
-        protected void B(XmlElement vhost)
+        protected void LoadVhostElement(XmlElement vhost)
         {
             string local = LocalNodeName();
             var active = vhost.SelectNodes("nodes/node").OfType<XmlElement>()
@@ -320,7 +320,7 @@ namespace Server
         }
 
         /// <summary>Saves the edited configuration; notify broadcasts the change to the cluster (here: the log).</summary>
-        private protected void A(XmlConfigWriterHandle file, XmlDocument doc, bool notify, string[] notifyArgs = null)
+        private protected void SaveConfiguration(XmlConfigWriterHandle file, XmlDocument doc, bool notify, string[] notifyArgs = null)
         {
             file.Save(doc);
             if (notify || notifyArgs != null)
@@ -338,7 +338,7 @@ namespace Server
                 LoadSettings();
                 var vhost = doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + vhostName?.ToUpper() + "\"]") as XmlElement
                     ?? throw new ResourceException(1, "Vhost {0} does not exist", vhostName);
-                B(vhost);
+                LoadVhostElement(vhost);
                 var element = vhost.ChildNodes.OfType<XmlElement>().FirstOrDefault(e =>
                     e.Name == kind.Element && e.GetAttribute("name").Equals(GetName(), StringComparison.OrdinalIgnoreCase));
                 if (action == EditAction.Add)
@@ -352,7 +352,7 @@ namespace Server
                 callback(element);
                 if (action == EditAction.Remove)
                     vhost.RemoveChild(element);
-                A(file, doc, notify);
+                SaveConfiguration(file, doc, notify);
             }
         }
 
@@ -379,7 +379,7 @@ namespace Server
         public static WorkerKind FindKind(string element) => Registry.FirstOrDefault(m => m.Element == element);
 
         /// <summary>A worker for an application element of a vhost; null for other elements.</summary>
-        protected ServiceBase A(XmlNode node)
+        protected ServiceBase CreateWorker(XmlNode node)
         {
             var m = FindKind(node.Name);
             if (m == null || !m.IsApplication)
@@ -387,12 +387,12 @@ namespace Server
             var worker = (ServiceBase)Activator.CreateInstance(m.WorkerType);
             worker.vhostName = vhostName;
             worker.LoadFromXml((XmlElement)node);
-            worker.B((XmlElement)node.ParentNode);
+            worker.LoadVhostElement((XmlElement)node.ParentNode);
             return worker;
         }
 
         /// <summary>Hands this worker's settings and role to an application worker.</summary>
-        protected void A(ServiceBase worker, bool load)
+        protected void AttachWorker(ServiceBase worker, bool load)
         {
             worker.parent = this;
             worker.settings = settings;
@@ -586,10 +586,10 @@ namespace Server
         public void c(bool local) { }
 
         /// <summary>Per-element updates inside the vhost's locked edit: the worker takes the element as it now is.</summary>
-        public void A(XmlElement element, HashSet<string> addedNodes) => B((XmlElement)element.ParentNode);
-        public void A(XmlElement element, string[] removedNodes, bool local) => B((XmlElement)element.ParentNode);
-        public void A(XmlElement element, bool local) => B((XmlElement)element.ParentNode);
-        public void a(XmlElement element, bool local) => B((XmlElement)element.ParentNode);
+        public void A(XmlElement element, HashSet<string> addedNodes) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void A(XmlElement element, string[] removedNodes, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void A(XmlElement element, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void a(XmlElement element, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
 
         /// <summary>Steps around starting and stopping the vhost's resources; nothing to do on one node.</summary>
         protected void PrepareStart() { }

@@ -233,7 +233,7 @@ namespace VhostManagement {
 
                     ap.AppendChild(@as);
                     ao.AppendChild(ap);
-                    this.A(ak, al, true);
+                    this.SaveConfiguration(ak, al, true);
                 }
 
                 this.LogInfo(4102,
@@ -283,7 +283,7 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.A(w, x, true);
+                    this.SaveConfiguration(w, x, true);
                 }
 
                 this.LogInfo(4104,
@@ -370,7 +370,7 @@ namespace VhostManagement {
                                 ac.AppendChild(ao);
                         }
 
-                        this.A(x, y, true);
+                        this.SaveConfiguration(x, y, true);
 
                         this.LogInfo(4106,
                             "[{0}] Update vhost complete", this.vhostName);
@@ -464,7 +464,7 @@ namespace VhostManagement {
 
                     af.InnerText = this.Vips;
 
-                    this.A(ab, ac, true);
+                    this.SaveConfiguration(ab, ac, true);
 
                     this.LogInfo(4150, "[{0}] Update vhost VIPs complete", this.vhostName);
                 }
@@ -524,7 +524,7 @@ namespace VhostManagement {
 
                     if (z != this.priority.ToString()) {
                         y.SetAttribute("priority", this.priority.ToString());
-                        this.A(w, x, true);
+                        this.SaveConfiguration(w, x, true);
                     }
                 }
 
@@ -587,7 +587,7 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.A(w, x, true);
+                    this.SaveConfiguration(w, x, true);
                 }
 
                 this.LogInfo(4110,
@@ -667,7 +667,7 @@ namespace VhostManagement {
                     }
 
                     if (x)
-                        this.A(w, y, true);
+                        this.SaveConfiguration(w, y, true);
                 }
 
                 this.LogInfo(4110,
@@ -804,7 +804,7 @@ namespace VhostManagement {
 
                     am = new VhostScope(ah);
                     this.CollectWorkers(am, false, (worker, element) => worker.A(element, addedNodes));
-                    this.A(ao, z, true);
+                    this.SaveConfiguration(ao, z, true);
                 }
 
                 this.EndVerbose();
@@ -936,7 +936,7 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.A(ae, af, true);
+                    this.SaveConfiguration(ae, af, true);
                 }
 
                 if (y) {
@@ -1021,7 +1021,7 @@ namespace VhostManagement {
 
                     this.Vips = ac.SelectSingleNode("vip").InnerText;
 
-                    this.B(ac);
+                    this.LoadVhostElement(ac);
 
                     XmlNode ae;
 
@@ -1087,17 +1087,17 @@ namespace VhostManagement {
 
                     x = new VhostScope(ac);
 
-                    this.CollectWorkers(x, false, (worker, element) => worker.A(y, element, ac));
+                    this.CollectWorkers(x, false, (worker, element) => worker.LoadConfiguration(y, element, ac));
 
                     if (ad) {
-                        this.A(ab, y, false, new string[] {
+                        this.SaveConfiguration(ab, y, false, new string[] {
                             ((int)EditAction.Edit).ToString(),
                             ((int)ResourceType.vNodes).ToString(),
                             string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
                             ((int)NodeStatus.Active).ToString(),
                             string.IsNullOrEmpty(this.vhostName) ? "" : this.vhostName
                             });
-                        this.B(ac);
+                        this.LoadVhostElement(ac);
                     }
                 }
 
@@ -1203,7 +1203,7 @@ namespace VhostManagement {
                     if (vhost == null)
                         throw new ResourceException("Vhost does not exist");
 
-                    this.B(vhost);
+                    this.LoadVhostElement(vhost);
 
                     bool ad = false;
 
@@ -1274,10 +1274,10 @@ namespace VhostManagement {
 
                     w = new VhostScope(vhost);
 
-                    this.CollectWorkers(w, false, (worker, element) => worker.A(x, element, vhost));
+                    this.CollectWorkers(w, false, (worker, element) => worker.LoadConfiguration(x, element, vhost));
 
                     if (ad) {
-                        this.A(ab, x, false, new string[] {
+                        this.SaveConfiguration(ab, x, false, new string[] {
                             ((int)EditAction.Edit).ToString(),
                             ((int)ResourceType.vNodes).ToString(),
                             string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1483,13 +1483,13 @@ namespace VhostManagement {
                                 ab = true;
                                 VhostScope am = new VhostScope(ag);
 
-                                this.CollectWorkers(am, false, (worker, element) => worker.A(aa, element, ag));
+                                this.CollectWorkers(am, false, (worker, element) => worker.LoadConfiguration(aa, element, ag));
                                 w.Add(am);
                             }
                         }
 
                         if (ab) {
-                            this.A(z, aa, true, new string[] {
+                            this.SaveConfiguration(z, aa, true, new string[] {
                                 ((int)EditAction.Edit).ToString(),
                                 ((int)ResourceType.cNodes).ToString(),
                                 string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1600,13 +1600,13 @@ namespace VhostManagement {
                                 ab = true;
                                 VhostScope ak = new VhostScope(ag);
 
-                                this.CollectWorkers(ak, false, (worker, element) => worker.A(aa, element, ag));
+                                this.CollectWorkers(ak, false, (worker, element) => worker.LoadConfiguration(aa, element, ag));
                                 w.Add(ak);
                             }
                         }
 
                         if (ab) {
-                            this.A(z, aa, true, new string[] {
+                            this.SaveConfiguration(z, aa, true, new string[] {
                                 ((int)EditAction.Edit).ToString(),
                                 ((int)ResourceType.cNodes).ToString(),
                                 string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1701,7 +1701,7 @@ namespace VhostManagement {
                         foreach (VhostScope ak in w)
                             this.CollectWorkers(ak, true, (worker, element) => worker.A(element, targetIsSelf));
 
-                        this.A(z, aa, true);
+                        this.SaveConfiguration(z, aa, true);
                     }
 
                     w.Sort(delegate (VhostScope a, VhostScope b) {
@@ -1780,7 +1780,7 @@ namespace VhostManagement {
                         foreach (VhostScope aj in w)
                             this.CollectWorkers(aj, true, (worker, element) => worker.a(element, targetIsSelf));
 
-                        this.A(z, aa, true);
+                        this.SaveConfiguration(z, aa, true);
                     }
 
                     w.Sort(delegate (VhostScope a, VhostScope b) {
@@ -1872,7 +1872,7 @@ namespace VhostManagement {
                     w = new VhostScope(ab, ac);
                     this.CollectWorkers(w, true, (worker, element) => worker.A(element, targetIsSelf));
 
-                    this.A(y, z, true);
+                    this.SaveConfiguration(y, z, true);
                 }
 
                 if (w != null)
@@ -1964,7 +1964,7 @@ namespace VhostManagement {
 
                     this.CollectWorkers(w, true, (worker, element) => worker.a(element, targetIsSelf));
 
-                    this.A(z, aa, true);
+                    this.SaveConfiguration(z, aa, true);
                 }
 
                 if (w != null)
@@ -1995,7 +1995,7 @@ namespace VhostManagement {
                         this.vhostName.ToUpper() + "\"]");
             }
 
-            this.A(w, x, (XmlElement)null);
+            this.LoadConfiguration(w, x, (XmlElement)null);
         }
 
         protected override void LoadSettings() {
@@ -2121,10 +2121,10 @@ namespace VhostManagement {
                 }
 
                 ServiceBase ac =
-                    this.A(aa);
+                    this.CreateWorker(aa);
 
                 if (ac != null) {
-                    this.A(ac, true);
+                    this.AttachWorker(ac, true);
                     w.Workers.Add(ac);
 
                     if (y != null)
