@@ -541,55 +541,55 @@ namespace Server
         public virtual void PrepareOnNewNode(bool creating) { }
 
         /// <summary>The vhost started here: start the application.</summary>
-        public void G()
+        public void StartApplication()
         {
             statusCode = 0;
             Stop();
         }
 
         /// <summary>The vhost stops: stop the application.</summary>
-        public void A(string status)
+        public void StopApplication(string status)
         {
             statusText = status;
             Refresh();
         }
 
         /// <summary>Nodes were added to the vhost; local: this node is one of them.</summary>
-        public void b(bool local)
+        public void AddNodes(bool local)
         {
             OnNodeAdded(local);
             PrepareOnNewNode(local);
         }
 
         /// <summary>Nodes were removed from the vhost; local: this node is one of them.</summary>
-        public void A(string[] nodes, bool local)
+        public void RemoveNodes(string[] nodes, bool local)
         {
             if (local)
                 StopHealthMonitor(null);
         }
 
         /// <summary>The vhost is frozen or unfrozen: health monitoring stops or starts.</summary>
-        public void a(bool local)
+        public void Freeze(bool local)
         {
             OnDeactivating(local);
             OnStopping(local);
         }
 
-        public void B(bool local)
+        public void Unfreeze(bool local)
         {
             OnActivated(local);
             OnStarted(local);
         }
 
         /// <summary>A node of the vhost is enabled or disabled; the application stays as it is.</summary>
-        public void C(bool local) { }
-        public void c(bool local) { }
+        public void EnableNode(bool local) { }
+        public void DisableNode(bool local) { }
 
         /// <summary>Per-element updates inside the vhost's locked edit: the worker takes the element as it now is.</summary>
-        public void A(XmlElement element, HashSet<string> addedNodes) => LoadVhostElement((XmlElement)element.ParentNode);
-        public void A(XmlElement element, string[] removedNodes, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
-        public void A(XmlElement element, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
-        public void a(XmlElement element, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void UpdateAddedNodes(XmlElement element, HashSet<string> addedNodes) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void UpdateRemovedNodes(XmlElement element, string[] removedNodes, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void UpdateFrozen(XmlElement element, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
+        public void UpdateUnfrozen(XmlElement element, bool local) => LoadVhostElement((XmlElement)element.ParentNode);
 
         /// <summary>Steps around starting and stopping the vhost's resources; nothing to do on one node.</summary>
         protected void PrepareStart() { }

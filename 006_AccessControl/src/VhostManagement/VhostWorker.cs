@@ -803,7 +803,7 @@ namespace VhostManagement {
                             HostUtilities.LocalNodeName().ToUpper());
 
                     am = new VhostScope(ah);
-                    this.CollectWorkers(am, false, (worker, element) => worker.A(element, addedNodes));
+                    this.CollectWorkers(am, false, (worker, element) => worker.UpdateAddedNodes(element, addedNodes));
                     this.SaveConfiguration(ao, z, true);
                 }
 
@@ -812,7 +812,7 @@ namespace VhostManagement {
                 if (am != null) {
                     foreach (ServiceBase bk in am.Workers) {
                         try {
-                            bk.b(an);
+                            bk.AddNodes(an);
 
                             if (this.statusCode != 0)
                                 return;
@@ -896,7 +896,7 @@ namespace VhostManagement {
 
                     w = new VhostScope(ag);
 
-                    this.CollectWorkers(w, false, (worker, element) => worker.A(element, nodeNames, removesActive));
+                    this.CollectWorkers(w, false, (worker, element) => worker.UpdateRemovedNodes(element, nodeNames, removesActive));
 
                     XmlNode ah =
                         (XmlNode)ag.SelectSingleNode("nodes");
@@ -947,7 +947,7 @@ namespace VhostManagement {
                 if (w != null) {
                     foreach (ServiceBase ay in w.Workers) {
                         try {
-                            ay.A(nodeNames, removesActive);
+                            ay.RemoveNodes(nodeNames, removesActive);
 
                         } catch (System.Exception az) {
                             this.LogError(az);
@@ -1113,7 +1113,7 @@ namespace VhostManagement {
                     if (x != null) {
                         foreach (ServiceBase bb in x.Workers) {
                             try {
-                                bb.G();
+                                bb.StartApplication();
 
                             } catch (System.Exception bc) {
                                 this.LogException(bc);
@@ -1296,7 +1296,7 @@ namespace VhostManagement {
                     if (w != null) {
                         foreach (ServiceBase bg in w.Workers) {
                             try {
-                                bg.A(this.statusText);
+                                bg.StopApplication(this.statusText);
 
                             } catch (System.Exception bh) {
                                 this.LogException(bh);
@@ -1503,7 +1503,7 @@ namespace VhostManagement {
                 foreach (VhostScope an in w) {
                     foreach (ServiceBase ao in an.Workers) {
                         try {
-                            ao.C(x);
+                            ao.EnableNode(x);
 
                         } catch (System.Exception ap) {
                             this.LogException(ap);
@@ -1620,7 +1620,7 @@ namespace VhostManagement {
                 foreach (VhostScope an in w) {
                     foreach (ServiceBase ao in an.Workers) {
                         try {
-                            ao.c(x);
+                            ao.DisableNode(x);
 
                         } catch (System.Exception ap) {
                             this.LogException(ap);
@@ -1699,7 +1699,7 @@ namespace VhostManagement {
                         }
 
                         foreach (VhostScope ak in w)
-                            this.CollectWorkers(ak, true, (worker, element) => worker.A(element, targetIsSelf));
+                            this.CollectWorkers(ak, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
 
                         this.SaveConfiguration(z, aa, true);
                     }
@@ -1778,7 +1778,7 @@ namespace VhostManagement {
                         }
 
                         foreach (VhostScope aj in w)
-                            this.CollectWorkers(aj, true, (worker, element) => worker.a(element, targetIsSelf));
+                            this.CollectWorkers(aj, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
 
                         this.SaveConfiguration(z, aa, true);
                     }
@@ -1870,7 +1870,7 @@ namespace VhostManagement {
                     }
 
                     w = new VhostScope(ab, ac);
-                    this.CollectWorkers(w, true, (worker, element) => worker.A(element, targetIsSelf));
+                    this.CollectWorkers(w, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
 
                     this.SaveConfiguration(y, z, true);
                 }
@@ -1962,7 +1962,7 @@ namespace VhostManagement {
 
                     w = new VhostScope(ab, ag);
 
-                    this.CollectWorkers(w, true, (worker, element) => worker.a(element, targetIsSelf));
+                    this.CollectWorkers(w, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
 
                     this.SaveConfiguration(z, aa, true);
                 }
@@ -2136,7 +2136,7 @@ namespace VhostManagement {
         private void FreezeWorkers(VhostScope w, bool x) {
             foreach (ServiceBase y in w.Workers) {
                 try {
-                    y.a(x);
+                    y.Freeze(x);
 
                 } catch (System.Exception z) {
                     this.LogException(z);
@@ -2168,7 +2168,7 @@ namespace VhostManagement {
 
             foreach (ServiceBase y in w.Workers) {
                 try {
-                    y.B(x);
+                    y.Unfreeze(x);
 
                 } catch (System.Exception z) {
                     this.LogException(z);
