@@ -5,25 +5,25 @@ namespace App.Caching
 	public static class CapabilityNative
 	{
 		[DllImport("libcap.so.2", EntryPoint = "cap_free", SetLastError = true)]
-		public static extern int cap_free(nint p0);
+		public static extern int cap_free(nint caps);
 		[DllImport("libcap.so.2", EntryPoint = "cap_get_proc", SetLastError = true)]
 		public static extern nint cap_get_proc();
 		[DllImport("libcap.so.2", EntryPoint = "cap_set_proc", SetLastError = true)]
-		public static extern int cap_set_proc(nint p0);
+		public static extern int cap_set_proc(nint caps);
 		[DllImport("libcap.so.2", EntryPoint = "cap_from_text", CharSet = CharSet.Ansi, SetLastError = true)]
-		public static extern nint cap_from_text(string p0);
+		public static extern nint cap_from_text(string text);
 
-		public static void ApplyCapabilityText(string aa)
+		public static void ApplyCapabilityText(string text)
 		{
-			nint ab = cap_from_text(aa);
-			if (ab == IntPtr.Zero) throw new global::App.Caching.NativeException();
-			if (cap_set_proc(ab) != 0)
+			nint caps = cap_from_text(text);
+			if (caps == IntPtr.Zero) throw new global::App.Caching.NativeException();
+			if (cap_set_proc(caps) != 0)
 			{
-				global::App.Caching.NativeException ae = new global::App.Caching.NativeException();
-				cap_free(ab);
-				throw ae;
+				global::App.Caching.NativeException error = new global::App.Caching.NativeException();
+				cap_free(caps);
+				throw error;
 			}
-			cap_free(ab);
+			cap_free(caps);
 		}
 		private const string LibCap = "libcap.so.2";
 	}

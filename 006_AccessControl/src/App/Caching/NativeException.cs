@@ -5,12 +5,12 @@ namespace App.Caching
 	internal partial class NativeException : Exception
 	{
 		[DllImport("libc.so.6", EntryPoint = "strerror", CharSet = CharSet.Ansi)]
-		private static extern nint strerror(int p0);
+		private static extern nint strerror(int error);
 
 
-		public NativeException(int aa) : base(DescribeError(aa))
+		public NativeException(int error) : base(DescribeError(error))
 		{
-			ErrorCode = aa;
+			ErrorCode = error;
 		}
 		public NativeException() : this(Marshal.GetLastWin32Error())
 		{
