@@ -4,13 +4,13 @@ namespace App.Caching
 {
 	public static class CapabilityNative
 	{
-		[DllImport("libcap.so.2", EntryPoint = "cap_free", SetLastError = true)]
+		[DllImport(LibCap, EntryPoint = "cap_free", SetLastError = true)]
 		public static extern int cap_free(nint caps);
-		[DllImport("libcap.so.2", EntryPoint = "cap_get_proc", SetLastError = true)]
+		[DllImport(LibCap, EntryPoint = "cap_get_proc", SetLastError = true)]
 		public static extern nint cap_get_proc();
-		[DllImport("libcap.so.2", EntryPoint = "cap_set_proc", SetLastError = true)]
+		[DllImport(LibCap, EntryPoint = "cap_set_proc", SetLastError = true)]
 		public static extern int cap_set_proc(nint caps);
-		[DllImport("libcap.so.2", EntryPoint = "cap_from_text", CharSet = CharSet.Ansi, SetLastError = true)]
+		[DllImport(LibCap, EntryPoint = "cap_from_text", CharSet = CharSet.Ansi, SetLastError = true)]
 		public static extern nint cap_from_text(string text);
 
 		public static void ApplyCapabilityText(string text)
