@@ -21,11 +21,11 @@ namespace AccessControl
             GC.SuppressFinalize(this);
         }
 
-        protected abstract void Release(bool F);
+        protected abstract void Release(bool disposing);
 
-        protected virtual void Assign(string? A)
+        protected virtual void Assign(string? name)
         {
-            ProgramName = A;
+            ProgramName = name;
         }
 
         public string Identity()
@@ -33,14 +33,14 @@ namespace AccessControl
             return ProgramName;
         }
 
-        public void SetIdentity(string? A)
+        public void SetIdentity(string? name)
         {
-            this.Assign(A);
+            this.Assign(name);
         }
 
-        protected static Tuple<string, string> ColorFor(LogOptions B)
+        protected static Tuple<string, string> ColorFor(LogOptions options)
         {
-            switch (B)
+            switch (options)
             {
                 case LogOptions.Journal:
                     return new Tuple<string, string>("\u001b[1;31m", LoggerBase.ResetColor);
@@ -50,15 +50,15 @@ namespace AccessControl
             return new Tuple<string, string>("", "");
         }
 
-        protected void Log(string? B, LogOptions B2)
+        protected void Log(string? message, LogOptions options)
         {
             if (LoggerBase.ColorEnabled)
             {
-                Tuple<string, string> tuple = ColorFor(B2);
-                Console.Error.WriteLine($"{DateTime.Now:MMM dd hh:mm:ss} {ProgramName}: {tuple.Item1}{B}{tuple.Item2}");
+                Tuple<string, string> tuple = ColorFor(options);
+                Console.Error.WriteLine($"{DateTime.Now:MMM dd hh:mm:ss} {ProgramName}: {tuple.Item1}{message}{tuple.Item2}");
             }
             else
-                Console.Error.WriteLine($"{DateTime.Now:MMM dd hh:mm:ss} {ProgramName}: {B}");
+                Console.Error.WriteLine($"{DateTime.Now:MMM dd hh:mm:ss} {ProgramName}: {message}");
         }
     }
 }

@@ -44,13 +44,13 @@ namespace Logging
 
         private static nint identHandle = 0;
 
-        protected override void Assign(string? B)
+        protected override void Assign(string? name)
         {
-            base.Assign(B);
+            base.Assign(name);
             this.Identity();
         }
 
-        protected override void Release(bool F)
+        protected override void Release(bool disposing)
         {
         }
 
@@ -59,16 +59,16 @@ namespace Logging
             LoggerBase.ColorEnabled = true;
         }
 
-        public void WriteAt(string? B, LogOptions F, int I)
+        public void WriteAt(string? message, LogOptions options, int I)
         {
-            syslog((int)F, "%s", B);
+            syslog((int)options, "%s", message);
             if (LoggerBase.LoggingEnabled)
-                base.Log(B, F);
+                base.Log(message, options);
         }
 
-        public new void Log(string? B, LogOptions F)
+        public new void Log(string? message, LogOptions options)
         {
-            this.WriteAt(B, F, 0);
+            this.WriteAt(message, options, 0);
         }
     }
 }
