@@ -21,8 +21,8 @@ namespace App.Caching
         private Timer Timer;
 
         // Время
-        private int Intervalф;
-        private TimePoint Endss;
+        private int Period;
+        private TimePoint Deadline;
 
         // Статус
         private object Lock = new object();
@@ -49,17 +49,17 @@ namespace App.Caching
         /// Инициализация таймера
         /// </summary>
         /// <param name="Loop">Сообщать ли об окончании при уничтожении</param>
-        public IdleWatchdog(int Interval, IdleChangedHandler E, bool Loop = false)
+        public IdleWatchdog(int Interval, IdleChangedHandler Handler, bool Loop = false)
         {
             Timer = new Timer(Elapsed, null, Timeout.Infinite, Timeout.Infinite);
 
             // Сохранение
-            Intervalф = Interval;
+            Period = Interval;
             this.Loop = Loop;
-            AddIdleChanged(E);
+            AddIdleChanged(Handler);
 
             // Старт
-            if (Intervalф > 0) Start();
+            if (Period > 0) Start();
         }
 
         // Уничтожить таймер
@@ -77,10 +77,10 @@ namespace App.Caching
             lock (Lock)
             {
                 // Сохранить интервал
-                if (Interval != 0) Intervalф = Interval;
+                if (Interval != 0) Period = Interval;
 
                 // Проверка
-                if (Intervalф > 0) Start();
+                if (Period > 0) Start();
             }
         }
 
@@ -92,7 +92,7 @@ namespace App.Caching
             lock (Lock)
             {
                 // Остановить
-                Intervalф = 0;
+                Period = 0;
                 Timer.Change(Timeout.Infinite, 0);
 
                 // Обработка
@@ -106,10 +106,10 @@ namespace App.Caching
         private void Start()
         {
             // Сохранить время
-            Endss = TimePoint.Now() + Intervalф;
+            Deadline = TimePoint.Now() + Period;
 
             // Запустить таймер
-            Timer.Change(Intervalф, 0);
+            Timer.Change(Period, 0);
 
             // Обработка
             Over();
@@ -134,21 +134,21 @@ namespace App.Caching
         /// <summary>
         /// Таймер
         /// </summary>
-        private void Elapsed(object A)
+        private void Elapsed(object State)
         {
             lock (Lock)
             {
                 // Проверка
-                if (Intervalф <= 0) return;
+                if (Period <= 0) return;
 
                 // Время
                 TimePoint Time = TimePoint.Now();
 
                 // Проверка
-                if (Endss > Time)
+                if (Deadline > Time)
                 {
                     // Таймер
-                    Timer.Change((Endss - Time).Milliseconds(), 0);
+                    Timer.Change((Deadline - Time).Milliseconds(), 0);
                 }
                 else
                 {
