@@ -109,21 +109,21 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("add-vhost")]
-        internal void HandleAddVhost(IList<string> w) {
-            this.RequireArguments(w, 3);
-            this.SetVhostName(w[0]);
-            this.Vips = w[1];
-            this.Nodes = w[2];
+        internal void HandleAddVhost(IList<string> args) {
+            this.RequireArguments(args, 3);
+            this.SetVhostName(args[0]);
+            this.Vips = args[1];
+            this.Nodes = args[2];
 
-            if (w.Count > 3)
-                this.AutoFailback = w[3].Equals("autofailback",
+            if (args.Count > 3)
+                this.AutoFailback = args[3].Equals("autofailback",
                     StringComparison.OrdinalIgnoreCase);
 
-            if (w.Count > 4)
-                this.Priority = Convert.ToInt32(w[4]);
+            if (args.Count > 4)
+                this.Priority = Convert.ToInt32(args[4]);
 
-            if (w.Count > 5)
-                this.IlbPorts = w[5];
+            if (args.Count > 5)
+                this.IlbPorts = args[5];
 
             this.ExecuteAddVhost();
             this.AddReply(this.GetStatus(), new string[] {
@@ -251,9 +251,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("remove-vhost")]
-        internal void HandleRemoveVhost(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.SetVhostName(w[0]);
+        internal void HandleRemoveVhost(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.SetVhostName(args[0]);
 
             this.ExecuteRemoveVhost();
             this.AddReply(this.GetStatus(), new string[] {
@@ -301,11 +301,11 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("update-vhost")]
-        internal void HandleUpdateVhost(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
+        internal void HandleUpdateVhost(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
 
-            this.Nodes = w[1];
+            this.Nodes = args[1];
 
             this.ExecuteUpdateVhost();
             this.AddReply(this.GetStatus(), new string[] {
@@ -393,10 +393,10 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("update-vhost-vips")]
-        internal void HandleUpdateVhostVips(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
-            this.Vips = w[1];
+        internal void HandleUpdateVhostVips(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
+            this.Vips = args[1];
 
             this.ExecuteUpdateVhostVips();
             this.AddReply(this.GetStatus(), new string[] {
@@ -481,15 +481,15 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("set-vhost-priority")]
-        internal void HandleSetVhostPriority(IList<string> w) {
-            this.RequireArguments(w, 2);
+        internal void HandleSetVhostPriority(IList<string> args) {
+            this.RequireArguments(args, 2);
 
             int x;
 
-            if (!int.TryParse(w[1], out x))
+            if (!int.TryParse(args[1], out x))
                 throw new ResourceException("Invalid priority");
 
-            this.SetVhostName(w[0]);
+            this.SetVhostName(args[0]);
             this.Priority = x;
 
             this.ExecuteSetVhostPriority();
@@ -542,11 +542,11 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("set-failback")]
-        internal void HandleSetFailback(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
+        internal void HandleSetFailback(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
 
-            this.AutoFailback = ObtaLio.Common.ParseBoolean(w[1]);
+            this.AutoFailback = ObtaLio.Common.ParseBoolean(args[1]);
             this.ExecuteSetFailback();
             this.AddReply(this.GetStatus(), new string[] {
                 string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
@@ -604,11 +604,11 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("set-vhost-ilbports")]
-        internal void HandleSetVhostIlbports(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
+        internal void HandleSetVhostIlbports(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
 
-            this.IlbPorts = w[1];
+            this.IlbPorts = args[1];
             this.ExecuteSetVhostIlbports();
             this.AddReply(this.GetStatus(), new string[] {
                 string.Format("DxHostWorker completed with status {0}", this.GetStatus()) });
@@ -684,10 +684,10 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("add-node")]
-        internal void HandleAddNode(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
-            this.Nodes = w[1];
+        internal void HandleAddNode(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
+            this.Nodes = args[1];
 
             this.ExecuteAddNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -841,10 +841,10 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("remove-node")]
-        internal void HandleRemoveNode(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
-            this.Nodes = w[1];
+        internal void HandleRemoveNode(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
+            this.Nodes = args[1];
 
             this.ExecuteRemoveNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -977,10 +977,10 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("start-node")]
-        internal void HandleStartNode(IList<string> w) {
-            this.RequireArguments(w, 2);
-            this.SetVhostName(w[0]);
-            this.NodeName = w[1];
+        internal void HandleStartNode(IList<string> args) {
+            this.RequireArguments(args, 2);
+            this.SetVhostName(args[0]);
+            this.NodeName = args[1];
 
             this.ExecuteStartNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1155,12 +1155,12 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("stop-node")]
-        internal void HandleStopNode(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.SetVhostName(w[0]);
+        internal void HandleStopNode(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.SetVhostName(args[0]);
 
-            if (w.Count > 2)
-                this.SetStatusText(w[2]);
+            if (args.Count > 2)
+                this.SetStatusText(args[2]);
 
             this.ExecuteStopNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1351,9 +1351,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("add-ip")]
-        internal void HandleAddIp(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.Vips = w[0];
+        internal void HandleAddIp(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.Vips = args[0];
 
             this.ExecuteAddIp();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1382,9 +1382,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("remove-ip")]
-        internal void HandleRemoveIp(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.Vips = w[0];
+        internal void HandleRemoveIp(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.Vips = args[0];
 
             this.ExecuteRemoveIp();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1413,9 +1413,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("enable-node")]
-        internal void HandleEnableNode(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.NodeName = w[0];
+        internal void HandleEnableNode(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.NodeName = args[0];
 
             this.ExecuteEnableNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1532,9 +1532,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("disable-node")]
-        internal void HandleDisableNode(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.NodeName = w[0];
+        internal void HandleDisableNode(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.NodeName = args[0];
 
             this.ExecuteDisableNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1649,9 +1649,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("freeze-node")]
-        internal void HandleFreezeNode(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.NodeName = w[0];
+        internal void HandleFreezeNode(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.NodeName = args[0];
 
             this.ExecuteFreezeNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1728,9 +1728,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("unfreeze-node")]
-        internal void HandleUnfreezeNode(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.NodeName = w[0];
+        internal void HandleUnfreezeNode(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.NodeName = args[0];
 
             this.ExecuteUnfreezeNode();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1806,9 +1806,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("freeze-vhost")]
-        internal void HandleFreezeVhost(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.SetVhostName(w[0]);
+        internal void HandleFreezeVhost(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.SetVhostName(args[0]);
 
             this.ExecuteFreezeVhost();
             this.AddReply(this.GetStatus(), new string[] {
@@ -1895,9 +1895,9 @@ namespace VhostManagement {
         }
 
         [CommandAttribute("unfreeze-vhost")]
-        internal void HandleUnfreezeVhost(IList<string> w) {
-            this.RequireArguments(w, 1);
-            this.SetVhostName(w[0]);
+        internal void HandleUnfreezeVhost(IList<string> args) {
+            this.RequireArguments(args, 1);
+            this.SetVhostName(args[0]);
 
             this.ExecuteUnfreezeVhost();
             this.AddReply(this.GetStatus(), new string[] {
