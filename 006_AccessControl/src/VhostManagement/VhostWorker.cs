@@ -104,8 +104,8 @@ namespace VhostManagement {
             base("VH", "vhost", ResourceType.vHost, false, false) {
         }
 
-        private static bool IsLoopback(IPAddress w) {
-            return w.Equals(IPAddress.Loopback) || w.Equals(IPAddress.IPv6Loopback);
+        private static bool IsLoopback(IPAddress address) {
+            return address.Equals(IPAddress.Loopback) || address.Equals(IPAddress.IPv6Loopback);
         }
 
         [CommandAttribute("add-vhost")]
@@ -2549,92 +2549,92 @@ namespace VhostManagement {
             }
         }
 
-        private List<IPAddress> DetectDuplicateAddresses(List<IPAddress> w) {
-            int x = (int)(this.startNodeDelay * 2);
-            HashSet<IPAddress> y = new HashSet<IPAddress>(w);
+        private List<IPAddress> DetectDuplicateAddresses(List<IPAddress> addresses) {
+            int attempts = (int)(this.startNodeDelay * 2);
+            HashSet<IPAddress> expected = new HashSet<IPAddress>(addresses);
 
-            if (y.Count == 0)
+            if (expected.Count == 0)
                 return null;
 
-            var aa = new HashSet<IPAddress>();
-            var ab = new List<IPAddress>();
-            int ac = 0;
+            var present = new HashSet<IPAddress>();
+            var duplicates = new List<IPAddress>();
+            int unsettled = 0;
 
             while (true) {
                 this.LogProgress("Checking for duplicate addresses", 15, 300);
 
-                aa.Clear();
-                ab.Clear();
-                ac = 0;
+                present.Clear();
+                duplicates.Clear();
+                unsettled = 0;
 
-                foreach (Logging.IpNetworkInterface ad in Logging.IpNetworkInterface.GetAll()) {
-                    foreach (NetworkInterface.UnicastAddress ae in ad.GetUnicastAddresses()) {
-                        IPAddress ag = IPAddress.Parse(ae.Address);
+                foreach (Logging.IpNetworkInterface nic in Logging.IpNetworkInterface.GetAll()) {
+                    foreach (NetworkInterface.UnicastAddress unicast in nic.GetUnicastAddresses()) {
+                        IPAddress address = IPAddress.Parse(unicast.Address);
 
-                        if (!y.Contains(ag)) {
+                        if (!expected.Contains(address)) {
                             continue;
                         }
 
-                        aa.Add(ag);
+                        present.Add(address);
 
-                        switch (ae.State) {
+                        switch (unicast.State) {
                             case NetworkInterface.DuplicateAddressState.Duplicate:
-                                ab.Add(ag);
-                                ac++;
+                                duplicates.Add(address);
+                                unsettled++;
                                 break;
 
                             case NetworkInterface.DuplicateAddressState.Preferred:
                                 break;
 
                             case NetworkInterface.DuplicateAddressState.Tentative:
-                                ac++;
+                                unsettled++;
                                 break;
 
                             case NetworkInterface.DuplicateAddressState.Deprecated:
                                 this.LogWarning(4151, "[{0}] Address {1} lease expired",
-                                    this.vhostName, ag);
-                                aa.Remove(ag);
+                                    this.vhostName, address);
+                                present.Remove(address);
                                 break;
 
                             default:
-                            this.LogWarning(4152, "[{0}] Address {1} duplicate address state is {2}", this.vhostName, ag, NetworkInterface.StateName(ae.State));
+                            this.LogWarning(4152, "[{0}] Address {1} duplicate address state is {2}", this.vhostName, address, NetworkInterface.StateName(unicast.State));
                                 break;
                         }
                     }
                 }
 
-                if (!y.SetEquals(aa)) {
-                    List<IPAddress> ap =
-                                new List<IPAddress>(ab);
+                if (!expected.SetEquals(present)) {
+                    List<IPAddress> unusable =
+                                new List<IPAddress>(duplicates);
 
-                    foreach (IPAddress ar in y)
-                        if (!aa.Contains(ar))
-                            ap.Add(ar);
+                    foreach (IPAddress address in expected)
+                        if (!present.Contains(address))
+                            unusable.Add(address);
 
                     this.LogWarning(4153, "[{0}] Address(es) unexpectedly unbound: {1}",
                      this.vhostName,
-                     string.Join(", ", ap));
+                     string.Join(", ", unusable));
 
-                    return ap;
+                    return unusable;
                 }
 
                 // No duplicates
-                if (ac == 0) {
+                if (unsettled == 0) {
                     return null;
                 }
 
-                if (--x == 0) {
-                    if (Enumerable.Any(ab)) {
-                    this.LogWarning(4154, "[{0}] Duplicate address(es) detected: {1}", this.vhostName, string.Join(", ", ab));
+                if (--attempts == 0) {
+                    if (Enumerable.Any(duplicates)) {
+                    this.LogWarning(4154, "[{0}] Duplicate address(es) detected: {1}", this.vhostName, string.Join(", ", duplicates));
 
-                        return ab;
+                        return duplicates;
                     }
 
                     this.LogWarning(4155, "[{0}] Duplicate address detection" +
                         " exceeded retry limit, skipping",
                         this.vhostName);
 
-                    return new List<IPAddress>(y);
+                    return new List<IPAddress>(expected);
                 }
 
                 this.EndVerbose();
@@ -2642,80 +2642,80 @@ namespace VhostManagement {
             }
         }
 
-        private string[] SplitNames(string w) {
-            return w.ToUpper().Split(',');
+        private string[] SplitNames(string names) {
+            return names.ToUpper().Split(',');
         }
 
         private void FlushArpCache() {
-            foreach (Logging.IpNetworkInterface aa in Logging.IpNetworkInterface.GetAll()) {
-                if (!((NetworkInterface)aa).IsUp()) {
+            foreach (Logging.IpNetworkInterface nic in Logging.IpNetworkInterface.GetAll()) {
+                if (!((NetworkInterface)nic).IsUp()) {
                     continue;
                 }
 
-                bool ab = false;
+                bool hasIPv4 = false;
 
-                foreach (IPAddress af in
-                    aa.GetAddresses()) {
-                    if (af.AddressFamily ==
+                foreach (IPAddress address in
+                    nic.GetAddresses()) {
+                    if (address.AddressFamily ==
                             System.Net.Sockets.AddressFamily.
                                 InterNetwork) {
-                        ab = true;
+                        hasIPv4 = true;
                         break;
                     }
                 }
 
-                if (!ab) {
+                if (!hasIPv4) {
                     continue;
                 }
 
                 try {
-                    aa.FlushNeighbours();
+                    nic.FlushNeighbours();
 
-                } catch (System.Exception ac) {
-                    this.LogException(ac);
+                } catch (System.Exception ex) {
+                    this.LogException(ex);
                 }
             }
         }
 
-        private int RunAddAddress(IPAddress w, IPAddress x, string y) {
+        private int RunAddAddress(IPAddress address, IPAddress mask, string index) {
             try {
-                string z = "/sbin/ip";
+                string exe = "/sbin/ip";
 
-                string aa;
-                byte ab = HostUtilities.PrefixLength(x);
-                Logging.IpNetworkInterface ac = Logging.IpNetworkInterface.ForAddress(w);
+                string arguments;
+                byte prefix = HostUtilities.PrefixLength(mask);
+                Logging.IpNetworkInterface nic = Logging.IpNetworkInterface.ForAddress(address);
 
-                aa = string.Format(@"addr add {0}/{1} dev {2}",
-                    w, Convert.ToInt32(ab),
-                    ac.GetName());
+                arguments = string.Format(@"addr add {0}/{1} dev {2}",
+                    address, Convert.ToInt32(prefix),
+                    nic.GetName());
 
-                this.LogInfo(1004, "Execute: {0} {1}", z, aa);
-                return HostUtilities.RunExternal(z, aa, -1, null, null, null, null);
+                this.LogInfo(1004, "Execute: {0} {1}", exe, arguments);
+                return HostUtilities.RunExternal(exe, arguments, -1, null, null, null, null);
 
-            } catch (System.Exception ae) {
-                this.LogException(ae);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 return 33;
             }
         }
 
-        private int RunRemoveAddress(IPAddress w, string x) {
+        private int RunRemoveAddress(IPAddress address, string index) {
             try {
-                string y = "/sbin/ip";
+                string exe = "/sbin/ip";
 
-                string z;
-                IPAddress aa = HostUtilities.SubnetMask(w);
-                byte ab = HostUtilities.PrefixLength(aa);
-                Logging.IpNetworkInterface ac = Logging.IpNetworkInterface.ForAddress(w);
+                string arguments;
+                IPAddress mask = HostUtilities.SubnetMask(address);
+                byte prefix = HostUtilities.PrefixLength(mask);
+                Logging.IpNetworkInterface nic = Logging.IpNetworkInterface.ForAddress(address);
 
-                z = string.Format(@"addr del {0}/{1} dev {2}",
-                    w, Convert.ToInt32(ab),
-                    ac.GetName());
+                arguments = string.Format(@"addr del {0}/{1} dev {2}",
+                    address, Convert.ToInt32(prefix),
+                    nic.GetName());
 
-                this.LogInfo(1004, "Execute: {0} {1}", y, z);
-                return HostUtilities.RunExternal(y, z, -1, null, null, null, null);
+                this.LogInfo(1004, "Execute: {0} {1}", exe, arguments);
+                return HostUtilities.RunExternal(exe, arguments, -1, null, null, null, null);
 
-            } catch (System.Exception ae) {
-                this.LogException(ae);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 return 33;
             }
         }
@@ -2728,23 +2728,23 @@ namespace VhostManagement {
             public bool IsFailoverTarget;
             public List<ServiceBase> Workers;
 
-            public VhostScope(System.Xml.XmlElement w, System.Xml.XmlElement x = null) {
-                this.Element = w;
-                this.NodeElement = x;
+            public VhostScope(System.Xml.XmlElement element, System.Xml.XmlElement nodeElement = null) {
+                this.Element = element;
+                this.NodeElement = nodeElement;
 
-                this.Name = w.GetAttribute("name");
+                this.Name = element.GetAttribute("name");
 
-                XmlElement y =
-                    w.SelectSingleNode("vip") as XmlElement;
+                XmlElement vip =
+                    element.SelectSingleNode("vip") as XmlElement;
 
-                if (y != null)
-                    this.VipText = y.InnerText;
+                if (vip != null)
+                    this.VipText = vip.InnerText;
             }
 
             public void Dispose() {
                 if (this.Workers != null) {
-                    foreach (ServiceBase y in this.Workers)
-                        y.Dispose();
+                    foreach (ServiceBase worker in this.Workers)
+                        worker.Dispose();
 
                     this.Workers = null;
                 }
