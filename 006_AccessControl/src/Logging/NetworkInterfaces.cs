@@ -75,17 +75,17 @@ namespace Logging
             foreach (string line in lines)
             {
                 // "4: eth0    inet 192.0.2.2/24 brd 192.0.2.255 scope global eth0\ valid_lft ..."
-                string[] f = line.Split(new[] { ' ', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-                if (f.Length < 4 || !int.TryParse(f[0].TrimEnd(':'), out int index))
+                string[] fields = line.Split(new[] { ' ', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length < 4 || !int.TryParse(fields[0].TrimEnd(':'), out int index))
                     continue;
                 if (!nics.TryGetValue(index, out IpNetworkInterface nic))
-                    nics[index] = nic = new IpNetworkInterface { Index = index, Name = f[1].Split('@')[0] };
-                string[] ap = f[3].Split('/');
-                if (!IPAddress.TryParse(ap[0], out IPAddress addr))
+                    nics[index] = nic = new IpNetworkInterface { Index = index, Name = fields[1].Split('@')[0] };
+                string[] cidr = fields[3].Split('/');
+                if (!IPAddress.TryParse(cidr[0], out IPAddress addr))
                     continue;
-                nic.Addresses.Add((addr, int.Parse(ap[1])));
-                DuplicateAddressState state = f.Contains("dadfailed") ? DuplicateAddressState.Duplicate : f.Contains("tentative") ? DuplicateAddressState.Tentative : f.Contains("deprecated") ? DuplicateAddressState.Deprecated : DuplicateAddressState.Preferred;
-                nic.States.Add(new UnicastAddress { Address = ap[0], State = state });
+                nic.Addresses.Add((addr, int.Parse(cidr[1])));
+                DuplicateAddressState state = fields.Contains("dadfailed") ? DuplicateAddressState.Duplicate : fields.Contains("tentative") ? DuplicateAddressState.Tentative : fields.Contains("deprecated") ? DuplicateAddressState.Deprecated : DuplicateAddressState.Preferred;
+                nic.States.Add(new UnicastAddress { Address = cidr[0], State = state });
             }
             return nics.Values;
         }
