@@ -1986,51 +1986,51 @@ namespace VhostManagement {
             }
         }
 
-        private void ApplyDocument(XmlDocument w) {
-            XmlElement x = null;
+        private void ApplyDocument(XmlDocument doc) {
+            XmlElement vhost = null;
 
             if (!string.IsNullOrEmpty(this.vhostName)) {
-                x = (XmlElement)w.DocumentElement.
+                vhost = (XmlElement)doc.DocumentElement.
                     SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
             }
 
-            this.LoadConfiguration(w, x, (XmlElement)null);
+            this.LoadConfiguration(doc, vhost, (XmlElement)null);
         }
 
         protected override void LoadSettings() {
             base.LoadSettings();
 
-            string w;
+            string value;
 
-            if (this.TryGetSetting("delay.startnode", out w))
-                double.TryParse(w, out this.startNodeDelay);
+            if (this.TryGetSetting("delay.startnode", out value))
+                double.TryParse(value, out this.startNodeDelay);
 
-            if (this.TryGetSetting("delay.stopnode", out w))
-                double.TryParse(w, out this.stopNodeDelay);
+            if (this.TryGetSetting("delay.stopnode", out value))
+                double.TryParse(value, out this.stopNodeDelay);
 
-            if (this.TryGetSetting("garp.enable", out w))
-                this.garpEnabled = ObtaLio.Common.ParseBoolean(w);
+            if (this.TryGetSetting("garp.enable", out value))
+                this.garpEnabled = ObtaLio.Common.ParseBoolean(value);
         }
 
-        protected override void ApplyConfigElement(XmlElement w) {
+        protected override void ApplyConfigElement(XmlElement vhost) {
         }
 
-        private bool HasActiveApplications(XmlElement w) {
-            foreach (XmlNode y in
-                w.ChildNodes) {
-                if (!(y is XmlElement)) {
+        private bool HasActiveApplications(XmlElement vhost) {
+            foreach (XmlNode node in
+                vhost.ChildNodes) {
+                if (!(node is XmlElement)) {
                     continue;
                 }
 
-                var z = (XmlElement)y;
+                var element = (XmlElement)node;
 
-                ServiceBase.WorkerKind aa =
-                    ServiceBase.FindKind(z.Name);
+                ServiceBase.WorkerKind kind =
+                    ServiceBase.FindKind(element.Name);
 
-                if (aa != null && aa.IsApplication) {
-                    if (z.HasAttribute("status") &&
-                        z.GetAttribute("status").Equals("Active",
+                if (kind != null && kind.IsApplication) {
+                    if (element.HasAttribute("status") &&
+                        element.GetAttribute("status").Equals("Active",
                         StringComparison.OrdinalIgnoreCase)) {
                         return true;
                     }
@@ -2040,141 +2040,141 @@ namespace VhostManagement {
             return false;
         }
 
-        private VhostScope FindScope(XmlElement w, bool x, string y) {
-            string z =
-                x ? "Frozen" : "Active";
+        private VhostScope FindScope(XmlElement vhost, bool frozen, string nodeName) {
+            string status =
+                frozen ? "Frozen" : "Active";
 
-            XmlElement aa =
-                (XmlElement)w.SelectSingleNode(
-                "nodes/node[@status = \"" + z + "\"]");
+            XmlElement node =
+                (XmlElement)vhost.SelectSingleNode(
+                "nodes/node[@status = \"" + status + "\"]");
 
-            if (aa == null || !aa.HasAttribute("name")) {
+            if (node == null || !node.HasAttribute("name")) {
                 return null;
             }
 
-            string ab =
-                aa.GetAttribute("name").ToUpper();
+            string name =
+                node.GetAttribute("name").ToUpper();
 
-            if (ab.StartsWith("VHOST:")) {
-                var af =
-                    (XmlElement)w.ParentNode.SelectSingleNode(
-                        "vhost[@name = \"" + ab.Substring(6) + "\"]");
+            if (name.StartsWith("VHOST:")) {
+                var targetVhost =
+                    (XmlElement)vhost.ParentNode.SelectSingleNode(
+                        "vhost[@name = \"" + name.Substring(6) + "\"]");
 
-                if (af == null) {
+                if (targetVhost == null) {
                     return null;
                 }
 
-                var ag =
-                    (XmlElement)af.SelectSingleNode("nodes");
+                var nodes =
+                    (XmlElement)targetVhost.SelectSingleNode("nodes");
 
-                if (ag != null) {
-                    foreach (XmlNode ak in
-                        ag.ChildNodes) {
-                        if (!(ak is XmlElement al) || string.IsNullOrEmpty(y) ||
-                            al.Name != "node" ||
-                            !al.HasAttribute("name") ||
-                            !al.HasAttribute("status") ||
-                            !al.GetAttribute("name").Equals(y,
+                if (nodes != null) {
+                    foreach (XmlNode child in
+                        nodes.ChildNodes) {
+                        if (!(child is XmlElement targetNode) || string.IsNullOrEmpty(nodeName) ||
+                            targetNode.Name != "node" ||
+                            !targetNode.HasAttribute("name") ||
+                            !targetNode.HasAttribute("status") ||
+                            !targetNode.GetAttribute("name").Equals(nodeName,
                                 StringComparison.OrdinalIgnoreCase)) {
                             continue;
                         }
 
-                        string am =
-                            al.GetAttribute("status");
+                        string targetStatus =
+                            targetNode.GetAttribute("status");
 
-                        if (!am.Equals("active",
+                        if (!targetStatus.Equals("active",
                             StringComparison.OrdinalIgnoreCase) &&
-                            !am.Equals("frozen",
+                            !targetStatus.Equals("frozen",
                             StringComparison.OrdinalIgnoreCase)) {
                             continue;
                         }
 
-                        VhostScope an = new VhostScope(w, aa);
-                        an.IsFailoverTarget = true;
-                        return an;
+                        VhostScope scope = new VhostScope(vhost, node);
+                        scope.IsFailoverTarget = true;
+                        return scope;
                     }
                 }
-            } else if (string.IsNullOrEmpty(y) ||
-                ab.Equals(y, StringComparison.OrdinalIgnoreCase)) {
-                VhostScope @as = new VhostScope(w, aa);
-                return @as;
+            } else if (string.IsNullOrEmpty(nodeName) ||
+                name.Equals(nodeName, StringComparison.OrdinalIgnoreCase)) {
+                VhostScope scope = new VhostScope(vhost, node);
+                return scope;
             }
 
             return null;
         }
 
-        private void CollectWorkers(VhostScope w, bool x, NodeAction y = null) {
-            w.Workers = new List<ServiceBase>();
+        private void CollectWorkers(VhostScope scope, bool activeOnly, NodeAction action = null) {
+            scope.Workers = new List<ServiceBase>();
 
-            foreach (XmlNode aa in
-                w.Element.ChildNodes) {
-                XmlElement ab = aa as XmlElement;
+            foreach (XmlNode node in
+                scope.Element.ChildNodes) {
+                XmlElement element = node as XmlElement;
 
-                if (ab == null || !ab.HasAttribute("name") ||
-                    !ab.HasAttribute("status")) {
+                if (element == null || !element.HasAttribute("name") ||
+                    !element.HasAttribute("status")) {
                     continue;
                 }
 
-                if (x && !ab.GetAttribute("status").Equals("active",
+                if (activeOnly && !element.GetAttribute("status").Equals("active",
                         StringComparison.OrdinalIgnoreCase)) {
                     continue;
                 }
 
-                ServiceBase ac =
-                    this.CreateWorker(aa);
+                ServiceBase worker =
+                    this.CreateWorker(node);
 
-                if (ac != null) {
-                    this.AttachWorker(ac, true);
-                    w.Workers.Add(ac);
+                if (worker != null) {
+                    this.AttachWorker(worker, true);
+                    scope.Workers.Add(worker);
 
-                    if (y != null)
-                        y(ac, ab);
+                    if (action != null)
+                        action(worker, element);
                 }
             }
         }
 
-        private void FreezeWorkers(VhostScope w, bool x) {
-            foreach (ServiceBase y in w.Workers) {
+        private void FreezeWorkers(VhostScope scope, bool local) {
+            foreach (ServiceBase worker in scope.Workers) {
                 try {
-                    y.Freeze(x);
+                    worker.Freeze(local);
 
-                } catch (System.Exception z) {
-                    this.LogException(z);
+                } catch (System.Exception ex) {
+                    this.LogException(ex);
                 }
 
-                y.Dispose();
+                worker.Dispose();
 
                 if (this.statusCode != 0)
                     return;
             }
 
-            if (x) this.StopHealthMonitor("VH:" + w.Name);
+            if (local) this.StopHealthMonitor("VH:" + scope.Name);
         }
 
-        private void UnfreezeWorkers(VhostScope w, bool x) {
-            if (x) {
-                if (!string.IsNullOrWhiteSpace(w.VipText)) {
+        private void UnfreezeWorkers(VhostScope scope, bool local) {
+            if (local) {
+                if (!string.IsNullOrWhiteSpace(scope.VipText)) {
                     try {
-                        this.Vips = w.VipText;
+                        this.Vips = scope.VipText;
                         this.BindAddresses(false);
 
-                    } catch (System.Exception y) {
-                        this.LogError(y);
+                    } catch (System.Exception ex) {
+                        this.LogError(ex);
                     }
                 }
 
-                this.StartHealthMonitor("VH:" + w.Name);
+                this.StartHealthMonitor("VH:" + scope.Name);
             }
 
-            foreach (ServiceBase y in w.Workers) {
+            foreach (ServiceBase worker in scope.Workers) {
                 try {
-                    y.Unfreeze(x);
+                    worker.Unfreeze(local);
 
-                } catch (System.Exception z) {
-                    this.LogException(z);
+                } catch (System.Exception ex) {
+                    this.LogException(ex);
                 }
 
-                y.Dispose();
+                worker.Dispose();
             }
         }
 
