@@ -2178,95 +2178,95 @@ namespace VhostManagement {
             }
         }
 
-        private void BindAddresses(bool w) {
-            int x = 8;
-            List<Tuple<VirtualAddress, int>> y = new List<Tuple<VirtualAddress, int>>();
-            List<Tuple<VirtualAddress, int>> z = new List<Tuple<VirtualAddress, int>>();
+        private void BindAddresses(bool rollback) {
+            int pingRounds = 8;
+            List<Tuple<VirtualAddress, int>> bound = new List<Tuple<VirtualAddress, int>>();
+            List<Tuple<VirtualAddress, int>> added = new List<Tuple<VirtualAddress, int>>();
 
             try {
-                List<Tuple<VirtualAddress, int>> aa =
+                List<Tuple<VirtualAddress, int>> toBind =
                     new List<Tuple<VirtualAddress, int>>();
-                List<Tuple<VirtualAddress, int>> ab =
+                List<Tuple<VirtualAddress, int>> alreadyBound =
                     new List<Tuple<VirtualAddress, int>>();
 
-                foreach (VirtualAddress ad in this.vips) {
-                    IPAddress ae = ad.Address;
+                foreach (VirtualAddress vip in this.vips) {
+                    IPAddress address = vip.Address;
 
-                    if (ad.Bindable && VhostWorker.IsLoopback(ad.Address)) {
+                    if (vip.Bindable && VhostWorker.IsLoopback(vip.Address)) {
                         continue;
                     }
 
                     try {
-                        this.LogProgress("Finding NIC for address: " + ae.ToString(),
+                        this.LogProgress("Finding NIC for address: " + address.ToString(),
                             15, 300);
-                        int ag = HostUtilities.InterfaceIndex(ae, true);
+                        int index = HostUtilities.InterfaceIndex(address, true);
 
-                        if (ag >= 0) {
-                            ab.Add(new Tuple<VirtualAddress, int>(ad, ag));
-                        } else if (!ad.Bindable) {
+                        if (index >= 0) {
+                            alreadyBound.Add(new Tuple<VirtualAddress, int>(vip, index));
+                        } else if (!vip.Bindable) {
                             continue;
                         } else {
-                            ag = HostUtilities.InterfaceIndex(ae, false);
+                            index = HostUtilities.InterfaceIndex(address, false);
 
-                            if (ag < 0)
+                            if (index < 0)
                                 throw new System.Exception("Could not find suitable adapter" +
-                                    " to bind address " + ae.ToString() + " for [" +
+                                    " to bind address " + address.ToString() + " for [" +
                                     this.vhostName + "]");
 
-                            aa.Add(new Tuple<VirtualAddress, int>(ad, ag));
+                            toBind.Add(new Tuple<VirtualAddress, int>(vip, index));
                         }
 
                     } catch (App.Caching.FatalException) {
                         throw;
 
-                    } catch (System.Exception ak) {
-                        this.LogException(ak);
+                    } catch (System.Exception ex) {
+                        this.LogException(ex);
                     }
 
                     this.EndVerbose();
                 }
 
-                if (ab.Count > 0) {
-                    List<IPAddress> am = new List<IPAddress>();
+                if (alreadyBound.Count > 0) {
+                    List<IPAddress> boundAddresses = new List<IPAddress>();
 
-                    foreach (Tuple<VirtualAddress, int> ap in ab)
-                        am.Add(ap.Item1.Address);
+                    foreach (Tuple<VirtualAddress, int> entry in alreadyBound)
+                        boundAddresses.Add(entry.Item1.Address);
 
-                    List<IPAddress> an = this.DetectDuplicateAddresses(am);
+                    List<IPAddress> unusable = this.DetectDuplicateAddresses(boundAddresses);
 
-                    foreach (Tuple<VirtualAddress, int> ar in ab) {
-                        VirtualAddress @as = ar.Item1;
-                        int at = ar.Item2;
-                        IPAddress au = @as.Address;
+                    foreach (Tuple<VirtualAddress, int> entry in alreadyBound) {
+                        VirtualAddress vip = entry.Item1;
+                        int index = entry.Item2;
+                        IPAddress address = vip.Address;
 
-                        if (an == null || !an.Contains(au)) {
-                            y.Add(ar);
+                        if (unusable == null || !unusable.Contains(address)) {
+                            bound.Add(entry);
                             continue;
                         }
 
                         try {
-                            if (!@as.Bindable)
+                            if (!vip.Bindable)
                                 throw new System.Exception(
                                     string.Format("Static address" +
                                     " {0} is bound but in unusable state," +
                                     " skipping",
-                                    au.ToString()));
+                                    address.ToString()));
 
-                            this.LogProgress("Unbinding address (API): " + au.ToString(),
+                            this.LogProgress("Unbinding address (API): " + address.ToString(),
                                 15, 300);
-                            Logging.IpNetworkInterface.RemoveAddress(au, at);
+                            Logging.IpNetworkInterface.RemoveAddress(address, index);
 
-                            aa.Add(new Tuple<VirtualAddress, int>(@as, at));
+                            toBind.Add(new Tuple<VirtualAddress, int>(vip, index));
 
-                        } catch (System.Exception ax) {
-                            this.LogException(ax);
+                        } catch (System.Exception ex) {
+                            this.LogException(ex);
                         }
                     }
 
                     this.EndVerbose();
                 }
 
-                if (aa.Count > 0) {
+                if (toBind.Count > 0) {
                     object syncLock = new object();
 
                     HashSet<IPAddress> pendingAddresses = new HashSet<IPAddress>();
@@ -2279,27 +2279,27 @@ namespace VhostManagement {
                         }
                     };
 
-                    foreach (Tuple<VirtualAddress, int> bd in aa)
-                        if (!pendingAddresses.Contains(bd.Item1.Address))
+                    foreach (Tuple<VirtualAddress, int> entry in toBind)
+                        if (!pendingAddresses.Contains(entry.Item1.Address))
                             pendingAddresses.
-                                Add(bd.Item1.Address);
+                                Add(entry.Item1.Address);
 
-                    for (int bf = 0; bf < x; bf++) {
-                        List<IDisposable> bg = new List<IDisposable>();
+                    for (int round = 0; round < pingRounds; round++) {
+                        List<IDisposable> pings = new List<IDisposable>();
 
                         try {
-                            List<IPAddress> bh;
+                            List<IPAddress> remaining;
 
                             lock (syncLock) {
-                                bh = new List<IPAddress>(pendingAddresses);
+                                remaining = new List<IPAddress>(pendingAddresses);
                             }
 
-                            foreach (IPAddress bi in bh) {
-                                System.Net.NetworkInformation.Ping bj =
+                            foreach (IPAddress address in remaining) {
+                                System.Net.NetworkInformation.Ping ping =
                                     new System.Net.NetworkInformation.Ping();
-                                bg.Add(bj);
-                                bj.PingCompleted += pingHandler;
-                                bj.SendAsync(bi, 250, bi);
+                                pings.Add(ping);
+                                ping.PingCompleted += pingHandler;
+                                ping.SendAsync(address, 250, address);
                             }
 
                             Thread.Sleep(250);
@@ -2311,69 +2311,69 @@ namespace VhostManagement {
                             }
 
                         } finally {
-                            foreach (IDisposable bp in bg) {
-                                bp.Dispose();
+                            foreach (IDisposable ping in pings) {
+                                ping.Dispose();
                             }
                         }
                     }
 
-                    List<Tuple<VirtualAddress, int>> ba =
+                    List<Tuple<VirtualAddress, int>> free =
                         new List<Tuple<VirtualAddress, int>>();
-                    List<IPAddress> bb =
+                    List<IPAddress> inUse =
                         new List<IPAddress>();
 
-                    foreach (Tuple<VirtualAddress, int> bs in aa) {
-                        VirtualAddress bt = bs.Item1;
+                    foreach (Tuple<VirtualAddress, int> entry in toBind) {
+                        VirtualAddress vip = entry.Item1;
 
-                        if (!pendingAddresses.Contains(bt.Address))
-                            bb.Add(bt.Address);
+                        if (!pendingAddresses.Contains(vip.Address))
+                            inUse.Add(vip.Address);
                         else
-                            ba.Add(bs);
+                            free.Add(entry);
 
-                        if (bb.Count > 0)
+                        if (inUse.Count > 0)
                             this.LogWarning(4154, "[{0}] Duplicate address(es) detected: {1}",
                                 this.vhostName,
-                                string.Join(", ", bb));
+                                string.Join(", ", inUse));
                     }
 
-                    foreach (Tuple<VirtualAddress, int> bx in ba) {
-                        VirtualAddress by = bx.Item1;
-                        int bz = bx.Item2;
-                        IPAddress ca = by.Address;
-                        IPAddress cb = HostUtilities.SubnetMask(ca);
+                    foreach (Tuple<VirtualAddress, int> entry in free) {
+                        VirtualAddress vip = entry.Item1;
+                        int index = entry.Item2;
+                        IPAddress address = vip.Address;
+                        IPAddress mask = HostUtilities.SubnetMask(address);
 
                         try {
                             try {
                                 this.LogInfo(4138, "[{0}] Attempting to bind {1} via API",
-                                    this.vhostName, ca.ToString());
-                                this.LogProgress("Binding address (API): " + ca.ToString(),
+                                    this.vhostName, address.ToString());
+                                this.LogProgress("Binding address (API): " + address.ToString(),
                                     15, 300);
-                                Logging.IpNetworkInterface.AddAddress(ca, cb, bz);
+                                Logging.IpNetworkInterface.AddAddress(address, mask, index);
                             } catch (App.Caching.FatalException) {
                                 throw;
-                            } catch (System.Exception cc) {
-                            this.LogWarning(4139, "[{0}] Could not bind {1}. API error: {2}", this.vhostName, ca.ToString(), cc.Message);
+                            } catch (System.Exception ex) {
+                            this.LogWarning(4139, "[{0}] Could not bind {1}. API error: {2}", this.vhostName, address.ToString(), ex.Message);
                             this.LogInfo(4140, "[{0}] Attempting to bind {1} via netsh/ip",
-                                this.vhostName, ca.ToString());
-                                this.LogProgress("Binding address (netsh): " + ca.ToString(),
+                                this.vhostName, address.ToString());
+                                this.LogProgress("Binding address (netsh): " + address.ToString(),
                                     15, 300);
-                                int cd = this.RunAddAddress(ca, cb, bz.ToString());
+                                int exitCode = this.RunAddAddress(address, mask, index.ToString());
 
-                                if (cd != 0) {
-                                this.LogWarning(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString());
+                                if (exitCode != 0) {
+                                this.LogWarning(4141, "[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, address.ToString(), exitCode.ToString());
                                     throw new System.Exception(
-                                        string.Format("[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, ca.ToString(), cd.ToString()));
+                                        string.Format("[{0}] Could not bind {1}. Netsh/ip error: {2}", this.vhostName, address.ToString(), exitCode.ToString()));
                                 }
                             }
 
-                            y.Add(bx);
-                            z.Add(bx);
-                            this.LogInfo(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.vhostName, ca.ToString(), cb.ToString(), bz);
+                            bound.Add(entry);
+                            added.Add(entry);
+                            this.LogInfo(4142, "[{0}] IP: {1}/{2} is added, ifindex: {3}", this.vhostName, address.ToString(), mask.ToString(), index);
 
                         } catch (App.Caching.FatalException) {
                             throw;
-                        } catch (System.Exception cf) {
-                            this.LogException(cf);
+                        } catch (System.Exception ex) {
+                            this.LogException(ex);
                         }
 
                         this.EndVerbose();
@@ -2381,41 +2381,41 @@ namespace VhostManagement {
                 }
 
                 if (this.vips.Count > 0) {
-                    if (!Enumerable.Any(y))
+                    if (!Enumerable.Any(bound))
                         throw new System.Exception(
                             "Could not bind to any virtual IP addresses");
 
-                    List<IPAddress> ch = new List<IPAddress>();
+                    List<IPAddress> boundAddresses = new List<IPAddress>();
 
-                    foreach (Tuple<VirtualAddress, int> ck in y)
-                        ch.Add(ck.Item1.Address);
+                    foreach (Tuple<VirtualAddress, int> entry in bound)
+                        boundAddresses.Add(entry.Item1.Address);
 
-                    if (this.DetectDuplicateAddresses(ch) != null)
+                    if (this.DetectDuplicateAddresses(boundAddresses) != null)
                         throw new System.Exception(
                             "Duplicate IP address detected, bind failed");
 
                     if (this.garpEnabled) {
-                        int cn = 1;
+                        int garpSeconds = 1;
 
-                        foreach (Tuple<VirtualAddress, int> cp in y) {
-                            IPAddress cq = cp.Item1.Address;
-                            int cr = cp.Item2;
+                        foreach (Tuple<VirtualAddress, int> entry in bound) {
+                            IPAddress address = entry.Item1.Address;
+                            int index = entry.Item2;
 
                             this.LogProgress("Sending gratuitous ARP for address: " +
-                                cq.ToString(), 10, 15);
+                                address.ToString(), 10, 15);
 
                             try {
-                                Logging.IpNetworkInterface.Announce(cq, cr);
+                                Logging.IpNetworkInterface.Announce(address, index);
 
-                            } catch (System.Exception cs) {
+                            } catch (System.Exception ex) {
                                 this.LogException(new System.Exception(
                                     string.Format("Failed to send gratuitous" +
-                                    " ARP for address {0}: {1}", cq,
-                                    AccessControl.ExceptionText.Describe(cs)), cs));
+                                    " ARP for address {0}: {1}", address,
+                                    AccessControl.ExceptionText.Describe(ex)), ex));
                             }
                         }
 
-                        Thread.Sleep(cn * 1000);
+                        Thread.Sleep(garpSeconds * 1000);
                     }
                 }
 
@@ -2425,21 +2425,21 @@ namespace VhostManagement {
             } catch {
                 this.EndVerbose();
 
-                if (w) {
-                    foreach (Tuple<VirtualAddress, int> cv in z) {
+                if (rollback) {
+                    foreach (Tuple<VirtualAddress, int> entry in added) {
                         try {
-                            IPAddress cw = cv.Item1.Address;
-                            int cx = cv.Item2;
+                            IPAddress address = entry.Item1.Address;
+                            int index = entry.Item2;
 
-                            this.LogProgress("Unbinding address (API): " + cw.ToString(),
+                            this.LogProgress("Unbinding address (API): " + address.ToString(),
                                 15, 300);
-                            Logging.IpNetworkInterface.RemoveAddress(cw, cx);
+                            Logging.IpNetworkInterface.RemoveAddress(address, index);
 
                         } catch (App.Caching.FatalException) {
                             throw;
 
-                        } catch (System.Exception cy) {
-                            this.LogException(cy);
+                        } catch (System.Exception ex) {
+                            this.LogException(ex);
                         }
                     }
 
@@ -2451,101 +2451,101 @@ namespace VhostManagement {
         }
 
         private bool UnbindAddresses() {
-            bool w = false;
+            bool removed = false;
 
-            foreach (VirtualAddress y in this.vips) {
-                if (!y.Bindable || VhostWorker.IsLoopback(y.Address)) {
+            foreach (VirtualAddress vip in this.vips) {
+                if (!vip.Bindable || VhostWorker.IsLoopback(vip.Address)) {
                     continue;
                 }
 
                 try {
-                    IPAddress aa = y.Address;
+                    IPAddress address = vip.Address;
 
-                    this.LogProgress("Finding NIC for address: " + aa.ToString(), 15,
+                    this.LogProgress("Finding NIC for address: " + address.ToString(), 15,
                         300);
-                    int ab = HostUtilities.InterfaceIndex(aa, true);
+                    int index = HostUtilities.InterfaceIndex(address, true);
 
-                    if (ab >= 0) {
+                    if (index >= 0) {
                         try {
                             this.LogInfo(4143, "[{0}] Attempting to remove {1} via API",
-                            this.vhostName, aa.ToString());
-                            this.LogProgress("Unbinding address (API): " + aa.ToString(),
+                            this.vhostName, address.ToString());
+                            this.LogProgress("Unbinding address (API): " + address.ToString(),
                                 15, 300);
-                            Logging.IpNetworkInterface.RemoveAddress(aa, ab);
+                            Logging.IpNetworkInterface.RemoveAddress(address, index);
                         } catch (App.Caching.FatalException) {
                             throw;
-                        } catch (System.Exception ad) {
-                            this.LogWarning(4144, "[{0}] Could not remove {1}. API error: {2}", this.vhostName, aa.ToString(), ad.Message);
+                        } catch (System.Exception ex) {
+                            this.LogWarning(4144, "[{0}] Could not remove {1}. API error: {2}", this.vhostName, address.ToString(), ex.Message);
                             this.LogInfo(4145, "[{0}] Attempting to remove {1} via netsh/ip",
-                                this.vhostName, aa.ToString());
-                            this.LogProgress("Unbinding address (netsh): " + aa.ToString(),
+                                this.vhostName, address.ToString());
+                            this.LogProgress("Unbinding address (netsh): " + address.ToString(),
                                 15, 300);
-                            int ae = this.RunRemoveAddress(aa, ab.ToString());
+                            int exitCode = this.RunRemoveAddress(address, index.ToString());
 
-                            if (ae != 0) {
-                            this.LogWarning(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.vhostName, aa.ToString(), ae.ToString());
+                            if (exitCode != 0) {
+                            this.LogWarning(4146, "[{0}] Could not remove {1}. Netsh/ip error: {2}", this.vhostName, address.ToString(), exitCode.ToString());
                             }
                         }
 
-                        this.LogInfo(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.vhostName, aa.ToString(), ab);
-                        w = true;
+                        this.LogInfo(4147, "[{0}] IP: {1} is removed. ifindex: {2}", this.vhostName, address.ToString(), index);
+                        removed = true;
 
                     } else {
-                        this.LogInfo(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.vhostName, aa.ToString());
+                        this.LogInfo(4148, "[{0}] IP: {1} is not bound to any local adapters and was not removed", this.vhostName, address.ToString());
                     }
 
                     this.EndVerbose();
                 } catch (App.Caching.FatalException) {
                     throw;
-                } catch (System.Exception ag) {
-                    this.LogException(ag);
+                } catch (System.Exception ex) {
+                    this.LogException(ex);
                 }
             }
 
-            return w;
+            return removed;
         }
 
-        private bool AreAddressesBound(IEnumerable<VirtualAddress> w) {
-            bool x = true;
+        private bool AreAddressesBound(IEnumerable<VirtualAddress> vips) {
+            bool bound = true;
 
             try {
-                foreach (VirtualAddress z in w) {
-                    IPAddress aa = z.Address;
+                foreach (VirtualAddress vip in vips) {
+                    IPAddress address = vip.Address;
 
-                    this.LogProgress("Finding NIC for address: " + aa.ToString(), 15,
+                    this.LogProgress("Finding NIC for address: " + address.ToString(), 15,
                         300);
-                    int ab = HostUtilities.InterfaceIndex(aa, true);
+                    int index = HostUtilities.InterfaceIndex(address, true);
 
-                    if (ab < 0) {
-                        this.LogException(new System.Exception("Address " + aa.ToString() +
+                    if (index < 0) {
+                        this.LogException(new System.Exception("Address " + address.ToString() +
                             " is not bound for [" + this.vhostName + "]"));
 
-                        x = false;
+                        bound = false;
                     }
                 }
 
             } catch (App.Caching.FatalException) {
                 throw;
 
-            } catch (System.Exception ad) {
-                this.LogException(ad);
-                x = false;
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                bound = false;
             }
 
-            return x;
+            return bound;
         }
 
-        private void LogError(System.Exception w) {
-            this.LogException(w);
+        private void LogError(System.Exception ex) {
+            this.LogException(ex);
         }
 
-        private void InitializeConfigFile(ObtaLio.XmlConfigWriterHandle w) {
-            using (System.Xml.XmlWriter x = w.CreateWriter()) {
-                x.WriteStartElement("rss");
-                x.WriteAttributeString("version", "2.0");
-                x.WriteStartElement("vhosts");
-                x.WriteEndElement();
-                x.WriteEndElement();
+        private void InitializeConfigFile(ObtaLio.XmlConfigWriterHandle file) {
+            using (System.Xml.XmlWriter writer = file.CreateWriter()) {
+                writer.WriteStartElement("rss");
+                writer.WriteAttributeString("version", "2.0");
+                writer.WriteStartElement("vhosts");
+                writer.WriteEndElement();
+                writer.WriteEndElement();
             }
         }
 
