@@ -164,16 +164,16 @@ namespace VhostManagement {
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ak = new ObtaLio.XmlConfigWriterHandle(this.configPath, true, 30000)) {
-                    if (ak.IsEmpty) {
-                        this.InitializeConfigFile(ak);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, true, 30000)) {
+                    if (file.IsEmpty) {
+                        this.InitializeConfigFile(file);
                     }
 
-                    XmlDocument al = new XmlDocument();
-                    ak.Load(al);
-                    this.ApplyDocument(al);
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    XmlElement am = (XmlElement)al.DocumentElement.
+                    XmlElement am = (XmlElement)doc.DocumentElement.
                         SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
@@ -184,7 +184,7 @@ namespace VhostManagement {
                     HashSet<string> an = new HashSet<string>();
 
                     foreach (XmlElement am5 in
-                        al.DocumentElement.SelectNodes(
+                        doc.DocumentElement.SelectNodes(
                         "vhosts/vhost/nodes/node[@status = \"Disabled\"]")) {
                         string am6 = am5.GetAttribute("name").ToUpper();
 
@@ -192,14 +192,14 @@ namespace VhostManagement {
                             an.Add(am6);
                     }
 
-                    XmlNode ao = al.DocumentElement.SelectSingleNode("vhosts");
+                    XmlNode ao = doc.DocumentElement.SelectSingleNode("vhosts");
 
                     if (ao == null) {
                         Console.WriteLine("vhosts is NULL");
-                        ao = al.DocumentElement.AppendChild(al.CreateElement("vhosts"));
+                        ao = doc.DocumentElement.AppendChild(doc.CreateElement("vhosts"));
                     }
 
-                    XmlElement ap = al.CreateElement("vhost");
+                    XmlElement ap = doc.CreateElement("vhost");
                     ap.SetAttribute("name", this.vhostName.ToUpper());
                     ap.SetAttribute("type", "");
                     ap.SetAttribute("priority", this.priority.ToString());
@@ -209,23 +209,23 @@ namespace VhostManagement {
 
 
                     ap.SetAttribute("autofailback", this.autoFailback.ToString());
-                    XmlElement aq = al.CreateElement("vip");
+                    XmlElement aq = doc.CreateElement("vip");
                     aq.InnerText = this.Vips;
                     ap.AppendChild(aq);
 
                     string ar = this.IlbPorts;
 
                     if (!string.IsNullOrEmpty(ar)) {
-                        XmlElement bc = al.CreateElement("ilbport");
+                        XmlElement bc = doc.CreateElement("ilbport");
                         bc.InnerText = ar;
                         ap.AppendChild(bc);
                     }
 
-                    XmlElement @as = al.CreateElement("nodes");
+                    XmlElement @as = doc.CreateElement("nodes");
 
                     foreach (string bf in w) {
                         bool bg = an.Contains(bf.ToUpper());
-                        XmlElement bh = al.CreateElement("node");
+                        XmlElement bh = doc.CreateElement("node");
                         bh.SetAttribute("name", bf.ToUpper());
                         bh.SetAttribute("status", bg ? "Disabled" : "");
                         @as.AppendChild(bh);
@@ -233,16 +233,16 @@ namespace VhostManagement {
 
                     ap.AppendChild(@as);
                     ao.AppendChild(ap);
-                    this.SaveConfiguration(ak, al, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 this.LogInfo(4102,
                     "[{0}] Add vhost complete", this.vhostName);
 
-            } catch (System.Exception bi) {
-                this.LogException(bi);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 this.statusCode = 1;
-                this.AddReply(1, new string[] { bi.Message });
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -268,12 +268,12 @@ namespace VhostManagement {
             try {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument x = new XmlDocument();
-                    w.Load(x);
-                    this.ApplyDocument(x);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    XmlNodeList y = x.GetElementsByTagName("vhost");
+                    XmlNodeList y = doc.GetElementsByTagName("vhost");
 
                     foreach (XmlNode aa in y) {
                         if (aa.Attributes["name"].InnerText.Equals(this.vhostName,
@@ -283,16 +283,16 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.SaveConfiguration(w, x, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 this.LogInfo(4104,
                     "[{0}] Remove vhost complete", this.vhostName);
 
-            } catch (System.Exception ad) {
-                this.LogException(ad);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 this.statusCode = 1;
-                this.AddReply(1, new string[] { ad.Message });
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -322,12 +322,12 @@ namespace VhostManagement {
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle x = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument y = new XmlDocument();
-                    x.Load(y);
-                    this.ApplyDocument(y);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    XmlNode z = y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                    XmlNode z = doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
                     if (z != null) {
@@ -335,7 +335,7 @@ namespace VhostManagement {
                             XmlNode ac = z.SelectSingleNode("nodes");
 
                             if (ac == null) {
-                                ac = y.CreateElement("nodes");
+                                ac = doc.CreateElement("nodes");
 
                                 XmlNode af = z.SelectSingleNode("ilbport");
 
@@ -370,7 +370,7 @@ namespace VhostManagement {
                                 ac.AppendChild(ao);
                         }
 
-                        this.SaveConfiguration(x, y, true);
+                        this.SaveConfiguration(file, doc, true);
 
                         this.LogInfo(4106,
                             "[{0}] Update vhost complete", this.vhostName);
@@ -381,10 +381,10 @@ namespace VhostManagement {
                     }
                 }
 
-            } catch (System.Exception ap) {
-                this.LogException(ap);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 this.statusCode = 1;
-                this.AddReply(1, new string[] { ap.Message });
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -423,12 +423,12 @@ namespace VhostManagement {
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument ac = new XmlDocument();
-                    ab.Load(ac);
-                    this.ApplyDocument(ac);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    var ad = ac.DocumentElement.GetElementsByTagName("vhost");
+                    var ad = doc.DocumentElement.GetElementsByTagName("vhost");
 
                     foreach (XmlElement ah in ad) {
                         if (ah.GetAttribute("name").Equals(this.vhostName,
@@ -449,7 +449,7 @@ namespace VhostManagement {
                     }
 
                     var ae =
-                        (XmlElement)ac.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                        (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                             this.vhostName.ToUpper() + "\"]");
 
                     if (ae == null)
@@ -458,21 +458,21 @@ namespace VhostManagement {
                     var af = (XmlElement)ae.SelectSingleNode("vip");
 
                     if (af == null) {
-                        af = ac.CreateElement("vip");
+                        af = doc.CreateElement("vip");
                         ae.PrependChild(af);
                     }
 
                     af.InnerText = this.Vips;
 
-                    this.SaveConfiguration(ab, ac, true);
+                    this.SaveConfiguration(file, doc, true);
 
                     this.LogInfo(4150, "[{0}] Update vhost VIPs complete", this.vhostName);
                 }
 
-            } catch (System.Exception ar) {
-                this.LogException(ar);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 this.statusCode = 1;
-                this.AddReply(1, new string[] { ar.Message });
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -506,13 +506,13 @@ namespace VhostManagement {
             try {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument x = new XmlDocument();
-                    w.Load(x);
-                    this.ApplyDocument(x);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
                     XmlElement y =
-                        (XmlElement)x.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                        (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                             this.vhostName.ToUpper() + "\"]");
 
                     if (y == null) {
@@ -524,16 +524,16 @@ namespace VhostManagement {
 
                     if (z != this.priority.ToString()) {
                         y.SetAttribute("priority", this.priority.ToString());
-                        this.SaveConfiguration(w, x, true);
+                        this.SaveConfiguration(file, doc, true);
                     }
                 }
 
                 this.LogInfo(4106,
                     "[{0}] Failover priority is updated", this.vhostName);
 
-            } catch (System.Exception ac) {
-                this.LogException(ac);
-                this.AddReply(1, new string[] { ac.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -561,12 +561,12 @@ namespace VhostManagement {
             try {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument x = new XmlDocument();
-                    w.Load(x);
-                    this.ApplyDocument(x);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    XmlNodeList y = x.GetElementsByTagName("vhost");
+                    XmlNodeList y = doc.GetElementsByTagName("vhost");
 
                     foreach (XmlNode aa in y) {
                         if (aa.Attributes["name"].InnerText.
@@ -578,7 +578,7 @@ namespace VhostManagement {
                                 aa.Attributes["autofailback"].InnerText = this.autoFailback.ToString();
 
                             } else {
-                                XmlAttribute ae = x.CreateAttribute("autofailback");
+                                XmlAttribute ae = doc.CreateAttribute("autofailback");
                                 ae.InnerText = this.autoFailback.ToString();
                                 aa.Attributes.Append(ae);
                             }
@@ -587,15 +587,15 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.SaveConfiguration(w, x, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 this.LogInfo(4110,
                     "[{0}] Autofailback policy is updated", this.vhostName);
 
-            } catch (System.Exception ag) {
-                this.LogException(ag);
-                this.AddReply(1, new string[] { ag.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -623,15 +623,15 @@ namespace VhostManagement {
             try {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle w = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     bool x = false;
 
-                    XmlDocument y = new XmlDocument();
-                    w.Load(y);
-                    this.ApplyDocument(y);
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
                     XmlElement z =
-                        (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" +
+                        (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" +
                             this.vhostName.ToUpper() + "\"]");
 
                     if (z != null) {
@@ -646,7 +646,7 @@ namespace VhostManagement {
 
                         } else {
                             if (ab == null) {
-                                ab = y.CreateElement("ilbport");
+                                ab = doc.CreateElement("ilbport");
 
                                 XmlElement ag = (XmlElement)z.SelectSingleNode("vip");
 
@@ -667,15 +667,15 @@ namespace VhostManagement {
                     }
 
                     if (x)
-                        this.SaveConfiguration(w, y, true);
+                        this.SaveConfiguration(file, doc, true);
                 }
 
                 this.LogInfo(4110,
                     "[{0}] ilbport is updated", this.vhostName);
 
-            } catch (System.Exception ak) {
-                this.LogException(ak);
-                this.AddReply(1, new string[] { ak.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -716,18 +716,18 @@ namespace VhostManagement {
                     }
                 }
 
-                XmlDocument z = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ao = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    ao.Load(z);
-                    this.ApplyDocument(z);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
                     HashSet<string> ag = new HashSet<string>();
 
                     foreach (XmlElement am9 in
-                        z.DocumentElement.SelectNodes(
+                        doc.DocumentElement.SelectNodes(
                         "vhosts/vhost/nodes/node[@status = \"Disabled\"]")) {
                         string am10 = am9.GetAttribute("name").ToUpper();
 
@@ -735,7 +735,7 @@ namespace VhostManagement {
                             ag.Add(am10);
                     }
 
-                    XmlElement ah = z.DocumentElement.SelectSingleNode(
+                    XmlElement ah = doc.DocumentElement.SelectSingleNode(
                         string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
                     if (ah == null)
@@ -791,7 +791,7 @@ namespace VhostManagement {
 
                         bool be = ag.Contains(bc.ToUpper());
 
-                        XmlElement bf = z.CreateElement("node");
+                        XmlElement bf = doc.CreateElement("node");
                         bf.SetAttribute("name", bc.ToUpper());
                         bf.SetAttribute("status", be ? "Disabled" : "");
 
@@ -804,21 +804,21 @@ namespace VhostManagement {
 
                     am = new VhostScope(ah);
                     this.CollectWorkers(am, false, (worker, element) => worker.UpdateAddedNodes(element, addedNodes));
-                    this.SaveConfiguration(ao, z, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 this.EndVerbose();
 
                 if (am != null) {
-                    foreach (ServiceBase bk in am.Workers) {
+                    foreach (ServiceBase worker in am.Workers) {
                         try {
-                            bk.AddNodes(an);
+                            worker.AddNodes(an);
 
                             if (this.statusCode != 0)
                                 return;
 
                         } finally {
-                            bk.Dispose();
+                            worker.Dispose();
                         }
                     }
                 }
@@ -827,9 +827,9 @@ namespace VhostManagement {
                     this.vhostName,
                     this.nodes);
 
-            } catch (System.Exception bm) {
-                this.LogException(bm);
-                this.AddReply(1, new string[] { bm.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -879,12 +879,12 @@ namespace VhostManagement {
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ae = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument af = new XmlDocument();
-                    ae.Load(af);
-                    this.ApplyDocument(af);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    XmlElement ag = af.DocumentElement.SelectSingleNode(
+                    XmlElement ag = doc.DocumentElement.SelectSingleNode(
                         string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
                     if (ag == null)
@@ -936,7 +936,7 @@ namespace VhostManagement {
                         }
                     }
 
-                    this.SaveConfiguration(ae, af, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 if (y) {
@@ -945,16 +945,16 @@ namespace VhostManagement {
                 }
 
                 if (w != null) {
-                    foreach (ServiceBase ay in w.Workers) {
+                    foreach (ServiceBase worker in w.Workers) {
                         try {
-                            ay.RemoveNodes(nodeNames, removesActive);
+                            worker.RemoveNodes(nodeNames, removesActive);
 
-                        } catch (System.Exception az) {
-                            this.LogError(az);
+                        } catch (System.Exception ex) {
+                            this.LogError(ex);
 
                         } finally {
-                            if (ay != null)
-                                ay.Dispose();
+                            if (worker != null)
+                                worker.Dispose();
                         }
                     }
                 }
@@ -963,9 +963,9 @@ namespace VhostManagement {
                     this.vhostName,
                     this.nodes);
 
-            } catch (System.Exception bb) {
-                this.LogException(bb);
-                this.AddReply(1, new string[] { bb.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1001,19 +1001,19 @@ namespace VhostManagement {
                 if (!File.Exists(this.configPath))
                     throw new FileNotFoundException(this.configPath + " is not found.");
 
-                XmlDocument y = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 XmlNode z = null;
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    ab.Load(y);
-                    this.ApplyDocument(y);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
                     bool ad = false;
 
                     XmlElement ac =
-                        (XmlElement)y.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                        (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
                     if (ac == null)
@@ -1087,10 +1087,10 @@ namespace VhostManagement {
 
                     x = new VhostScope(ac);
 
-                    this.CollectWorkers(x, false, (worker, element) => worker.LoadConfiguration(y, element, ac));
+                    this.CollectWorkers(x, false, (worker, element) => worker.LoadConfiguration(doc, element, ac));
 
                     if (ad) {
-                        this.SaveConfiguration(ab, y, false, new string[] {
+                        this.SaveConfiguration(file, doc, false, new string[] {
                             ((int)EditAction.Edit).ToString(),
                             ((int)ResourceType.vNodes).ToString(),
                             string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1111,15 +1111,15 @@ namespace VhostManagement {
                     this.BindAddresses(true);
 
                     if (x != null) {
-                        foreach (ServiceBase bb in x.Workers) {
+                        foreach (ServiceBase worker in x.Workers) {
                             try {
-                                bb.StartApplication();
+                                worker.StartApplication();
 
-                            } catch (System.Exception bc) {
-                                this.LogException(bc);
+                            } catch (System.Exception ex) {
+                                this.LogException(ex);
 
                             } finally {
-                                bb.Dispose();
+                                worker.Dispose();
                             }
                         }
                     }
@@ -1135,10 +1135,10 @@ namespace VhostManagement {
 
                 this.LogInfo(4118, "[{0}] Vhost is started", this.vhostName);
 
-            } catch (System.Exception bd) {
-                this.LogException(bd);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 this.statusCode = 1;
-                this.AddReply(1, new string[] { bd.Message });
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1180,23 +1180,23 @@ namespace VhostManagement {
                 if (!File.Exists(this.configPath))
                     throw new FileNotFoundException(this.configPath + " is not found.");
 
-                XmlDocument x = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 XmlElement vhost = null;
                 XmlElement y = null;
                 Dictionary<string, string> z = new Dictionary<string, string>();
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle ab = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    ab.Load(x);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    file.Load(doc);
 
                     string ac = this.statusText;
 
-                    this.ApplyDocument(x);
+                    this.ApplyDocument(doc);
 
                     this.statusText = ac;
 
-                    vhost = (XmlElement)x.DocumentElement.SelectSingleNode(
+                    vhost = (XmlElement)doc.DocumentElement.SelectSingleNode(
                         "vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
@@ -1274,10 +1274,10 @@ namespace VhostManagement {
 
                     w = new VhostScope(vhost);
 
-                    this.CollectWorkers(w, false, (worker, element) => worker.LoadConfiguration(x, element, vhost));
+                    this.CollectWorkers(w, false, (worker, element) => worker.LoadConfiguration(doc, element, vhost));
 
                     if (ad) {
-                        this.SaveConfiguration(ab, x, false, new string[] {
+                        this.SaveConfiguration(file, doc, false, new string[] {
                             ((int)EditAction.Edit).ToString(),
                             ((int)ResourceType.vNodes).ToString(),
                             string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1294,15 +1294,15 @@ namespace VhostManagement {
                         this.PrepareStop();
 
                     if (w != null) {
-                        foreach (ServiceBase bg in w.Workers) {
+                        foreach (ServiceBase worker in w.Workers) {
                             try {
-                                bg.StopApplication(this.statusText);
+                                worker.StopApplication(this.statusText);
 
-                            } catch (System.Exception bh) {
-                                this.LogException(bh);
+                            } catch (System.Exception ex) {
+                                this.LogException(ex);
 
                             } finally {
-                                bg.Dispose();
+                                worker.Dispose();
                             }
                         }
                     }
@@ -1333,10 +1333,10 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.LogInfo(4120, "[{0}] Vhost stopped", this.vhostName);
 
-            } catch (System.Exception bn) {
-                this.LogException(bn);
+            } catch (System.Exception ex) {
+                this.LogException(ex);
                 this.statusCode = 1;
-                this.AddReply(1, new string[] { bn.Message });
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.LogProgress("Flushing ARP cache", 15, 300);
@@ -1438,14 +1438,14 @@ namespace VhostManagement {
                 if (File.Exists(this.configPath)) {
                     this.LogProgress("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                        XmlDocument aa = new XmlDocument();
-                        z.Load(aa);
-                        this.ApplyDocument(aa);
+                    using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                        XmlDocument doc = new XmlDocument();
+                        file.Load(doc);
+                        this.ApplyDocument(doc);
 
                         bool ab = false;
 
-                        if (aa.DocumentElement.
+                        if (doc.DocumentElement.
                             SelectSingleNode("vhosts") is XmlElement ac) {
                             foreach (XmlNode af in
                                 ac.ChildNodes) {
@@ -1483,13 +1483,13 @@ namespace VhostManagement {
                                 ab = true;
                                 VhostScope am = new VhostScope(ag);
 
-                                this.CollectWorkers(am, false, (worker, element) => worker.LoadConfiguration(aa, element, ag));
+                                this.CollectWorkers(am, false, (worker, element) => worker.LoadConfiguration(doc, element, ag));
                                 w.Add(am);
                             }
                         }
 
                         if (ab) {
-                            this.SaveConfiguration(z, aa, true, new string[] {
+                            this.SaveConfiguration(file, doc, true, new string[] {
                                 ((int)EditAction.Edit).ToString(),
                                 ((int)ResourceType.cNodes).ToString(),
                                 string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1501,15 +1501,15 @@ namespace VhostManagement {
                 }
 
                 foreach (VhostScope an in w) {
-                    foreach (ServiceBase ao in an.Workers) {
+                    foreach (ServiceBase worker in an.Workers) {
                         try {
-                            ao.EnableNode(x);
+                            worker.EnableNode(x);
 
-                        } catch (System.Exception ap) {
-                            this.LogException(ap);
+                        } catch (System.Exception ex) {
+                            this.LogException(ex);
 
                         } finally {
-                            ao.Dispose();
+                            worker.Dispose();
                         }
                     }
                 }
@@ -1517,9 +1517,9 @@ namespace VhostManagement {
                 this.LogInfo(4124, "Node: {0} is enabled.",
                     this.nodeName);
 
-            } catch (System.Exception ar) {
-                this.LogException(ar);
-                this.AddReply(1, new string[] { ar.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1556,14 +1556,14 @@ namespace VhostManagement {
                 if (File.Exists(this.configPath)) {
                     this.LogProgress("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                        XmlDocument aa = new XmlDocument();
-                        z.Load(aa);
-                        this.ApplyDocument(aa);
+                    using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                        XmlDocument doc = new XmlDocument();
+                        file.Load(doc);
+                        this.ApplyDocument(doc);
 
                         bool ab = false;
 
-                        if (aa.DocumentElement.
+                        if (doc.DocumentElement.
                              SelectSingleNode("vhosts") is XmlElement ac) {
                             foreach (XmlNode af in
                                 ac.ChildNodes) {
@@ -1600,13 +1600,13 @@ namespace VhostManagement {
                                 ab = true;
                                 VhostScope ak = new VhostScope(ag);
 
-                                this.CollectWorkers(ak, false, (worker, element) => worker.LoadConfiguration(aa, element, ag));
+                                this.CollectWorkers(ak, false, (worker, element) => worker.LoadConfiguration(doc, element, ag));
                                 w.Add(ak);
                             }
                         }
 
                         if (ab) {
-                            this.SaveConfiguration(z, aa, true, new string[] {
+                            this.SaveConfiguration(file, doc, true, new string[] {
                                 ((int)EditAction.Edit).ToString(),
                                 ((int)ResourceType.cNodes).ToString(),
                                 string.IsNullOrEmpty(this.nodeName) ? "" : this.nodeName,
@@ -1618,15 +1618,15 @@ namespace VhostManagement {
                 }
 
                 foreach (VhostScope an in w) {
-                    foreach (ServiceBase ao in an.Workers) {
+                    foreach (ServiceBase worker in an.Workers) {
                         try {
-                            ao.DisableNode(x);
+                            worker.DisableNode(x);
 
-                        } catch (System.Exception ap) {
-                            this.LogException(ap);
+                        } catch (System.Exception ex) {
+                            this.LogException(ex);
 
                         } finally {
-                            ao.Dispose();
+                            worker.Dispose();
                         }
                     }
                 }
@@ -1634,9 +1634,9 @@ namespace VhostManagement {
                 this.LogInfo(4126,
                     "Node: {0} is disabled.", this.nodeName);
 
-            } catch (System.Exception ar) {
-                this.LogException(ar);
-                this.AddReply(1, new string[] { ar.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1674,13 +1674,13 @@ namespace VhostManagement {
                 if (File.Exists(this.configPath)) {
                     this.LogProgress("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                        XmlDocument aa = new XmlDocument();
-                        z.Load(aa);
-                        this.ApplyDocument(aa);
+                    using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                        XmlDocument doc = new XmlDocument();
+                        file.Load(doc);
+                        this.ApplyDocument(doc);
 
                         foreach (XmlNode ad in
-                            aa.DocumentElement.SelectNodes("vhosts/vhost")) {
+                            doc.DocumentElement.SelectNodes("vhosts/vhost")) {
                             XmlElement ae = ad as XmlElement;
 
                             if (ae == null) {
@@ -1701,7 +1701,7 @@ namespace VhostManagement {
                         foreach (VhostScope ak in w)
                             this.CollectWorkers(ak, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
 
-                        this.SaveConfiguration(z, aa, true);
+                        this.SaveConfiguration(file, doc, true);
                     }
 
                     w.Sort(delegate (VhostScope a, VhostScope b) {
@@ -1715,9 +1715,9 @@ namespace VhostManagement {
 
                 this.LogInfo(4128, "Node: {0} is frozen.", this.nodeName);
 
-            } catch (System.Exception ao) {
-                this.LogException(ao);
-                this.AddReply(1, new string[] { ao.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1753,13 +1753,13 @@ namespace VhostManagement {
                 if (File.Exists(this.configPath)) {
                     this.LogProgress("Updating DxVhost file", 15, 300);
 
-                    using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                        XmlDocument aa = new XmlDocument();
-                        z.Load(aa);
-                        this.ApplyDocument(aa);
+                    using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                        XmlDocument doc = new XmlDocument();
+                        file.Load(doc);
+                        this.ApplyDocument(doc);
 
                         foreach (XmlNode ac in
-                            aa.DocumentElement.SelectNodes("vhosts/vhost")) {
+                            doc.DocumentElement.SelectNodes("vhosts/vhost")) {
                             XmlElement ad = ac as XmlElement;
 
                             if (ad == null) {
@@ -1780,7 +1780,7 @@ namespace VhostManagement {
                         foreach (VhostScope aj in w)
                             this.CollectWorkers(aj, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
 
-                        this.SaveConfiguration(z, aa, true);
+                        this.SaveConfiguration(file, doc, true);
                     }
 
                     w.Sort(delegate (VhostScope a, VhostScope b) {
@@ -1795,9 +1795,9 @@ namespace VhostManagement {
                 this.LogInfo(4130, "Node: {0} is unfrozen.",
                     this.nodeName);
 
-            } catch (System.Exception an) {
-                this.LogException(an);
-                this.AddReply(1, new string[] { an.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1829,12 +1829,12 @@ namespace VhostManagement {
             try {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle y = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument z = new XmlDocument();
-                    y.Load(z);
-                    this.ApplyDocument(z);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
-                    XmlElement ab = z.DocumentElement.
+                    XmlElement ab = doc.DocumentElement.
                     SelectSingleNode(
                     string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
@@ -1872,7 +1872,7 @@ namespace VhostManagement {
                     w = new VhostScope(ab, ac);
                     this.CollectWorkers(w, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
 
-                    this.SaveConfiguration(y, z, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 if (w != null)
@@ -1881,9 +1881,9 @@ namespace VhostManagement {
                 this.LogInfo(4133, "[{0}] Vhost freeze complete",
                     this.vhostName);
 
-            } catch (System.Exception ai) {
-                this.LogException(ai);
-                this.AddReply(1, new string[] { ai.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
@@ -1918,16 +1918,16 @@ namespace VhostManagement {
             try {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
-                using (ObtaLio.XmlConfigWriterHandle z = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    XmlDocument aa = new XmlDocument();
-                    z.Load(aa);
-                    this.ApplyDocument(aa);
+                using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
+                    XmlDocument doc = new XmlDocument();
+                    file.Load(doc);
+                    this.ApplyDocument(doc);
 
                     XmlElement ab = null;
                     string ac = null;
 
                     foreach (XmlElement ae in
-                        aa.DocumentElement.SelectNodes("vhosts/vhost")) {
+                        doc.DocumentElement.SelectNodes("vhosts/vhost")) {
                         ac = ae.GetAttribute("name");
 
                         if (!ac.Equals(this.vhostName,
@@ -1964,7 +1964,7 @@ namespace VhostManagement {
 
                     this.CollectWorkers(w, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
 
-                    this.SaveConfiguration(z, aa, true);
+                    this.SaveConfiguration(file, doc, true);
                 }
 
                 if (w != null)
@@ -1973,9 +1973,9 @@ namespace VhostManagement {
                 this.LogInfo(4136, "[{0}] Vhost unfreeze complete",
                     this.vhostName);
 
-            } catch (System.Exception an) {
-                this.LogException(an);
-                this.AddReply(1, new string[] { an.Message });
+            } catch (System.Exception ex) {
+                this.LogException(ex);
+                this.AddReply(1, new string[] { ex.Message });
 
             } finally {
                 this.EndVerbose();
