@@ -52,21 +52,21 @@ namespace VhostManagement {
                 return string.Join(",", this.ilbPorts);
             }
             set {
-                List<int> x = new List<int>();
+                List<int> ports = new List<int>();
 
-                foreach (string aa in value.Split(',')) {
-                    if (string.IsNullOrWhiteSpace(aa))
+                foreach (string text in value.Split(',')) {
+                    if (string.IsNullOrWhiteSpace(text))
                         continue;
 
-                    int ac;
+                    int port;
 
-                    if (!int.TryParse(aa, out ac) || ac <= 0 || ac > 65535)
+                    if (!int.TryParse(text, out port) || port <= 0 || port > 65535)
                         throw new System.Exception("Invalid ILB port specified");
 
-                    x.Add(ac);
+                    ports.Add(port);
                 }
 
-                this.ilbPorts = x;
+                this.ilbPorts = ports;
             }
         }
 
@@ -136,26 +136,26 @@ namespace VhostManagement {
             this.LogInfo(4101, "[{0}] Starting add-vhost", this.vhostName);
 
             try {
-                string[] w = this.SplitNames(this.nodes);
-                bool x = false;
+                string[] names = this.SplitNames(this.nodes);
+                bool anyName = false;
 
-                foreach (string aa in w) {
-                    if (!string.IsNullOrEmpty(aa))
-                        x = true;
+                foreach (string name in names) {
+                    if (!string.IsNullOrEmpty(name))
+                        anyName = true;
                 }
 
-                if (!x) {
+                if (!anyName) {
                     throw new System.Exception("Invalid parameters");
                 }
 
-                foreach (VirtualAddress ae in this.vips) {
-                    if (ae.Bindable && VhostWorker.IsLoopback(ae.Address)) {
+                foreach (VirtualAddress vip in this.vips) {
+                    if (vip.Bindable && VhostWorker.IsLoopback(vip.Address)) {
                         throw new System.Exception("Invalid parameters");
                     }
                 }
 
-                foreach (string ai in w) {
-                    if (ai.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
+                foreach (string name in names) {
+                    if (name.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
                         if (!this.AcquireLock((string)null, 0)) {
                             return;
                         }
@@ -173,66 +173,66 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlElement am = (XmlElement)doc.DocumentElement.
+                    XmlElement existing = (XmlElement)doc.DocumentElement.
                         SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
-                    if (am != null)
+                    if (existing != null)
                         throw new ResourceException(4156, "[{0}] already exists.",
                                 this.vhostName.ToUpper());
 
-                    HashSet<string> an = new HashSet<string>();
+                    HashSet<string> disabledNodes = new HashSet<string>();
 
-                    foreach (XmlElement am5 in
+                    foreach (XmlElement node in
                         doc.DocumentElement.SelectNodes(
                         "vhosts/vhost/nodes/node[@status = \"Disabled\"]")) {
-                        string am6 = am5.GetAttribute("name").ToUpper();
+                        string name = node.GetAttribute("name").ToUpper();
 
-                        if (!an.Contains(am6))
-                            an.Add(am6);
+                        if (!disabledNodes.Contains(name))
+                            disabledNodes.Add(name);
                     }
 
-                    XmlNode ao = doc.DocumentElement.SelectSingleNode("vhosts");
+                    XmlNode vhosts = doc.DocumentElement.SelectSingleNode("vhosts");
 
-                    if (ao == null) {
+                    if (vhosts == null) {
                         Console.WriteLine("vhosts is NULL");
-                        ao = doc.DocumentElement.AppendChild(doc.CreateElement("vhosts"));
+                        vhosts = doc.DocumentElement.AppendChild(doc.CreateElement("vhosts"));
                     }
 
-                    XmlElement ap = doc.CreateElement("vhost");
-                    ap.SetAttribute("name", this.vhostName.ToUpper());
-                    ap.SetAttribute("type", "");
-                    ap.SetAttribute("priority", this.priority.ToString());
+                    XmlElement vhost = doc.CreateElement("vhost");
+                    vhost.SetAttribute("name", this.vhostName.ToUpper());
+                    vhost.SetAttribute("type", "");
+                    vhost.SetAttribute("priority", this.priority.ToString());
 
-                    ap.SetAttribute("status", this.statusText != null
+                    vhost.SetAttribute("status", this.statusText != null
                         ? this.statusText : "");
 
 
-                    ap.SetAttribute("autofailback", this.autoFailback.ToString());
-                    XmlElement aq = doc.CreateElement("vip");
-                    aq.InnerText = this.Vips;
-                    ap.AppendChild(aq);
+                    vhost.SetAttribute("autofailback", this.autoFailback.ToString());
+                    XmlElement vip = doc.CreateElement("vip");
+                    vip.InnerText = this.Vips;
+                    vhost.AppendChild(vip);
 
-                    string ar = this.IlbPorts;
+                    string ilbPorts = this.IlbPorts;
 
-                    if (!string.IsNullOrEmpty(ar)) {
-                        XmlElement bc = doc.CreateElement("ilbport");
-                        bc.InnerText = ar;
-                        ap.AppendChild(bc);
+                    if (!string.IsNullOrEmpty(ilbPorts)) {
+                        XmlElement ilbPort = doc.CreateElement("ilbport");
+                        ilbPort.InnerText = ilbPorts;
+                        vhost.AppendChild(ilbPort);
                     }
 
-                    XmlElement @as = doc.CreateElement("nodes");
+                    XmlElement nodes = doc.CreateElement("nodes");
 
-                    foreach (string bf in w) {
-                        bool bg = an.Contains(bf.ToUpper());
-                        XmlElement bh = doc.CreateElement("node");
-                        bh.SetAttribute("name", bf.ToUpper());
-                        bh.SetAttribute("status", bg ? "Disabled" : "");
-                        @as.AppendChild(bh);
+                    foreach (string name in names) {
+                        bool disabled = disabledNodes.Contains(name.ToUpper());
+                        XmlElement node = doc.CreateElement("node");
+                        node.SetAttribute("name", name.ToUpper());
+                        node.SetAttribute("status", disabled ? "Disabled" : "");
+                        nodes.AppendChild(node);
                     }
 
-                    ap.AppendChild(@as);
-                    ao.AppendChild(ap);
+                    vhost.AppendChild(nodes);
+                    vhosts.AppendChild(vhost);
                     this.SaveConfiguration(file, doc, true);
                 }
 
@@ -273,12 +273,12 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlNodeList y = doc.GetElementsByTagName("vhost");
+                    XmlNodeList vhosts = doc.GetElementsByTagName("vhost");
 
-                    foreach (XmlNode aa in y) {
-                        if (aa.Attributes["name"].InnerText.Equals(this.vhostName,
+                    foreach (XmlNode vhost in vhosts) {
+                        if (vhost.Attributes["name"].InnerText.Equals(this.vhostName,
                             StringComparison.OrdinalIgnoreCase)) {
-                            aa.ParentNode.RemoveChild(aa);
+                            vhost.ParentNode.RemoveChild(vhost);
                             break;
                         }
                     }
@@ -318,7 +318,7 @@ namespace VhostManagement {
             this.LogInfo(4105, "[{0}] Starting update-vhost", this.vhostName);
 
             try {
-                string[] w = this.SplitNames(this.nodes);
+                string[] names = this.SplitNames(this.nodes);
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
@@ -327,47 +327,47 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlNode z = doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
+                    XmlNode vhost = doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
-                    if (z != null) {
-                        if (Enumerable.Any(w)) {
-                            XmlNode ac = z.SelectSingleNode("nodes");
+                    if (vhost != null) {
+                        if (Enumerable.Any(names)) {
+                            XmlNode nodes = vhost.SelectSingleNode("nodes");
 
-                            if (ac == null) {
-                                ac = doc.CreateElement("nodes");
+                            if (nodes == null) {
+                                nodes = doc.CreateElement("nodes");
 
-                                XmlNode af = z.SelectSingleNode("ilbport");
+                                XmlNode anchor = vhost.SelectSingleNode("ilbport");
 
-                                if (af == null)
-                                    af = z.SelectSingleNode("vip");
+                                if (anchor == null)
+                                    anchor = vhost.SelectSingleNode("vip");
 
-                                if (af != null)
-                                    z.InsertAfter(ac, af);
+                                if (anchor != null)
+                                    vhost.InsertAfter(nodes, anchor);
                                 else
-                                    z.PrependChild(ac);
+                                    vhost.PrependChild(nodes);
                             }
 
-                            List<XmlElement> ad = new List<XmlElement>();
+                            List<XmlElement> kept = new List<XmlElement>();
 
-                            foreach (string ak in w) {
-                                XmlElement al = null;
+                            foreach (string name in names) {
+                                XmlElement node = null;
 
-                                al = (XmlElement)ac.SelectSingleNode("node[@name = \"" +
-                                    ak.ToUpper() + "\"]");
+                                node = (XmlElement)nodes.SelectSingleNode("node[@name = \"" +
+                                    name.ToUpper() + "\"]");
 
-                                if (al == null)
+                                if (node == null)
                                     throw new System.Exception("Vhost " +
                                         this.vhostName + " does not have existing record for node " +
-                                        ak.ToUpper());
+                                        name.ToUpper());
 
-                                ad.Add(al);
+                                kept.Add(node);
                             }
 
-                            ac.RemoveAll();
+                            nodes.RemoveAll();
 
-                            foreach (XmlElement ao in ad)
-                                ac.AppendChild(ao);
+                            foreach (XmlElement node in kept)
+                                nodes.AppendChild(node);
                         }
 
                         this.SaveConfiguration(file, doc, true);
@@ -409,15 +409,15 @@ namespace VhostManagement {
             this.LogInfo(4149, "[{0}] Starting update-vhost-vips", this.vhostName);
 
             try {
-                List<VirtualAddress> w = new List<VirtualAddress>();
+                List<VirtualAddress> bindable = new List<VirtualAddress>();
 
-                foreach (VirtualAddress y in this.vips) {
-                    if (y.Bindable) {
-                        if (VhostWorker.IsLoopback(y.Address)) {
+                foreach (VirtualAddress vip in this.vips) {
+                    if (vip.Bindable) {
+                        if (VhostWorker.IsLoopback(vip.Address)) {
                             throw new System.Exception("Invalid parameters");
                         }
 
-                        w.Add(y);
+                        bindable.Add(vip);
                     }
                 }
 
@@ -428,41 +428,41 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    var ad = doc.DocumentElement.GetElementsByTagName("vhost");
+                    var vhosts = doc.DocumentElement.GetElementsByTagName("vhost");
 
-                    foreach (XmlElement ah in ad) {
-                        if (ah.GetAttribute("name").Equals(this.vhostName,
+                    foreach (XmlElement other in vhosts) {
+                        if (other.GetAttribute("name").Equals(this.vhostName,
                             StringComparison.OrdinalIgnoreCase))
                             continue;
 
-                        XmlElement aj = (XmlElement)ah.SelectSingleNode("vip");
+                        XmlElement otherVip = (XmlElement)other.SelectSingleNode("vip");
 
-                        if (aj != null) {
-                            List<VirtualAddress> al = VirtualAddress.Parse(aj.InnerText);
+                        if (otherVip != null) {
+                            List<VirtualAddress> otherVips = VirtualAddress.Parse(otherVip.InnerText);
 
-                            List<VirtualAddress> am = Enumerable.ToList(Enumerable.Intersect(al, w));
+                            List<VirtualAddress> shared = Enumerable.ToList(Enumerable.Intersect(otherVips, bindable));
 
-                            if (Enumerable.Any(am))
+                            if (Enumerable.Any(shared))
                                 throw new System.Exception("VIPs already in use by " +
-                                    ah.GetAttribute("name"));
+                                    other.GetAttribute("name"));
                         }
                     }
 
-                    var ae =
+                    var vhost =
                         (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                             this.vhostName.ToUpper() + "\"]");
 
-                    if (ae == null)
+                    if (vhost == null)
                         throw new System.Exception("Unknown vhost");
 
-                    var af = (XmlElement)ae.SelectSingleNode("vip");
+                    var vip = (XmlElement)vhost.SelectSingleNode("vip");
 
-                    if (af == null) {
-                        af = doc.CreateElement("vip");
-                        ae.PrependChild(af);
+                    if (vip == null) {
+                        vip = doc.CreateElement("vip");
+                        vhost.PrependChild(vip);
                     }
 
-                    af.InnerText = this.Vips;
+                    vip.InnerText = this.Vips;
 
                     this.SaveConfiguration(file, doc, true);
 
