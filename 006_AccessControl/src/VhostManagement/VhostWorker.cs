@@ -511,19 +511,19 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlElement y =
+                    XmlElement vhost =
                         (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                             this.vhostName.ToUpper() + "\"]");
 
-                    if (y == null) {
+                    if (vhost == null) {
                         throw new System.Exception("Vhost " + this.vhostName +
                             " was not found in the configuration");
                     }
 
-                    string z = y.GetAttribute("priority");
+                    string priority = vhost.GetAttribute("priority");
 
-                    if (z != this.priority.ToString()) {
-                        y.SetAttribute("priority", this.priority.ToString());
+                    if (priority != this.priority.ToString()) {
+                        vhost.SetAttribute("priority", this.priority.ToString());
                         this.SaveConfiguration(file, doc, true);
                     }
                 }
@@ -566,21 +566,21 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlNodeList y = doc.GetElementsByTagName("vhost");
+                    XmlNodeList vhosts = doc.GetElementsByTagName("vhost");
 
-                    foreach (XmlNode aa in y) {
-                        if (aa.Attributes["name"].InnerText.
+                    foreach (XmlNode vhost in vhosts) {
+                        if (vhost.Attributes["name"].InnerText.
                             Equals(this.vhostName, StringComparison.OrdinalIgnoreCase)) {
 
-                            XmlNode ac = aa.Attributes["autofailback"];
+                            XmlNode attribute = vhost.Attributes["autofailback"];
 
-                            if (ac != null) {
-                                aa.Attributes["autofailback"].InnerText = this.autoFailback.ToString();
+                            if (attribute != null) {
+                                vhost.Attributes["autofailback"].InnerText = this.autoFailback.ToString();
 
                             } else {
-                                XmlAttribute ae = doc.CreateAttribute("autofailback");
-                                ae.InnerText = this.autoFailback.ToString();
-                                aa.Attributes.Append(ae);
+                                XmlAttribute added = doc.CreateAttribute("autofailback");
+                                added.InnerText = this.autoFailback.ToString();
+                                vhost.Attributes.Append(added);
                             }
 
                             break;
@@ -624,49 +624,49 @@ namespace VhostManagement {
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
-                    bool x = false;
+                    bool changed = false;
 
                     XmlDocument doc = new XmlDocument();
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlElement z =
+                    XmlElement vhost =
                         (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" +
                             this.vhostName.ToUpper() + "\"]");
 
-                    if (z != null) {
-                        var ab = (XmlElement)z.SelectSingleNode("ilbport");
-                        string ac = this.IlbPorts;
+                    if (vhost != null) {
+                        var ilbPort = (XmlElement)vhost.SelectSingleNode("ilbport");
+                        string ports = this.IlbPorts;
 
-                        if (string.IsNullOrEmpty(ac)) {
-                            if (ab != null) {
-                                z.RemoveChild(ab);
-                                x = true;
+                        if (string.IsNullOrEmpty(ports)) {
+                            if (ilbPort != null) {
+                                vhost.RemoveChild(ilbPort);
+                                changed = true;
                             }
 
                         } else {
-                            if (ab == null) {
-                                ab = doc.CreateElement("ilbport");
+                            if (ilbPort == null) {
+                                ilbPort = doc.CreateElement("ilbport");
 
-                                XmlElement ag = (XmlElement)z.SelectSingleNode("vip");
+                                XmlElement vip = (XmlElement)vhost.SelectSingleNode("vip");
 
-                                if (ag != null) {
-                                    z.InsertAfter(ab, ag);
+                                if (vip != null) {
+                                    vhost.InsertAfter(ilbPort, vip);
                                 } else {
-                                    z.AppendChild(ab);
+                                    vhost.AppendChild(ilbPort);
                                 }
 
-                                x = true;
+                                changed = true;
                             }
 
-                            if (ac != ab.InnerText) {
-                                ab.InnerText = ac;
-                                x = true;
+                            if (ports != ilbPort.InnerText) {
+                                ilbPort.InnerText = ports;
+                                changed = true;
                             }
                         }
                     }
 
-                    if (x)
+                    if (changed)
                         this.SaveConfiguration(file, doc, true);
                 }
 
