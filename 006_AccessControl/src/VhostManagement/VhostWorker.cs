@@ -701,15 +701,15 @@ namespace VhostManagement {
                 "[{0}] Starting add-node: {1}",
                 this.vhostName, this.nodes);
 
-            VhostScope am = null;
+            VhostScope scope = null;
 
-            bool an = false;
+            bool local = false;
 
             try {
-                string[] w = this.SplitNames(this.nodes);
+                string[] names = this.SplitNames(this.nodes);
 
-                foreach (string ac in w) {
-                    if (ac.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
+                foreach (string name in names) {
+                    if (name.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
                         if (!this.AcquireLock((string)null, 0)) {
                             return;
                         }
@@ -724,95 +724,95 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    HashSet<string> ag = new HashSet<string>();
+                    HashSet<string> disabledNodes = new HashSet<string>();
 
-                    foreach (XmlElement am9 in
+                    foreach (XmlElement node in
                         doc.DocumentElement.SelectNodes(
                         "vhosts/vhost/nodes/node[@status = \"Disabled\"]")) {
-                        string am10 = am9.GetAttribute("name").ToUpper();
+                        string name = node.GetAttribute("name").ToUpper();
 
-                        if (!ag.Contains(am10))
-                            ag.Add(am10);
+                        if (!disabledNodes.Contains(name))
+                            disabledNodes.Add(name);
                     }
 
-                    XmlElement ah = doc.DocumentElement.SelectSingleNode(
+                    XmlElement vhost = doc.DocumentElement.SelectSingleNode(
                         string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
-                    if (ah == null)
+                    if (vhost == null)
                         throw new ResourceException("Vhost does not exist");
 
-                    XmlNode ai =
-                        (XmlNode)ah.SelectSingleNode("nodes");
+                    XmlNode nodes =
+                        (XmlNode)vhost.SelectSingleNode("nodes");
 
-                    if (ai == null) {
+                    if (nodes == null) {
                         throw new ResourceException("Invalid configuration, nodes container missing from vhost");
                     }
 
-                    bool aj = false;
+                    bool reorder = false;
 
-                    var ak = new HashSet<string>();
+                    var others = new HashSet<string>();
 
-                    foreach (XmlNode at in ai.ChildNodes) {
-                        XmlElement au = at as XmlElement;
+                    foreach (XmlNode child in nodes.ChildNodes) {
+                        XmlElement node = child as XmlElement;
 
-                        if (au == null || au.Name != "node" || !au.HasAttribute("name")) {
+                        if (node == null || node.Name != "node" || !node.HasAttribute("name")) {
                             continue;
                         }
 
-                        ak.Add(au.GetAttribute("name").ToUpper());
+                        others.Add(node.GetAttribute("name").ToUpper());
                     }
 
-                    foreach (string ay in w) {
-                        ak.Remove(ay.ToUpper());
+                    foreach (string name in names) {
+                        others.Remove(name.ToUpper());
                     }
 
-                    if (ak.Count == 0) aj = true;
+                    if (others.Count == 0) reorder = true;
 
                     HashSet<string> addedNodes = new HashSet<string>();
 
-                    foreach (string bc in w) {
-                        XmlNode bd =
-                            (XmlNode)ai.SelectSingleNode("node[@name = \"" +
-                                bc.ToUpper() + "\"]");
+                    foreach (string name in names) {
+                        XmlNode existing =
+                            (XmlNode)nodes.SelectSingleNode("node[@name = \"" +
+                                name.ToUpper() + "\"]");
 
-                        if (bd != null) {
-                            if (!aj) {
+                        if (existing != null) {
+                            if (!reorder) {
                                 this.LogDebug(4112, "[{0}] Failover target {1} already exists.  Add-node is ignored",
                                 this.vhostName,
-                                bc);
+                                name);
 
                             } else {
-                                ai.RemoveChild(bd);
-                                ai.AppendChild(bd);
+                                nodes.RemoveChild(existing);
+                                nodes.AppendChild(existing);
                             }
 
                             continue;
                         }
 
-                        bool be = ag.Contains(bc.ToUpper());
+                        bool disabled = disabledNodes.Contains(name.ToUpper());
 
-                        XmlElement bf = doc.CreateElement("node");
-                        bf.SetAttribute("name", bc.ToUpper());
-                        bf.SetAttribute("status", be ? "Disabled" : "");
+                        XmlElement node = doc.CreateElement("node");
+                        node.SetAttribute("name", name.ToUpper());
+                        node.SetAttribute("status", disabled ? "Disabled" : "");
 
-                        ai.AppendChild(bf);
-                        addedNodes.Add(bc.ToUpper());
+                        nodes.AppendChild(node);
+                        addedNodes.Add(name.ToUpper());
                     }
 
-                    an = Enumerable.Contains(addedNodes,
+                    local = Enumerable.Contains(addedNodes,
                             HostUtilities.LocalNodeName().ToUpper());
 
-                    am = new VhostScope(ah);
-                    this.CollectWorkers(am, false, (worker, element) => worker.UpdateAddedNodes(element, addedNodes));
+                    scope = new VhostScope(vhost);
+                    this.CollectWorkers(scope, false, (worker, element) => worker.UpdateAddedNodes(element, addedNodes));
                     this.SaveConfiguration(file, doc, true);
                 }
 
                 this.EndVerbose();
 
-                if (am != null) {
-                    foreach (ServiceBase worker in am.Workers) {
+                if (scope != null) {
+                    foreach (ServiceBase worker in scope.Workers) {
                         try {
-                            worker.AddNodes(an);
+                            worker.AddNodes(local);
 
                             if (this.statusCode != 0)
                                 return;
@@ -835,8 +835,8 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.isComplete = true;
 
-                if (am != null)
-                    am.Dispose();
+                if (scope != null)
+                    scope.Dispose();
             }
         }
 
