@@ -858,24 +858,24 @@ namespace VhostManagement {
                 "[{0}] Starting remove-node: {1}",
                 this.vhostName, this.nodes);
 
-            VhostScope w = null;
+            VhostScope scope = null;
 
             try {
                 bool removesActive = false;
 
                 string[] nodeNames = this.SplitNames(this.nodes);
 
-                foreach (string ac in nodeNames) {
-                    if (ac.Equals(HostUtilities.LocalNodeName(),
+                foreach (string name in nodeNames) {
+                    if (name.Equals(HostUtilities.LocalNodeName(),
                         StringComparison.OrdinalIgnoreCase)) {
                         removesActive = true;
                         break;
                     }
                 }
 
-                bool y = false;
+                bool removedActive = false;
 
-                XmlElement z = null;
+                XmlElement vhostElement = null;
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
@@ -884,68 +884,68 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlElement ag = doc.DocumentElement.SelectSingleNode(
+                    XmlElement vhost = doc.DocumentElement.SelectSingleNode(
                         string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
-                    if (ag == null)
+                    if (vhost == null)
                         throw new ResourceException("Vhost does not exist");
 
-                    z = ag;
+                    vhostElement = vhost;
 
-                    this.Vips = ag.SelectSingleNode("vip").InnerText;
+                    this.Vips = vhost.SelectSingleNode("vip").InnerText;
 
-                    w = new VhostScope(ag);
+                    scope = new VhostScope(vhost);
 
-                    this.CollectWorkers(w, false, (worker, element) => worker.UpdateRemovedNodes(element, nodeNames, removesActive));
+                    this.CollectWorkers(scope, false, (worker, element) => worker.UpdateRemovedNodes(element, nodeNames, removesActive));
 
-                    XmlNode ah =
-                        (XmlNode)ag.SelectSingleNode("nodes");
+                    XmlNode nodes =
+                        (XmlNode)vhost.SelectSingleNode("nodes");
 
-                    foreach (string al in nodeNames) {
-                        foreach (XmlNode an in
-                            ah.ChildNodes) {
-                            XmlElement ao = an as XmlElement;
+                    foreach (string name in nodeNames) {
+                        foreach (XmlNode child in
+                            nodes.ChildNodes) {
+                            XmlElement node = child as XmlElement;
 
-                            if (ao == null || ao.Name != "node" ||
-                                !ao.HasAttribute("name") ||
-                                !ao.GetAttribute("name").Equals(al,
+                            if (node == null || node.Name != "node" ||
+                                !node.HasAttribute("name") ||
+                                !node.GetAttribute("name").Equals(name,
                                 StringComparison.OrdinalIgnoreCase) ||
-                                !ao.HasAttribute("status")) {
+                                !node.HasAttribute("status")) {
                                 continue;
                             }
 
-                            string ap = ao.GetAttribute("status");
+                            string status = node.GetAttribute("status");
 
-                            if (ap.Equals("frozen",
+                            if (status.Equals("frozen",
                                 StringComparison.OrdinalIgnoreCase)) {
-                                throw new System.Exception("Node " + al +
+                                throw new System.Exception("Node " + name +
                                     " is frozen");
                             }
 
-                            if (ap.Equals("Active",
+                            if (status.Equals("Active",
                                 StringComparison.OrdinalIgnoreCase)) {
 
-                                if (this.HasActiveApplications(ag))
+                                if (this.HasActiveApplications(vhost))
                                     throw new System.Exception(
                                         "Refusing to remove active node of vhost with active applications");
 
-                                y = true;
+                                removedActive = true;
                             }
 
-                            ah.RemoveChild(ao);
+                            nodes.RemoveChild(node);
                         }
                     }
 
                     this.SaveConfiguration(file, doc, true);
                 }
 
-                if (y) {
+                if (removedActive) {
                     this.StopHealthMonitor((string)null);
                     this.UnbindAddresses();
                 }
 
-                if (w != null) {
-                    foreach (ServiceBase worker in w.Workers) {
+                if (scope != null) {
+                    foreach (ServiceBase worker in scope.Workers) {
                         try {
                             worker.RemoveNodes(nodeNames, removesActive);
 
@@ -971,8 +971,8 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.isComplete = true;
 
-                if (w != null)
-                    w.Dispose();
+                if (scope != null)
+                    scope.Dispose();
             }
         }
 
