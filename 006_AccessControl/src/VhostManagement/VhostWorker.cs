@@ -990,19 +990,19 @@ namespace VhostManagement {
         public void ExecuteStartNode() {
             this.BeginVerbose(this.vhostName);
             this.isComplete = false;
-            bool w = false;
+            bool started = false;
             this.LogInfo(4116,
                 "[{0}] Starting start-node {1}",
                 this.vhostName, this.nodeName);
 
-            VhostScope x = null;
+            VhostScope scope = null;
 
             try {
                 if (!File.Exists(this.configPath))
                     throw new FileNotFoundException(this.configPath + " is not found.");
 
                 XmlDocument doc = new XmlDocument();
-                XmlNode z = null;
+                XmlNode activated = null;
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
@@ -1010,86 +1010,86 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    bool ad = false;
+                    bool changed = false;
 
-                    XmlElement ac =
+                    XmlElement vhost =
                         (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" +
                         this.vhostName.ToUpper() + "\"]");
 
-                    if (ac == null)
+                    if (vhost == null)
                         throw new ResourceException("Vhost does not exist");
 
-                    this.Vips = ac.SelectSingleNode("vip").InnerText;
+                    this.Vips = vhost.SelectSingleNode("vip").InnerText;
 
-                    this.LoadVhostElement(ac);
+                    this.LoadVhostElement(vhost);
 
-                    XmlNode ae;
+                    XmlNode node;
 
-                    ae = (XmlNode)ac.SelectSingleNode(
+                    node = (XmlNode)vhost.SelectSingleNode(
                          ".//node[@status = \"Frozen\"]");
 
-                    if (ae != null) {
+                    if (node != null) {
                         throw new System.Exception("Vhost " + this.vhostName +
                             " is frozen");
                     }
 
-                    ae = (XmlNode)ac.SelectSingleNode(
+                    node = (XmlNode)vhost.SelectSingleNode(
                          ".//node[@status = \"Active\"]");
 
-                    if (ae != null) {
-                        string aj = ae.
+                    if (node != null) {
+                        string previous = node.
                             Attributes["name"].InnerText;
 
-                        if (aj != this.nodeName) {
+                        if (previous != this.nodeName) {
                             this.LogWarning(4117, "[{0}] previous active failover target found: {1}",
                                 this.vhostName,
-                                aj);
+                                previous);
                         }
 
-                        ae.Attributes["status"].InnerText = "";
+                        node.Attributes["status"].InnerText = "";
                     }
 
-                    ae = (XmlNode)ac.SelectSingleNode(
+                    node = (XmlNode)vhost.SelectSingleNode(
                          ".//node[@name = \"" + this.nodeName.
                           ToUpper() + "\"]");
 
-                    if (ae == null) {
+                    if (node == null) {
                         throw new System.Exception("Node " + this.nodeName.ToUpper() +
                             " is not part of vhost " + this.vhostName.ToUpper());
                     }
 
-                    string af = ae.
+                    string status = node.
                         Attributes["status"].Value.ToUpper();
 
-                    if (af.Equals("disabled",
+                    if (status.Equals("disabled",
                         StringComparison.OrdinalIgnoreCase)) {
                         throw new System.Exception("Node " + this.nodeName.ToUpper() +
                             " is disabled for vhost " + this.vhostName.ToUpper());
                     }
 
-                    ae.Attributes["status"].InnerText = "Active";
+                    node.Attributes["status"].InnerText = "Active";
 
-                    z = ac;
+                    activated = vhost;
 
-                    ad = true;
+                    changed = true;
 
                     if (!string.IsNullOrEmpty(this.statusText)) {
-                        if (!ac.HasAttribute("status") ||
-                            ac.GetAttribute("status") != this.statusText) {
-                            ac.SetAttribute("status", this.statusText);
-                            ad = true;
+                        if (!vhost.HasAttribute("status") ||
+                            vhost.GetAttribute("status") != this.statusText) {
+                            vhost.SetAttribute("status", this.statusText);
+                            changed = true;
                         }
 
-                    } else if (ac != null && ac.HasAttribute("status")) {
-                        ac.RemoveAttribute("status");
-                        ad = true;
+                    } else if (vhost != null && vhost.HasAttribute("status")) {
+                        vhost.RemoveAttribute("status");
+                        changed = true;
                     }
 
-                    x = new VhostScope(ac);
+                    scope = new VhostScope(vhost);
 
-                    this.CollectWorkers(x, false, (worker, element) => worker.LoadConfiguration(doc, element, ac));
+                    this.CollectWorkers(scope, false, (worker, element) => worker.LoadConfiguration(doc, element, vhost));
 
-                    if (ad) {
+                    if (changed) {
                         this.SaveConfiguration(file, doc, false, new string[] {
                             ((int)EditAction.Edit).ToString(),
                             ((int)ResourceType.vNodes).ToString(),
@@ -1097,21 +1097,21 @@ namespace VhostManagement {
                             ((int)NodeStatus.Active).ToString(),
                             string.IsNullOrEmpty(this.vhostName) ? "" : this.vhostName
                             });
-                        this.LoadVhostElement(ac);
+                        this.LoadVhostElement(vhost);
                     }
                 }
 
-                if (this.isActive && z != null) {
+                if (this.isActive && activated != null) {
                     if (!this.TryAcquireLock((string)null))
                         return;
 
-                    w = true;
+                    started = true;
 
                     this.PrepareStart();
                     this.BindAddresses(true);
 
-                    if (x != null) {
-                        foreach (ServiceBase worker in x.Workers) {
+                    if (scope != null) {
+                        foreach (ServiceBase worker in scope.Workers) {
                             try {
                                 worker.StartApplication();
 
@@ -1144,11 +1144,11 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.isComplete = true;
 
-                if (x != null) {
-                    x.Dispose();
+                if (scope != null) {
+                    scope.Dispose();
                 }
 
-                if (w) {
+                if (started) {
                     this.StartHealthMonitor((string)null);
                 }
             }
