@@ -1174,7 +1174,7 @@ namespace VhostManagement {
                 "[{0}] Starting stop-node",
                 this.vhostName);
 
-            VhostScope w = null;
+            VhostScope scope = null;
 
             try {
                 if (!File.Exists(this.configPath))
@@ -1182,19 +1182,19 @@ namespace VhostManagement {
 
                 XmlDocument doc = new XmlDocument();
                 XmlElement vhost = null;
-                XmlElement y = null;
-                Dictionary<string, string> z = new Dictionary<string, string>();
+                XmlElement node = null;
+                Dictionary<string, string> frozenTargets = new Dictionary<string, string>();
 
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
                     file.Load(doc);
 
-                    string ac = this.statusText;
+                    string status = this.statusText;
 
                     this.ApplyDocument(doc);
 
-                    this.statusText = ac;
+                    this.statusText = status;
 
                     vhost = (XmlElement)doc.DocumentElement.SelectSingleNode(
                         "vhosts/vhost[@name = \"" +
@@ -1205,78 +1205,78 @@ namespace VhostManagement {
 
                     this.LoadVhostElement(vhost);
 
-                    bool ad = false;
+                    bool changed = false;
 
-                    y = (XmlElement)vhost.SelectSingleNode(
+                    node = (XmlElement)vhost.SelectSingleNode(
                          ".//node[@status = \"Frozen\"]");
 
-                    if (y != null) {
+                    if (node != null) {
                         throw new System.Exception("Vhost " + this.vhostName.ToUpper() +
                             " is frozen");
                     }
 
-                    y = (XmlElement)vhost.SelectSingleNode(
+                    node = (XmlElement)vhost.SelectSingleNode(
                         ".//node[@status = \"Active\"]");
 
-                    if (y != null) {
+                    if (node != null) {
                         if (this.HasActiveApplications(vhost))
                             throw new System.Exception(
                                 "Refusing to stop vhost with active applications");
 
-                        y.Attributes["status"].InnerText = "";
+                        node.Attributes["status"].InnerText = "";
 
-                        ad = true;
+                        changed = true;
 
-                        this.nodeName = y.Attributes["name"].InnerText.ToString();
+                        this.nodeName = node.Attributes["name"].InnerText.ToString();
                     }
 
                     if (!string.IsNullOrEmpty(vhost.GetAttribute("vip_active"))) {
                         vhost.SetAttribute("vip_active", "");
-                        ad = true;
+                        changed = true;
                     }
 
                     if (this.statusText != null && vhost.GetAttribute("status") != this.statusText) {
                         vhost.SetAttribute("status", this.statusText);
-                        ad = true;
+                        changed = true;
                     }
 
-                    foreach (XmlNode al in
+                    foreach (XmlNode child in
                         vhost.ParentNode.ChildNodes) {
-                        XmlElement am = al as XmlElement;
+                        XmlElement other = child as XmlElement;
 
-                        if (am == null || am.Name != "vhost" ||
-                            !am.HasAttribute("name")) {
+                        if (other == null || other.Name != "vhost" ||
+                            !other.HasAttribute("name")) {
                             continue;
                         }
 
-                        var an =
-                            (XmlElement)am.SelectSingleNode(
+                        var target =
+                            (XmlElement)other.SelectSingleNode(
                             @"nodes/node[@name = ""VHOST:" +
                             this.vhostName.ToUpper() + @"""]");
 
-                        if (an == null || !an.HasAttribute("status")) {
+                        if (target == null || !target.HasAttribute("status")) {
                             continue;
                         }
 
-                        string ao =
-                            an.GetAttribute("status");
+                        string targetStatus =
+                            target.GetAttribute("status");
 
-                        if (!ao.Equals("frozen",
+                        if (!targetStatus.Equals("frozen",
                             StringComparison.OrdinalIgnoreCase)) {
                             continue;
                         }
 
-                        XmlElement ap = (XmlElement)am.SelectSingleNode("vip");
+                        XmlElement vip = (XmlElement)other.SelectSingleNode("vip");
 
-                        if (ap != null)
-                            z.Add(am.GetAttribute("name"), ap.InnerText);
+                        if (vip != null)
+                            frozenTargets.Add(other.GetAttribute("name"), vip.InnerText);
                     }
 
-                    w = new VhostScope(vhost);
+                    scope = new VhostScope(vhost);
 
-                    this.CollectWorkers(w, false, (worker, element) => worker.LoadConfiguration(doc, element, vhost));
+                    this.CollectWorkers(scope, false, (worker, element) => worker.LoadConfiguration(doc, element, vhost));
 
-                    if (ad) {
+                    if (changed) {
                         this.SaveConfiguration(file, doc, false, new string[] {
                             ((int)EditAction.Edit).ToString(),
                             ((int)ResourceType.vNodes).ToString(),
@@ -1293,8 +1293,8 @@ namespace VhostManagement {
                     if (this.isActive)
                         this.PrepareStop();
 
-                    if (w != null) {
-                        foreach (ServiceBase worker in w.Workers) {
+                    if (scope != null) {
+                        foreach (ServiceBase worker in scope.Workers) {
                             try {
                                 worker.StopApplication(this.statusText);
 
@@ -1309,13 +1309,13 @@ namespace VhostManagement {
 
                     this.Vips = vhost.SelectSingleNode("vip").InnerText;
 
-                    bool bc = this.UnbindAddresses();
+                    bool unbound = this.UnbindAddresses();
 
-                    if (y != null && this.isActive) {
+                    if (node != null && this.isActive) {
                         this.LogInfo("Task: " + this.vhostName + " is stopped.");
                     }
 
-                    if (bc) {
+                    if (unbound) {
                         this.EndVerbose();
                         Thread.Sleep((int)(this.stopNodeDelay * 1000));
                     }
@@ -1323,8 +1323,8 @@ namespace VhostManagement {
                     if (this.isActive) {
                         this.CompleteStop();
 
-                        foreach (KeyValuePair<string, string> bm in z) {
-                            this.Vips = bm.Value;
+                        foreach (KeyValuePair<string, string> frozenTarget in frozenTargets) {
+                            this.Vips = frozenTarget.Value;
                             this.UnbindAddresses();
                         }
                     }
@@ -1345,8 +1345,8 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.isComplete = true;
 
-                if (w != null)
-                    w.Dispose();
+                if (scope != null)
+                    scope.Dispose();
             }
         }
 
