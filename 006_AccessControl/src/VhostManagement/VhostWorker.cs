@@ -1368,10 +1368,10 @@ namespace VhostManagement {
 
             if (File.Exists(this.configPath)) {
                 try {
-                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.configPath,
+                    XmlDocument doc = ObtaLio.XmlConfigWriterHandle.LoadFile(this.configPath,
                         30000);
 
-                    this.ApplyDocument(w);
+                    this.ApplyDocument(doc);
 
                 } catch { }
             }
@@ -1399,10 +1399,10 @@ namespace VhostManagement {
 
             if (File.Exists(this.configPath)) {
                 try {
-                    XmlDocument w = ObtaLio.XmlConfigWriterHandle.LoadFile(this.configPath,
+                    XmlDocument doc = ObtaLio.XmlConfigWriterHandle.LoadFile(this.configPath,
                         30000);
 
-                    this.ApplyDocument(w);
+                    this.ApplyDocument(doc);
 
                 } catch { }
             }
@@ -1429,9 +1429,9 @@ namespace VhostManagement {
                 "Starting enable-node: {0}",
                 this.nodeName);
 
-            List<VhostScope> w = new List<VhostScope>();
+            List<VhostScope> scopes = new List<VhostScope>();
 
-            bool x = this.nodeName.Equals(HostUtilities.LocalNodeName(),
+            bool local = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
             try {
@@ -1443,52 +1443,52 @@ namespace VhostManagement {
                         file.Load(doc);
                         this.ApplyDocument(doc);
 
-                        bool ab = false;
+                        bool changed = false;
 
                         if (doc.DocumentElement.
-                            SelectSingleNode("vhosts") is XmlElement ac) {
-                            foreach (XmlNode af in
-                                ac.ChildNodes) {
-                                XmlElement ag = af as XmlElement;
+                            SelectSingleNode("vhosts") is XmlElement vhosts) {
+                            foreach (XmlNode child in
+                                vhosts.ChildNodes) {
+                                XmlElement vhost = child as XmlElement;
 
-                                if (ag == null || ag.Name != "vhost") {
+                                if (vhost == null || vhost.Name != "vhost") {
                                     continue;
                                 }
 
-                                var ah =
-                                    (XmlElement)ag.SelectSingleNode(
+                                var node =
+                                    (XmlElement)vhost.SelectSingleNode(
                                     @".//node[@name = """ +
                                     this.nodeName.ToUpper() + @"""]");
 
-                                if (ah == null || !ah.HasAttribute("status")) {
+                                if (node == null || !node.HasAttribute("status")) {
                                     continue;
                                 }
 
-                                string ak =
-                                    ah.GetAttribute("status");
+                                string status =
+                                    node.GetAttribute("status");
 
-                                if (ak.Equals("frozen",
+                                if (status.Equals("frozen",
                                     StringComparison.OrdinalIgnoreCase)) {
                                     throw new System.Exception("Node " + this.nodeName +
                                         " is frozen");
                                 }
 
-                                if (!ak.Equals("disabled",
+                                if (!status.Equals("disabled",
                                     StringComparison.OrdinalIgnoreCase)) {
                                     continue;
                                 }
 
-                                ah.Attributes["status"].InnerText = "";
+                                node.Attributes["status"].InnerText = "";
 
-                                ab = true;
-                                VhostScope am = new VhostScope(ag);
+                                changed = true;
+                                VhostScope scope = new VhostScope(vhost);
 
-                                this.CollectWorkers(am, false, (worker, element) => worker.LoadConfiguration(doc, element, ag));
-                                w.Add(am);
+                                this.CollectWorkers(scope, false, (worker, element) => worker.LoadConfiguration(doc, element, vhost));
+                                scopes.Add(scope);
                             }
                         }
 
-                        if (ab) {
+                        if (changed) {
                             this.SaveConfiguration(file, doc, true, new string[] {
                                 ((int)EditAction.Edit).ToString(),
                                 ((int)ResourceType.cNodes).ToString(),
@@ -1500,10 +1500,10 @@ namespace VhostManagement {
                     }
                 }
 
-                foreach (VhostScope an in w) {
-                    foreach (ServiceBase worker in an.Workers) {
+                foreach (VhostScope scope in scopes) {
+                    foreach (ServiceBase worker in scope.Workers) {
                         try {
-                            worker.EnableNode(x);
+                            worker.EnableNode(local);
 
                         } catch (System.Exception ex) {
                             this.LogException(ex);
@@ -1524,8 +1524,8 @@ namespace VhostManagement {
             } finally {
                 this.EndVerbose();
 
-                foreach (VhostScope @as in w)
-                    @as.Dispose();
+                foreach (VhostScope scope in scopes)
+                    scope.Dispose();
 
                 this.isComplete = true;
             }
@@ -1547,9 +1547,9 @@ namespace VhostManagement {
                 "Starting disable-node: {0}",
                 this.nodeName);
 
-            List<VhostScope> w = new List<VhostScope>();
+            List<VhostScope> scopes = new List<VhostScope>();
 
-            bool x = this.nodeName.Equals(HostUtilities.LocalNodeName(),
+            bool local = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
             try {
@@ -1561,51 +1561,51 @@ namespace VhostManagement {
                         file.Load(doc);
                         this.ApplyDocument(doc);
 
-                        bool ab = false;
+                        bool changed = false;
 
                         if (doc.DocumentElement.
-                             SelectSingleNode("vhosts") is XmlElement ac) {
-                            foreach (XmlNode af in
-                                ac.ChildNodes) {
-                                XmlElement ag = af as XmlElement;
+                             SelectSingleNode("vhosts") is XmlElement vhosts) {
+                            foreach (XmlNode child in
+                                vhosts.ChildNodes) {
+                                XmlElement vhost = child as XmlElement;
 
-                                if (ag == null || ag.Name != "vhost") {
+                                if (vhost == null || vhost.Name != "vhost") {
                                     continue;
                                 }
 
-                                var ah =
-                                    (XmlElement)ag.SelectSingleNode(
+                                var node =
+                                    (XmlElement)vhost.SelectSingleNode(
                                     @".//node[@name = """ +
                                     this.nodeName.ToUpper() + @"""]");
 
-                                if (ah == null) {
+                                if (node == null) {
                                     continue;
                                 }
 
-                                if (ah.HasAttribute("status")) {
-                                    if (ah.GetAttribute("status").Equals("disabled",
+                                if (node.HasAttribute("status")) {
+                                    if (node.GetAttribute("status").Equals("disabled",
                                         StringComparison.OrdinalIgnoreCase)) {
                                         continue;
                                     }
 
-                                    if (ah.GetAttribute("status").Equals("frozen",
+                                    if (node.GetAttribute("status").Equals("frozen",
                                         StringComparison.OrdinalIgnoreCase)) {
                                         throw new System.Exception("Node " + this.nodeName +
                                             " is frozen");
                                     }
                                 }
 
-                                ah.SetAttribute("status", "Disabled");
+                                node.SetAttribute("status", "Disabled");
 
-                                ab = true;
-                                VhostScope ak = new VhostScope(ag);
+                                changed = true;
+                                VhostScope scope = new VhostScope(vhost);
 
-                                this.CollectWorkers(ak, false, (worker, element) => worker.LoadConfiguration(doc, element, ag));
-                                w.Add(ak);
+                                this.CollectWorkers(scope, false, (worker, element) => worker.LoadConfiguration(doc, element, vhost));
+                                scopes.Add(scope);
                             }
                         }
 
-                        if (ab) {
+                        if (changed) {
                             this.SaveConfiguration(file, doc, true, new string[] {
                                 ((int)EditAction.Edit).ToString(),
                                 ((int)ResourceType.cNodes).ToString(),
@@ -1617,10 +1617,10 @@ namespace VhostManagement {
                     }
                 }
 
-                foreach (VhostScope an in w) {
-                    foreach (ServiceBase worker in an.Workers) {
+                foreach (VhostScope scope in scopes) {
+                    foreach (ServiceBase worker in scope.Workers) {
                         try {
-                            worker.DisableNode(x);
+                            worker.DisableNode(local);
 
                         } catch (System.Exception ex) {
                             this.LogException(ex);
@@ -1641,8 +1641,8 @@ namespace VhostManagement {
             } finally {
                 this.EndVerbose();
 
-                foreach (VhostScope @as in w)
-                    @as.Dispose();
+                foreach (VhostScope scope in scopes)
+                    scope.Dispose();
 
                 this.isComplete = true;
             }
