@@ -1668,7 +1668,7 @@ namespace VhostManagement {
             bool targetIsSelf = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
-            List<VhostScope> w = new List<VhostScope>();
+            List<VhostScope> scopes = new List<VhostScope>();
 
             try {
                 if (File.Exists(this.configPath)) {
@@ -1679,38 +1679,38 @@ namespace VhostManagement {
                         file.Load(doc);
                         this.ApplyDocument(doc);
 
-                        foreach (XmlNode ad in
+                        foreach (XmlNode child in
                             doc.DocumentElement.SelectNodes("vhosts/vhost")) {
-                            XmlElement ae = ad as XmlElement;
+                            XmlElement vhost = child as XmlElement;
 
-                            if (ae == null) {
+                            if (vhost == null) {
                                 continue;
                             }
 
-                            VhostScope af = this.FindScope(
-                                ae, false, this.nodeName);
+                            VhostScope scope = this.FindScope(
+                                vhost, false, this.nodeName);
 
-                            if (af == null) {
+                            if (scope == null) {
                                 continue;
                             }
 
-                            w.Add(af);
-                            af.NodeElement.SetAttribute("status", "Frozen");
+                            scopes.Add(scope);
+                            scope.NodeElement.SetAttribute("status", "Frozen");
                         }
 
-                        foreach (VhostScope ak in w)
-                            this.CollectWorkers(ak, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
+                        foreach (VhostScope scope in scopes)
+                            this.CollectWorkers(scope, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
 
                         this.SaveConfiguration(file, doc, true);
                     }
 
-                    w.Sort(delegate (VhostScope a, VhostScope b) {
+                    scopes.Sort(delegate (VhostScope a, VhostScope b) {
                         return b.IsFailoverTarget.
                             CompareTo(a.IsFailoverTarget);
                     });
 
-                    foreach (VhostScope an in w)
-                        this.FreezeWorkers(an, targetIsSelf);
+                    foreach (VhostScope scope in scopes)
+                        this.FreezeWorkers(scope, targetIsSelf);
                 }
 
                 this.LogInfo(4128, "Node: {0} is frozen.", this.nodeName);
@@ -1722,8 +1722,8 @@ namespace VhostManagement {
             } finally {
                 this.EndVerbose();
                 this.isComplete = true;
-                foreach (IDisposable aq in w)
-                    aq.Dispose();
+                foreach (IDisposable scope in scopes)
+                    scope.Dispose();
             }
         }
 
@@ -1747,7 +1747,7 @@ namespace VhostManagement {
             bool targetIsSelf = this.nodeName.Equals(HostUtilities.LocalNodeName(),
                 StringComparison.OrdinalIgnoreCase);
 
-            List<VhostScope> w = new List<VhostScope>();
+            List<VhostScope> scopes = new List<VhostScope>();
 
             try {
                 if (File.Exists(this.configPath)) {
@@ -1758,38 +1758,38 @@ namespace VhostManagement {
                         file.Load(doc);
                         this.ApplyDocument(doc);
 
-                        foreach (XmlNode ac in
+                        foreach (XmlNode child in
                             doc.DocumentElement.SelectNodes("vhosts/vhost")) {
-                            XmlElement ad = ac as XmlElement;
+                            XmlElement vhost = child as XmlElement;
 
-                            if (ad == null) {
+                            if (vhost == null) {
                                 continue;
                             }
 
-                            VhostScope ae = this.FindScope(
-                                ad, true, this.nodeName);
+                            VhostScope scope = this.FindScope(
+                                vhost, true, this.nodeName);
 
-                            if (ae == null) {
+                            if (scope == null) {
                                 continue;
                             }
 
-                            w.Add(ae);
-                            ae.NodeElement.SetAttribute("status", "Active");
+                            scopes.Add(scope);
+                            scope.NodeElement.SetAttribute("status", "Active");
                         }
 
-                        foreach (VhostScope aj in w)
-                            this.CollectWorkers(aj, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
+                        foreach (VhostScope scope in scopes)
+                            this.CollectWorkers(scope, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
 
                         this.SaveConfiguration(file, doc, true);
                     }
 
-                    w.Sort(delegate (VhostScope a, VhostScope b) {
+                    scopes.Sort(delegate (VhostScope a, VhostScope b) {
                         return a.IsFailoverTarget
                             .CompareTo(b.IsFailoverTarget);
                     });
 
-                    foreach (VhostScope am in w)
-                        this.UnfreezeWorkers(am, targetIsSelf);
+                    foreach (VhostScope scope in scopes)
+                        this.UnfreezeWorkers(scope, targetIsSelf);
                 }
 
                 this.LogInfo(4130, "Node: {0} is unfrozen.",
@@ -1822,7 +1822,7 @@ namespace VhostManagement {
                 "[{0}] Starting freeze-vhost",
                 this.vhostName);
 
-            VhostScope w = null;
+            VhostScope scope = null;
 
             bool targetIsSelf = false;
 
@@ -1834,23 +1834,23 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlElement ab = doc.DocumentElement.
+                    XmlElement vhost = doc.DocumentElement.
                     SelectSingleNode(
                     string.Format("vhosts/vhost[@name=\"{0}\"]", this.vhostName.ToUpper())) as XmlElement;
 
-                    if (ab == null) {
+                    if (vhost == null) {
                         throw new System.Exception("Vhost " + this.vhostName +
                             " does not exist");
                     }
 
-                    XmlElement ac = (XmlElement)ab.SelectSingleNode(
+                    XmlElement node = (XmlElement)vhost.SelectSingleNode(
                         "nodes/node[@status = \"Active\"]");
 
-                    if (ac == null || !ac.HasAttribute("name")) {
-                        ac = (XmlElement)ab.SelectSingleNode(
+                    if (node == null || !node.HasAttribute("name")) {
+                        node = (XmlElement)vhost.SelectSingleNode(
                         "nodes/node[@status = \"Frozen\"]");
 
-                        if (ac != null) {
+                        if (node != null) {
                             this.LogDebug(4132, "[{0}] Vhost is already frozen",
                                 this.vhostName);
                             return;
@@ -1860,23 +1860,23 @@ namespace VhostManagement {
                         " must be active before it can be frozen");
                     }
 
-                    ac.SetAttribute("status", "Frozen");
+                    node.SetAttribute("status", "Frozen");
 
-                    this.nodeName = ac.GetAttribute("name");
+                    this.nodeName = node.GetAttribute("name");
 
                     if (this.nodeName.Equals(this.LocalNodeName(),
                         StringComparison.OrdinalIgnoreCase)) {
                         targetIsSelf = true;
                     }
 
-                    w = new VhostScope(ab, ac);
-                    this.CollectWorkers(w, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
+                    scope = new VhostScope(vhost, node);
+                    this.CollectWorkers(scope, true, (worker, element) => worker.UpdateFrozen(element, targetIsSelf));
 
                     this.SaveConfiguration(file, doc, true);
                 }
 
-                if (w != null)
-                    this.FreezeWorkers(w, targetIsSelf);
+                if (scope != null)
+                    this.FreezeWorkers(scope, targetIsSelf);
 
                 this.LogInfo(4133, "[{0}] Vhost freeze complete",
                     this.vhostName);
@@ -1889,8 +1889,8 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.isComplete = true;
 
-                if (w != null)
-                    w.Dispose();
+                if (scope != null)
+                    scope.Dispose();
             }
         }
 
@@ -1911,7 +1911,7 @@ namespace VhostManagement {
                 "[{0}] Starting unfreeze-vhost",
                 this.vhostName);
 
-            VhostScope w = null;
+            VhostScope scope = null;
 
             bool targetIsSelf = false;
 
@@ -1923,52 +1923,52 @@ namespace VhostManagement {
                     file.Load(doc);
                     this.ApplyDocument(doc);
 
-                    XmlElement ab = null;
-                    string ac = null;
+                    XmlElement vhost = null;
+                    string name = null;
 
-                    foreach (XmlElement ae in
+                    foreach (XmlElement element in
                         doc.DocumentElement.SelectNodes("vhosts/vhost")) {
-                        ac = ae.GetAttribute("name");
+                        name = element.GetAttribute("name");
 
-                        if (!ac.Equals(this.vhostName,
+                        if (!name.Equals(this.vhostName,
                             StringComparison.OrdinalIgnoreCase)) {
                             continue;
                         }
 
-                        ab = ae;
+                        vhost = element;
                         break;
                     }
 
-                    if (ab == null)
+                    if (vhost == null)
                         throw new System.Exception("Vhost " +
                             this.vhostName + " does not exist");
 
-                    var ag = (XmlElement)ab.
+                    var node = (XmlElement)vhost.
                         SelectSingleNode("nodes/node[@status = \"Frozen\"]");
 
-                    if (ag == null || !ag.HasAttribute("name")) {
+                    if (node == null || !node.HasAttribute("name")) {
                         throw new System.Exception("Vhost " + this.vhostName +
                             " is not frozen");
                     }
 
-                    ag.SetAttribute("status", "Active");
+                    node.SetAttribute("status", "Active");
 
-                    this.nodeName = ag.GetAttribute("name");
+                    this.nodeName = node.GetAttribute("name");
 
                     if (this.nodeName.Equals(this.LocalNodeName(),
                         StringComparison.OrdinalIgnoreCase)) {
                         targetIsSelf = true;
                     }
 
-                    w = new VhostScope(ab, ag);
+                    scope = new VhostScope(vhost, node);
 
-                    this.CollectWorkers(w, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
+                    this.CollectWorkers(scope, true, (worker, element) => worker.UpdateUnfrozen(element, targetIsSelf));
 
                     this.SaveConfiguration(file, doc, true);
                 }
 
-                if (w != null)
-                    this.UnfreezeWorkers(w, targetIsSelf);
+                if (scope != null)
+                    this.UnfreezeWorkers(scope, targetIsSelf);
 
                 this.LogInfo(4136, "[{0}] Vhost unfreeze complete",
                     this.vhostName);
@@ -1981,8 +1981,8 @@ namespace VhostManagement {
                 this.EndVerbose();
                 this.isComplete = true;
 
-                if (w != null)
-                    w.Dispose();
+                if (scope != null)
+                    scope.Dispose();
             }
         }
 
