@@ -484,13 +484,13 @@ namespace VhostManagement {
         internal void HandleSetVhostPriority(IList<string> args) {
             this.RequireArguments(args, 2);
 
-            int x;
+            int priority;
 
-            if (!int.TryParse(args[1], out x))
+            if (!int.TryParse(args[1], out priority))
                 throw new ResourceException("Invalid priority");
 
             this.SetVhostName(args[0]);
-            this.Priority = x;
+            this.Priority = priority;
 
             this.ExecuteSetVhostPriority();
             this.AddReply(this.GetStatus(), new string[] {
