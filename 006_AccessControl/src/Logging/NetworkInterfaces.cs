@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using AccessControl;
 
 namespace Logging
@@ -12,29 +13,19 @@ namespace Logging
     /// </summary>
     public class NetworkInterface
     {
-        /// <summary>Duplicate address detection state of an address.</summary>
-        public enum DuplicateAddressState
-        {
-            Invalid,
-            Tentative,
-            Duplicate,
-            Deprecated,
-            Preferred
-        }
-
         /// <summary>A unicast address and its state.</summary>
         public class UnicastAddress
         {
             public string Address;
-            public DuplicateAddressState State;
+            public DuplicateAddressDetectionState State;
         }
 
-        public static string StateName(DuplicateAddressState state) => state switch
+        public static string StateName(DuplicateAddressDetectionState state) => state switch
         {
-            DuplicateAddressState.Tentative => "Tentative",
-            DuplicateAddressState.Duplicate => "Duplicate",
-            DuplicateAddressState.Deprecated => "Deprecated",
-            DuplicateAddressState.Preferred => "Preferred",
+            DuplicateAddressDetectionState.Tentative => "Tentative",
+            DuplicateAddressDetectionState.Duplicate => "Duplicate",
+            DuplicateAddressDetectionState.Deprecated => "Deprecated",
+            DuplicateAddressDetectionState.Preferred => "Preferred",
             _ => "Invalid"
         };
 
@@ -84,7 +75,7 @@ namespace Logging
                 if (!IPAddress.TryParse(cidr[0], out IPAddress addr))
                     continue;
                 nic.Addresses.Add((addr, int.Parse(cidr[1])));
-                DuplicateAddressState state = fields.Contains("dadfailed") ? DuplicateAddressState.Duplicate : fields.Contains("tentative") ? DuplicateAddressState.Tentative : fields.Contains("deprecated") ? DuplicateAddressState.Deprecated : DuplicateAddressState.Preferred;
+                DuplicateAddressDetectionState state = fields.Contains("dadfailed") ? DuplicateAddressDetectionState.Duplicate : fields.Contains("tentative") ? DuplicateAddressDetectionState.Tentative : fields.Contains("deprecated") ? DuplicateAddressDetectionState.Deprecated : DuplicateAddressDetectionState.Preferred;
                 nic.States.Add(new UnicastAddress { Address = cidr[0], State = state });
             }
             return nics.Values;

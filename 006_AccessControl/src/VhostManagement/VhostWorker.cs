@@ -2578,19 +2578,19 @@ namespace VhostManagement {
                         present.Add(address);
 
                         switch (unicast.State) {
-                            case NetworkInterface.DuplicateAddressState.Duplicate:
+                            case System.Net.NetworkInformation.DuplicateAddressDetectionState.Duplicate:
                                 duplicates.Add(address);
                                 unsettled++;
                                 break;
 
-                            case NetworkInterface.DuplicateAddressState.Preferred:
+                            case System.Net.NetworkInformation.DuplicateAddressDetectionState.Preferred:
                                 break;
 
-                            case NetworkInterface.DuplicateAddressState.Tentative:
+                            case System.Net.NetworkInformation.DuplicateAddressDetectionState.Tentative:
                                 unsettled++;
                                 break;
 
-                            case NetworkInterface.DuplicateAddressState.Deprecated:
+                            case System.Net.NetworkInformation.DuplicateAddressDetectionState.Deprecated:
                                 this.LogWarning(4151, "[{0}] Address {1} lease expired",
                                     this.vhostName, address);
                                 present.Remove(address);
