@@ -86,7 +86,7 @@ namespace VhostManagement {
                         throw new AccessControl.ResourceException("Docker container exited: {0}", GetContainerLogs(-1));
 
                     LogV("Starting health monitor", 15, 300);
-                    StartHealthMonitor((string)null);
+                    StartHealthMonitor(null);
                 }
             } catch (System.Exception ex) {
                 Log(ex);
@@ -227,7 +227,7 @@ namespace VhostManagement {
             if (health_running)
                 try {
                     LogV("Starting health monitor", 15, 300);
-                    StartHealthMonitor((string)null);
+                    StartHealthMonitor(null);
                 } catch (System.Exception hcfeh) { Log(hcfeh); }
 
             ReleaseLock();
@@ -272,7 +272,7 @@ namespace VhostManagement {
         /// <param name="isCreating"></param>
         public override void OnActivated(bool isCreating) {
             if (isCreating)
-                StartHealthMonitor((string)null);
+                StartHealthMonitor(null);
 
         }
 

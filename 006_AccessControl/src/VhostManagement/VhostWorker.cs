@@ -60,7 +60,7 @@ namespace VhostManagement {
 
                     int port;
 
-                    if (!int.TryParse(text, out port) || port <= 0 || port > 65535)
+                    if (!int.TryParse(text, out port) || port <= 0 || port > IPEndPoint.MaxPort)
                         throw new System.Exception("Invalid ILB port specified");
 
                     ports.Add(port);
@@ -156,7 +156,7 @@ namespace VhostManagement {
 
                 foreach (string name in names) {
                     if (name.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
-                        if (!this.AcquireLock((string)null, 0)) {
+                        if (!this.AcquireLock(null, 0)) {
                             return;
                         }
                     }
@@ -710,7 +710,7 @@ namespace VhostManagement {
 
                 foreach (string name in names) {
                     if (name.Equals(HostUtilities.LocalNodeName(), StringComparison.OrdinalIgnoreCase)) {
-                        if (!this.AcquireLock((string)null, 0)) {
+                        if (!this.AcquireLock(null, 0)) {
                             return;
                         }
                     }
@@ -875,8 +875,6 @@ namespace VhostManagement {
 
                 bool removedActive = false;
 
-                XmlElement vhostElement = null;
-
                 this.LogProgress("Updating DxVhost file", 15, 300);
 
                 using (ObtaLio.XmlConfigWriterHandle file = new ObtaLio.XmlConfigWriterHandle(this.configPath, false, 30000)) {
@@ -889,8 +887,6 @@ namespace VhostManagement {
 
                     if (vhost == null)
                         throw new ResourceException("Vhost does not exist");
-
-                    vhostElement = vhost;
 
                     this.Vips = vhost.SelectSingleNode("vip").InnerText;
 
@@ -940,7 +936,7 @@ namespace VhostManagement {
                 }
 
                 if (removedActive) {
-                    this.StopHealthMonitor((string)null);
+                    this.StopHealthMonitor(null);
                     this.UnbindAddresses();
                 }
 
@@ -1102,7 +1098,7 @@ namespace VhostManagement {
                 }
 
                 if (this.isActive && activated != null) {
-                    if (!this.TryAcquireLock((string)null))
+                    if (!this.TryAcquireLock(null))
                         return;
 
                     started = true;
@@ -1129,7 +1125,7 @@ namespace VhostManagement {
                     this.LogInfo("Task: " + this.vhostName + " is started.");
 
                 } else {
-                    this.StopHealthMonitor((string)null);
+                    this.StopHealthMonitor(null);
                     this.UnbindAddresses();
                 }
 
@@ -1149,7 +1145,7 @@ namespace VhostManagement {
                 }
 
                 if (started) {
-                    this.StartHealthMonitor((string)null);
+                    this.StartHealthMonitor(null);
                 }
             }
         }
@@ -1287,7 +1283,7 @@ namespace VhostManagement {
                     }
                 }
 
-                this.StopHealthMonitor((string)null);
+                this.StopHealthMonitor(null);
 
                 if (vhost != null) {
                     if (this.isActive)
@@ -1995,7 +1991,7 @@ namespace VhostManagement {
                         this.vhostName.ToUpper() + "\"]");
             }
 
-            this.LoadConfiguration(doc, vhost, (XmlElement)null);
+            this.LoadConfiguration(doc, vhost, null);
         }
 
         protected override void LoadSettings() {
@@ -2096,8 +2092,7 @@ namespace VhostManagement {
                 }
             } else if (string.IsNullOrEmpty(nodeName) ||
                 name.Equals(nodeName, StringComparison.OrdinalIgnoreCase)) {
-                VhostScope scope = new VhostScope(vhost, node);
-                return scope;
+                return new VhostScope(vhost, node);
             }
 
             return null;
@@ -2648,7 +2643,7 @@ namespace VhostManagement {
 
         private void FlushArpCache() {
             foreach (Logging.IpNetworkInterface nic in Logging.IpNetworkInterface.GetAll()) {
-                if (!((NetworkInterface)nic).IsUp()) {
+                if (!nic.IsUp()) {
                     continue;
                 }
 
