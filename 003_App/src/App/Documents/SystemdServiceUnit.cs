@@ -316,14 +316,14 @@ namespace App.Documents
         {
             StartWithTimeout(timeout);
         }
-        private bool WaitWhileState(UnitState state, Y deadline)
+        private bool WaitWhileState(UnitState state, Timestamp deadline)
         {
             while (true)
             {
                 System.Threading.Thread.Sleep(100);
                 if (State != state)
                     return true;
-                if (Y.A() > deadline)
+                if (Timestamp.Now() > deadline)
                     return false;
             }
         }
@@ -339,8 +339,8 @@ namespace App.Documents
             EnsureAvailable();
 
             bool resetAttempted = false;
-            Y start = Y.A();
-            Y deadline = start + timeoutMs;
+            Timestamp start = Timestamp.Now();
+            Timestamp deadline = start + timeoutMs;
 
             while (true)
             {
@@ -440,8 +440,8 @@ namespace App.Documents
         public void StopWithTimeout(int timeoutMs)
         {
             EnsureAvailable();
-            Y start = Y.A();
-            Y deadline = start + timeoutMs;
+            Timestamp start = Timestamp.Now();
+            Timestamp deadline = start + timeoutMs;
             UnitState state = State;
             if (state == UnitState.Activating)
             {
