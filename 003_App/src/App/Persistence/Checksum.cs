@@ -5,7 +5,7 @@ namespace App.Persistence
     /// <summary>
     /// Lock modes, weakest first: intent-shared, intent-exclusive, shared, exclusive.
     /// </summary>
-    internal enum I
+    internal enum LockMode
     {
         IS = 0,
         IX = 1,
@@ -16,9 +16,9 @@ namespace App.Persistence
     /// <summary>
     /// Thrown when a lock request would deadlock.
     /// </summary>
-    internal class h : Exception
+    internal class DeadlockException : Exception
     {
-        public h() : base("Lock request would deadlock")
+        public DeadlockException() : base("Lock request would deadlock")
         {
         }
     }
@@ -29,9 +29,9 @@ namespace App.Persistence
     internal class Checksum
     {
         private readonly string name;
-        private readonly I mode;
+        private readonly LockMode mode;
 
-        public Checksum(string name, I mode)
+        public Checksum(string name, LockMode mode)
         {
             this.name = name;
             this.mode = mode;
@@ -39,7 +39,7 @@ namespace App.Persistence
 
         public string A() => name;
 
-        public I a() => mode;
+        public LockMode a() => mode;
 
         // Modes each mode conflicts with, as bits by mode number.
         private static readonly int[] conflicts = { 1 << 3, 1 << 2 | 1 << 3, 1 << 1 | 1 << 3, 15 };
@@ -47,22 +47,22 @@ namespace App.Persistence
         /// <summary>
         /// Whether holding 'held' satisfies a request for 'requested'.
         /// </summary>
-        public static bool a(I held, I requested)
+        public static bool a(LockMode held, LockMode requested)
         {
-            return held == requested || held == I.X || requested == I.IS;
+            return held == requested || held == LockMode.X || requested == LockMode.IS;
         }
 
         /// <summary>
         /// The intent mode taken on the parents of a resource locked in 'mode'.
         /// </summary>
-        public static I A(I mode)
+        public static LockMode A(LockMode mode)
         {
-            return mode == I.S || mode == I.IS ? I.IS : I.IX;
+            return mode == LockMode.S || mode == LockMode.IS ? LockMode.IS : LockMode.IX;
         }
 
-        public static int B(I mode) => conflicts[(int)mode];
+        public static int B(LockMode mode) => conflicts[(int)mode];
 
-        public static string a(I mode) => mode.ToString();
+        public static string a(LockMode mode) => mode.ToString();
 
         public override string ToString() => name + "(" + mode + ")";
     }

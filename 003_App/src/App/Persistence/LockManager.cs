@@ -42,7 +42,7 @@ internal class LockManager
 
             PendingRequest qReq = CreateRequest(kOwner, locks);
             if (qReq == null)
-                throw new h();
+                throw new DeadlockException();
 
             if (qReq.waitCount == 0)
             {
@@ -105,7 +105,7 @@ internal class LockManager
                 if (timeoutMs == 0)
                     return false;
 
-                throw new h();
+                throw new DeadlockException();
             }
 
             qReq.callback = waiter;
@@ -377,7 +377,7 @@ internal class LockManager
 
     #region Implementation Help
 
-    private static bool Covers(LockGrant qLock, I lt)
+    private static bool Covers(LockGrant qLock, LockMode lt)
     {
         //
         // See if there are any matching locks at this level.
@@ -394,7 +394,7 @@ internal class LockManager
         for (Int32 nt = qLock.counts.Length - 1; nt >= 0; --nt)
         {
             if (qLock.counts[nt] > 0
-                && Checksum.a((I)nt, lt)
+                && Checksum.a((LockMode)nt, lt)
             )
                 return true;
         }
@@ -418,7 +418,7 @@ internal class LockManager
             if (counts[nt] <= 0)
                 continue;
 
-            if (!Covers(qLock, (I)nt))
+            if (!Covers(qLock, (LockMode)nt))
                 return false;
         }
 
@@ -457,7 +457,7 @@ internal class LockManager
         String sName = TrimSeparator(lockObject.A(), chSep);
         Int32 nPos = 0;
         Int32 nPrev = -1;
-        I lt = Checksum.A(lockObject.a());
+        LockMode lt = Checksum.A(lockObject.a());
 
         for (; ; )
         {
@@ -516,7 +516,7 @@ internal class LockManager
         return qReqLocks;
     }
 
-    private static void ValidateMode(I lt)
+    private static void ValidateMode(LockMode lt)
     {
         if ((int)lt < 0 || (int)lt > 4)
             throw new ArgumentException("Invalid lock mode");
@@ -776,7 +776,7 @@ internal class LockManager
                         Int32 nlt = 0;
                         for (Int32 nt = 0; nt < qDep.requestCounts.Length; ++nt)
                             if (qDep.requestCounts[nt] > 0 && qDep.existingGrants[nt] == null)
-                                nlt |= Checksum.B((I)nt);
+                                nlt |= Checksum.B((LockMode)nt);
 
                         if (pLevelParent0 == null || !IsBucketCompatible(pLevelParent0, qOwner, nlt))
                             pLevelParent0 = CreateBucket(pResource, qDep.isDirect ? qOwner : null);
@@ -843,7 +843,7 @@ internal class LockManager
         return qReq;
     }
 
-    private static bool CanShare(Resource qResource, LockGrant qLock, I lt)
+    private static bool CanShare(Resource qResource, LockGrant qLock, LockMode lt)
     {
         if (Covers(qLock, lt))
             return true;
@@ -854,7 +854,7 @@ internal class LockManager
         return IsBucketCompatible(qLock.bucket, qLock.owner, lt);
     }
 
-    private static bool IsBucketCompatible(LockBucket qLevel, LockOwner qOwner, I lockmode)
+    private static bool IsBucketCompatible(LockBucket qLevel, LockOwner qOwner, LockMode lockmode)
     {
         return IsBucketCompatible(qLevel, qOwner, Checksum.B(lockmode));
     }
@@ -1101,7 +1101,7 @@ internal class LockManager
                     if (qLock.counts[nt] == 0)
                         continue;
 
-                    if (!IsBucketCompatible(pParentLevel, qLock.owner, (I)nt))
+                    if (!IsBucketCompatible(pParentLevel, qLock.owner, (LockMode)nt))
                     {
                         bOneHigher = true;
                         break;
@@ -1229,7 +1229,7 @@ internal class LockManager
         for (Int32 nt = 0; nt < qLock.counts.Length; ++nt)
         {
             if (qLock.counts[nt] != 0)
-                modes.Add(Checksum.a((I)nt));
+                modes.Add(Checksum.a((LockMode)nt));
         }
 
         return String.Join(",", modes);
@@ -1240,7 +1240,7 @@ internal class LockManager
         string s = string.Empty;
         for (int nt = 0; nt < counts.Length; ++nt)
             if (counts[nt] > 0)
-                s += Checksum.a((I)nt);
+                s += Checksum.a((LockMode)nt);
 
         if (String.IsNullOrEmpty(s))
             return "(None)";
@@ -1355,9 +1355,9 @@ internal class LockManager
     private struct LockHold
     {
         public LockGrant grant;
-        public I mode;
+        public LockMode mode;
 
-        public LockHold(LockGrant pRel, I mode)
+        public LockHold(LockGrant pRel, LockMode mode)
         {
             grant = pRel;
             this.mode = mode;
