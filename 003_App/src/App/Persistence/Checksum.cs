@@ -37,9 +37,9 @@ namespace App.Persistence
             this.mode = mode;
         }
 
-        public string A() => name;
+        public string GetName() => name;
 
-        public LockMode a() => mode;
+        public LockMode GetMode() => mode;
 
         // Modes each mode conflicts with, as bits by mode number.
         private static readonly int[] conflicts = { 1 << 3, 1 << 2 | 1 << 3, 1 << 1 | 1 << 3, 15 };
@@ -47,7 +47,7 @@ namespace App.Persistence
         /// <summary>
         /// Whether holding 'held' satisfies a request for 'requested'.
         /// </summary>
-        public static bool a(LockMode held, LockMode requested)
+        public static bool Satisfies(LockMode held, LockMode requested)
         {
             return held == requested || held == LockMode.X || requested == LockMode.IS;
         }
@@ -55,14 +55,14 @@ namespace App.Persistence
         /// <summary>
         /// The intent mode taken on the parents of a resource locked in 'mode'.
         /// </summary>
-        public static LockMode A(LockMode mode)
+        public static LockMode IntentMode(LockMode mode)
         {
             return mode == LockMode.S || mode == LockMode.IS ? LockMode.IS : LockMode.IX;
         }
 
-        public static int B(LockMode mode) => conflicts[(int)mode];
+        public static int ConflictMask(LockMode mode) => conflicts[(int)mode];
 
-        public static string a(LockMode mode) => mode.ToString();
+        public static string ModeName(LockMode mode) => mode.ToString();
 
         public override string ToString() => name + "(" + mode + ")";
     }

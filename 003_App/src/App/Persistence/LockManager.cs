@@ -152,10 +152,10 @@ internal class LockManager
             foreach (Checksum li in locks)
             {
                 LockGrant qLock;
-                if (!qOwner.grantsByResource.TryGetValue(li.A(), out qLock))
+                if (!qOwner.grantsByResource.TryGetValue(li.GetName(), out qLock))
                     return false;
 
-                if (!Covers(qLock, li.a()))
+                if (!Covers(qLock, li.GetMode()))
                     return false;
             }
         }
@@ -174,8 +174,8 @@ internal class LockManager
         {
             LockOwner qOwner;
             LockGrant qLock;
-            if (m_owners.TryGetValue(kOwner, out qOwner) && qOwner.grantsByResource.TryGetValue(lockObject.A(), out qLock))
-                return qLock.counts[(Int32)lockObject.a()];
+            if (m_owners.TryGetValue(kOwner, out qOwner) && qOwner.grantsByResource.TryGetValue(lockObject.GetName(), out qLock))
+                return qLock.counts[(Int32)lockObject.GetMode()];
         }
 
         return 0;
@@ -197,13 +197,13 @@ internal class LockManager
             foreach (Checksum li in locks)
             {
                 LockGrant qLock;
-                if (!qOwner.grantsByResource.TryGetValue(li.A(), out qLock))
+                if (!qOwner.grantsByResource.TryGetValue(li.GetName(), out qLock))
                     return false;
 
-                if (qLock.counts[(Byte)li.a()] == 0)
+                if (qLock.counts[(Byte)li.GetMode()] == 0)
                     return false;
 
-                qReleases.Add(new LockHold(qLock, li.a()));
+                qReleases.Add(new LockHold(qLock, li.GetMode()));
             }
 
             foreach (LockHold qR in qReleases)
@@ -233,11 +233,11 @@ internal class LockManager
             {
                 LockGrant qLock;
                 Checksum lock1 = NormalizeLock(li);
-                if (!qOwner.grantsByResource.TryGetValue(lock1.A(), out qLock))
+                if (!qOwner.grantsByResource.TryGetValue(lock1.GetName(), out qLock))
                     continue;
 
-                Int32 count = qLock.counts[(Int32)lock1.a()];
-                ReleaseHold(new LockHold(qLock, lock1.a()), count);
+                Int32 count = qLock.counts[(Int32)lock1.GetMode()];
+                ReleaseHold(new LockHold(qLock, lock1.GetMode()), count);
 
                 if (m_bUseHierarchy)
                 {
@@ -245,8 +245,8 @@ internal class LockManager
                     foreach (Checksum liSub in qSubLocks)
                     {
                         LockGrant qSubLock;
-                        if (qOwner.grantsByResource.TryGetValue(liSub.A(), out qSubLock))
-                            ReleaseHold(new LockHold(qSubLock, liSub.a()), count);
+                        if (qOwner.grantsByResource.TryGetValue(liSub.GetName(), out qSubLock))
+                            ReleaseHold(new LockHold(qSubLock, liSub.GetMode()), count);
                     }
                 }
             }
@@ -394,7 +394,7 @@ internal class LockManager
         for (Int32 nt = qLock.counts.Length - 1; nt >= 0; --nt)
         {
             if (qLock.counts[nt] > 0
-                && Checksum.a((LockMode)nt, lt)
+                && Checksum.Satisfies((LockMode)nt, lt)
             )
                 return true;
         }
@@ -435,7 +435,7 @@ internal class LockManager
         if (!m_bUseHierarchy)
             return lockObject;
 
-        return new Checksum(TrimSeparator(lockObject.A(), m_chHierarchySeparator), lockObject.a());
+        return new Checksum(TrimSeparator(lockObject.GetName(), m_chHierarchySeparator), lockObject.GetMode());
     }
 
     private static Checksum[] GetParentLocks(Checksum lockObject, char chSep)
@@ -454,10 +454,10 @@ internal class LockManager
 
     private static void ExpandLock(Checksum lockObject, char chSep, List<Checksum> locks)
     {
-        String sName = TrimSeparator(lockObject.A(), chSep);
+        String sName = TrimSeparator(lockObject.GetName(), chSep);
         Int32 nPos = 0;
         Int32 nPrev = -1;
-        LockMode lt = Checksum.A(lockObject.a());
+        LockMode lt = Checksum.IntentMode(lockObject.GetMode());
 
         for (; ; )
         {
@@ -477,7 +477,7 @@ internal class LockManager
         //
         // Finally add full name.
         //
-        locks.Add(new Checksum(sName, lockObject.a()));
+        locks.Add(new Checksum(sName, lockObject.GetMode()));
     }
 
     private static List<Checksum> ExpandLocks(IEnumerable<Checksum> locks, char chSep)
@@ -505,9 +505,9 @@ internal class LockManager
             // resource in this mode.
             //
 
-            if (qOwner.grantsByResource.TryGetValue(li2.A(), out qqEntry)
+            if (qOwner.grantsByResource.TryGetValue(li2.GetName(), out qqEntry)
                 && qqEntry.request == null
-                && qqEntry.counts[(Int32)li2.a()] != 0)
+                && qqEntry.counts[(Int32)li2.GetMode()] != 0)
                 continue; // Already granted by owner.
 
             qReqLocks.Add(li2);
@@ -534,13 +534,13 @@ internal class LockManager
     private ResourceDemand AddDemand(Dictionary<string, ResourceDemand> dependencies, Checksum li, LockOwner qOwner, bool bParentHigh)
     {
         ResourceDemand qDep;
-        if (!dependencies.TryGetValue(li.A(), out qDep))
+        if (!dependencies.TryGetValue(li.GetName(), out qDep))
         {
-            qDep = new ResourceDemand(li.A());
+            qDep = new ResourceDemand(li.GetName());
             dependencies.Add(qDep.resourceName, qDep);
             qDep.isDirect = bParentHigh;
 
-            if (qOwner.grantsByResource.TryGetValue(li.A(), out qDep.existingGrant))
+            if (qOwner.grantsByResource.TryGetValue(li.GetName(), out qDep.existingGrant))
             {
                 qDep.resourceHead = qDep.existingGrant.resource;
             }
@@ -554,11 +554,11 @@ internal class LockManager
             qDep.isDirect = false;
         }
 
-        Int32 nt = (Int32)li.a();
+        Int32 nt = (Int32)li.GetMode();
         if (qDep.requestCounts[nt] == 0)
         {
             if ((qDep.existingGrant != null)
-                && CanShare(qDep.resourceHead, qDep.existingGrant, li.a()))
+                && CanShare(qDep.resourceHead, qDep.existingGrant, li.GetMode()))
             {
                 qDep.existingGrants[nt] = qDep.existingGrant;
             }
@@ -569,7 +569,7 @@ internal class LockManager
                 {
                     foreach (LockGrant qLock in qq.grants)
                     {
-                        if (qLock.resource.Name != li.A())
+                        if (qLock.resource.Name != li.GetName())
                             continue;
 
                         if (qLock.counts[nt] > 0)
@@ -578,7 +578,7 @@ internal class LockManager
                             break;
                         }
 
-                        if (!bFound && Covers(qLock, li.a()))
+                        if (!bFound && Covers(qLock, li.GetMode()))
                         {
                             qDep.existingGrants[nt] = qLock;
                             bFound = true;
@@ -680,7 +680,7 @@ internal class LockManager
         foreach (Checksum oLock in locks)
         {
             Checksum li = NormalizeLock(oLock);
-            ValidateMode(li.a());
+            ValidateMode(li.GetMode());
             Boolean bParentHigh = false;
 
             //
@@ -691,7 +691,7 @@ internal class LockManager
                 foreach (Checksum li2 in GetParentLocks(li, m_chHierarchySeparator))
                 {
                     ResourceDemand qq2 = AddDemand(dependencies, li2, qOwner, bParentHigh);
-                    if (qq2.existingGrant != null && Covers(qq2.existingGrant, li.a()))
+                    if (qq2.existingGrant != null && Covers(qq2.existingGrant, li.GetMode()))
                         bParentHigh = true;
                 }
             }
@@ -776,7 +776,7 @@ internal class LockManager
                         Int32 nlt = 0;
                         for (Int32 nt = 0; nt < qDep.requestCounts.Length; ++nt)
                             if (qDep.requestCounts[nt] > 0 && qDep.existingGrants[nt] == null)
-                                nlt |= Checksum.B((LockMode)nt);
+                                nlt |= Checksum.ConflictMask((LockMode)nt);
 
                         if (pLevelParent0 == null || !IsBucketCompatible(pLevelParent0, qOwner, nlt))
                             pLevelParent0 = CreateBucket(pResource, qDep.isDirect ? qOwner : null);
@@ -856,7 +856,7 @@ internal class LockManager
 
     private static bool IsBucketCompatible(LockBucket qLevel, LockOwner qOwner, LockMode lockmode)
     {
-        return IsBucketCompatible(qLevel, qOwner, Checksum.B(lockmode));
+        return IsBucketCompatible(qLevel, qOwner, Checksum.ConflictMask(lockmode));
     }
 
     private static bool IsBucketCompatible(LockBucket qLevel, LockOwner qOwner, int bits)
@@ -1229,7 +1229,7 @@ internal class LockManager
         for (Int32 nt = 0; nt < qLock.counts.Length; ++nt)
         {
             if (qLock.counts[nt] != 0)
-                modes.Add(Checksum.a((LockMode)nt));
+                modes.Add(Checksum.ModeName((LockMode)nt));
         }
 
         return String.Join(",", modes);
@@ -1240,7 +1240,7 @@ internal class LockManager
         string s = string.Empty;
         for (int nt = 0; nt < counts.Length; ++nt)
             if (counts[nt] > 0)
-                s += Checksum.a((LockMode)nt);
+                s += Checksum.ModeName((LockMode)nt);
 
         if (String.IsNullOrEmpty(s))
             return "(None)";
