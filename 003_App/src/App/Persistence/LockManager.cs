@@ -25,7 +25,7 @@ internal class LockManager
 
     #region Interface
 
-    public bool TryAcquire(object kOwner, IEnumerable<Checksum> locks, bool bBlock, LockCallback bypassCallback, LockCallback afterFunction, object callbackArg)
+    public bool TryAcquire(object kOwner, IEnumerable<LockRequest> locks, bool bBlock, LockCallback bypassCallback, LockCallback afterFunction, object callbackArg)
     {
         lock (m_locker)
         {
@@ -72,12 +72,12 @@ internal class LockManager
         return false;
     }
 
-    public bool TryAcquire(object kOwner, Checksum lockObject, bool bBlock, LockCallback bypassCallback, LockCallback afterFunction, object callbackArg)
+    public bool TryAcquire(object kOwner, LockRequest lockObject, bool bBlock, LockCallback bypassCallback, LockCallback afterFunction, object callbackArg)
     {
-        return TryAcquire(kOwner, new Checksum[] { lockObject }, bBlock, bypassCallback, afterFunction, callbackArg);
+        return TryAcquire(kOwner, new LockRequest[] { lockObject }, bBlock, bypassCallback, afterFunction, callbackArg);
     }
 
-    public bool Acquire(object kOwner, IEnumerable<Checksum> locks, bool bBlock = true, int timeoutMs = -1)
+    public bool Acquire(object kOwner, IEnumerable<LockRequest> locks, bool bBlock = true, int timeoutMs = -1)
     {
         WaitState x = new WaitState();
         x.gate = new object();
@@ -136,12 +136,12 @@ internal class LockManager
         return false;
     }
 
-    public bool Acquire(object kOwner, Checksum lockObject, bool bBlock = true, int timeoutMs = -1)
+    public bool Acquire(object kOwner, LockRequest lockObject, bool bBlock = true, int timeoutMs = -1)
     {
-        return Acquire(kOwner, new Checksum[] { lockObject }, bBlock, timeoutMs);
+        return Acquire(kOwner, new LockRequest[] { lockObject }, bBlock, timeoutMs);
     }
 
-    public bool IsLockHeld(object kOwner, IEnumerable<Checksum> locks)
+    public bool IsLockHeld(object kOwner, IEnumerable<LockRequest> locks)
     {
         lock (m_locker)
         {
@@ -149,7 +149,7 @@ internal class LockManager
             if (!m_owners.TryGetValue(kOwner, out qOwner))
                 return false;
 
-            foreach (Checksum li in locks)
+            foreach (LockRequest li in locks)
             {
                 LockGrant qLock;
                 if (!qOwner.grantsByResource.TryGetValue(li.GetName(), out qLock))
@@ -163,12 +163,12 @@ internal class LockManager
         return true;
     }
 
-    public bool IsLockHeld(object kOwner, params Checksum[] locks)
+    public bool IsLockHeld(object kOwner, params LockRequest[] locks)
     {
-        return IsLockHeld(kOwner, (IEnumerable<Checksum>)locks);
+        return IsLockHeld(kOwner, (IEnumerable<LockRequest>)locks);
     }
 
-    public int GetLockCount(object kOwner, Checksum lockObject)
+    public int GetLockCount(object kOwner, LockRequest lockObject)
     {
         lock (m_locker)
         {
@@ -181,7 +181,7 @@ internal class LockManager
         return 0;
     }
 
-    public bool TryUnlock(object kOwner, IEnumerable<Checksum> locks)
+    public bool TryUnlock(object kOwner, IEnumerable<LockRequest> locks)
     {
         lock (m_locker)
         {
@@ -194,7 +194,7 @@ internal class LockManager
 
             List<LockHold> qReleases = new List<LockHold>();
 
-            foreach (Checksum li in locks)
+            foreach (LockRequest li in locks)
             {
                 LockGrant qLock;
                 if (!qOwner.grantsByResource.TryGetValue(li.GetName(), out qLock))
@@ -215,13 +215,13 @@ internal class LockManager
         return true;
     }
 
-    public void VerifyLockHeld(object owner, IEnumerable<Checksum> locks)
+    public void VerifyLockHeld(object owner, IEnumerable<LockRequest> locks)
     {
         if (!IsLockHeld(owner, locks))
             throw new Exception("Lock is not held");
     }
 
-    public void Release(object kOwner, IEnumerable<Checksum> locks)
+    public void Release(object kOwner, IEnumerable<LockRequest> locks)
     {
         lock (m_locker)
         {
@@ -229,10 +229,10 @@ internal class LockManager
             if (!m_owners.TryGetValue(kOwner, out qOwner))
                 return;
 
-            foreach (Checksum li in locks)
+            foreach (LockRequest li in locks)
             {
                 LockGrant qLock;
-                Checksum lock1 = NormalizeLock(li);
+                LockRequest lock1 = NormalizeLock(li);
                 if (!qOwner.grantsByResource.TryGetValue(lock1.GetName(), out qLock))
                     continue;
 
@@ -241,8 +241,8 @@ internal class LockManager
 
                 if (m_bUseHierarchy)
                 {
-                    Checksum[] qSubLocks = GetParentLocks(lock1, m_chHierarchySeparator);
-                    foreach (Checksum liSub in qSubLocks)
+                    LockRequest[] qSubLocks = GetParentLocks(lock1, m_chHierarchySeparator);
+                    foreach (LockRequest liSub in qSubLocks)
                     {
                         LockGrant qSubLock;
                         if (qOwner.grantsByResource.TryGetValue(liSub.GetName(), out qSubLock))
@@ -394,7 +394,7 @@ internal class LockManager
         for (Int32 nt = qLock.counts.Length - 1; nt >= 0; --nt)
         {
             if (qLock.counts[nt] > 0
-                && Checksum.Satisfies((LockMode)nt, lt)
+                && LockRequest.Satisfies((LockMode)nt, lt)
             )
                 return true;
         }
@@ -430,17 +430,17 @@ internal class LockManager
         return sArg.TrimEnd(chSep);
     }
 
-    private Checksum NormalizeLock(Checksum lockObject)
+    private LockRequest NormalizeLock(LockRequest lockObject)
     {
         if (!m_bUseHierarchy)
             return lockObject;
 
-        return new Checksum(TrimSeparator(lockObject.GetName(), m_chHierarchySeparator), lockObject.GetMode());
+        return new LockRequest(TrimSeparator(lockObject.GetName(), m_chHierarchySeparator), lockObject.GetMode());
     }
 
-    private static Checksum[] GetParentLocks(Checksum lockObject, char chSep)
+    private static LockRequest[] GetParentLocks(LockRequest lockObject, char chSep)
     {
-        List<Checksum> locks = new List<Checksum>();
+        List<LockRequest> locks = new List<LockRequest>();
         ExpandLock(lockObject, chSep, locks);
 
         //
@@ -452,12 +452,12 @@ internal class LockManager
         return locks.ToArray();
     }
 
-    private static void ExpandLock(Checksum lockObject, char chSep, List<Checksum> locks)
+    private static void ExpandLock(LockRequest lockObject, char chSep, List<LockRequest> locks)
     {
         String sName = TrimSeparator(lockObject.GetName(), chSep);
         Int32 nPos = 0;
         Int32 nPrev = -1;
-        LockMode lt = Checksum.IntentMode(lockObject.GetMode());
+        LockMode lt = LockRequest.IntentMode(lockObject.GetMode());
 
         for (; ; )
         {
@@ -468,7 +468,7 @@ internal class LockManager
             if (nPos <= nPrev + 1)
                 throw new ArgumentException("Hierarchical lock component name cannot be empty");
 
-            locks.Add(new Checksum(sName.Substring(0, nPos), lt));
+            locks.Add(new LockRequest(sName.Substring(0, nPos), lt));
             nPrev = nPos;
 
             ++nPos;
@@ -477,14 +477,14 @@ internal class LockManager
         //
         // Finally add full name.
         //
-        locks.Add(new Checksum(sName, lockObject.GetMode()));
+        locks.Add(new LockRequest(sName, lockObject.GetMode()));
     }
 
-    private static List<Checksum> ExpandLocks(IEnumerable<Checksum> locks, char chSep)
+    private static List<LockRequest> ExpandLocks(IEnumerable<LockRequest> locks, char chSep)
     {
-        List<Checksum> sflLocks = new List<Checksum>();
+        List<LockRequest> sflLocks = new List<LockRequest>();
 
-        foreach (Checksum li in locks)
+        foreach (LockRequest li in locks)
         {
             ExpandLock(li, chSep, sflLocks);
         }
@@ -492,12 +492,12 @@ internal class LockManager
         return sflLocks;
     }
 
-    private List<Checksum> FilterHeldLocks(LockOwner qOwner, IEnumerable<Checksum> locks)
+    private List<LockRequest> FilterHeldLocks(LockOwner qOwner, IEnumerable<LockRequest> locks)
     {
-        List<Checksum> qReqLocks = new List<Checksum>();
-        foreach (Checksum li in locks)
+        List<LockRequest> qReqLocks = new List<LockRequest>();
+        foreach (LockRequest li in locks)
         {
-            Checksum li2 = NormalizeLock(li);
+            LockRequest li2 = NormalizeLock(li);
 
             LockGrant qqEntry;
             //
@@ -531,7 +531,7 @@ internal class LockManager
             counts[nt] += additions[nt];
     }
 
-    private ResourceDemand AddDemand(Dictionary<string, ResourceDemand> dependencies, Checksum li, LockOwner qOwner, bool bParentHigh)
+    private ResourceDemand AddDemand(Dictionary<string, ResourceDemand> dependencies, LockRequest li, LockOwner qOwner, bool bParentHigh)
     {
         ResourceDemand qDep;
         if (!dependencies.TryGetValue(li.GetName(), out qDep))
@@ -659,7 +659,7 @@ internal class LockManager
         return qq;
     }
 
-    private PendingRequest CreateRequest(object kOwner, IEnumerable<Checksum> locks)
+    private PendingRequest CreateRequest(object kOwner, IEnumerable<LockRequest> locks)
     {
         Boolean bPresent = true;
         LockOwner qOwner;
@@ -677,9 +677,9 @@ internal class LockManager
         PendingRequest qReq;
         List<LockGrant> locksGranted;
 
-        foreach (Checksum oLock in locks)
+        foreach (LockRequest oLock in locks)
         {
-            Checksum li = NormalizeLock(oLock);
+            LockRequest li = NormalizeLock(oLock);
             ValidateMode(li.GetMode());
             Boolean bParentHigh = false;
 
@@ -688,7 +688,7 @@ internal class LockManager
             //
             if (m_bUseHierarchy)
             {
-                foreach (Checksum li2 in GetParentLocks(li, m_chHierarchySeparator))
+                foreach (LockRequest li2 in GetParentLocks(li, m_chHierarchySeparator))
                 {
                     ResourceDemand qq2 = AddDemand(dependencies, li2, qOwner, bParentHigh);
                     if (qq2.existingGrant != null && Covers(qq2.existingGrant, li.GetMode()))
@@ -776,7 +776,7 @@ internal class LockManager
                         Int32 nlt = 0;
                         for (Int32 nt = 0; nt < qDep.requestCounts.Length; ++nt)
                             if (qDep.requestCounts[nt] > 0 && qDep.existingGrants[nt] == null)
-                                nlt |= Checksum.ConflictMask((LockMode)nt);
+                                nlt |= LockRequest.ConflictMask((LockMode)nt);
 
                         if (pLevelParent0 == null || !IsBucketCompatible(pLevelParent0, qOwner, nlt))
                             pLevelParent0 = CreateBucket(pResource, qDep.isDirect ? qOwner : null);
@@ -856,7 +856,7 @@ internal class LockManager
 
     private static bool IsBucketCompatible(LockBucket qLevel, LockOwner qOwner, LockMode lockmode)
     {
-        return IsBucketCompatible(qLevel, qOwner, Checksum.ConflictMask(lockmode));
+        return IsBucketCompatible(qLevel, qOwner, LockRequest.ConflictMask(lockmode));
     }
 
     private static bool IsBucketCompatible(LockBucket qLevel, LockOwner qOwner, int bits)
@@ -1229,7 +1229,7 @@ internal class LockManager
         for (Int32 nt = 0; nt < qLock.counts.Length; ++nt)
         {
             if (qLock.counts[nt] != 0)
-                modes.Add(Checksum.ModeName((LockMode)nt));
+                modes.Add(LockRequest.ModeName((LockMode)nt));
         }
 
         return String.Join(",", modes);
@@ -1240,7 +1240,7 @@ internal class LockManager
         string s = string.Empty;
         for (int nt = 0; nt < counts.Length; ++nt)
             if (counts[nt] > 0)
-                s += Checksum.ModeName((LockMode)nt);
+                s += LockRequest.ModeName((LockMode)nt);
 
         if (String.IsNullOrEmpty(s))
             return "(None)";

@@ -26,12 +26,12 @@ namespace App.Persistence
     /// <summary>
     /// A lock request: a hierarchical resource name ("a:b:c") and a mode.
     /// </summary>
-    internal class Checksum
+    internal class LockRequest
     {
         private readonly string name;
         private readonly LockMode mode;
 
-        public Checksum(string name, LockMode mode)
+        public LockRequest(string name, LockMode mode)
         {
             this.name = name;
             this.mode = mode;
