@@ -15,12 +15,12 @@ namespace Cluster
         /// True when no systemd is reachable (a container): no D-Bus identity, no unit control. systemd marks a booted
         /// system with /run/systemd/system; DBUS_SYSTEM_BUS_ADDRESS names a system bus explicitly.
         /// </summary>
-        public static bool avl = !Directory.Exists("/run/systemd/system") && Environment.GetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS") == null;
+        public static bool NoSystemd = !Directory.Exists("/run/systemd/system") && Environment.GetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS") == null;
 
         /// <summary>
         /// Escapes a unit name for a systemd object path (sd_bus_path_encode): bytes other than [A-Za-z0-9] become _xx.
         /// </summary>
-        public static string M(string name)
+        public static string EncodeBusPath(string name)
         {
             var sb = new StringBuilder();
             foreach (byte c in Encoding.UTF8.GetBytes(name))
@@ -59,7 +59,7 @@ namespace Cluster
         /// <summary>
         /// Runs the process on as the given user (group first, then user).
         /// </summary>
-        public static void k(string user)
+        public static void RunAsUser(string user)
         {
             IntPtr pw = getpwnam(user);
             if (pw == IntPtr.Zero)
@@ -72,7 +72,7 @@ namespace Cluster
         /// <summary>
         /// Sets the process name (PR_SET_NAME).
         /// </summary>
-        public static void N(string name)
+        public static void SetProcessName(string name)
         {
             if (!string.IsNullOrEmpty(name))
                 prctl(15, name, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
@@ -83,7 +83,7 @@ namespace Cluster
         /// </summary>
         public static string LogIdentity;
 
-        public static void m(string name)
+        public static void SetLogIdentity(string name)
         {
             LogIdentity = name;
         }
@@ -121,7 +121,7 @@ namespace Cluster
         /// <summary>
         /// FNV-1a hash of a byte range.
         /// </summary>
-        public static uint A(byte[] data, int offset, int count)
+        public static uint Fnv1a(byte[] data, int offset, int count)
         {
             uint hash = 2166136261;
             for (int i = offset; i < offset + count; i++)

@@ -24,6 +24,6 @@ public class CertificateKey
 	}
 	public override int GetHashCode()
 	{
-		return (int)(CertificateData == null ? 0u : AppFiles.A(CertificateData, 0, CertificateData.Length)) + (Certificate == null ? 0 : Certificate.GetHashCode());
+		return (int)(CertificateData == null ? 0u : AppFiles.Fnv1a(CertificateData, 0, CertificateData.Length)) + (Certificate == null ? 0 : Certificate.GetHashCode());
 	}
 }

@@ -837,7 +837,7 @@ namespace Cluster
         {
             public bool Equals(byte[] a, byte[] b) => a == b || (a != null && b != null && a.AsSpan().SequenceEqual(b));
 
-            public int GetHashCode(byte[] key) => key.Length == 0 ? 0 : (int)AppFiles.A(key, 0, key.Length);
+            public int GetHashCode(byte[] key) => key.Length == 0 ? 0 : (int)AppFiles.Fnv1a(key, 0, key.Length);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace App.Documents
 
         public static new bool GetSharedConnection
         {
-            get { return !AppFiles.avl; }
+            get { return !AppFiles.NoSystemd; }
         }
         private const int TaskTimeoutMs = 15000;
         private static void WaitForTask(Task task)
@@ -150,7 +150,7 @@ namespace App.Documents
         }
         private bool TryBindUnit(string fullName)
         {
-            unitPath = new ObjectPath("/org/freedesktop/systemd1/unit/" + AppFiles.M(fullName));
+            unitPath = new ObjectPath("/org/freedesktop/systemd1/unit/" + AppFiles.EncodeBusPath(fullName));
             if (GetSharedConnection)
             {
                 unit = DBusConnectionProvider.GetSharedConnection().CreateProxy<ISystemdUnit>("org.freedesktop.systemd1", unitPath);

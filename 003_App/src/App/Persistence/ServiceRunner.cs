@@ -205,7 +205,7 @@ namespace App.Persistence
                 OnStarting();
 
                 if (!string.IsNullOrEmpty(runAsUser))
-                    AppFiles.k(runAsUser);
+                    AppFiles.RunAsUser(runAsUser);
 
                 if (!string.IsNullOrEmpty(capabilities))
                 {
@@ -219,7 +219,7 @@ namespace App.Persistence
                     }
                 }
 
-                if (!AppFiles.avl)
+                if (!AppFiles.NoSystemd)
                 {
                     DBusConnection = new Connection(Address.System);
                     var connectTask = DBusConnection.ConnectAsync();
@@ -228,7 +228,7 @@ namespace App.Persistence
 
                 OnConfigure(new string[0]);
 
-                if (!AppFiles.avl)
+                if (!AppFiles.NoSystemd)
                 {
                     var busName = "com.obtalio." + ServiceName;
                     var task = DBusConnection.RegisterServiceAsync(busName, null, ServiceRegistrationOptions.AllowReplacement | ServiceRegistrationOptions.ReplaceExisting);
@@ -346,8 +346,8 @@ namespace App.Persistence
             int exitCode = 0;
 
             InstallAssertHandler();
-            AppFiles.N(ServiceName);
-            AppFiles.m(ServiceName);
+            AppFiles.SetProcessName(ServiceName);
+            AppFiles.SetLogIdentity(ServiceName);
 
             if (ParseArguments(args, ref exitCode))
                 return exitCode;
