@@ -31,7 +31,7 @@ namespace Storage
 		public static DeviceNumber GetDeviceNumber(string device)
 		{
 			string name = Path.GetFileName(new FileInfo(device).ResolveLinkTarget(true)?.FullName ?? device);
-			return DeviceNumber.A(File.ReadAllText("/sys/class/block/" + name + "/dev"));
+			return DeviceNumber.Parse(File.ReadAllText("/sys/class/block/" + name + "/dev"));
 		}
 
 		/// <summary>Has kpartx update the partition mappings of this multipath map.</summary>

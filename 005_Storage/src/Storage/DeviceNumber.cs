@@ -29,7 +29,7 @@ namespace Storage
             return true;
         }
 
-        public static DeviceNumber A(string text)
+        public static DeviceNumber Parse(string text)
         {
             if (!TryParse(text, out DeviceNumber number))
                 throw new FormatException("Invalid device number: " + text);

@@ -274,7 +274,7 @@ namespace Storage
 
                 Id = int.Parse(columns[0]);
                 ParentId = int.Parse(columns[1]);
-                Device = DeviceNumber.A(columns[2]);
+                Device = DeviceNumber.Parse(columns[2]);
                 Root = columns[3];
                 MountPoint = columns[4];
                 MountOptions = columns[5];
