@@ -7,16 +7,16 @@ namespace Storage
     /// </summary>
     public struct DeviceNumber : IEquatable<DeviceNumber>
     {
-        public ulong ne;
+        public ulong Value;
 
         public DeviceNumber(uint major, uint minor)
         {
-            ne = ((ulong)(major & 0xfffff000) << 32) | ((ulong)(major & 0xfff) << 8) | ((ulong)(minor & 0xffffff00) << 12) | (minor & 0xff);
+            Value = ((ulong)(major & 0xfffff000) << 32) | ((ulong)(major & 0xfff) << 8) | ((ulong)(minor & 0xffffff00) << 12) | (minor & 0xff);
         }
 
-        private uint Major => (uint)(((ne >> 32) & 0xfffff000) | ((ne >> 8) & 0xfff));
+        private uint Major => (uint)(((Value >> 32) & 0xfffff000) | ((Value >> 8) & 0xfff));
 
-        private uint Minor => (uint)(((ne >> 12) & 0xffffff00) | (ne & 0xff));
+        private uint Minor => (uint)(((Value >> 12) & 0xffffff00) | (Value & 0xff));
 
         public static bool TryParse(string text, out DeviceNumber number)
         {
@@ -36,15 +36,15 @@ namespace Storage
             return number;
         }
 
-        public bool Equals(DeviceNumber other) => ne == other.ne;
+        public bool Equals(DeviceNumber other) => Value == other.Value;
 
         public override bool Equals(object obj) => obj is DeviceNumber other && Equals(other);
 
-        public override int GetHashCode() => ne.GetHashCode();
+        public override int GetHashCode() => Value.GetHashCode();
 
-        public static bool operator ==(DeviceNumber x, DeviceNumber y) => x.ne == y.ne;
+        public static bool operator ==(DeviceNumber x, DeviceNumber y) => x.Value == y.Value;
 
-        public static bool operator !=(DeviceNumber x, DeviceNumber y) => x.ne != y.ne;
+        public static bool operator !=(DeviceNumber x, DeviceNumber y) => x.Value != y.Value;
 
         public override string ToString() => Major + ":" + Minor;
     }

@@ -45,7 +45,7 @@ namespace Storage
         [DllImport(abx, EntryPoint = "udev_device_get_parent", SetLastError = true)]
         public static extern IntPtr GetParentDevice(IntPtr device);
 
-        public static IntPtr CreateDeviceFromDeviceNumber(IntPtr udev, char type, DeviceNumber number) => CreateDeviceFromDevnum(udev, type, number.ne);
+        public static IntPtr CreateDeviceFromDeviceNumber(IntPtr udev, char type, DeviceNumber number) => CreateDeviceFromDevnum(udev, type, number.Value);
 
         /// <summary>
         /// get udev context of a device object
