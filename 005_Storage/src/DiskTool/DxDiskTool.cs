@@ -1040,7 +1040,7 @@ namespace DiskTool
                                 if (reader.containingDisk != null)
                                     writeField("SourceDiskId", reader.containingDisk.Id.ToString());
 
-                                writeField("HostId", reader.diskGroupId.ToString());
+                                writeField("HostId", reader.hostId.ToString());
 
                                 writeField("DiskGroupId", reader.group.Id.ToString());
                                 writeField("DiskGroupName", reader.group.Name);
@@ -1115,7 +1115,7 @@ namespace DiskTool
             if (reader.containingDisk != null)
                 writer.WriteAttributeString("SourceDiskId", reader.containingDisk.Id.ToString());
 
-            writer.WriteAttributeString("HostId", reader.diskGroupId.ToString());
+            writer.WriteAttributeString("HostId", reader.hostId.ToString());
 
             writer.WriteStartElement("DiskGroup");
 

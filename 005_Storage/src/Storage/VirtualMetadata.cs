@@ -17,7 +17,7 @@ namespace Storage
         public ulong logicalDiskStart;
         public ulong logicalDiskSize;
         public string partitionScheme;
-        public Guid diskGroupId;
+        public Guid hostId;
         public DateTime lastModified;
         public ulong altConfigStart;
         public ulong headerVersion;
@@ -437,7 +437,7 @@ namespace Storage
             PrivateHeader ph = Marshal.PtrToStructure<PrivateHeader>(buffer);
             if (new string(ph.Signature).Trim('\0') != "PRIVHEAD") return false;
 
-            diskGroupId = Guid.Parse(ph.DiskGuidText);
+            hostId = Guid.Parse(ph.DiskGuidText);
             configStart = XReverse64(ph.ConfigStart);
             configSize = XReverse64(ph.ConfigSize);
             logicalDiskStart = XReverse64(ph.LogicalStart);
@@ -502,7 +502,7 @@ namespace Storage
             if (x == null) return y == null;
             if (y == null) return false;
 
-            return x.diskGroupId.Equals(y.diskGroupId)
+            return x.hostId.Equals(y.hostId)
                 && x.lastModified == y.lastModified
                 && x.altConfigStart == y.altConfigStart
                 && x.headerVersion == y.headerVersion
