@@ -14,15 +14,15 @@ namespace AlertSync
     {
         private object syncRoot;
 
-        private readonly Dictionary<string, e> activeAlerts;
+        private readonly Dictionary<string, DxComMessage> activeAlerts;
 
-        private readonly Dictionary<object, Dictionary<string, e>> alertsBySource;
+        private readonly Dictionary<object, Dictionary<string, DxComMessage>> alertsBySource;
 
         private readonly Dictionary<string, List<object>> sharingSources;
 
         private readonly Dictionary<string, object> alertOwners;
 
-        private readonly Dictionary<f, PeerState> peers;
+        private readonly Dictionary<DxComEndpoint, PeerState> peers;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private AlertHandler alertRaised;
@@ -44,7 +44,7 @@ namespace AlertSync
             {
                 AlertMessage[] alerts = new AlertMessage[activeAlerts.Count];
                 int index = 0;
-                foreach (e alert in activeAlerts.Values) alerts[index++] = new AlertMessage(alert);
+                foreach (DxComMessage alert in activeAlerts.Values) alerts[index++] = new AlertMessage(alert);
 
                 return alerts;
             }
@@ -131,11 +131,11 @@ namespace AlertSync
         public AlertManager()
         {
             syncRoot = new object();
-            activeAlerts = new Dictionary<string, e>();
-            alertsBySource = new Dictionary<object, Dictionary<string, e>>();
+            activeAlerts = new Dictionary<string, DxComMessage>();
+            alertsBySource = new Dictionary<object, Dictionary<string, DxComMessage>>();
             sharingSources = new Dictionary<string, List<object>>();
             alertOwners = new Dictionary<string, object>();
-            peers = new Dictionary<f, PeerState>();
+            peers = new Dictionary<DxComEndpoint, PeerState>();
         }
 
         public void Flush()
@@ -147,7 +147,7 @@ namespace AlertSync
             if (logListener != null) logListener(text);
         }
 
-        private void OnPeerMessage(e message, f peer)
+        private void OnPeerMessage(DxComMessage message, DxComEndpoint peer)
         {
             AlertChange change = null;
             if (message.IsStatus && message.Action == "alert")
@@ -168,7 +168,7 @@ namespace AlertSync
             }
         }
 
-        private void OnPeerLost(f peer)
+        private void OnPeerLost(DxComEndpoint peer)
         {
             WriteLog("Lost connection from " + peer.ToString());
             DisconnectPeer(peer);
@@ -180,7 +180,7 @@ namespace AlertSync
             if (alertChanged != null) alertChanged(new AlertMessage(change.Current), change.Previous == null ? null : new AlertMessage(change.Previous));
         }
 
-        private void AddPeer(f peer, object owner)
+        private void AddPeer(DxComEndpoint peer, object owner)
         {
             PeerState state;
             if (!peers.ContainsKey(peer))
@@ -199,9 +199,9 @@ namespace AlertSync
             }
         }
 
-        private void SendAlertsToPeer(f peer)
+        private void SendAlertsToPeer(DxComEndpoint peer)
         {
-            if (!peers.ContainsKey(peer)) f.ThrowDisconnect();
+            if (!peers.ContainsKey(peer)) DxComEndpoint.ThrowDisconnect();
             if (peers[peer].IsBusy) return;
 
             peers[peer].IsBusy = true;
@@ -209,15 +209,15 @@ namespace AlertSync
             try
             {
                 PeerState state = peers[peer];
-                foreach (KeyValuePair<string, e> entry in activeAlerts)
+                foreach (KeyValuePair<string, DxComMessage> entry in activeAlerts)
                 {
                     object alertOwner = alertOwners[entry.Key];
                     if (alertOwner == peer)
                     {
                     }
-                    else if (alertOwner is f && peers.ContainsKey((f)alertOwner))
+                    else if (alertOwner is DxComEndpoint && peers.ContainsKey((DxComEndpoint)alertOwner))
                     {
-                        PeerState ownerState = peers[(f)alertOwner];
+                        PeerState ownerState = peers[(DxComEndpoint)alertOwner];
 
                         if (ownerState.Owner != state.Owner) peer.Submit(entry.Value);
                     }
@@ -231,7 +231,7 @@ namespace AlertSync
             }
         }
 
-        private void RemovePeer(f peer)
+        private void RemovePeer(DxComEndpoint peer)
         {
             if (peers.ContainsKey(peer))
             {
@@ -241,16 +241,16 @@ namespace AlertSync
             }
         }
 
-        private void Broadcast(e alert, object sender)
+        private void Broadcast(DxComMessage alert, object sender)
         {
             object owner = sender;
-            if (sender is f && peers.ContainsKey((f)sender)) owner = peers[(f)sender].Owner;
+            if (sender is DxComEndpoint && peers.ContainsKey((DxComEndpoint)sender)) owner = peers[(DxComEndpoint)sender].Owner;
 
-            List<f> failed = new List<f>();
+            List<DxComEndpoint> failed = new List<DxComEndpoint>();
 
-            foreach (KeyValuePair<f, PeerState> entry in peers)
+            foreach (KeyValuePair<DxComEndpoint, PeerState> entry in peers)
             {
-                f peer = entry.Key;
+                DxComEndpoint peer = entry.Key;
                 if (!entry.Value.IsBusy || owner == entry.Value.Owner || sender == peer)
                 {
                 }
@@ -268,14 +268,14 @@ namespace AlertSync
                 }
             }
 
-            foreach (f peer in failed) peers.Remove(peer);
+            foreach (DxComEndpoint peer in failed) peers.Remove(peer);
         }
 
         private IEnumerable<AlertChange> RemoveSource(object source, object sender)
         {
             List<AlertChange> changes = new List<AlertChange>();
             if (!alertsBySource.ContainsKey(source)) return null;
-            foreach (KeyValuePair<string, e> entry in alertsBySource[source])
+            foreach (KeyValuePair<string, DxComMessage> entry in alertsBySource[source])
             {
                 string key = entry.Key;
                 if (alertOwners[key] != source)
@@ -297,7 +297,7 @@ namespace AlertSync
 
                     if (sources.Count == 1) sharingSources.Remove(key);
 
-                    e nextAlert = alertsBySource[nextOwner][key];
+                    DxComMessage nextAlert = alertsBySource[nextOwner][key];
 
                     activeAlerts[key] = nextAlert;
 
@@ -309,7 +309,7 @@ namespace AlertSync
                 }
                 else
                 {
-                    e lowered = entry.Value.Clone();
+                    DxComMessage lowered = entry.Value.Clone();
 
                     lowered.Params[3] = "0";
 
@@ -335,17 +335,17 @@ namespace AlertSync
             return changes;
         }
 
-        private AlertChange SetAlert(e alert, object source)
+        private AlertChange SetAlert(DxComMessage alert, object source)
         {
             WriteLog("Set alert: " + alert.ToString());
 
-            e previous = null;
+            DxComMessage previous = null;
 
             string key = MakeKey(alert.Params[0], alert.Params[1], alert.Params[2]);
 
             int severity = Convert.ToInt32(alert.Params[3]);
 
-            Dictionary<string, e> sourceAlerts;
+            Dictionary<string, DxComMessage> sourceAlerts;
 
             if (alertsBySource.ContainsKey(source)) sourceAlerts = alertsBySource[source];
             else
@@ -356,7 +356,7 @@ namespace AlertSync
                     return null;
                 }
 
-                sourceAlerts = new Dictionary<string, e>();
+                sourceAlerts = new Dictionary<string, DxComMessage>();
                 alertsBySource.Add(source, sourceAlerts);
             }
 
@@ -438,7 +438,7 @@ namespace AlertSync
 
                         alert = alertsBySource[source][key];
 
-                        e shownAlert = activeAlerts[key];
+                        DxComMessage shownAlert = activeAlerts[key];
 
                         activeAlerts[key] = alert;
 
@@ -470,7 +470,7 @@ namespace AlertSync
             return new AlertChange(alert, previous);
         }
 
-        public void RegisterPeer(f peer, object owner)
+        public void RegisterPeer(DxComEndpoint peer, object owner)
         {
             lock (syncRoot)
             {
@@ -479,12 +479,12 @@ namespace AlertSync
             }
         }
 
-        public void RegisterOwnPeer(f peer)
+        public void RegisterOwnPeer(DxComEndpoint peer)
         {
             RegisterPeer(peer, peer);
         }
 
-        public void SyncPeer(f peer)
+        public void SyncPeer(DxComEndpoint peer)
         {
             lock (syncRoot)
             {
@@ -492,7 +492,7 @@ namespace AlertSync
             }
         }
 
-        public void DisconnectPeer(f peer)
+        public void DisconnectPeer(DxComEndpoint peer)
         {
             IEnumerable<AlertChange> changes;
 
@@ -523,11 +523,11 @@ namespace AlertSync
             }
         }
 
-        public void LowerAlert(e alert, object source)
+        public void LowerAlert(DxComMessage alert, object source)
         {
             AlertChange change = null;
 
-            e copy = alert.Clone();
+            DxComMessage copy = alert.Clone();
 
             copy.ClusterPulse = false;
 
@@ -546,11 +546,11 @@ namespace AlertSync
 
         private class AlertChange
         {
-            public e Current;
+            public DxComMessage Current;
 
-            public e Previous;
+            public DxComMessage Previous;
 
-            public AlertChange(e current, e previous)
+            public AlertChange(DxComMessage current, DxComMessage previous)
             {
                 Current = current;
                 this.Previous = previous;

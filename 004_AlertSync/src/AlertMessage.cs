@@ -51,7 +51,7 @@ namespace AlertSync
             this.Scope = "any";
         }
 
-        public AlertMessage(e message)
+        public AlertMessage(DxComMessage message)
         {
             Name = message.Params[0];
             this.Source = message.Params[1];
@@ -62,7 +62,7 @@ namespace AlertSync
             if (message.Params.Count > 6) this.Scope = message.Params[6];
         }
 
-        internal void WriteTo(e message)
+        internal void WriteTo(DxComMessage message)
         {
             message.Type = DxComMessageType.Status;
             message.Action = "alert";
@@ -75,9 +75,9 @@ namespace AlertSync
             message.Params.Add(this.Scope);
         }
 
-        public static implicit operator e(AlertMessage alert)
+        public static implicit operator DxComMessage(AlertMessage alert)
         {
-            e message = new e();
+            DxComMessage message = new DxComMessage();
             alert.WriteTo(message);
             return message;
         }

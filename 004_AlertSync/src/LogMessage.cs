@@ -8,13 +8,13 @@ namespace AlertSync
 
         public string Source;
 
-        public i Level;
+        public DxComLogSeverity Level;
 
         public string Message;
 
         public string Detail;
 
-        public LogMessage(string host, string source, i level, string message, string detail = "")
+        public LogMessage(string host, string source, DxComLogSeverity level, string message, string detail = "")
         {
             Host = host;
             this.Source = source;
@@ -23,7 +23,7 @@ namespace AlertSync
             this.Detail = detail;
         }
 
-        public LogMessage(string host, string source, i level, string format, params object[] list)
+        public LogMessage(string host, string source, DxComLogSeverity level, string format, params object[] list)
         {
             Host = host;
             this.Source = source;
@@ -32,7 +32,7 @@ namespace AlertSync
             this.Message = string.Format(format, list);
         }
 
-        public LogMessage(string source, i level, string message)
+        public LogMessage(string source, DxComLogSeverity level, string message)
         {
             Host = Environment.MachineName;
             this.Source = source;
@@ -41,7 +41,7 @@ namespace AlertSync
             this.Message = message;
         }
 
-        public LogMessage(string source, i level, string format, params object[] list)
+        public LogMessage(string source, DxComLogSeverity level, string format, params object[] list)
         {
             Host = Environment.MachineName;
             this.Source = source;
@@ -50,16 +50,16 @@ namespace AlertSync
             this.Message = string.Format(format, list);
         }
 
-        public LogMessage(e message)
+        public LogMessage(DxComMessage message)
         {
             Host = message.Params[0];
             this.Source = message.Params[1];
-            Level = (i)Convert.ToInt32(message.Params[2]);
+            Level = (DxComLogSeverity)Convert.ToInt32(message.Params[2]);
             this.Message = message.Params[3];
             if (message.Params.Count > 4 && !string.IsNullOrEmpty(message.Params[4])) this.Detail = message.Params[4];
         }
 
-        public void WriteTo(e message)
+        public void WriteTo(DxComMessage message)
         {
             message.Type = DxComMessageType.Status;
             message.Params.Clear();
@@ -71,9 +71,9 @@ namespace AlertSync
             if (!string.IsNullOrEmpty(this.Detail)) message.Params.Add(this.Detail);
         }
 
-        public static implicit operator e(LogMessage log)
+        public static implicit operator DxComMessage(LogMessage log)
         {
-            e message = new e();
+            DxComMessage message = new DxComMessage();
             log.WriteTo(message);
             return message;
         }
