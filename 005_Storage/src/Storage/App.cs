@@ -70,7 +70,7 @@ namespace Storage
         public string Render(ISet<string> excluded = null)
         {
             StringBuilder sb = new StringBuilder();
-            string exeName = Path.GetFileName(typeof(n).GetTypeInfo().Assembly.Location);
+            string exeName = Path.GetFileName(typeof(UsageHelp).GetTypeInfo().Assembly.Location);
             sb.AppendFormat("Usage: {0} [command] [options]\n", exeName);
             if (this.ShowXmlFormat)
                 sb.AppendFormat("\nOr to view result as formatted XML\n\nUsage: {0} [command] [options] | {0} format-xml\n", exeName);
