@@ -49,7 +49,7 @@ namespace App.Persistence
 
         private PosixSignalRegistration sigquitRegistration;
 
-        internal delegate void LogCallback(int id, b level, string format, object[] args);
+        internal delegate void LogCallback(int id, DxComLogSeverity level, string format, object[] args);
 
         internal void AddLogHandler(LogCallback handler)
         {
@@ -122,14 +122,14 @@ namespace App.Persistence
 
         protected virtual void LogTestMessage()
         {
-            WriteLog(10000, b.Information, "Test");
+            WriteLog(10000, DxComLogSeverity.Information, "Test");
         }
 
         protected virtual void OnShutdown()
         {
         }
 
-        private void WriteLog(int id, b level, string format, params object[] args)
+        private void WriteLog(int id, DxComLogSeverity level, string format, params object[] args)
         {
             if (logHandler != null)
                 logHandler(id, level, format, args);
@@ -175,12 +175,12 @@ namespace App.Persistence
 
         private void OnAssertFailed(string stackTrace, string message, string detailMessage)
         {
-            WriteLog(1001, b.Error, "Assertion failed: {0}\n{1}", message, stackTrace);
+            WriteLog(1001, DxComLogSeverity.Error, "Assertion failed: {0}\n{1}", message, stackTrace);
         }
 
         private void OnAssertFailed(string stackTrace, string message, string detailMessage, string errorSource)
         {
-            WriteLog(1001, b.Error, "Assertion failed: {0}\n{1}", message, stackTrace);
+            WriteLog(1001, DxComLogSeverity.Error, "Assertion failed: {0}\n{1}", message, stackTrace);
         }
 
         private void OnTerminationSignal(PosixSignalContext context)
