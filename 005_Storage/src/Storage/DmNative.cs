@@ -104,7 +104,7 @@ namespace Storage {
             Healthy
         }
         
-        public struct Path2 {
+        public struct MultipathPath {
             public PathHealth Health;
             public int FailCount;
             public DeviceNumber Device;
@@ -129,7 +129,7 @@ namespace Storage {
 
         public struct PathGroup {
             public PathState GroupState;
-            public Path2[] Paths;
+            public MultipathPath[] Paths;
         }
 
         public class LinearTable {
@@ -300,7 +300,7 @@ namespace Storage {
                 if (!int.TryParse(token, out var pathArgCount))
                     return null;
                 
-                table.PathGroups[groupIndex].Paths = new Path2[pathCount];
+                table.PathGroups[groupIndex].Paths = new MultipathPath[pathCount];
                 
                 for (int pathIndex = 0; pathIndex < table.PathGroups[groupIndex].Paths.Length; pathIndex++) {
                     token = DmNative.NextToken(ref parameters);
@@ -432,7 +432,7 @@ namespace Storage {
                     return false;
 
                 for (int pathIndex = 0; pathIndex < pathCount; pathIndex++) {
-                    ref Path2 path = ref group.Paths[pathIndex];
+                    ref MultipathPath path = ref group.Paths[pathIndex];
 
                     DmNative.NextToken(ref status);
                     token = DmNative.NextToken(ref status);
