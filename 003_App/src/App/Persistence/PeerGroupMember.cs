@@ -1125,7 +1125,7 @@ namespace App.Persistence
 		{
 			if (debugLogging && LogSink != null)
 			{
-				LogSink(10000, EventSeverity.Debug, format, args);
+				LogSink(10000, DxComLogSeverity.Debug, format, args);
 			}
 		}
 
@@ -1133,7 +1133,7 @@ namespace App.Persistence
 		{
 			if (LogSink != null)
 			{
-				LogSink(eventId, EventSeverity.Information, format, args);
+				LogSink(eventId, DxComLogSeverity.Information, format, args);
 			}
 		}
 
@@ -1141,7 +1141,7 @@ namespace App.Persistence
 		{
 			if (LogSink != null)
 			{
-				LogSink(eventId, EventSeverity.Warning, format, args);
+				LogSink(eventId, DxComLogSeverity.Warning, format, args);
 			}
 		}
 
@@ -1149,13 +1149,13 @@ namespace App.Persistence
 		{
 			if (LogSink != null)
 			{
-				LogSink(eventId, EventSeverity.Error, format, args);
+				LogSink(eventId, DxComLogSeverity.Error, format, args);
 			}
 		}
 
-		private void Log(int eventId, EventSeverity severity, string format, object[] args)
+		private void Log(int eventId, DxComLogSeverity severity, string format, object[] args)
 		{
-			if (severity != EventSeverity.Debug || debugLogging)
+			if (severity != DxComLogSeverity.Debug || debugLogging)
 			{
 				if (LogSink != null)
 				{
@@ -1277,6 +1277,6 @@ namespace App.Persistence
 
 		public delegate void PeersChangedHandler(PeerGroupMember member, IEnumerable<Tuple<string, string>> added, IEnumerable<Tuple<string, string>> removed, IEnumerable<Tuple<string, string>> changed);
 
-		public delegate void LogHandler(int eventId, EventSeverity severity, string format, params object[] args);
+		public delegate void LogHandler(int eventId, DxComLogSeverity severity, string format, params object[] args);
 	}
 }
