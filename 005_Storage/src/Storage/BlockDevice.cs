@@ -618,7 +618,7 @@ namespace Storage
 
 			ushort length = (ushort)buffer.Length;
 			byte[] cdb = new byte[] {
-				0x12, (byte)(page != 0 ? 1 : 0), (byte)page, (byte)(length >> 8 & 0xFF), (byte)(length & 0xFF), 0 };
+				InquiryOpcode, (byte)(page != 0 ? 1 : 0), (byte)page, (byte)(length >> 8 & 0xFF), (byte)(length & 0xFF), 0 };
 
 			ExecuteCommand(genericFd, header, cdb, buffer);
 
@@ -950,7 +950,7 @@ namespace Storage
 
 			ushort length = (ushort)buffer.Length;
 			byte[] cdb = new byte[] {
-				0x5E, (byte)(action & 0x1f), 0, 0, 0, 0, 0,
+				PersistentReserveInOpcode, (byte)(action & 0x1f), 0, 0, 0, 0, 0,
 				(byte)(length >> 8 & 0xFF), (byte)(length & 0xFF), 0
 			};
 
@@ -1073,7 +1073,7 @@ namespace Storage
 			ushort length = 24;
 			byte[] cdb = new byte[]
 			{
-				0x5F, (byte)(action & 0x1f), (byte)(0 | (type & 0xF)), 0, 0, 0, 0,
+				PersistentReserveOutOpcode, (byte)(action & 0x1f), (byte)(0 | (type & 0xF)), 0, 0, 0, 0,
 				(byte)(length >> 8 & 0xFF), (byte)(length & 0xFF), 0
 			};
 
