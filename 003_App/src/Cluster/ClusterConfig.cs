@@ -1240,7 +1240,7 @@ namespace Cluster
             EnsureXmlRootNodeExists(xd);
 
             var clusterId = this.ClusterId.Equals(Guid.Empty) ? null : this.ClusterId.ToString();
-            return SetPropertyOrElement(xd, "udpport", this.Port == 7981 ? "" : this.Port.ToString(), false)
+            return SetPropertyOrElement(xd, "udpport", this.Port == DEFAULT_DX_PORT_UDP ? "" : this.Port.ToString(), false)
                    | SetPropertyOrElement(xd, "seq", this.Sequence.ToString(), false)
                    | SetPropertyOrElement(xd, "secret", this.Secret, (opts & SaveOptions.IncludeSecrets) == 0)
                    | SetPropertyOrElement(xd, "clusterid", clusterId, (opts & SaveOptions.IncludeSecrets) == 0)
