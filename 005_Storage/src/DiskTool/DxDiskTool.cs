@@ -844,13 +844,13 @@ namespace DiskTool
             {
                 case 0:
                     return "NONE";
-                case 3:
+                case BlockDevice.ExclusiveAccessType:
                     return "RESERVATION_TYPE_EXCLUSIVE";
-                case 6:
+                case BlockDevice.ExclusiveAccessRegistrantsType:
                     return "RESERVATION_TYPE_EXCLUSIVE_REGISTRANTS";
-                case 1:
+                case BlockDevice.WriteExclusiveType:
                     return "RESERVATION_TYPE_WRITE_EXCLUSIVE";
-                case 5:
+                case BlockDevice.WriteExclusiveRegistrantsType:
                     return "RESERVATION_TYPE_WRITE_EXCLUSIVE_REGISTRANTS";
                 default:
                     return type.ToString();
