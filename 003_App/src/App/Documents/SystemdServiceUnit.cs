@@ -207,13 +207,13 @@ namespace App.Documents
 
         ~SystemdServiceUnit()
         {
-            Dispose4(false);
+            Dispose(false);
         }
         public void Dispose()
         {
-            Dispose4(true);
+            Dispose(true);
         }
-        protected virtual void Dispose4(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
         private static string GetFileName(string path)
