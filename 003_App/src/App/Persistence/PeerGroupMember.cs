@@ -137,15 +137,15 @@ namespace App.Persistence
 			}
 		}
 
-		~PeerGroupMember() => Dispose3(false);
+		~PeerGroupMember() => Dispose(false);
 
 		public void Dispose()
 		{
-			Dispose3(true);
+			Dispose(true);
 			GC.SuppressFinalize(this);
 		}
 
-		protected void Dispose3(bool disposing)
+		protected void Dispose(bool disposing)
 		{
 			Leave();
 			if (sharedState != null)

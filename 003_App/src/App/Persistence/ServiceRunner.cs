@@ -85,15 +85,15 @@ namespace App.Persistence
 
         ~ServiceRunner()
         {
-            Dispose2(false);
+            Dispose(false);
         }
 
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
         }
 
-        protected virtual void Dispose2(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 
