@@ -74,7 +74,7 @@ public class PageTests : IDisposable
     }
 
     static void Click(IRenderedComponent<IComponent> c, string text, string selector = "button") =>
-        c.WaitForAssertion(() => c.FindAll(selector).Last(e => e.TextContent.Trim() == text).Click(), TimeSpan.FromSeconds(10));
+        c.WaitForAssertion(() => c.InvokeAsync(() => c.FindAll(selector).Last(e => e.TextContent.Trim() == text).Click()).Wait(), TimeSpan.FromSeconds(10));
 
     static void Shows(IRenderedComponent<IComponent> c, string text) => c.WaitForAssertion(() => Assert.Contains(text, c.Markup), TimeSpan.FromSeconds(10));
 
