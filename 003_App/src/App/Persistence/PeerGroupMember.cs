@@ -434,14 +434,17 @@ namespace App.Persistence
 				}
 				reportPending = false;
 				endPoint = AppFiles.NormalizeEndPoint(endPoint);
-				record.Leader = this;
+				if (record != null)
+				{
+					record.Leader = this;
+				}
 				if (remoteEndPoint == null || !remoteEndPoint.Equals(endPoint))
 				{
 					remoteEndPoint = endPoint;
 					statusChanged = true;
 				}
 				RaiseStatusChanged(statusChanged, groupChanged);
-				if (!SyncRecord(sharedState, record))
+				if (record != null && !SyncRecord(sharedState, record))
 				{
 					if (peersOutdated)
 					{
@@ -465,12 +468,12 @@ namespace App.Persistence
 		private void RaiseStatusChanged(bool statusChanged, bool groupChanged)
 		{
 			statusChanged |= groupChanged;
-			GroupStatus status = (record.IsDirect ? GroupStatus.Direct : (record.IsRegistered ? GroupStatus.Registered : GroupStatus.Idle));
+			GroupStatus status = (record == null ? GroupStatus.Idle : (record.IsDirect ? GroupStatus.Direct : (record.IsRegistered ? GroupStatus.Registered : GroupStatus.Idle)));
 			if (statusChanged && this.StatusChanged != null)
 			{
 				this.StatusChanged(this, status);
 			}
-			if (!groupChanged || !record.IsSynced)
+			if (!groupChanged || record == null || !record.IsSynced)
 			{
 				return;
 			}
@@ -492,6 +495,10 @@ namespace App.Persistence
 				state.IsAvailable = available;
 				foreach (GroupRecord value in state.Records.Values)
 				{
+					if (value.Leader == null)
+					{
+						value.Leader = value.Members.First();
+					}
 					SyncRecord(state, value);
 				}
 			}
@@ -884,7 +891,7 @@ namespace App.Persistence
 			int parameterIndex = 5;
 			bool completed = false;
 			Dictionary<string, string> previousPeers = null;
-			if (record.PendingPeers != null)
+			if (record != null && record.PendingPeers != null)
 			{
 				if (message.Attachments != null)
 				{
