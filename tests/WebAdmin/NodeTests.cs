@@ -301,7 +301,8 @@ public class NodeTests : IDisposable
 
     IElement Entry(string text) => _app.FindAll(Pane).Last(e => e.TextContent.Trim().StartsWith(text));
 
-    // Add Service's OK with no service picked: the node's refusal is the dialog's failure notification, and the app runs on.
+    // Add Service's OK with no service picked: the node's refusal is the dialog's failure notification, and the app runs on;
+    // with the node lost, the error is the notification.
     [Fact]
     public void AddServiceWithNoServiceShowsTheRefusal()
     {
@@ -311,6 +312,9 @@ public class NodeTests : IDisposable
         Notified("addd Failed", () => Click("button", "OK"));
         Do(() => Assert.Contains("a service name expected", Entry("addd Failed").TextContent));
         Assert.NotNull(_app.Find("#ServiceOK"));
+        _ctx.Renderer.Dispatcher.InvokeAsync(WebApp.ServerConn.Close).Wait(); // the node lost: the error is shown, OK works again
+        Notified("AddService", () => Click("button", "OK"));
+        Assert.False(_app.Find("#ServiceOK").HasAttribute("disabled"));
     }
 
     int Bell() => int.Parse(_app.Find("button .badge-pill").TextContent);

@@ -63,29 +63,40 @@ namespace DxWebAdmin.Shared
         internal async void AddServiceCmd()
         {
             serActive = true;
-            DxComMessage msg = new DxComMessage();
-            msg.Action = "add-service";
-            msg.Params.Add(VhostName);
-            msg.Params.Add(newService ?? "");
-            msg.Params.Add(ServiceDescription ?? "");
-            msg.Params.Add(serviceAssumeVHost ? "true" : "false");
-            if (String.IsNullOrEmpty(serviceRegKey) == false)
+            try
             {
-                msg.Params.Add(serviceRegKey);
-                msg.Params.Add(serviceRegPath ?? "");
+                DxComMessage msg = new DxComMessage();
+                msg.Action = "add-service";
+                msg.Params.Add(VhostName);
+                msg.Params.Add(newService ?? "");
+                msg.Params.Add(ServiceDescription ?? "");
+                msg.Params.Add(serviceAssumeVHost ? "true" : "false");
+                if (String.IsNullOrEmpty(serviceRegKey) == false)
+                {
+                    msg.Params.Add(serviceRegKey);
+                    msg.Params.Add(serviceRegPath ?? "");
+                }
+                DxComMessage rc = await App.Serv.ExecuteCommandAsync(msg);
+                if (rc.Status == 0)
+                {
+                    Hide();
+                    App.AddNotification(newService + " addded Successfully", "Service Management", NotificationList.Severity.Success);
+                    newService = "";
+                }
+                else
+                {
+                    App.AddNotification(newService + " addd Failed\r\n" + rc.Params[0], "Service Management", NotificationList.Severity.Warning);
+                }
             }
-            DxComMessage rc = await App.Serv.ExecuteCommandAsync(msg);
-            if (rc.Status == 0)
+            catch (Exception ex)
             {
-                Hide();
-                App.AddNotification(newService + " addded Successfully", "Service Management", NotificationList.Severity.Success);
-                newService = "";
+                App.WriteError(ex, "AddService");
             }
-            else
+            finally
             {
-                App.AddNotification(newService + " addd Failed\r\n" + rc.Params[0], "Service Management", NotificationList.Severity.Warning);
+                serActive = false;
+                StateHasChanged();
             }
-            serActive = false;
         }
 
         public void Hide()
