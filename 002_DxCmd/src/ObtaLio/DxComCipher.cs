@@ -76,7 +76,7 @@ namespace ObtaLio
 			if (_stream == false || _ive == null)
 			{
 				byte[] rand = new byte[saltlen];
-				_rng.NextBytes(rand);
+				RandomNumberGenerator.Fill(rand);
 				strm.Write(rand, 0, rand.Length);
 
 				byte[] hash = _sha.ComputeHash(rand);
