@@ -62,7 +62,7 @@ namespace Storage {
         [UnmanagedFunctionPointer(Convention)] public delegate IntPtr DmNoArgPointerCall();
         [UnmanagedFunctionPointer(Convention)] public delegate IntPtr DmTaskGetNamesCall(IntPtr task);
         [UnmanagedFunctionPointer(Convention)] public delegate int DmTaskRunCall(IntPtr task);
-        [UnmanagedFunctionPointer(Convention)] public delegate string DmTaskGetNameCall(IntPtr task);
+        [UnmanagedFunctionPointer(Convention)] public delegate IntPtr DmTaskGetNameCall(IntPtr task);
         [UnmanagedFunctionPointer(Convention)] public delegate IntPtr DmGetNextTargetCall(IntPtr task, IntPtr next, out ulong start_rv, out ulong size_rv, out IntPtr ttype_rv, out IntPtr params_rv);
         [UnmanagedFunctionPointer(Convention)] public delegate IntPtr DmTaskCreateCall(int type);
         #endregion
