@@ -65,8 +65,8 @@ namespace App.Documents
     /// <returns></returns>
     public new XmlWriter TrimToPosition()
     {
-      base.TrimToPosition();
       BaseStream.Seek(0, SeekOrigin.Begin);
+      base.TrimToPosition();
       return XmlWriter.Create(BaseStream);
     }
 
