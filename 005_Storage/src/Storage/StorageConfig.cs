@@ -783,7 +783,7 @@ namespace Storage {
 
     public bool Save(XmlDocument document = null, bool incrementSequence = false) {
       if (document == null)
-        document = Document;
+        document = Document ?? (Document = new XmlDocument());
 
       bool changed = false;
 
