@@ -100,7 +100,7 @@ namespace Cluster
             if (int.TryParse(service.GetSetting("timeout.ping"), out int ping))
                 addressSource.ProbeTimeout = ping * 1000;
             if (int.TryParse(service.GetSetting("timeout.form"), out int form))
-                addressSource.ConfigVersion = form * 1000;
+                addressSource.FormTimeout = form * 1000;
             addressSource.BeaconsEnabled = service.GetSetting("beacons.enabled") != "false";
             var cipher = new DxComCipherConfig(service.ClusterKey.Certificate, config.GlobalSettings.TryGetValue("dtls.options", out string options) ? options : null);
             addressSource.Configure(localName, interfaces, config.ClusterId, cipher);

@@ -30,7 +30,7 @@ namespace Cluster
         /// <summary>
         /// Milliseconds a proposed membership may take to become active (timeout.form).
         /// </summary>
-        internal int ConfigVersion { get; set; } = 4000;
+        internal int FormTimeout { get; set; } = 4000;
 
         internal bool BeaconsEnabled = true;
         internal bool Verbose;

@@ -994,7 +994,7 @@ namespace Cluster
                         localNames.Clear();
                         currentLeader = leader;
                         currentForm = packet;
-                        scheduler.AddTimer(expiryTimer, ConfigVersion);
+                        scheduler.AddTimer(expiryTimer, FormTimeout);
 
                         ClearRoutes();
                         ClearActiveFlags();
