@@ -495,10 +495,6 @@ namespace App.Persistence
 				state.IsAvailable = available;
 				foreach (GroupRecord value in state.Records.Values)
 				{
-					if (value.Leader == null)
-					{
-						value.Leader = value.Members.First();
-					}
 					SyncRecord(state, value);
 				}
 			}
@@ -506,7 +502,7 @@ namespace App.Persistence
 
 		private static bool SyncRecord(SharedGroupState state, GroupRecord groupRecord)
 		{
-			PeerGroupMember leader = groupRecord.Leader;
+			PeerGroupMember leader = groupRecord.Leader ?? (groupRecord.Leader = groupRecord.Members.First()); // the leader left: another member syncs
 			if (groupRecord.IsDirect)
 			{
 				groupRecord.IsRegistered = false;
@@ -707,10 +703,6 @@ namespace App.Persistence
 				if (replaced)
 				{
 					value.ResetPeers();
-				}
-				if (value.Leader == null)
-				{
-					value.Leader = value.Members.First();
 				}
 				SyncRecord(sharedState, value);
 			}
